@@ -1,0 +1,241 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Markup.Xaml;
+using Avalonia.Threading;
+using ArchiveWitness.App.Services;
+using ArchiveWitness.App.Text;
+using ArchiveWitness.App.ViewModels;
+using ArchiveWitness.App.Views;
+using ArchiveWitness.Core.Configuration;
+using ArchiveWitness.Core.Licensing;
+using ArchiveWitness.Core.Services;
+using ArchiveWitness.Core.Paths;
+using ArchiveWitness.Infrastructure.Portable;
+using ArchiveWitness.Infrastructure.Media;
+using ArchiveWitness.Infrastructure.State;
+using System.Text.Json;
+
+namespace ArchiveWitness.App;
+
+public sealed class App : Application
+{
+    private CatalogInstanceLease? _catalogInstanceLease;
+    private SingleInstanceActivationChannel? _activationChannel;
+    private HttpClient? _licensingHttpClient;
+    private SystemMediaProcessRunner? _mediaProcessRunner;
+    private DispatcherTimer? _perpetualStatusTimer;
+
+    public override void Initialize()
+    {
+        // Runs before XAML loading, so the legacy text hook is in place before any window or view
+        // model is built.
+        OperationNoticeText.ConfigureLegacyContracts();
+        AvaloniaXamlLoader.Load(this);
+    }
+
+    private static async Task HandleActivationAsync(
+        MainWindow window,
+        MainWindowViewModel viewModel,
+        IReadOnlyList<string> arguments)
+    {
+        // A minimized window is restored first; otherwise Activate alone could leave it hidden on
+        // the taskbar.
+        if (window.WindowState == WindowState.Minimized)
+        {
+            window.WindowState = WindowState.Normal;
+        }
+
+        window.Activate();
+        var launchContext = AdHocVerificationLaunchContext.Parse(arguments);
+        // The verifier opens only when the launch asked for it and the license grants ad-hoc
+        // checksum verification.
+        if (launchContext.OpenVerifier &&
+            await viewModel.EnsureLicenseCapabilityAsync(LicenseCapability.AdHocChecksumVerification))
+        {
+            window.OpenAdHocVerification(launchContext);
+        }
+    }
+
+    public override void OnFrameworkInitializationCompleted()
+    {
+        if (ApplicationLifetime is not IClassicDesktopStyleApplicationLifetime desktop)
+        {
+            return;
+        }
+
+        var paths = PortablePaths.Discover();
+        Directory.CreateDirectory(paths.ApplicationStateRoot);
+        // A null lease means another process holds the catalog; this copy only shows a message and
+        // shuts down, and creates no activation channel or repository.
+        var catalogInstanceLease = CatalogInstanceLease.TryAcquire(paths.CatalogCoordinationDirectory);
+        if (catalogInstanceLease is null)
+        {
+            var blockedWindow = new MainWindow();
+            blockedWindow.Opened += async (_, _) =>
+            {
+                var interaction = new AvaloniaUserInteractionService(blockedWindow, null);
+                await interaction.ShowMessageAsync(
+                    Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessIsAlready_Text,
+                    new UserDialogContent(Text.App_Startup.OnFrameworkInitializationCompleted_AnotherCopyOfArchive_Text,
+                        string.Format(System.Globalization.CultureInfo.CurrentCulture, Text.App_Startup.OnFrameworkInitializationCompleted_DataFileInUse_Text, paths.DatabasePath)));
+                desktop.Shutdown();
+            };
+            desktop.MainWindow = blockedWindow;
+            base.OnFrameworkInitializationCompleted();
+            return;
+        }
+        var activationChannel = SingleInstanceActivationChannel.Create(paths.CatalogCoordinationDirectory);
+        _catalogInstanceLease = catalogInstanceLease;
+        _activationChannel = activationChannel;
+        // Exit releases everything this instance owns, including the lease, so a later launch can
+        // acquire it. Each field is nulled to keep a repeated Exit harmless.
+        desktop.Exit += (_, _) =>
+        {
+            _mediaProcessRunner?.Dispose();
+            _mediaProcessRunner = null;
+            _activationChannel?.Dispose();
+            _activationChannel = null;
+            _catalogInstanceLease?.Dispose();
+            _catalogInstanceLease = null;
+            _perpetualStatusTimer?.Stop();
+            _perpetualStatusTimer = null;
+            _licensingHttpClient?.Dispose();
+            _licensingHttpClient = null;
+        };
+
+        var window = new MainWindow();
+        var sessionStartedAtUtc = DateTimeOffset.UtcNow;
+        // Continuations run asynchronously so that TrySetResult in the Opened handler does not run
+        // queued activation handlers inline before the startup launch's own arguments are handled.
+        var startupCompleted = new TaskCompletionSource(
+            TaskCreationOptions.RunContinuationsAsynchronously);
+        // Activations can arrive before the window has finished its startup sequence; each one
+        // waits on startupCompleted so it never runs against an uninitialized view model.
+        activationChannel.ArgumentsReceived += arguments => Dispatcher.UIThread.Post(async () =>
+        {
+            await startupCompleted.Task;
+            await HandleActivationAsync(window, window.ViewModel, arguments);
+        });
+        var tentativeTrace = new ExceptionSwallowTrace(
+            paths.ProcessDiagnosticLedgerCandidates(),
+            new OwnerIdentityFileTentativeDataTraceSinkFactory(paths));
+        JsonFileSettingsRecoveryStore settingsRecoveryStore = new JsonFileSettingsRecoveryStore(
+            paths.SettingsPath,
+            recoverableTrace: new ExceptionSwallowTrace(
+                paths.ProcessDiagnosticLedgerCandidates(),
+                new OwnerIdentityFileTentativeDataTraceSinkFactory(paths)));
+        MainWindowViewModel viewModel;
+        // Any failure building stores, the repository or the view model ends in a blocking message
+        // window and shutdown instead of an unhandled startup crash.
+        try
+        {
+            viewModel = new MainWindowViewModel(
+                new MemberSettingsStore(
+                    paths.SettingsPath,
+                    SettingsDefaults.ForPortableRoot(paths.WorkingRoot),
+                    tentativeTrace: tentativeTrace, recoveryStore: settingsRecoveryStore),
+                new SqliteCatalogRepository(paths.DatabasePath, paths.ApplicationStateRoot),
+                paths,
+                integrityTrace: new ExceptionSwallowTrace(
+                    paths.ProcessDiagnosticLedgerCandidates(),
+                    new OwnerIdentityFileTentativeDataTraceSinkFactory(paths)),
+                gpgStateStore: new JsonGpgOutcomeStateStore(paths.GpgOutcomeStatePath),
+                catalogJournalStore: new JsonCatalogJournalStore(paths.UnfinishedCatalogJournalPath),
+                mediaProcessRunner: _mediaProcessRunner = new SystemMediaProcessRunner());
+        }
+        catch (Exception exception)
+        {
+            var blockedWindow = new MainWindow();
+            blockedWindow.Opened += async (_, _) =>
+            {
+                var interaction = new AvaloniaUserInteractionService(blockedWindow, null);
+                await interaction.ShowMessageAsync(
+                    Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessCouldNot_Text,
+                    new UserDialogContent(Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessDidNot_Text,
+                        exception.Message));
+                desktop.Shutdown();
+            };
+            desktop.MainWindow = blockedWindow;
+            base.OnFrameworkInitializationCompleted();
+            return;
+        }
+        window.Configure(viewModel, new GitHubReleaseUpdateChecker(), paths.UserInterfaceStatePath);
+
+        desktop.MainWindow = window;
+        // Order matters: initialize and license first, then tips or the association prompt, then
+        // archive checks, resume and online refresh. Activation handling runs last.
+        window.Opened += async (_, _) =>
+        {
+            await viewModel.InitializeAsync();
+            await viewModel.OfferLicensingAtStartupAsync();
+            if (viewModel.ShouldShowUsageTips("initial-archive"))
+            {
+                window.StartInitialUsageTips();
+            }
+            else if (ApplicationPaths.IsInstalled &&
+                     viewModel.ShouldOfferChecksumFileAssociationPrompt)
+            {
+                var interaction = new AvaloniaUserInteractionService(window, viewModel.RecordDataTraceIfPresentAsync);
+                bool openDefaultApps = await interaction.ConfirmAsync(
+                    Text.App_Startup.OnFrameworkInitializationCompleted_OpenChecksumFilesWith_Text,
+                    Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessCanOpen_Text,
+                    Text.App_Startup.OnFrameworkInitializationCompleted_ChooseArchiveWitnessDefaults_Text,
+                    Text.App_Startup.OnFrameworkInitializationCompleted_NotNow_Text);
+                // The prompt is marked complete whatever the user chose, so it is not offered
+                // again.
+                await viewModel.CompleteChecksumFileAssociationPromptAsync();
+                if (openDefaultApps &&
+                    !await interaction.OpenChecksumFileAssociationSettingsAsync())
+                {
+                    await interaction.ShowMessageAsync(
+                        Text.App_Startup.OnFrameworkInitializationCompleted_DefaultAppsCouldNot_Text,
+                        Text.App_Startup.OnFrameworkInitializationCompleted_OpenWindowsSettingsApps_Text);
+                }
+            }
+            await viewModel.ValidateArchiveIdentitiesAtStartupAsync();
+            await viewModel.OfferToLocateSelectedArchiveAsync();
+            await viewModel.OfferToResumeIncompleteJobsAsync();
+            await viewModel.RefreshOnlineArchivesAtStartupAsync();
+            // Perpetual license status is rechecked once a day for as long as the process runs.
+            _perpetualStatusTimer = new DispatcherTimer { Interval = System.TimeSpan.FromDays(1) };
+            _perpetualStatusTimer.Tick += async (_, _) => await viewModel.RefreshPerpetualLicenseStatusAsync();
+            _perpetualStatusTimer.Start();
+            if (viewModel.CurrentSettings.Logging.CompressPreviousSessionLogs)
+            {
+                // Compression is started without being awaited so it does not delay the rest of
+                // startup; sessionStartedAtUtc is passed along with the log directory.
+                PreviousSessionLogCompressor.CompressAsync(
+                    paths.LogDirectory,
+                    sessionStartedAtUtc,
+                    System.TimeSpan.FromSeconds(5),
+                    CancellationToken.None);
+            }
+
+            startupCompleted.TrySetResult();
+            await HandleActivationAsync(
+                window,
+                viewModel,
+                desktop.Args ?? System.Array.Empty<string>());
+        };
+        base.OnFrameworkInitializationCompleted();
+    }
+
+}
+
+internal static class Program
+{
+    [STAThread]
+    public static int Main(string[] args)
+    {
+        // The "--import-external-checks" argument runs a command-line import and returns its exit
+        // code without starting Avalonia.
+        return args.FirstOrDefault() == "--import-external-checks"
+            ? ManifestCommandLine.RunAsync(args).GetAwaiter().GetResult()
+            : BuildAvaloniaApp().StartWithClassicDesktopLifetime(args);
+    }
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>()
+        .UsePlatformDetect()
+        .LogToTrace();
+}

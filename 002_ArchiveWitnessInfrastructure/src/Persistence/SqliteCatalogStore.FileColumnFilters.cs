@@ -1,0 +1,282 @@
+using System.Globalization;
+using ArchiveWitness.Core.Domain;
+using ArchiveWitness.Core.Services;
+using Microsoft.Data.Sqlite;
+
+namespace ArchiveWitness.Infrastructure.Persistence;
+
+public sealed partial class SqliteCatalogStore
+{
+    /// <summary>
+    /// Adds one OR-group matching files whose name ends in any of the given extensions; a null or
+    /// empty list adds no predicate.
+    /// </summary>
+    private static void AddExtensionPredicate(ICollection<string> predicates, SqliteCommand command, IReadOnlyList<string> extensions)
+    {
+        // Extensions are trimmed, stripped of leading dots and lower-cased, so ".JPG", "jpg" and "
+        // .jpg" all collapse to "jpg" before duplicates are removed.
+        string[] normalized = [.. (extensions ?? []).Select(value => value.Trim().TrimStart('.').ToLowerInvariant()).Distinct(StringComparer.OrdinalIgnoreCase)];
+        if (normalized.Length == 0)
+        {
+            return;
+        }
+
+        var alternatives = new string[normalized.Length];
+        for (var index = 0; index < normalized.Length; index++)
+        {
+            // A blank entry left after normalizing means "no extension" and matches names that
+            // contain no dot at all.
+            if (normalized[index].Length == 0)
+            {
+                alternatives[index] = string.Create(CultureInfo.CurrentCulture, $"instr(reverse({FileNameExpression}), '.') = 0");
+                continue;
+            }
+
+            // The parameter is named by position in the normalized array, so each extension gets
+            // its own distinct placeholder within this command.
+            var parameter = $"$extension{index}";
+            alternatives[index] = string.Create(CultureInfo.CurrentCulture, $"lower({FileNameExpression}) LIKE {parameter} ESCAPE '\\'");
+            // The value is escaped and prefixed with "%" so it matches only at the end, e.g. "jpg"
+            // becomes "%.jpg" and does not match "jpgs.txt".
+            command.Parameters.AddWithValue(parameter, "%" + EscapeLike("." + normalized[index]));
+        }
+
+        predicates.Add("(" + string.Join(" OR ", alternatives) + ")");
+    }
+
+    /// <summary>
+    /// Each bound is optional and inclusive; a null bound adds neither a predicate nor a parameter.
+    /// </summary>
+    private static void AddRangePredicate<T>(ICollection<string> predicates, SqliteCommand command, string expression, string minimumParameter, T? minimum, string maximumParameter, T? maximum) where T : struct
+    {
+        if (minimum is not null)
+        {
+            predicates.Add(expression + " >= " + minimumParameter);
+            command.Parameters.AddWithValue(minimumParameter, minimum.Value);
+        }
+
+        if (maximum is not null)
+        {
+            predicates.Add(expression + " <= " + maximumParameter);
+            command.Parameters.AddWithValue(maximumParameter, maximum.Value);
+        }
+    }
+
+    /// <summary>
+    /// Selected integrity states are ORed together, so a file matching any chosen state passes; an
+    /// empty or null list adds nothing.
+    /// </summary>
+    private static void AddIntegritySetPredicate(ICollection<string> predicates, SqliteCommand command, IReadOnlyList<FileIntegrityFilter> states)
+    {
+        FileIntegrityFilter[] selectedStates = [.. (states ?? []).Distinct()];
+        if (selectedStates.Length == 0)
+        {
+            return;
+        }
+
+        List<string> alternatives = [.. selectedStates.Select(GetIntegrityFilterPredicate)];
+        predicates.Add("(" + string.Join(" OR ", alternatives) + ")");
+    }
+
+    /// <summary>
+    /// Consistent and Checked are told apart only by whether a live digest reference exists, one
+    /// without superseded_at_utc.
+    /// </summary>
+    private static string GetIntegrityFilterPredicate(FileIntegrityFilter state)
+    {
+        return state switch
+        {
+            FileIntegrityFilter.Consistent => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND checksum_state NOT IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}) AND NOT EXISTS (SELECT 1 FROM file_digest_references AS integrity_reference WHERE integrity_reference.file_id = files.id AND integrity_reference.superseded_at_utc IS NULL))"),
+            FileIntegrityFilter.Checked => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND checksum_state NOT IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}) AND EXISTS (SELECT 1 FROM file_digest_references AS integrity_reference WHERE integrity_reference.file_id = files.id AND integrity_reference.superseded_at_utc IS NULL) AND (verification_requirement != {ScopeTreatments.Include} OR checksum_state NOT IN ({ChecksumStates.Unverified}, {ChecksumStates.DigestExempt})))"),
+            FileIntegrityFilter.Unverified => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND verification_requirement = {ScopeTreatments.Include} AND checksum_state = {ChecksumStates.Unverified})"),
+            FileIntegrityFilter.MarkedExempt => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND verification_requirement = {ScopeTreatments.Include} AND checksum_state = {ChecksumStates.DigestExempt})"),
+            FileIntegrityFilter.AtRisk => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND checksum_state IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}))"),
+            FileIntegrityFilter.Unavailable => string.Create(CultureInfo.CurrentCulture, $"(presence_state = {PresenceStates.Missing})"),
+            _ => throw new ArgumentOutOfRangeException(nameof(state)),
+        };
+    }
+
+    /// <summary>
+    /// Age is counted in whole days since the last verification, truncated toward zero, so 1.9 days
+    /// counts as 1.
+    /// </summary>
+    private static void AddVerificationAgePredicate(ICollection<string> predicates, SqliteCommand command, FileColumnFilterCriteria filters)
+    {
+        // With neither bound set, the filter is off entirely, and files never verified are not
+        // excluded either.
+        if (filters.MinimumVerificationAgeDays is null && filters.MaximumVerificationAgeDays is null)
+        {
+            return;
+        }
+
+        // The age bounds only make sense for verified files, so a null timestamp fails them unless
+        // added back below.
+        List<string> agePredicates = ["last_verified_at_utc IS NOT NULL"];
+        if (filters.MinimumVerificationAgeDays is { } minimum)
+        {
+            agePredicates.Add("CAST(julianday('now') - julianday(last_verified_at_utc) AS INTEGER) >= $minimumVerificationAge");
+            command.Parameters.AddWithValue("$minimumVerificationAge", minimum);
+        }
+
+        if (filters.MaximumVerificationAgeDays is { } maximum)
+        {
+            agePredicates.Add("CAST(julianday('now') - julianday(last_verified_at_utc) AS INTEGER) <= $maximumVerificationAge");
+            command.Parameters.AddWithValue("$maximumVerificationAge", maximum);
+        }
+
+        var agePredicate = "(" + string.Join(" AND ", agePredicates) + ")";
+        // With IncludeUnestablishedIntegrity set, files never verified pass alongside those whose
+        // age falls within the bounds.
+        predicates.Add(filters.IncludeUnestablishedIntegrity
+            ? "(" + agePredicate + " OR last_verified_at_utc IS NULL)"
+            : agePredicate);
+    }
+
+    /// <summary>
+    /// Selected actions are ORed; the query is passed through because some predicates depend on its
+    /// digest policy context.
+    /// </summary>
+    private static void AddActionSetPredicate(ICollection<string> predicates, SqliteCommand command, IReadOnlyList<FileActionFilter> states, FileSearchQuery query)
+    {
+        FileActionFilter[] selectedStates = [.. (states ?? []).Distinct()];
+        if (selectedStates.Length == 0)
+        {
+            return;
+        }
+
+        List<string> alternatives = [.. selectedStates.Select(state => GetActionFilterPredicate(state, query))];
+        predicates.Add("(" + string.Join(" OR ", alternatives) + ")");
+    }
+
+    /// <summary>
+    /// Each case returns a self-contained parenthesized SQL condition over the files table; enum
+    /// values are inlined as numbers, not bound as parameters.
+    /// </summary>
+    private static string GetActionFilterPredicate(FileActionFilter state, FileSearchQuery query)
+    {
+        return state switch
+        {
+            FileActionFilter.ApproveChange => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND relocation_review_state = {RelocationReviewStates.None} AND verification_requirement = {ScopeTreatments.Include} AND current_digest IS NOT NULL AND EXISTS (SELECT 1 FROM file_digest_references AS action_reference WHERE action_reference.file_id = files.id AND action_reference.superseded_at_utc IS NULL) AND (approved_digest IS NULL OR current_digest != approved_digest) AND checksum_state NOT IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}))"),
+            FileActionFilter.ReviewCandidate => string.Create(CultureInfo.CurrentCulture, $"(location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND checksum_state = {ChecksumStates.DigestExempt})"),
+            FileActionFilter.IntegrityFailure => string.Create(CultureInfo.CurrentCulture, $"(checksum_state IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}))"),
+            FileActionFilter.Unavailable => string.Create(CultureInfo.CurrentCulture, $"(presence_state = {PresenceStates.Missing})"),
+            FileActionFilter.NeedsRelationshipReview => string.Create(CultureInfo.CurrentCulture, $"(location_role = {FileLocationRoles.UnexpectedCandidate} AND related_expected_file_id IS NOT NULL AND relocation_review_state IN ({RelocationReviewStates.Suggested}, {RelocationReviewStates.Rejected}))"),
+            FileActionFilter.LargerThanMediaLimit => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.UnexpectedCandidate} AND presence_state = {PresenceStates.Present} AND current_digest IS NULL)"),
+            FileActionFilter.UnderConfiguredReview => string.Concat("(", AcceptancePredicate(FileAcceptanceFilter.WithConcerns), ")"),
+            FileActionFilter.StageForProtection => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND NOT EXISTS (SELECT 1 FROM file_digest_references AS action_reference WHERE action_reference.file_id = files.id AND action_reference.superseded_at_utc IS NULL))"),
+            FileActionFilter.MissingConfiguredChecksum => GetMissingConfiguredChecksumsPredicate(query),
+            FileActionFilter.IncompleteConfiguredChecksum => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND EXISTS (SELECT 1 FROM file_digest_references AS action_reference WHERE action_reference.file_id = files.id AND action_reference.superseded_at_utc IS NULL) AND (approved_digest IS NULL OR (verification_requirement != {ScopeTreatments.Include} AND checksum_state != {ChecksumStates.DigestExempt})) AND NOT {GetMissingConfiguredChecksumsPredicate(query)})"),
+            FileActionFilter.DuplicateReview => string.Create(CultureInfo.CurrentCulture, $"(duplicate_state = {DuplicateStates.ReviewNecessary})"),
+            FileActionFilter.UnsupportedOrLimited => string.Create(CultureInfo.CurrentCulture, $"(media_state IN ({MediaStates.NotAttempted}, {MediaStates.Unsupported}, {MediaStates.LimitReached}, {MediaStates.Different}))"),
+            FileActionFilter.Unknown => string.Concat(
+                LegacyOperationText.Template(OperationReason.UnknownFileAction, false),
+                string.Join(" OR ", Enum.GetValues<FileActionFilter>().Where(candidate => candidate != FileActionFilter.Unknown).Select(candidate => GetActionFilterPredicate(candidate, query))),
+                ")"),
+            _ => throw new ArgumentOutOfRangeException(nameof(state)),
+        };
+    }
+
+    /// <summary>
+    /// A file matches when it has at least one live digest but lacks one the policy requires; files
+    /// with no live digest belong to StageForProtection instead.
+    /// </summary>
+    private static string GetMissingConfiguredChecksumsPredicate(FileSearchQuery query)
+    {
+        const string hasArchiveDigestPolicy = "EXISTS (SELECT 1 FROM archive_hash_algorithms AS configured_policy WHERE configured_policy.archive_id = files.archive_id)";
+        const string allArchiveDigestsPredicate = "EXISTS (SELECT 1 FROM archive_hash_algorithms AS configured_algorithm WHERE configured_algorithm.archive_id = files.archive_id AND NOT EXISTS (SELECT 1 FROM file_digest_references AS configured_reference WHERE configured_reference.file_id = files.id AND configured_reference.algorithm = configured_algorithm.algorithm AND configured_reference.superseded_at_utc IS NULL))";
+        // Archives listed here follow the global algorithm set even if they have their own
+        // configured algorithms.
+        Guid[] overrideArchives = [.. (query.DigestPolicyContext?.ArchivesUsingGlobalPolicy ?? []).Where(id => id != Guid.Empty).Distinct()];
+        // Undefined enum values are dropped; when nothing valid remains, SHA-256 is assumed as the
+        // global algorithm.
+        FileDigestAlgorithm[] globalAlgorithms = [.. (query.DigestPolicyContext?.GlobalAlgorithms ?? [FileDigestAlgorithm.Sha256]).Where(Enum.IsDefined).Distinct().DefaultIfEmpty(FileDigestAlgorithm.Sha256)];
+        // With no override archives, the SQL literal 0 acts as false, so the override branch never
+        // applies.
+        string overrideArchiveList = overrideArchives.Length == 0 ? "0" : string.Create(CultureInfo.CurrentCulture, $"files.archive_id IN ({string.Join(", ", overrideArchives.Select(id => $"'{id:D}'"))})");
+        // Under the global policy, missing any one of the global algorithms is enough to match.
+        string globalAlgorithmPredicate = "(" + string.Join(" OR ", globalAlgorithms.Select(algorithm => $"NOT EXISTS (SELECT 1 FROM file_digest_references AS configured_reference WHERE configured_reference.file_id = files.id AND configured_reference.algorithm = {(int)algorithm} AND configured_reference.superseded_at_utc IS NULL)")) + ")";
+        // The global set applies to override archives and to archives without their own
+        // algorithms; otherwise the archive's own algorithm table is checked.
+        string configuredPolicyPredicate = string.Create(CultureInfo.CurrentCulture, $"((({overrideArchiveList}) OR NOT {hasArchiveDigestPolicy}) AND {globalAlgorithmPredicate}) OR (NOT ({overrideArchiveList}) AND {hasArchiveDigestPolicy} AND {allArchiveDigestsPredicate})");
+        return string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND EXISTS (SELECT 1 FROM file_digest_references AS any_configured_reference WHERE any_configured_reference.file_id = files.id AND any_configured_reference.superseded_at_utc IS NULL) AND ({configuredPolicyPredicate}))");
+    }
+
+    /// <summary>
+    /// Matches a substring of the digest for one algorithm in either live references or current
+    /// observations; a blank value adds nothing.
+    /// </summary>
+    private static void AddDigestTextPredicate(ICollection<string> predicates, SqliteCommand command, FileDigestAlgorithm algorithm, string parameterName, string? value)
+    {
+        if (string.IsNullOrWhiteSpace(value))
+        {
+            return;
+        }
+
+        // The algorithm parameter name is derived from the text parameter, so each digest column
+        // filter needs a distinct parameterName.
+        string algorithmParameter = parameterName + "Algorithm";
+        predicates.Add(string.Create(CultureInfo.CurrentCulture, $"(EXISTS (SELECT 1 FROM file_digest_references AS column_reference WHERE column_reference.file_id = files.id AND column_reference.algorithm = {algorithmParameter} AND column_reference.superseded_at_utc IS NULL AND column_reference.digest LIKE {parameterName} ESCAPE '\\') OR EXISTS (SELECT 1 FROM file_digest_observations AS column_observation WHERE column_observation.file_id = files.id AND column_observation.algorithm = {algorithmParameter} AND column_observation.is_current = 1 AND column_observation.digest LIKE {parameterName} ESCAPE '\\'))"));
+        command.Parameters.AddWithValue(algorithmParameter, (int)algorithm);
+        // The search text is trimmed and escaped, then wrapped in "%" for a contains match, e.g.
+        // "ab" becomes "%ab%".
+        command.Parameters.AddWithValue(parameterName, "%" + EscapeLike(value.Trim()) + "%");
+    }
+
+    private static void AddIntegrityFilterPredicate(ICollection<string> predicates, SqliteCommand command, FileIntegrityFilter? integrityFilter)
+    {
+        if (integrityFilter is null)
+        {
+            return;
+        }
+
+        predicates.Add("(" + GetIntegrityFilterPredicate(integrityFilter.Value) + ")");
+    }
+
+    private static void AddActionFilterPredicate(ICollection<string> predicates, SqliteCommand command, FileActionFilter? actionFilter, FileSearchQuery query)
+    {
+        if (actionFilter is null)
+        {
+            return;
+        }
+
+        predicates.Add("(" + GetActionFilterPredicate(actionFilter.Value, query) + ")");
+    }
+
+    /// <summary>
+    /// Unknown columns fall back to sorting by path, case-insensitively.
+    /// </summary>
+    private static string GetFileSortExpression(FileSortColumn column)
+    {
+        // Backslashes and forward slashes are treated alike, so folder and name are split at the
+        // last separator of either kind.
+        const string normalizedPath = "replace(relative_path, '/', '\\')";
+        return column switch
+        {
+            FileSortColumn.Archive => "(SELECT name FROM archives WHERE archives.id = files.archive_id) COLLATE NOCASE",
+            FileSortColumn.Folder => "CASE WHEN instr(" + normalizedPath + ", '\\') = 0 THEN '' ELSE substr(" + normalizedPath + ", 1, length(" + normalizedPath + ") - instr(reverse(" + normalizedPath + "), '\\')) END COLLATE NOCASE",
+            FileSortColumn.FileName => "substr(" + normalizedPath + ", length(" + normalizedPath + ") - instr(reverse(" + normalizedPath + "), '\\') + 2) COLLATE NOCASE",
+            FileSortColumn.NormalPath => "scope_treatment",
+            FileSortColumn.Size => "size",
+            FileSortColumn.LastCheckedUtc => "COALESCE(CAST(julianday('now') - julianday(last_verified_at_utc) AS INTEGER), 2147483647)",
+            FileSortColumn.Status => "CASE WHEN checksum_state = 4 THEN 1 WHEN checksum_state IN (6, 7, 8) THEN 2 WHEN presence_state = 1 THEN 3 WHEN relocation_review_state IN (1, 2) THEN 4 WHEN location_role = 1 AND current_digest IS NULL THEN 5 WHEN duplicate_state = 1 THEN 6 WHEN media_state IN (2, 4, 5, 7) THEN 7 ELSE 8 END",
+            FileSortColumn.ChecksumState => "checksum_state",
+            FileSortColumn.MediaState => "media_state",
+            FileSortColumn.DuplicateState => "duplicate_state",
+            FileSortColumn.XxHash128 => GetDigestSortExpression(FileDigestAlgorithm.XxHash128),
+            FileSortColumn.Sha256 => GetDigestSortExpression(FileDigestAlgorithm.Sha256),
+            FileSortColumn.XxHash3 => GetDigestSortExpression(FileDigestAlgorithm.XxHash3),
+            FileSortColumn.XxHash64 => GetDigestSortExpression(FileDigestAlgorithm.XxHash64),
+            FileSortColumn.Blake3 => GetDigestSortExpression(FileDigestAlgorithm.Blake3),
+            _ => "relative_path COLLATE NOCASE"
+        };
+    }
+
+    /// <summary>
+    /// Prefers the live reference digest and falls back to the newest current observation; files
+    /// with neither sort as empty text.
+    /// </summary>
+    private static string GetDigestSortExpression(FileDigestAlgorithm algorithm)
+    {
+        return string.Create(CultureInfo.CurrentCulture, $"COALESCE((SELECT digest FROM file_digest_references WHERE file_id = files.id AND algorithm = {(int)algorithm} AND superseded_at_utc IS NULL LIMIT 1), (SELECT digest FROM file_digest_observations WHERE file_id = files.id AND algorithm = {(int)algorithm} AND is_current = 1 ORDER BY observed_at_utc DESC LIMIT 1), '') COLLATE NOCASE");
+    }
+}

@@ -1,0 +1,563 @@
+using System.Collections.Concurrent;
+using System.Data;
+using System.Data.Common;
+using System.Globalization;
+using System.IO.Compression;
+using System.Runtime.InteropServices;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
+using ArchiveWitness.Core.Domain;
+using ArchiveWitness.Core.Services;
+using ArchiveWitness.Core.Workflows;
+using Microsoft.Data.Sqlite;
+
+namespace ArchiveWitness.Infrastructure.Persistence;
+
+public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IArchiveSyncComparisonStore, IManifestComparisonStore
+{
+    private static async Task InsertAuditEventAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        Guid eventId,
+        string eventType,
+        Guid archiveId,
+        Guid fileId,
+        object payload,
+        DateTimeOffset occurredAtUtc,
+        CancellationToken cancellationToken)
+    {
+        await using SqliteCommand command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "INSERT INTO audit_events(id, occurred_at_utc, event_type, archive_id, file_id, payload_json)\r\nVALUES ($id, $occurredAtUtc, $eventType, $archiveId, $fileId, $payloadJson);";
+        command.Parameters.AddWithValue("$id", eventId.ToString("D"));
+        command.Parameters.AddWithValue("$occurredAtUtc", Format(occurredAtUtc));
+        command.Parameters.AddWithValue("$eventType", eventType);
+        command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
+        command.Parameters.AddWithValue("$fileId", fileId.ToString("D"));
+        command.Parameters.AddWithValue("$payloadJson", JsonSerializer.Serialize(payload));
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private static async Task InsertAuditEventAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        string eventType,
+        Guid? archiveId,
+        object payload,
+        DateTimeOffset occurredAtUtc,
+        CancellationToken cancellationToken)
+    {
+        await using SqliteCommand command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = "INSERT INTO audit_events(id, occurred_at_utc, event_type, archive_id, file_id, payload_json)\r\nVALUES ($id, $occurredAtUtc, $eventType, $archiveId, NULL, $payloadJson);";
+        // Version 7 ids are time-ordered, so events sort roughly by insertion.
+        command.Parameters.AddWithValue("$id", Guid.CreateVersion7().ToString("D"));
+        command.Parameters.AddWithValue("$occurredAtUtc", Format(occurredAtUtc));
+        command.Parameters.AddWithValue("$eventType", eventType);
+        // A missing archive id is stored as SQL NULL.
+        command.Parameters.AddWithValue("$archiveId", archiveId?.ToString("D") ?? (object)DBNull.Value);
+        command.Parameters.AddWithValue("$payloadJson", JsonSerializer.Serialize(payload));
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    private async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken)
+        => await _database.OpenConnectionAsync(cancellationToken, null, true).ConfigureAwait(false);
+
+    /// <summary>
+    /// Guid.Empty counts as a missing identifier and is rejected.
+    /// </summary>
+    private static void EnsureIdentifier(Guid id, string parameterName)
+    {
+        if (id == Guid.Empty)
+            throw new ArgumentException(
+                LegacyOperationText.Template(OperationReason.IdentifierRequired, false),
+                parameterName);
+    }
+
+    /// <summary>
+    /// Timestamps are stored as UTC round-trip text, so string order follows time order and Parse
+    /// restores the same instant.
+    /// </summary>
+    private static string Format(DateTimeOffset value)
+        => value.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
+
+    /// <summary>
+    /// RoundtripKind keeps the offset written by Format instead of shifting it to local time.
+    /// </summary>
+    private static DateTimeOffset Parse(string value)
+        => DateTimeOffset.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+
+    public Task<IComparisonSession> OpenManifestComparisonAsync(
+        ManifestImportProfile profile,
+        IReadOnlyList<ChecksumManifestEntry> entries,
+        CancellationToken cancellationToken,
+        FileScopePolicy? fileScope = null)
+        => Task.Run(async () =>
+        {
+            await using SqliteConnection connection = await _database.OpenConnectionAsync(
+                cancellationToken,
+                null,
+                true).ConfigureAwait(false);
+            // The comparison tables are created before the transaction starts.
+            await SqliteComparisonSession.CreateStorageAsync(connection, cancellationToken).ConfigureAwait(false);
+            await using SqliteTransaction transaction = connection.BeginTransaction(true);
+            ArchiveCatalog left = await GetArchiveAsync(
+                connection, transaction, profile.LeftArchiveId, cancellationToken).ConfigureAwait(false)
+                ?? throw new InvalidOperationException(
+                    LegacyOperationText.Template(OperationReason.ComparisonSubjectMissing, false));
+            ManifestComparisonResult result = ManifestComparisonService.Compare(
+                profile,
+                left,
+                entries,
+                fileScope);
+            await using SqliteCommand rows = SqliteComparisonSession.CreateRowCommand(
+                connection,
+                transaction);
+            foreach (ComparisonRow row in result.Rows)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                object?[] values = SqliteComparisonSession.RowValues(row);
+                // Parameters are set by position, so the order returned by RowValues must match
+                // the row command's parameter order.
+                for (int index = 0; index < values.Length; index++)
+                    rows.Parameters[index].Value = values[index];
+                await rows.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+            }
+            await SqliteComparisonSession.IndexNavigationAsync(
+                connection,
+                transaction,
+                cancellationToken).ConfigureAwait(false);
+            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+            // Manifest comparisons carry no prior sync-root assignments, so an empty list is set
+            // explicitly.
+            result.Summary.SetPriorFileAssignments(Array.Empty<FileBelongsToSyncRoot>());
+            return (IComparisonSession)new SqliteComparisonSession(
+                connection,
+                profile.Id,
+                result.Rows.Count,
+                SyncMode.Project,
+                null,
+                ArchiveSyncStatus.Empty,
+                result: result);
+        }, cancellationToken);
+
+    public Task<IComparisonSession> OpenComparisonAsync(Guid linkId, CancellationToken cancellationToken)
+        => Task.Run(async () =>
+        {
+            SqliteConnection connection = await _database.OpenConnectionAsync(
+                cancellationToken,
+                null,
+                false).ConfigureAwait(false);
+            try
+            {
+                using CancellationTokenRegistration interrupt = cancellationToken.Register(() =>
+                    SQLitePCL.raw.sqlite3_interrupt(connection.Handle));
+                await SqliteComparisonSession.CreateStorageAsync(connection, cancellationToken).ConfigureAwait(false);
+                await using SqliteTransaction transaction = connection.BeginTransaction(true);
+                var link = await GetLinkAsync(connection, transaction, linkId, cancellationToken).ConfigureAwait(false)
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonLinkMissing, false));
+                var mappings = await GetMappingsAsync(connection, transaction, linkId, cancellationToken).ConfigureAwait(false);
+                var left = await GetArchiveAsync(connection, transaction, link.LeftArchiveId, cancellationToken).ConfigureAwait(false)
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonLeftArchiveMissing, false));
+                var right = await GetArchiveAsync(connection, transaction, link.RightArchiveId, cancellationToken).ConfigureAwait(false)
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonRightArchiveMissing, false));
+                IReadOnlyList<OrderedPathMapping> ordered = OrderedPathMappingPolicy.NormalizeAndValidate(
+                    mappings.Select(m => new OrderedPathMapping(m.Id, m.Ordinal, m.LeftPrefix, m.RightPrefix)).ToArray(),
+                    nameof(mappings));
+                HashSet<string>? leftPaths = null;
+                HashSet<string>? rightPaths = null;
+                // Full path sets of both archives are read only when the mappings share patterns.
+                // Otherwise each path is projected on its own with no lookup.
+                if (OrderedPathMappingPolicy.HasSharedPatterns(ordered))
+                {
+                    leftPaths = await ReadMappingPathsAsync(connection, transaction, left.Id, cancellationToken).ConfigureAwait(false);
+                    rightPaths = await ReadMappingPathsAsync(connection, transaction, right.Id, cancellationToken).ConfigureAwait(false);
+                }
+                await using (var names = connection.CreateCommand())
+                await using (var insert = connection.CreateCommand())
+                {
+                    names.Transaction = insert.Transaction = transaction;
+                    // Files excluded from scope are skipped. So are files in the retired folder,
+                    // but only when their presence state is accepted-deleted.
+                    names.CommandText = """
+SELECT id, archive_id, relative_path FROM files
+WHERE archive_id IN ($left, $right) AND scope_treatment <> $excluded AND NOT (presence_state=$accepted AND instr(replace(relative_path,'\','/'),'__ARCHIVE_WITNESS_RETIRED__/')=1);
+""";
+                    names.Parameters.AddWithValue("$left", left.Id.ToString("D"));
+                    names.Parameters.AddWithValue("$right", right.Id.ToString("D"));
+                    names.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.Exclude);
+                    names.Parameters.AddWithValue("$accepted", (int)PresenceState.AcceptedDeleted);
+                    insert.CommandText = "INSERT INTO sync_paths VALUES ($id, $ordinal, $key);";
+                    insert.Parameters.Add("$id", SqliteType.Text);
+                    insert.Parameters.Add("$ordinal", SqliteType.Integer);
+                    insert.Parameters.Add("$key", SqliteType.Text);
+                    insert.Prepare();
+                    await using var reader = await names.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                    while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        bool leftSide = Guid.Parse(reader.GetString(1)) == right.Id;
+                        OrderedPathMappingMatch? match = leftPaths is null
+                            ? OrderedPathMappingPolicy.ProjectToRelativeKey(reader.GetString(2), ordered, leftSide)
+                            : OrderedPathMappingPolicy.Resolve(
+                                reader.GetString(2),
+                                ordered,
+                                leftSide,
+                                leftSide ? rightPaths! : leftPaths,
+                                leftSide ? leftPaths! : rightPaths!).Match;
+                        // Files that no mapping reaches get no key and never appear in the
+                        // comparison.
+                        if (match is null) continue;
+                        insert.Parameters[0].Value = reader.GetString(0);
+                        insert.Parameters[1].Value = match.MappingOrdinal;
+                        insert.Parameters[2].Value = match.RelativeKey;
+                        await insert.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+                    }
+                }
+                await using (var names = connection.CreateCommand())
+                {
+                    names.Transaction = transaction;
+                    // Keys are inserted in (ordinal, path_key) order, and the batch loop treats
+                    // their ids as consecutive from 1. The count sets the upper bound, so 1200
+                    // keys run as ids 1–500, 501–1000 and 1001–1500.
+                    names.CommandText = "INSERT INTO sync_keys(ordinal, path_key) SELECT DISTINCT ordinal, path_key FROM sync_paths ORDER BY ordinal, path_key; SELECT COUNT(*) FROM sync_keys;";
+                    object? countValue = await names.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
+                    long keyCount = Convert.ToInt64(countValue);
+                    const long batchSize = 500;
+                    // Each batch loads only the files whose keys fall in its id range. That keeps
+                    // every file mapped to the same key in the same batch, where the two sides get
+                    // compared together.
+                    for (long first = 1; first <= keyCount; first += batchSize)
+                    {
+                        cancellationToken.ThrowIfCancellationRequested();
+                        var ids = new List<Guid>();
+                        await using (var insert = connection.CreateCommand())
+                        {
+                            insert.Transaction = transaction;
+                            insert.CommandText = """
+SELECT p.file_id FROM sync_keys k JOIN sync_paths p ON p.ordinal = k.ordinal AND p.path_key = k.path_key
+WHERE k.id BETWEEN $first AND $last;
+""";
+                            insert.Parameters.AddWithValue("$first", first);
+                            // $last can run past keyCount on the final batch. BETWEEN simply
+                            // matches fewer ids.
+                            insert.Parameters.AddWithValue("$last", first + batchSize - 1);
+                            await using var reader = await insert.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+                            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+                                ids.Add(Guid.Parse(reader.GetString(0)));
+                        }
+                        IReadOnlyList<PeerCatalogFileSnapshot> leftFiles = await GetArchiveFilesAsync(
+                            connection, transaction, left.Id, cancellationToken, ids, false).ConfigureAwait(false);
+                        IReadOnlyList<PeerCatalogFileSnapshot> rightFiles = await GetArchiveFilesAsync(
+                            connection, transaction, right.Id, cancellationToken, ids, false).ConfigureAwait(false);
+                        IReadOnlyList<PeerDuplicateRelationshipSnapshot> duplicates = await GetDuplicateRelationshipsAsync(
+                            connection, transaction, left.Id, right.Id, cancellationToken, ids).ConfigureAwait(false);
+                        // Duplicate sources outside the batch are still loaded from both archives
+                        // so the comparison can resolve them. Ids already in the batch are
+                        // excluded to avoid loading them twice.
+                        Guid[] sourceIds = duplicates.Select(duplicate => duplicate.SourceFileId).Except(ids).Distinct().ToArray();
+                        var sources = new List<PeerCatalogFileSnapshot>();
+                        if (sourceIds.Length != 0)
+                        {
+                            sources.AddRange(await GetArchiveFilesAsync(
+                                connection, transaction, left.Id, cancellationToken, sourceIds, false).ConfigureAwait(false));
+                            sources.AddRange(await GetArchiveFilesAsync(
+                                connection, transaction, right.Id, cancellationToken, sourceIds, false).ConfigureAwait(false));
+                        }
+                        var result = PeerComparisonService.Compare(
+                            link, left, right, mappings, leftFiles, rightFiles, duplicates,
+                            null, sources, true,
+                            leftPaths, rightPaths);
+                        await using (var rows = SqliteComparisonSession.CreateRowCommand(
+                            connection,
+                            transaction,
+                            false))
+                        {
+                            foreach (ComparisonRow row in result.Rows)
+                            {
+                                cancellationToken.ThrowIfCancellationRequested();
+                                object?[] values = SqliteComparisonSession.RowValues(row);
+                                for (int index = 0; index < values.Length; index++)
+                                    rows.Parameters[index].Value = values[index];
+                                await rows.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+                            }
+                        }
+                    }
+                }
+                // Indexes are built after all rows are inserted rather than kept up during the
+                // inserts. The fold indexes support case-folded path lookups. Both must exist
+                // before renames are paired, because that step joins on left_path and right_path.
+                await using (var names = connection.CreateCommand())
+                {
+                    names.Transaction = transaction;
+                    names.CommandText = """
+CREATE INDEX temp.ix_sync_left ON sync_rows(left_path, id); CREATE INDEX temp.ix_sync_right ON sync_rows(right_path, id); CREATE INDEX temp.ix_sync_left_fold ON sync_rows(sync_fold(left_path)); CREATE INDEX temp.ix_sync_right_fold ON sync_rows(sync_fold(right_path));
+""";
+                    await names.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+                }
+                // Renames are paired after every batch is written, since a rename's two ends can
+                // fall in different key batches.
+                await PairAcceptedRenamesAsync(connection, transaction, link, cancellationToken).ConfigureAwait(false);
+                await SqliteComparisonSession.IndexNavigationAsync(connection, transaction, cancellationToken).ConfigureAwait(false);
+                // The commit comes before the final count, so the session is built from the
+                // committed row total.
+                await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+                await using (var names = connection.CreateCommand())
+                {
+                    names.CommandText = "SELECT COUNT(*) FROM sync_rows;";
+                    object? row = await names.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false);
+                    long keyCount = Convert.ToInt64(row);
+                    return (IComparisonSession)new SqliteComparisonSession(
+                        connection, link.Id, keyCount, link.SyncMode, link.SyncMaster, link.SyncArchiveStatus);
+                }
+            }
+            catch
+            {
+                await connection.DisposeAsync().ConfigureAwait(false);
+                // An interrupted statement surfaces as a SQLite error. Throwing here turns it into
+                // OperationCanceledException whenever the token was cancelled.
+                cancellationToken.ThrowIfCancellationRequested();
+                throw;
+            }
+        }, cancellationToken);
+
+    private static async Task<HashSet<string>> ReadMappingPathsAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        Guid archiveId,
+        CancellationToken cancellationToken)
+    {
+        await using SqliteCommand command = connection.CreateCommand();
+        command.Transaction = transaction;
+        // char(92) is a backslash. Paths are normalised to forward slashes before the
+        // retired-folder prefix test, and retired files are left out whatever their presence
+        // state.
+        command.CommandText = "SELECT relative_path FROM files WHERE archive_id=$archive AND scope_treatment<>$excluded AND instr(replace(relative_path,char(92),'/'),'__ARCHIVE_WITNESS_RETIRED__/')<>1;";
+        command.Parameters.AddWithValue("$archive", archiveId.ToString("D"));
+        command.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.Exclude);
+        // Paths are compared case-insensitively, so two paths differing only by case collapse to
+        // one entry.
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            paths.Add(OrderedPathMappingPolicy.NormalizeRelativePath(reader.GetString(0)));
+        return paths;
+    }
+
+    private static async Task PairAcceptedRenamesAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        PeerArchiveLink link,
+        CancellationToken token)
+    {
+        // Each source's candidate query returns at most this many rows. Only the first unclaimed
+        // ones by row id are then considered.
+        const int batchSize = 500;
+        // Sources are rows already marked as moved that lack a file on the side opposite the
+        // accepted archive, so they are waiting for a partner.
+        var sources = new List<(string File, long Row, string Archive)>();
+        await using (var source = connection.CreateCommand())
+        {
+            source.Transaction = transaction;
+            source.CommandText = """
+SELECT file_id || '/' || id, id, accepted_archive
+FROM sync_rows WHERE presence_relationship=$moved
+  AND ((accepted_archive=$left AND right_file_id IS NULL)
+    OR (accepted_archive=$right AND left_file_id IS NULL))
+ORDER BY accepted_archive, id;
+""";
+            source.Parameters.AddWithValue("$moved", (int)PeerPresenceRelationship.PresentMoved);
+            source.Parameters.AddWithValue("$left", link.LeftArchiveId.ToString("D"));
+            source.Parameters.AddWithValue("$right", link.RightArchiveId.ToString("D"));
+            await using var reader = await source.ExecuteReaderAsync(token).ConfigureAwait(false);
+            while (await reader.ReadAsync(token).ConfigureAwait(false))
+                sources.Add((reader.GetString(0), reader.GetInt64(1), reader.GetString(2)));
+        }
+        var claimed = new HashSet<string>(StringComparer.Ordinal);
+        const string target = """
+SELECT (p.archive_id || char(0) || p.relative_path || char(0) || p.state || char(0) || p.current_digest_sha256
+OR p.archive_id || char(0) || p.archived_relative_path || char(0) || p.state || char(0) || p.archived_digest_sha256) AS file_key,
+       q.id AS row_id
+FROM peer_comparison_rows p JOIN sync_rows q
+  ON (p.archive_id=$target AND q.right_file_id IS NULL AND p.relative_path=q.right_path AND p.state='AcceptedRenameModify'
+    AND p.current_digest_sha256<>'' AND p.archived_digest_sha256=q.left_digest_sha256
+    AND q.presence_relationship=$catalogOnlyLeft)
+   OR (p.archive_id=$source AND q.left_file_id IS NULL AND p.archived_relative_path=q.left_path AND p.state='AcceptedRenameModify'
+    AND p.archived_digest_sha256<>'' AND p.current_digest_sha256=q.right_digest_sha256
+    AND q.presence_relationship=$catalogOnlyRight)
+WHERE p.link_id=$link
+ORDER BY row_id
+LIMIT $batch;
+""";
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = target;
+        SqliteParameter archiveParameter = command.Parameters.Add("$target", SqliteType.Text);
+        SqliteParameter sourceArchiveParameter = command.Parameters.Add("$source", SqliteType.Text);
+        command.Parameters.AddWithValue("$link", link.Id.ToString("D"));
+        command.Parameters.AddWithValue("$batch", batchSize);
+        command.Parameters.AddWithValue("$catalogOnlyLeft", (int)PeerPresenceRelationship.OnlyLeft);
+        command.Parameters.AddWithValue("$catalogOnlyRight", (int)PeerPresenceRelationship.OnlyRight);
+        int fileKey = 0;
+        int row = 1;
+        await command.PrepareAsync(token).ConfigureAwait(false);
+        // Sources are handled in the order read, by accepted archive then row id. With contested
+        // targets, the earlier source wins a shared candidate.
+        foreach (var (sourceFile, sourceRow, sourceArchive) in sources)
+        {
+            // Targets are looked for in the archive opposite the source. The source archive id
+            // also goes into $source, so the OR branch that fits the source side is the one that
+            // matches.
+            archiveParameter.Value = sourceArchive == link.LeftArchiveId.ToString("D")
+                ? link.RightArchiveId.ToString("D")
+                : link.LeftArchiveId.ToString("D");
+            sourceArchiveParameter.Value = sourceArchive;
+            var matches = new List<(string File, long Row)>();
+            await using (var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false))
+            {
+                while (await reader.ReadAsync(token).ConfigureAwait(false))
+                {
+                    token.ThrowIfCancellationRequested();
+                    matches.Add((reader.GetString(fileKey), reader.GetInt64(row)));
+                }
+            }
+            // Only an unambiguous pairing is applied. If two or more unclaimed rows match, or none
+            // do, this source is skipped, so a rename is never guessed between look-alike
+            // candidates.
+            var chosen = matches.Where(match => !claimed.Contains(match.File)).Take(2).ToArray();
+            if (chosen.Length != 1) continue;
+            // Once a target file is claimed, no later source can be paired with it, even though
+            // the query still returns it.
+            claimed.Add(chosen[0].File);
+            await using var update = connection.CreateCommand();
+            update.Transaction = transaction;
+            // The WHERE clause re-checks that the target row is still catalog-only and that its
+            // present side already holds the source file. If not, nothing is updated, which keeps
+            // an already paired row from being overwritten.
+            update.CommandText = """
+UPDATE sync_rows SET accepted_archive=$accepted,
+  presence_relationship=CASE WHEN left_path=right_path THEN $same ELSE $move END,
+  left_file_id=$left, right_file_id=$right
+WHERE id=$target AND presence_relationship IN ($catalogOnlyLeft, $catalogOnlyRight)
+  AND ((left_file_id IS NULL AND $left IS NULL AND right_file_id=$expectedRight)
+    OR (right_file_id IS NULL AND $right IS NULL AND left_file_id=$expectedLeft));
+""";
+            bool leftSource = sourceArchive == link.LeftArchiveId.ToString("D");
+            update.Parameters.AddWithValue("$accepted", sourceArchive);
+            update.Parameters.AddWithValue("$same", (int)PeerPresenceRelationship.PresentSameLocation);
+            update.Parameters.AddWithValue("$move", (int)PeerPresenceRelationship.PresentMoved);
+            // Only the side missing from the target row is filled. The other side's file id must
+            // equal the expected value or the row is left alone.
+            update.Parameters.AddWithValue("$left", leftSource ? sourceFile : DBNull.Value);
+            update.Parameters.AddWithValue("$right", leftSource ? DBNull.Value : sourceFile);
+            update.Parameters.AddWithValue("$expectedLeft", leftSource ? DBNull.Value : sourceFile);
+            update.Parameters.AddWithValue("$expectedRight", leftSource ? sourceFile : DBNull.Value);
+            update.Parameters.AddWithValue("$target", chosen[0].Row);
+            update.Parameters.AddWithValue("$catalogOnlyLeft", (int)PeerPresenceRelationship.OnlyLeft);
+            update.Parameters.AddWithValue("$catalogOnlyRight", (int)PeerPresenceRelationship.OnlyRight);
+            await update.ExecuteNonQueryAsync(token).ConfigureAwait(false);
+        }
+    }
+
+    /// <summary>
+    /// This builder collects a file's digests, references, media evidence and accepted earlier
+    /// paths across several reads, then freezes them into one snapshot.
+    /// </summary>
+    private sealed class PeerFileBuilder
+    {
+        private readonly ArchiveFileRole _fileRole;
+        private readonly MediaState _mediaState;
+        private readonly long _size;
+        private readonly DateTimeOffset _modified;
+
+        public PeerFileBuilder(
+            Guid fileId,
+            Guid archiveId,
+            string relativePath,
+            LocationRole locationRole,
+            FileScopeTreatment scopeTreatment,
+            PresenceState presenceState,
+            ChecksumState checksumState,
+            VerificationRequirement verificationRequirement,
+            DateTimeOffset? lastVerifiedAtUtc,
+            ArchiveFileRole fileRole,
+            MediaState mediaState,
+            long size,
+            DateTimeOffset modified)
+        {
+            _fileRole = fileRole;
+            _mediaState = mediaState;
+            _size = size;
+            _modified = modified;
+            FileId = fileId;
+            ArchiveId = archiveId;
+            RelativePath = relativePath;
+            LocationRole = locationRole;
+            ScopeTreatment = scopeTreatment;
+            PresenceState = presenceState;
+            ChecksumState = checksumState;
+            VerificationRequirement = verificationRequirement;
+            LastVerifiedAtUtc = lastVerifiedAtUtc;
+            CurrentDigests = new Dictionary<FileDigestAlgorithm, string>();
+            ActiveReferences = new Dictionary<FileDigestAlgorithm, string>();
+            AcceptedPreviousPaths = new List<string>();
+        }
+
+        public Guid FileId { get; }
+
+        public Guid ArchiveId { get; }
+
+        public string RelativePath { get; }
+
+        public LocationRole LocationRole { get; }
+
+        public FileScopeTreatment ScopeTreatment { get; }
+
+        public PresenceState PresenceState { get; }
+
+        public ChecksumState ChecksumState { get; }
+
+        public VerificationRequirement VerificationRequirement { get; }
+
+        public DateTimeOffset? LastVerifiedAtUtc { get; }
+
+        public Dictionary<FileDigestAlgorithm, string> CurrentDigests { get; }
+
+        public Dictionary<FileDigestAlgorithm, string> ActiveReferences { get; }
+
+        public MediaValidationEvidence? Media { get; set; }
+
+        public List<string> AcceptedPreviousPaths { get; }
+
+        /// <summary>
+        /// The digest dictionaries are copied, so later changes to the builder leave the snapshot
+        /// untouched. Media state is passed through only for present files that need no
+        /// verification; all others get Unknown. Previous paths are de-duplicated
+        /// case-insensitively.
+        /// </summary>
+        public PeerCatalogFileSnapshot Build()
+            => new(
+                FileId,
+                ArchiveId,
+                RelativePath,
+                LocationRole,
+                ScopeTreatment,
+                PresenceState,
+                ChecksumState,
+                VerificationRequirement,
+                LastVerifiedAtUtc,
+                new Dictionary<FileDigestAlgorithm, string>(CurrentDigests),
+                new Dictionary<FileDigestAlgorithm, string>(ActiveReferences),
+                ArchiveSyncEvidencePolicy.Capture(
+                    _fileRole,
+                    PresenceState == PresenceState.Present && VerificationRequirement == VerificationRequirement.None
+                        ? _mediaState
+                        : MediaState.Unknown,
+                    _size,
+                    _modified,
+                    CurrentDigests.Select(pair => new FileDigestValue(pair.Key, pair.Value)).ToArray(),
+                    Media),
+                AcceptedPreviousPaths.Distinct(StringComparer.OrdinalIgnoreCase).ToArray());
+    }
+}

@@ -1,0 +1,79 @@
+using System.Text.Json;
+using ArchiveWitness.Core.Services;
+using Microsoft.Data.Sqlite;
+
+namespace ArchiveWitness.Infrastructure.Persistence;
+
+public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFileSelectionJobStore, IArchiveRemovalPlanStore, IArchiveSyncCopyPlanStore, IManifestImportPlanStore
+{
+    private sealed partial class SyncCopyPlan : IArchiveSyncCopyPlan, IPreparedJobPlan, IAsyncDisposable
+    {
+        /// <summary>
+        /// Builds the lock set for the planned copy from every row of sync_copy_plan; each resource
+        /// is keyed by kind and key so a later claim on the same key overwrites an earlier one
+        /// instead of duplicating it.
+        /// </summary>
+        public async Task<PreparedJobDependencies> GetDependenciesAsync(CancellationToken cancellationToken)
+        {
+            var fileIds = new List<Guid>();
+            var resources = new Dictionary<(ResourceKind Kind, string Key), ResourceClaimDefinition>();
+            await using var command = _connection.CreateCommand();
+            command.CommandText = "SELECT source_id,source_archive,target_archive,target_path,payload,reference_json,target_id FROM sync_copy_plan;";
+            await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+            {
+                fileIds.Add(Guid.Parse(reader.GetString(0)));
+                using var document = JsonDocument.Parse(reader.GetString(4));
+                var change = JsonSerializer.Deserialize<ArchiveSyncFileChange>(document.RootElement.GetProperty("SyncChange"));
+                // Deleting or replacing an existing target modifies a file; every other action
+                // creates one.
+                var effect = change.Action is ArchiveSyncFileAction.DeleteTargetThenCopyFromSource or ArchiveSyncFileAction.ReplaceIfDigestDiffers
+                    ? ResourceEffect.WriteArchivePath | ResourceEffect.ModifyFile | ResourceEffect.WriteReport
+                    : ResourceEffect.WriteArchivePath | ResourceEffect.CreateFile | ResourceEffect.WriteReport;
+                // A target id is present only when a file already sits at the target path; that
+                // file is then both locked and listed.
+                if (!reader.IsDBNull(6))
+                {
+                    var targetId = Guid.Parse(reader.GetString(6));
+                    fileIds.Add(targetId);
+                    var fileKey = ResourceClaimKeys.File(targetId);
+                    resources[(ResourceKind.File, fileKey)] = new(ResourceKind.File, fileKey, effect, reader.GetString(3));
+                }
+                var pathKey = ResourceClaimKeys.RelativePath(Guid.Parse(reader.GetString(2)), reader.GetString(3));
+                resources[(ResourceKind.RelativePath, pathKey)] = new(ResourceKind.RelativePath, pathKey, effect, reader.GetString(3));
+                if (change.Action is ArchiveSyncFileAction.CreateTarget or ArchiveSyncFileAction.CreateTargetDirectory)
+                {
+                    var parent = ResourceClaimKeys.RelativePath(change.Target.ArchiveId, change.Target.RelativePath);
+                    resources[(ResourceKind.RelativePath, parent)] = new(ResourceKind.RelativePath, parent, ResourceEffect.WriteArchivePath | ResourceEffect.CreateFile | ResourceEffect.WriteReport, change.Target.RelativePath);
+                }
+                if (change.MasterArchiveId is { } masterId)
+                {
+                    var master = change.MasterRegion.Length == 0
+                        ? ResourceClaimKeys.Archive(masterId)
+                        : ResourceClaimKeys.RelativePath(masterId, change.MasterRegion.TrimEnd('/', '\\') + "/");
+                    // With no master region the whole master archive is held for scanning;
+                    // otherwise only the region, normalised to one trailing slash so "a/" and
+                    // "a\\" give the same key.
+                    resources[(change.MasterRegion.Length == 0 ? ResourceKind.Archive : ResourceKind.RelativePath, master)] = new(change.MasterRegion.Length == 0 ? ResourceKind.Archive : ResourceKind.RelativePath, master, ResourceEffect.Scan, LegacyOperationText.Template(OperationReason.MasterArchiveReadLock, false));
+                }
+                foreach (var digest in JsonSerializer.Deserialize<FileDigestReference[]>(reader.GetString(5))!
+                    .Select(reference => new FileDigestValue(reference.Algorithm, reference.Digest))
+                    .Concat(change.TargetReferences.Select(reference => new FileDigestValue(reference.Algorithm, reference.Digest)))
+                    .Concat(change.SourceState?.Digests ?? [])
+                    .Concat(change.TargetDigests)
+                    .Distinct())
+                {
+                    // Every digest locks its duplicate group in both the source and the target
+                    // archive, since the copy can change group membership on either side.
+                    foreach (var id in new[] { _source.Id, _target.Id })
+                    {
+                        var digestKey = ResourceClaimKeys.DuplicateGroup(id, $"{digest.Algorithm}:{digest.Value}");
+                        resources[(ResourceKind.DuplicateGroup, digestKey)] = new(ResourceKind.DuplicateGroup, digestKey, ResourceEffect.ModifyMetadata, LegacyOperationText.Template(OperationReason.DuplicateIdentityRecalculation, false));
+                    }
+                }
+            }
+            // A source id can also appear as a target id, so the ids are deduplicated.
+            return new(fileIds.Distinct().ToArray(), resources.Values.ToArray());
+        }
+    }
+}

@@ -1,0 +1,10 @@
+namespace ArchiveWitness.Core.Services;
+
+public enum ArchiveScanPhase
+{
+    Discovering,
+    Hashing,
+    Finalizing,
+    ValidatingMedia,
+    Cataloging
+}

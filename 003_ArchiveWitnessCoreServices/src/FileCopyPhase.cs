@@ -1,0 +1,10 @@
+namespace ArchiveWitness.Core.Services;
+
+public enum FileCopyPhase
+{
+    CheckingSource,
+    Copying,
+    VerifyingCopy,
+    ConfirmingSource,
+    VerifyingStagedCopy
+}

@@ -1,0 +1,9 @@
+using ArchiveWitness.Core.Json;
+using ArchiveWitness.Core.Models;
+
+namespace ArchiveWitness.Core.Services;
+
+/// <summary>
+/// Says whether a version is eligible, with an explanation for the outcome.
+/// </summary>
+public sealed record PeerDesiredVersionEligibility(bool IsEligible, string Explanation);
