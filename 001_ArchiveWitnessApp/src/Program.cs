@@ -7,13 +7,13 @@ using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.App.ViewModels;
 using ArchiveWitness.App.Views;
-using ArchiveWitness.Core.Configuration;
 using ArchiveWitness.Core.Licensing;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Paths;
-using ArchiveWitness.Infrastructure.Portable;
+using ArchiveWitness.Infrastructure.Files;
 using ArchiveWitness.Infrastructure.Media;
-using ArchiveWitness.Infrastructure.State;
+using ArchiveWitness.Infrastructure.Persistence;
+using ArchiveWitness.Infrastructure.Portable;
+using ArchiveWitness.Infrastructure.Scanning;
 using System.Text.Json;
 
 namespace ArchiveWitness.App;
@@ -64,17 +64,37 @@ public sealed class App : Application
             return;
         }
 
-        var paths = PortablePaths.Discover();
-        Directory.CreateDirectory(paths.ApplicationStateRoot);
-        // A null lease means another process holds the catalog; this copy only shows a message and
-        // shuts down, and creates no activation channel or repository.
-        var catalogInstanceLease = CatalogInstanceLease.TryAcquire(paths.CatalogCoordinationDirectory);
-        if (catalogInstanceLease is null)
+        var arguments = desktop.Args ?? System.Array.Empty<string>();
+        PortablePaths paths;
+        try
         {
+            paths = ApplicationPaths.Prepare();
+        }
+        catch (Exception exception)
+        {
+            ShowStartFailure(desktop, exception);
+            return;
+        }
+        // A refused lease means another process holds the catalog; this copy hands its launch
+        // arguments to that copy, and otherwise only shows a message and shuts down. It creates no
+        // activation channel or store.
+        if (!CatalogInstanceLease.TryAcquire(paths.DatabasePath, out var catalogInstanceLease, out _))
+        {
+            // Arguments that the running copy received are handled there, so this copy leaves
+            // without a message.
+            if (arguments.Length > 0 && SingleInstanceActivationChannel.TrySend(paths.DatabasePath, arguments))
+            {
+                desktop.MainWindow = null;
+                desktop.ShutdownMode = ShutdownMode.OnExplicitShutdown;
+                base.OnFrameworkInitializationCompleted();
+                Dispatcher.UIThread.Post(() => desktop.Shutdown());
+                return;
+            }
+
             var blockedWindow = new MainWindow();
             blockedWindow.Opened += async (_, _) =>
             {
-                var interaction = new AvaloniaUserInteractionService(blockedWindow, null);
+                var interaction = new AvaloniaUserInteractionService(blockedWindow);
                 await interaction.ShowMessageAsync(
                     Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessIsAlready_Text,
                     new UserDialogContent(Text.App_Startup.OnFrameworkInitializationCompleted_AnotherCopyOfArchive_Text,
@@ -85,11 +105,13 @@ public sealed class App : Application
             base.OnFrameworkInitializationCompleted();
             return;
         }
-        var activationChannel = SingleInstanceActivationChannel.Create(paths.CatalogCoordinationDirectory);
+        var activationChannel = SingleInstanceActivationChannel.Create(paths.DatabasePath);
         _catalogInstanceLease = catalogInstanceLease;
         _activationChannel = activationChannel;
+        var restart = new ApplicationRestartService(() => desktop.Shutdown());
         // Exit releases everything this instance owns, including the lease, so a later launch can
-        // acquire it. Each field is nulled to keep a repeated Exit harmless.
+        // acquire it. Each field is nulled to keep a repeated Exit harmless. A requested restart
+        // starts the new copy only once the lease is released.
         desktop.Exit += (_, _) =>
         {
             _mediaProcessRunner?.Dispose();
@@ -102,65 +124,72 @@ public sealed class App : Application
             _perpetualStatusTimer = null;
             _licensingHttpClient?.Dispose();
             _licensingHttpClient = null;
+            restart.StartReplacementIfRequested();
         };
 
-        var window = new MainWindow();
         var sessionStartedAtUtc = DateTimeOffset.UtcNow;
+        MainWindow window;
+        MainWindowViewModel viewModel;
+        // Any failure building stores, services or the view model ends in a blocking message
+        // window and shutdown instead of an unhandled startup crash.
+        try
+        {
+            var clock = new SystemClock();
+            var settingsStore = new JsonApplicationSettingsStore(paths.SettingsPath);
+            // The ffmpeg tools are chosen once per process; a changed choice in the settings asks
+            // for a restart.
+            var startupSettings = settingsStore.LoadAsync().GetAwaiter().GetResult();
+            var catalog = new LocationAwareCatalogStore(paths.DatabasePath);
+            var fileHasher = new Sha256FileHasher();
+            _mediaProcessRunner = new SystemMediaProcessRunner();
+            var mediaValidator = new FfmpegMediaValidator(
+                FfmpegToolLocator.Locate(Path.Combine(AppContext.BaseDirectory, "ffmpeg"), startupSettings.FfmpegDirectoryOverride),
+                _mediaProcessRunner);
+            var licenseManager = ApplicationLicensing.Create(clock, out var licensingHttpClient);
+            _licensingHttpClient = licensingHttpClient;
+            var fileFinder = new FileFinderService(catalog);
+            var runner = _mediaProcessRunner;
+            window = new MainWindow(new AdHocVerificationService(fileHasher), fileFinder, () => runner.Dispose());
+            var writeAccess = new ArchiveSessionAccessState();
+            var auditStore = new SqliteArchiveWriteAuditStore(paths.DatabasePath);
+            viewModel = new MainWindowViewModel(
+                catalog,
+                new FileSystemArchiveScanService(catalog, fileHasher, clock),
+                fileHasher,
+                mediaValidator,
+                new AvaloniaUserInteractionService(window, fileFinder, paths.DataRoot),
+                clock,
+                writeAccess,
+                new ControlledArchiveWriteService(catalog, writeAccess, new SystemArchiveFileOperations(), auditStore, clock),
+                new SqliteDuplicateDecisionService(paths.DatabasePath),
+                new ArchiveManagementService(catalog, auditStore),
+                new SqlitePersistentJobStore(paths.DatabasePath),
+                settingsStore,
+                restart,
+                new SqlitePeerComparisonStore(paths.DatabasePath),
+                licenseManager,
+                // Unlicensed until InitializeAsync loads the licence state through the manager.
+                new LicenseCapabilityGate(LicenseState.Unlicensed, clock),
+                paths.LogDirectory);
+        }
+        catch (Exception exception)
+        {
+            ShowStartFailure(desktop, exception);
+            return;
+        }
+        window.DataContext = viewModel;
+
         // Continuations run asynchronously so that TrySetResult in the Opened handler does not run
         // queued activation handlers inline before the startup launch's own arguments are handled.
         var startupCompleted = new TaskCompletionSource(
             TaskCreationOptions.RunContinuationsAsynchronously);
         // Activations can arrive before the window has finished its startup sequence; each one
         // waits on startupCompleted so it never runs against an uninitialized view model.
-        activationChannel.ArgumentsReceived += arguments => Dispatcher.UIThread.Post(async () =>
+        activationChannel.ArgumentsReceived += received => Dispatcher.UIThread.Post(async () =>
         {
             await startupCompleted.Task;
-            await HandleActivationAsync(window, window.ViewModel, arguments);
+            await HandleActivationAsync(window, viewModel, received);
         });
-        var tentativeTrace = new ExceptionSwallowTrace(
-            paths.ProcessDiagnosticLedgerCandidates(),
-            new OwnerIdentityFileTentativeDataTraceSinkFactory(paths));
-        JsonFileSettingsRecoveryStore settingsRecoveryStore = new JsonFileSettingsRecoveryStore(
-            paths.SettingsPath,
-            recoverableTrace: new ExceptionSwallowTrace(
-                paths.ProcessDiagnosticLedgerCandidates(),
-                new OwnerIdentityFileTentativeDataTraceSinkFactory(paths)));
-        MainWindowViewModel viewModel;
-        // Any failure building stores, the repository or the view model ends in a blocking message
-        // window and shutdown instead of an unhandled startup crash.
-        try
-        {
-            viewModel = new MainWindowViewModel(
-                new MemberSettingsStore(
-                    paths.SettingsPath,
-                    SettingsDefaults.ForPortableRoot(paths.WorkingRoot),
-                    tentativeTrace: tentativeTrace, recoveryStore: settingsRecoveryStore),
-                new SqliteCatalogRepository(paths.DatabasePath, paths.ApplicationStateRoot),
-                paths,
-                integrityTrace: new ExceptionSwallowTrace(
-                    paths.ProcessDiagnosticLedgerCandidates(),
-                    new OwnerIdentityFileTentativeDataTraceSinkFactory(paths)),
-                gpgStateStore: new JsonGpgOutcomeStateStore(paths.GpgOutcomeStatePath),
-                catalogJournalStore: new JsonCatalogJournalStore(paths.UnfinishedCatalogJournalPath),
-                mediaProcessRunner: _mediaProcessRunner = new SystemMediaProcessRunner());
-        }
-        catch (Exception exception)
-        {
-            var blockedWindow = new MainWindow();
-            blockedWindow.Opened += async (_, _) =>
-            {
-                var interaction = new AvaloniaUserInteractionService(blockedWindow, null);
-                await interaction.ShowMessageAsync(
-                    Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessCouldNot_Text,
-                    new UserDialogContent(Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessDidNot_Text,
-                        exception.Message));
-                desktop.Shutdown();
-            };
-            desktop.MainWindow = blockedWindow;
-            base.OnFrameworkInitializationCompleted();
-            return;
-        }
-        window.Configure(viewModel, new GitHubReleaseUpdateChecker(), paths.UserInterfaceStatePath);
 
         desktop.MainWindow = window;
         // Order matters: initialize and license first, then tips or the association prompt, then
@@ -169,14 +198,14 @@ public sealed class App : Application
         {
             await viewModel.InitializeAsync();
             await viewModel.OfferLicensingAtStartupAsync();
-            if (viewModel.ShouldShowUsageTips("initial-archive"))
+            if (viewModel.ShouldShowUsageTips(UsageTipCategories.InitialArchive))
             {
                 window.StartInitialUsageTips();
             }
             else if (ApplicationPaths.IsInstalled &&
                      viewModel.ShouldOfferChecksumFileAssociationPrompt)
             {
-                var interaction = new AvaloniaUserInteractionService(window, viewModel.RecordDataTraceIfPresentAsync);
+                var interaction = new AvaloniaUserInteractionService(window);
                 bool openDefaultApps = await interaction.ConfirmAsync(
                     Text.App_Startup.OnFrameworkInitializationCompleted_OpenChecksumFilesWith_Text,
                     Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessCanOpen_Text,
@@ -205,7 +234,7 @@ public sealed class App : Application
             {
                 // Compression is started without being awaited so it does not delay the rest of
                 // startup; sessionStartedAtUtc is passed along with the log directory.
-                PreviousSessionLogCompressor.CompressAsync(
+                _ = PreviousSessionLogCompressor.CompressAsync(
                     paths.LogDirectory,
                     sessionStartedAtUtc,
                     System.TimeSpan.FromSeconds(5),
@@ -213,11 +242,27 @@ public sealed class App : Application
             }
 
             startupCompleted.TrySetResult();
-            await HandleActivationAsync(
-                window,
-                viewModel,
-                desktop.Args ?? System.Array.Empty<string>());
+            await HandleActivationAsync(window, viewModel, arguments);
         };
+        base.OnFrameworkInitializationCompleted();
+    }
+
+    /// <summary>
+    /// Shows why the program could not start in a blocking message window, then shuts down.
+    /// </summary>
+    private void ShowStartFailure(IClassicDesktopStyleApplicationLifetime desktop, Exception exception)
+    {
+        var blockedWindow = new MainWindow();
+        blockedWindow.Opened += async (_, _) =>
+        {
+            var interaction = new AvaloniaUserInteractionService(blockedWindow);
+            await interaction.ShowMessageAsync(
+                Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessCouldNot_Text,
+                new UserDialogContent(Text.App_Startup.OnFrameworkInitializationCompleted_ArchiveWitnessDidNot_Text,
+                    exception.Message));
+            desktop.Shutdown();
+        };
+        desktop.MainWindow = blockedWindow;
         base.OnFrameworkInitializationCompleted();
     }
 

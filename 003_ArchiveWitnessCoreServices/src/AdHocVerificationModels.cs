@@ -81,9 +81,9 @@ public static class SidecarTargetResolver
                 exists,
                 exists
                     ? value.RelativePath is null
-                        ? OperationReason.Checksums_AdHocVerificationService_Resolve_ItResolvesToTheNeighboringFile_Text
-                        : OperationReason.Checksums_AdHocVerificationService_Resolve_ItResolvesToIndicatedFile_Text
-                    : OperationReason.Checksums_AdHocVerificationService_Resolve_TheResolvedFileIsMissingOrIs_Text));
+                        ? OperationReason.Checksums_AdHocVerificationService_Resolve_ResolvedFromTheConventional_Text
+                        : OperationReason.Checksums_AdHocVerificationService_Resolve_ResolvedFromTheExplicit_Text
+                    : OperationReason.Checksums_AdHocVerificationService_Resolve_TheIntendedLocalTarget_Text));
         }
 
         return resolutions;

@@ -201,7 +201,7 @@ public sealed record ApplicationSettings(
     /// <summary>
     /// 全局请求剖面默认值。
     /// </summary>
-    public DigestAlgorithmPolicy DefaultDigestPolicy => new(
+    public DigestAlgorithmPolicy DefaultDigestPolicy => new DigestAlgorithmPolicy(
         DefaultPrimaryHashAlgorithm,
         DefaultHashAlgorithms.Where(algorithm => algorithm != DefaultPrimaryHashAlgorithm).ToArray(),
         DefaultDigestPreferenceMode).Normalize();

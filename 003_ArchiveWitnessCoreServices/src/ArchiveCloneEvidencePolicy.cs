@@ -76,8 +76,8 @@ public static class ArchiveCloneEvidencePolicy
             ?? references.FirstOrDefault();
         var record = FileIntegrityRecord.Restore(new(targetFileId, archiveId, relativePath, readback.Size,
             readback.LastWriteTimeUtc, null, null, reference?.ApprovedAtUtc, null,
-            ChecksumState.NotChecked, MediaState.Unknown, DuplicateState.Unknown, PeerState.NoKnownPeer, null,
-            PresenceState.Present, VerificationRequirement.NotRequired, null, RelocationReviewState.None, null, null, locationRole, null,
+            ChecksumState.NotChecked, MediaState.NotChecked, DuplicateState.Unique, PeerState.NotMapped, null,
+            PresenceState.Present, VerificationRequirement.Current, null, RelocationReviewState.None, null, null, locationRole, null,
             reference is null ? null : new FileDigestValue(reference.Algorithm, reference.Digest), null,
             true, treatment, ArchiveFileRole.Ordinary));
         // Recording the readback through the same path as a source read means a target whose bytes

@@ -85,7 +85,7 @@ public sealed class ArchiveInventoryCircuitBreakerException(
     long removedPaths,
     long metadataChangedPaths)
     : InvalidOperationException(
-        string.Format(LegacyOperationText.Template(OperationReason.Inventory_ArchiveScanContracts_ArchiveInventoryCircuitBreakerException_InventoryScanPaused_Text, false),
+        string.Format(LegacyOperationText.Template(OperationReason.Inventory_ArchiveScanContracts_ArchiveInventoryCircuitBreakerException_ArchiveWitnessStoppedThe_Text, false),
             previousExpectedFiles,
             expectedFilesFound,
             discoveredFiles))

@@ -1,5 +1,4 @@
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Persistence;
 using System.Buffers;
 
 namespace ArchiveWitness.Core.Services;
@@ -77,7 +76,7 @@ public interface IArchiveSyncCopyPlan : IPreparedJobPlan, IAsyncDisposable
         // The media result is kept only if its state, size, write time and any bound digest still
         // match the file; otherwise it describes other content and is dropped.
         var source = media?.Result.SourceFile;
-        if (mediaState == MediaState.Unknown || media?.Result.State != mediaState ||
+        if (mediaState == MediaState.NotChecked || media?.Result.State != mediaState ||
             source is null || source.FileSize != size || source.LastWriteTimeUtc != modified ||
             media.Result.SourceDigest is { } binding &&
             !digests.Any(digest => digest.Algorithm == binding.Algorithm &&
@@ -89,10 +88,10 @@ public interface IArchiveSyncCopyPlan : IPreparedJobPlan, IAsyncDisposable
     /// <summary>ArchiveSync updates only accepted file content and Archive Status on an existing target.</summary>
     public static bool CanUpdate(PeerCatalogFileSnapshot source, PeerCatalogFileSnapshot target)
         => source is not null && target is not null && source.FileId != target.FileId &&
-           source.ScopeTreatment == ComparisonScopeTreatment.Direct &&
-           target.ScopeTreatment == ComparisonScopeTreatment.Direct &&
+           source.ScopeTreatment == FileScopeTreatment.Protected &&
+           target.ScopeTreatment == FileScopeTreatment.Protected &&
            (source.PresenceState == PresenceState.AcceptedMissing
-               ? target.LocationRole == PeerCatalogFileLocationRole.Archived &&
+               ? target.LocationRole == LocationRole.Expected &&
                  target.PresenceState == PresenceState.Missing
                : source.HasVerifiedAcceptedContent && target.HasCurrentContentEvidence &&
                  source.ActiveReferences.Any(reference => target.CurrentDigests.TryGetValue(

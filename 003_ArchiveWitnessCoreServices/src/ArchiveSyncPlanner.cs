@@ -55,8 +55,8 @@ public static class ArchiveSyncPlanner
         {
             var renameSource = rename.SourceSide == PeerComparisonSideKind.Left ? row.Left : row.Right;
             var action = rename.SourceSide == PeerComparisonSideKind.Left
-                ? ComparisonAction.UpdateRenameRight
-                : ComparisonAction.UpdateRenameLeft;
+                ? ComparisonAction.RenameRight
+                : ComparisonAction.RenameLeft;
             // The rename target is the side opposite the source.
             if (!CanRename(renameSource.File, (rename.SourceSide == PeerComparisonSideKind.Left ? row.Right : row.Left).File))
                 return new(ComparisonAction.Review, [ComparisonAction.Skip, ComparisonAction.Review],
@@ -85,8 +85,8 @@ public static class ArchiveSyncPlanner
         var rightVerified = row.Right.File?.HasVerifiedAcceptedContent == true;
         var leftCanCopy = CanCopy(row.Left.File);
         var rightCanCopy = CanCopy(row.Right.File);
-        if (leftCanCopy) choices.Add(row.Right.IsPresent ? ComparisonAction.ReplaceRight : ComparisonAction.CopyToRight);
-        if (rightCanCopy) choices.Add(row.Left.IsPresent ? ComparisonAction.ReplaceLeft : ComparisonAction.CopyToLeft);
+        if (leftCanCopy) choices.Add(row.Right.IsPresent ? ComparisonAction.ReplaceRight : ComparisonAction.CopyLeftToRight);
+        if (rightCanCopy) choices.Add(row.Left.IsPresent ? ComparisonAction.ReplaceLeft : ComparisonAction.CopyRightToLeft);
         // Evidence differences count only when archive data is included and the policy allows
         // updating in that direction; otherwise the list stays empty and no evidence action is
         // offered.
@@ -135,7 +135,7 @@ public static class ArchiveSyncPlanner
                     choices,
                     new OperationNotice(OperationReason.Comparison_ArchiveSyncPlanner_Propose_TheMasterHasA_Text));
             // A target whose checks failed or never finished is not removed automatically.
-            if (target.File?.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Cancelled)
+            if (target.File?.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Failed)
                 return new(
                     ComparisonAction.Review,
                     choices,
@@ -165,7 +165,7 @@ public static class ArchiveSyncPlanner
             return new(
                 ComparisonAction.Review,
                 choices,
-                source.File?.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Cancelled
+                source.File?.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Failed
                     ? new OperationNotice(OperationReason.Comparison_ArchiveSyncPlanner_Propose_TheLastSourceRead_Text)
                     : source.File?.LocationRole == LocationRole.ObservedOnly
                         ? new OperationNotice(OperationReason.Comparison_ArchiveSyncPlanner_Propose_TheSourceLocationIs_Text)
@@ -181,7 +181,7 @@ public static class ArchiveSyncPlanner
         }
         // Overwriting a target whose last check failed or was cancelled could destroy the only
         // evidence of that failure.
-        if (target.File?.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Cancelled)
+        if (target.File?.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Failed)
             return new(ComparisonAction.Review, choices,
                 new OperationNotice(OperationReason.Comparison_ArchiveSyncPlanner_Propose_TheDestinationHasAn_Text));
         // Same bytes normally mean Skip, unless evidence differs in either direction or the master
@@ -202,7 +202,7 @@ public static class ArchiveSyncPlanner
                 new OperationNotice(OperationReason.Comparison_ArchiveSyncPlanner_Propose_ComparableCurrentChecksumsAgree_Text));
         }
         return new(
-            target.IsPresent ? (toRight ? ComparisonAction.ReplaceRight : ComparisonAction.ReplaceLeft) : (toRight ? ComparisonAction.CopyToRight : ComparisonAction.CopyToLeft),
+            target.IsPresent ? (toRight ? ComparisonAction.ReplaceRight : ComparisonAction.ReplaceLeft) : (toRight ? ComparisonAction.CopyLeftToRight : ComparisonAction.CopyRightToLeft),
             choices,
             target.IsPresent
                 ? new(OperationReason.Comparison_ArchiveSyncPlanner_Propose_CopyThisSourceVersion_Text)

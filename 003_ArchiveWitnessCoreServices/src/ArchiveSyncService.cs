@@ -1,8 +1,4 @@
-using ArchiveWitness.Core.Configuration;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Persistence;
-using ArchiveWitness.Core.Runtime;
-using ArchiveWitness.Core.Security;
 using System.Buffers;
 using System.Security;
 

@@ -16,7 +16,7 @@ public static class CalculatedEvidencePolicy
         var required = algorithms.Distinct().ToArray();
         // An empty algorithm list, or a file that has any verification requirement, never yields
         // evidence.
-        if (required.Length == 0 || file.VerificationRequirement != FileVerificationRequirement.None)
+        if (required.Length == 0 || file.VerificationRequirement != VerificationRequirement.Current)
         {
             return null;
         }
@@ -26,7 +26,7 @@ public static class CalculatedEvidencePolicy
         foreach (var group in observations
                      .Where(value =>
                          value.IsCurrent &&
-                         value.Provenance == FileDigestProvenance.CalculatedByWitness &&
+                         value.Provenance == DigestEvidenceProvenance.Calculated &&
                          value.FileSize == file.Size &&
                          value.LastWriteTimeUtc == file.LastWriteTimeUtc)
                      .GroupBy(value => value.ObservedAtUtc)

@@ -214,7 +214,7 @@ public static partial class ChecksumManifest
                 Algorithm = digest.Algorithm,
                 Digest = digest.Value,
                 RelativePath = relativePath,
-                LineNumber = lineNumber
+                SourceLine = lineNumber
             });
         }
 

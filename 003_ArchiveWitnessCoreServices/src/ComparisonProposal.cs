@@ -1,4 +1,3 @@
-using ArchiveWitness.Core.Persistence;
 using ArchiveWitness.Core.Services;
 
 namespace ArchiveWitness.Core.Services;

@@ -1,4 +1,3 @@
-using ArchiveWitness.Core.Data;
 using ArchiveWitness.Core.Domain;
 
 

@@ -60,11 +60,11 @@ public sealed class FileFinderService
     }
 
     /// <summary>
-    /// Only files of the requested archive that are present and uploaded and not excluded by scope
-    /// rules can be offered. The AcceptedMissing test never changes the result once PresentUploaded
+    /// Only files of the requested archive that are present and not excluded by scope
+    /// rules can be offered. The AcceptedMissing test never changes the result once Present
     /// is required.
     /// </summary>
-    private static bool IsSelectable(FileFinderCatalogFile file,Guid archiveId)=>file.ArchiveId==archiveId&&file.PresenceState==PresenceState.PresentUploaded&&file.PresenceState!=PresenceState.AcceptedMissing&&file.ScopeTreatment!=FileScopeTreatment.Excluded;
+    private static bool IsSelectable(FileFinderCatalogFile file,Guid archiveId)=>file.ArchiveId==archiveId&&file.PresenceState==PresenceState.Present&&file.PresenceState!=PresenceState.AcceptedMissing&&file.ScopeTreatment!=FileScopeTreatment.Excluded;
     /// <summary>
     /// Score parts: name 1000 for the same file name, 500 for the same stem, else up to 400 by edit
     /// distance; plus 120 for the same extension, 50 per shared folder capped at 3, and 100 for the

@@ -14,9 +14,9 @@ public sealed record FileScopeRule(string Pattern,FileScopeTreatment Treatment)
     {
         // Normalize so equal patterns written differently compare and match alike.
         string normalized=FileScopePolicy.NormalizePattern(Pattern);
-        // Values outside the enum fall back to Normal, so an unknown rule treatment never excludes
+        // Values outside the enum fall back to Protected, so an unknown rule treatment never excludes
         // a file.
-        FileScopeTreatment treatment=Enum.IsDefined(Treatment)?Treatment:FileScopeTreatment.Normal;
+        FileScopeTreatment treatment=Enum.IsDefined(Treatment)?Treatment:FileScopeTreatment.Protected;
         return new FileScopeRule(normalized,treatment);
     }
 }

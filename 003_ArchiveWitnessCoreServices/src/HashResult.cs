@@ -17,8 +17,7 @@ public sealed record HashResult(
     DateTimeOffset? CompletedAtUtc = null)
 {
     /// <summary>
-    /// Only Hashed and DedupedByFilesystem count as success; every other state is treated as a
-    /// failure.
+    /// Only Success counts as success; every other state is treated as a failure.
     /// </summary>
-    public bool IsSuccess => State is HashResultState.Hashed or HashResultState.DedupedByFilesystem;
+    public bool IsSuccess => State is HashResultState.Success;
 }

@@ -17,7 +17,7 @@ public interface IArchiveDuplicateCatalogStore
     /// <summary>
     /// Returns records whose content also appears in another archive.
     /// </summary>
-    Task<IReadOnlyList<FileIntegrityRecord>> GetCrossArchiveContentMatchesAsync(CancellationToken cancellationToken);
+    Task<IReadOnlyList<FileIntegrityRecord>> GetCrossArchiveContentMatchesAsync(CancellationToken cancellationToken = default);
     /// <summary>
     /// Counts files in the archive that are duplicates not yet authorized.
     /// </summary>

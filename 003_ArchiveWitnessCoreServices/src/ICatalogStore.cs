@@ -8,8 +8,8 @@ namespace ArchiveWitness.Core.Services;
 /// </summary>
 public interface ICatalogStore
 {
-    Task InitializeAsync(CancellationToken cancellationToken);
-    Task<IReadOnlyList<ArchiveCatalog>> GetArchivesAsync(CancellationToken cancellationToken);
+    Task InitializeAsync(CancellationToken cancellationToken = default);
+    Task<IReadOnlyList<ArchiveCatalog>> GetArchivesAsync(CancellationToken cancellationToken = default);
     Task UpsertArchiveAsync(ArchiveCatalog archive, CancellationToken cancellationToken);
     Task DeleteArchiveAsync(Guid archiveId, DateTimeOffset deletedAtUtc, CancellationToken cancellationToken);
     /// <summary>
@@ -22,7 +22,7 @@ public interface ICatalogStore
         DateTimeOffset acceptedAtUtc,
         string note,
         CancellationToken cancellationToken);
-    Task<FileIntegrityRecord?> GetFileAsync(Guid fileId, CancellationToken cancellationToken);
+    Task<FileIntegrityRecord?> GetFileAsync(Guid fileId, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<FileIntegrityRecord>> GetFilesForArchiveAsync(Guid archiveId, CancellationToken cancellationToken);
     Task<IReadOnlyList<FileIntegrityRecord>> SearchFilesAsync(FileSearchQuery query, CancellationToken cancellationToken);
     Task ApproveFileAsync(FileIntegrityRecord file, ApprovedVersionChange change, CancellationToken cancellationToken);

@@ -14,5 +14,5 @@ public interface IChecksumManifestStore
     Task<IReadOnlyList<ChecksumManifestEntry>> GetChecksumManifestEntriesAsync(
         Guid archiveId,
         FileDigestAlgorithm algorithm,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 }

@@ -24,7 +24,7 @@ public static class ManifestComparisonPolicy
     /// <summary>The representation-defined statuses the comparison may modify, in the user's sort precedence.</summary>
     public static IReadOnlyList<string> Statuses(ManifestImportMode mode) => mode switch
     {
-        ManifestImportMode.ReconcileExpectation =>
+        ManifestImportMode.ImportSavedChecksums =>
         [
             "Unprotected", "Review", "Match", "New", "Mismatch", "Missing - Previously removed", "Missing", "Unexpected"
         ],
@@ -37,7 +37,7 @@ public static class ManifestComparisonPolicy
 
     public static IReadOnlyList<ComparisonAction> Actions(ManifestImportMode mode) => mode switch
     {
-        ManifestImportMode.ReconcileExpectation =>
+        ManifestImportMode.ImportSavedChecksums =>
         [
             ComparisonAction.Review, ComparisonAction.Skip, ComparisonAction.SaveManifestReference,
             ComparisonAction.CreateExpectedMissing, ComparisonAction.MarkUnexpected,
@@ -60,15 +60,15 @@ public static class ManifestComparisonPolicy
             LegacyOperationText.Template(OperationReason.Comparison_ManifestComparisonPolicy_Evaluate_AManifestSourceIs_Text, false), nameof(row));
         var file = row.Right.File;
         var present = source.Entries.Count > 0;
-        var exactComparison = source.Coverage is ManifestCoverage.ExactMatch or ManifestCoverage.NoneListedInCurrentScope;
-        var comparableExternal = source.Coverage is ManifestCoverage.ExactMatch or ManifestCoverage.SubsetOfCoverage;
+        var exactComparison = source.Coverage is ManifestCoverage.ExactMatch or ManifestCoverage.ManifestSubset;
+        var comparableExternal = source.Coverage is ManifestCoverage.ExactMatch or ManifestCoverage.ArchiveSubset;
         var choices = new List<ComparisonAction> { ComparisonAction.Review, ComparisonAction.Skip };
         if (file?.CanReadContent() == true) choices.Add(ComparisonAction.CheckFile);
         // This check runs before the mapping-conflict check, so a listed path with no archive
-        // record is reported as unprotected even when paths conflict. Root-file selection scopes
-        // are excluded because the record may simply lie outside that selection.
+        // record is reported as unprotected even when paths conflict. Excluded target scopes are
+        // left out because the record may simply lie outside that scope.
         if (source.Mode != ManifestImportMode.CompareOnly && present && file == null
-            && source.TargetScope is not ChecksumManifestTargetScope.CurrentSelectionRootFiles)
+            && source.TargetScope is not FileScopeTreatment.Excluded)
         {
             return Decision("Unprotected", ComparisonAction.Skip,
                 new OperationNotice(OperationReason.Comparison_ManifestComparisonPolicy_Evaluate_ThisListedPathIs_Text));
@@ -85,7 +85,7 @@ public static class ManifestComparisonPolicy
 
         // A listed file that is present but not under managed scope treatment is never evaluated
         // against checksums. It is held at Skip so that no action writes evidence for it.
-        if (present && file != null && file.ScopeTreatment != PeerScopeTreatment.Managed)
+        if (present && file != null && file.ScopeTreatment != FileScopeTreatment.Protected)
         {
             return Decision("Unprotected", ComparisonAction.Skip,
                 new OperationNotice(OperationReason.Comparison_ManifestComparisonPolicy_Evaluate_ThisArchiveFileIs_Text));
@@ -279,7 +279,7 @@ public static class ManifestComparisonPolicy
             return proposal.Action;
         // The `and`/`or` pattern binds only to Coverage. The surrounding `&&` operators combine it
         // with the flag and the choice test.
-        return recordMissing && source.Coverage is ManifestCoverage.ExactMatch or ManifestCoverage.SubsetOfCoverage
+        return recordMissing && source.Coverage is ManifestCoverage.ExactMatch or ManifestCoverage.ArchiveSubset
             && proposal.Choices.Contains(ComparisonAction.RecordMissing)
             ? ComparisonAction.RecordMissing
             : ComparisonAction.Skip;

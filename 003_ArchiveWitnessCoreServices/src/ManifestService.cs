@@ -1,7 +1,6 @@
 using System.Buffers;
 using System.Text.Json;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Tracking;
 
 namespace ArchiveWitness.Core.Services;
 

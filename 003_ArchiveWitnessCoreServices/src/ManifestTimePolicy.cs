@@ -7,9 +7,9 @@ public sealed record ManifestTimeChoices(DateTimeOffset? StatedUtc, DateTimeOffs
 {
     public (DateTimeOffset Utc, ManifestTimeSource Source) Resolve(ManifestTimeSelection selection)
     {
-        // Auto prefers a time stated in the file, then one from the filename, then the modified
+        // Automatic prefers a time stated in the file, then one from the filename, then the modified
         // time; Created is only used when chosen explicitly.
-        ManifestTimeSource source = selection.Source != ManifestTimeSource.Auto ? selection.Source : StatedUtc is not null ? ManifestTimeSource.StatedInFile : FilenameUtc is not null ? ManifestTimeSource.Filename : ManifestTimeSource.Modified;
+        ManifestTimeSource source = selection.Source != ManifestTimeSource.Automatic ? selection.Source : StatedUtc is not null ? ManifestTimeSource.StatedInFile : FilenameUtc is not null ? ManifestTimeSource.Filename : ManifestTimeSource.Modified;
         DateTimeOffset? value = source switch
         {
             ManifestTimeSource.StatedInFile => StatedUtc, ManifestTimeSource.Filename => FilenameUtc,

@@ -2,7 +2,6 @@ using System.Buffers;
 using System.Security.Cryptography;
 using System.Text.Encodings.Web;
 using System.Text.Json;
-using static ArchiveWitness.Core.Services.ArchivePrimitives;
 
 namespace ArchiveWitness.Core.Services;
 

@@ -9,9 +9,9 @@ public sealed record MediaValidationResult(MediaState State, MediaValidationLeve
     MediaSourceFileObservation? SourceFile = null, string? JobLogFilePath = null)
 {
     /// <summary>
-    /// OpenableHeaderOnly also counts as valid, even though streams were not read to the end.
+    /// Warning also counts as valid: the media decoded, with warnings.
     /// </summary>
-    public bool IsValid => State is MediaState.Openable or MediaState.OpenableHeaderOnly;
+    public bool IsValid => State is MediaState.Valid or MediaState.Warning;
     public int RequestedStreamCount => Streams?.Count(stream => stream.Requested) ?? 0;
     /// <summary>
     /// A stream counts as completed only if it was also requested; unrequested streams that reached

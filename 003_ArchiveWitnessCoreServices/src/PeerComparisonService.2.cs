@@ -1,5 +1,4 @@
 using System.Globalization;
-using ArchiveWitness.Core.Application;
 using ArchiveWitness.Core.Domain;
 
 namespace ArchiveWitness.Core.Services;
@@ -438,8 +437,8 @@ public static class PeerComparisonService
         // A pending verification on either side, or no algorithm in common, yields
         // NeedsVerification. Otherwise one mismatching shared algorithm is enough to make the pair
         // Differing.
-        if (left.VerificationRequirement != FileVerificationRequirement.None ||
-            right!.VerificationRequirement != FileVerificationRequirement.None ||
+        if (left.VerificationRequirement != VerificationRequirement.Current ||
+            right!.VerificationRequirement != VerificationRequirement.Current ||
             sharedAlgorithms.Length == 0)
         {
             return PeerComparisonStatus.NeedsVerification;
@@ -462,11 +461,11 @@ public static class PeerComparisonService
         // Both files must be archived and in normal scope. The peer must have current content
         // evidence.
         if (!target.NeedsRestoration ||
-            target.LocationRole != FileLocationRole.Archived ||
-            target.ScopeTreatment != FileScopeTreatment.Normal ||
+            target.LocationRole != LocationRole.Expected ||
+            target.ScopeTreatment != FileScopeTreatment.Protected ||
             source is null ||
-            source.LocationRole != FileLocationRole.Archived ||
-            source.ScopeTreatment != FileScopeTreatment.Normal ||
+            source.LocationRole != LocationRole.Expected ||
+            source.ScopeTreatment != FileScopeTreatment.Protected ||
             !source.HasCurrentContentEvidence)
         {
             return;
@@ -522,10 +521,10 @@ public static class PeerComparisonService
                  relationship.SourcePresenceState == PresenceState.Present);
             var sourceCurrent = sourceFile?.HasCurrentContentEvidence == true ||
                 (sourceFile is null &&
-                 relationship.SourceVerificationRequirement == FileVerificationRequirement.None &&
+                 relationship.SourceVerificationRequirement == VerificationRequirement.Current &&
                  relationship.SourceCurrentDigest is not null);
             // Agreement requires the source to be present and current, and its current digest to
-            // equal the authorized digest. This alone decides between DuplicateCandidate and
+            // equal the authorized digest. This alone decides between AuthorizedDuplicate and
             // HistoricalAuthorizedDuplicate.
             var currentAgreesWithAuthorization = sourcePresent &&
                 sourceCurrent &&
@@ -555,16 +554,16 @@ public static class PeerComparisonService
             // Eligibility needs a source snapshot. A relationship whose source is known only from
             // its own record can be listed but never offered for restore.
             var eligible = target is not null &&
-                target.LocationRole == FileLocationRole.Archived &&
-                target.ScopeTreatment == FileScopeTreatment.Normal &&
+                target.LocationRole == LocationRole.Expected &&
+                target.ScopeTreatment == FileScopeTreatment.Protected &&
                 sourceFile is not null &&
-                sourceFile.LocationRole == FileLocationRole.Archived &&
-                sourceFile.ScopeTreatment == FileScopeTreatment.Normal &&
+                sourceFile.LocationRole == LocationRole.Expected &&
+                sourceFile.ScopeTreatment == FileScopeTreatment.Protected &&
                 target.NeedsRestoration &&
                 sourcePresent &&
                 compatible;
             var relationshipType = currentAgreesWithAuthorization
-                ? PeerSourceRelationship.DuplicateCandidate
+                ? PeerSourceRelationship.AuthorizedDuplicate
                 : PeerSourceRelationship.HistoricalAuthorizedDuplicate;
             var evidenceLabel = BuildDuplicateEvidenceLabel(
                 relationship,

@@ -1,6 +1,3 @@
-using ArchiveWitness.Core.Abstractions;
-using ArchiveWitness.Core.Json;
-using ArchiveWitness.Core.Models;
 using System.Net.Http.Json;
 using System.Security.Cryptography;
 using System.Text.Json;

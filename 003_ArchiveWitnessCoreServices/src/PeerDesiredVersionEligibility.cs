@@ -1,5 +1,3 @@
-using ArchiveWitness.Core.Json;
-using ArchiveWitness.Core.Models;
 
 namespace ArchiveWitness.Core.Services;
 

@@ -31,7 +31,7 @@ public sealed record PeerCatalogFileSnapshot(
     /// </summary>
     public bool HasCurrentContentEvidence =>
         IsPresent &&
-        VerificationRequirement == VerificationRequirement.None &&
+        VerificationRequirement == VerificationRequirement.Current &&
         CurrentDigests.Count > 0;
     /// <summary>
     /// Accepted content needs at least one reference whose algorithm was digested and matches, and
@@ -39,7 +39,7 @@ public sealed record PeerCatalogFileSnapshot(
     /// single matching algorithm suffices. Hex case is ignored.
     /// </summary>
     public bool HasVerifiedAcceptedContent =>
-        LocationRole == LocationRole.Source &&
+        LocationRole == LocationRole.Expected &&
         ScopeTreatment == default &&
         ChecksumState == ChecksumState.Match &&
         HasCurrentContentEvidence &&

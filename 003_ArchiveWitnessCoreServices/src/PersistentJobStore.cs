@@ -29,14 +29,14 @@ public sealed record PersistentJobItemRecord(
 /// </summary>
 public interface IPersistentJobStore
 {
-    Task InitializeAsync(CancellationToken cancellationToken);
+    Task InitializeAsync(CancellationToken cancellationToken = default);
     Task SaveJobAsync(PersistentJobRecord job, CancellationToken cancellationToken);
     Task SaveJobWithClaimsAsync(PersistentJobRecord job, IReadOnlyList<ResourceClaimDefinition> claims, CancellationToken cancellationToken);
     Task<IReadOnlyList<PersistentJobRecord>> GetStartupJobsAsync(int recentJobLimit, CancellationToken cancellationToken);
     Task<PersistentJobPage> GetJobHistoryPageAsync(int offset, int limit, CancellationToken cancellationToken);
     Task<PersistentJobRecord?> GetJobAsync(Guid jobId, CancellationToken cancellationToken);
     Task<IReadOnlyList<PersistentResourceClaimRecord>> GetResourceClaimsAsync(Guid? jobId, CancellationToken cancellationToken);
-    Task<int> NormalizeInterruptedJobsAsync(DateTimeOffset interruptedAtUtc, CancellationToken cancellationToken);
+    Task<int> NormalizeInterruptedJobsAsync(DateTimeOffset interruptedAtUtc, CancellationToken cancellationToken = default);
     Task SaveJobItemAsync(PersistentJobItemRecord item, CancellationToken cancellationToken);
     /// <summary>
     /// The default members below store nothing and report nothing, so a store that doesn't override

@@ -20,9 +20,8 @@ public static class ResourceClaimPolicy
 
         foreach (var claim in claims.Where(IsActive))
         {
-            // Device and host read capacity claims never block an action here, even when a
-            // dependency names them.
-            if (claim.ResourceKind is ResourceKind.PhysicalDevice or ResourceKind.HostReadCapacity)
+            // Device claims never block an action here, even when a dependency names them.
+            if (claim.ResourceKind is ResourceKind.PhysicalDevice)
             {
                 continue;
             }

@@ -24,6 +24,6 @@ public sealed record OrderedPathMappingMatch(
 /// express safely once an empty-match state has already been collapsed.
 /// </summary>
 public sealed record OrderedPathMappingResolution(
-    OrderedPathMappingMatch Match,
+    OrderedPathMappingMatch? Match,
     bool IsAmbiguous,
     IReadOnlyList<string>? AmbiguousCounterpartPaths = null);

@@ -2,8 +2,8 @@ namespace ArchiveWitness.Core.Services;
 
 public interface IApplicationSettingsStore
 {
-    Task<ApplicationSettings> LoadAsync(CancellationToken cancellationToken);
-    Task SaveAsync(ApplicationSettings settings, CancellationToken cancellationToken);
+    Task<ApplicationSettings> LoadAsync(CancellationToken cancellationToken = default);
+    Task SaveAsync(ApplicationSettings settings, CancellationToken cancellationToken = default);
 }
 
 public enum ApplicationTheme

@@ -12,7 +12,7 @@ public sealed record ArchiveRootIdentityProbeResult(
     public bool IsAvailable => Status == ArchiveRootIdentityProbeStatus.Available;
 
     /// <summary>
-    /// Every status without its own state, including Offline, maps to Offline, so a new status
+    /// Every status without its own state, including Offline, maps to TemporarilyUnavailable, so a new status
     /// added without a case here reads as offline.
     /// </summary>
     public ArchiveRootState RootState => Status switch
@@ -21,6 +21,6 @@ public sealed record ArchiveRootIdentityProbeResult(
         ArchiveRootIdentityProbeStatus.RelocationSuggested => ArchiveRootState.RelocationSuggested,
         ArchiveRootIdentityProbeStatus.IdentityUnconfirmed => ArchiveRootState.IdentityUnconfirmed,
         ArchiveRootIdentityProbeStatus.IdentityMismatch => ArchiveRootState.IdentityMismatch,
-        _ => ArchiveRootState.Offline,
+        _ => ArchiveRootState.TemporarilyUnavailable,
     };
 }

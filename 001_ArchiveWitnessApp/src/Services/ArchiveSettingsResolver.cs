@@ -121,5 +121,5 @@ public sealed class ArchiveSettingsResolver
     private static bool IsDefaultDigestPolicy(DigestAlgorithmPolicy policy) =>
         policy.Primary == FileDigestAlgorithm.Sha256 &&
         policy.Secondary.Count == 0 &&
-        policy.PreferenceMode == DigestPreferenceMode.Preferred;
+        policy.PreferenceMode == DigestPreferenceMode.Automatic;
 }

@@ -71,13 +71,35 @@ public sealed class AvaloniaUserInteractionService(
         });
     }
 
+    /// <summary>
+    /// The package family name of this installed copy; throws InvalidOperationException when the
+    /// process has no package identity (unpackaged, or not on Windows).
+    /// </summary>
+    private static string CurrentPackageFamilyName()
+    {
+        if (!OperatingSystem.IsWindows())
+            throw new InvalidOperationException();
+        int length = 0;
+        // The first call reports the length; 15700 (APPMODEL_ERROR_NO_PACKAGE) means no identity.
+        int error = GetCurrentPackageFamilyName(ref length, null);
+        if (error != 122 /* ERROR_INSUFFICIENT_BUFFER */)
+            throw new InvalidOperationException();
+        var name = new System.Text.StringBuilder(length);
+        if (GetCurrentPackageFamilyName(ref length, name) != 0)
+            throw new InvalidOperationException();
+        return name.ToString();
+    }
+
+    [System.Runtime.InteropServices.DllImport("kernel32.dll", CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+    private static extern int GetCurrentPackageFamilyName(ref int packageFamilyNameLength, System.Text.StringBuilder? packageFamilyName);
+
     public Task<bool> OpenChecksumFileAssociationSettingsAsync()
     {
         try
         {
-            // Package.Current throws InvalidOperationException when the process runs unpackaged.
-            // The catch turns that into false.
-            string familyName = Windows.ApplicationModel.Package.Current.Id.FamilyName;
+            // CurrentPackageFamilyName throws InvalidOperationException when the process runs
+            // unpackaged. The catch turns that into false.
+            string familyName = CurrentPackageFamilyName();
             Process.Start(
                 new ProcessStartInfo(
                     string.Format(

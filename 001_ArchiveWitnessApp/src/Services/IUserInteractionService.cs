@@ -181,7 +181,7 @@ public interface IUserInteractionService
         ArgumentNullException.ThrowIfNull(content);
         // There is no separate read-again button here. Declining gives Cancel, never a fresh read.
         return await ConfirmAsync(title, content, useChecksButtonText, cancelButtonText)
-            ? ChecksumEvidenceChoice.UseProvidedChecksums
+            ? ChecksumEvidenceChoice.UseAvailableChecks
             : ChecksumEvidenceChoice.Cancel;
     }
 
@@ -265,7 +265,7 @@ public interface IUserInteractionService
             new DigestAlgorithmPolicy(
                 distinctAlgorithms[0],
                 distinctAlgorithms.Skip(1).ToArray(),
-                DigestPreferenceMode.HeldSelection));
+                DigestPreferenceMode.Manual));
         return chosenPolicy?.AllAlgorithms;
     }
 
@@ -280,7 +280,7 @@ public interface IUserInteractionService
             : new ChecksumManifestExportOptions(
                 chosenAlgorithms,
                 defaultManifestSetName,
-                IncludeMetadata: false,
+                AppendUtcDateTime: false,
                 DateTimeOffset.UtcNow).Normalize();
     }
 

@@ -3,7 +3,7 @@ using ArchiveWitness.Core.Services;
 
 namespace ArchiveWitness.App.Services;
 
-public static class ManifestCommandLine
+public static partial class ManifestCommandLine
 {
     /// <summary>
     /// Job control for unattended command-line runs: never pauses or skips, and passes the caller's

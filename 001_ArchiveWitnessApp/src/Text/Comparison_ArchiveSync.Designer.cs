@@ -1468,5 +1468,10 @@ namespace ArchiveWitness.App.Text {
                 return ResourceManager.GetString("Window_ArchiveSync_TitleFallback", resourceCulture);
             }
         }
+        public static string Checks_ReviewSyncChecksAsync_ArchiveButtonFiles_Text {
+            get {
+                return ResourceManager.GetString("Checks_ReviewSyncChecksAsync_ArchiveButtonFiles_Text", resourceCulture);
+            }
+        }
     }
 }

@@ -1,9 +1,4 @@
-using ArchiveWitness.App.Billing;
-using ArchiveWitness.Core.Data;
-using ArchiveWitness.Core.Models;
-using ArchiveWitness.Core.Paths;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Storage;
 
 namespace ArchiveWitness.App.ViewModels;
 

@@ -49,7 +49,7 @@ public sealed class ArchiveListItemViewModel : ViewModelBase
     /// <summary>
     /// With no catalog the root counts as online, so aggregate rows never show a root problem.
     /// </summary>
-    public ArchiveRootState RootState => Catalog?.RootState ?? ArchiveRootState.Online;
+    public ArchiveRootState RootState => Catalog?.RootState ?? ArchiveRootState.Available;
     public bool IsWriteEnabled => IsArchive && _isWriteEnabled;
     public bool IsReadOnly => IsArchive && !_isWriteEnabled;
     public bool ShowAccessBadge => IsArchive;
@@ -76,9 +76,9 @@ public sealed class ArchiveListItemViewModel : ViewModelBase
             {
                 return RootState switch
                 {
-                    ArchiveRootState.WrongVolume =>
+                    ArchiveRootState.IdentityMismatch =>
                         Main_Archives.AccessTooltip_ADifferentVolumeIs_Text,
-                    ArchiveRootState.RootUnavailable =>
+                    ArchiveRootState.IdentityUnconfirmed =>
                         Main_Archives.AccessTooltip_ArchiveWitnessCannotConfirm_Text,
                     _ =>
                         Main_Archives.AccessTooltip_ThisArchiveIsOffline_Text
@@ -252,10 +252,10 @@ public sealed class ArchiveListItemViewModel : ViewModelBase
         ArchiveListItemKind.AcceptedDeletions => Main_Archives.StatusText_History_Text,
         _ => RootState switch
         {
-            ArchiveRootState.Relocated => Main_Archives.StatusText_Relocated_Text,
-            ArchiveRootState.RootUnavailable => Main_Archives.StatusText_NotFound_Text,
-            ArchiveRootState.WrongVolume => Main_Archives.StatusText_WrongVolume_Text,
-            ArchiveRootState.Online when IsOnline => Main_Archives.StatusText_Online_Text,
+            ArchiveRootState.RelocationSuggested => Main_Archives.StatusText_Relocated_Text,
+            ArchiveRootState.IdentityUnconfirmed => Main_Archives.StatusText_NotFound_Text,
+            ArchiveRootState.IdentityMismatch => Main_Archives.StatusText_WrongVolume_Text,
+            ArchiveRootState.Available when IsOnline => Main_Archives.StatusText_Online_Text,
             _ => Main_Archives.StatusText_Offline_Text
         }
     };

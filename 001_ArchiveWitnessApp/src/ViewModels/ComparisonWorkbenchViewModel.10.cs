@@ -1,16 +1,9 @@
 using System.Collections.ObjectModel;
 using Avalonia;
-using ArchiveWitness.Core.App;
-using ArchiveWitness.Core.Comparisons;
-using ArchiveWitness.Core.Jobs;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Sync;
-using ArchiveWitness.Core.Views;
-using ArchiveWitness.App.Assets;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ArchiveWitness.App.Services;
-using ArchiveWitness.Infrastructure.App;
 
 namespace ArchiveWitness.App.ViewModels;
 

@@ -1,6 +1,5 @@
 using System.Threading;
 using System.Text.Json;
-using ArchiveWitness.App.Localization;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.Core.Domain;

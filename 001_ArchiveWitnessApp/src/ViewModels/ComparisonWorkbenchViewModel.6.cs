@@ -176,44 +176,6 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         OnPropertyChanged(nameof(FolderSelectionText));
     }
 
-    [RelayCommand]
-    private async Task DeleteWholeFolderAsync()
-    {
-        if (ActiveFolderView.Selection.Count != 0)
-            for (var hasFiles = true; hasFiles;)
-            {
-                var delete = ManifestProject.Browse;
-                delete.StorageProvider = new PathOnlyStorageProvider();
-                var roots = _session is IComparisonFileBrowserSession browser ? await browser.ReadRootsAsync((PeerComparisonSideKind)FolderSideIndex) : [];
-                // A non-zero MaximumRecordId is offered as an extra root beside the reachable
-                // sources.
-                delete.Roots = roots.MaximumRecordId is 0 ? roots.ReachableSources : [.. roots.ReachableSources, roots.MaximumRecordId];
-                if (!string.IsNullOrWhiteSpace(delete.LastPath) && Directory.Exists(delete.LastPath))
-                    try { delete.CurrentPath = delete.AccessResolvedPath(delete.LastPath); }
-                    catch { }
-                if (await delete.ShowDialog<bool?>(MainWindow) != true || delete.SelectedPath is not { } path) return;
-                var scopes = ActiveFolderView.Selection.Select(rule => new ComparisonFolderDeleteScope(
-                    (PeerComparisonSideKind)FolderSideIndex, rule.Node.Path, rule.Node.RootFilesOnly, rule.Node.OtherSideOnly, rule.Include)).ToArray();
-                var skipped = await _session!.MarkFoldersForDeletionAsync(scopes, path);
-                // Zero skipped files means every file was marked and the loop ends; otherwise the
-                // user may skip them, pick another list, or cancel.
-                if (skipped == 0) break;
-                // int.MaxValue is shown with a "+ " prefix as a count that may be larger than
-                // shown.
-                var skippedLabel = skipped == 2147483647 ? "+ " + skipped.ToString("N0", CultureInfo.CurrentCulture) : skipped.ToString("N0", CultureInfo.CurrentCulture);
-                var result = await OverwriteChoiceDialog.Show(Comparison_Workbench.Folders_DeleteWholeFolderAsync_ProposeDeletionForFiles_Text,
-                    Comparison_Workbench.Folders_DeleteWholeFolderAsync_SkippedFilesAlreadyMarkedForDeletion_Text,
-                    skippedLabel,
-                    Comparison_Workbench.Folders_DeleteWholeFolderAsync_SkipFiles_Text,
-                    Comparison_Workbench.Folders_DeleteWholeFolderAsync_ChooseAnotherList_Text, null, MainWindow);
-                // A null choice cancels, true skips the files, and false repeats the loop to
-                // choose another list.
-                hasFiles = result is { } choice; if (!hasFiles || choice) break;
-            }
-        // Summaries and the current page are refreshed even when the dialog was cancelled.
-        await RefreshFolderSummariesAsync(); await LoadPageAsync(_pageIndex);
-    }
-
     public IReadOnlyList<string> SyncModes => IsManifestImport
         ? [Comparison_ArchiveSync.Sync_SyncModes_ImportAsExternalCheck_Text, Comparison_ArchiveSync.Sync_SyncModes_ImportAsSavedReference_Text, Comparison_ArchiveSync.Sync_SyncModes_CompareOnly_Text]
         : [Comparison_ArchiveSync.Sync_SyncModes_MirrorMaster_Text, Comparison_ArchiveSync.Sync_SyncModes_AddUpdateOnly_Text];

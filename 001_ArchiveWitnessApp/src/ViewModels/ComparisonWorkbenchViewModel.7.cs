@@ -1,5 +1,4 @@
 using System.Runtime.CompilerServices;
-using ArchiveWitness.App.Composition;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;

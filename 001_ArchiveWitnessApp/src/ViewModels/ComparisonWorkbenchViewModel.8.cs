@@ -1,6 +1,5 @@
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Services.Manifests;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Diagnostics.CodeAnalysis;
@@ -308,12 +307,4 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 
 	[RelayCommand] private void ToggleInspector() => InspectorExpanded = !InspectorExpanded;
 	[RelayCommand] private void ToggleFolders() => FoldersExpanded = !FoldersExpanded;
-
-	[ObservableProperty] private bool requiresManifestAlgorithm;
-	[ObservableProperty, NotNull] private string? manifestTimeDescription;
-	[ObservableProperty, NotNull, NotifyPropertyChangedFor(nameof(HasManifestAlgorithmWarning))] private string? manifestAlgorithmWarning;
-	[ObservableProperty, NotifyPropertyChangedFor(nameof(CanDeleteLink)), NotifyPropertyChangedFor(nameof(ManifestCommandExample))] private ManifestProfileChoice? selectedManifestProfile;
-	[ObservableProperty, NotNull] private string? manifestPath;
-	[ObservableProperty] private int manifestCoverageIndex;
-	[ObservableProperty, NotNull] private string? manifestCheckTime;
 }

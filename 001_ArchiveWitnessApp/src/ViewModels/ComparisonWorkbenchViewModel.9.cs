@@ -11,7 +11,6 @@ namespace ArchiveWitness.App.ViewModels;
 
 public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsyncDisposable
 {
-    [ObservableProperty] public partial int ManifestAlgorithmIndex { get; set; }
     /// <summary>
     /// Before another manifest profile replaces the current one, unsaved edits are flushed so they
     /// are saved against the old profile. Bumping _linkGeneration lets work started for the old
@@ -113,7 +112,6 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     {
         MarkPeerConfigurationDirty(debounceMilliseconds: 300);
     }
-    [ObservableProperty] public partial PeerLinkChoiceViewModel? SelectedLink { get; set; }
 
     /// <summary>
     /// Pending edits are flushed while the old link is still selected, so they are saved to that
@@ -139,8 +137,6 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         }
         NotifyAvailability();
     }
-    [ObservableProperty] public partial PeerArchiveChoiceViewModel? LeftArchive { get; set; }
-    [ObservableProperty] public partial PeerArchiveChoiceViewModel? RightArchive { get; set; }
 
     partial void OnLeftArchiveChanged(PeerArchiveChoiceViewModel? value)
     {
@@ -155,13 +151,11 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         OnPropertyChanged(nameof(BulkActions));
         MarkPeerConfigurationDirty(debounceMilliseconds: 300);
     }
-    [ObservableProperty] public partial OrderedPathMappingRowViewModel? SelectedMapping { get; set; }
 
     partial void OnSelectedMappingChanged(OrderedPathMappingRowViewModel? value)
     {
         NotifyAvailability();
     }
-    [ObservableProperty] public partial ComparisonRowViewModel? SelectedResult { get; set; }
     partial void OnSelectedResultChanged(ComparisonRowViewModel? value)
     {
         OnPropertyChanged(nameof(ShowSingleFileDetails));
@@ -171,9 +165,6 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         NotifyComparisonDetails();
         NotifyDesiredVersionAvailability();
     }
-
-    [ObservableProperty] public required partial string LinkName { get; set; }
-    [ObservableProperty] public required partial string SearchText { get; set; }
 
     partial void OnLinkNameChanged(string value) => MarkPeerConfigurationDirty(debounceMilliseconds: 800);
     partial void OnSearchTextChanged(string value)
@@ -186,11 +177,6 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             SearchAfterDelayAsync();
         }
     }
-    [ObservableProperty] public required partial string SummaryText { get; set; }
-    [ObservableProperty] public required partial string StatusMessage { get; set; }
-
-    [ObservableProperty] public required partial string ConfigurationStatus { get; set; }
-    [ObservableProperty] public partial bool IsBusy { get; set; }
 
     /// <summary>
     /// Busy state gates commands, paging, folder scope and editing, so all of these are
@@ -203,23 +189,4 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         NotifyFolderScope();
         OnPropertyChanged(nameof(CanEditConfiguration));
     }
-    [ObservableProperty] public partial bool IsSyncConfigurationExpanded { get; set; }
-    [ObservableProperty] public partial bool HasPendingConfigurationChanges { get; set; }
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasConfigurationError))]
-    public required partial string ConfigurationError { get; set; }
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(FolderForPaging))]
-    public partial SyncFolderNode? SelectedFolder { get; set; }
-
-    [ObservableProperty] public partial int FolderSideIndex { get; set; }
-    [ObservableProperty] public partial int SyncModeIndex { get; set; }
-    [ObservableProperty] public partial bool SyncArchiveStatus { get; set; }
-    [ObservableProperty] public partial bool DeletePermanently { get; set; }
-    [ObservableProperty] public required partial string JumpTargetText { get; set; }
-    [ObservableProperty] public required partial string LoadingText { get; set; }
-    [ObservableProperty] public required partial string PageError { get; set; }
-    [ObservableProperty] public partial ComparisonProposalChoice BulkAction { get; set; }
-    [ObservableProperty] public partial bool InspectorExpanded { get; set; }
-    [ObservableProperty] public partial bool FoldersExpanded { get; set; }
 }

@@ -12,19 +12,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     private readonly IUserInteractionService _interaction;
     private readonly IClock _clock;
     private readonly IPersistentJobStore _jobStore;
-    public bool CanAcceptObservedLocationsAndChecksumsNow { get; }
-    public bool HasAllMatchingSelection { get; }
-
-    public ArchiveListItemViewModel SelectedArchive { get; set; } = null!;
-
-    public string StatusMessage { get; set; } = string.Empty;
 
     [RelayCommand]
     private async Task AcceptObservedLocationsAndChecksumsAsync()
     {
         if (HasAllMatchingSelection)
         {
-            await AcceptMatchingFilesAsync(FileAcceptanceFilter.ObservedLocationAndChecksum);
+            await AcceptMatchingFilesAsync(FileAcceptanceFilter.LocationsAndChecksums);
             return;
         }
         var candidates = GetActionSelection().Where(file => file.CanAcceptLocationAndSaveChecksum).ToArray();
@@ -66,7 +60,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 message = string.Format(CultureInfo.CurrentCulture,
                     Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_AcceptThisLocationAnd_summary,
                     candidates[0].PrimaryPath, FormatEvidenceTime(evidence.ObservedAtUtc), FormatEvidenceAge(evidence.ObservedAtUtc, _clock.UtcNow),
-                    FormatEvidenceChecksums(evidence.Digests, compact: false));
+                    FormatEvidenceChecksums(evidence.Digests, inline: false));
                 detail = string.Format(CultureInfo.CurrentCulture,
                     Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_UseLatestCheckPerforms_details,
                     evidence.ObservedAtUtc, candidates[0].Record.Size);
@@ -159,7 +153,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_AcceptLocationsAndSave_Text_Variant2,
                         reusableIds.Length),
                 affected.Select(row => row.Record.ArchiveId).Distinct().ToArray(),
-                OperationFacts.WriteMetadata | OperationFacts.WriteChecksum,
+                OperationFacts.Inventory | OperationFacts.ContentHashes,
                 OperationFacts.None,
                 Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_RecheckingTheSelectedLocations_Text,
                 async (job, token) =>
@@ -180,7 +174,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                                 Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_SkippedTheLocationOr_Text,
                                 record?.RelativePath ?? candidateId.ToString("D")));
                             await results.AddAsync(record, candidateId,
-                                JobResultCategory.PreservedExisting,
+                                JobResultCategory.Unchanged,
                                 Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_TheLocationOrRelationship_Text);
                             continue;
                         }
@@ -194,7 +188,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                                 Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_SkippedTheCompleteCalculated_Text,
                                 record.RelativePath));
                             await results.AddAsync(record, candidateId,
-                                JobResultCategory.PreservedExisting,
+                                JobResultCategory.Unchanged,
                                 Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_TheCompleteCalculatedChecksum_Text);
                             continue;
                         }
@@ -211,7 +205,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                             decisionAt,
                             string.Format(CultureInfo.CurrentCulture,
                                 Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_UserChoseUsedThe_Text,
-                                decisionEvidenceChoice, evidence.ObservedAtUtc, acceptedPath, FormatEvidenceChecksums(evidence.Digests, compact: true)));
+                                decisionEvidenceChoice, evidence.ObservedAtUtc, acceptedPath, FormatEvidenceChecksums(evidence.Digests, inline: true)));
                         // The digest version keeps both the decision time and the time the
                         // evidence was observed, and is tied to this job id so the result can be
                         // traced back to it.
@@ -224,10 +218,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                                 job.Id), token);
                         job.RecordNote(string.Format(CultureInfo.CurrentCulture,
                             Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_AcceptedLocationAndSaved_Text,
-                            acceptedPath, evidence.ObservedAtUtc, FormatEvidenceChecksums(evidence.Digests, compact: true)));
+                            acceptedPath, evidence.ObservedAtUtc, FormatEvidenceChecksums(evidence.Digests, inline: true)));
                         accepted++;
                         await results.AddAsync(record, candidateId,
-                            JobResultCategory.Updated,
+                            JobResultCategory.Changed,
                             Text.Main_FileChecks.ObservedChecksumAcceptance_AcceptObservedLocationsAndChecksumsAsync_AcceptedTheReviewedLocation_Text);
                     }
                     // The plural suffix is added twice because the result text names both
@@ -256,8 +250,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 null,
                 CreateFileClaimDefinitions(
                     affected.Select(row => row.Record),
-                    ResourceEffect.MatchingFileState | ResourceEffect.CatalogVisibility |
-                        ResourceEffect.OperationHistory,
+                    ResourceEffect.None | ResourceEffect.None |
+                        ResourceEffect.None,
                     true,
                     false));
         }
@@ -272,13 +266,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             var all = archiveGroup.ToArray();
             var operationOptions = new ArchiveScanOptions(
                 HashingOptions.Default,
-                verifyChecksums: true,
-                rediscoverFiles: false,
-                useStoredChecksumsForMatching: true,
-                selectedReadScope: ArchiveContentReadScope.ReadForChecksums,
-                recoveryModeEnabled: useRecoveryMode,
-                selectedFileIds: all.Select(file => file.Id).ToArray(),
-                checksumDecisionEvidenceChoice: decisionEvidenceChoice);
+                HashFiles: true,
+                SkipFilesWhoseMetadataIsUnchanged: false,
+                ApproveSuccessfulReads: false,
+                ContentReadScope: ArchiveContentReadScope.AcceptObservedFilesWithChecksums,
+                RecoveryMode: useRecoveryMode,
+                IncludedFileIds: all.Select(file => file.Id).ToArray(),
+                DecisionEvidenceChoice: decisionEvidenceChoice,
+                ReuseAcceptanceChecksums: true);
             await RunArchiveOperationAsync(
                 archive,
                 operationOptions,
@@ -306,9 +301,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// </summary>
     private static bool CanAcceptObservedLocationAndChecksum(FileIntegrityRecord? record)
         => record is { IsObservedOnly: true, IsContentProtected: true,
-            PresenceState: PresenceState.Found, DuplicateState: DuplicateState.None,
-            RelocationReviewState: RelocationReviewState.None or RelocationReviewState.Reviewed,
-            VerificationRequirement: VerificationRequirement.None, CurrentDigest: not null };
+            PresenceState: PresenceState.Present, DuplicateState: DuplicateState.Unique,
+            RelocationReviewState: RelocationReviewState.None or RelocationReviewState.Accepted,
+            VerificationRequirement: VerificationRequirement.Current, CurrentDigest: not null };
 
     /// <summary>
     /// One line per candidate that has reusable evidence, in candidate order, showing the path, the
@@ -320,5 +315,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         => string.Join(Environment.NewLine, candidates
             .Where(candidate => reusable.ContainsKey(candidate.Id))
             .Select(candidate => $"{candidate.PrimaryPath} — {reusable[candidate.Id].ObservedAtUtc:O} — " +
-                FormatEvidenceChecksums(reusable[candidate.Id].Digests, compact: true)));
+                FormatEvidenceChecksums(reusable[candidate.Id].Digests, inline: true)));
 }

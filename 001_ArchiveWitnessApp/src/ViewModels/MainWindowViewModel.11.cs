@@ -5,7 +5,6 @@ using System.Text;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Infrastructure;
 using ArchiveWitness.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -22,7 +21,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // are included too. The method ends there, and nothing below runs for that case.
         if (HasAllMatchingSelection)
         {
-            await AcceptMatchingFilesAsync(FileAcceptanceFilter.Missing);
+            await AcceptMatchingFilesAsync(FileAcceptanceFilter.Removals);
             return;
         }
 
@@ -79,18 +78,29 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 ? string.Format(CultureInfo.CurrentCulture, Main_LocationActions.ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptRemoval_Text_Variant2, candidates[0].FileName)
                 : string.Format(CultureInfo.CurrentCulture, Main_LocationActions.ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptRemovals_Text, candidates.Length),
             touchedArchiveIds,
-            OperationFacts.CatalogDatabase,
-            OperationFacts.CatalogDatabase,
+            OperationFacts.Inventory,
+            OperationFacts.Inventory,
             Main_LocationActions.ArchiveLifecycle_AcceptMissingSelectedAsync_RecheckingTheSelectedMissing_Text,
-            async (_, cancellationToken) =>
+            async (job, cancellationToken) =>
             {
-                // A null result from the store counts as a failure. The throw turns it into an
-                // operation error with a readable message instead of letting it pass silently.
-                _ = await _catalogStore.AcceptRemovedFilesAsync(
-                    candidateIds,
-                    archiveFilterId,
-                    preserveAll,
-                    cancellationToken) ?? throw new InvalidOperationException(Main_LocationActions.ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptingAMissingFile_Text);
+                var note = Main_LocationActions.ArchiveLifecycle_AcceptMissingSelectedAsync_ExpectedLocationKeptIn_note;
+                if (_catalogStore is IBulkCatalogDecisionStore bulkStore)
+                {
+                    await bulkStore.ApplyAcceptedRemovalsAsync(candidateIds, _clock.UtcNow, note, null, cancellationToken, job.Id);
+                }
+                else
+                {
+                    foreach (var id in candidateIds)
+                    {
+                        // Each record is read again, and one that is no longer missing is left as
+                        // it is. A record that is gone turns into an operation error.
+                        var record = await _catalogStore.GetFileAsync(id, cancellationToken)
+                            ?? throw new InvalidOperationException(Main_LocationActions.ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptingAMissingFile_Text);
+                        if (record.PresenceState == PresenceState.Missing)
+                            await _catalogStore.AcceptMissingAsync(record, _clock.UtcNow, note, cancellationToken);
+                    }
+                }
+                await ReloadArchivesAsync(archiveFilterId, preserveAll, null, false, true);
             },
             null,
             null,
@@ -101,7 +111,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             null,
             CreateFileClaimDefinitions(
                 candidates.Select(static candidate => candidate.Record),
-                ResourceEffect.WriteCatalogDatabase,
+                ResourceEffect.UpdateMetadata,
                 false,
                 false));
     }
@@ -230,7 +240,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             }
             // Reload once, after all archives finish, and keep the All-archives view selected
             // rather than jumping to the last archive checked.
-            await ReloadArchivesAsync(preserveAllArchives: true);
+            await ReloadArchivesAsync(null, true);
             return;
         }
 
@@ -367,7 +377,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// A group can be reviewed only when the selected file has a current digest and is either
     /// unresolved or already accepted as a duplicate.
     /// </summary>
-    public bool CanReviewDuplicateGroup => SelectedFile?.Record.CurrentDigest is { } && SelectedFile.Record.DuplicateState is DuplicateState.Unresolved or DuplicateState.AcceptedDuplicate;
+    public bool CanReviewDuplicateGroup => SelectedFile?.Record.CurrentDigest is { } && SelectedFile.Record.DuplicateState is DuplicateState.Unauthorized or DuplicateState.Authorized;
     public bool ShowAcceptSelectedDuplicateCopies => GetUnresolvedDuplicateSelection().Count > 0;
     /// <summary>
     /// Accepting copies needs the duplicate-decision service, at least one unresolved selected
@@ -379,14 +389,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         && ShowAcceptSelectedDuplicateCopies
         && GetActionAvailability(
             GetUnresolvedDuplicateSelection(),
-            (ResourceEffect.ReadFileContents | ResourceEffect.ReadCatalogDatabase | ResourceEffect.ReadTrustedExternalStore |
-             ResourceEffect.WriteCatalogDatabase | ResourceEffect.WriteTrustedExternalStore),
+            (ResourceEffect.ReadContent | ResourceEffect.None | ResourceEffect.None |
+             ResourceEffect.UpdateMetadata | ResourceEffect.None),
             Main_LocationActions.ControlledWrites_CanAcceptSelectedDuplicateCopies_AcceptingDuplicates_Text,
             Main_LocationActions.ControlledWrites_CanAcceptSelectedDuplicateCopies_ChecksumAndDuplicateInformation_Text,
-            inspectTrustedRecord: true,
-            allowOperationBusy: true,
-            requireSourceFolder: false,
-            identityOnly: false).IsAllowed;
+            true,
+            true,
+            false,
+            false).IsAllowed;
 
     /// <summary>
     /// When acceptance is blocked, the availability explanation is shown. A null explanation falls
@@ -396,14 +406,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         ? Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesTooltip_AcceptTheSelectedMatching_Text
         : GetActionAvailability(
               GetUnresolvedDuplicateSelection(),
-              (ResourceEffect.ReadFileContents | ResourceEffect.ReadCatalogDatabase | ResourceEffect.ReadTrustedExternalStore |
-               ResourceEffect.WriteCatalogDatabase | ResourceEffect.WriteTrustedExternalStore),
+              (ResourceEffect.ReadContent | ResourceEffect.None | ResourceEffect.None |
+               ResourceEffect.UpdateMetadata | ResourceEffect.None),
               Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesTooltip_AcceptingDuplicates_Text,
               Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesTooltip_ChecksumAndDuplicateInformation_Text,
-              inspectTrustedRecord: true,
-              allowOperationBusy: true,
-              requireSourceFolder: false,
-              identityOnly: false).Explanation
+              true,
+              true,
+              false,
+              false).Explanation
           ?? Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesTooltip_NoUnresolvedSelectedDuplicate_Text;
 
     /// <summary>
@@ -416,15 +426,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         && archive is not null
         && GetActionAvailability(
             GetPhysicalDuplicateSelection(),
-            (ResourceEffect.ReadFileContents | ResourceEffect.ReadCatalogDatabase |
-             ResourceEffect.WriteFileContents | ResourceEffect.WriteCatalogDatabase |
-             ResourceEffect.WriteAuditStore | ResourceEffect.WriteCatastropheJournal),
+            (ResourceEffect.ReadContent | ResourceEffect.None |
+             ResourceEffect.PhysicalWrite | ResourceEffect.UpdateMetadata |
+             ResourceEffect.None | ResourceEffect.None),
             Main_LocationActions.ControlledWrites_CanRemoveSelectedDuplicateCopies_RemovingDuplicateCopies_Text,
             Main_LocationActions.ControlledWrites_CanRemoveSelectedDuplicateCopies_ChecksumDuplicateFileList_Text,
-            inspectTrustedRecord: true,
-            allowOperationBusy: true,
-            requireSourceFolder: true,
-            identityOnly: false).IsAllowed;
+            true,
+            true,
+            true,
+            false).IsAllowed;
 
     /// <summary>
     /// Without a single writable archive, the general controlled-write tooltip is shown instead of
@@ -434,15 +444,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         TryGetSingleWritableDuplicateArchive(out var archive) && archive is not null
             ? GetActionAvailability(
                 GetPhysicalDuplicateSelection(),
-                (ResourceEffect.ReadFileContents | ResourceEffect.ReadCatalogDatabase |
-                 ResourceEffect.WriteFileContents | ResourceEffect.WriteCatalogDatabase |
-                 ResourceEffect.WriteAuditStore | ResourceEffect.WriteCatastropheJournal),
+                (ResourceEffect.ReadContent | ResourceEffect.None |
+                 ResourceEffect.PhysicalWrite | ResourceEffect.UpdateMetadata |
+                 ResourceEffect.None | ResourceEffect.None),
                 Main_LocationActions.ControlledWrites_RemoveSelectedDuplicateCopiesTooltip_RemovingDuplicateCopies_Text,
                 Main_LocationActions.ControlledWrites_RemoveSelectedDuplicateCopiesTooltip_ChecksumDuplicateFileList_Text,
-                inspectTrustedRecord: true,
-                allowOperationBusy: true,
-                requireSourceFolder: true,
-                identityOnly: false).Explanation
+                true,
+                true,
+                true,
+                false).Explanation
             ?? Main_LocationActions.ControlledWrites_RemoveSelectedDuplicateCopiesTooltip_RemoveTheSelectedDuplicate_Text
             : ControlledWriteTooltip;
 }

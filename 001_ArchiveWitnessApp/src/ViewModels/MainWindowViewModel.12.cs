@@ -5,9 +5,7 @@ using ArchiveWitness.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ArchiveWitness.App.Text;
-using ArchiveWitness.Infrastructure.Paths;
 using Avalonia.Media;
-using ArchiveWitness.Infrastructure.Storage;
 
 namespace ArchiveWitness.App.ViewModels;
 
@@ -35,8 +33,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             FormatDetailField(Main_FileInspector.Settings_ShowSelectedLocationDetailsAsync_Presence_Text, file.Record.PresenceState switch
             {
                 PresenceState.Present => Main_FileInspector.Settings_ShowSelectedLocationDetailsAsync_Present_Text,
-                PresenceState.PreviouslyIndexed => Main_FileInspector.Settings_ShowSelectedLocationDetailsAsync_Missing_Text,
-                PresenceState.RemovalAccepted => Main_FileInspector.Settings_ShowSelectedLocationDetailsAsync_RemovalAccepted_Text,
+                PresenceState.Missing => Main_FileInspector.Settings_ShowSelectedLocationDetailsAsync_Missing_Text,
+                PresenceState.AcceptedMissing => Main_FileInspector.Settings_ShowSelectedLocationDetailsAsync_RemovalAccepted_Text,
                 _ => file.Record.PresenceState.ToString()
             }),
             FormatDetailField(Main_FileInspector.Settings_ShowSelectedLocationDetailsAsync_FileTreatment_Text, file.Protection)
@@ -335,9 +333,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         MediaState.Warning => Main_FileInspector.Settings_DescribeMediaMeaning_TheFileDecodedTo_Text_Variant3,
         MediaState.Failed => Main_FileInspector.Settings_DescribeMediaMeaning_TheFileCouldNot_Text,
         MediaState.Invalid => Main_FileInspector.Settings_DescribeMediaMeaning_ArchiveWitnessCouldNot_Text,
-        MediaState.NeedsStrongerTest => Main_FileInspector.Settings_DescribeMediaMeaning_TheTestDidNot_Text,
+        MediaState.Unsupported => Main_FileInspector.Settings_DescribeMediaMeaning_TheTestDidNot_Text,
         MediaState.Incomplete => Main_FileInspector.Settings_DescribeMediaMeaning_TheTestingToolFailed_Text,
-        MediaState.Interrupted => Main_FileInspector.Settings_DescribeMediaMeaning_TheTestDidNot_Text_Variant2,
+        MediaState.TimedOut => Main_FileInspector.Settings_DescribeMediaMeaning_TheTestDidNot_Text_Variant2,
         _ => Main_FileInspector.Settings_DescribeMediaMeaning_NoCompleteMediaTest_Text
     };
 

@@ -3,13 +3,10 @@ using System.IO.Pipes;
 using Avalonia.Controls;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using ArchiveWitness.App.Infrastructure;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Infrastructure.Archives;
-using ArchiveWitness.Infrastructure.Selection;
 
 namespace ArchiveWitness.App.ViewModels;
 
@@ -87,19 +84,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         {
             var options = new ArchiveScanOptions(
                 HashingOptions.Default,
-                IncludeSourceBytes: true,
-                InventoryOnly: false,
-                CreateInitialVerifiedReferences: false,
+                HashFiles: true,
+                SkipFilesWhoseMetadataIsUnchanged: false,
+                ApproveSuccessfulReads: false,
                 ContentReadScope: saveMissingChecksums
-                    ? ArchiveContentReadScope.ReadExpectedUntilSaved
-                    : ArchiveContentReadScope.ReferenceCheck,
-                UseRecoveryMode: confirmation.UseRecoveryMode);
+                    ? ArchiveContentReadScope.ExpectedFilesWithoutReferenceChecksum
+                    : ArchiveContentReadScope.AllFilesWithReferenceChecksum,
+                RecoveryMode: confirmation.UseRecoveryMode);
             // The effects include collection composition besides the scan's own changes, because
             // the operation works on a durable query snapshot, not a fixed list of rows.
             var selectionSnapshot = new DurableFileSelectionSnapshot(
                 scope,
                 ToResourceEffects(GetArchiveScanChanges(options)) |
-                    ResourceEffect.CollectionComposition,
+                    ResourceEffect.UpdatePresence,
                 true,
                 false,
                 Main_FileChecks.SelectedHashing_ReadAllMatchingAsync_File_Text);
@@ -111,7 +108,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     Main_FileChecks.SelectedHashing_ReadAllMatchingAsync_ForMatchingFiles_Text_Variant2,
                     title,
                     selection.TotalCount),
-                selection: selectionSnapshot);
+                fileSelectionSnapshot: selectionSnapshot);
         }
 
         StatusMessage = string.Format(
@@ -186,7 +183,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // cannot be judged.
             if (_applicationExitRequested || !HasSingleFileSelection || HasAllMatchingSelection ||
                 SelectedFile?.Record is not { IsExpectedLocation: true } record ||
-                record.PresenceState == PresenceState.Unavailable)
+                record.PresenceState == PresenceState.Missing)
             {
                 return false;
             }

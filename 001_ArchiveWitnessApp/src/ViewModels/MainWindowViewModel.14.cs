@@ -58,10 +58,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 Text.OperationNoticeText.Render(licenseDecision.Notice.GetValueOrDefault()));
         return GetActionAvailability(
             new[] { target, source.Row },
-            ResourceEffect.ArchiveSchemaRead | ResourceEffect.ArchiveIndexRead | ResourceEffect.ArchiveFileRead |
-            ResourceEffect.ArchiveFileCreate | ResourceEffect.ArchiveFileDelete | ResourceEffect.ArchiveFileWrite |
-            ResourceEffect.ArchiveDigestRead | ResourceEffect.ArchiveMetadataRead | ResourceEffect.ArchiveIndexWrite |
-            ResourceEffect.ArchiveSettingsRead,
+            ResourceEffect.None | ResourceEffect.None | ResourceEffect.ReadContent |
+            ResourceEffect.PhysicalWrite | ResourceEffect.DeletePhysicalFile | ResourceEffect.PhysicalWrite |
+            ResourceEffect.None | ResourceEffect.None | ResourceEffect.UpdateMetadata |
+            ResourceEffect.None,
             Text.Main_LocationActions.Restoration_GetInspectorRestoreAvailability_RestoringThisFile_Text,
             Text.Main_LocationActions.Restoration_GetInspectorRestoreAvailability_TheReviewedSourceDestination_Text,
             true, true, true, true);
@@ -90,7 +90,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         try
         {
             if (!await _interaction.ConfirmAsync(Text.Main_LocationActions.Restoration_RestoreSelectedCandidateAsync_RestoreThisFile_Text,
-                    string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_RestoreSelectedCandidateAsync_RestoreFromTheCopy_Text, target.FullPath, source.FullPath), Text.Main_LocationActions.Restoration_RestoreSelectedCandidateAsync_Restore_Text, Cancel))
+                    string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_RestoreSelectedCandidateAsync_RestoreFromTheCopy_Text, target.FullPath, source.FullPath), Text.Main_LocationActions.Restoration_RestoreSelectedCandidateAsync_Restore_Text, Text.Shared_Common.Dialog_Cancel_Label))
                 return;
             await QueuePeerRestoreAsync(new PeerRestoreRequest(target.Record.ArchiveId,
                 target.Id, source.Candidate.Archive.Id, source.Candidate.File.Id, false,
@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         }
         catch (Exception exception)
         {
-            await _interaction.ShowMessageAsync(Text.Main_LocationActions.Restoration_RestoreSelectedCandidateAsync_RestoreCouldNotComplete_Text, exception.Message, OkAction);
+            await _interaction.ShowMessageAsync(Text.Main_LocationActions.Restoration_RestoreSelectedCandidateAsync_RestoreCouldNotComplete_Text, exception.Message, Text.Shared_Common.Dialog_Ok_Label);
         }
         finally
         {
@@ -107,7 +107,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // candidates exist.
             _pendingInspectorRestores.Remove(target.Id);
             if (SelectedFile?.Id == target.Id && ReferenceEquals(_restoreInspectorTarget, target.Record))
-                await BeginRestoreCandidateLookup(_restoreInspectorTarget!, _restoreSearchAllArchives);
+                await BeginRestoreCandidateLookup(_restoreInspectorTarget!, _restoreSearchAllArchives, _restoreCandidateOffset);
             NotifyRestoreInspectorActions();
         }
     }
@@ -161,13 +161,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // The target claim adds create, write and index-write; the source claim stays read-only,
         // so a queued source is locked for reads only. Unlike the availability check, the target
         // claim has no file delete.
-        const ResourceEffect mutable = ResourceEffect.ArchiveSchemaRead | ResourceEffect.ArchiveIndexRead | ResourceEffect.ArchiveFileRead |
-                                       ResourceEffect.ArchiveFileCreate | ResourceEffect.ArchiveFileWrite | ResourceEffect.ArchiveDigestRead |
-                                       ResourceEffect.ArchiveMetadataRead | ResourceEffect.ArchiveIndexWrite;
-        const ResourceEffect source = ResourceEffect.ArchiveSchemaRead | ResourceEffect.ArchiveIndexRead | ResourceEffect.ArchiveFileRead |
-                                      ResourceEffect.ArchiveDigestRead | ResourceEffect.ArchiveMetadataRead;
-        var claims = NormalizeClaimDefinitions(CreateFileClaimDefinitions(new[] { sourceFile }, source, semanticEvidenceRead: true, mutableFileEvidenceRead: false)
-            .Concat(CreateFileClaimDefinitions(new[] { targetFile }, mutable, semanticEvidenceRead: true, mutableFileEvidenceRead: true)));
+        const ResourceEffect mutable = ResourceEffect.None | ResourceEffect.None | ResourceEffect.ReadContent |
+                                       ResourceEffect.PhysicalWrite | ResourceEffect.PhysicalWrite | ResourceEffect.None |
+                                       ResourceEffect.None | ResourceEffect.UpdateMetadata;
+        const ResourceEffect source = ResourceEffect.None | ResourceEffect.None | ResourceEffect.ReadContent |
+                                      ResourceEffect.None | ResourceEffect.None;
+        var claims = NormalizeClaimDefinitions(CreateFileClaimDefinitions(new[] { sourceFile }, source, true, false)
+            .Concat(CreateFileClaimDefinitions(new[] { targetFile }, mutable, true, true)));
         var configuredResources = new[]
         {
             GetStorageResourceKey(sourceArchive.RootPath, sourceArchive.VolumeIdentity),
@@ -178,176 +178,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         var completion = new TaskCompletionSource<ArchiveRestoreResult?>(TaskCreationOptions.RunContinuationsAsynchronously);
         QueueOperation(string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_Restore_Text, targetArchive.Name, targetFile.RelativePath),
             new[] { targetArchive.Id, sourceArchive.Id },
-            OperationFacts.ChangesFiles | OperationFacts.ConfirmedWrite | OperationFacts.RepairsOnly | OperationFacts.Transactional |
-            (request.ValidateMedia ? OperationFacts.MediaValidated : OperationFacts.None),
-            OperationFacts.ChangesFiles | OperationFacts.UpdatesIndex | OperationFacts.RepairsOnly | OperationFacts.Transactional |
-            OperationFacts.CompletesRootSession,
+            OperationFacts.PhysicalPaths | OperationFacts.PhysicalPaths | OperationFacts.None | OperationFacts.None |
+            (request.ValidateMedia ? OperationFacts.MediaResults : OperationFacts.None),
+            OperationFacts.PhysicalPaths | OperationFacts.Inventory | OperationFacts.None | OperationFacts.None |
+            OperationFacts.ArchiveRoot,
             Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_FreshlyCheckingTheSelected_Text,
             async (job, token) =>
             {
                 _licenseGate.Demand(LicenseCapability.ControlledWrite);
-                // These start as null so the catch block can tell how far the job got before it
-                // failed.
-                ArchiveWitness.Core.Domain.FileIntegrityRecord targetSnapshot = null!;
-                ArchiveWitness.Core.Domain.FileIntegrityRecord sourceSnapshot = null!;
-                ArchiveWitness.Core.Services.ArchiveRootIntegrityResult sourceRootIntegrity = null!;
-                ArchiveWitness.Core.Services.ArchiveRootIntegrityResult targetRootIntegrity = null!;
-                ArchiveWitness.Core.Services.ArchiveRestoreResult restored;
-                try
-                {
-                    targetSnapshot = await _catalogStore.GetFileAsync(targetFile.Id, token)
-                        ?? throw new InvalidOperationException(Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheSelectedFilesAre_Text);
-                    sourceSnapshot = await _catalogStore.GetFileAsync(sourceFile.Id, token)
-                        ?? throw new InvalidOperationException(Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheSelectedFilesAre_Text);
-                    // The queued job runs later than the request was built, so the catalog rows
-                    // are read again here and the same review checks repeat against these fresh
-                    // snapshots; a file that changed while waiting in the queue fails instead of
-                    // being restored from stale facts.
-                    await ValidateRestoreReviewAsync(request, targetArchive, targetSnapshot, sourceArchive, sourceSnapshot, token);
-                    // A record that keeps its id but now sits at another relative path is refused,
-                    // even when every review check passes. Case is ignored, so only a real path
-                    // change counts.
-                    if (!string.Equals(targetSnapshot.RelativePath, targetFile.RelativePath, StringComparison.OrdinalIgnoreCase))
-                        throw new InvalidOperationException(Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheSelectedFileHasSince_Text);
-                    var seals = await _catalogStore.GetArchiveSealsAsync(new[] { sourceArchive.Id, targetArchive.Id }, token);
-                    // The newest unrevoked seal for the target archive is the recovery anchor:
-                    // latest SealedAt wins, and Sequence breaks ties between seals made at the
-                    // same moment. Seals from the source archive are fetched too but never picked
-                    // here.
-                    var recoveryAnchor = seals.Where(seal => seal.ArchiveId == targetArchive.Id && seal.Revoked is null)
-                        .OrderByDescending(seal => seal.SealedAt)
-                        .ThenByDescending(seal => seal.Sequence)
-                        .FirstOrDefault();
-                    // With no unrevoked seal there is nothing to compare and the restore goes
-                    // ahead. With one, its coverage digest must still equal the archive's current
-                    // one.
-                    if (recoveryAnchor is not null && recoveryAnchor.RelativeCoverageDigest != targetArchive.RelativeCoverageDigest)
-                        throw new InvalidOperationException(Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheTargetArchiveCannot_Text);
-                    sourceRootIntegrity = await _controlledWrites.RefreshRootConsistencyAsync(sourceArchive.Id, job, collectSealObservations: false, token);
-                    // When source and target are the same archive, the one refresh result is
-                    // reused instead of running the consistency refresh a second time.
-                    targetRootIntegrity = sourceArchive.Id == targetArchive.Id ? sourceRootIntegrity
-                        : await _controlledWrites.RefreshRootConsistencyAsync(targetArchive.Id, job, collectSealObservations: false, token);
-                    // A new seal is recorded only when the source and target root sessions agree
-                    // on a single coverage digest. Null digests are dropped first, so one missing
-                    // session still leaves a single value, and two different digests give a length
-                    // of two and no seal.
-                    var sealCandidates = new[] { sourceRootIntegrity.CandidateFor(sourceArchive.RootPath, token), targetRootIntegrity.CandidateFor(targetArchive.RootPath, token) }
-                        .Select(session => session?.RelativeCoverageDigest)
-                        .Where(digest => digest is not null)
-                        .Cast<uint>()
-                        .Distinct()
-                        .ToArray();
-                    RootConsistencySeal? recordedSeal = null;
-                    if (sealCandidates.Length == 1)
-                    {
-                        // Both results must be Verified with both counts present and must match
-                        // the agreed digest. When source and target are the same archive the array
-                        // holds the same result twice, so clean can still reach 2 and feed the
-                        // same mount signature in twice.
-                        var clean = new[] { sourceRootIntegrity, targetRootIntegrity }
-                            .Where(result => result?.Outcome == RootVerificationOutcome.Verified &&
-                                             result.IndexedRecordCount != null && result.FilesystemEntryCount != null)
-                            .Cast<ArchiveRootIntegrityResult>()
-                            .Select(result => result.CandidateFor("", token))
-                            .Where(session => session?.RelativeCoverageDigest == sealCandidates[0])
-                            .ToArray();
-                        if (clean.Length == 2)
-                            recordedSeal = await _controlledWrites.RecordRootConsistencySealAsync(targetArchive.Id, new[]
-                            {
-                                new RootConsistencySealSource(clean[0].MountPointSignature!), new RootConsistencySealSource(clean[1].MountPointSignature!)
-                            }, sealCandidates[0], token);
-                    }
-                    // The pre-restore snapshot is taken before the write so a rollback diff can be
-                    // saved afterwards. When it cannot be taken the restore still runs, and only a
-                    // best-effort warning is written.
-                    var previousSnapshot = await ChecksumSnapshotHistory.TryCaptureAsync(_catalogStore, targetArchive.Id, "ArchiveWitness-PreRestore", _clock, token);
-                    restored = await _controlledWrites.RestoreQuarantinedFileAsync(new ArchiveRestoreRequest(targetFile.Id, sourceFile.Id,
-                        request.ConfirmedAtUtc, request.FollowAlternatePath), job, token);
-                    if (previousSnapshot is not null)
-                        await ChecksumSnapshotHistory.PersistRollbackDiffAsync(_catalogStore, previousSnapshot, targetSnapshot.RelativePath, targetSnapshot.Id, _clock, token);
-                    else
-                        await ChecksumSnapshotHistory.WarnBestEffortAsync("before-rollback diff", "archive-store-open", _clock, token);
-                    // Each root session is saved with the state digests from the restore result:
-                    // the target gets its before and after digests, and the source gets the same
-                    // source digest for both because its content is only read. Null sessions are
-                    // left out.
-                    await _catalogStore.RecordArchiveRootSessionsAsync(
-                        new[] { sourceRootIntegrity.CandidateFor(sourceArchive.RootPath, token), targetRootIntegrity.CandidateFor(targetArchive.RootPath, token) }
-                            .Select(session => session is null ? null : session with
-                            {
-                                BeforeArchiveStateDigest = session.ArchiveId == targetArchive.Id ? restored.BeforeTargetStateDigest : restored.SourceStateDigest,
-                                AfterArchiveStateDigest = session.ArchiveId == targetArchive.Id ? restored.AfterTargetStateDigest : restored.SourceStateDigest,
-                                SealRecordId = recordedSeal?.Id
-                            })
-                            .Where(session => session is not null).Cast<ArchiveRootConsistencySession>().ToArray(), token);
-                }
-                catch (Exception exception)
-                {
-                    // A failure counts as exact only when both root checks were Verified, the
-                    // exception is a recognised exact case, and the failure report was saved. Then
-                    // the completion is left unset and the job's cancel/fail callback ends the
-                    // caller's wait with null; in every other case the awaiting caller gets the
-                    // exception. The job itself always rethrows.
-                    var exact = sourceRootIntegrity is not null && targetRootIntegrity is not null &&
-                        sourceRootIntegrity.CandidateFor(sourceArchive.RootPath, CancellationToken.None) is { Outcome: RootVerificationOutcome.Verified } sourceExact &&
-                        targetRootIntegrity.CandidateFor(targetArchive.RootPath, CancellationToken.None) is { Outcome: RootVerificationOutcome.Verified } targetExact &&
-                        ControlledWriteLifecycleEvidence.IsExactExceptional(exception) &&
-                        await TryPersistOperationReportAsync(job.Range, OperationKind.ControlledWrite,
-                            ReportOperationResult.Completed(job.Range), job.Range.Snapshot.CreatedAtUtc,
-                            OperationStatus.Failed, new ControlledWriteLifecycleReportEvidence(new[] { sourceExact, targetExact }),
-                            _clock.UtcNow, token);
-                    if (!exact)
-                        completion.TrySetException(exception);
-                    throw;
-                }
-                // Pieces are appended in a fixed order: the preserved previous file, the
-                // source-location note, the source update error, and then the summary error.
-                var message = Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_RestoredFromCopyAReplaced_Text;
-                if (restored.PreviousFilePreservedAt is not null)
-                    message += restored.PreviousFileQuarantined
-                        ? string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_ThePreviousFileWas_Text, restored.PreviousFilePreservedAt)
-                        : string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_SaveACopyOf_Text, restored.PreviousFilePreservedAt);
-                if (restored.SourceArchiveUpdatedAt is not null || request.FollowAlternatePath)
-                    message += Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheSourceArchiveLocation_Text;
-                // The source update error is shown only while the source file record still exists
-                // in the catalog.
-                if (!string.IsNullOrWhiteSpace(restored.SourceArchiveUpdateError) &&
-                    await _catalogStore.GetFileAsync(restored.SourceFile.Id, token) is not null)
-                    message += string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_WeCouldNotUpdateThatLocation_Text, restored.SourceArchiveUpdateError);
-                if (restored.TargetSummaryError is not null)
-                    message += string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheCopyWasRestored_Text, restored.TargetSummaryError);
-                ArchiveWitness.Core.Services.OperationReportSaveResult report;
-                try
-                {
-                    report = await SaveOperationReportIfAvailableAsync(
-                        difference => new OperationReport(
-                            $"archive.{App.OperationTypes.PeerRestore}",
-                            restored.ArchiveSummary.Kind,
-                            restored.OutcomeState,
-                            OperationReportFacts.FromCounts(restored.SourceResult.VerifiedCount, restored.SourceResult.ChangedVerifiedCount, restored.SourceResult.ProblemCount),
-                            restored.StartedAt,
-                            restored.FinishedAt,
-                            difference),
-                        restored.StartedAt,
-                        restored.FinishedAt,
-                        new PeerRestoreReportErrors(restored.TargetSummary.ReportError,
-                            restored.RestorePointReportError, restored.SourceResult.ReportError),
-                        token);
-                }
-                catch (Exception exception)
-                {
-                    // A failure to save the report fails the caller's task too, so the caller
-                    // never waits for a result that will not come.
-                    completion.TrySetException(exception);
-                    throw;
-                }
-                if (report.FailedMessage is not null)
-                    message += Environment.NewLine + string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheOperationCouldNot_Text, report.FailedMessage);
-                // Report details are refreshed before the result is set, so a caller resuming on
-                // the result sees up-to-date details.
-                await QueueReportDetailsRefreshAsync(restored.ArchiveSummary.ArchiveId, restored.Sequence, new ArchiveDetailLoadBudget(500), job, token);
-                completion.TrySetResult(restored);
+                await RunPeerRestoreJobAsync(job, sourceArchive, sourceFile, targetArchive, targetFile, request, restorePolicy, completion, token);
             },
             _ => completion.TrySetResult(null),
             null,
@@ -373,9 +212,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // restorable only when its file or its checksum is missing. The source must be protected
         // and current, and may not be the target itself.
         if (target.Id == source.Id || target.ArchiveId != targetArchive.Id || source.ArchiveId != sourceArchive.Id ||
-            !target.IsExpectedLocation || !target.IsContentProtected || target.PresenceState == PresenceState.Damaged ||
+            !target.IsExpectedLocation || !target.IsContentProtected || target.PresenceState == PresenceState.Missing ||
             (target.PresenceState != PresenceState.Missing && target.ChecksumState != ChecksumState.Missing) ||
-            !source.IsContentProtected || source.PresenceState != PresenceState.Current)
+            !source.IsContentProtected || source.PresenceState != PresenceState.Present)
             throw new InvalidOperationException(Text.Main_LocationActions.Restoration_ValidateRestoreReviewAsync_TheSelectedFilesAre_Text);
         var review = request.Review;
         // A request with no review skips the reviewed-state comparison and checks only the rules
@@ -400,36 +239,36 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     public bool CanResolveSelectedLocationFinding =>
         SelectedFile?.CanReviewMove == true && GetActionAvailability(
             new[] { SelectedFile },
-            ResourceEffect.ArchiveSchemaRead | ResourceEffect.ArchiveIndexRead | ResourceEffect.ArchiveFileCreate | ResourceEffect.ArchiveFileDelete |
-            ResourceEffect.ArchiveFileWrite | ResourceEffect.ArchiveDigestRead | ResourceEffect.ArchiveMetadataRead | ResourceEffect.ArchiveIndexWrite |
-            ResourceEffect.ArchiveSettingsRead,
+            ResourceEffect.None | ResourceEffect.None | ResourceEffect.PhysicalWrite | ResourceEffect.DeletePhysicalFile |
+            ResourceEffect.PhysicalWrite | ResourceEffect.None | ResourceEffect.None | ResourceEffect.UpdateMetadata |
+            ResourceEffect.None,
             Text.Main_LocationActions.ControlledWrites_CanResolveSelectedLocationFinding_ResolvingThisLocationFinding_Text, Text.Main_LocationActions.ControlledWrites_CanResolveSelectedLocationFinding_ChecksumFileListOr_Text,
             true, true, true, false).IsAllowed;
     public string LocationDecisionTooltip => CanResolveSelectedLocationFinding
         ? Text.Main_LocationActions.ControlledWrites_LocationDecisionTooltip_ReviewWhetherTheNew_Text
         : GetActionAvailability(
             SelectedFile is not null ? new[] { SelectedFile } : Array.Empty<FileRowViewModel>(),
-            ResourceEffect.ArchiveSchemaRead | ResourceEffect.ArchiveIndexRead | ResourceEffect.ArchiveFileCreate | ResourceEffect.ArchiveFileDelete |
-            ResourceEffect.ArchiveFileWrite | ResourceEffect.ArchiveDigestRead | ResourceEffect.ArchiveMetadataRead | ResourceEffect.ArchiveIndexWrite |
-            ResourceEffect.ArchiveSettingsRead,
+            ResourceEffect.None | ResourceEffect.None | ResourceEffect.PhysicalWrite | ResourceEffect.DeletePhysicalFile |
+            ResourceEffect.PhysicalWrite | ResourceEffect.None | ResourceEffect.None | ResourceEffect.UpdateMetadata |
+            ResourceEffect.None,
             Text.Main_LocationActions.ControlledWrites_LocationDecisionTooltip_ResolvingThisLocationFinding_Text, Text.Main_LocationActions.ControlledWrites_LocationDecisionTooltip_ChecksumFileListOr_Text,
             true, true, true, false).Explanation
           ?? Text.Main_LocationActions.ControlledWrites_LocationDecisionTooltip_NoMoveOrRename_Text;
     public bool CanReturnToPreviousLocation =>
         ShowReturnToPreviousLocation && IsWriteEnabledFor(SelectedFile!.Record.ArchiveId) && GetActionAvailability(
             new[] { SelectedFile },
-            ResourceEffect.ArchiveSchemaRead | ResourceEffect.ArchiveIndexRead | ResourceEffect.ArchiveFileCreate | ResourceEffect.ArchiveFileDelete |
-            ResourceEffect.ArchiveFileWrite | ResourceEffect.ArchiveDigestRead | ResourceEffect.ArchiveMetadataRead | ResourceEffect.ArchiveIndexWrite |
-            ResourceEffect.ArchiveSettingsRead,
+            ResourceEffect.None | ResourceEffect.None | ResourceEffect.PhysicalWrite | ResourceEffect.DeletePhysicalFile |
+            ResourceEffect.PhysicalWrite | ResourceEffect.None | ResourceEffect.None | ResourceEffect.UpdateMetadata |
+            ResourceEffect.None,
             Text.Main_LocationActions.ControlledWrites_CanReturnToPreviousLocation_ReturningThisFile_Text, Text.Main_LocationActions.ControlledWrites_CanReturnToPreviousLocation_ChecksumFileListLocation_Text,
             true, true, true, false).IsAllowed;
     public string ReturnToPreviousLocationTooltip => CanReturnToPreviousLocation
         ? Text.Main_LocationActions.ControlledWrites_ReturnToPreviousLocationTooltip_MoveTheFileOn_Text
         : GetActionAvailability(
             SelectedFile is not null ? new[] { SelectedFile } : Array.Empty<FileRowViewModel>(),
-            ResourceEffect.ArchiveSchemaRead | ResourceEffect.ArchiveIndexRead | ResourceEffect.ArchiveFileCreate | ResourceEffect.ArchiveFileDelete |
-            ResourceEffect.ArchiveFileWrite | ResourceEffect.ArchiveDigestRead | ResourceEffect.ArchiveMetadataRead | ResourceEffect.ArchiveIndexWrite |
-            ResourceEffect.ArchiveSettingsRead,
+            ResourceEffect.None | ResourceEffect.None | ResourceEffect.PhysicalWrite | ResourceEffect.DeletePhysicalFile |
+            ResourceEffect.PhysicalWrite | ResourceEffect.None | ResourceEffect.None | ResourceEffect.UpdateMetadata |
+            ResourceEffect.None,
             Text.Main_LocationActions.ControlledWrites_ReturnToPreviousLocationTooltip_ReturningThisFile_Text, Text.Main_LocationActions.ControlledWrites_ReturnToPreviousLocationTooltip_ChecksumFileListLocation_Text,
             true, true, true, false).Explanation
           ?? ControlledWriteTooltip;
@@ -438,8 +277,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     private async Task ReturnToPreviousLocationAsync()
     {
         // The row and its id are read before the dialog, and the job reloads both records by id,
-        // so a change made while the job was queued is caught by
-        // CompleteReviewedLocationMoveAsync.
+        // so a change made while the job was queued is caught there.
         if (_controlledWrites is null || SelectedFile?.CanReviewMove != true || !CanReturnToPreviousLocation)
             return;
         var candidate = await _catalogStore.GetFileAsync(SelectedFile.Id, CancellationToken.None)
@@ -456,8 +294,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         var expectedId = expected.Id;
         QueueOperation(string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.ControlledWrites_ReturnToPreviousLocationAsync_ReturnFile_Text_Variant2, System.IO.Path.GetFileName(candidate.RelativePath)),
             new[] { archive.Id },
-            OperationFacts.ChangesFiles | OperationFacts.ConfirmedWrite | OperationFacts.SessionScoped,
-            OperationFacts.ChangesFiles | OperationFacts.ConfirmedWrite | OperationFacts.UpdatesIndex | OperationFacts.RepairsOnly | OperationFacts.SessionScoped,
+            OperationFacts.PhysicalPaths | OperationFacts.PhysicalPaths | OperationFacts.None,
+            OperationFacts.PhysicalPaths | OperationFacts.PhysicalPaths | OperationFacts.Inventory | OperationFacts.None | OperationFacts.None,
             Text.Main_LocationActions.ControlledWrites_ReturnToPreviousLocationAsync_RecheckingTheReviewedSource_Text,
             async (job, token) =>
             {
@@ -466,7 +304,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     ?? throw new InvalidOperationException(Text.Main_LocationActions.ControlledWrites_ReturnToPreviousLocationAsync_TheSelectedPossibleMatch_Text);
                 var currentExpected = await _catalogStore.GetFileAsync(expectedId, token)
                     ?? throw new InvalidOperationException(Text.Main_LocationActions.ControlledWrites_ReturnToPreviousLocationAsync_TheExpectedFileIs_Text);
-                await CompleteReviewedLocationMoveAsync(LocationMoveRequest.ReturnMovedFile(currentCandidate, currentExpected, _clock.UtcNow), job, token);
+                await ReturnToPreviousLocationAsync(job, currentCandidate.Id, currentExpected.Id, archive, token);
             },
             _ => { },
             null,
@@ -476,9 +314,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             "{}",
             null,
             CreateFileClaimDefinitions(new[] { candidate, expected },
-                ResourceEffect.ArchiveFileCreate | ResourceEffect.ArchiveFileDelete | ResourceEffect.ArchiveFileWrite |
-                ResourceEffect.ArchiveMetadataRead | ResourceEffect.ArchiveIndexWrite,
-                semanticEvidenceRead: true, mutableFileEvidenceRead: true),
+                ResourceEffect.PhysicalWrite | ResourceEffect.DeletePhysicalFile | ResourceEffect.PhysicalWrite |
+                ResourceEffect.None | ResourceEffect.UpdateMetadata,
+                true, true),
             null,
             null,
             null,

@@ -42,7 +42,7 @@ public sealed partial class MainWindowViewModel
                 : Main_LocationActions.LocationDecisions_AcceptLocationCandidateAsync_AcceptExpectedMoveAnd_Text;
         // When the candidate has any verification requirement other than None, the dialog carries
         // a warning. With None, the format argument is an empty string.
-        var trustWarning = candidate.VerificationRequirement == VerificationRequirement.None
+        var trustWarning = candidate.VerificationRequirement == VerificationRequirement.Current
             ? string.Empty
             : Main_LocationActions.LocationDecisions_AcceptLocationCandidateAsync_WarningThisMatchUses_Text;
         if (!await _interaction.ConfirmAsync(
@@ -72,8 +72,8 @@ public sealed partial class MainWindowViewModel
                     ? Main_LocationActions.LocationDecisions_AcceptLocationCandidateAsync_AcceptExpectedLocationChange_Text_Variant2
                     : Main_LocationActions.LocationDecisions_AcceptLocationCandidateAsync_AcceptExpectedMoveAnd_Text_Variant2,
             [archiveId],
-            OperationFacts.ReadsExpectedInventory | OperationFacts.RequiresUserConfirmation | OperationFacts.UpdatesCatalogState,
-            OperationFacts.ReadsExpectedInventory | OperationFacts.RechecksCurrentState | OperationFacts.UpdatesCatalogState,
+            OperationFacts.Inventory | OperationFacts.None | OperationFacts.Inventory,
+            OperationFacts.Inventory | OperationFacts.None | OperationFacts.Inventory,
             Main_LocationActions.LocationDecisions_AcceptLocationCandidateAsync_RecheckingTheReviewedMove_Text,
             async (job, token) =>
             {
@@ -85,7 +85,7 @@ public sealed partial class MainWindowViewModel
                 // can change between the dialog and the job's run. If the candidate now points at
                 // another source, or has already been settled, the job fails and writes nothing.
                 if (currentCandidate.RelatedExpectedFileId != source.Id
-                    || currentCandidate.RelocationReviewState is not (RelocationReviewState.Review or RelocationReviewState.Suggested))
+                    || currentCandidate.RelocationReviewState is not (RelocationReviewState.Pending or RelocationReviewState.Pending))
                 {
                     throw new InvalidOperationException(Main_LocationActions.LocationDecisions_AcceptLocationCandidateAsync_TheMoveOrRename_Text);
                 }
@@ -107,7 +107,7 @@ public sealed partial class MainWindowViewModel
                         job.Id,
                         [
                             new JobFileResult(
-                                JobResultCategory.Accepted,
+                                JobResultCategory.Completed,
                                 expectedId_.ToString("D"),
                                 archiveId,
                                 expectedId_,
@@ -118,11 +118,11 @@ public sealed partial class MainWindowViewModel
                 }
                 // The reload moves the selection to the expected file's id, because after the
                 // accept that record holds the confirmed path.
-                await ReloadArchivesAsync(archiveId, preserveSelection: false, selectFileId: expectedId_);
+                await ReloadArchivesAsync(archiveId, false, expectedId_);
                 job.Complete("COMPLETED", result);
                 StatusMessage = result;
             },
-            claims: CreateFileClaimDefinitions([candidate, expected], ResourceEffect.UpdatesCatalogMetadata));
+            claimDefinitions: CreateFileClaimDefinitions([candidate, expected], ResourceEffect.UpdateMetadata));
     }
 
     /// <summary>
@@ -170,8 +170,8 @@ public sealed partial class MainWindowViewModel
                 Main_Archives.UserFeedback_RejectMoveSafelyAsync_TreatLocationAsSeparate_Text,
                 Path.GetFileName(candidate.RelativePath)),
             [archiveId],
-            OperationFacts.ReadsExpectedInventory | OperationFacts.RequiresUserConfirmation | OperationFacts.UpdatesCatalogState,
-            OperationFacts.RechecksCurrentState | OperationFacts.UpdatesCatalogState,
+            OperationFacts.Inventory | OperationFacts.None | OperationFacts.Inventory,
+            OperationFacts.None | OperationFacts.Inventory,
             Main_Archives.UserFeedback_RejectMoveSafelyAsync_RecheckingTheReviewedLocation_Text,
             async (job, token) =>
             {
@@ -179,7 +179,7 @@ public sealed partial class MainWindowViewModel
                     ?? throw new InvalidOperationException(Main_Archives.UserFeedback_RejectMoveSafelyAsync_TheSelectedFileIs_Text);
                 // Unlike accepting, no related source is needed here. The only thing rechecked is
                 // that the candidate still awaits a review.
-                if (current.RelocationReviewState is not (RelocationReviewState.Review or RelocationReviewState.Suggested))
+                if (current.RelocationReviewState is not (RelocationReviewState.Pending or RelocationReviewState.Pending))
                 {
                     throw new InvalidOperationException(Main_Archives.UserFeedback_RejectMoveSafelyAsync_TheMoveOrRename_Text);
                 }
@@ -187,13 +187,13 @@ public sealed partial class MainWindowViewModel
                 await _catalogStore.RefreshDuplicateStatesAsync(archiveId, token);
                 var message = Main_Archives.UserFeedback_RejectMoveSafelyAsync_TheOriginalIsNow_message;
                 // The selection stays on the candidate, which now remains a separate entry.
-                await ReloadArchivesAsync(archiveId, preserveSelection: false, selectFileId: candidateId);
+                await ReloadArchivesAsync(archiveId, false, candidateId);
                 job.Complete("COMPLETED", message);
                 StatusMessage = message;
             },
-            claims: CreateFileClaimDefinitions(
+            claimDefinitions: CreateFileClaimDefinitions(
                 relatedExpected is null ? new[] { candidate } : new[] { candidate, relatedExpected },
-                ResourceEffect.UpdatesCatalogMetadata));
+                ResourceEffect.UpdateMetadata));
     }
 
     /// <summary>

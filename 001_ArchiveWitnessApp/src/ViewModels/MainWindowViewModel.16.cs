@@ -5,7 +5,6 @@ using System.Text;
 using System.Text.Json;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
-using ArchiveWitness.Core.Diagnostics;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Avalonia.Controls;
@@ -66,10 +65,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     Main_FileChecks.ArchiveLifecycle_ExecuteMediaValidationJobAsync_TheSelectedFileIs_Text,
                     0,
                     0,
-                    MediaReadArrangement.Unavailable);
+                    MediaReadArrangement.SeparateFilePass);
                 PersistentJobItemRecord missing = CompleteMediaItem(
                     originalItem,
-                    PersistentJobItemState.Blocked,
+                    PersistentJobItemState.Pending,
                     missingAt,
                     missingResult,
                     "catalog_entry_missing");
@@ -96,11 +95,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             {
                 DateTimeOffset skippedAt = _clock.UtcNow;
                 MediaValidationJobItemResult skipped = new(
-                    MediaState.NotTested,
+                    MediaState.NotChecked,
                     Main_FileChecks.ArchiveLifecycle_ExecuteMediaValidationJobAsync_TheFileIsNo_Text,
                     0,
                     0,
-                    MediaReadArrangement.Unavailable);
+                    MediaReadArrangement.SeparateFilePass);
                 PersistentJobItemRecord retained = CompleteMediaItem(
                     originalItem,
                     PersistentJobItemState.Skipped,
@@ -190,11 +189,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             {
                 DateTimeOffset skippedAt = _clock.UtcNow;
                 MediaValidationJobItemResult skippedResult = new(
-                    MediaState.NotTested,
+                    MediaState.NotChecked,
                     Main_FileChecks.ArchiveLifecycle_ExecuteMediaValidationJobAsync_YouSkippedThisFile_Text,
                     0,
                     0,
-                    MediaReadArrangement.Unavailable);
+                    MediaReadArrangement.SeparateFilePass);
                 PersistentJobItemRecord skipped = CompleteMediaItem(
                     runningItem,
                     PersistentJobItemState.Skipped,
@@ -226,7 +225,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 DateTimeOffset pausedAt = _clock.UtcNow;
                 PersistentJobItemRecord paused = runningItem with
                 {
-                    State = PersistentJobItemState.Paused,
+                    State = PersistentJobItemState.Interrupted,
                     CompletedBytes = 0,
                     ResultJson = null,
                     ErrorKind = null,
@@ -338,8 +337,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             selectedArchiveId,
             selectedIsAllArchives,
             selectedFileId,
-            resetStatistics: false,
-            refreshCounts: true);
+            false,
+            true);
         // Errors outrank findings when the final state is chosen.
         string terminalState = counts.Errors > 0
             ? "COMPLETED WITH ERRORS"
@@ -394,7 +393,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 null,
                 null,
                 at,
-                at);
+                at,
+                null,
+                null);
             if (_jobStore is not null)
             {
                 await _jobStore.SaveJobItemAsync(item, cancellationToken);
@@ -435,7 +436,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         state is not (
             PersistentJobItemState.Pending or
             PersistentJobItemState.Running or
-            PersistentJobItemState.Paused);
+            PersistentJobItemState.Interrupted);
 
     /// <summary>
     /// Only Error and TimedOut map to failing item states. Invalid, Incomplete and the other
@@ -445,7 +446,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     {
         return state switch
         {
-            MediaState.Error => PersistentJobItemState.Failed,
+            MediaState.Failed => PersistentJobItemState.Failed,
             MediaState.TimedOut => PersistentJobItemState.TimedOut,
             _ => PersistentJobItemState.Completed
         };
@@ -456,9 +457,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         MediaState.Invalid => "invalid_media",
         MediaState.TimedOut => "timed_out",
         MediaState.Incomplete => Main_FileChecks.ArchiveLifecycle_ToMediaErrorKind_Incomplete_Text,
-        MediaState.Error => "validator_failed",
+        MediaState.Failed => "validator_failed",
         _ => null
     };
+
+    /// <summary>
+    /// Ranks a diagnostic line for the compact evidence text: errors first, then warnings, then
+    /// anything else.
+    /// </summary>
+    private static int MediaDiagnosticPriority(string line) =>
+        line.Contains("error", StringComparison.OrdinalIgnoreCase) || line.Contains("invalid", StringComparison.OrdinalIgnoreCase) ? 2
+        : line.Contains("warning", StringComparison.OrdinalIgnoreCase) ? 1
+        : 0;
 
     internal static string? CompactMediaEvidenceDiagnostic(string? diagnostics, MediaState state)
     {
@@ -548,7 +558,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             MediaState.Unsupported => Main_FileChecks.ArchiveLifecycle_ToMediaItemResult_MediaUnsupportedNoSupported_Text,
             MediaState.TimedOut => Main_FileChecks.ArchiveLifecycle_ToMediaItemResult_MediaTimedOutThe_Text,
             MediaState.Incomplete => Main_FileChecks.ArchiveLifecycle_ToMediaItemResult_MediaIncompleteTheMedia_Text,
-            MediaState.Error => Main_FileChecks.ArchiveLifecycle_ToMediaItemResult_MediaTestErrorThe_Text,
+            MediaState.Failed => Main_FileChecks.ArchiveLifecycle_ToMediaItemResult_MediaTestErrorThe_Text,
             _ => string.Format(CultureInfo.CurrentCulture, Main_FileChecks.ArchiveLifecycle_ToMediaItemResult_MediaTestResultSee_Text, result.State)
         };
         return new MediaValidationJobItemResult(

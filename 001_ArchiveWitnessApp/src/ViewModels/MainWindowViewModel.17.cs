@@ -26,7 +26,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     {
         if (_catalogStore is not IFileDigestStore digestStore ||
             record.CurrentDigest is null ||
-            record.VerificationRequirement != VerificationRequirement.None)
+            record.VerificationRequirement != VerificationRequirement.Current)
         {
             return null;
         }
@@ -52,7 +52,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
     private static string DescribeMediaReadArrangement(MediaReadArrangement arrangement) => arrangement switch
     {
-        MediaReadArrangement.SharedWithStoredByte =>
+        MediaReadArrangement.SharedWithStoredByteHash =>
             Text.Main_FileChecks.ArchiveLifecycle_DescribeMediaReadArrangement_SharedWithStoredByte_Text,
         MediaReadArrangement.InheritedByArchiveSync =>
             Text.Main_FileChecks.ArchiveLifecycle_DescribeMediaReadArrangement_InheritedByArchiveSync_Text,
@@ -130,11 +130,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         CanAcceptObservedLocations &&
         GetActionAvailability(
             _selectedAcceptableObservedFiles,
-            ResourceEffect.Records | ResourceEffect.Volumes | ResourceEffect.Sessions | ResourceEffect.Announcements,
+            ResourceEffect.UpdateMetadata | ResourceEffect.None | ResourceEffect.None | ResourceEffect.None,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptObservedLocationsNow_AcceptingObservedLocations_Text,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptObservedLocationsNow_ChecksumDuplicateOrLocation_Text,
-            recoverableExactIdentity: true,
-            recoverableSameTreeConflict: true)
+            true,
+            true)
             .IsAllowed;
 
     /// <summary>
@@ -146,11 +146,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             ? ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsTooltip_AddTheSelectedPaths_Text
             : GetActionAvailability(
                 _selectedAcceptableObservedFiles,
-                ResourceEffect.Records | ResourceEffect.Volumes | ResourceEffect.Sessions | ResourceEffect.Announcements,
+                ResourceEffect.UpdateMetadata | ResourceEffect.None | ResourceEffect.None | ResourceEffect.None,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsTooltip_AcceptingObservedLocations_Text,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsTooltip_ChecksumDuplicateOrLocation_Text,
-                recoverableExactIdentity: true,
-                recoverableSameTreeConflict: true)
+                true,
+                true)
                 .Explanation ??
               ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsTooltip_NoSelectedObservedLocation_Text;
 
@@ -158,11 +158,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         CanAcceptObservedLocationsAndChecksums &&
         GetActionAvailability(
             _selectedObservedChecksumFiles,
-            ResourceEffect.Records | ResourceEffect.Volumes | ResourceEffect.Sessions | ResourceEffect.Announcements,
+            ResourceEffect.UpdateMetadata | ResourceEffect.None | ResourceEffect.None | ResourceEffect.None,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptObservedLocationsAndChecksumsNow_AcceptingLocationsAndSaving_Text,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptObservedLocationsAndChecksumsNow_ChecksumDuplicateOrLocation_Text,
-            recoverableExactIdentity: true,
-            recoverableSameTreeConflict: true)
+            true,
+            true)
             .IsAllowed;
 
     public string AcceptObservedLocationsAndChecksumsTooltip =>
@@ -170,11 +170,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             ? ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsAndChecksumsTooltip_AcceptTheSelectedPaths_Text
             : GetActionAvailability(
                 _selectedObservedChecksumFiles,
-                ResourceEffect.Records | ResourceEffect.Volumes | ResourceEffect.Sessions | ResourceEffect.Announcements,
+                ResourceEffect.UpdateMetadata | ResourceEffect.None | ResourceEffect.None | ResourceEffect.None,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsAndChecksumsTooltip_AcceptingLocationsAndSaving_Text,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsAndChecksumsTooltip_ChecksumDuplicateOrLocation_Text,
-                recoverableExactIdentity: true,
-                recoverableSameTreeConflict: true)
+                true,
+                true)
                 .Explanation ??
               ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsAndChecksumsTooltip_NoCheckedUniqueUnexpected_Text;
 
@@ -186,12 +186,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         CanAcceptSelectedDeletions &&
         GetActionAvailability(
             _selectedMissingFiles,
-            ResourceEffect.Records | ResourceEffect.FileLocations | ResourceEffect.Volumes |
-            ResourceEffect.Sessions | ResourceEffect.Announcements,
+            ResourceEffect.UpdateMetadata | ResourceEffect.UpdateLocation | ResourceEffect.None |
+            ResourceEffect.None | ResourceEffect.None,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptSelectedDeletionsNow_AcceptingRemovals_Text,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptSelectedDeletionsNow_MissingFileInventory_Text,
-            recoverableExactIdentity: false,
-            recoverableSameTreeConflict: true)
+            false,
+            true)
             .IsAllowed;
 
     public string AcceptSelectedDeletionsTooltip =>
@@ -199,12 +199,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             ? ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDeletionsTooltip_AcceptTheSelectedFiles_Text
             : GetActionAvailability(
                 _selectedMissingFiles,
-                ResourceEffect.Records | ResourceEffect.FileLocations | ResourceEffect.Volumes |
-                ResourceEffect.Sessions | ResourceEffect.Announcements,
+                ResourceEffect.UpdateMetadata | ResourceEffect.UpdateLocation | ResourceEffect.None |
+                ResourceEffect.None | ResourceEffect.None,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDeletionsTooltip_AcceptingRemovals_Text,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDeletionsTooltip_MissingFileInventory_Text,
-                recoverableExactIdentity: false,
-                recoverableSameTreeConflict: true)
+                false,
+                true)
                 .Explanation ??
               ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDeletionsTooltip_NoSelectedMissingExpected_Text;
 
@@ -212,12 +212,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         CanAcceptSelectedDuplicateGroups &&
         GetActionAvailability(
             _selectedAuthorizableDuplicateFiles,
-            ResourceEffect.Records | ResourceEffect.DuplicateStatuses | ResourceEffect.Volumes |
-            ResourceEffect.Sessions | ResourceEffect.Announcements,
+            ResourceEffect.UpdateMetadata | ResourceEffect.UpdateDuplicateRelationships | ResourceEffect.None |
+            ResourceEffect.None | ResourceEffect.None,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptSelectedDuplicateGroupsNow_AcceptingDuplicateGroups_Text,
             ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_CanAcceptSelectedDuplicateGroupsNow_ChecksumAndDuplicateInformation_Text,
-            recoverableExactIdentity: true,
-            recoverableSameTreeConflict: true)
+            true,
+            true)
             .IsAllowed;
 
     public string AcceptSelectedDuplicateGroupsTooltip =>
@@ -225,12 +225,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             ? ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsTooltip_AcceptTheSelectedArchive_Text
             : GetActionAvailability(
                 _selectedAuthorizableDuplicateFiles,
-                ResourceEffect.Records | ResourceEffect.DuplicateStatuses | ResourceEffect.Volumes |
-                ResourceEffect.Sessions | ResourceEffect.Announcements,
+                ResourceEffect.UpdateMetadata | ResourceEffect.UpdateDuplicateRelationships | ResourceEffect.None |
+                ResourceEffect.None | ResourceEffect.None,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsTooltip_AcceptingDuplicateGroups_Text,
                 ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsTooltip_ChecksumAndDuplicateInformation_Text,
-                recoverableExactIdentity: true,
-                recoverableSameTreeConflict: true)
+                true,
+                true)
                 .Explanation ??
               ArchiveWitness.App.Text.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsTooltip_NoSelectedDuplicateGroup_Text;
 
@@ -490,7 +490,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             }
             // Present, protected, observed-only files count here when they have no digest yet or
             // still need verification.
-            if (file.Record.IsContentProtected && file.Record.IsObservedOnly && isPresent && (file.Record.CurrentDigest is null || file.Record.VerificationRequirement != VerificationRequirement.None))
+            if (file.Record.IsContentProtected && file.Record.IsObservedOnly && isPresent && (file.Record.CurrentDigest is null || file.Record.VerificationRequirement != VerificationRequirement.Current))
             {
                 unhashedUnexpectedCount++;
             }
@@ -550,10 +550,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // are the NeedsReview subset of that list, so they are never counted without also
             // being counted as physical.
             if (isPresent && file.Record.CurrentDigest is not null &&
-                file.Record.DuplicateState is DuplicateState.Duplicate or DuplicateState.NeedsReview)
+                file.Record.DuplicateState is DuplicateState.Unauthorized or DuplicateState.Unauthorized)
             {
                 selectedPhysicalDuplicateFiles.Add(file);
-                if (file.Record.DuplicateState == DuplicateState.NeedsReview)
+                if (file.Record.DuplicateState == DuplicateState.Unauthorized)
                 {
                     selectedUnresolvedDuplicateFiles.Add(file);
                 }

@@ -1,6 +1,4 @@
 using System.Collections.ObjectModel;
-using ArchiveWitness.App.Automation;
-using ArchiveWitness.App.Models;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
@@ -93,20 +91,20 @@ public sealed partial class MainWindowViewModel
         {
             nameof(FileRowViewModel.ArchiveName) => FileSortColumn.Archive,
             nameof(FileRowViewModel.FolderPath) => FileSortColumn.Folder,
-            nameof(FileRowViewModel.FileName) => FileSortColumn.File,
+            nameof(FileRowViewModel.FileName) => FileSortColumn.FileName,
             nameof(FileRowViewModel.Protection) => FileSortColumn.Protection,
             nameof(FileRowViewModel.SizeBytes) => FileSortColumn.Size,
-            nameof(FileRowViewModel.VerificationSortKey) => FileSortColumn.Verification,
+            nameof(FileRowViewModel.VerificationSortKey) => FileSortColumn.Integrity,
             nameof(FileRowViewModel.Action) => FileSortColumn.Action,
             nameof(FileRowViewModel.Checksum) => FileSortColumn.Checksum,
             nameof(FileRowViewModel.Media) => FileSortColumn.Media,
-            nameof(FileRowViewModel.Duplicate) => FileSortColumn.Duplicates,
+            nameof(FileRowViewModel.Duplicate) => FileSortColumn.Duplicate,
             nameof(FileRowViewModel.Blake3Digest) => FileSortColumn.Blake3,
             nameof(FileRowViewModel.Sha256Digest) => FileSortColumn.Sha256,
             nameof(FileRowViewModel.Sha512Digest) => FileSortColumn.Sha512,
             nameof(FileRowViewModel.Sha1Digest) => FileSortColumn.Sha1,
             nameof(FileRowViewModel.Md5Digest) => FileSortColumn.Md5,
-            _ => FileSortColumn.Default
+            _ => FileSortColumn.Path
         };
         // Clicking the active column flips the direction; choosing a different column always
         // starts ascending. The return value tells the caller the new direction.
@@ -231,6 +229,7 @@ public sealed partial class MainWindowViewModel
         var archiveId = archive?.IsAcceptedDeletions == true ? null : archive?.Id;
         bool acceptedDeletions = archive?.IsAcceptedDeletions == true;
         var cancellation = new CancellationTokenSource();
+        bool IsCurrentFileRequest() => IsSearchRequestCurrent(generation, cancellation, archive, acceptedDeletions);
         // Swapping in the new source and cancelling the old one in one step means an earlier
         // in-flight load stops as soon as a newer one starts.
         Interlocked.Exchange(ref _fileSearchCancellation, cancellation)?.Cancel();
@@ -279,17 +278,22 @@ public sealed partial class MainWindowViewModel
             var (page, records, digestDisplayValues, digestPolicies, selectionSummary) = await Task.Run(async () =>
             {
                 FileSearchPage page;
-                if (_catalogStore is IArchiveWitnessSearchCatalog productCatalog)
+                if (_catalogStore is IPagedFileSearchStore pagedStore)
                 {
-                    page = await productCatalog.GetFileSearchPageAsync(query, cancellation.Token);
+                    page = await pagedStore.SearchFilePageAsync(query, cancellation.Token);
                 }
                 else
                 {
                     page = await LoadFallbackPageAsync(query, cancellation.Token);
                 }
 
-                var digestValues = await _catalogStore.GetFileDigestDisplayValuesAsync(page.Files.Select(file => file.Id), cancellation.Token);
-                return (Page: page, page.Files, DigestDisplayValues: digestValues, DigestPolicies: query.DigestPolicies.PoliciesByArchiveId, SelectionSummary: page.SelectionSummary);
+                var digestValues = await LoadDigestDisplayValuesAsync(page.Records, cancellation.Token);
+                var digestPolicies = await LoadEffectiveDigestPoliciesAsync(page.Records, cancellation.Token);
+                // An all-matching selection is summarized again, so its counts follow the catalog.
+                FileSelectionSummary? summary = preservedAllMatchingQuery is not null && _catalogStore is IPagedFileSearchStore summaryStore
+                    ? await summaryStore.SummarizeFileSelectionAsync(preservedAllMatchingQuery, cancellation.Token)
+                    : null;
+                return (Page: page, page.Records, DigestDisplayValues: digestValues, DigestPolicies: digestPolicies, SelectionSummary: summary);
             }, cancellation.Token).ConfigureAwait(true);
             if (!IsCurrentFileRequest())
             {
@@ -437,7 +441,7 @@ public sealed partial class MainWindowViewModel
             null,
             Limit,
             Offset,
-            acceptedDeletions ? PresenceState.AcceptedDeleted : null,
+            acceptedDeletions ? PresenceState.AcceptedMissing : null,
             null,
             acceptedDeletions,
             null,

@@ -16,10 +16,6 @@ using Avalonia.Input.Platform;
 using ArchiveWitness.Core;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.App.ViewModels.Choices.Drives;
-using ArchiveWitness.App.Views.Windows.Dialogs;
-using ArchiveWitness.App.Views.Windows.Dialogs.File_Properties;
-using ChecksumWitnessWindow = ArchiveWitness.App.Views.Windows.Dialogs.ChecksumWitnessWindow;
 using ArchiveWitness.Core.Licensing;
 using IOPath = System.IO.Path;
 
@@ -95,9 +91,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     {
                         // An item still in Applying counts only if it is restoring or restored. In
                         // any later state it also counts once its recorded removal says Removed.
-                        if (item.State == PersistentJobItemState.Restoring
-                            || item.State == PersistentJobItemState.Restored
-                            || item.State != PersistentJobItemState.Applying
+                        if (item.State == PersistentJobItemState.Running
+                            || item.State == PersistentJobItemState.Completed
+                            || item.State != PersistentJobItemState.Running
                             && JsonSerializer.Deserialize<ArchiveRemovalItem>(
                                 document.RootElement)!.Removed)
                             return true;
@@ -108,7 +104,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     // A copy that needs rollback cleanup always counts. Outside Applying, a
                     // prepared copy or a started rename counts as well.
                     if (plan.PreparedCopy?.RollbackCleanupRequired == true
-                        || item.State != PersistentJobItemState.Applying
+                        || item.State != PersistentJobItemState.Running
                         && (plan.PreparedCopy is not null
                             || plan.RenameProgress?.Started == true))
                         return true;
@@ -250,7 +246,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             .Distinct(StringComparer.OrdinalIgnoreCase).Order(StringComparer.OrdinalIgnoreCase).ToArray();
         // Conflict changes always include BlocksQueuedAction, on top of whatever the caller said
         // it depends on.
-        var removedConflictChanges = dependsOn | OperationFacts.BlocksQueuedAction;
+        var removedConflictChanges = dependsOn | OperationFacts.None;
         var claimSet = preparedClaimSet ?? PrepareResourceClaimSet(
             claimDefinitions ?? CreateArchiveClaimDefinitions(
                 durableArchiveIds,
@@ -437,8 +433,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             RefreshOperationQueueContext();
             var metadata = GetMetadata(operation.Job);
             if ((metadata.Changes &
-                 (OperationFacts.CreatesRestorableJob |
-                  OperationFacts.ReplacesOrRenamesTreeEntry)) != 0)
+                 (OperationFacts.None |
+                  OperationFacts.PhysicalPaths)) != 0)
             {
                 presentationRefreshCancellation = new CancellationTokenSource();
                 presentationRefreshTask = RefreshCatalogPresentationWhileJobRunsAsync(
@@ -476,9 +472,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                             : completedMetadata.ArchiveIds[0];
                         await ReloadArchivesAsync(
                             firstArchiveId,
-                            selectAllArchives: !firstArchiveId.HasValue,
-                            viewArchiveId: null,
-                            loadTreeChildren: true);
+                            !firstArchiveId.HasValue,
+                            null,
+                            false,
+                            true);
                         await WaitForCatalogPresentationIdleAsync();
                     }
                 }
@@ -544,9 +541,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                                 : refreshMetadata.ArchiveIds[0];
                             await ReloadArchivesAsync(
                                 firstArchiveId,
-                                selectAllArchives: !firstArchiveId.HasValue,
-                                viewArchiveId: null,
-                                loadTreeChildren: true);
+                                !firstArchiveId.HasValue,
+                                null,
+                                false,
+                                true);
                             await WaitForCatalogPresentationIdleAsync();
                         }
                         catch (Exception refreshException)

@@ -93,18 +93,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         {
             // One claim per output path, so queued jobs touching the same relative paths inside
             // this archive are ordered against this one.
-            ResourceClaimDefinition[] manifestClaims = [.. outputs.Select(output => new ResourceClaimDefinition(ResourceKind.ControlledRelativePath, ResourceClaimKeys.RelativePath(archive.Id, output.RelativePath), ArchiveWitness.Core.Services.ResourceEffect.CreateOrReplace | ArchiveWitness.Core.Services.ResourceEffect.DirtyProtectedState | ArchiveWitness.Core.Services.ResourceEffect.PublishSuccessfulState, output.RelativePath))];
-            QueueOperation(string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_ExportManagedChecksumFiles_Text, item.Name), [archive.Id], OperationFacts.WritesFiles | OperationFacts.UpdatesCatalog, OperationFacts.ReadsFiles | OperationFacts.CreatesCheckpoint | OperationFacts.UpdatesCatalog, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_PreparingToWriteChecksum_Text,
-                run: async (job, cancellationToken) => await ExecuteManagedManifestExportAsync(job, archive, outputs, cancellationToken),
-                describeResult: job =>
+            ResourceClaimDefinition[] manifestClaims = [.. outputs.Select(output => new ResourceClaimDefinition(ResourceKind.RelativePath, ResourceClaimKeys.RelativePath(archive.Id, output.RelativePath), ArchiveWitness.Core.Services.ResourceEffect.PhysicalWrite | ArchiveWitness.Core.Services.ResourceEffect.None | ArchiveWitness.Core.Services.ResourceEffect.None, output.RelativePath))];
+            QueueOperation(string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_ExportManagedChecksumFiles_Text, item.Name), [archive.Id], OperationFacts.PhysicalPaths | OperationFacts.Inventory, OperationFacts.PhysicalPaths | OperationFacts.None | OperationFacts.Inventory, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_PreparingToWriteChecksum_Text,
+                executeAsync: async (job, cancellationToken) => await ExecuteManagedManifestExportAsync(job, archive, outputs, cancellationToken),
+                configureJob: job =>
                 {
                     // Notes use values captured at queue time; outputs is not rebuilt if files
                     // change before the job runs.
                     job.RecordNote(string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_ManifestSet_Text, effectiveName));
                     foreach (ManagedManifestOutput output in outputs) job.RecordNote(string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_ManagedOutputEntries_Text, output.RelativePath, FormatAlgorithm(output.Algorithm), output.EntryCount));
-                }, publishesCatalogChange: true, operationType: "checksum.managed-export", schemaVersion: 1,
-                detailsJson: JsonSerializer.Serialize(new { ArchiveId = archive.Id, SetName = effectiveName, Outputs = outputs.Select(output => new { output.Algorithm, output.RelativePath, output.EntryCount }) }),
-                resourceClaims: manifestClaims);
+                }, showFailureDialog: true, operationKind: "checksum.managed-export", definitionVersion: 1,
+                definitionJson: JsonSerializer.Serialize(new { ArchiveId = archive.Id, SetName = effectiveName, Outputs = outputs.Select(output => new { output.Algorithm, output.RelativePath, output.EntryCount }) }),
+                claimDefinitions: manifestClaims);
             StatusMessage = string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_QueuedManagedChecksumFile_StatusMessage, outputs.Count, outputs.Count == 1 ? string.Empty : ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_S_Text, item.Name);
         }
         else
@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 FileMetadataSnapshot metadata = GetFileMetadata(output.FullPath);
                 FileIntegrityRecord file = await fileScopeStore.RegisterManagedManifestAsync(archive.Id, output.RelativePath, metadata.Size, metadata.LastWriteTimeUtc, _clock.UtcNow, cancellationToken);
                 managedFileIds.Add(file.Id);
-                if (_jobStore is not null) await _jobStore.SaveJobResultsAsync(job.Id, [new JobFileResult(writeResult.Succeeded ? JobResultCategory.Changed : JobResultCategory.Failed, file.Id.ToString("D"), archive.Id, file.Id, file.RelativePath, outcome, archive.RootPath)], cancellationToken);
+                if (_jobStore is not null) await _jobStore.SaveJobResultsAsync(job.Id, [new JobFileResult(writeResult.Succeeded ? JobResultCategory.Changed : JobResultCategory.Errors, file.Id.ToString("D"), archive.Id, file.Id, file.RelativePath, outcome, archive.RootPath)], cancellationToken);
                 job.RecordNote(string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExecuteManagedManifestExportAsync_WroteAndRegisteredAn_Text, output.RelativePath));
                 // Thrown only after the partial file has been registered and logged, so the reread
                 // below still covers it.
@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         if (managedFileIds.Count > 0)
         {
             await ReloadArchivePresentationAsync(archive.Id);
-            ArchiveScanOptions readOptions = new(HashingOptions: HashingOptions.Default, UseCache: true, CancelDropped: false, IncludeSnapshot: true, ReadScope: ArchiveContentReadScope.Selected, Resume: false, SelectedFileIds: managedFileIds);
+            ArchiveScanOptions readOptions = new(HashingOptions: HashingOptions.Default, UseCache: true, CancelDropped: false, IncludeSnapshot: true, ReadScope: ArchiveContentReadScope.SelectedFiles, Resume: false, SelectedFileIds: managedFileIds);
             await RunArchiveOperationAsync(archive, readOptions, ArchiveText.ChecksumManifests_ExecuteManagedManifestExportAsync_ReadManagedChecksumFiles_Text);
             job.RecordNote(string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExecuteManagedManifestExportAsync_QueuedAContentRead_Text, managedFileIds.Count, managedFileIds.Count == 1 ? string.Empty : ArchiveText.ChecksumManifests_ExecuteManagedManifestExportAsync_S_Text));
         }

@@ -54,7 +54,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// Returns how many rows were added to Jobs. A row whose Id is already present is skipped, so
     /// running this twice does not duplicate jobs.
     /// </summary>
-    private async Task<int> RestorePersistedJobsAsync(CancellationToken cancellationToken)
+    private async Task<int> RestorePersistedJobsAsync(CancellationToken cancellationToken = default)
     {
         if (_jobStore is null)
         {
@@ -163,13 +163,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 {
                     // A removal alters the source files themselves, whatever its ChangesMask
                     // records.
-                    itemFileEffects |= ResourceEffect.SourceMutation;
+                    itemFileEffects |= ResourceEffect.PhysicalWrite;
                 }
                 if (string.Equals(record.Kind, "archive.content-scan", StringComparison.Ordinal)
                     || string.Equals(record.Kind, "media.validation", StringComparison.Ordinal))
                 {
                     // These workers read the cataloged bytes of the selected files.
-                    itemFileEffects |= ResourceEffect.SourceRead;
+                    itemFileEffects |= ResourceEffect.ReadContent;
                 }
                 SetJobItemFileClaims(job, itemFileIds, itemFileEffects);
             }
@@ -387,6 +387,69 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         }
     }
 
+    /// <summary>
+    /// Stores the first snapshot of a queued job with its resource claims: through the reviewed
+    /// plan when there is one, with the file selection when the job works on one and the store
+    /// keeps selections, otherwise as the job and its claims.
+    /// </summary>
+    private async Task PersistInitialJobSnapshotAsync(
+        JobRowViewModel job,
+        DurableOperationMetadata metadata,
+        IReadOnlyList<ResourceClaimDefinition> claims,
+        DurableFileSelectionSnapshot? selection,
+        IPreparedJobPlan? plan)
+    {
+        if (_jobStore is null)
+        {
+            return;
+        }
+        var snapshot = CreatePersistentJobRecord(job, metadata);
+        await _jobPersistenceGate.WaitAsync();
+        try
+        {
+            if (plan is not null)
+                await plan.SaveJobAsync(snapshot, claims, CancellationToken.None);
+            else if (selection is not null && _jobStore is IFileSelectionJobStore selectionStore)
+                await selectionStore.SaveJobWithFileSelectionAsync(snapshot, claims, selection, CancellationToken.None);
+            else
+                await _jobStore.SaveJobWithClaimsAsync(snapshot, claims, CancellationToken.None);
+        }
+        finally
+        {
+            _jobPersistenceGate.Release();
+        }
+    }
+
+    /// <summary>
+    /// Cancels a job that is not running: a queued job leaves the queue, and a paused or
+    /// interrupted one gives up its saved work. The final snapshot releases its resource claims.
+    /// </summary>
+    private async Task CancelIdleJobAsync(JobRowViewModel job)
+    {
+        if (_idleCancellationWrites.ContainsKey(job.Id))
+        {
+            return;
+        }
+        _pendingOperations.RemoveAll(operation => ReferenceEquals(operation.Job, job));
+        job.SetIdleCancellationPending(true);
+        try
+        {
+            job.Cancellation.Cancel();
+            job.Complete("CANCELLED", Text.Main_Jobs.CancelAsync_CancellationRequested_Text);
+            var write = _jobMetadata.TryGetValue(job.Id, out var metadata)
+                ? PersistFinalJobSnapshotAsync(job, metadata, CancellationToken.None)
+                : Task.CompletedTask;
+            _idleCancellationWrites[job.Id] = write;
+            await write;
+        }
+        finally
+        {
+            _idleCancellationWrites.Remove(job.Id);
+            job.SetIdleCancellationPending(false);
+            RefreshOperationQueueContext();
+        }
+    }
+
     private async Task PersistJobSnapshotAsync(
         JobRowViewModel job,
         DurableOperationMetadata metadata,
@@ -508,14 +571,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     private static OperationFacts GetArchiveScanChanges(ArchiveScanOptions options)
     {
         return options.HashFiles
-            ? OperationFacts.SourceTraversal
-                | OperationFacts.ConnectionLocal
-                | OperationFacts.ArchiveMetadataWrite
-                | OperationFacts.SourceFileRead
-                | OperationFacts.ArchiveMembershipRead
+            ? OperationFacts.PhysicalPaths
+                | OperationFacts.None
+                | OperationFacts.ArchiveIdentity
+                | OperationFacts.PhysicalPaths
+                | OperationFacts.Inventory
             // Without hashing the scan never reads file contents.
-            : OperationFacts.SourceTraversal
-                | OperationFacts.ArchiveMembershipRead | OperationFacts.ConnectionLocal;
+            : OperationFacts.PhysicalPaths
+                | OperationFacts.Inventory | OperationFacts.None;
     }
 
     private void RefreshOperationQueueContext()
@@ -541,7 +604,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         _jobClaimIndexes[owner.Id] = prepared.Index;
         // Subtree claims are directory keys that end in '/'.
         _jobSubtreeClaims[owner.Id] = prepared.Definitions
-            .Where(c => c.ResourceKind == ResourceKind.Directory && c.ResourceKey.EndsWith('/'))
+            .Where(c => c.ResourceKind == ResourceKind.RelativePath && c.ResourceKey.EndsWith('/'))
             .ToArray();
     }
 

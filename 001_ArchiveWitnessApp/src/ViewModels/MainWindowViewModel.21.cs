@@ -74,23 +74,23 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     private static ResourceEffect ToResourceEffects(OperationFacts facts)
     {
         var effects = ResourceEffect.None;
-        if ((facts & (OperationFacts.SourceOrderingChanged |
-                      OperationFacts.FileRemovedFromSource)) != 0)
-            effects |= ResourceEffect.ExclusiveFileOrdering;
-        if ((facts & OperationFacts.ManifestChanged) != 0)
-            effects |= ResourceEffect.SharedArchiveData | ResourceEffect.WriteDigest;
-        if ((facts & OperationFacts.FilesChanged) != 0)
-            effects |= ResourceEffect.WriteFileRows | ResourceEffect.RebuildDerivedSummaries;
-        if ((facts & OperationFacts.VerificationEvidenceChanged) != 0)
-            effects |= ResourceEffect.DuplicateGroup;
-        if ((facts & OperationFacts.ContentProtectionChanged) != 0)
-            effects |= ResourceEffect.ExclusiveContentProtection;
-        if ((facts & OperationFacts.RemediationChanged) != 0)
-            effects |= ResourceEffect.WriteRemediation;
-        if ((facts & OperationFacts.SourceReferencesChanged) != 0)
-            effects |= ResourceEffect.SearchDurableRootReference;
-        if ((facts & OperationFacts.MediaChanged) != 0)
-            effects |= ResourceEffect.WriteMedia;
+        if ((facts & (OperationFacts.None |
+                      OperationFacts.PhysicalPaths)) != 0)
+            effects |= ResourceEffect.None;
+        if ((facts & OperationFacts.References) != 0)
+            effects |= ResourceEffect.None | ResourceEffect.UpdateCalculatedChecksum;
+        if ((facts & OperationFacts.PhysicalPaths) != 0)
+            effects |= ResourceEffect.UpdateMetadata | ResourceEffect.None;
+        if ((facts & OperationFacts.ContentHashes) != 0)
+            effects |= ResourceEffect.UpdateDuplicateRelationships;
+        if ((facts & OperationFacts.ContentHashes) != 0)
+            effects |= ResourceEffect.None;
+        if ((facts & OperationFacts.References) != 0)
+            effects |= ResourceEffect.None;
+        if ((facts & OperationFacts.References) != 0)
+            effects |= ResourceEffect.None;
+        if ((facts & OperationFacts.MediaResults) != 0)
+            effects |= ResourceEffect.UpdateMediaValidation;
         return effects;
     }
 
@@ -109,11 +109,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             var key = ResourceClaimKeys.Archive(archiveId);
             // The root-reference effect is carried by its own SourceReferenceSet claim below. The
             // archive claim keeps every other effect and is skipped when nothing else remains.
-            var archiveEffects = effects & ~ResourceEffect.SearchDurableRootReference;
+            var archiveEffects = effects & ~ResourceEffect.None;
             if (archiveEffects != ResourceEffect.None)
             {
                 claims.Add(new(
-                    ResourceKind.ArchiveSet,
+                    ResourceKind.ArchiveInventory,
                     key,
                     archiveEffects,
                     string.Format(
@@ -121,14 +121,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         ArchiveWitness.App.Text.Main_Jobs.ResourceClaims_CreateArchiveClaimDefinitions_Archive_Text,
                         archiveId)));
             }
-            if ((effects & ResourceEffect.SearchDurableRootReference) != 0)
+            if ((effects & ResourceEffect.None) != 0)
             {
                 // This uses the same key as the archive claim but a different ResourceKind, so
                 // normalization keeps the two as separate identities.
                 claims.Add(new(
-                    ResourceKind.SourceReferenceSet,
+                    ResourceKind.ArchiveReferenceSet,
                     key,
-                    ResourceEffect.SearchDurableRootReference,
+                    ResourceEffect.None,
                     string.Format(
                         CultureInfo.CurrentCulture,
                         ArchiveWitness.App.Text.Main_Jobs.ResourceClaims_CreateArchiveClaimDefinitions_ArchiveReferenceSet_Text,
@@ -141,8 +141,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     private static ResourceClaimDefinition[] CreateFileClaimDefinitions(
         IEnumerable<FileIntegrityRecord> files,
         ResourceEffect effects,
-        bool includeDuplicateGroups,
-        bool includePaths)
+        bool includeDuplicateGroups = false,
+        bool includePaths = false)
     {
         var claims = new List<ResourceClaimDefinition>();
         // Records that share an Id produce a single set of claims, and the first occurrence's path
@@ -150,7 +150,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         foreach (var file in files.DistinctBy(static record => record.Id))
         {
             claims.Add(new(
-                ResourceKind.FileRow,
+                ResourceKind.File,
                 ResourceClaimKeys.File(file.Id),
                 effects,
                 file.RelativePath));
@@ -166,8 +166,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     ResourceClaimKeys.DuplicateGroup(
                         file.ArchiveId,
                         $"{digest.Algorithm}:{digest.Value}"),
-                    ResourceEffect.DuplicateGroup |
-                        (effects & ResourceEffect.ExclusiveRemediation),
+                    ResourceEffect.UpdateDuplicateRelationships |
+                        (effects & ResourceEffect.None),
                     string.Format(
                         CultureInfo.CurrentCulture,
                         ArchiveWitness.App.Text.Main_Jobs.ResourceClaims_CreateFileClaimDefinitions_DuplicateGroup_Text,
@@ -178,11 +178,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 claims.Add(new(
                     ResourceKind.RelativePath,
                     ResourceClaimKeys.RelativePath(file.ArchiveId, file.RelativePath),
-                    effects & (ResourceEffect.SharedArchiveData |
-                               ResourceEffect.ExclusiveContentProtection |
-                               ResourceEffect.WriteDigest |
-                               ResourceEffect.WriteRemediation |
-                               ResourceEffect.RelativePathIdentity),
+                    effects & (ResourceEffect.None |
+                               ResourceEffect.None |
+                               ResourceEffect.UpdateCalculatedChecksum |
+                               ResourceEffect.None |
+                               ResourceEffect.UpdateLocation),
                     file.RelativePath));
             }
         }
@@ -193,7 +193,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// Resolves local scan intent into lease grants. Scans without hashing stay
     /// archive-only. With hashing enabled, when the candidate count is small enough
     /// (&lt;= 10,000 files), each candidate acquires its
-    /// <see cref="ResourceKind.FileRow"/> lease and its shared
+    /// <see cref="ResourceKind.File"/> lease and its shared
     /// <see cref="ResourceKind.DuplicateGroup"/> lease; larger candidate sets stay
     /// archive-only to avoid unbounded durable row growth.
     /// </summary>
@@ -214,10 +214,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // In these scopes only the requested files are read, so leases narrow to IncludedFileIds
         // when it is set. A null list leaves the whole archive as the candidate set.
         var requiresNarrowClaims = options.ContentReadScope is
-            ArchiveContentReadScope.FilesToReview or
-            ArchiveContentReadScope.ContentValidation or
-            ArchiveContentReadScope.SelectedFileCorrections or
-            ArchiveContentReadScope.RecoveryFromSource;
+            ArchiveContentReadScope.FlaggedFilesWithReferenceChecksum or
+            ArchiveContentReadScope.AllFilesWithReferenceChecksum or
+            ArchiveContentReadScope.SelectedFiles or
+            ArchiveContentReadScope.SelectedFiles;
 
         var includedFileIds = requiresNarrowClaims
             ? options.IncludedFileIds?.ToHashSet()
@@ -242,9 +242,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         var referenceAlgorithms = new Dictionary<Guid, HashSet<FileDigestAlgorithm>>();
         // Stored digest algorithms are gathered only for these scopes and only when the store
         // exposes digest references. Elsewhere the planner receives null for every file.
-        if (options.ContentReadScope is ArchiveContentReadScope.Standard or
-            ArchiveContentReadScope.ChangesOnly or
-            ArchiveContentReadScope.PeerComparison &&
+        if (options.ContentReadScope is ArchiveContentReadScope.AllFilesWithReferenceChecksum or
+            ArchiveContentReadScope.AcceptCurrentVersions or
+            ArchiveContentReadScope.SelectedFiles &&
             _catalogStore is IFileDigestStore digestReferenceStore)
         {
             foreach (var reference in await digestReferenceStore.GetActiveArchiveDigestReferencesAsync(
@@ -272,9 +272,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // planner says will actually be read.
         var claimFiles = archiveFiles
             .Where(file => file.IsContentProtected &&
-                           file.PresenceState == PresenceState.Verified)
+                           file.PresenceState == PresenceState.Present)
             .Where(file => ArchiveContentPlanner.RequiresContentRead(
-                options.ContentReadScope ?? ArchiveContentReadScope.Standard,
+                options.ContentReadScope ?? ArchiveContentReadScope.AllFilesWithReferenceChecksum,
                 options.HashFiles,
                 options.SkipUnchanged,
                 options.ForceRead,
@@ -298,9 +298,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             return
             [
                 new(
-                    ResourceKind.ArchiveSet,
+                    ResourceKind.ArchiveInventory,
                     ResourceClaimKeys.Archive(archive.Id),
-                    ToResourceEffects(changes) | ResourceEffect.RefreshFileCatalog,
+                    ToResourceEffects(changes) | ResourceEffect.UpdatePresence,
                     string.Format(
                         CultureInfo.CurrentCulture,
                         ArchiveWitness.App.Text.Main_Jobs.ResourceClaims_CreateArchiveScanClaimDefinitionsAsync_Archive_Text,
@@ -310,7 +310,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
         return CreateFileClaimDefinitions(
             claimFiles,
-            ToResourceEffects(changes) | ResourceEffect.RefreshFileCatalog,
+            ToResourceEffects(changes) | ResourceEffect.UpdatePresence,
             includeDuplicateGroups: true,
             includePaths: false);
     }
@@ -335,9 +335,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 {
                     // Definitions without member IDs fall back to the durable job items.
                     var saved = definition.IncludedFileIds is null &&
-                                definition.Scope is ArchiveContentReadScope.FilesToReview or
-                                    ArchiveContentReadScope.ContentValidation or
-                                    ArchiveContentReadScope.RecoveryFromSource ?
+                                definition.Scope is ArchiveContentReadScope.FlaggedFilesWithReferenceChecksum or
+                                    ArchiveContentReadScope.AllFilesWithReferenceChecksum or
+                                    ArchiveContentReadScope.SelectedFiles ?
                         await GetDurableJobItemFileIdsAsync(record.Id, cancellationToken) :
                         definition.IncludedFileIds;
                     // HashFiles is always true for a restored content scan, so the archive-only
@@ -389,7 +389,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     }
                     return CreateFileClaimDefinitions(
                         records,
-                        ResourceEffect.WriteMedia | ResourceEffect.RefreshFileCatalog,
+                        ResourceEffect.UpdateMediaValidation | ResourceEffect.UpdatePresence,
                         includeDuplicateGroups: false,
                         includePaths: false);
                 }
@@ -423,7 +423,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     }
     private async Task<Guid[]> GetDurableJobItemFileIdsAsync(
         Guid jobId,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Without a job store there are no durable items, and callers receive an empty array.
         return _jobStore is null

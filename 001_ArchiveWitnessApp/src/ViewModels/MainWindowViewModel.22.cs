@@ -3,21 +3,15 @@ using System.Linq;
 using System.Text.Json;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.App.Services;
-using ArchiveWitness.Core.Integrity;
 using ArchiveWitness.Core.Licensing;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Search;
 using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Data.Sqlite;
-using ArchiveWitness.Core.Manifests;
-using ArchiveWitness.Core.Selftest;
-using ArchiveWitness.Infrastructure.Hashing;
 using ArchiveWitness.Infrastructure.Media;
-using ArchiveWitness.Infrastructure.Snapshots;
 using System.Globalization;
 
 namespace ArchiveWitness.App.ViewModels;
@@ -97,7 +91,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             if (includePaths)
             {
                 blocked = FindBlockingClaim(
-                    ResourceKind.Path,
+                    ResourceKind.RelativePath,
                     ResourceClaimKeys.RelativePath(
                         row.Record.ArchiveId,
                         row.Record.RelativePath),
@@ -110,7 +104,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 if (!string.IsNullOrWhiteSpace(row.Record.PreviousRelativePath))
                 {
                     blocked = FindBlockingClaim(
-                        ResourceKind.Path,
+                        ResourceKind.RelativePath,
                         ResourceClaimKeys.RelativePath(
                             row.Record.ArchiveId,
                             row.Record.PreviousRelativePath),
@@ -129,9 +123,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             if (includeArchiveInventory)
             {
                 var blocked = FindBlockingClaim(
-                    ResourceKind.Archive,
+                    ResourceKind.ArchiveInventory,
                     ResourceClaimKeys.Archive(archiveId),
-                    invalidatedBy | ResourceEffect.ArchiveInventory,
+                    invalidatedBy | ResourceEffect.UpdatePresence,
                     actionName,
                     factDescription);
                 if (blocked is not null) return blocked;
@@ -139,7 +133,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             if (includeReferenceSet)
             {
                 var blocked = FindBlockingClaim(
-                    ResourceKind.ReferenceSet,
+                    ResourceKind.ArchiveReferenceSet,
                     ResourceClaimKeys.Archive(archiveId),
                     invalidatedBy,
                     actionName,
@@ -210,11 +204,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // since a path can sit inside or contain a claimed subtree without sharing its key.
             if (!claims.TryGetValue((resourceKind, resourceKey), out claim))
             {
-                if (resourceKind != ResourceKind.Path) continue;
+                if (resourceKind != ResourceKind.RelativePath) continue;
                 // A key ending in '/' is a directory, so it is tested against every Path claim of
                 // the owner. A plain file path only needs that owner's subtree claims.
                 IEnumerable<ResourceClaimDefinition> candidates = resourceKey.EndsWith('/')
-                    ? claims.Values.Where(c => c.ResourceKind == ResourceKind.Path)
+                    ? claims.Values.Where(c => c.ResourceKind == ResourceKind.RelativePath)
                     : _jobSubtreeClaims.GetValueOrDefault(ownerId, Array.Empty<ResourceClaimDefinition>());
                 claim = candidates.FirstOrDefault(c =>
                     ResourceClaimPolicy.ResourcesOverlap(
@@ -254,9 +248,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// </summary>
     private static bool RetainsResourceClaims(PersistentJobState state)
         => state is PersistentJobState.Queued
-            or PersistentJobState.Binding
+            or PersistentJobState.Queued
             or PersistentJobState.Running
-            or PersistentJobState.Reconfiguring
+            or PersistentJobState.WaitingForResource
             or PersistentJobState.Cancelling
             or PersistentJobState.Pausing
             or PersistentJobState.Paused;
@@ -304,7 +298,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         long cloneRetryCount = 0;
         // The clone retry count is looked up only for clone jobs that recorded clone failures, and
         // only when the catalog store supports checkpoints.
-        if (record.Kind == CloneOperationKind && counts.ContainsKey(JobResultCategory.CloneFailure)
+        if (record.Kind == CloneOperationKind && counts.ContainsKey(JobResultCategory.Errors)
             && _catalogStore is IArchiveCloneCheckpointStore checkpointStore
             && JsonSerializer.Deserialize<ArchiveCloneDefinition>(record.DefinitionJson) is { } cloneDefinition)
         {
@@ -316,7 +310,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         return new JobReviewContext(
             counts,
             (query, cancellation) => _jobStore.GetJobResultPageAsync(job.Id, query, cancellation),
-            cloneRetryCount > 0 && record.State is PersistentJobState.Succeeded or PersistentJobState.Failed
+            cloneRetryCount > 0 && record.State is PersistentJobState.Completed or PersistentJobState.Failed
                 ? () => RetryCloneFailuresAsync(job)
                 : null,
             ShowHistoricalResultInArchiveAsync,

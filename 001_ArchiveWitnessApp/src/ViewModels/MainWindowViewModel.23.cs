@@ -2,90 +2,24 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.IO;
 using System.Threading;
-using ArchiveWitness.App.Args;
 using ArchiveWitness.App.Services;
-using ArchiveWitness.Core.Advisories;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Subjects;
-using ArchiveWitness.Core.Time;
 using Avalonia;
 using Avalonia.Threading;
-using ArchiveWitness.Core.Paths;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System;
-using ArchiveWitness.Core.Policy;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Linq;
 using System.Runtime.CompilerServices;
-using ArchiveWitness.App.Security;
 
 
 namespace ArchiveWitness.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 {
-    public async Task ResumeJobAsync(JobRowViewModel job)
-    {
-        ArchiveCatalog? archive = ResolveJobArchive(job);
-        if (archive is null)
-        {
-            string message = string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.TheArchiveOrOperation_ResumeJobAsync_Variant2, GetOperationName(job.Name));
-            StatusMessage = message;
-            job.Fail(message);
-            await _interaction.ShowMessageAsync(Text.Main_Jobs.JobCouldNotStart_Text, message);
-            return;
-        }
-
-        // A saved file selection has to rebuild into selection definitions against the current
-        // archive before the job may resume. If it cannot, the job fails here instead of being
-        // queued.
-        if (job.InputSnapshot.HasValue
-            && !DurableFileSelectionService.TryCreateSelectionDefinitions(
-                job,
-                archive,
-                job.InputSnapshot.Value,
-                new DurableRootResolver(),
-                out _,
-                out string? selectionError))
-        {
-            job.Fail(selectionError);
-            StatusMessage = selectionError;
-            await _interaction.ShowMessageAsync(Text.Main_Jobs.JobCouldNotStart_Text, selectionError ?? Text.ArchiveItemActions.TheOperationCould_Text);
-            return;
-        }
-
-        // Content jobs of this kind resume through their own path and skip the resuming mark and
-        // the scan queue below.
-        if (job.Kind == GetMosquitoContentJobKind(archive))
-        {
-            await ResumeLibraryContentJobAsync(job, archive);
-            return;
-        }
-
-        // When the job cannot be marked as resuming, only the status text changes. The job is
-        // neither failed nor queued again.
-        if (!job.TryMarkResuming())
-        {
-            StatusMessage = string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.ResumingJob_ResumeJobAsync_Variant2, job.Name);
-            return;
-        }
-
-        StatusMessage = string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.ResumingJob_ResumeJobAsync, job.Name);
-
-        try
-        {
-            await StartOrQueueArchiveScanAsync(job, archive, job.ScanOptions);
-        }
-        catch (Exception error)
-        {
-            job.Fail(error.Message);
-            StatusMessage = string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.SomethingWentWrong_ResumeJobAsync, job.Name, error.Message);
-        }
-    }
-
     /// <summary>
     /// Everything before the last " — " is the operation name, matching the "operation — archive"
     /// form built in RunArchiveOperationAsync. A name with no separator, or one that begins with
@@ -156,7 +90,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             string operationDescription = $"{operationName} — {archive.Name}";
             var archiveKey = new DurableResourceKey<Guid>(archive.Id);
             var factFingerprint = GetArchiveScanChanges(options);
-            var durableFacts = OperationFacts.ReadsArchiveFiles | OperationFacts.WritesCatalog;
+            var durableFacts = OperationFacts.PhysicalPaths | OperationFacts.Inventory;
             string? message = options.HashFiles
                 ? Text.Main_Jobs.RunArchiveOperationAsync_PreparingToReadFile_Text
                 : Text.Main_Jobs.RunArchiveOperationAsync_PreparingToListFile_Text;
@@ -341,7 +275,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // Only a changed-only content read counts files that were read but not auto-approved; for
         // example 12 hashed and 9 auto-approved leaves 3 reads whose checksums still need
         // acceptance. Math.Max keeps the count at zero if approvals ever exceed reads.
-        long changedAcceptanceReads = options.ContentReadScope == ArchiveContentReadScope.ChangedOnly
+        long changedAcceptanceReads = options.ContentReadScope == ArchiveContentReadScope.AcceptCurrentVersions
             ? Math.Max(0, summary.HashedFiles - summary.AutoApprovedFiles)
             : 0;
         if (changedAcceptanceReads > 0)

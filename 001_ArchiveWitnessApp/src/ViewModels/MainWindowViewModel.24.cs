@@ -33,37 +33,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// <summary>
     /// Starts as an empty page, so readers never see a null before the first candidate load.
     /// </summary>
-    private ArchiveRestoreCandidatePage _restoreCandidatePage = new([], []);
+    private ArchiveRestoreCandidatePage _restoreCandidatePage = new([], [], false);
     private readonly HashSet<Guid> _pendingInspectorRestores = [];
     private string _restoreCandidateMessage = "";
     public ObservableCollection<ArchiveRestoreCandidateChoice> RestoreCandidates { get; } = [];
-    private sealed record FileSelectionSnapshot(
-        IReadOnlyList<FileRowViewModel> Selected,
-        IReadOnlyList<FileRowViewModel> ApprovableReferenceDecisions,
-        IReadOnlyList<FileRowViewModel> AcceptableObservedChanges,
-        IReadOnlyList<FileRowViewModel> ObservedChecksumWork,
-        IReadOnlyList<FileRowViewModel> MissingFiles,
-        IReadOnlyList<FileRowViewModel> AuthorizableDuplicates,
-        IReadOnlyList<FileRowViewModel> PhysicalEvidenceDuplicates,
-        IReadOnlyList<FileRowViewModel> UnresolvedDuplicates,
-        IReadOnlyList<SelectedDuplicateGroup> DuplicateGroups)
-    {
-        /// <summary>
-        /// A shared empty snapshot used while nothing is selected. Every list is empty, none is
-        /// null.
-        /// </summary>
-        internal static FileSelectionSnapshot Empty { get; } = new(
-            [],
-            [],
-            [],
-            [],
-            [],
-            [],
-            [],
-            [],
-            []);
-    }
-
    /// <summary>
    /// Starts empty, so selection-dependent commands see no rows before the first selection.
    /// </summary>
@@ -91,26 +64,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     [ObservableProperty]
     private string selectedFileLastMediaTest = Text.Main_FileInspector.selectedFileLastMediaTest_Never_selectedFileLastMediaTest;
 
-    private FileColumnFilterCriteria _columnFilters = new(
-        ScopeIds: null,
-        ArchiveSources: null,
-        APath: null,
-        BPath: null,
-        DuplicateSiblingPaths: null,
-        Treatments: null,
-        MinimumSize: null,
-        MaximumSize: null,
-        Integrity: null,
-        MinimumMediaDetectedErrors: null,
-        MinimumMediaIntegrityErrors: null,
-        AmbiguousMediaErrorCounts: false,
-        Actions: null,
-        ChecksumStates: null,
-        MediaStates: null,
-        DuplicateStates: null,
-        Checksum: null,
-        Media: null,
-        Duplicate: null);
+    private FileColumnFilterCriteria _columnFilters = new();
     /// <summary>
     /// Allows only one file-results load at a time.
     /// </summary>

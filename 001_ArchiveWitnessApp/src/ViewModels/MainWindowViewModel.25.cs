@@ -413,10 +413,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         QueueOperation(
             jobName,
             targets.Select(target => target.ArchiveId),
-            baseFacts: OperationFacts.Metadata
-                | OperationFacts.RestoreUserInteractive
-                | OperationFacts.UserInitiated,
-            addedFacts: OperationFacts.None,
+            changes: OperationFacts.Inventory
+                | OperationFacts.None
+                | OperationFacts.None,
+            dependsOn: OperationFacts.None,
             startMessage,
             async (job, token) =>
             {
@@ -495,8 +495,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         preferredArchiveId,
                         preferredArchiveId is null,
                         SelectedFile?.Id,
-                        fullRescanArchives: false,
-                        alreadyBusy: true);
+                        false,
+                        true);
                 }
                 catch (Exception refreshException) when (refreshException is IOException
                     or InvalidOperationException or SqliteException)

@@ -4,11 +4,9 @@ using System.IO;
 using System.Linq;
 using System.Net.Http;
 using System.Threading;
-using ArchiveWitness.App.Controls;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.JsonContracts;
 using ArchiveWitness.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -18,55 +16,6 @@ namespace ArchiveWitness.App.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 {
-    [ObservableProperty]
-    private bool _isFindingRestoreCandidates;
-
-    [ObservableProperty]
-    private ArchiveRestoreCandidateChoice? _selectedRestoreCandidate;
-
-    [ObservableProperty]
-    private string selectedFileLastMediaTest;
-
-    [ObservableProperty]
-    private string searchText;
-
-    [ObservableProperty]
-    private bool isLoadingFilePage;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasFilePageLoadError))]
-    private string? filePageLoadError;
-
-    [ObservableProperty]
-    private string fileJumpTargetText;
-
-    [ObservableProperty]
-    private ArchiveListItemViewModel? selectedArchive;
-
-    [ObservableProperty]
-    private FileRowViewModel? selectedFile;
-
-    [ObservableProperty]
-    private string statusMessage;
-
-    [ObservableProperty]
-    private bool isBusy;
-
-    [ObservableProperty]
-    private bool isPreparingOperation;
-
-    [ObservableProperty]
-    private string preparingOperationText;
-
-    [ObservableProperty]
-    private bool hideCompletedJobs;
-
-    [ObservableProperty]
-    private bool showOnlyActiveArchiveJobs;
-
-    [ObservableProperty]
-    private bool isAdditionalFileDetailsExpanded;
-
     private async Task ApplyChangedImmediateInheritedDefaultsAsync(
         ApplicationSettings previous,
         ApplicationSettings current)
@@ -140,7 +89,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 SaveChanges: true,
                 VerifyStoredHashes: true,
                 UpdateBaselinesOnMatch: true,
-                Scope: ArchiveContentReadScope.MissingValues,
+                Scope: ArchiveContentReadScope.ConfiguredFilesMissingDigestReferences,
                 UseRecoveryMode: choice.UseRecoveryMode);
             await RunArchiveOperationAsync(
                     archive,

@@ -10,12 +10,4 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// culture leaves this message in the original language.
     /// </summary>
     private static readonly string InterruptedFileScopeMessage = Text.Main_Jobs.OperationQueue_InterruptedFileScopeMessage_ThisFileScopeUpdate_InterruptedFileScopeMessage;
-
-    private sealed partial record ManagedManifestOutput(
-        FileDigestAlgorithm Algorithm,
-        string FullPath,
-        string RelativePath,
-        string Content,
-        int EntryCount,
-        FileMetadataSnapshot ReviewedExistingMetadata);
 }

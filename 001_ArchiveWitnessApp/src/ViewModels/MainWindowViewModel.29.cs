@@ -2,21 +2,8 @@ using Avalonia.Controls;
 using Avalonia.Styling;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
-using ArchiveWitness.Core.Data;
-using ArchiveWitness.Core.Hashing;
-using ArchiveWitness.Core.Models;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Infrastructure.Hashing;
-using ArchiveWitness.Infrastructure.Native;
 using ArchiveWitness.App.Services;
-using SpoolExport = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolExport;
-using SpoolImport = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolImportSession;
-using Transfer = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolExportTransfer;
-using Storage = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolStorage;
-using SpoolStorageSnapshot = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolStorageSnapshot;
-using SpoolManifest = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolManifest;
-using SpoolManifestCodec = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolManifestCodec;
-using SpoolManifestState = ArchiveWitness.Infrastructure.Spool.FileScopedJobSpoolManifestState;
 
 namespace ArchiveWitness.App.ViewModels;
 
@@ -33,6 +20,20 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         Func<JobRowViewModel, CancellationToken, Task> ExecuteAsync,
         bool ShowFailureDialog = false,
         Func<Task>? AfterResourceReleaseAsync = null);
+
+    /// <summary>
+    /// The durable facts of a queued job, kept beside its row and persisted with its snapshot.
+    /// </summary>
+    private sealed record DurableOperationMetadata(
+        string Kind,
+        int DefinitionVersion,
+        string DefinitionJson,
+        IReadOnlyList<Guid> ArchiveIds,
+        IReadOnlyList<string> ResourceKeys,
+        OperationFacts Changes,
+        OperationFacts DependsOn,
+        string StartMessage,
+        bool ShowFailureDialog);
 
     /// <summary>
     /// Index is keyed with the identity comparer, so each kind and case-folded key maps to one

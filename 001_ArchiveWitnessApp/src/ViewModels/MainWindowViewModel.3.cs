@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 throw new InvalidOperationException(blocking.Explanation);
             }
         }
-        foreach (var kind in new[] { ResourceKind.ArchiveOperation, ResourceKind.TerminalContent })
+        foreach (var kind in new[] { ResourceKind.ArchiveInventory, ResourceKind.File })
         {
             Check(kind, ResourceClaimKeys.Archive(archiveId));
         }
@@ -156,12 +156,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// </summary>
     private JobRowViewModel QueueRemovalOperation(ArchiveRemovalDefinition definition, IArchiveRemovalPlan plan = null, JobRowViewModel existing = null, Func<Task> afterCompletion = null, PreparedResourceClaimSet preparedClaims = null)
     {
-        var kindText = definition.Mode == ArchiveDeleteMode.DeletePermanently ? Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_DeletePermanently_Text : Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_Recycle_Text;
+        var kindText = definition.Mode == ArchiveDeleteMode.Permanent ? Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_DeletePermanently_Text : Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_Recycle_Text;
         return QueueOperation(
             $"{kindText} — {definition.Archive.Name} — {definition.Folder}",
             [definition.Archive.Id],
-            OperationFacts.AccessesFiles | OperationFacts.MutatesFiles | OperationFacts.ModifiesArchiveData | OperationFacts.ModifiesArchiveCatalog,
-            OperationFacts.Recoverable | OperationFacts.AccessesFiles | OperationFacts.ModifiesArchiveCatalog,
+            OperationFacts.PhysicalPaths | OperationFacts.PhysicalPaths | OperationFacts.PhysicalPaths | OperationFacts.Inventory,
+            OperationFacts.None | OperationFacts.PhysicalPaths | OperationFacts.Inventory,
             Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_RecheckingReviewedRemovalEntries_Text,
             (job, token) => RunRemovalAsync(job, definition, token),
             job => ConfigureRemovalJob(job, definition),
@@ -213,7 +213,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         }
         // Resuming always asks again, naming the mode, archive and folder, because the first
         // confirmation came in an earlier session.
-        if (!await _interaction.ConfirmAsync(Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_ContinueReviewedRemoval_Text, new UserDialogContent(string.Format(System.Globalization.CultureInfo.CurrentCulture, Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_ContinueTheRemainingReviewed_Text, definition.Mode == ArchiveDeleteMode.DeletePermanently ? Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_PermanentlyDeleting_Text : Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_Recycling_Text, definition.Archive.Name, definition.Folder)), Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_ContinueRemoval_Text, Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_Cancel_Text))
+        if (!await _interaction.ConfirmAsync(Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_ContinueReviewedRemoval_Text, new UserDialogContent(string.Format(System.Globalization.CultureInfo.CurrentCulture, Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_ContinueTheRemainingReviewed_Text, definition.Mode == ArchiveDeleteMode.Permanent ? Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_PermanentlyDeleting_Text : Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_Recycling_Text, definition.Archive.Name, definition.Folder)), Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_ContinueRemoval_Text, Text.Comparison_ArchiveSync.Removal_ResumeRemovalAsync_Cancel_Text))
         {
             return;
         }
@@ -267,10 +267,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         return QueueOperation(
             string.Format(System.Globalization.CultureInfo.CurrentCulture, Text.Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_Sync_Text, definition.Left.Name, definition.Right.Name),
             [definition.Left.Id, definition.Right.Id],
-            OperationFacts.AccessesFiles | OperationFacts.ReadsFileContent | OperationFacts.MutatesFiles | OperationFacts.ModifiesArchiveCatalog | OperationFacts.SpansMultipleArchives,
-            OperationFacts.Recoverable | OperationFacts.ModifiesArchiveCatalog | OperationFacts.SpansMultipleArchives,
+            OperationFacts.PhysicalPaths | OperationFacts.ContentHashes | OperationFacts.PhysicalPaths | OperationFacts.Inventory | OperationFacts.None,
+            OperationFacts.None | OperationFacts.Inventory | OperationFacts.None,
             Text.Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_CheckingSelectedSyncActions_Text,
-            (job, token) => RunSyncCopiesAsync(job, definition, token),
+            (job, token) => QueueSyncCopiesAsync(job, definition, token),
             null,
             existing,
             true,

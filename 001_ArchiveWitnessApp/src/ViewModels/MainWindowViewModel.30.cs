@@ -18,7 +18,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     private async Task RemoveArchiveWithLogAsync(JobRowViewModel job, ArchiveListItemViewModel item, ArchiveCatalog archive, CancellationToken token)
     {
         job.RecordNote(string.Format(CultureInfo.CurrentCulture, Main_LocationActions.LocationDecisions_RemoveArchiveWithLogAsync_ArchiveRoot_Text, item.RootPath));
-        job.Report(new ArchiveScanProgress(ArchiveScanPhase.Fingerprinting, 1, 0, 0, 1, 0, item.RootPath,
+        job.Report(new ArchiveScanProgress(ArchiveScanPhase.Cataloging, 1, 0, 0, 1, 0, item.RootPath,
             string.Format(CultureInfo.CurrentCulture, Main_LocationActions.LocationDecisions_RemoveArchiveWithLogAsync_RemovingArchiveWitnessRecords_Text_Variant2, item.Name),
             0, "files", true, null));
         // A cancelled token stops the job before the settings change.

@@ -11,7 +11,6 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using ArchiveWitness.App.Models;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -22,13 +21,6 @@ using ArchiveWitness.Infrastructure.Scanning;
 using MsExceptionDispatchInfo = global::System.Runtime.ExceptionServices.ExceptionDispatchInfo;
 using CatalogModel = ArchiveWitness.Core.Domain.ArchiveCatalog;
 using FileIntegrityRecord = ArchiveWitness.Core.Domain.FileIntegrityRecord;
-using FileIntegrityRecordData = ArchiveWitness.Core.Domain.FileIntegrityRecordData;
-using MascotCurrentItem = ArchiveWitness.App.Models.MascotCurrentItem;
-using MascotRecentCompletion = ArchiveWitness.App.Models.MascotRecentCompletion;
-using MascotProgressSnapshot = ArchiveWitness.App.Models.MascotProgressSnapshot;
-using TransitMissing = ArchiveWitness.Core.Services.TransitMissing;
-using TransitMoved = ArchiveWitness.Core.Services.TransitMoved;
-using TransitRelocationTarget = ArchiveWitness.Core.Services.TransitRelocationTarget;
 
 namespace ArchiveWitness.App.ViewModels;
 
@@ -58,9 +50,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 }
             }
 
-            // If any target archive is blocked by the closing gate, the job pauses before the
+            // If file changes are disabled for any target archive, the job pauses before the
             // service gets a chance to write anything.
-            if (definition.TargetArchiveIds.Any(_applicationClosingGate.IsApplicationClosing))
+            if (definition.TargetArchiveIds.Any(id => !IsWriteEnabledFor(id)))
             {
                 throw new JobPauseRequestedException(
                     Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_EnableFileChangesFor_Text);
@@ -133,186 +125,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // A single failed file is enough to mark the job as completed with errors, even when every
         // other file succeeded.
         job.Complete(summary.FailedFiles > 0 ? "COMPLETED WITH ERRORS" : "COMPLETED", finalMessage);
-    }
-
-    private async Task QueuePeerDesiredVersionAsync(
-        PeerDesiredVersionRequest request,
-        TaskCompletionSource<PeerDesiredVersionResult>? completion = null)
-    {
-        var targetArchive = _archives.FirstOrDefault(archive => archive.Id == request.TargetArchiveId);
-        var sourceArchive = _archives.FirstOrDefault(archive => archive.Id == request.SourceArchiveId);
-        var sourceFile = await _catalogStore.FindIntegrityRecordAsync(request.SourceArchiveId, request.Path).ConfigureAwait(false);
-        var targetFile = await _catalogStore.FindIntegrityRecordAsync(request.TargetArchiveId, request.Path).ConfigureAwait(false);
-        // Both archives and both catalogue records must still exist before a job is created.
-        // Otherwise nothing is queued and the caller gets the exception.
-        if (targetArchive is null || sourceArchive is null || sourceFile is null || targetFile is null)
-        {
-            throw new InvalidOperationException("The selected file or archive is no longer catalogued.");
-        }
-
-        // The total bytes use the larger of the two versions. For example, a 4 MB source and a 9
-        // MB target give a total of 9 MB.
-        var job = _jobStore.CreateQueued(
-            Main_MainWindow.QueuePeerDesiredVersionAsync_MakeThisCopyMatchAn_Text,
-            JobKind.PeerDesiredVersion,
-            request.TargetArchiveId,
-            filesScanned: 1,
-            totalFiles: 1,
-            totalBytes: Math.Max(sourceFile.Size, targetFile.Size));
-        job.RecordNote(string.Format(
-            CultureInfo.CurrentCulture,
-            Comparison_ArchiveSync.PeerDesiredVersion_QueuePeerDesiredVersionOperation_VersionToKeep_Text,
-            sourceArchive.Name,
-            sourceFile.RelativePath));
-        job.RecordNote(string.Format(
-            CultureInfo.CurrentCulture,
-            Comparison_ArchiveSync.PeerDesiredVersion_QueuePeerDesiredVersionOperation_VersionToReplace_Text,
-            targetArchive.Name,
-            targetFile.RelativePath));
-        job.RecordNote(Comparison_ArchiveSync.PeerDesiredVersion_QueuePeerDesiredVersionOperation_ThisChangesSavedChecksums_Text);
-        job.RecordNote(Comparison_ArchiveSync.PeerDesiredVersion_QueuePeerDesiredVersionOperation_EarlierTargetChecksumsAnd_Text);
-        if (completion is not null)
-        {
-            // A job can reach FAILED without the job delegate throwing, so this handler also
-            // settles the caller's completion in that case. TrySetException lets whichever path
-            // finishes first win, and the other path then does nothing.
-            job.SnapshotChanged += (_, _) =>
-            {
-                if (!completion.Task.IsCompleted
-                    && !job.IsRunning
-                    && !job.IsQueued
-                    && job.State == "FAILED")
-                {
-                    completion.TrySetException(new InvalidOperationException(job.CurrentFile));
-                }
-            };
-        }
-
-        // This is fire and forget: the method returns as soon as the job is queued. The caller
-        // learns the outcome only through the completion source.
-        _ = StartJobAsync(
-            job,
-            async (runningJob, token) =>
-            {
-                try
-                {
-                    var result = await ExecutePeerDesiredVersionJobAsync(
-                        runningJob,
-                        request,
-                        targetArchive.Id,
-                        token);
-                    completion?.TrySetResult(result);
-                }
-                catch (Exception exception)
-                {
-                    completion?.TrySetException(exception);
-                    // The exception is rethrown after the completion source is settled, so the job
-                    // runner still records the failure on the job.
-                    throw;
-                }
-            });
-        await Task.CompletedTask.ConfigureAwait(false);
-    }
-
-    private async Task QueuePeerRestoreAsync(
-        PeerRestoreRequest request,
-        ArchiveRestorePolicy restorePolicy,
-        TaskCompletionSource<ArchiveRestoreResult>? completion = null)
-    {
-        var targetArchive = _archives.FirstOrDefault(archive => archive.Id == request.TargetArchiveId);
-        var sourceArchive = _archives.FirstOrDefault(archive => archive.Id == request.SourceArchiveId);
-        var sourceFile = await _catalogStore.FindIntegrityRecordAsync(request.SourceArchiveId, request.Path).ConfigureAwait(false);
-        var targetFile = await _catalogStore.FindIntegrityRecordAsync(request.TargetArchiveId, request.Path).ConfigureAwait(false);
-        if (targetArchive is null || sourceArchive is null || sourceFile is null || targetFile is null)
-        {
-            throw new InvalidOperationException("The selected file or archive is no longer catalogued.");
-        }
-
-        // A source record whose checksum is still a placeholder gets a real checksum before
-        // anything is queued. If that cannot be produced, the restore is refused, since there
-        // would be no checksum to prove the restored copy against.
-        if (IsChecksumPlaceholder(sourceFile.ContentHash)
-            && !await EnsureIntegrityRecordChecksumAsync(sourceFile).ConfigureAwait(false))
-        {
-            throw new InvalidOperationException(Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheSourceVersionCannot_Text);
-        }
-
-        var job = _jobStore.CreateQueued(
-            Main_MainWindow.QueuePeerRestoreAsync_RestoreOneExactFile_Text,
-            JobKind.Restore,
-            request.TargetArchiveId,
-            filesScanned: 1,
-            totalFiles: 1,
-            totalBytes: Math.Max(sourceFile.Size, 1L));
-        // The waiting notice is reported right away, so the queued job shows its file and state
-        // before it starts running.
-        job.Report(new ArchiveScanProgress(
-            ArchiveScanPhase.PreparingRestoreStaging,
-            FilesScanned: 1,
-            DirectoriesScanned: 0,
-            RestoredFiles: 0,
-            RestoredBytes: sourceFile.Size,
-            FailedFiles: 0,
-            CurrentPath: targetFile.RelativePath,
-            Notice: Main_LocationActions.Restoration_QueuePeerRestoreAsync_WaitingToRestoreThis_Text));
-        job.RecordNote(string.Format(
-            CultureInfo.CurrentCulture,
-            Main_LocationActions.Restoration_QueuePeerRestoreAsync_Target_Text,
-            targetArchive.Name,
-            targetFile.RelativePath));
-        job.RecordNote(string.Format(
-            CultureInfo.CurrentCulture,
-            Main_LocationActions.Restoration_QueuePeerRestoreAsync_Source_Text,
-            sourceArchive.Name,
-            sourceFile.RelativePath));
-        job.RecordNote(Main_LocationActions.Restoration_QueuePeerRestoreAsync_TheTargetSSaved_Text);
-        // Full media validation is only noted on the job when the request asks for it.
-        if (request.ValidateMedia)
-        {
-            job.RecordNote(Main_LocationActions.Restoration_QueuePeerRestoreAsync_FullStagedMediaValidation_Text);
-        }
-        if (completion is not null)
-        {
-            job.SnapshotChanged += (_, _) =>
-            {
-                if (!completion.Task.IsCompleted
-                    && !job.IsRunning
-                    && !job.IsQueued
-                    && job.State == "FAILED")
-                {
-                    completion.TrySetException(new InvalidOperationException(job.CurrentFile));
-                }
-            };
-        }
-
-        _ = StartJobAsync(
-            job,
-            async (runningJob, token) =>
-            {
-                ArchiveScanProgressReporter? uiProgress = null;
-                try
-                {
-                    var result = await RestoreArchiveFileAsync(
-                            runningJob,
-                            request,
-                            restorePolicy,
-                            targetArchive,
-                            sourceArchive,
-                            onProgress: progress =>
-                            {
-                                uiProgress?.Enqueue(progress);
-                            },
-                            token: token);
-                    completion?.TrySetResult(result);
-                }
-                catch (Exception exception)
-                {
-                    // The exception is both passed to the awaiting caller and rethrown, so the job
-                    // itself also ends in a failed state.
-                    completion?.TrySetException(exception);
-                    throw;
-                }
-            });
-        await Task.CompletedTask.ConfigureAwait(false);
     }
 }

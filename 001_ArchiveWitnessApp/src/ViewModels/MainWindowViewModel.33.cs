@@ -3,8 +3,6 @@ using System.Runtime.ExceptionServices;
 using System.Text.Json;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Support;
-using ArchiveWitness.Infrastructure.Catalogs;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -25,7 +23,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         ArchiveCatalog targetArchive,
         FileIntegrityRecord targetFile,
         PeerRestoreRequest request,
-        RestorePolicy restorePolicy,
+        ArchiveRestorePolicy restorePolicy,
         TaskCompletionSource<ArchiveRestoreResult> completion,
         CancellationToken token)
     {
@@ -71,7 +69,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 await _jobStore.SaveJobResultsAsync(
                     job.Id,
                     [new JobFileResult(
-                        result.Succeeded ? JobResultCategory.Succeeded : JobResultCategory.Failed,
+                        result.Succeeded ? JobResultCategory.Completed : JobResultCategory.Errors,
                         targetFile.Id.ToString("D"),
                         targetArchive.Id,
                         targetFile.Id,
@@ -84,7 +82,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // Reports a single-item run: one processed, one error on failure, and bytes done equal
             // to the source size only on success.
             job.Report(new ArchiveScanProgress(
-                ArchiveScanPhase.Duplicates,
+                ArchiveScanPhase.Finalizing,
                 1, 1, result.Succeeded ? 0 : 1,
                 sourceFile.Size, result.Succeeded ? sourceFile.Size : 0,
                 targetFile.RelativePath, result.Notice));
@@ -123,14 +121,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// Moves the selected possible match back to the expected file's recorded location as a tracked
     /// job, then offers an integrity check.
     /// </summary>
-    private async Task ReturnToPreviousLocationAsync(FileRowViewModel available, ArchiveCatalog archive)
+    private async Task ReturnToPreviousLocationAsync(JobRowViewModel job, Guid candidateId, Guid expectedId, ArchiveCatalog archive, CancellationToken token)
     {
-        Guid candidateId = available.Id;
-        // With no controlled-write context the id is Guid.Empty, and the lookup below is expected
-        // to find nothing and throw.
-        Guid expectedId = controlledWriteContext?.MovedFileId ?? Guid.Empty;
-        await JobRunner.RunAsync(jobs, _interaction, RefreshJobs, StatusError, async (job, token) =>
-        {
+        job.RecordNote(string.Format(
+                CultureInfo.CurrentCulture,
+                Main_LocationActions.ControlledWrites_ReturnToPreviousLocationAsync_ArchiveRoot_Text,
+                archive.RootPath));
             FileIntegrityRecord selectedCurrent = await _catalogStore.GetFileAsync(candidateId, token)
                                           ?? throw new InvalidOperationException(Main_LocationActions.ControlledWrites_ReturnToPreviousLocationAsync_TheSelectedPossibleMatch_Text);
             FileIntegrityRecord expected = await _catalogStore.GetFileAsync(expectedId, token)
@@ -148,7 +144,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 await _jobStore.SaveJobResultsAsync(
                     job.Id,
                     [new JobFileResult(
-                        result.Succeeded ? JobResultCategory.Succeeded : JobResultCategory.Failed,
+                        result.Succeeded ? JobResultCategory.Completed : JobResultCategory.Errors,
                         expectedId.ToString("D"),
                         archive.Id,
                         expectedId,
@@ -184,11 +180,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     _ = RunAfterQueuedOperationsAsync(async () => await VerifyFilesAsync([returned]));
                 }
             }
-
-        }, [Operation.Verification, Operation.FileRelocation], ArchiveOperationScope(archive),
-            job => job.RecordNote(string.Format(
-                CultureInfo.CurrentCulture,
-                Main_LocationActions.ControlledWrites_ReturnToPreviousLocationAsync_ArchiveRoot_Text,
-                archive.RootPath)));
     }
 }

@@ -4,15 +4,10 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Media;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
-using ArchiveWitness.App.Views.ManifestImport;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Validation;
-using ArchiveWitness.Infrastructure.Fingerprints;
 using ArchiveWitness.Infrastructure.Files;
-using ArchiveWitness.Infrastructure.Paths;
-using ArchiveWitness.Infrastructure.Serialization;
 using System.Runtime.ExceptionServices;
 
 namespace ArchiveWitness.App.ViewModels;
@@ -47,7 +42,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         if ((_catalogStore as IChecksumManifestStore) is not { } manifestStore || (definition.RequiresWrites && (_catalogStore is not IArchiveRemovalCheckpointStore || _controlledWrites is null)))
             throw new InvalidOperationException(Text.Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ManifestExecutionServicesAre_Text);
         job.RecordNote(string.Format(CultureInfo.CurrentCulture, Text.Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ChecksumFile_Text, definition.Profile.ManifestPath));
-        job.RecordNote(definition.Profile.Mode == ManifestImportMode.CheckTime ? string.Format(CultureInfo.CurrentCulture, Text.Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ExternalCheckTime_Text, definition.Profile.CheckTimeUtc) : Text.Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ApplyingReviewedSavedChecksum_Text);
+        job.RecordNote(definition.Profile.Mode == ManifestImportMode.ImportExternalResults ? string.Format(CultureInfo.CurrentCulture, Text.Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ExternalCheckTime_Text, definition.Profile.CheckTimeUtc) : Text.Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ApplyingReviewedSavedChecksum_Text);
         // The checkpoint store may be null here; that only happens for imports that do not require
         // writes.
         var service = new ManifestImportService(_jobStore, manifestStore, _catalogStore as IArchiveRemovalCheckpointStore, _controlledWrites, _clock);
@@ -93,31 +88,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     {
         _settings = _settings with { ManifestImportWorkspace = preferences };
         if (_settingsStore is not null) await _settingsStore.SaveAsync(_settings);
-    }
-
-    private async Task<JobStartResult?> QueueManifestExecutionCoreAsync(ManifestExecutionRequest request)
-    {
-        // An empty request starts no job and returns null.
-        if (request.Archives.Count == 0) return null;
-        var dependencies = new PreparedJobDependencies(_catalogStore!, await BuiltInJobIntegration.ForStorageAsync(_storagePath), _controlledWrites);
-        var claims = PrepareResourceClaimSet(dependencies.Claims, true);
-        // One writing archive makes the whole job a writing job, which drives its display name and
-        // the checks below.
-        var writes = request.Archives.Any(archive => archive.RequiresWrites);
-        var result = await _jobController.StartAsync(new JobStartRequest(JobDefinitions.ManifestExecution, JobDefinitions.ManifestExecutionDisplayName(writes), WorkspaceId, _archiveIdentitySnapshot, Array.Empty<FileRowViewModel>(), dependencies.RequestMutation(), claims.Claim), claims.Participation, new JobStorageDependencies(_jobStore, dependencies.Store), async (job, token) =>
-        {
-            // Online state and write permission are checked again when the job actually runs,
-            // since either can change while it waits in the queue.
-            if (writes && !Archives.Any(item => item.Id == request.Archive.Id && item.IsOnline)) throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, Text.Comparison_ManifestImport.ManifestWorkbench_ReviewManifestImportAsync_ReconnectBeforeRemovingFiles_Text, request.Archive.Name));
-            if (writes && !IsWriteEnabledFor(request.Archive.Id)) throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, Text.Comparison_ManifestImport.ManifestWorkbench_ReviewManifestImportAsync_EnableFileChangesFor_Text, request.Archive.Name));
-            // Resource claims move to the job before any import work starts.
-            await claims.TransferAsync(job, token);
-            await QueueManifestImportLoggedAsync(job, request.Definition, request.AfterCompletion, token);
-        });
-        // The job is retained for the resolution session only when it was accepted and a session
-        // exists.
-        if (result.Accepted && request.ResolutionSessionId is { } sessionId) await (JobStorage ?? await OpenJobStorageAsync()).RetainJobAsync(result.Job!.Id, sessionId, DateTimeOffset.Now, CancellationToken.None);
-        return result;
     }
 
     private bool IsSearchRequestCurrent(int generation, CancellationTokenSource cancellation, ArchiveListItemViewModel? requestedArchive, bool acceptedDeletions)

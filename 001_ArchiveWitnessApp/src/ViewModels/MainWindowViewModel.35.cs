@@ -91,7 +91,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 VolumeIdentity = candidateIdentity,
                 IsOnline = true,
                 LastSeenAtUtc = lastSeenAtUtc,
-                RootState = ArchiveRootState.Live,
+                RootState = ArchiveRootState.Available,
                 SuggestedRootPath = null
             }
             : await _archiveManagement.ReconnectAsync(

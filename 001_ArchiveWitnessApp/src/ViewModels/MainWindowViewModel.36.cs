@@ -15,7 +15,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// a resume. The method returns without feedback when the license lacks background jobs, the
     /// job cannot resume, or the job is already active.
     /// </summary>
-    private async Task ResumeJobAsync(JobRowViewModel job)
+    public async Task ResumeJobAsync(JobRowViewModel job)
     {
         ArgumentNullException.ThrowIfNull(job);
         if (!await EnsureLicenseCapabilityAsync(LicenseCapability.BackgroundJobs))
@@ -57,7 +57,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     return;
                 }
 
-                QueueSelectionDecision(metadata.ArchiveIds.Single(), definition, job.Name, job: job, recoveryMetadata: metadata);
+                QueueSelectionDecision(metadata.ArchiveIds.Single(), definition, job.Name, existingJob: job, retained: metadata);
             }
             else
             {
@@ -131,8 +131,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 context.SourceFile,
                 context.TargetFile,
                 claims,
-                job: job,
-                recoveryMetadata: metadata);
+                existingJob: job,
+                retainedMetadata: metadata);
             StatusMessage = string.Format(
                 CultureInfo.CurrentCulture,
                 Text.Main_Jobs.ResumableJobs_ResumeJobAsync_QueuedToFinishThe_StatusMessage,
@@ -178,9 +178,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         _sshExchange,
                         _localInterop)
                     .ApplyAsync(request, progress, token),
-                job: job,
+                existingJob: job,
                 showFailureDialog: metadata.ShowFailureDialog,
-                kind: metadata.Kind,
+                operationKind: metadata.Kind,
                 definitionVersion: metadata.DefinitionVersion,
                 definitionJson: metadata.DefinitionJson,
                 resourceKeys: metadata.ResourceKeys,
@@ -239,7 +239,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
                 // Media tests claim both read and write on each file, so other jobs touching those
                 // files wait for this one.
-                claims = CreateFileClaimDefinitions(files, ResourceEffect.Read | ResourceEffect.Write);
+                claims = CreateFileClaimDefinitions(files, ResourceEffect.ReadContent | ResourceEffect.PhysicalWrite);
             }
 
             if (!job.TryPrepareForResume())
@@ -256,9 +256,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 metadata.StartMessage,
                 (progress, token) => new MediaValidator(_mediaValidator.FfmpegPath, _mediaValidator.FfprobePath, _localSettings.Load().Transfers)
                     .ValidateAsync(job.Id, mediaDefinition, progress, token),
-                job: job,
+                existingJob: job,
                 showFailureDialog: metadata.ShowFailureDialog,
-                kind: metadata.Kind,
+                operationKind: metadata.Kind,
                 definitionVersion: metadata.DefinitionVersion,
                 definitionJson: metadata.DefinitionJson,
                 resourceKeys: metadata.ResourceKeys,
@@ -332,9 +332,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // for this job. Recomputing what changed after a partial run could choose a different
             // set of files. An explicit IncludedFileIds is always kept.
             if (options.IncludedFileIds is null
-                && options.ContentReadScope is ArchiveContentReadScope.ChangedFiles
-                    or ArchiveContentReadScope.ChangedFilesIncludingSkippedFiles
-                    or ArchiveContentReadScope.ChangedAndMissingAcceptedFilesIncludingSkippedFiles)
+                && options.ContentReadScope is ArchiveContentReadScope.AcceptCurrentVersions
+                    or ArchiveContentReadScope.AcceptCurrentVersions
+                    or ArchiveContentReadScope.AcceptCurrentVersions)
             {
                 options = options with
                 {
@@ -367,9 +367,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         transferSettings: _localSettings.Load().Transfers,
                         imageMipmapCatalogService: _imageMipmapCatalog)
                     .ScanAsync(job.Id, archive.RootPath, options, progress, token),
-                job: job,
+                existingJob: job,
                 showFailureDialog: metadata.ShowFailureDialog,
-                kind: metadata.Kind,
+                operationKind: metadata.Kind,
                 definitionVersion: metadata.DefinitionVersion,
                 definitionJson: metadata.DefinitionJson,
                 resourceKeys: metadata.ResourceKeys,

@@ -8,14 +8,11 @@ using System.Text.RegularExpressions;
 using Avalonia;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ArchiveWitness.App.Dialogs;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Licensing;
 using ArchiveWitness.Core.Services;
 using ArchiveWitness.Infrastructure;
-using ArchiveWitness.Infrastructure.Control;
-using ArchiveWitness.Infrastructure.Licensing;
 
 namespace ArchiveWitness.App.ViewModels;
 
@@ -165,8 +162,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // The first 36 characters of an archive claim key are parsed as a hyphenated Guid.
             // Guid.Parse throws if a key does not start that way.
             var plannedTargets = dependencies.Claims
-                .Where(claim => claim.ResourceKind == ResourceKind.Archive &&
-                                claim.Effects.HasFlag(ResourceEffect.ControlledWrite))
+                .Where(claim => claim.ResourceKind == ResourceKind.ArchiveInventory &&
+                                claim.Effects.HasFlag(ResourceEffect.PhysicalWrite))
                 .Select(claim => Guid.Parse(claim.ResourceKey[..36]))
                 .Distinct()
                 .ToArray();
@@ -210,7 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 plan.SyncArchiveStatus && plan.AuthorityChanges > 0,
                 recoverableDestinations,
                 plan.SyncArchiveStatus);
-            QueueSyncCopies(definition, plan, arguments: null, claims, request.AfterCompletion);
+            QueueSyncCopies(definition, plan, null, claims, request.AfterCompletion);
             succeeded = true;
         }
         catch (Exception exception)

@@ -1,17 +1,8 @@
 using System.Reflection;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
-using ArchiveWitness.Core.Analysis;
-using ArchiveWitness.Core.Duplicates;
-using ArchiveWitness.Core.Infrastructure;
-using ArchiveWitness.Core.Infrastructure.Licensing;
-using ArchiveWitness.Core.Inventory;
 using ArchiveWitness.Core.Licensing;
-using ArchiveWitness.Core.Manifests;
-using ArchiveWitness.Core.Media;
-using ArchiveWitness.Core.Preservation;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Infrastructure.Inventory;
 using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Media;

@@ -4,15 +4,8 @@ using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Text;
 using Avalonia.Media.Imaging;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Events;
 using ArchiveWitness.Core.Licensing;
-using ArchiveWitness.Core.MediaFingerprints;
-using ArchiveWitness.Core.Resilience;
-using ArchiveWitness.Core.Querying;
-using ArchiveWitness.Core.Reporting;
-using ArchiveWitness.Core.Resources;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Windows;
 using CommunityToolkit.Mvvm.Input;
 using System.IO;
 using System.ComponentModel;
@@ -56,7 +49,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // Any Confirm action sends the whole selection down the content-read path instead of
             // the import path, and no manifest job is queued; queued stays false, so the plan is
             // disposed in finally even when checks are queued.
-            if (plan.Counts.ContainsKey(ComparisonAction.Confirm))
+            if (plan.Counts.ContainsKey(ComparisonAction.CheckFile))
             {
                 var matchedFileIds = new List<Guid>();
                 // Pages of 1000 are read until plan.Files is reached, so 2500 files take reads at
@@ -183,9 +176,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ImportChecksumEvidence_Text,
                 definition.Archive.Name),
             definition.Archive.Id,
-            OperationFacts.Input | OperationFacts.BackgroundAllowed | OperationFacts.Cancellable |
-            (definition.RequiresWrites ? OperationFacts.MayWrite : OperationFacts.ReadOnly),
-            OperationFacts.Fingerprint,
+            OperationFacts.None | OperationFacts.None | OperationFacts.None |
+            (definition.RequiresWrites ? OperationFacts.PhysicalPaths : OperationFacts.None),
+            OperationFacts.ContentHashes,
             Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ApplyingReviewedChecksumFile_Text,
             (job, token) => RunJobAsync(
                 job,
@@ -198,7 +191,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     if (afterCompletion is not null)
                         await afterCompletion();
                 }),
-            existing: existing,
+            existingJob: existing,
             participatesInSequentialQueue: true,
             durableOperationKind: ManifestReconcileOperationKind,
             durableOperationSchemaVersion: 1,
@@ -441,7 +434,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             ?? throw new InvalidOperationException(ArchiveWitness.App.Text.Main_Archives.ControlledWrites_GetArchiveAsync_TheArchiveIsNo_Text);
     }
 
-    internal Task ReloadArchiveListForTestsAsync() => ReloadArchivesAsync(null, true, preserveCurrentView: true);
+    internal Task ReloadArchiveListForTestsAsync() => ReloadArchivesAsync(null, true, null, true);
 
     public async Task RenameArchiveAsync(ArchiveListItemViewModel item)
     {

@@ -34,9 +34,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 return;
             var details = current.RootState switch
             {
-                ArchiveRootState.Missing when !string.IsNullOrWhiteSpace(current.SuggestedRootPath) =>
+                ArchiveRootState.RelocationSuggested when !string.IsNullOrWhiteSpace(current.SuggestedRootPath) =>
                     string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.VolumeIdentity_OfferToLocateUnavailableArchiveAsync_ArchiveWitnessFoundA_Text, current.Name, current.SuggestedRootPath),
-                ArchiveRootState.Conflict =>
+                ArchiveRootState.IdentityMismatch =>
                     string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.VolumeIdentity_OfferToLocateUnavailableArchiveAsync_ArchiveWitnessFoundA_Text_Variant2, current.Name, current.RootPath),
                 _ => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.VolumeIdentity_OfferToLocateUnavailableArchiveAsync_ArchiveWitnessCouldNot_Text, current.Name, current.RootPath)
             };
@@ -103,9 +103,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         : await _archiveManagement.SetRootStateAsync(current, desiredState, suggestedRoot, _clock.UtcNow, desiredState switch
                         {
                             ArchiveRootState.Available => probe.Message,
-                            ArchiveRootState.Missing => Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_RegisteredVolumeWasDetected_Text,
-                            ArchiveRootState.Unassigned => Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_StableVolumeIdentityCould_Text,
-                            ArchiveRootState.Conflict => Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_ADifferentVolumeIs_Text,
+                            ArchiveRootState.RelocationSuggested => Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_RegisteredVolumeWasDetected_Text,
+                            ArchiveRootState.IdentityUnconfirmed => Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_StableVolumeIdentityCould_Text,
+                            ArchiveRootState.IdentityMismatch => Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_ADifferentVolumeIs_Text,
                             _ => Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_RegisteredArchiveRootBecame_Text
                         });
                     if (_archiveManagement is null)
@@ -121,9 +121,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         StatusMessage = desiredState switch
                         {
                             ArchiveRootState.Available => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_IsAvailableAgainFile_Text, item.Name),
-                            ArchiveRootState.Missing => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_AppearsToBeMounted_Text, item.Name, suggestedRoot),
-                            ArchiveRootState.Unassigned => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_IsDetachedBecauseIts_Text, item.Name),
-                            ArchiveRootState.Conflict => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_IsDetachedBecauseA_Text, item.Name),
+                            ArchiveRootState.RelocationSuggested => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_AppearsToBeMounted_Text, item.Name, suggestedRoot),
+                            ArchiveRootState.IdentityUnconfirmed => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_IsDetachedBecauseIts_Text, item.Name),
+                            ArchiveRootState.IdentityMismatch => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_IsDetachedBecauseA_Text, item.Name),
                             _ => string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_ReconcileArchiveAvailabilityAsync_IsTemporarilyUnavailableAnd_Text, item.Name)
                         };
                 }
@@ -179,11 +179,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     effectiveSettings.ExplicitDigestPolicy,
                     effectiveSettings.ExplicitFileScopePolicy,
                     effectiveSettings.ExplicitReadGently,
-                    startupRefreshOverride ?? _settings.StartupRefresh == StartupRefreshBehavior.Always,
+                    startupRefreshOverride ?? _settings.StartupRefresh == StartupRefreshBehavior.RefreshOnlineArchives,
                     _settings.DefaultDigestPolicy,
                     _settings.DefaultFileScopePolicy,
                     _settings.DefaultReadGently,
-                    _settings.StartupRefresh == StartupRefreshBehavior.Always,
+                    _settings.StartupRefresh == StartupRefreshBehavior.RefreshOnlineArchives,
                     openWriteAccess.Enabled,
                     !openWriteAccess.Override.HasValue,
                     openWriteAccess.Override ?? openWriteAccess.GlobalEnabled,
@@ -328,7 +328,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // against the new algorithm set.
         if (fillChoice.PrimarySelected)
         {
-            var fillOptions = new ArchiveScanOptions(contentReadScope: ArchiveContentReadScope.MissingDigestCoverage, useRecoveryMode: fillChoice.UseRecoveryMode);
+            var fillOptions = new ArchiveScanOptions(contentReadScope: ArchiveContentReadScope.ConfiguredFilesMissingDigestReferences, useRecoveryMode: fillChoice.UseRecoveryMode);
             await RunArchiveOperationAsync(
                 item.Catalog,
                 fillOptions,

@@ -311,6 +311,79 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         OnPropertyChanged(nameof(ControlledWriteTooltip));
     }
 
+    /// <summary>
+    /// Registers an existing empty folder as a new archive and queues a copy of this archive's
+    /// files into it. The new archive opens with file changes enabled, since the clone writes it.
+    /// </summary>
+    private async Task CloneArchiveAsync(ArchiveListItemViewModel item)
+    {
+        if (item.Catalog is not { } source)
+            return;
+        if (_controlledWrites is null || _writeAccess is null || _jobStore is null)
+        {
+            await _interaction.ShowMessageAsync(
+                Text.Main_Archives.Clone_CloneArchiveAsync_CloneUnavailable_Text,
+                Text.Main_Archives.Clone_CloneArchiveAsync_ReviewTheArchivesList_Text);
+            return;
+        }
+        if (!await EnsureLicenseCapabilityAsync(LicenseCapability.CrossArchiveClone))
+            return;
+        var effective = await _archiveSettingsResolver.ResolveAsync(source, false, CancellationToken.None);
+        var input = await _interaction.ConfigureCloneAsync(item.Name, item.RootPath, effective.FileScopePolicy);
+        if (input is null)
+            return;
+        StatusMessage = Text.Main_Archives.Clone_CloneArchiveAsync_CheckingCloneDestination_Text;
+        var destination = WindowsVolumeIdentity.NormalizeArchiveRoot(input.Destination);
+        // The destination must be an existing, empty folder that no saved archive uses yet.
+        if (!Directory.Exists(destination) || Directory.EnumerateFileSystemEntries(destination).Any())
+        {
+            await _interaction.ShowMessageAsync(
+                Text.Main_Archives.Clone_CloneArchiveAsync_ChooseAnEmptyDestination_Text,
+                Text.Main_Archives.Clone_CloneArchiveAsync_ChooseAnExistingEmpty_Text);
+            return;
+        }
+        var archives = await _catalogStore.GetArchivesAsync(CancellationToken.None);
+        if (archives.Any(archive => string.Equals(
+                WindowsVolumeIdentity.NormalizeArchiveRoot(archive.RootPath), destination,
+                OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal)))
+        {
+            await _interaction.ShowMessageAsync(
+                Text.Main_Archives.Clone_CloneArchiveAsync_ChooseAnEmptyDestination_Text,
+                Text.Main_Archives.Clone_CloneArchiveAsync_ThisDestinationAlreadyBelongs_Text);
+            return;
+        }
+        if (!await _interaction.ConfirmAsync(
+                Text.Main_Archives.Clone_CloneArchiveAsync_CloneArchive_Text,
+                new UserDialogContent(
+                    string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.Clone_CloneArchiveAsync_FilesFromWillBe_Text, item.Name, destination),
+                    Text.Main_Archives.Clone_CloneArchiveAsync_EachCopyIsRead_Text),
+                Text.Main_Archives.Clone_CloneArchiveAsync_CreateClone_Text,
+                Text.Main_Archives.Clone_CloneArchiveAsync_Cancel_Text))
+            return;
+        try
+        {
+            StatusMessage = Text.Main_Archives.Clone_CloneArchiveAsync_CreatingCloneArchive_Text;
+            var volumeIdentity = WindowsVolumeIdentity.IsNetworkPath(destination)
+                ? null
+                : await Task.Run(() => WindowsVolumeIdentity.TryGet(destination));
+            var target = ArchiveCatalog.Create(input.Name.Trim(), destination, _clock.UtcNow) with
+            {
+                VolumeIdentity = volumeIdentity,
+                ReadGently = source.ReadGently
+            };
+            await _catalogStore.UpsertArchiveAsync(target, CancellationToken.None);
+            _writeAccess.Enable(target);
+            await ReloadArchivesAsync(source.Id, false, null, false, true);
+            QueueCloneOperation(new ArchiveCloneDefinition(
+                source, target, effective.Hashing, input.CopyScope, input.CreatePeerLink, _clock.UtcNow));
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            StatusMessage = Text.Main_Archives.Clone_CloneArchiveAsync_CloneCouldNotStart_Text;
+            await _interaction.ShowMessageAsync(Text.Main_Archives.Clone_CloneArchiveAsync_CloneCouldNotStart_Text, exception.Message);
+        }
+    }
+
     private JobRowViewModel QueueCloneOperation(
         ArchiveCloneDefinition definition, JobRowViewModel? existingJob = null)
     {
@@ -318,8 +391,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             string.Format(CultureInfo.CurrentCulture,
                 ArchiveWitness.App.Text.Main_Archives.Clone_QueueCloneOperation_Clone_Text,
                 definition.Source.Name, definition.Target.Name),
-            [definition.Source.Id, definition.Target.Id], OperationFacts.Clone,
-            OperationFacts.CloneResume,
+            [definition.Source.Id, definition.Target.Id], OperationFacts.PhysicalPaths,
+            OperationFacts.Inventory,
             ArchiveWitness.App.Text.Main_Archives.Clone_QueueCloneOperation_PreparingCloneInventoryAnd_Text,
             async (job, token) =>
             {
@@ -399,7 +472,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // Only clone jobs that finished with errors or needing review can be retried; any
             // other kind or state ends the call without a message.
             if (storedJob?.Kind != CloneOperationKind ||
-                storedJob.State is not (PersistentJobState.CompletedWithErrors or PersistentJobState.CompletedNeedsReview))
+                storedJob.State is not (PersistentJobState.CompletedWithErrors or PersistentJobState.CompletedWithFindings))
             {
                 return;
             }
@@ -462,7 +535,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     {
                         _cloneRetryRequests.Remove(job.Id);
                         if (retry.GetPersistentState() is PersistentJobState.Completed
-                            or PersistentJobState.Superseded or PersistentJobState.Abandoned)
+                            or PersistentJobState.Skipped or PersistentJobState.Cancelled)
                             job.SetCloneRetryAvailable(false);
                         retry.PropertyChanged -= release;
                     }

@@ -7,9 +7,7 @@ using System.Text.Json.Serialization;
 using System.IO.Compression;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Hashing;
 using ArchiveWitness.Core.Licensing;
-using ArchiveWitness.Core.Security;
 using ArchiveWitness.Core.Services;
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -157,8 +155,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             startupJobs.Add(QueueOperation(
                 string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_RefreshOnlineArchivesAtStartupAsync_StartupRefresh_Text, archive.Name),
                 archive.Id,
-                OperationFacts.BackupIgnored | OperationFacts.NonDestructive,
-                OperationFacts.FileWritesAllowed | OperationFacts.Automatic,
+                OperationFacts.None | OperationFacts.None,
+                OperationFacts.PhysicalPaths | OperationFacts.None,
                 Text.Main_Archives.ControlledWrites_RefreshOnlineArchivesAtStartupAsync_StartingAutomaticMetadataOnly_Text,
                 async (job, token) =>
                 {
@@ -281,7 +279,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             _settings.RegistrationPolicy,
             _settings.DefaultFileScopePolicy,
             _settings.DefaultReadGently,
-            _settings.StartupRefresh == StartupRefreshBehavior.MetadataChangedFilesAhead,
+            _settings.StartupRefresh == StartupRefreshBehavior.RefreshOnlineArchives,
             _archiveSettingsResolver.ResolveOpenWriteAccess(Guid.Empty).GlobalEnabled);
         if (archiveInput is null || string.IsNullOrWhiteSpace(archiveInput.Name))
         {
@@ -313,7 +311,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         ContentReadConfirmationResult readChoice;
         // A registration policy on the input overrides the global default; only AskEachTime shows
         // the dialog, and the other policies choose without recovery mode.
-        if ((archiveInput.RegistrationPolicy ?? _settings.RegistrationPolicy) == ArchiveRegistrationPolicy.AskEachTime)
+        if ((archiveInput.RegistrationPolicy ?? _settings.RegistrationPolicy) == ArchiveRegistrationPolicy.AskEveryTime)
         {
             readChoice = await _interaction.ConfirmContentReadAsync(
                 Text.Main_Archives.UserFeedback_RegisterArchiveAsync_ReadFilesAndSave_Text,
@@ -325,7 +323,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         }
         else
         {
-            readChoice = new ContentReadConfirmationResult((archiveInput.RegistrationPolicy ?? _settings.RegistrationPolicy) == ArchiveRegistrationPolicy.ReadFilesAndSave, false);
+            readChoice = new ContentReadConfirmationResult((archiveInput.RegistrationPolicy ?? _settings.RegistrationPolicy) == ArchiveRegistrationPolicy.InventoryAndCreateReferences, false);
         }
         var readContentRequested = readChoice.PrimarySelected;
         var registration = CreateArchiveRegistration(
@@ -339,17 +337,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             archiveInput.UseGlobalReadPolicy,
             archiveInput.StartupRefreshOverride,
             archiveInput.OpenWriteOverride);
-        var facts = OperationFacts.DatabaseChanged | OperationFacts.NonDestructive;
+        var facts = OperationFacts.Inventory | OperationFacts.None;
         if (readContentRequested)
         {
-            facts |= OperationFacts.FileContents | OperationFacts.NonDestructive;
+            facts |= OperationFacts.ContentHashes | OperationFacts.None;
         }
 
         QueueOperation(
             registration.Job.Name,
             archive.Id,
             facts,
-            OperationFacts.FileWritesAllowed,
+            OperationFacts.PhysicalPaths,
             Text.Main_Archives.UserFeedback_RegisterArchiveAsync_StartingTheFirstFile_Text,
             async (_, _) => await CompleteArchiveRegistrationAsync(registration),
             resourceKey: GetStorageResourceKey(archive.RootPath, archive.VolumeIdentity),
@@ -386,18 +384,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         QueueOperation(
             string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.LocationDecisions_RemoveArchiveWithLogAsync_RemoveArchive_Text_Variant2, item.Name),
             archive.Id,
-            OperationFacts.DatabaseChanged | OperationFacts.FileWrites | OperationFacts.NonDestructive,
+            OperationFacts.Inventory | OperationFacts.PhysicalPaths | OperationFacts.None,
             OperationFacts.None,
             Text.Main_LocationActions.LocationDecisions_RemoveArchiveWithLogAsync_RemovingArchiveWitnessRecords_Text,
-            async (job, token) =>
-            {
-                // Hold the catalogue's write reservation for this archive for the whole removal,
-                // and release it on exit even when the removal throws or is cancelled.
-                await using CatalogMaintenanceCoordinator.MaintenanceReservation _ =
-                    await _persistence.MaintenanceCoordinator.AcquireForWriteAsync(token, archive.Id);
-                OperationActivitySummary result = await _activity.RemoveArchiveAsync(job.Id, archive, token);
-                job.Complete("COMPLETED", result.ToResultText());
-            });
+            (job, token) => RemoveArchiveWithLogAsync(job, item, archive, token));
         return true;
     }
 }

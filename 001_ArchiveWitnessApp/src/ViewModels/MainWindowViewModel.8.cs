@@ -30,8 +30,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // Both of these actions accept what is on disk now, so they need file contents; that
         // limits them to online archives and sends them through an archive scan instead of a
         // stored decision job.
-        var trustContent = action is Core.Services.FileAcceptanceFilter.AcceptCurrentLocationAndUpdateChecksum
-            or Core.Services.FileAcceptanceFilter.AcceptCurrentVersion;
+        var trustContent = action is Core.Services.FileAcceptanceFilter.LocationsAndChecksums
+            or Core.Services.FileAcceptanceFilter.CurrentVersions;
         var groups = new List<(Core.Domain.ArchiveCatalog Catalog, Core.Services.FileSearchQuery Query, long Total)>();
         // Without an archive id in the query, every archive with a loaded catalog is included;
         // otherwise only the matching one is.
@@ -63,16 +63,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
         var title = action switch
         {
-            Core.Services.FileAcceptanceFilter.AcceptCurrentVersion => Main_FileChecks.MatchingAcceptance_AcceptMatchingFilesAsync_AcceptCurrentVersions_Text,
-            Core.Services.FileAcceptanceFilter.AcceptCurrentLocation => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_AcceptLocations_Text,
-            Core.Services.FileAcceptanceFilter.AcceptCurrentLocationAndUpdateChecksum => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_AcceptLocationsAndSave_Text,
+            Core.Services.FileAcceptanceFilter.CurrentVersions => Main_FileChecks.MatchingAcceptance_AcceptMatchingFilesAsync_AcceptCurrentVersions_Text,
+            Core.Services.FileAcceptanceFilter.Locations => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_AcceptLocations_Text,
+            Core.Services.FileAcceptanceFilter.LocationsAndChecksums => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_AcceptLocationsAndSave_Text,
             _ => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_AcceptRemovals_Text
         };
         var consequence = action switch
         {
-            Core.Services.FileAcceptanceFilter.AcceptCurrentVersion => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_ReplaceTheirSavedChecksums_Text,
-            Core.Services.FileAcceptanceFilter.AcceptCurrentLocation => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_MakeTheseLocationsExpected_Text_Variant2,
-            Core.Services.FileAcceptanceFilter.AcceptCurrentLocationAndUpdateChecksum => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_MakeTheseLocationsExpected_Text,
+            Core.Services.FileAcceptanceFilter.CurrentVersions => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_ReplaceTheirSavedChecksums_Text,
+            Core.Services.FileAcceptanceFilter.Locations => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_MakeTheseLocationsExpected_Text_Variant2,
+            Core.Services.FileAcceptanceFilter.LocationsAndChecksums => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_MakeTheseLocationsExpected_Text,
             _ => Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_StopExpectingTheseMissing_Text
         };
         var content = new UserDialogContent(
@@ -112,9 +112,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     true,
                     false,
                     true,
-                    action is Core.Services.FileAcceptanceFilter.AcceptCurrentVersion
-                        ? ArchiveContentReadScope.RejectedExistingCandidates
-                        : ArchiveContentReadScope.BaselineEvidenceCandidates,
+                    action is Core.Services.FileAcceptanceFilter.CurrentVersions
+                        ? ArchiveContentReadScope.AcceptCurrentVersions
+                        : ArchiveContentReadScope.AcceptObservedFilesWithChecksums,
                     false,
                     null,
                     null,
@@ -131,7 +131,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 var declaration = new DurableFileSelectionSnapshot(
                     query,
                     ToResourceEffects(GetArchiveScanChanges(options))
-                        | ResourceEffect.ArchiveInputSnapshot,
+                        | ResourceEffect.None,
                     true,
                     false,
                     ArchiveWitness.App.Text.Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_File_Text);
@@ -147,9 +147,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 title,
                 snapshot: new DurableFileSelectionSnapshot(
                     query,
-                    ResourceEffect.DurableFileJob
-                        | ResourceEffect.ArchiveRecord
-                        | ResourceEffect.SameCatalogRead,
+                    ResourceEffect.None
+                        | ResourceEffect.UpdateMetadata
+                        | ResourceEffect.None,
                     true));
         }
     }
@@ -170,12 +170,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         QueueOperation(
             title,
             new Optional<Guid>(archiveId),
-            Core.Services.OperationFacts.ArchiveRecord
-                | Core.Services.OperationFacts.SameCatalogRead
-                | Core.Services.OperationFacts.DurableFileJob,
-            Core.Services.OperationFacts.ArchiveRecord
-                | Core.Services.OperationFacts.SameCatalogRead
-                | Core.Services.OperationFacts.DurableFileJob,
+            Core.Services.OperationFacts.ArchiveIdentity
+                | Core.Services.OperationFacts.None
+                | Core.Services.OperationFacts.None,
+            Core.Services.OperationFacts.ArchiveIdentity
+                | Core.Services.OperationFacts.None
+                | Core.Services.OperationFacts.None,
             ArchiveWitness.App.Text.Main_LocationActions.MatchingAcceptance_QueueSelectionDecision_ApplyingTheReviewedCatalog_Text,
             (job, token) => ExecuteSelectionDecisionAsync(job, definition, token),
             null,
@@ -196,8 +196,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // Only location acceptance and missing-file removal run here; content-based actions go
         // through an archive scan instead, so any other action reaching this job is a failure.
         if (_jobStore is null || _catalogStore is not Core.Services.IBulkCatalogDecisionStore bulk
-            || definition.Action is not Core.Services.FileAcceptanceFilter.AcceptCurrentLocation
-                and not Core.Services.FileAcceptanceFilter.BaselineMissing)
+            || definition.Action is not Core.Services.FileAcceptanceFilter.Locations
+                and not Core.Services.FileAcceptanceFilter.Removals)
         {
             throw new InvalidOperationException(Main_LocationActions.MatchingAcceptance_ExecuteSelectionDecisionAsync_TheCatalogCannotApply_Text);
         }
@@ -244,9 +244,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // combination are counted as completed but left alone.
             var pending = items
                 .Where(item => item.Outcome == Core.Services.PersistentJobItemOutcome.Pending)
-                .Where(item => item.ResourceEffect == (long)(Core.Services.ResourceEffect.DurableFileJob
-                    | Core.Services.ResourceEffect.ArchiveRecord
-                    | Core.Services.ResourceEffect.SameCatalogRead))
+                .Where(item => item.ResourceEffect == (long)(Core.Services.ResourceEffect.None
+                    | Core.Services.ResourceEffect.UpdateMetadata
+                    | Core.Services.ResourceEffect.None))
                 .Select(item => item.ResourceId)
                 .ToArray();
             if (pending.Length != 0)
@@ -282,7 +282,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             completed - applied);
         // Catalogs are reloaded once after every page is processed, keeping the current directory
         // and file, rather than after each batch.
-        await ReloadArchivesAsync(preserveDirectoryAndFile: true, refreshCurrentCatalog: true);
+        await ReloadArchivesAsync(null, false, SelectedFile?.Id, true, true);
         job.Complete("COMPLETED", summary);
     }
 
@@ -294,13 +294,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         CanApproveSelection
         && GetActionAvailability(
             _selectedApprovableFiles,
-            Core.Services.ResourceEffect.ArchiveContent
-                | Core.Services.ResourceEffect.ArchiveRecord
-                | Core.Services.ResourceEffect.SameCatalogRead
-                | Core.Services.ResourceEffect.BaselineRecord
-                | Core.Services.ResourceEffect.ChecksumSource
-                | Core.Services.ResourceEffect.ChecksumManifest
-                | Core.Services.ResourceEffect.ExternalChecksumFile,
+            Core.Services.ResourceEffect.ReadContent
+                | Core.Services.ResourceEffect.UpdateMetadata
+                | Core.Services.ResourceEffect.None
+                | Core.Services.ResourceEffect.UpdateReferenceChecksum
+                | Core.Services.ResourceEffect.None
+                | Core.Services.ResourceEffect.UpdateReferenceChecksum
+                | Core.Services.ResourceEffect.None,
             ArchiveWitness.App.Text.Main_FileChecks.BaselineApproval_CanApproveSelectionNow_AcceptingTheCurrentVersion_Text,
             ArchiveWitness.App.Text.Main_FileChecks.BaselineApproval_CanApproveSelectionNow_ChecksumFileListOr_Text).IsAllowed;
     /// <summary>
@@ -311,13 +311,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         ? ArchiveWitness.App.Text.Main_FileChecks.BaselineApproval_ApproveSelectionTooltip_AcceptTheObservedContent_Text
         : GetActionAvailability(
             _selectedApprovableFiles,
-            Core.Services.ResourceEffect.ArchiveContent
-                | Core.Services.ResourceEffect.ArchiveRecord
-                | Core.Services.ResourceEffect.SameCatalogRead
-                | Core.Services.ResourceEffect.BaselineRecord
-                | Core.Services.ResourceEffect.ChecksumSource
-                | Core.Services.ResourceEffect.ChecksumManifest
-                | Core.Services.ResourceEffect.ExternalChecksumFile,
+            Core.Services.ResourceEffect.ReadContent
+                | Core.Services.ResourceEffect.UpdateMetadata
+                | Core.Services.ResourceEffect.None
+                | Core.Services.ResourceEffect.UpdateReferenceChecksum
+                | Core.Services.ResourceEffect.None
+                | Core.Services.ResourceEffect.UpdateReferenceChecksum
+                | Core.Services.ResourceEffect.None,
             ArchiveWitness.App.Text.Main_FileChecks.BaselineApproval_ApproveSelectionTooltip_AcceptingTheCurrentVersion_Text,
             ArchiveWitness.App.Text.Main_FileChecks.BaselineApproval_ApproveSelectionTooltip_ChecksumFileListOr_Text).Explanation
             ?? ArchiveWitness.App.Text.Main_FileChecks.BaselineApproval_ApproveSelectionTooltip_NoSelectedFileHas_Text;

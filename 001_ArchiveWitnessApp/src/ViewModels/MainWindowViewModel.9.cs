@@ -5,10 +5,8 @@ using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text.Json;
-using ArchiveWitness.App.Infrastructure;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Processing;
 using ArchiveWitness.Core.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
@@ -166,8 +164,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     file.ArchiveId == group.ArchiveId &&
                     file.PresenceState == PresenceState.Present &&
                     file.CurrentDigest == group.Digest &&
-                    file.VerificationRequirement == VerificationRequirement.Required &&
-                    file.ChecksumState is ChecksumState.Never or ChecksumState.Stale)
+                    file.VerificationRequirement == VerificationRequirement.NeedsVerification &&
+                    file.ChecksumState is ChecksumState.NotChecked or ChecksumState.BaselineCreated)
                 .ToArray();
             previews.Add(new SelectedDuplicatePreview(group, members));
         }
@@ -223,11 +221,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             groups.Count == 1 ? AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_AcceptDuplicateGroup_Text : string.Format(
                 CultureInfo.CurrentCulture, AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_AcceptDuplicateGroups_Text, groups.Count),
             archiveIds,
-            OperationFacts.ChangesAuthoritativeBaselineState
-                | OperationFacts.ChangesLocationState
-                | OperationFacts.ChangesRecordedChecksumState,
-            OperationFacts.ChangesLocationState
-                | OperationFacts.ReadsCatalog,
+            OperationFacts.References
+                | OperationFacts.LocationFindings
+                | OperationFacts.ContentHashes,
+            OperationFacts.LocationFindings
+                | OperationFacts.Inventory,
             AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_RecheckingTheSelectedDuplicate_Text,
             async (job, token) =>
             {
@@ -252,8 +250,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                                 file.ArchiveId == preview.Group.ArchiveId &&
                                 file.PresenceState == PresenceState.Present &&
                                 file.CurrentDigest == preview.Group.Digest &&
-                                file.VerificationRequirement == VerificationRequirement.Required &&
-                                file.ChecksumState is ChecksumState.Never or ChecksumState.Stale)
+                                file.VerificationRequirement == VerificationRequirement.NeedsVerification &&
+                                file.ChecksumState is ChecksumState.NotChecked or ChecksumState.BaselineCreated)
                             .ToArray();
                         // Skipped groups report their preview members, not the current matches, so
                         // every copy the user saw at confirmation appears in the job results.
@@ -293,7 +291,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                             foreach (var member in matching)
                             {
                                 await results.AddAsync(
-                                    member, member.Id, JobResultCategory.UserAccepted, AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_AcceptedAsAnIntentional_Text);
+                                    member, member.Id, JobResultCategory.Completed, AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_AcceptedAsAnIntentional_Text);
                             }
                             continue;
                         }
@@ -304,7 +302,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         // members approved but the group not authorized. Each adopted member
                         // counts as one location and one saved checksum set.
                         foreach (FileIntegrityRecord? legacyMember in matching.Where(file => file.IsObservedOnly &&
-                                     file.VerificationRequirement == VerificationRequirement.Required))
+                                     file.VerificationRequirement == VerificationRequirement.NeedsVerification))
                         {
                             legacyMember.AdoptLocationAsExpected(AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_HashedDuplicateAcceptedAs_Text);
                             ApprovedVersionChange approval = legacyMember.ApproveCurrentContent(
@@ -323,7 +321,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         foreach (FileIntegrityRecord? member in matching)
                         {
                             await results.AddAsync(
-                                member, member.Id, JobResultCategory.UserAccepted, AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_AcceptedAsAnIntentional_Text);
+                                member, member.Id, JobResultCategory.Completed, AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_AcceptedAsAnIntentional_Text);
                         }
                     }
 
@@ -346,8 +344,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     // over refreshed counts. The earlier selection, or the all-archives view, is
                     // restored.
                     await ReloadArchivesAsync(
-                        preserveSelectionArchiveId: archiveFilterId,
-                        preserveAllArchives: preserveAllArchives);
+                        archiveFilterId,
+                        preserveAllArchives);
                     job.Complete("COMPLETED", result);
                     StatusMessage = result;
                 }
@@ -360,7 +358,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             },
             fileClaims: CreateFileClaimDefinitions(
                 capturedPreviews.SelectMany(preview => preview.Members),
-                ResourceEffect.EditCatalog | ResourceEffect.Write,
+                ResourceEffect.UpdateMetadata | ResourceEffect.PhysicalWrite,
                 includeRelatedReferences: true));
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class MainWindowViewModel
     {
         if (HasAllMatchingSelection)
         {
-            await AcceptMatchingFilesAsync(FileAcceptanceFilter.Pending);
+            await AcceptMatchingFilesAsync(FileAcceptanceFilter.CurrentVersions);
             return;
         }
 
@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel
         var safety = Text.Main_FileChecks.BaselineApproval_ApproveBaselinesSelectedAsync_ForEachAcceptedFile_safety;
         // The duplicate note is added once if any candidate has a possible duplicate. Accepting
         // the file does not settle the duplicate question.
-        if (candidates.Any(static file => file.Record.DuplicateState == DuplicateState.Possible))
+        if (candidates.Any(static file => file.Record.DuplicateState == DuplicateState.Unauthorized))
             safety += Text.Main_FileChecks.BaselineApproval_ApproveBaselinesSelectedAsync_DuplicateReviewIsSeparate_safety;
         // This prompt is shown only on the branch where no ready evidence exists. The
         // evidence-choice dialog builds its own content.
@@ -192,7 +192,7 @@ public sealed partial class MainWindowViewModel
                         candidates
                             .Where(candidate => readyEvidence.ContainsKey(candidate.Id))
                             .Select(candidate =>
-                                $"{candidate.PrimaryPath} — {readyEvidence[candidate.Id].ObservedAtUtc:O} — {FormatEvidenceChecksums(readyEvidence[candidate.Id].Digests, perSecondSuffix: true)}")),
+                                $"{candidate.PrimaryPath} — {readyEvidence[candidate.Id].ObservedAtUtc:O} — {FormatEvidenceChecksums(readyEvidence[candidate.Id].Digests, inline: true)}")),
                     string.Join(Environment.NewLine, facts),
                     safety);
             var choice = await _interaction.ChooseChecksumEvidenceAsync(
@@ -278,8 +278,8 @@ public sealed partial class MainWindowViewModel
                         Text.Main_FileChecks.BaselineApproval_ApproveBaselinesSelectedAsync_AcceptCurrentVersions_Text_Variant3,
                         readyIds.Length),
                 readyArchiveIds,
-                OperationFacts.Writes | OperationFacts.BypassesSecondConfirmation,
-                OperationFacts.MutatesCurrentApproved | OperationFacts.RestoresLink,
+                OperationFacts.PhysicalPaths | OperationFacts.None,
+                OperationFacts.References | OperationFacts.References,
                 Text.Main_FileChecks.BaselineApproval_ApproveBaselinesSelectedAsync_RecheckingTheSelectedCalculated_Text,
                 async (job, token) =>
                 {
@@ -335,7 +335,7 @@ public sealed partial class MainWindowViewModel
                                 Text.Main_FileChecks.BaselineApproval_ApproveBaselinesSelectedAsync_UserChoseAndUsed_Text,
                                 decisionEvidenceChoice,
                                 currentEvidence.ObservedAtUtc,
-                                FormatEvidenceChecksums(currentEvidence.Digests, perSecondSuffix: true)));
+                                FormatEvidenceChecksums(currentEvidence.Digests, inline: true)));
                         await digestStore.AcceptCalculatedDigestVersionAsync(
                             record,
                             change,
@@ -355,7 +355,7 @@ public sealed partial class MainWindowViewModel
                             Text.Main_FileChecks.BaselineApproval_ApproveBaselinesSelectedAsync_UsedCompleteCalculatedEvidence_Text,
                             record.RelativePath,
                             currentEvidence.ObservedAtUtc,
-                            FormatEvidenceChecksums(currentEvidence.Digests, perSecondSuffix: true)));
+                            FormatEvidenceChecksums(currentEvidence.Digests, inline: true)));
                         // Only files that reach this point are counted. Skipped files still appear
                         // in the job results.
                         accepted++;
@@ -387,7 +387,7 @@ public sealed partial class MainWindowViewModel
                 requiredChecksum: true,
                 claims: CreateFileClaimDefinitions(
                     readyCandidates.Select(static candidate => candidate.Record),
-                    ResourceEffect.MutatesCurrentApproved | ResourceEffect.BypassesSecondConfirmation,
+                    ResourceEffect.UpdateReferenceChecksum | ResourceEffect.None,
                     replaceCurrentApproved: true,
                     false));
         }
@@ -405,7 +405,7 @@ public sealed partial class MainWindowViewModel
                 CheckChanges: true,
                 VerifyIntegrity: false,
                 RefreshTechnicalMetadata: true,
-                ContentReadScope: ArchiveContentReadScope.ChangedCandidates,
+                ContentReadScope: ArchiveContentReadScope.AcceptCurrentVersions,
                 RecoveryMode: useRecoveryMode,
                 SpecificFileIds: [.. selected.Select(static file => file.Id)],
                 ForceRediscoveryVersion: decisionEvidenceChoice);

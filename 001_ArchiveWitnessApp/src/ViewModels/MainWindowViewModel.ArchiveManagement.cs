@@ -98,7 +98,7 @@ public sealed partial class MainWindowViewModel
         QueueOperation(
             string.Format(CultureInfo.CurrentCulture,
                 Main_Archives.ArchiveManagement_ReconnectArchiveAsync_ReconnectArchive_Text_Variant3, item.Name),
-            [archiveId], OperationFacts.Modified, OperationFacts.None,
+            [archiveId], OperationFacts.Inventory, OperationFacts.None,
             Main_Archives.ArchiveManagement_ReconnectArchiveAsync_UpdatingTheReviewedArchive_Text,
             async (_, _) =>
             {
@@ -187,8 +187,8 @@ public sealed partial class MainWindowViewModel
                         Main_Archives.ArchiveManagement_CompleteArchiveRegistrationAsync_FileScopeSaved_Text,
                         FormatFileScopeSummary(registration.FileScopePolicy)));
             }
-            await ReloadArchivesAsync(archive.Id, activateJobs: false, clearJobHistory: false,
-                revealArchiveFilesTab: true);
+            await ReloadArchivesAsync(archive.Id, false, null, false,
+                true);
             registrationJob.RecordNote(Main_Archives.ArchiveManagement_CompleteArchiveRegistrationAsync_ArchiveAddedStartingThe_Text);
             var inventorySummary = await RunRegistrationStageAsync(
                 archive,
@@ -199,8 +199,8 @@ public sealed partial class MainWindowViewModel
             // archive list is then reloaded so the new counts show up.
             var adopted = await _catalogStore.AdoptCurrentInventoryAsync(
                 archive.Id, _clock.UtcNow, registrationJob.Cancellation.Token);
-            await ReloadArchivesAsync(archive.Id, activateJobs: false, clearJobHistory: false,
-                revealArchiveFilesTab: true);
+            await ReloadArchivesAsync(archive.Id, false, null, false,
+                true);
             var statistics = await _catalogStore.GetArchiveStatisticsAsync(
                 archive.Id, registrationJob.Cancellation.Token);
             var expectedFiles = statistics.ExpectedFilesWithoutReference;
@@ -379,7 +379,7 @@ public sealed partial class MainWindowViewModel
         }
         // Reloading once after the loop, instead of for each archive, also clears the job history
         // and reactivates jobs.
-        if (changed) await ReloadArchivesAsync(activateJobs: true, clearJobHistory: true, revealArchiveFilesTab: true);
+        if (changed) await ReloadArchivesAsync();
     }
     public async Task OfferToLocateSelectedArchiveAsync()
     {

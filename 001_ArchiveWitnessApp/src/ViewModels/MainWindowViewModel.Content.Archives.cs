@@ -12,11 +12,8 @@ using Avalonia.Threading;
 using System.IO.Compression;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Scanning;
 using ArchiveWitness.Core.Services;
 using CommunityToolkit.Mvvm.Input;
-using ArchiveWitness.Core.Reports;
-using ArchiveWitness.Core.Security;
 using ArchiveWitness.Infrastructure;
 using System.Net.Http;
 using System.Net.Http.Json;
@@ -89,8 +86,8 @@ public sealed partial class MainWindowViewModel
                 targetArchive.Name,
                 targetFile.RelativePath),
             [targetArchive.Id, sourceArchive.Id],
-            retainedMetadata?.Changes ?? OperationFacts.ObservesStatus | OperationFacts.WritesStatus | OperationFacts.ModifiesCatalog,
-            retainedMetadata?.DependsOn ?? OperationFacts.RequiresArchive | OperationFacts.ObservesStatus | OperationFacts.WritesStatus | OperationFacts.ModifiesTargetMembership | OperationFacts.ModifiesCatalog,
+            retainedMetadata?.Changes ?? OperationFacts.None | OperationFacts.None | OperationFacts.Inventory,
+            retainedMetadata?.DependsOn ?? OperationFacts.ArchiveRoot | OperationFacts.None | OperationFacts.None | OperationFacts.Inventory | OperationFacts.Inventory,
             retainedMetadata?.StartMessage ?? Text.Comparison_ArchiveSync.PeerDesiredVersion_QueuePeerDesiredVersionOperation_ApplyingTheConfirmedDesired_Text,
             async (liveJob, cancellationToken) =>
             {
@@ -165,7 +162,7 @@ public sealed partial class MainWindowViewModel
             await _jobStore.SaveJobResultsAsync(
                 job.Id,
                 [new JobFileResult(
-                    JobResultCategory.NeedsReview,
+                    JobResultCategory.Findings,
                     refreshedFile.Id.ToString("D"),
                     refreshedFile.ArchiveId,
                     refreshedFile.Id,
@@ -200,7 +197,7 @@ public sealed partial class MainWindowViewModel
     private async Task<(ArchiveCatalog SourceArchive, ArchiveCatalog TargetArchive, FileIntegrityRecord SourceFile, FileIntegrityRecord TargetFile)>
         LoadPeerDesiredVersionContextAsync(
             PeerDesiredVersionRequest request,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default)
     {
         // Both archives must be present in the catalog; a missing one stops queueing before any
         // claims are taken.
@@ -225,37 +222,37 @@ public sealed partial class MainWindowViewModel
     {
         // The same effects apply to both files and both archives, so this request conflicts with
         // any job touching either side, not only the target.
-        const ResourceEffect effect = ResourceEffect.ReadRowSnapshot
-            | ResourceEffect.ReadMembershipSnapshot
-            | ResourceEffect.ReadIdentity
-            | ResourceEffect.ReadFingerprint
-            | ResourceEffect.VerifyMaterialized
-            | ResourceEffect.CommitExclusive;
+        const ResourceEffect effect = ResourceEffect.None
+            | ResourceEffect.None
+            | ResourceEffect.None
+            | ResourceEffect.None
+            | ResourceEffect.ReadContent
+            | ResourceEffect.None;
         var description = Text.Comparison_ArchiveSync.PeerDesiredVersion_GetPeerDesiredVersionAvailability_TheReviewedPeerPaths_factDescription;
         var additionalDependencies = new List<ActionResourceDependency>
         {
             new(
-                ResourceKind.ArchiveFileForm,
+                ResourceKind.File,
                 ResourceClaimKeys.File(sourceFile.Id),
                 effect,
                 description),
             new(
-                ResourceKind.ArchiveFileForm,
+                ResourceKind.File,
                 ResourceClaimKeys.File(targetFile.Id),
                 effect,
                 description),
             new(
-                ResourceKind.ArchiveFormWrite,
+                ResourceKind.File,
                 ResourceClaimKeys.Archive(request.SourceArchiveId),
-                effect | ResourceEffect.CommitArchiveContainer,
+                effect | ResourceEffect.PhysicalWrite,
                 description),
             new(
-                ResourceKind.ArchiveFormWrite,
+                ResourceKind.File,
                 ResourceClaimKeys.Archive(request.TargetArchiveId),
-                effect | ResourceEffect.CommitArchiveContainer,
+                effect | ResourceEffect.PhysicalWrite,
                 description),
-            new(ResourceKind.ArchiveVisibleResults, ResourceClaimKeys.Archive(request.SourceArchiveId), effect, description),
-            new(ResourceKind.ArchiveVisibleResults, ResourceClaimKeys.Archive(request.TargetArchiveId), effect, description)
+            new(ResourceKind.ArchiveInventory, ResourceClaimKeys.Archive(request.SourceArchiveId), effect, description),
+            new(ResourceKind.ArchiveInventory, ResourceClaimKeys.Archive(request.TargetArchiveId), effect, description)
         };
         return ResourceClaimPolicy.Evaluate(
             _jobClaimDefinitions.SelectMany(pair =>
@@ -288,15 +285,15 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     private static ResourceClaimDefinition[] CreatePeerDesiredVersionClaims(FileIntegrityRecord targetFile)
     {
-        const ResourceEffect peerDesiredVersionEffect = ResourceEffect.ReadRowSnapshot
-            | ResourceEffect.VerifyMaterialized
-            | ResourceEffect.CommitExclusive;
+        const ResourceEffect peerDesiredVersionEffect = ResourceEffect.None
+            | ResourceEffect.ReadContent
+            | ResourceEffect.None;
         return NormalizeClaimDefinitions([
             .. CreateFileClaimDefinitions(
                 [targetFile],
                 peerDesiredVersionEffect,
                 includeCandidateStaging: true),
-            .. CreateArchiveClaimDefinitions([targetFile.ArchiveId], OperationFacts.ModifiesCatalog)
+            .. CreateArchiveClaimDefinitions([targetFile.ArchiveId], OperationFacts.Inventory)
         ]);
     }
 

@@ -103,8 +103,8 @@ public sealed partial class MainWindowViewModel
                 ? Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesAsync_AcceptDuplicateCopy_Text
                 : string.Format(CultureInfo.CurrentCulture, Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesAsync_AcceptDuplicateCopies_Text, selected.Length),
             archiveIds,
-            OperationFacts.FileRecords | OperationFacts.DuplicateGroups | OperationFacts.ApprovedVersions,
-            OperationFacts.DuplicateDecisions | OperationFacts.DuplicateGroups,
+            OperationFacts.Inventory | OperationFacts.DuplicateFindings | OperationFacts.References,
+            OperationFacts.DuplicateFindings | OperationFacts.DuplicateFindings,
             Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesAsync_RecheckingTheSelectedDuplicate_Text,
             async (job, token) =>
             {
@@ -119,7 +119,7 @@ public sealed partial class MainWindowViewModel
                     FileIntegrityRecord? stored = await _catalogStore.GetFileAsync(id, token);
                     if (stored?.CurrentDigest is not null
                         && stored.PresenceState == PresenceState.Present
-                        && stored.DuplicateState == DuplicateState.Unresolved)
+                        && stored.DuplicateState == DuplicateState.Unauthorized)
                     {
                         current.Add(stored);
                     }
@@ -147,7 +147,7 @@ public sealed partial class MainWindowViewModel
                         // Only observed-only copies under the standard verification requirement
                         // get their location adopted and content approved; other copies are still
                         // authorized as duplicate members below, without approval.
-                        if (fileRecord.IsObservedOnly && fileRecord.VerificationRequirement == VerificationRequirement.Standard)
+                        if (fileRecord.IsObservedOnly && fileRecord.VerificationRequirement == VerificationRequirement.Current)
                         {
                             fileRecord.AdoptLocationAsExpected(Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesAsync_SelectedDuplicateCopyAccepted_Text);
                             ApprovedVersionChange change = fileRecord.ApproveCurrentContent(
@@ -180,7 +180,7 @@ public sealed partial class MainWindowViewModel
                             await results.AddAsync(
                                 member,
                                 member.Id,
-                                JobResultCategory.Succeeded,
+                                JobResultCategory.Completed,
                                 Main_LocationActions.ControlledWrites_AcceptSelectedDuplicateCopiesAsync_SelectedDuplicateCopyAccepted_Text_Variant3);
                         }
                     }
@@ -215,7 +215,7 @@ public sealed partial class MainWindowViewModel
             null,
             CreateFileClaimDefinitions(
                 selected.Select(row => row.Record),
-                ResourceEffect.CatalogRead | ResourceEffect.CatalogWrite | ResourceEffect.JobResultWrite | ResourceEffect.DuplicateDecisionWrite | ResourceEffect.ApprovedVersionWrite,
+                ResourceEffect.None | ResourceEffect.UpdateMetadata | ResourceEffect.None | ResourceEffect.UpdateDuplicateAuthorization | ResourceEffect.UpdateReferenceChecksum,
                 true,
                 false),
             null,
@@ -338,7 +338,7 @@ public sealed partial class MainWindowViewModel
 
         // The caution text is added only when the copy uses a non-standard verification
         // requirement.
-        string caution = selected.Record.VerificationRequirement == VerificationRequirement.Standard
+        string caution = selected.Record.VerificationRequirement == VerificationRequirement.Current
             ? string.Empty
             : Main_Window.AuthorizeDuplicateAsync_CautionThisMatchUses_Text;
 
@@ -378,8 +378,8 @@ public sealed partial class MainWindowViewModel
         QueueOperation(
             jobName,
             [archive.Id],
-            OperationFacts.FileRecords | OperationFacts.DuplicateGroups | OperationFacts.ArchiveRoot | OperationFacts.FileSystem,
-            OperationFacts.ArchiveContent | OperationFacts.FileRecords | OperationFacts.DuplicateDecisions | OperationFacts.DuplicateGroups | OperationFacts.FileSystem,
+            OperationFacts.Inventory | OperationFacts.DuplicateFindings | OperationFacts.ArchiveRoot | OperationFacts.PhysicalPaths,
+            OperationFacts.ContentHashes | OperationFacts.Inventory | OperationFacts.DuplicateFindings | OperationFacts.DuplicateFindings | OperationFacts.PhysicalPaths,
             Main_LocationActions.ControlledWrites_RunControlledWriteBatchAsync_RecheckingTheSelectedDuplicate_Text,
             async (job, token) =>
             {
@@ -403,7 +403,7 @@ public sealed partial class MainWindowViewModel
                             job.Id,
                             [
                                 new JobFileResult(
-                                    result.Succeeded ? JobResultCategory.Succeeded : JobResultCategory.Failed,
+                                    result.Succeeded ? JobResultCategory.Completed : JobResultCategory.Errors,
                                     fileRecord.Id.ToString("D"),
                                     archive.Id,
                                     fileRecord.Id,
@@ -423,7 +423,7 @@ public sealed partial class MainWindowViewModel
                     }
 
                     job.Report(new ArchiveScanProgress(
-                        ArchiveScanPhase.Processing,
+                        ArchiveScanPhase.Cataloging,
                         rowIds.Length,
                         completed,
                         failed,
@@ -466,7 +466,7 @@ public sealed partial class MainWindowViewModel
             null,
             CreateFileClaimDefinitions(
                 rows.Select(row => row.Record),
-                ResourceEffect.CatalogWrite | ResourceEffect.JobResultWrite | ResourceEffect.ArchiveRead | ResourceEffect.DuplicateDecisionWrite | ResourceEffect.ArchiveWrite | ResourceEffect.ArchiveDelete,
+                ResourceEffect.UpdateMetadata | ResourceEffect.None | ResourceEffect.ReadContent | ResourceEffect.UpdateDuplicateAuthorization | ResourceEffect.PhysicalWrite | ResourceEffect.DeletePhysicalFile,
                 true,
                 true),
             null,

@@ -95,7 +95,7 @@ public sealed partial class MainWindowViewModel
 
         // Only a passed compatibility check lets testing go ahead. Tool source, versions and
         // diagnostic are shown so the user can see which tools were rejected.
-        if (validatorInfo.CompatibilityStatus != FfmpegCompatibilityStatus.Passed)
+        if (validatorInfo.CompatibilityStatus != FfmpegCompatibilityStatus.Certified)
         {
             await _interaction.ShowMessageAsync(
                 AppText.ArchiveLifecycle_ValidateMediaAsync_MediaToolsAreNot_Text,
@@ -181,11 +181,11 @@ public sealed partial class MainWindowViewModel
                 ? string.Format(CultureInfo.CurrentCulture, AppText.ArchiveLifecycle_ValidateMediaAsync_TestMedia_Text_Variant2, candidates[0].FileName)
                 : string.Format(CultureInfo.CurrentCulture, AppText.ArchiveLifecycle_ValidateMediaAsync_TestSelectedMediaFiles_Text, candidates.Length),
             archiveIds,
-            OperationFacts.MediaDecoderCheck,
-            OperationFacts.ExternalDecoderOutput | OperationFacts.ProtectedRead | OperationFacts.LocalFileRead,
+            OperationFacts.MediaResults,
+            OperationFacts.MediaResults | OperationFacts.ContentHashes | OperationFacts.PhysicalPaths,
             AppText.ArchiveLifecycle_ValidateMediaAsync_PreparingACompleteMedia_Text,
             (job, token) => ExecuteMediaValidationJobAsync(job, definition, token),
-            recordNotes: job =>
+            configureJob: job =>
             {
                 // The captured policy, tools and delicate-drive mode are recorded on the job so
                 // its result can be read later against the settings it used.
@@ -213,7 +213,7 @@ public sealed partial class MainWindowViewModel
             payloadSchemaVersion: 1,
             payloadJson: JsonSerializer.Serialize(definition),
             resourceClaims: CreateFileClaimDefinitions(candidates.Select(static candidate => candidate.Record),
-                ResourceEffect.LocalFileRead | ResourceEffect.ContentProtectedRead | ResourceEffect.MediaDecoderExecution));
+                ResourceEffect.ReadContent | ResourceEffect.ReadContent | ResourceEffect.ReadContent));
     }
 
     private async Task ValidateAllMatchingMediaAsync()
@@ -226,7 +226,7 @@ public sealed partial class MainWindowViewModel
             _catalogStore is not IPagedFileSearchStore store ||
             _mediaValidator is null ||
             selectedQuery.ScopeTreatment is FileScopeTreatment.InventoryOnly or FileScopeTreatment.Excluded ||
-            selectedQuery.PresenceState is PresenceState.Missing or PresenceState.Unreachable)
+            selectedQuery.PresenceState is PresenceState.Missing or PresenceState.Missing)
         {
             return;
         }
@@ -247,7 +247,7 @@ public sealed partial class MainWindowViewModel
             return;
         }
 
-        if (validatorInfo.CompatibilityStatus != FfmpegCompatibilityStatus.Passed)
+        if (validatorInfo.CompatibilityStatus != FfmpegCompatibilityStatus.Certified)
         {
             await _interaction.ShowMessageAsync(
                 AppText.ArchiveLifecycle_ValidateAllMatchingMediaAsync_MediaToolsAreNot_Text,
@@ -270,7 +270,7 @@ public sealed partial class MainWindowViewModel
             {
                 ArchiveId = item.Catalog.Id,
                 Offset = 0,
-                ScopeTreatment = FileScopeTreatment.ProtectedContent,
+                ScopeTreatment = FileScopeTreatment.Protected,
                 PresenceState = PresenceState.Present
             };
             // The summary runs on the thread pool so large catalogs do not block the UI thread.
@@ -328,8 +328,8 @@ public sealed partial class MainWindowViewModel
             QueueOperation(
                 string.Format(CultureInfo.CurrentCulture, AppText.ArchiveLifecycle_ValidateAllMatchingMediaAsync_TestMatchingMediaFiles_Text, summary.TotalCount, archive.Name),
                 [archive.Id],
-                OperationFacts.MediaDecoderCheck,
-                OperationFacts.ExternalDecoderOutput | OperationFacts.ProtectedRead | OperationFacts.LocalFileRead,
+                OperationFacts.MediaResults,
+                OperationFacts.MediaResults | OperationFacts.ContentHashes | OperationFacts.PhysicalPaths,
                 AppText.ArchiveLifecycle_ValidateAllMatchingMediaAsync_PreparingACompleteMedia_Text,
                 (job, token) => ExecuteMediaValidationJobAsync(job, definition, token),
                 createdBySettingsRevisionIsAuthoritative: true,
@@ -339,9 +339,9 @@ public sealed partial class MainWindowViewModel
                 resourceClaims: Array.Empty<ResourceClaimDefinition>(),
                 fileSelection: new DurableFileSelectionSnapshot(
                     query,
-                    ResourceEffect.LocalFileRead |
-                    ResourceEffect.ContentProtectedRead |
-                    ResourceEffect.MediaDecoderExecution));
+                    ResourceEffect.ReadContent |
+                    ResourceEffect.ReadContent |
+                    ResourceEffect.ReadContent));
         }
 
         StatusMessage = groups.Count == 1
@@ -366,7 +366,7 @@ public sealed partial class MainWindowViewModel
         // A missing release is shown as unavailable rather than failing the summary.
         string ffmpegRelease = validatorInfo.FfmpegRelease ?? AppText.ArchiveLifecycle_FormatMediaToolSummary_Unavailable_Text;
         string ffprobeRelease = validatorInfo.FfprobeRelease ?? AppText.ArchiveLifecycle_FormatMediaToolSummary_Unavailable_Text;
-        string compatibility = validatorInfo.CompatibilityStatus == FfmpegCompatibilityStatus.Passed
+        string compatibility = validatorInfo.CompatibilityStatus == FfmpegCompatibilityStatus.Certified
             ? AppText.ArchiveLifecycle_FormatMediaToolSummary_Passed_Text
             : AppText.ArchiveLifecycle_FormatMediaToolSummary_Failed_Text;
         return string.Format(

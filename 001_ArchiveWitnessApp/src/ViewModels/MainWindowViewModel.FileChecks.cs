@@ -1,9 +1,6 @@
-using ArchiveWitness.App.Assets;
 using ArchiveWitness.App.Services;
-using ArchiveWitness.App.SystemIntegration;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Infrastructure;
 using ArchiveWitness.Core.Services;
 using CommunityToolkit.Mvvm.Input;
 using System.Globalization;
@@ -213,7 +210,7 @@ public sealed partial class MainWindowViewModel
                     // An empty suffix is used when exactly one file was accepted. Any other count,
                     // including zero, uses the plural suffix.
                     var result = string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_SavedReferenceChecksumsFor_result, accepted, accepted == 1 ? string.Empty : Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_S_Text);
-                    await ReloadArchivesAsync(archiveFilterId, preserveAllArchives, firstId, selectFirst: false, announce: true);
+                    await ReloadArchivesAsync(archiveFilterId, preserveAllArchives, firstId, false, true);
                     job.Complete("COMPLETED", result);
                     StatusMessage = result;
                 },
@@ -226,7 +223,7 @@ public sealed partial class MainWindowViewModel
                 null,
                 CreateFileClaimDefinitions(
                     selectedReusable.Select(row => row.Record),
-                    ResourceEffect.CatalogWrite | ResourceEffect.ArchiveRead,
+                    ResourceEffect.UpdateMetadata | ResourceEffect.ReadContent,
                     true,
                     false),
                 null,
@@ -246,7 +243,7 @@ public sealed partial class MainWindowViewModel
                 VerifyKnown: true,
                 CopyExpectedBeforeHashing: false,
                 CopyExpectedOnHashMismatch: false,
-                ReadScopeOverride: ArchiveContentReadScope.RequestedFilesOnly,
+                ReadScopeOverride: ArchiveContentReadScope.CheckSelectedFiles,
                 UseRecoveryMode: useRecoveryMode,
                 RequestedFileIds: files.Select(file => file.Id).ToArray(),
                 FileScopePolicy: null,

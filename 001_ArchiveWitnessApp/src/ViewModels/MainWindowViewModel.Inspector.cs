@@ -168,11 +168,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private static string FormatMediaState(MediaState state) => state switch
     {
         MediaState.NotChecked => Main_FileInspector.Settings_FormatMediaState_NotTested_Text,
-        MediaState.Passed => Main_FileInspector.Settings_FormatMediaState_Passed_Text,
+        MediaState.Valid => Main_FileInspector.Settings_FormatMediaState_Passed_Text,
         MediaState.Warning => Main_FileInspector.Settings_FormatMediaState_Warning_Text,
-        MediaState.InvalidMedia => Main_FileInspector.Settings_FormatMediaState_InvalidMedia_Text,
+        MediaState.Invalid => Main_FileInspector.Settings_FormatMediaState_InvalidMedia_Text,
         MediaState.Unsupported => Main_FileInspector.Settings_FormatMediaState_Unsupported_Text,
-        MediaState.TestFailed => Main_FileInspector.Settings_FormatMediaState_TestFailed_Text,
+        MediaState.Failed => Main_FileInspector.Settings_FormatMediaState_TestFailed_Text,
         MediaState.TimedOut => Main_FileInspector.Settings_FormatMediaState_TimedOut_Text,
         MediaState.Incomplete => Main_FileInspector.Settings_FormatMediaState_Incomplete_Text,
         _ => state.ToString()
@@ -209,9 +209,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private static string FormatEvidenceSource(DigestEvidenceProvenance provenance) => provenance switch
     {
-        DigestEvidenceProvenance.CalculatedForCheck => Main_FileInspector.Settings_FormatEvidenceSource_CalculatedByArchiveWitness_Text,
+        DigestEvidenceProvenance.Calculated => Main_FileInspector.Settings_FormatEvidenceSource_CalculatedByArchiveWitness_Text,
         DigestEvidenceProvenance.Imported => Main_FileInspector.Settings_FormatEvidenceSource_ImportedFromAnotherSource_Text,
-        DigestEvidenceProvenance.PeerAuthored => Main_FileInspector.Settings_FormatEvidenceSource_ChosenFromAPeer_Text,
+        DigestEvidenceProvenance.PeerAcceptedVersion => Main_FileInspector.Settings_FormatEvidenceSource_ChosenFromAPeer_Text,
         _ => provenance.ToString()
     };
 
@@ -371,5 +371,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         string operationName,
         Func<ArchiveScanSummary, Task>? afterCompletion = null) => RunArchiveOperationAsync(archive,
             new ArchiveScanOptions(HashingOptions.Default, true, false, false,
-                ArchiveContentReadScope.CalculateCurrentChecksum, recoveryMode, ids), operationName, afterCompletion);
+                ArchiveContentReadScope.CheckSelectedFiles, recoveryMode, ids), operationName, afterCompletion);
 }

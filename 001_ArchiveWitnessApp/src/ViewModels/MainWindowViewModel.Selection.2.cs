@@ -240,6 +240,75 @@ public sealed partial class MainWindowViewModel
             false,
             false);
 
+    /// <summary>
+    /// Reads the archives and their statistics from the catalog again and rebuilds the archive
+    /// list: All archives first, the accepted-deletions history when it holds any file, then each
+    /// archive. The requested archive is selected when it is listed; otherwise All archives when
+    /// resetSelectionWhenMissing is set, or else the archive that was selected before.
+    /// </summary>
+    private async Task ReloadArchivesAsync(
+        Guid? selectedArchiveId = null,
+        bool resetSelectionWhenMissing = false,
+        Guid? selectedFileId = null,
+        bool preserveVisibleRows = false,
+        bool refreshSelectedFromDatabase = true)
+    {
+        var previous = SelectedArchive;
+        var archives = await _catalogStore.GetArchivesAsync(CancellationToken.None);
+        ArchiveStatisticsSnapshot snapshot = _catalogStore is IArchiveStatisticsSnapshotStore snapshots
+            ? await snapshots.GetArchiveStatisticsSnapshotAsync(CancellationToken.None)
+            : new ArchiveStatisticsSnapshot(
+                await _catalogStore.GetArchiveStatisticsAsync(null, CancellationToken.None),
+                new Dictionary<Guid, ArchiveStatistics>());
+        var items = new List<ArchiveListItemViewModel>
+        {
+            new(null, Text.Main_Archives.ReloadArchivesAsync_AllArchives_Text, Text.Main_Archives.ReloadArchivesAsync_SearchEverySavedArchive_Text, true, snapshot.AllArchives),
+        };
+        if (snapshot.AllArchives.AcceptedMissingFiles > 0)
+        {
+            items.Add(new(null, Text.Main_Archives.ReloadArchivesAsync_AcceptedDeletions_Text, Text.Main_Archives.ReloadArchivesAsync_AcceptedRemovals_Text, true, snapshot.AllArchives, ArchiveListItemKind.AcceptedDeletions));
+        }
+        foreach (var archive in archives.OrderBy(archive => archive.Name, StringComparer.CurrentCultureIgnoreCase))
+        {
+            var statistics = snapshot.ByArchive.TryGetValue(archive.Id, out var known)
+                ? known
+                : await _catalogStore.GetArchiveStatisticsAsync(archive.Id, CancellationToken.None);
+            var effective = await _archiveSettingsResolver.ResolveAsync(archive, false, CancellationToken.None);
+            items.Add(new(archive, archive.Name, archive.RootPath, archive.IsOnline, statistics, effectiveReadGently: effective.ReadGently));
+        }
+
+        var selected = (selectedArchiveId is { } wantedId ? items.FirstOrDefault(item => item.Id == wantedId) : null)
+            ?? (resetSelectionWhenMissing || previous is null
+                ? items[0]
+                : items.FirstOrDefault(item => previous.IsArchive ? item.Id == previous.Id : item.Kind == previous.Kind) ?? items[0]);
+        _suppressSelectedArchiveRefresh = true;
+        try
+        {
+            Archives.Clear();
+            foreach (var item in items)
+            {
+                Archives.Add(item);
+            }
+            SelectedArchive = selected;
+        }
+        finally
+        {
+            _suppressSelectedArchiveRefresh = false;
+        }
+
+        NotifyDisplayPreferencesChanged();
+        if (!refreshSelectedFromDatabase)
+        {
+            return;
+        }
+        if (!preserveVisibleRows || previous?.Kind != selected.Kind || previous?.Id != selected.Id)
+        {
+            _fileResultPageIndex = 0;
+            ClearAllMatchingSelection();
+        }
+        await RefreshFilesAsync(selectedFileId, selectedFileId is { } fileId ? [fileId] : null, !preserveVisibleRows);
+    }
+
     private async Task ReloadArchivePresentationAsync(Guid archiveId)
     {
         await _archivePresentationRefreshGate.WaitAsync();
@@ -310,7 +379,7 @@ public sealed partial class MainWindowViewModel
                         // A file never tested in its current form that has history from an earlier
                         // version gets a suffix so that test is not read as one of the current
                         // file.
-                        if (file.Record.MediaState == MediaState.NeverTested
+                        if (file.Record.MediaState == MediaState.NotChecked
                             && !file.LatestMediaHistoryAppliesToCurrentFile)
                         {
                             display += Main_FileInspector.RefreshSelectedFileMediaTimeAsync_EarlierFileVersion_display;
@@ -401,6 +470,9 @@ public sealed partial class MainWindowViewModel
     public bool HasFolderColumnFilter => HasValues(_columnFilters.FolderPrefixes) || HasText(_columnFilters.FolderText);
     public bool HasFileColumnFilter => HasValues(_columnFilters.FileExtensions) || HasText(_columnFilters.FileNameText);
     public bool HasProtectionColumnFilter => HasValues(_columnFilters.ScopeTreatments);
+    public bool HasSizeColumnFilter => _columnFilters.MinimumSizeBytes is not null || _columnFilters.MaximumSizeBytes is not null;
+    public bool HasIntegrityColumnFilter => HasValues(_columnFilters.IntegrityStates) || _columnFilters.IncludeUnestablishedIntegrity
+        || _columnFilters.MinimumVerificationAgeDays is not null || _columnFilters.MaximumVerificationAgeDays is not null;
     public bool HasActionColumnFilter => HasValues(_columnFilters.ActionStates);
     public bool HasChecksumColumnFilter => HasValues(_columnFilters.ChecksumStates);
     public bool HasMediaColumnFilter => HasValues(_columnFilters.MediaStates);

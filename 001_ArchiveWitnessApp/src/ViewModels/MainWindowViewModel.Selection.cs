@@ -8,15 +8,10 @@ using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using ArchiveWitness.App.Helpers;
-using ArchiveWitness.App.Models;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Views;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Formatting;
-using ArchiveWitness.Core.Scanning;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Verification;
 
 namespace ArchiveWitness.App.ViewModels;
 
@@ -29,7 +24,7 @@ public sealed partial class MainWindowViewModel
         // enumerating the visible selection.
         if (HasAllMatchingSelection)
         {
-            await AcceptMatchingFilesAsync(FileAcceptanceFilter.Observed);
+            await AcceptMatchingFilesAsync(FileAcceptanceFilter.Locations);
             return;
         }
 
@@ -97,8 +92,8 @@ public sealed partial class MainWindowViewModel
                         // the store is re-read per id because the file may have changed between
                         // confirmation and the time this queued job runs.
                         if (current is null || !current.IsObservedOnly || current.PresenceState != FilePresenceState.Observed ||
-                            current.RelocationReviewState == RelocationReviewState.SuggestedMoveOrRename ||
-                            current.RelocationReviewState == RelocationReviewState.PossibleCopy)
+                            current.RelocationReviewState == RelocationReviewState.Pending ||
+                            current.RelocationReviewState == RelocationReviewState.Pending)
                         {
                             continue;
                         }
@@ -115,13 +110,13 @@ public sealed partial class MainWindowViewModel
                 // The reload runs before completion so the list already shows the new locations
                 // when the job is marked done; retainedStatus keeps the status line from being
                 // reset.
-                await ReloadArchivesAsync(archiveFilterId, preserveAllArchives, retainedStatus: true);
+                await ReloadArchivesAsync(archiveFilterId, preserveAllArchives);
                 job.Complete("COMPLETED", message);
                 StatusMessage = message;
             },
             claimDefinitions: CreateFileClaimDefinitions(
                 candidates.Select(static candidate => candidate.Record),
-                ResourceEffect.CatalogRead | ResourceEffect.CatalogWrite | ResourceEffect.FileWrite | ResourceEffect.ProgressSurface));
+                ResourceEffect.None | ResourceEffect.UpdateMetadata | ResourceEffect.PhysicalWrite | ResourceEffect.None));
     }
 
     /// <summary>
@@ -129,7 +124,7 @@ public sealed partial class MainWindowViewModel
     /// cast directly to OperationNotice.
     /// </summary>
     private static ArchiveScanProgress CreateCatalogDecisionProgress(BulkCatalogDecisionProgress value) => new(
-        ArchiveScanPhase.Publish,
+        ArchiveScanPhase.Finalizing,
         value.TotalItems,
         value.CompletedItems,
         0,

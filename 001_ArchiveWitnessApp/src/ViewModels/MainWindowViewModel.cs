@@ -7,25 +7,7 @@ using CommunityToolkit.Mvvm.ComponentModel;
 
 namespace ArchiveWitness.App.ViewModels;
 
-public sealed partial class MainWindowViewModel(
-    ICatalogStore catalogStore,
-    IArchiveScanService archiveScanService,
-    IFileHasher fileHasher,
-    IMediaValidator mediaValidator,
-    IUserInteractionService interaction,
-    IClock? clock = null,
-    IPersistentJobStore? jobStore = null,
-    IArchiveManagementService? archiveManagement = null,
-    IApplicationSettingsStore? settingsStore = null,
-    IControlledArchiveWriteService? controlledWrites = null,
-    ArchiveSettingsResolver? archiveSettingsResolver = null,
-    IApplicationRestartService? applicationRestart = null,
-    IPeerComparisonStore? peerComparisonStore = null,
-    IDuplicateDecisionService? duplicateDecisions = null,
-    IUpdateFeedService? updateFeed = null,
-    IUpdateArtifactDownloader? updateDownloader = null,
-    ICatalogWorkspaceService? workspaces = null,
-    WorkspaceKeyringStartup? workspaceMasterKey = null) : ViewModelBase, ArchiveWitness.App.Services.IUsageTipsHost
+public sealed partial class MainWindowViewModel : ViewModelBase, ArchiveWitness.App.Services.IUsageTipsHost
 {
     /// <summary>
     /// Operation kinds are stored as strings with persisted jobs, so changing a value leaves
@@ -78,7 +60,7 @@ public sealed partial class MainWindowViewModel(
     private int _searchGeneration;
     private int _fileResultPageIndex;
     private long _fileResultTotalCount;
-    private FileSortColumn _fileSortColumn = FileSortColumn.ArchivePath;
+    private FileSortColumn _fileSortColumn = FileSortColumn.Path;
     private bool _fileSortDescending;
     private string? _fileLoadingMessageOverride;
     private CancellationTokenSource? _fileSearchCancellation;
@@ -113,25 +95,14 @@ public sealed partial class MainWindowViewModel(
     /// Caps how many finished jobs the main jobs pane shows.
     /// </summary>
     private const int MainJobsPaneHistoryLimit = 50;
-    private readonly ICatalogStore _catalogStore = catalogStore;
-    private readonly IArchiveScanService _archiveScanService = archiveScanService;
-    private readonly IFileHasher _fileHasher = fileHasher;
-    private readonly IMediaValidator _mediaValidator = mediaValidator;
-    private readonly IUserInteractionService _interaction = interaction;
-    /// <summary>
-    /// Falls back to the system clock when none is injected, so time-based behaviour needs no clock
-    /// wiring.
-    /// </summary>
-    private readonly IClock _clock = clock ?? ArchiveWitness.Core.Time.Clock.System;
-    /// <summary>
-    /// Without an injected store, jobs are kept in memory and do not survive a restart.
-    /// </summary>
-    private readonly IPersistentJobStore _jobStore = jobStore ?? new InMemoryPersistentJobStore();
-    private readonly IApplicationSettingsStore _settingsStore = settingsStore ?? new ApplicationSettingsStore();
-    private readonly ArchiveSettingsResolver _archiveSettingsResolver = archiveSettingsResolver ?? new ArchiveSettingsResolver();
-    private readonly IApplicationRestartService? _applicationRestart = applicationRestart;
-    private readonly IPeerComparisonStore? _peerComparisonStore = peerComparisonStore;
-    private readonly string _jobLogDirectory = Core.ApplicationStoragePaths.UserDataDirectory;
+    private readonly IArchiveScanService _archiveScanService;
+    private readonly IFileHasher _fileHasher;
+    private readonly IMediaValidator? _mediaValidator;
+    private readonly IApplicationSettingsStore? _settingsStore;
+    private readonly ArchiveSettingsResolver _archiveSettingsResolver;
+    private readonly IApplicationRestartService? _applicationRestart;
+    private readonly IPeerComparisonStore? _peerComparisonStore;
+    private readonly string? _jobLogDirectory;
     /// <summary>
     /// Catalog presentation refreshes are spaced at least 150 ms apart.
     /// </summary>
@@ -139,18 +110,10 @@ public sealed partial class MainWindowViewModel(
     private bool _initialized;
     private int _archiveAvailabilityCheckRunning;
     private bool _suppressSelectedArchiveRefresh;
-    /// <summary>
-    /// When no management service is supplied, one is composed over the same catalog store given to
-    /// this view model, so both see the same catalog.
-    /// </summary>
-    private IArchiveManagementService _archiveManagement = archiveManagement
-        ?? ArchiveWitness.Core.Composition.CatalogServiceComposition.CreateArchiveManagement(catalogStore);
-    /// <summary>
-    /// Starts with no archives and changes as archives are loaded.
-    /// </summary>
-    private ArchiveSessionAccessState _writeAccess = ArchiveSessionAccessState.NoArchives;
-    private IControlledArchiveWriteService? _controlledWrites = controlledWrites;
-    private IDuplicateDecisionService? _duplicateDecisions = duplicateDecisions;
+    private IArchiveManagementService? _archiveManagement;
+    private ArchiveSessionAccessState? _writeAccess;
+    private IControlledArchiveWriteService? _controlledWrites;
+    private IDuplicateDecisionService? _duplicateDecisions;
     /// <summary>
     /// The confirmed archive selection.
     /// </summary>

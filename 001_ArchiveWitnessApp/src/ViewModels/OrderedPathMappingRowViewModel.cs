@@ -2,7 +2,7 @@ using ArchiveWitness.Core.Services;
 
 namespace ArchiveWitness.App.ViewModels;
 
-public sealed class OrderedPathMappingRowViewModel : ViewModelBase
+public class OrderedPathMappingRowViewModel : ViewModelBase
 {
     private string _sourcePrefix;
     private string _targetPrefix;

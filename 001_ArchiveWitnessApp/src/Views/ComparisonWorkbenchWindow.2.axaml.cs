@@ -139,7 +139,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         var menu = new MenuFlyout();
         // In a manifest import the left side is manifest text, not a file on disk, so only its
         // path and file name can be copied; reveal has no target.
-        if (model.IsManifestImport && column == ComparisonColumn.Left)
+        if (model.IsManifestImport && column == ComparisonColumn.LeftPath)
         {
             if (row.LeftPath.Length == 0)
                 return;
@@ -149,7 +149,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
             menu.ShowAt(anchor, true);
             return;
         }
-        var side = column == ComparisonColumn.Left ? row.Row.Left : row.Row.Right;
+        var side = column == ComparisonColumn.LeftPath ? row.Row.Left : row.Row.Right;
         var file = side.File;
         // A file from an archive no longer loaded has no root to build a full path from, so no
         // menu appears.
@@ -228,7 +228,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
 
     private Task SaveWorkspaceAsync() => _model?.SaveWorkspaceAsync(
         _columns.Select(c => new ComparisonColumnLayout(c.Value, c.Key.DisplayIndex, c.Key.ActualWidth > 0 ? c.Key.ActualWidth : c.Key.Width.Value,
-            c.Value == ComparisonColumn.Actions ? _actionColumnVisible : c.Key.IsVisible)).ToArray(),
+            c.Value == ComparisonColumn.Action ? _actionColumnVisible : c.Key.IsVisible)).ToArray(),
         _inspectorWidth, _foldersWidth) ?? Task.CompletedTask;
 
     private void Columns_Click(object sender, RoutedEventArgs args) { if (sender is Control anchor) ShowColumns(anchor); }
@@ -237,11 +237,11 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         // While proposed actions are hidden the actions column is left out of the menu, so its
         // saved choice is not overwritten.
         TableColumnMenu.Show(anchor, ComparisonGrid.Columns.Where(column =>
-            (_model?.ShowProposedActions ?? true) || _columns[column] != ComparisonColumn.Actions),
+            (_model?.ShowProposedActions ?? true) || _columns[column] != ComparisonColumn.Action),
             column => (column.Header as TableColumnHeader)?.Title ?? "",
             (column, visible) =>
         {
-            if (_columns[column] == ComparisonColumn.Actions)
+            if (_columns[column] == ComparisonColumn.Action)
                 _actionColumnVisible = visible;
             column.IsVisible = visible;
             QueueWorkspaceSave();
@@ -255,9 +255,8 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         var current = model.GetFilter(identity);
         // Text columns get a contains box and choice columns get a loaded list; file columns get
         // both, with the list holding extensions.
-        bool textColumn = model.IsManifestImport && identity == ComparisonColumn.Path
-            || identity is ComparisonColumn.Left or ComparisonColumn.Right or ComparisonColumn.Size or ComparisonColumn.Modified;
-        bool fileColumn = identity is ComparisonColumn.Left or ComparisonColumn.Right;
+        bool textColumn = identity is ComparisonColumn.LeftPath or ComparisonColumn.RightPath;
+        bool fileColumn = identity is ComparisonColumn.LeftPath or ComparisonColumn.RightPath;
         var text = new TextBox { Text = current?.Text ?? "", PlaceholderText = Text.Comparison_Workbench.ShowFilter_Contains_PlaceholderText };
         var content = new StackPanel { Spacing = 8 };
         if (current?.DefaultManifestCoverage is not null)
@@ -325,15 +324,15 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         try
         {
             var column = fileColumn
-                ? identity == ComparisonColumn.Left ? ComparisonColumn.LeftFilenameChoices : ComparisonColumn.RightFilenameChoices
+                ? identity == ComparisonColumn.LeftPath ? ComparisonColumn.LeftExtension : ComparisonColumn.RightExtension
                 : identity;
             var values = await model.GetFilterChoicesAsync(column, token);
             // The flyout may have closed while loading, and then its controls must not be filled.
             token.ThrowIfCancellationRequested();
             var (list, readChoices) = ColumnFilterChoices.Create(values
                 .Select(v => (fileColumn ? ColumnFilterChoices.ExtensionLabel(v) : model.ColumnLabel(identity, v), v)).ToArray(),
-                fileColumn ? current?.Extensions : current?.Values, multiSelect: true,
-                search: fileColumn ? Text.Comparison_Workbench.ShowFilter_FindExtensions_Text : Text.Comparison_Workbench.ShowFilter_FindChoices_Text);
+                fileColumn ? current?.Extensions : current?.Values, includeBulkActions: true,
+                searchPlaceholder: fileColumn ? Text.Comparison_Workbench.ShowFilter_FindExtensions_Text : Text.Comparison_Workbench.ShowFilter_FindChoices_Text);
             read = readChoices;
             choices.Children.Clear();
             if (fileColumn)

@@ -56,7 +56,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
 
     private Control CreateComparisonCell(ComparisonColumn identity, string bindingPath)
     {
-        if (identity == ComparisonColumn.SyncAction)
+        if (identity == ComparisonColumn.Action)
         {
             var choice = new ComboBox
             {
@@ -116,7 +116,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         }
         else text.Bind(ToolTip.TipProperty, new Binding(bindingPath));
 
-        if (identity == ComparisonColumn.Status)
+        if (identity == ComparisonColumn.Comparison)
         {
             text.FontWeight = FontWeight.SemiBold;
             var badge = new Border
@@ -149,27 +149,27 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         {
             var title = new SelectableTextBlock
             {
-                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.Title)),
+                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.Heading)),
             };
             title.Classes.Add("section-title");
 
             var summary = new SelectableTextBlock
             {
-                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.Summary)),
+                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.Name)),
                 FontWeight = FontWeight.SemiBold,
                 TextWrapping = TextWrapping.Wrap,
-                [!ToolTip.ServiceEnabledProperty] = new Binding(nameof(ComparisonFileDetails.Description)) { Converter = StringConverters.IsNotNullOrEmpty },
+                [!ToolTip.ServiceEnabledProperty] = new Binding(nameof(ComparisonFileDetails.FullPath)) { Converter = StringConverters.IsNotNullOrEmpty },
             };
             ToolTip.SetTip(summary, new TextBlock
             {
-                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.Description)),
+                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.FullPath)),
                 TextWrapping = TextWrapping.Wrap,
                 MaxWidth = 600,
             });
 
             var requirement = new SelectableTextBlock
             {
-                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.Requirement)),
+                [!TextBlock.TextProperty] = new Binding(nameof(ComparisonFileDetails.Evidence)),
                 TextWrapping = TextWrapping.Wrap,
             };
             requirement.Classes.Add("muted");

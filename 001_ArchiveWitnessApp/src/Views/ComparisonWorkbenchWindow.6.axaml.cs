@@ -13,7 +13,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
 {
     /// <summary>
     /// Builds one mapping row with no DataContext of its own; the bindings resolve against the
-    /// inherited row item, which must expose SourcePattern, TargetPattern and CanReorder.
+    /// inherited row item, which must expose SourcePrefix, TargetPrefix and IsSpecificMapping.
     /// </summary>
     private Control BuildMappingRow()
     {
@@ -33,13 +33,13 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         };
 
         var sourceEditor = CreateMappingEditor(
-            "SourcePattern",
+            "SourcePrefix",
             Comparison_Workbench.PhotosFileJpgOrPhotos_PlaceholderText,
             Comparison_Workbench.PlainPathsMatchExactlyEndWith_Tooltip);
         row.Children.Add(sourceEditor);
 
         var targetEditor = CreateMappingEditor(
-            "TargetPattern",
+            "TargetPrefix",
             Comparison_Workbench.ImagesFileJpgOrImages_PlaceholderText,
             Comparison_Workbench.PairExactFilesWithExactFiles_Tooltip);
         Grid.SetColumn(targetEditor, 1);
@@ -58,16 +58,16 @@ public sealed partial class ComparisonWorkbenchWindow : Window
             AppIconKind.MoveUp,
             Comparison_Workbench.MoveThisMappingEarlierTheWhole_Tooltip,
             MoveMappingUp_Click);
-        // Both move buttons follow the same CanReorder flag, so reordering is turned on or off for
+        // Both move buttons follow the same IsSpecificMapping flag (a root fallback row cannot move), so reordering is turned on or off for
         // the whole row at once.
-        moveUp.Bind(InputElement.IsEnabledProperty, new Binding("CanReorder"));
+        moveUp.Bind(InputElement.IsEnabledProperty, new Binding("IsSpecificMapping"));
         buttons.Children.Add(moveUp);
 
         var moveDown = CreateMappingButton(
             AppIconKind.MoveDown,
             Comparison_Workbench.MoveThisMappingLaterTheWhole_Tooltip,
             MoveMappingDown_Click);
-        moveDown.Bind(InputElement.IsEnabledProperty, new Binding("CanReorder"));
+        moveDown.Bind(InputElement.IsEnabledProperty, new Binding("IsSpecificMapping"));
         buttons.Children.Add(moveDown);
 
         var remove = CreateMappingButton(

@@ -12,7 +12,6 @@ using ArchiveWitness.App.ViewModels;
 using Avalonia.Threading;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Models;
 
 namespace ArchiveWitness.App.Views;
 
@@ -50,16 +49,16 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         var manifest = _model?.IsManifestImport == true;
         var specifications = new (ComparisonColumn Column, string Title, string Binding, double Width, bool Visible)[]
         {
-            (ComparisonColumn.LeftFile, manifest ? Comparison_ManifestImport.BuildColumns_ChecksumFilePath_Text : Comparison_ArchiveSync.BuildColumns_LeftFile_Text, nameof(ComparisonRowViewModel.LeftPath), 300, true),
+            (ComparisonColumn.LeftPath, manifest ? Comparison_ManifestImport.BuildColumns_ChecksumFilePath_Text : Comparison_ArchiveSync.BuildColumns_LeftFile_Text, nameof(ComparisonRowViewModel.LeftPath), 300, true),
             (ComparisonColumn.LeftProtection, Comparison_ArchiveSync.BuildColumns_LeftProtection_Text, nameof(ComparisonRowViewModel.LeftProtection), 145, false),
             (ComparisonColumn.LeftLocation, Comparison_ArchiveSync.BuildColumns_LeftLocation_Text, nameof(ComparisonRowViewModel.LeftLocation), 135, false),
             (ComparisonColumn.LeftChecksum, manifest ? Comparison_ManifestImport.BuildColumns_ChecksumFileValues_Text : Comparison_ArchiveSync.BuildColumns_LeftChecksum_Text, nameof(ComparisonRowViewModel.LeftChecksum), 230, false),
-            (ComparisonColumn.Status, Comparison_Workbench.BuildColumns_Comparison_Text, nameof(ComparisonRowViewModel.StatusText), 170, true),
-            (ComparisonColumn.ProposedAction, Comparison_Workbench.BuildColumns_ProposedAction_Text, string.Empty, 215, true),
+            (ComparisonColumn.Comparison, Comparison_Workbench.BuildColumns_Comparison_Text, nameof(ComparisonRowViewModel.StatusText), 170, true),
+            (ComparisonColumn.Action, Comparison_Workbench.BuildColumns_ProposedAction_Text, string.Empty, 215, true),
             (ComparisonColumn.RightChecksum, manifest ? Comparison_ManifestImport.BuildColumns_ArchiveChecksum_Text : Comparison_ArchiveSync.BuildColumns_RightChecksum_Text, nameof(ComparisonRowViewModel.RightChecksum), 140, false),
             (ComparisonColumn.RightLocation, manifest ? Comparison_ManifestImport.BuildColumns_ArchiveLocation_Text : Comparison_ArchiveSync.BuildColumns_RightLocation_Text, nameof(ComparisonRowViewModel.RightLocation), 135, false),
             (ComparisonColumn.RightProtection, manifest ? Comparison_ManifestImport.BuildColumns_ArchiveProtection_Text : Comparison_ArchiveSync.BuildColumns_RightProtection_Text, nameof(ComparisonRowViewModel.RightProtection), 145, false),
-            (ComparisonColumn.RightFile, manifest ? Comparison_ManifestImport.BuildColumns_ArchiveFilePath_Text : Comparison_ArchiveSync.BuildColumns_RightFile_Text, nameof(ComparisonRowViewModel.RightPath), 300, true),
+            (ComparisonColumn.RightPath, manifest ? Comparison_ManifestImport.BuildColumns_ArchiveFilePath_Text : Comparison_ArchiveSync.BuildColumns_RightFile_Text, nameof(ComparisonRowViewModel.RightPath), 300, true),
             (ComparisonColumn.Evidence, Comparison_Workbench.BuildColumns_Evidence_Text, nameof(ComparisonRowViewModel.EvidenceSummary), 350, false),
             (ComparisonColumn.RestoreSource, Comparison_ArchiveSync.BuildColumns_RestoreSource_Text, nameof(ComparisonRowViewModel.RestoreSourceText), MinimumInspectorWidth, false),
         };
@@ -79,7 +78,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
                 // The grid column is looked up by its header at click time because the column
                 // object does not exist yet when this handler is attached.
                 var column = ComparisonGrid.Columns.FirstOrDefault(c => c.Header == header);
-                if (column is not null) { _forceNextColumnMenuOpen = true; ColumnMenu.Open(column); args.Handled = true; }
+                if (column is not null) OpenColumnFilter(args, identity, header);
             };
             // The action column has no bound value, so it sorts by the selected sync action
             // instead of an empty member path.
@@ -91,39 +90,11 @@ public sealed partial class ComparisonWorkbenchWindow : Window
                 Width = new DataGridLength(definition.Width),
                 MinWidth = 90,
                 IsVisible = definition.Visible,
-                CellTemplate = new FuncDataTemplate<ComparisonRowViewModel>((row, _) =>
-                {
-                    var grid = new Grid { HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch };
-                    var text = new TextBlock
-                    {
-                        Text = definition.Binding switch { nameof(ComparisonRowViewModel.LeftProtection) => row?.LeftProtectionText ?? string.Empty, nameof(ComparisonRowViewModel.RightProtection) => row?.RightProtectionText ?? string.Empty, _ => definition.Binding.Length == 0 ? string.Empty : row?.GetValue(definition.Binding)?.ToString() ?? string.Empty },
-                        VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center,
-                        TextTrimming = Avalonia.Media.TextTrimming.None,
-                        TextWrapping = Avalonia.Media.TextWrapping.NoWrap,
-                    };
-                    text.PointerPressed += CopyCellText;
-                    grid.Children.Add(text);
-                    if (definition.Column is ComparisonColumn.ProposedAction)
-                    {
-                        var combo = new ComboBox { ItemsSource = row?.AvailableSyncActions, Background = Avalonia.Media.Brushes.Transparent, Foreground = Avalonia.Media.Brushes.Transparent, BorderThickness = new Avalonia.Thickness(1), BorderBrush = Avalonia.Media.Brushes.Transparent, Padding = new Avalonia.Thickness(2), MinHeight = 26 };
-                        // The combo is painted transparent until focused so the cell reads as
-                        // plain text, with the text block underneath showing through; focus
-                        // reveals it as an editable control.
-                        combo.GotFocus += (_, _) => { combo.Background = Avalonia.Media.Brushes.White; combo.Foreground = Avalonia.Media.Brushes.Black; combo.BorderBrush = Avalonia.Media.Brushes.CornflowerBlue; };
-                        combo.LostFocus += (_, _) => { combo.Background = Avalonia.Media.Brushes.Transparent; combo.Foreground = Avalonia.Media.Brushes.Transparent; combo.BorderBrush = Avalonia.Media.Brushes.Transparent; };
-                        combo.Bind(ComboBox.SelectedItemProperty, new Avalonia.Data.Binding(nameof(row!.SelectedSyncAction), Avalonia.Data.BindingMode.TwoWay));
-                        // The configuration is flushed before the row edit is committed, and the
-                        // commit is posted at background priority so the two-way binding has
-                        // written the new action before the grid ends the edit.
-                        combo.SelectionChanged += (_, _) => { _model?.FlushPendingConfiguration(); Dispatcher.UIThread.Post(CommitRowEdit, DispatcherPriority.Background); };
-                        grid.Children.Add(combo);
-                    }
-                    return grid;
-                }, supportsRecycling: false),
+                CellTemplate = new FuncDataTemplate<ComparisonRowViewModel>((_, _) => CreateComparisonCell(identity, definition.Binding), supportsRecycling: false),
             };
             _columns.Add(dataGridColumn, identity);
             ComparisonGrid.Columns.Add(dataGridColumn);
-            dataGridColumn.PropertyChanged += ColumnChanged;
+            dataGridColumn.PropertyChanged += OnGridColumnPropertyChanged;
         }
         // Sorting by the first column starts ascending whenever the columns are rebuilt.
         TableColumnHeader.SetSort(ComparisonGrid, ComparisonGrid.Columns[0], false);
@@ -295,7 +266,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
             }
             // The user's own choice for the action column is read before the model's show-actions
             // switch is applied on top of it.
-            _actionColumnVisible = _columns.Single(pair => pair.Value == ComparisonColumn.ProposedAction).Key.IsVisible;
+            _actionColumnVisible = _columns.Single(pair => pair.Value == ComparisonColumn.Action).Key.IsVisible;
             ApplyActionColumnVisibility();
             ApplyInspector();
             ApplyFolders();
@@ -307,7 +278,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
     }
     private void ApplyActionColumnVisibility()
     {
-        var column = _columns.Single(pair => pair.Value == ComparisonColumn.ProposedAction).Key;
+        var column = _columns.Single(pair => pair.Value == ComparisonColumn.Action).Key;
         // The action column shows only when the user wants it and the model offers proposed
         // actions; hiding it via the model does not change the user's choice.
         column.IsVisible = _actionColumnVisible && _model?.ShowProposedActions == true;

@@ -1,6 +1,7 @@
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Selection;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Avalonia.Interactivity;
@@ -40,6 +41,9 @@ public sealed partial class ComparisonWorkbenchWindow : Window
     public ComparisonWorkbenchWindow()
     {
         InitializeComponent();
+        MappingList.ItemTemplate = new FuncDataTemplate<OrderedPathMappingRowViewModel>((_, _) => BuildMappingRow(), supportsRecycling: true);
+        LeftFileDetailsHost.ContentTemplate = CellTemplate();
+        RightFileDetailsHost.ContentTemplate = CellTemplate();
         Opened += delegate { UpdateManifestWorkspaceMinimums(); };
         SizeChanged += delegate(object? _, SizeChangedEventArgs args)
         {
@@ -145,7 +149,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
                     PointerUpdateKind.RightButtonPressed
                 && args.Row.DataContext is ComparisonRowViewModel row
                 && _columns.TryGetValue(args.Column, out var column)
-                && column is ComparisonColumn.Left or ComparisonColumn.Right)
+                && column is ComparisonColumn.LeftPath or ComparisonColumn.RightPath)
             {
                 _fileMenuRow = row;
                 _fileMenuColumn = column;

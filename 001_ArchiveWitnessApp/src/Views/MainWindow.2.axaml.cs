@@ -6,14 +6,12 @@ using Avalonia.Media;
 using Avalonia.Media.Imaging;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using ArchiveWitness.App.Models;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.Themes;
 using ArchiveWitness.App.Text;
 using ArchiveWitness.App.ViewModels;
 using ArchiveWitness.Core.Licensing;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Settings;
 using System.ComponentModel;
 using System.Globalization;
 

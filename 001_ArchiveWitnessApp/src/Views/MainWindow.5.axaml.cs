@@ -7,7 +7,6 @@ using Avalonia.Threading;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Infrastructure.Db;
 
 namespace ArchiveWitness.App.Views;
 

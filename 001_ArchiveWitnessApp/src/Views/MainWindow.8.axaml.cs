@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using ArchiveWitness.App.ViewModels;
-using ArchiveWitness.Infrastructure.Jobs;
 using AppText = ArchiveWitness.App.Text;
 
 namespace ArchiveWitness.App.Views;

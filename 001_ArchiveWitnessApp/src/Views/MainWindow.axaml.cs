@@ -54,6 +54,7 @@ public sealed partial class MainWindow : Window
     public MainWindow(AdHocVerificationService? adHocVerificationService, FileFinderService? fileFinderService = null, Action? stopExternalTools = null)
     {
         InitializeComponent();
+        JobsList.ItemTemplate = new Avalonia.Controls.Templates.FuncDataTemplate<JobRowViewModel>((_, _) => BuildJobCard(), supportsRecycling: true);
         InitializeFileColumnWidths();
         _adHocVerificationService = adHocVerificationService;
         _fileFinderService = fileFinderService;

@@ -1,11 +1,7 @@
 using System.Text.Json;
-using ArchiveWitness.App.Controls;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
-using ArchiveWitness.Core.Models;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Sources;
-using ArchiveWitness.Core.Sources.InternetArchive;
 using Avalonia.Controls;
 using Avalonia.VisualTree;
 using ArchiveWitness.App.Text;

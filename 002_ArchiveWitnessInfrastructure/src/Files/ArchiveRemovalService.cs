@@ -48,7 +48,7 @@ public sealed class ArchiveRemovalService(
                     : LegacyOperationText.Template(OperationReason.RemovalProgressFile));
                 completed++;
                 progress?.Report(new ArchiveScanProgress(
-                    ArchiveScanPhase.Delete,
+                    ArchiveScanPhase.Finalizing,
                     definition.Files + definition.Directories,
                     completed,
                     failed,
@@ -76,11 +76,11 @@ public sealed class ArchiveRemovalService(
                 // Only the Removed flag saved after success means the removal is done. An item
                 // found in Copying or Removing without it may or may not have been removed, so it
                 // fails instead of being retried.
-                if (saved.State is PersistentJobItemState.Copying or PersistentJobItemState.Removing)
+                if (saved.State is PersistentJobItemState.Running or PersistentJobItemState.Running)
                     throw new IOException(LegacyOperationText.Template(OperationReason.RemovalRevalidationChanged));
                 // This Copying record is saved before the removal. A crash during the write leaves
                 // that state behind, and the check above then sees it.
-                item = saved with { State = PersistentJobItemState.Copying, Attempts = saved.Attempts + 1, StartedAtUtc = clock.UtcNow, UpdatedAtUtc = clock.UtcNow };
+                item = saved with { State = PersistentJobItemState.Running, Attempts = saved.Attempts + 1, StartedAtUtc = clock.UtcNow, UpdatedAtUtc = clock.UtcNow };
                 await jobs.SaveJobItemAsync(item, cancellationToken).ConfigureAwait(false);
                 await writes.RemoveReviewedPathAsync(
                     definition.Archive,
@@ -101,7 +101,7 @@ public sealed class ArchiveRemovalService(
                 await jobs.SaveJobItemAsync(item, CancellationToken.None).ConfigureAwait(false);
             }
             var message = plan.IsDirectory ? LegacyOperationText.Template(OperationReason.RemovedEmptyFolder) :
-                definition.Mode == ArchiveDeleteMode.MoveToTrash ? LegacyOperationText.Template(OperationReason.RemovedFileMovedToTrash) : LegacyOperationText.Template(OperationReason.RemovedFile);
+                definition.Mode == ArchiveDeleteMode.RecycleBin ? LegacyOperationText.Template(OperationReason.RemovedFileMovedToTrash) : LegacyOperationText.Template(OperationReason.RemovedFile);
             // CancellationToken.None is used here because the removal has already happened, and
             // cancelling would leave it done but not recorded.
             await checkpoints.CommitRemovalAsync(item with { State = PersistentJobItemState.Completed, CompletedAtUtc = clock.UtcNow, UpdatedAtUtc = clock.UtcNow, CompletedBytes = saved.ExpectedSize }, completed: true, message, clock.UtcNow, CancellationToken.None).ConfigureAwait(false);

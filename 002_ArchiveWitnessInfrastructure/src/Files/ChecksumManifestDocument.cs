@@ -14,7 +14,7 @@ public sealed record ChecksumManifestDocument(
     {
         // A custom check time set while the source is None is treated as a Custom choice;
         // otherwise the profile's own source is kept.
-        var choice = profile.TimeSource != ManifestTimeSource.None
+        var choice = profile.TimeSource != ManifestTimeSource.Automatic
             || !profile.CheckTimeUtc.HasValue
             ? profile.TimeSource
             : ManifestTimeSource.Custom;

@@ -49,8 +49,8 @@ public sealed class ControlledArchiveWriteService : IControlledArchiveWriteServi
             || !observedCandidate.IsObservedOnly
             || observedCandidate.PresenceState != PresenceState.Present
             || observedCandidate.RelatedExpectedFileId != expectedFile.Id
-            || observedCandidate.RelocationReviewState is not (RelocationReviewState.MoveCandidate
-                or RelocationReviewState.RenameCandidate))
+            || observedCandidate.RelocationReviewState is not (RelocationReviewState.Pending
+                or RelocationReviewState.Pending))
         {
             throw new InvalidOperationException("The reviewed records no longer represent one returnable move or rename candidate.");
         }

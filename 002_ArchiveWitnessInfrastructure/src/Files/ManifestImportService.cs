@@ -44,11 +44,11 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 				{
 					if (item.State != PersistentJobItemState.Completed)
 					{
-						if (item.State == PersistentJobItemState.SkippedUnchanged)
+						if (item.State == PersistentJobItemState.Skipped)
 						{
 							skipped++;
 						}
-						else if (item.State == PersistentJobItemState.Failed || item.State == PersistentJobItemState.FailedRetryable)
+						else if (item.State == PersistentJobItemState.Failed || item.State == PersistentJobItemState.Failed)
 						{
 							failed++;
 						}
@@ -85,7 +85,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 						{
 							failed++;
 						}
-						ReportFile(saved.RelativePath, current.ErrorMessage ?? ((definition.Profile.RemovalMode == ArchiveDeleteMode.MoveToRecycleBin) ? LegacyOperationText.Template(OperationReason.RemovalMovedToRecycleBin) : LegacyOperationText.Template(OperationReason.RemovalDeleted)), completed + skipped + failed);
+						ReportFile(saved.RelativePath, current.ErrorMessage ?? ((definition.Profile.RemovalMode == ArchiveDeleteMode.RecycleBin) ? LegacyOperationText.Template(OperationReason.RemovalMovedToRecycleBin) : LegacyOperationText.Template(OperationReason.RemovalDeleted)), completed + skipped + failed);
 					}
 					finally
 					{
@@ -152,7 +152,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 						control.EndCurrentItem();
 					}
 				}
-				progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Verifying, definition.Files, completed + skipped + failed, failed, 0L, 0L, null, new OperationNotice(OperationReason.ManifestImportVerified, completed, skipped, failed)));
+				progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, definition.Files, completed + skipped + failed, failed, 0L, 0L, null, new OperationNotice(OperationReason.ManifestImportVerified, completed, skipped, failed)));
 			}
 			return new ManifestImportSummary(completed, failed, skipped);
 		}

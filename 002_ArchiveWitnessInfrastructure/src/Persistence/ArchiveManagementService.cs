@@ -107,7 +107,7 @@ public sealed class ArchiveManagementService : IArchiveManagementService
         VolumeIdentity = newVolumeIdentity,
         IsOnline = true,
         LastSeenAtUtc = confirmedAtUtc,
-        RootState = ArchiveRootState.Connected,
+        RootState = ArchiveRootState.Available,
         SuggestedRootPath = null
       };
       await _catalogStore.UpsertArchiveAsync(updated, cancellationToken).ConfigureAwait(false);
@@ -161,7 +161,7 @@ public sealed class ArchiveManagementService : IArchiveManagementService
         VolumeIdentity = volumeIdentity,
         IsOnline = true,
         LastSeenAtUtc = observedAtUtc,
-        RootState = ArchiveRootState.Connected,
+        RootState = ArchiveRootState.Available,
         SuggestedRootPath = null
       };
       await _catalogStore.UpsertArchiveAsync(updated, cancellationToken).ConfigureAwait(false);
@@ -200,7 +200,7 @@ public sealed class ArchiveManagementService : IArchiveManagementService
       ? null
       : Path.GetFullPath(suggestedRootPath);
     // Only the connected state counts as online; every other state marks the archive offline.
-    var isOnline = state == ArchiveRootState.Connected;
+    var isOnline = state == ArchiveRootState.Available;
     // When state, online flag and suggestion already match, nothing is written or audited, which
     // makes repeated calls idempotent.
     if (archive.RootState == state &&

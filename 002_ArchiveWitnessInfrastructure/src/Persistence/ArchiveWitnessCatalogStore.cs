@@ -10,7 +10,7 @@ namespace ArchiveWitness.Infrastructure.Persistence;
 /// Catalog store that passes most calls to the inner SQLite store and itself handles duplicate
 /// detection, duplicate approval, cross-archive matches and the related audit events.
 /// </summary>
-public sealed class ArchiveWitnessCatalogStore :
+public sealed partial class ArchiveWitnessCatalogStore :
     ICatalogStore,
     ITargetedFileCatalogStore,
     IPagedFileSearchStore,
@@ -247,9 +247,9 @@ public sealed class ArchiveWitnessCatalogStore :
                     AND authorization.digest_algorithm = target.current_digest_algorithm
                     AND authorization.digest = target.current_digest);
             """;
-        command.Parameters.AddWithValue("$unique", (int)DuplicateState.UniqueDigest);
-        command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.UnauthorizedExactCopy);
-        command.Parameters.AddWithValue("$authorized", (int)DuplicateState.AuthorizedExactCopy);
+        command.Parameters.AddWithValue("$unique", (int)DuplicateState.Unique);
+        command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.Unauthorized);
+        command.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
         command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         command.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
         command.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
@@ -316,9 +316,9 @@ public sealed class ArchiveWitnessCatalogStore :
                     AND authorization.digest = target.current_digest
               );
             """;
-        command.Parameters.AddWithValue("$unique", (int)DuplicateState.UniqueDigest);
-        command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.UnauthorizedExactCopy);
-        command.Parameters.AddWithValue("$authorized", (int)DuplicateState.AuthorizedExactCopy);
+        command.Parameters.AddWithValue("$unique", (int)DuplicateState.Unique);
+        command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.Unauthorized);
+        command.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
         command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         command.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
         command.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
@@ -452,7 +452,7 @@ public sealed class ArchiveWitnessCatalogStore :
                   AND verification_requirement = $currentVerification
                   AND checksum_state IN ($baselineCreated, $match);
                 """;
-            select.Parameters.AddWithValue("$authorized", (int)DuplicateState.AuthorizedExactCopy);
+            select.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
             select.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
             select.Parameters.AddWithValue("$present", (int)PresenceState.Present);
             select.Parameters.AddWithValue("$algorithm", (int)digest.Algorithm);
@@ -538,7 +538,7 @@ public sealed class ArchiveWitnessCatalogStore :
         command.Parameters.AddWithValue("$observed", (int)FileLocationRole.Observed);
         command.Parameters.AddWithValue("$protectedScope", (int)ScopeTreatment.Protected);
         command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
-        command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.UnauthorizedExactCopy);
+        command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.Unauthorized);
         // COUNT(*) always returns one row, so the scalar is never null here.
         return Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false));
     }

@@ -17,8 +17,8 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
     IArchiveCloneCheckpointStore, IArchiveRemovalCheckpointStore, IArchiveRestoreCandidateStore,
     IArchiveSyncEvidenceCheckpointStore
 {
-    public async Task<PersistentJobItemRecord> SaveArchiveCloneTargetEvidenceAsync(
-        ArchiveCloneEvidenceCheckpoint checkpoint, CancellationToken cancellationToken)
+    public async Task<PersistentJobItemRecord> CommitCloneCheckpointAsync(
+        ArchiveCloneCheckpoint checkpoint, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(checkpoint);
         // A Running item is accepted only for a managed recovery write. That needs a possibly
@@ -115,7 +115,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             // This runs after the digest saves above. When the source read failed or the source
             // does not require verification, any observation they left current for the source is
             // no longer current.
-            if (!checkpoint.SourceRead.IsSuccess || sourceFile.VerificationRequirement != VerificationRequirement.Required)
+            if (!checkpoint.SourceRead.IsSuccess || sourceFile.VerificationRequirement != VerificationRequirement.NeedsVerification)
             {
                 await using var c = connection.CreateCommand();
                 c.Transaction = transaction;
@@ -169,7 +169,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                         existingTarget.AcceptedMissingAtUtc is null &&
                         existingTarget.RelatedExpectedFileId is null &&
                         existingTarget.RelocationReviewState == RelocationReviewState.None &&
-                        existingTarget.FileRole == ArchiveFileRole.SimpleFile)
+                        existingTarget.FileRole == ArchiveFileRole.Ordinary)
                     {
                         // The observed-only row is reused only if nothing else depends on it. That
                         // means no digest references and no duplicate authorizations. It also
@@ -435,7 +435,7 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
                     target.Size, target.LastWriteTimeUtc, reason, createObservation: false);
             else
                 target.RecordObservation(FileObservation.Failed(
-                    target.Size, target.LastWriteTimeUtc, ChecksumState.ReadFailure,
+                    target.Size, target.LastWriteTimeUtc, ChecksumState.Unreadable,
                     checkpoint.ObservedAtUtc, reason));
             await UpdateFileAsync(connection, transaction, target, cancellationToken, false).ConfigureAwait(false);
             await using var c = connection.CreateCommand();
@@ -464,148 +464,6 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
             }, checkpoint.ObservedAtUtc, cancellationToken).ConfigureAwait(false);
         // Nothing is kept unless this commit runs. Any exception above leaves the transaction
         // uncommitted, and disposal rolls back every file, reference, audit and job item change.
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return checkpoint.Item;
-    }
-
-    public async Task<PersistentJobItemRecord> SaveArchiveCloneProgressAsync(
-        PersistentJobItemRecord item, IReadOnlyList<MediaSourceFileObservedStep> mediaObservationSteps,
-        CancellationToken cancellationToken)
-    {
-        ArgumentNullException.ThrowIfNull(item);
-        ArgumentNullException.ThrowIfNull(mediaObservationSteps);
-        // Progress is only recorded for file items that are still running.
-        if (item.Kind != ItemKind.File || item.State != PersistentJobItemState.Running)
-        {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneFileProgressInvalid), nameof(item));
-        }
-
-        await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
-        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = connection.BeginTransaction();
-        await using (var current = connection.CreateCommand())
-        {
-            current.Transaction = transaction;
-            current.CommandText = "SELECT state, result_json FROM job_items WHERE job_id = $job AND item_key = $item;";
-            current.Parameters.AddWithValue("$job", item.JobId.ToString("D"));
-            current.Parameters.AddWithValue("$item", item.ItemKey);
-            await using var reader = await current.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            // If the stored item is missing or no longer Running, another path has taken over the
-            // item and this progress is refused.
-            if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false) ||
-                (PersistentJobItemState)reader.GetInt32(0) != PersistentJobItemState.Running)
-            {
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.CloneProgressAuthorityLost));
-            }
-        }
-        await SaveJobItemAsync(connection, transaction, item, cancellationToken).ConfigureAwait(false);
-        // Only job-level step checkpoints that are still running are completed. Steps already
-        // completed, or absent, match no row and are left as they are. An empty list only saves
-        // the item.
-        foreach (MediaSourceFileObservedStep step in mediaObservationSteps)
-        {
-            await using var command = connection.CreateCommand();
-            command.Transaction = transaction;
-            command.CommandText = """
-UPDATE background_job_step_checkpoints
-SET state=$completed,updated_at_utc=$at WHERE job_id=$job AND item_key='__job__'
-AND step_key=$step AND state=$running;
-""";
-            command.Parameters.AddWithValue("$completed", (int)BackgroundJobCheckpointState.Completed);
-            command.Parameters.AddWithValue("$job", item.JobId.ToString("D"));
-            command.Parameters.AddWithValue("$step", step.StepKey);
-            command.Parameters.AddWithValue("$running", (int)BackgroundJobCheckpointState.Running);
-            command.Parameters.AddWithValue("$at", Format(item.UpdatedAtUtc));
-            await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-        }
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        return item;
-    }
-
-    public async Task<PersistentJobItemRecord> SaveArchiveCloneSourceEvidenceAsync(
-        ArchiveCloneSourceEvidenceCheckpoint checkpoint, CancellationToken cancellationToken)
-    {
-        ArgumentNullException.ThrowIfNull(checkpoint);
-        if (checkpoint.Item.Kind != ItemKind.File ||
-            checkpoint.Item.State != PersistentJobItemState.Running ||
-            checkpoint.Item.ArchiveId is null)
-        {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneSourceEvidenceInvalid), nameof(checkpoint));
-        }
-        // A successful source read must come with at least one digest. A failed read may have
-        // none.
-        if (checkpoint.SourceRead.IsSuccess && checkpoint.SourceRead.Digests.Count <= 0)
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneSuccessfulSourceReadWithoutDigest), nameof(checkpoint));
-
-        await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
-        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = connection.BeginTransaction();
-        // These step updates run before the authority check below. They share its transaction, so
-        // a failed check rolls them back together with everything else.
-        foreach (MediaSourceFileObservedStep step in checkpoint.MediaObservationSteps)
-        {
-            await using var command = connection.CreateCommand();
-            command.Transaction = transaction;
-            command.CommandText = """
-UPDATE background_job_step_checkpoints
-SET state=$completed,updated_at_utc=$at WHERE job_id=$job AND item_key='__job__'
-AND step_key=$step AND state=$running;
-""";
-            command.Parameters.AddWithValue("$completed", (int)BackgroundJobCheckpointState.Completed);
-            command.Parameters.AddWithValue("$job", checkpoint.Item.JobId.ToString("D"));
-            command.Parameters.AddWithValue("$step", step.StepKey);
-            command.Parameters.AddWithValue("$running", (int)BackgroundJobCheckpointState.Running);
-            command.Parameters.AddWithValue("$at", Format(checkpoint.Item.UpdatedAtUtc));
-            await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-        }
-        await using (var current = connection.CreateCommand())
-        {
-            current.Transaction = transaction;
-            current.CommandText = """
-SELECT state, result_json FROM job_items WHERE job_id = $job AND item_key = $item;
-""";
-            current.Parameters.AddWithValue("$job", checkpoint.Item.JobId.ToString("D"));
-            current.Parameters.AddWithValue("$item", checkpoint.Item.ItemKey);
-            await using var reader = await current.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            // The item must still be Running and carry exactly the plan this checkpoint was built
-            // from. A NULL or different result_json means the plan has changed since, and the
-            // write is refused.
-            if (!await reader.ReadAsync(cancellationToken).ConfigureAwait(false) ||
-                (PersistentJobItemState)reader.GetInt32(0) != PersistentJobItemState.Running ||
-                reader.IsDBNull(1) || reader.GetString(1) != checkpoint.Item.ResultJson)
-            {
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.CloneSourceProgressAuthorityLost));
-            }
-        }
-
-        await UpdateFileAsync(connection, transaction, checkpoint.SourceFile, cancellationToken).ConfigureAwait(false);
-        // After a failed read, the source keeps no current digest observation.
-        if (checkpoint.SourceRead.IsSuccess)
-        {
-            await SaveCalculatedDigestsAsync(
-                connection, transaction, checkpoint.SourceFile, checkpoint.SourceRead.Digests,
-                false, LegacyOperationText.Template(OperationReason.SyncSourceJournalEvidence),
-                checkpoint.ObservedAtUtc, cancellationToken, checkpoint.SourceRead).ConfigureAwait(false);
-        }
-        else
-        {
-            await using var command = connection.CreateCommand();
-            command.Transaction = transaction;
-            command.CommandText =
-                "UPDATE file_digest_observations SET is_current=0 WHERE file_id=$file AND is_current=1;";
-            command.Parameters.AddWithValue("$file", checkpoint.SourceFile.Id.ToString("D"));
-            await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-        }
-        await SaveJobItemAsync(connection, transaction, checkpoint.Item, cancellationToken).ConfigureAwait(false);
-        await InsertAuditEventAsync(
-            connection, transaction, "archive.sync.source_evidence_checkpoint",
-            checkpoint.Item.ArchiveId.Value, checkpoint.SourceFile.Id, new
-            {
-                checkpoint.Item.JobId,
-                checkpoint.Item.RelativePath,
-                checkpoint.SyncChange,
-                checkpoint.Item.ResultJson
-            }, checkpoint.ObservedAtUtc, cancellationToken).ConfigureAwait(false);
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
         return checkpoint.Item;
     }

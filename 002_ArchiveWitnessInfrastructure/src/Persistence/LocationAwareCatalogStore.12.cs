@@ -2,9 +2,7 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.History;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Infrastructure.Storage;
 using Microsoft.Data.Sqlite;
 
 namespace ArchiveWitness.Infrastructure.Persistence;
@@ -32,7 +30,7 @@ public sealed partial class LocationAwareCatalogStore :
     IArchiveRestoreCandidateStore,
     IArchiveSyncEvidenceCheckpointStore
 {
-    public async Task<PersistentJobItemRecord> ProcessArchiveSyncEvidencePlanAsync(
+    public async Task<PersistentJobItemRecord> CommitSyncEvidenceAsync(
         PersistentJobItemRecord item,
         DateTimeOffset atUtc,
         CancellationToken token)

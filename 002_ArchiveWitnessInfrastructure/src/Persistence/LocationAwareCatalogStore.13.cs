@@ -34,7 +34,7 @@ public sealed partial class LocationAwareCatalogStore :
     /// of the archive. Strength 0 is a current observation, 1 an unsuperseded reference, and 2 any
     /// older observation or superseded reference. A lower value means stronger evidence.
     /// </summary>
-    public async Task<IReadOnlyList<FileFinderChecksumMatch>> FindCatalogMatchesByChecksumAsync(
+    public async Task<IReadOnlyList<FileFinderChecksumMatch>> FindChecksumMatchesAsync(
         Guid archiveId,
         IReadOnlyList<FileDigestValue> checksums,
         CancellationToken cancellationToken)
@@ -141,7 +141,7 @@ ORDER BY evidence.strength, evidence.evidence_at_utc DESC,
             .ToArray();
     }
 
-    public async Task<FileScopePolicy> GetScopePolicyAsync(
+    public async Task<FileScopePolicy> GetArchiveFileScopePolicyAsync(
         Guid archiveId,
         CancellationToken cancellationToken)
     {

@@ -1,5 +1,3 @@
-using ArchiveWitness.Core.LocationRoots;
-using ArchiveWitness.Core.Models;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
 using System.IO.Compression;
@@ -14,7 +12,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
     /// Recomputes the duplicate states of the given digests in one transaction. Missing expected-root copies
     /// become unique, or removed copies when a protected present copy with the same digest remains.
     /// </summary>
-    public async Task UpdateDuplicateStatesByDigestAsync(Guid archiveId, IReadOnlyCollection<FileDigestValue> digests, CancellationToken cancellationToken = default)
+    public async Task RefreshDuplicateStatesAsync(Guid archiveId, IReadOnlyCollection<FileDigestValue> digests, CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(digests);
         // Normalizing before Distinct collapses equivalent digests into one row. An empty input
@@ -71,7 +69,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         command.Parameters.AddWithValue("$expected", (int)DuplicateScope.ExpectedRoot);
         command.Parameters.AddWithValue("$missing", (int)FilePresenceState.Missing);
         command.Parameters.AddWithValue("$present", (int)FilePresenceState.Present);
-        command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.ProtectedForChecksum);
+        command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
         // The archive id is bound as hyphenated "D" text, so it must match how archive_id is
         // stored.
         command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));

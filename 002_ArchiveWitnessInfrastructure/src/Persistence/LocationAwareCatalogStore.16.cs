@@ -17,7 +17,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
     IArchiveRemovalCheckpointStore, IArchiveRestoreCandidateStore,
     IArchiveSyncEvidenceCheckpointStore
 {
-    public async Task<FileIntegrityRecord> RegisterManagedFileAsync(
+    public async Task<FileIntegrityRecord?> RegisterManagedManifestAsync(
         Guid archiveId,
         string relativePath,
         long size,

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ArchiveWitness.Core.Media;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
 

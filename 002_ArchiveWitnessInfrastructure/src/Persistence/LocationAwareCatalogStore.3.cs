@@ -481,9 +481,9 @@ public sealed partial class LocationAwareCatalogStore :
             ?? (source is null ? null : new MediaSourceFileObservation(source.FileSize, source.LastWriteTimeUtc));
         // The && applies after the whole "is ... or ..." pattern, so a Good, Warning or Bad
         // verdict needs some source observation, while other states may have none.
-        if (result.State is ArchiveWitness.Core.Domain.MediaState.Good
+        if (result.State is ArchiveWitness.Core.Domain.MediaState.Valid
             or ArchiveWitness.Core.Domain.MediaState.Warning
-            or ArchiveWitness.Core.Domain.MediaState.Bad
+            or ArchiveWitness.Core.Domain.MediaState.Invalid
             && observedSource is null)
         {
             throw new InvalidOperationException(ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.MediaSourceObservationRequired));

@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Text.Json;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Infrastructure.FileSystem;
 using Microsoft.Data.Sqlite;
 
 namespace ArchiveWitness.Infrastructure.Persistence;
@@ -155,7 +154,7 @@ public sealed partial class LocationAwareCatalogStore :
     /// than adding a row. created_at_utc is left out of the update list, so the first save's
     /// creation time survives every later save.
     /// </summary>
-    private static async Task SaveJobItemAsync(
+    internal static async Task SaveJobItemAsync(
         SqliteConnection connection,
         SqliteTransaction transaction,
         PersistentJobItemRecord item,

@@ -105,9 +105,9 @@ public sealed partial class LocationAwareCatalogStore
         // The placeholder is NotValidated and StructureOnly with zero duration. Inherited and
         // placeholder results both get a local read arrangement and the target's size and write
         // time.
-        var validation = (inherited ?? new MediaValidationResult(MediaState.NotValidated, MediaValidationLevel.StructureOnly, LegacyOperationText.Template(OperationReason.ArchiveSyncInheritedMedia), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.ArchiveSyncMediaToolUnknown), null, "archive-sync-current-state", 1)) with
+        var validation = (inherited ?? new MediaValidationResult(MediaState.NotChecked, MediaValidationLevel.Quick, LegacyOperationText.Template(OperationReason.ArchiveSyncInheritedMedia), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.ArchiveSyncMediaToolUnknown), null, "archive-sync-current-state", 1)) with
         {
-            ReadArrangement = MediaReadArrangement.LocalFile,
+            ReadArrangement = MediaReadArrangement.SeparateFilePass,
             SourceDigest = binding,
             SourceFile = new MediaSourceFileObservation(target.Size, target.LastWriteTimeUtc),
             JobLogFilePath = null,

@@ -13,7 +13,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
     /// duplicates. All writes happen in one transaction. It throws if fewer than two files match,
     /// or if the database's set differs from the loaded one.
     /// </summary>
-    public async Task<DuplicateGroupAcceptanceResult> AcceptCleanGroupAsync(
+    public async Task<DuplicateGroupAcceptanceResult> AcceptDuplicateGroupAsync(
         Guid archiveId,
         FileDigestValue digest,
         DateTimeOffset acceptedAtUtc,
@@ -28,8 +28,8 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         FileIntegrityRecord[] groupMembers = members.Where(member =>
             member.ScopeTreatment == ScopeTreatment.ProtectedByScope
             && member.PresenceState == PresenceState.Present
-            && member.VerificationRequirement == VerificationRequirement.CorroboratedCurrentContent
-            && (member.ChecksumState is ChecksumState.BaselineOnly or ChecksumState.ExternalMatch)
+            && member.VerificationRequirement == VerificationRequirement.Current
+            && (member.ChecksumState is ChecksumState.BaselineCreated or ChecksumState.Match)
             && member.CurrentDigest is { } memberDigest
             && memberDigest.Algorithm == digest.Algorithm
             && string.Equals(memberDigest.Value, digest.Value, StringComparison.OrdinalIgnoreCase)).ToArray();
@@ -64,9 +64,9 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
             command.Parameters.AddWithValue("$protected", (int)ScopeTreatment.ProtectedByScope);
             command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
-            command.Parameters.AddWithValue("$current", (int)VerificationRequirement.CorroboratedCurrentContent);
-            command.Parameters.AddWithValue("$baseline", (int)ChecksumState.BaselineOnly);
-            command.Parameters.AddWithValue("$match", (int)ChecksumState.ExternalMatch);
+            command.Parameters.AddWithValue("$current", (int)VerificationRequirement.Current);
+            command.Parameters.AddWithValue("$baseline", (int)ChecksumState.BaselineCreated);
+            command.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
             command.Parameters.AddWithValue("$algorithm", (int)digest.Algorithm);
             command.Parameters.AddWithValue("$digest", digest.Value);
             await using SqliteDataReader reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);

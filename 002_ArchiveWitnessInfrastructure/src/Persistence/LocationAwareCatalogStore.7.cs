@@ -78,7 +78,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 {
                     case FileScopeTreatment.Effective: effectiveCount++; break;
                     case FileScopeTreatment.Retained: retainedCount++; break;
-                    case FileScopeTreatment.Ignored: ignoredCount++; break;
+                    case FileScopeTreatment.Excluded: ignoredCount++; break;
                 }
                 await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             }

@@ -30,7 +30,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
     /// removals, and accepted removals. After that it projects evidence, writes the audit event,
     /// and finalizes checkpoints.
     /// </summary>
-    public async Task<ChecksumManifestApplyResult> ApplyOperatorDecisionsAsync(BulkCatalogDecisionRequest request,
+    public async Task<ChecksumManifestApplyResult> ApplyChecksumManifestDecisionsAsync(ChecksumManifestApplyRequest request,
         IProgress<BulkCatalogDecisionProgress>? progress, CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(request);
@@ -110,7 +110,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
         {
             fileResults.Add(new JobFileResult(key, file?.ArchiveId, file?.Id,
                 file?.RelativePath ?? fallbackPath, 1, 0, 0,
-                category == JobResultCategory.Success, category, message, [], []));
+                category == JobResultCategory.Completed, category, message, [], []));
             return Task.CompletedTask;
         }
 
@@ -130,11 +130,11 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
             }
             // A null file also lands here, because the null-conditional yields null, which is not
             // Observe.
-            if (file?.ScopeTreatment != FileScopeTreatment.Observe)
+            if (file?.ScopeTreatment != FileScopeTreatment.InventoryOnly)
             {
                 needsReview += observation.Count();
                 await RecordFileResultAsync("external:" + observation.Key, file, observation.Key,
-                    JobResultCategory.ConflictNeedsReview,
+                    JobResultCategory.Findings,
                     LegacyOperationText.Template(OperationReason.ChangedSinceImportNotAccepted)).ConfigureAwait(false);
                 DecisionProgress(observation.Count());
                 continue;
@@ -142,8 +142,8 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
             await VerifyManifestTargetAsync(connection, transaction, request.ArchiveId, file.Id,
                 false, cancellationToken, allowRejectedAdoption: true).ConfigureAwait(false);
             var retainedPath = retainedPaths.Contains(observation.Key);
-            if (retainedPath && file.PresenceState == PresenceState.Expected &&
-                file.VerificationRequirement == VerificationRequirement.Required)
+            if (retainedPath && file.PresenceState == PresenceState.Present &&
+                file.VerificationRequirement == VerificationRequirement.NeedsVerification)
             {
                 // These digests are captured before this iteration records the new observation and
                 // clears older current flags. The reference loop later uses them for this retained
@@ -239,7 +239,7 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
             if (!retainedPath)
             {
                 await RecordFileResultAsync("external:" + observation.Key, file, observation.Key,
-                    JobResultCategory.Success,
+                    JobResultCategory.Completed,
                     latest ? LegacyOperationText.Template(OperationReason.ExternalObservationApplied)
                         : acceptedMissingLater ? LegacyOperationText.Template(OperationReason.OmissionAcceptedAfterObservation)
                             : LegacyOperationText.Template(OperationReason.SupersededByNewerObservation)).ConfigureAwait(false);
@@ -256,11 +256,11 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
             // algorithms.
             if (!filesByPath.TryGetValue(entries.Key, out var file) ||
                 (!request.TrustManifestAsBaseline && file.LocationRole != LocationRole.Managed) ||
-                file.ScopeTreatment != FileScopeTreatment.Observe)
+                file.ScopeTreatment != FileScopeTreatment.InventoryOnly)
             {
                 needsReview += manifestEntries.Length;
                 await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
-                    JobResultCategory.ConflictNeedsReview,
+                    JobResultCategory.Findings,
                     LegacyOperationText.Template(OperationReason.ManifestNotApplied)).ConfigureAwait(false);
                 DecisionProgress(manifestEntries.Length);
                 continue;
@@ -280,7 +280,7 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
                 !request.TrustManifestAsBaseline, cancellationToken, allowRejectedAdoption: request.TrustManifestAsBaseline).ConfigureAwait(false);
             // Under baseline trust, an observed-only expected file is adopted as expected, and an
             // audit event is written for the adoption.
-            if (request.TrustManifestAsBaseline && file.IsObservedOnly && file.PresenceState == PresenceState.Expected)
+            if (request.TrustManifestAsBaseline && file.IsObservedOnly && file.PresenceState == PresenceState.Present)
             {
                 var expectedPath = LegacyOperationText.Template(OperationReason.FileBecameExpected);
                 file.AdoptLocationAsExpected(expectedPath);
@@ -330,8 +330,8 @@ SELECT
             // Retained paths reuse the digests captured in the observation loop. Otherwise digests
             // are read only for expected, verification-required files under baseline trust.
             IReadOnlyList<FileDigestValue> currentDigests = retainedPath ? checkedDigests.GetValueOrDefault(entries.Key) ?? []
-                : request.TrustManifestAsBaseline && file.PresenceState == PresenceState.Expected &&
-                  file.VerificationRequirement == VerificationRequirement.Required
+                : request.TrustManifestAsBaseline && file.PresenceState == PresenceState.Present &&
+                  file.VerificationRequirement == VerificationRequirement.NeedsVerification
                     ? await ManifestSameReadDigestsAsync(connection, transaction, file.Id, manifestEntries,
                         request.ConfiguredAlgorithms ?? [], cancellationToken).ConfigureAwait(false)
                     : [];
@@ -363,7 +363,7 @@ SELECT
             }
             refresh.Add(file.Id);
             await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
-                JobResultCategory.Success,
+                JobResultCategory.Completed,
                 retainedPath ? LegacyOperationText.Template(OperationReason.RecordedAndSavedReference)
                     : LegacyOperationText.Template(OperationReason.ManifestReferenceAccepted)).ConfigureAwait(false);
             DecisionProgress(manifestEntries.Length);
@@ -398,7 +398,7 @@ SELECT
             ++missingMoved;
             refresh.Add(file.Id);
             await RecordFileResultAsync("missing:" + entries.Key, file, entries.Key,
-                JobResultCategory.MarkedMissing,
+                JobResultCategory.NewlyMissing,
                 LegacyOperationText.Template(OperationReason.MissingCurrentlyApprovedSaved)).ConfigureAwait(false);
             DecisionProgress(entries.Count());
         }
@@ -409,11 +409,11 @@ SELECT
         {
             var file = files.FirstOrDefault(candidate => candidate.Id == fileId);
             if (file is null || file.ArchiveId != request.ArchiveId || !file.IsExpectedLocation ||
-                file.PresenceState != PresenceState.Expected || file.IsManagedManifest)
+                file.PresenceState != PresenceState.Present || file.IsManagedManifest)
             {
                 ++needsReview;
                 await RecordFileResultAsync("unexpected:" + fileId, file, file?.RelativePath,
-                    JobResultCategory.ConflictNeedsReview,
+                    JobResultCategory.Findings,
                     LegacyOperationText.Template(OperationReason.FileReconciliationChanged)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
@@ -428,7 +428,7 @@ SELECT
             refresh.Add(file.Id);
             ++unexpected;
             await RecordFileResultAsync("unexpected:" + fileId, file, file.RelativePath,
-                JobResultCategory.Success, LegacyOperationText.Template(OperationReason.ObservedAsUnexpectedInSource)).ConfigureAwait(false);
+                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.ObservedAsUnexpectedInSource)).ConfigureAwait(false);
             DecisionProgress();
         }
 
@@ -444,7 +444,7 @@ SELECT
                 ++needsReview;
                 await RecordFileResultAsync("missing:" + fileId, null,
                     checkpoints.FirstOrDefault(candidate => candidate.FileId == fileId)?.RelativePath,
-                    JobResultCategory.ConflictNeedsReview,
+                    JobResultCategory.Findings,
                     LegacyOperationText.Template(OperationReason.ExternalOmissionIdentityUnavailable)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
@@ -472,8 +472,8 @@ SELECT
                 request.AppliedAtUtc, cancellationToken).ConfigureAwait(false);
             await RecordFileResultAsync("missing:" + fileId, file, file.RelativePath,
                 stateBlock is null
-                    ? JobResultCategory.MarkedMissing
-                    : JobResultCategory.Success,
+                    ? JobResultCategory.NewlyMissing
+                    : JobResultCategory.Completed,
                 stateBlock ?? LegacyOperationText.Template(OperationReason.OmissionRecordedAsMissing)).ConfigureAwait(false);
             DecisionProgress();
         }
@@ -486,7 +486,7 @@ SELECT
             var observedAt = request.ObservedAtUtc ?? request.AppliedAtUtc;
             // Only observed-only files in the Expected state can be removed. A null file is
             // blocked here, which makes the null-forgiving uses below valid.
-            var block = file is { IsObservedOnly: true, PresenceState: PresenceState.Expected } ? null
+            var block = file is { IsObservedOnly: true, PresenceState: PresenceState.Present } ? null
                 : LegacyOperationText.Template(OperationReason.OnlyObservedNotManagedFiles);
             if (block is null && file!.LastVerifiedAtUtc > observedAt)
             {
@@ -505,7 +505,7 @@ SELECT
                     new { FileId = fileId, request.SourceName, ObservedAtUtc = observedAt,
                         request.PresentationJobId }).ConfigureAwait(false);
                 await RecordFileResultAsync("remove-unexpected:" + fileId, file,
-                    file!.RelativePath, JobResultCategory.Removed,
+                    file!.RelativePath, JobResultCategory.RemovedObservations,
                     LegacyOperationText.Template(OperationReason.ObservedRemovedByOperatorRequest)).ConfigureAwait(false);
                 ++removed;
             }
@@ -514,7 +514,7 @@ SELECT
                 ++needsReview;
                 await RecordFileResultAsync("remove-unexpected:" + fileId, file,
                     checkpoint?.RelativePath ?? file?.RelativePath,
-                    JobResultCategory.ConflictNeedsReview, block).ConfigureAwait(false);
+                    JobResultCategory.Findings, block).ConfigureAwait(false);
             }
             DecisionProgress();
         }
@@ -530,7 +530,7 @@ SELECT
                 ++needsReview;
                 await RecordFileResultAsync("accept-removal:" + fileId, file,
                     file?.RelativePath ?? checkpoints.FirstOrDefault(item => item.FileId == fileId)?.RelativePath,
-                    JobResultCategory.ConflictNeedsReview,
+                    JobResultCategory.Findings,
                     LegacyOperationText.Template(OperationReason.RemovedFileNoLongerExpected)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
@@ -542,7 +542,7 @@ SELECT
                 file.Id, new { file.RelativePath, Reason = block, request.SourceName,
                     request.PresentationJobId }, request.AppliedAtUtc, cancellationToken).ConfigureAwait(false);
             await RecordFileResultAsync("accept-removal:" + fileId, file, file.RelativePath,
-                JobResultCategory.Success, LegacyOperationText.Template(OperationReason.MissingApprovedByOperator)).ConfigureAwait(false);
+                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.MissingApprovedByOperator)).ConfigureAwait(false);
             ++removalAccepted;
             DecisionProgress();
         }

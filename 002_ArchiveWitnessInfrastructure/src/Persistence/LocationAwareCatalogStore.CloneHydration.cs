@@ -115,7 +115,7 @@ public sealed partial class LocationAwareCatalogStore
                 targetArchiveId,
                 plan.SourceFileId,
                 relativePath!,
-                PersistentJobItemState.Queued,
+                PersistentJobItemState.Pending,
                 0,
                 document.RootElement.GetProperty("ExpectedSize").GetInt64(),
                 document.RootElement.GetProperty("ExpectedLastWriteTimeUtc").ValueKind

@@ -358,7 +358,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
 
         // A cancelled lease may have been superseded before this transaction begins. Terminal states may not mutate
         // the catalog.
-        if (commit.Item.State is PersistentJobItemState.Succeeded
+        if (commit.Item.State is PersistentJobItemState.Completed
             or PersistentJobItemState.Failed
             or PersistentJobItemState.Cancelled)
         {

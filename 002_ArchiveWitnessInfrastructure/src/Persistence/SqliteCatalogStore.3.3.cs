@@ -12,90 +12,6 @@ public sealed partial class SqliteCatalogStore :
     IMediaEvidenceStore,
     IBulkCatalogDecisionStore
 {
-    public async Task AuthorizeDuplicateGroupAsync(
-        ContentHash sha256,
-        DateTimeOffset authorizedAtUtc,
-        string? note,
-        CancellationToken cancellationToken)
-    {
-        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        await using var transaction = connection.BeginTransaction();
-
-        var fileIds = new List<Guid>();
-        await using (var select = connection.CreateCommand())
-        {
-            select.Transaction = transaction;
-            // Only present files whose checksum has actually been computed (baseline, match or
-            // mismatch) count as members. Ordering by id makes the authorization rows come out in
-            // a stable order for the same group.
-            select.CommandText = """
-                                 SELECT id FROM files
-                                 WHERE current_sha256 = $sha256
-                                   AND presence_state = $present
-                                   AND checksum_state IN ($baselineCreated, $match, $mismatch)
-                                 ORDER BY id;
-                                 """;
-            select.Parameters.AddWithValue("$sha256", sha256.Value);
-            select.Parameters.AddWithValue("$present", (int)PresenceState.Present);
-            select.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
-            select.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
-            select.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
-            await using var reader = await select.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-                fileIds.Add(Guid.Parse(reader.GetString(0)));
-        }
-
-        // A group needs at least two present, hashed files. Otherwise the duplicate is gone (files
-        // removed, rehashed or unverified since the group was shown), so nothing is written and
-        // the transaction is disposed without commit.
-        if (fileIds.Count < 2)
-        {
-            throw new InvalidOperationException(
-                "The selected checksum no longer identifies a duplicate group.");
-        }
-
-        foreach (var fileId in fileIds)
-        {
-            await using var select = connection.CreateCommand();
-            select.Transaction = transaction;
-            // Re-authorizing the same group does not duplicate rows. The conflict key
-            // (digest_algorithm, sha256, file_id) keeps one row per file, and only its time and
-            // note are refreshed. The new $id is used only when a row is first inserted.
-            select.CommandText = """
-                                 INSERT INTO duplicate_authorizations(id, sha256, file_id, authorized_at_utc, note, digest_algorithm)
-                                 VALUES ($id, $sha256, $fileId, $authorizedAtUtc, $note, 0)
-                                 ON CONFLICT(digest_algorithm, sha256, file_id) DO UPDATE SET authorized_at_utc = excluded.authorized_at_utc, note = excluded.note;
-                                 """;
-            // A version 7 Guid is time-ordered, so row ids sort roughly by creation time.
-            select.Parameters.AddWithValue("$id", Guid.CreateVersion7().ToString("D"));
-            select.Parameters.AddWithValue("$sha256", sha256.Value);
-            select.Parameters.AddWithValue("$fileId", fileId.ToString("D"));
-            select.Parameters.AddWithValue("$authorizedAtUtc", Format(authorizedAtUtc));
-            select.Parameters.AddWithValue("$note", note ?? (object)DBNull.Value);
-            await select.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-        }
-
-        await using var update = connection.CreateCommand();
-        update.Transaction = transaction;
-        // This marks every present file with the checksum as authorized. Unlike the member query
-        // above, it does not filter on checksum_state.
-        update.CommandText = """
-                       UPDATE files SET duplicate_state = $authorized WHERE current_sha256 = $sha256 AND presence_state = $present;
-                       """;
-        update.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
-        update.Parameters.AddWithValue("$present", (int)PresenceState.Present);
-        update.Parameters.AddWithValue("$sha256", sha256.Value);
-        await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-
-        // The audit payload records the member count, not the ids. A group of 3 files is logged as
-        // count = 3 with the shared checksum. The event is written in the same transaction, so the
-        // decision and its audit entry commit or roll back together.
-        await InsertAuditEventAsync(connection, transaction, "duplicate.authorized", null, null,
-            new { sha256 = sha256.Value, count = fileIds.Count, note }, authorizedAtUtc, cancellationToken).ConfigureAwait(false);
-        // Nothing above is visible to other connections until this commit. Cancellation or an
-        // exception before it leaves the catalog unchanged.
-        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-    }
 
     /// <summary>
     /// The file row and its audit event are written atomically. The payload captures both paths and
@@ -125,12 +41,13 @@ public sealed partial class SqliteCatalogStore :
 
     private async Task<SqliteConnection> OpenConnectionAsync(CancellationToken cancellationToken)
     {
-        var connection = new SqliteConnection(_connectionString);
-        await connection.OpenAsync(cancellationToken).ConfigureAwait(false);
-        await using var pragma = connection.CreateCommand();
-        pragma.CommandText = "PRAGMA foreign_keys = ON; PRAGMA journal_mode = WAL; PRAGMA synchronous = FULL; PRAGMA busy_timeout = 5000;";
-        await pragma.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-        return connection;
+        // The runtime applies the connection pragmas; the reverse() function is registered on every
+        // connection because the folder and file-name expressions use it.
+        return await _database.OpenConnectionAsync(cancellationToken, connection =>
+            connection.CreateFunction<string, string>(
+                "reverse",
+                value => string.IsNullOrEmpty(value) ? string.Empty : new string(value.Reverse().ToArray()),
+                false)).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -306,7 +223,7 @@ public sealed partial class SqliteCatalogStore :
         var stamp = DateTimeOffset.UtcNow.ToString("yyyyMMdd'T'HHmmssfffffff'Z'", CultureInfo.InvariantCulture);
         // The name records the version being upgraded from, so a backup can be matched to the
         // schema it holds.
-        var backupPath = $"{_databasePath}.pre-migration-v{existingVersion}-to-v19-{stamp}-{Guid.NewGuid():N}.bak";
+        var backupPath = $"{_database.DatabasePath}.pre-migration-v{existingVersion}-to-v19-{stamp}-{Guid.NewGuid():N}.bak";
         // Pooling is off so that no pooled handle keeps the backup file open after disposal. That
         // would block the File.Delete cleanup below and leave the file locked.
         var builder = new SqliteConnectionStringBuilder
@@ -374,46 +291,6 @@ public sealed partial class SqliteCatalogStore :
         command.CommandText = "INSERT OR IGNORE INTO schema_migrations(version, applied_at_utc) VALUES ($version, $appliedAtUtc);";
         command.Parameters.AddWithValue("$version", version);
         command.Parameters.AddWithValue("$appliedAtUtc", Format(DateTimeOffset.UtcNow));
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-    }
-
-    private static async Task InsertAuditEventAsync(
-        SqliteConnection connection,
-        SqliteTransaction transaction,
-        string eventType,
-        Guid? archiveId,
-        Guid? fileId,
-        object payload,
-        DateTimeOffset occurredAtUtc,
-        CancellationToken cancellationToken)
-    {
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = "INSERT INTO audit_events(id, occurred_at_utc, event_type, archive_id, file_id, payload_json) VALUES ($id, $occurredAtUtc, $eventType, $archiveId, $fileId, $payloadJson);";
-        command.Parameters.AddWithValue("$id", Guid.CreateVersion7().ToString("D"));
-        command.Parameters.AddWithValue("$occurredAtUtc", Format(occurredAtUtc));
-        command.Parameters.AddWithValue("$eventType", eventType);
-        command.Parameters.AddWithValue("$archiveId", archiveId?.ToString("D") ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$fileId", fileId?.ToString("D") ?? (object)DBNull.Value);
-        // The anonymous payload object is serialized by its runtime type, so property names in the
-        // JSON follow the C# member names (for example sha256, count, note).
-        command.Parameters.AddWithValue("$payloadJson", JsonSerializer.Serialize(payload));
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-    }
-
-    /// <summary>
-    /// This runs raw SQL inside the caller's transaction. It takes no parameters, so the SQL text
-    /// is executed exactly as given.
-    /// </summary>
-    private static async Task ExecuteNonQueryAsync(
-        SqliteConnection connection,
-        SqliteTransaction transaction,
-        string sql,
-        CancellationToken cancellationToken)
-    {
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = sql;
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 

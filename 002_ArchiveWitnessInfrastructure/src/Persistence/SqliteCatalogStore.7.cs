@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
-using ArchiveWitness.Core.Diagnostics;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
@@ -13,7 +12,7 @@ namespace ArchiveWitness.Infrastructure.Persistence;
 
 public sealed partial class SqliteCatalogStore : ICatalogStore, ITargetedFileCatalogStore, IPagedFileSearchStore, IFileFilterFacetStore, IArchiveStatisticsSnapshotStore, IMediaEvidenceStore, IBulkCatalogDecisionStore
 {
-    public async Task<IReadOnlyList<FileIntegrityRecord>> ReadFilesAsync(Guid archiveId, CancellationToken cancellationToken)
+    public async Task<IReadOnlyList<FileIntegrityRecord>> GetFilesForArchiveAsync(Guid archiveId, CancellationToken cancellationToken)
     {
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var command = CreateFileSelectCommand(connection);

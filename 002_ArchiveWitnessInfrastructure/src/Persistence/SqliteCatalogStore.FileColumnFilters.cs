@@ -78,6 +78,11 @@ public sealed partial class SqliteCatalogStore
         predicates.Add("(" + string.Join(" OR ", alternatives) + ")");
     }
 
+    private const string ActiveReference = "EXISTS (SELECT 1 FROM file_digest_references AS filter_reference WHERE filter_reference.file_id = files.id AND filter_reference.superseded_at_utc IS NULL)";
+    private static readonly string Unreadable = $"{(int)ChecksumState.Unreadable}, {(int)ChecksumState.ChangedDuringRead}, {(int)ChecksumState.Failed}";
+    private static readonly string ProtectedPresent = $"scope_treatment = {(int)FileScopeTreatment.Protected} AND presence_state = {(int)PresenceState.Present}";
+    private static readonly string ExpectedProtectedPresent = $"scope_treatment = {(int)FileScopeTreatment.Protected} AND location_role = {(int)LocationRole.Expected} AND presence_state = {(int)PresenceState.Present}";
+
     /// <summary>
     /// Consistent and Checked are told apart only by whether a live digest reference exists, one
     /// without superseded_at_utc.
@@ -86,12 +91,12 @@ public sealed partial class SqliteCatalogStore
     {
         return state switch
         {
-            FileIntegrityFilter.Consistent => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND checksum_state NOT IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}) AND NOT EXISTS (SELECT 1 FROM file_digest_references AS integrity_reference WHERE integrity_reference.file_id = files.id AND integrity_reference.superseded_at_utc IS NULL))"),
-            FileIntegrityFilter.Checked => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND checksum_state NOT IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}) AND EXISTS (SELECT 1 FROM file_digest_references AS integrity_reference WHERE integrity_reference.file_id = files.id AND integrity_reference.superseded_at_utc IS NULL) AND (verification_requirement != {ScopeTreatments.Include} OR checksum_state NOT IN ({ChecksumStates.Unverified}, {ChecksumStates.DigestExempt})))"),
-            FileIntegrityFilter.Unverified => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND verification_requirement = {ScopeTreatments.Include} AND checksum_state = {ChecksumStates.Unverified})"),
-            FileIntegrityFilter.MarkedExempt => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND verification_requirement = {ScopeTreatments.Include} AND checksum_state = {ChecksumStates.DigestExempt})"),
-            FileIntegrityFilter.AtRisk => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND presence_state = {PresenceStates.Present} AND checksum_state IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}))"),
-            FileIntegrityFilter.Unavailable => string.Create(CultureInfo.CurrentCulture, $"(presence_state = {PresenceStates.Missing})"),
+            FileIntegrityFilter.NotEstablished => $"({ProtectedPresent} AND checksum_state NOT IN ({Unreadable}) AND NOT {ActiveReference})",
+            FileIntegrityFilter.CheckNeeded => $"({ProtectedPresent} AND checksum_state NOT IN ({Unreadable}) AND {ActiveReference} AND (verification_requirement <> {(int)VerificationRequirement.Current} OR checksum_state NOT IN ({(int)ChecksumState.Match}, {(int)ChecksumState.Mismatch})))",
+            FileIntegrityFilter.Match => $"({ProtectedPresent} AND {ActiveReference} AND verification_requirement = {(int)VerificationRequirement.Current} AND checksum_state = {(int)ChecksumState.Match})",
+            FileIntegrityFilter.Mismatch => $"({ProtectedPresent} AND {ActiveReference} AND verification_requirement = {(int)VerificationRequirement.Current} AND checksum_state = {(int)ChecksumState.Mismatch})",
+            FileIntegrityFilter.Unreadable => $"({ProtectedPresent} AND checksum_state IN ({Unreadable}))",
+            FileIntegrityFilter.Missing => $"(scope_treatment = {(int)FileScopeTreatment.Protected} AND presence_state = {(int)PresenceState.Missing})",
             _ => throw new ArgumentOutOfRangeException(nameof(state)),
         };
     }
@@ -156,22 +161,19 @@ public sealed partial class SqliteCatalogStore
     {
         return state switch
         {
-            FileActionFilter.ApproveChange => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND relocation_review_state = {RelocationReviewStates.None} AND verification_requirement = {ScopeTreatments.Include} AND current_digest IS NOT NULL AND EXISTS (SELECT 1 FROM file_digest_references AS action_reference WHERE action_reference.file_id = files.id AND action_reference.superseded_at_utc IS NULL) AND (approved_digest IS NULL OR current_digest != approved_digest) AND checksum_state NOT IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}))"),
-            FileActionFilter.ReviewCandidate => string.Create(CultureInfo.CurrentCulture, $"(location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND checksum_state = {ChecksumStates.DigestExempt})"),
-            FileActionFilter.IntegrityFailure => string.Create(CultureInfo.CurrentCulture, $"(checksum_state IN ({ChecksumStates.Mismatch}, {ChecksumStates.Conflict}, {ChecksumStates.VerificationError}))"),
-            FileActionFilter.Unavailable => string.Create(CultureInfo.CurrentCulture, $"(presence_state = {PresenceStates.Missing})"),
-            FileActionFilter.NeedsRelationshipReview => string.Create(CultureInfo.CurrentCulture, $"(location_role = {FileLocationRoles.UnexpectedCandidate} AND related_expected_file_id IS NOT NULL AND relocation_review_state IN ({RelocationReviewStates.Suggested}, {RelocationReviewStates.Rejected}))"),
-            FileActionFilter.LargerThanMediaLimit => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.UnexpectedCandidate} AND presence_state = {PresenceStates.Present} AND current_digest IS NULL)"),
-            FileActionFilter.UnderConfiguredReview => string.Concat("(", AcceptancePredicate(FileAcceptanceFilter.WithConcerns), ")"),
-            FileActionFilter.StageForProtection => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND NOT EXISTS (SELECT 1 FROM file_digest_references AS action_reference WHERE action_reference.file_id = files.id AND action_reference.superseded_at_utc IS NULL))"),
-            FileActionFilter.MissingConfiguredChecksum => GetMissingConfiguredChecksumsPredicate(query),
-            FileActionFilter.IncompleteConfiguredChecksum => string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND EXISTS (SELECT 1 FROM file_digest_references AS action_reference WHERE action_reference.file_id = files.id AND action_reference.superseded_at_utc IS NULL) AND (approved_digest IS NULL OR (verification_requirement != {ScopeTreatments.Include} AND checksum_state != {ChecksumStates.DigestExempt})) AND NOT {GetMissingConfiguredChecksumsPredicate(query)})"),
-            FileActionFilter.DuplicateReview => string.Create(CultureInfo.CurrentCulture, $"(duplicate_state = {DuplicateStates.ReviewNecessary})"),
-            FileActionFilter.UnsupportedOrLimited => string.Create(CultureInfo.CurrentCulture, $"(media_state IN ({MediaStates.NotAttempted}, {MediaStates.Unsupported}, {MediaStates.LimitReached}, {MediaStates.Different}))"),
-            FileActionFilter.Unknown => string.Concat(
-                LegacyOperationText.Template(OperationReason.UnknownFileAction, false),
-                string.Join(" OR ", Enum.GetValues<FileActionFilter>().Where(candidate => candidate != FileActionFilter.Unknown).Select(candidate => GetActionFilterPredicate(candidate, query))),
-                ")"),
+            FileActionFilter.AcceptCurrentVersion => $"({ExpectedProtectedPresent} AND current_digest IS NOT NULL AND approved_digest IS NOT NULL AND (approved_digest <> current_digest OR approved_digest_algorithm <> current_digest_algorithm) AND verification_requirement = {(int)VerificationRequirement.Current})",
+            FileActionFilter.ChecksumMismatch => $"(presence_state = {(int)PresenceState.Present} AND checksum_state = {(int)ChecksumState.Mismatch} AND verification_requirement = {(int)VerificationRequirement.Current})",
+            FileActionFilter.RecoverOrRetry => $"(checksum_state IN ({Unreadable}))",
+            FileActionFilter.Missing => $"(presence_state = {(int)PresenceState.Missing})",
+            FileActionFilter.ReviewMoveOrRename => $"(location_role = {(int)LocationRole.ObservedOnly} AND related_expected_file_id IS NOT NULL AND relocation_review_state IN ({(int)RelocationReviewState.Pending}, {(int)RelocationReviewState.Deferred}))",
+            FileActionFilter.CheckUnexpectedFile => $"(scope_treatment = {(int)FileScopeTreatment.Protected} AND location_role = {(int)LocationRole.ObservedOnly} AND presence_state = {(int)PresenceState.Present} AND current_digest IS NULL)",
+            FileActionFilter.AcceptLocation => $"(location_role = {(int)LocationRole.ObservedOnly} AND presence_state = {(int)PresenceState.Present} AND relocation_review_state IN ({(int)RelocationReviewState.None}, {(int)RelocationReviewState.Rejected}) AND (scope_treatment = {(int)FileScopeTreatment.InventoryOnly} OR current_digest IS NOT NULL))",
+            FileActionFilter.SaveChecksum => $"({ExpectedProtectedPresent} AND approved_digest IS NULL AND NOT {ActiveReference})",
+            FileActionFilter.CheckIntegrity => $"({ExpectedProtectedPresent} AND {ActiveReference} AND (approved_digest IS NULL OR (verification_requirement <> {(int)VerificationRequirement.Current} AND checksum_state <> {(int)ChecksumState.Mismatch})))",
+            FileActionFilter.ReviewDuplicate => $"(duplicate_state = {(int)DuplicateState.Unauthorized})",
+            FileActionFilter.MediaProblem => $"(media_state IN ({(int)MediaState.Invalid}, {(int)MediaState.Failed}, {(int)MediaState.TimedOut}, {(int)MediaState.Incomplete}))",
+            FileActionFilter.AddMissingChecksums => GetMissingConfiguredChecksumsPredicate(query),
+            FileActionFilter.Blank => "NOT (" + string.Join(" OR ", Enum.GetValues<FileActionFilter>().Where(candidate => candidate != FileActionFilter.Blank).Select(candidate => GetActionFilterPredicate(candidate, query))) + ")",
             _ => throw new ArgumentOutOfRangeException(nameof(state)),
         };
     }
@@ -198,7 +200,7 @@ public sealed partial class SqliteCatalogStore
         // The global set applies to override archives and to archives without their own
         // algorithms; otherwise the archive's own algorithm table is checked.
         string configuredPolicyPredicate = string.Create(CultureInfo.CurrentCulture, $"((({overrideArchiveList}) OR NOT {hasArchiveDigestPolicy}) AND {globalAlgorithmPredicate}) OR (NOT ({overrideArchiveList}) AND {hasArchiveDigestPolicy} AND {allArchiveDigestsPredicate})");
-        return string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {ScopeTreatments.Include} AND location_role = {FileLocationRoles.Expected} AND presence_state = {PresenceStates.Present} AND EXISTS (SELECT 1 FROM file_digest_references AS any_configured_reference WHERE any_configured_reference.file_id = files.id AND any_configured_reference.superseded_at_utc IS NULL) AND ({configuredPolicyPredicate}))");
+        return string.Create(CultureInfo.CurrentCulture, $"(scope_treatment = {(int)FileScopeTreatment.Protected} AND location_role = {(int)LocationRole.Expected} AND presence_state = {(int)PresenceState.Present} AND EXISTS (SELECT 1 FROM file_digest_references AS any_configured_reference WHERE any_configured_reference.file_id = files.id AND any_configured_reference.superseded_at_utc IS NULL) AND ({configuredPolicyPredicate}))");
     }
 
     /// <summary>
@@ -255,18 +257,18 @@ public sealed partial class SqliteCatalogStore
             FileSortColumn.Archive => "(SELECT name FROM archives WHERE archives.id = files.archive_id) COLLATE NOCASE",
             FileSortColumn.Folder => "CASE WHEN instr(" + normalizedPath + ", '\\') = 0 THEN '' ELSE substr(" + normalizedPath + ", 1, length(" + normalizedPath + ") - instr(reverse(" + normalizedPath + "), '\\')) END COLLATE NOCASE",
             FileSortColumn.FileName => "substr(" + normalizedPath + ", length(" + normalizedPath + ") - instr(reverse(" + normalizedPath + "), '\\') + 2) COLLATE NOCASE",
-            FileSortColumn.NormalPath => "scope_treatment",
+            FileSortColumn.Protection => "scope_treatment",
             FileSortColumn.Size => "size",
-            FileSortColumn.LastCheckedUtc => "COALESCE(CAST(julianday('now') - julianday(last_verified_at_utc) AS INTEGER), 2147483647)",
-            FileSortColumn.Status => "CASE WHEN checksum_state = 4 THEN 1 WHEN checksum_state IN (6, 7, 8) THEN 2 WHEN presence_state = 1 THEN 3 WHEN relocation_review_state IN (1, 2) THEN 4 WHEN location_role = 1 AND current_digest IS NULL THEN 5 WHEN duplicate_state = 1 THEN 6 WHEN media_state IN (2, 4, 5, 7) THEN 7 ELSE 8 END",
-            FileSortColumn.ChecksumState => "checksum_state",
-            FileSortColumn.MediaState => "media_state",
-            FileSortColumn.DuplicateState => "duplicate_state",
-            FileSortColumn.XxHash128 => GetDigestSortExpression(FileDigestAlgorithm.XxHash128),
-            FileSortColumn.Sha256 => GetDigestSortExpression(FileDigestAlgorithm.Sha256),
-            FileSortColumn.XxHash3 => GetDigestSortExpression(FileDigestAlgorithm.XxHash3),
-            FileSortColumn.XxHash64 => GetDigestSortExpression(FileDigestAlgorithm.XxHash64),
+            FileSortColumn.Integrity => "checksum_state",
+            FileSortColumn.Action => "CASE WHEN checksum_state = 3 THEN 1 WHEN checksum_state IN (4, 5, 6) THEN 2 WHEN presence_state = 1 THEN 3 WHEN relocation_review_state IN (1, 2) THEN 4 WHEN location_role = 1 AND current_digest IS NULL THEN 5 WHEN duplicate_state = 1 THEN 6 WHEN media_state IN (3, 5, 6, 7) THEN 7 ELSE 8 END",
+            FileSortColumn.Checksum => "COALESCE(CAST(julianday('now') - julianday(last_verified_at_utc) AS INTEGER), 2147483647)",
+            FileSortColumn.Media => "media_state",
+            FileSortColumn.Duplicate => "duplicate_state",
             FileSortColumn.Blake3 => GetDigestSortExpression(FileDigestAlgorithm.Blake3),
+            FileSortColumn.Sha256 => GetDigestSortExpression(FileDigestAlgorithm.Sha256),
+            FileSortColumn.Sha512 => GetDigestSortExpression(FileDigestAlgorithm.Sha512),
+            FileSortColumn.Sha1 => GetDigestSortExpression(FileDigestAlgorithm.Sha1),
+            FileSortColumn.Md5 => GetDigestSortExpression(FileDigestAlgorithm.Md5),
             _ => "relative_path COLLATE NOCASE"
         };
     }

@@ -14,7 +14,7 @@ public sealed partial class SqliteCatalogStore :
     IMediaEvidenceStore,
     IBulkCatalogDecisionStore
 {
-    public async Task<IReadOnlyList<FileIntegrityRecord>> FindFilesByDigestAsync(
+    public async Task<IReadOnlyList<FileIntegrityRecord>> GetRelationshipCandidatesAsync(
         Guid archiveId,
         IReadOnlyCollection<FileDigestValue> digests,
         CancellationToken cancellationToken)

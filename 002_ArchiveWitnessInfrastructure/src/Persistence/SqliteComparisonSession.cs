@@ -339,12 +339,12 @@ internal sealed class SqliteComparisonSession : IComparisonSession
         // A manifest decision overrides all eight precomputed proposals with a single proposal.
         ComparisonProposal mirrorLeft = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Mirror, PeerComparisonSideKind.Left);
         ComparisonProposal mirrorRight = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Mirror, PeerComparisonSideKind.Right);
-        ComparisonProposal updateLeft = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Update, PeerComparisonSideKind.Left);
-        ComparisonProposal updateRight = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Update, PeerComparisonSideKind.Right);
+        ComparisonProposal updateLeft = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.AddUpdateOnly, PeerComparisonSideKind.Left);
+        ComparisonProposal updateRight = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.AddUpdateOnly, PeerComparisonSideKind.Right);
         ComparisonProposal mirrorLeftData = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Mirror, PeerComparisonSideKind.Left, true);
         ComparisonProposal mirrorRightData = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Mirror, PeerComparisonSideKind.Right, true);
-        ComparisonProposal updateLeftData = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Update, PeerComparisonSideKind.Left, true);
-        ComparisonProposal updateRightData = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.Update, PeerComparisonSideKind.Right, true);
+        ComparisonProposal updateLeftData = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.AddUpdateOnly, PeerComparisonSideKind.Left, true);
+        ComparisonProposal updateRightData = manifest?.Proposal ?? ArchiveSyncPlanner.Propose(row, ArchiveSyncMode.AddUpdateOnly, PeerComparisonSideKind.Right, true);
         // File differences are appended only when both sides have a file and the summary does not
         // already report an archive data difference.
         string gap = row.Left.File is not null && row.Right.File is not null ? LegacyOperationText.Format(OperationNotice.Join(", ", ArchiveSyncEvidencePolicy.Differences(row.Left.File, row.Right.File)), false) : "";

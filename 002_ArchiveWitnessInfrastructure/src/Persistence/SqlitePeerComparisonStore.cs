@@ -9,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
-using ArchiveWitness.Core.Workflows;
 using Microsoft.Data.Sqlite;
 
 namespace ArchiveWitness.Infrastructure.Persistence;
@@ -186,8 +185,8 @@ WHERE archive_id IN ($left, $right) AND scope_treatment <> $excluded AND NOT (pr
 """;
                     names.Parameters.AddWithValue("$left", left.Id.ToString("D"));
                     names.Parameters.AddWithValue("$right", right.Id.ToString("D"));
-                    names.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.Exclude);
-                    names.Parameters.AddWithValue("$accepted", (int)PresenceState.AcceptedDeleted);
+                    names.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.Excluded);
+                    names.Parameters.AddWithValue("$accepted", (int)PresenceState.AcceptedMissing);
                     insert.CommandText = "INSERT INTO sync_paths VALUES ($id, $ordinal, $key);";
                     insert.Parameters.Add("$id", SqliteType.Text);
                     insert.Parameters.Add("$ordinal", SqliteType.Integer);
@@ -335,7 +334,7 @@ CREATE INDEX temp.ix_sync_left ON sync_rows(left_path, id); CREATE INDEX temp.ix
         // state.
         command.CommandText = "SELECT relative_path FROM files WHERE archive_id=$archive AND scope_treatment<>$excluded AND instr(replace(relative_path,char(92),'/'),'__ARCHIVE_WITNESS_RETIRED__/')<>1;";
         command.Parameters.AddWithValue("$archive", archiveId.ToString("D"));
-        command.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.Exclude);
+        command.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.Excluded);
         // Paths are compared case-insensitively, so two paths differing only by case collapse to
         // one entry.
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -553,7 +552,7 @@ WHERE id=$target AND presence_relationship IN ($catalogOnlyLeft, $catalogOnlyRig
                     _fileRole,
                     PresenceState == PresenceState.Present && VerificationRequirement == VerificationRequirement.None
                         ? _mediaState
-                        : MediaState.Unknown,
+                        : MediaState.NotChecked,
                     _size,
                     _modified,
                     CurrentDigests.Select(pair => new FileDigestValue(pair.Key, pair.Value)).ToArray(),

@@ -122,8 +122,8 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
         var predicate = ConfigureResultQuery(command, jobId, query);
         var column = facet switch
         {
-            JobResultFacet.FileExtension => "job_result_extension(path)",
-            JobResultFacet.Path => "COALESCE(path,'')",
+            JobResultFacet.Extension => "job_result_extension(path)",
+            JobResultFacet.Detail => "COALESCE(path,'')",
             _ => "job_result_detail(message)"
         };
         // The predicate always begins with WHERE, so it is safe to append AND. Empty values are
@@ -185,17 +185,17 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
     {
         // Items without a path, and items still pending, processing or cancelled, leave no result
         // row.
-        if (item.RelativePath is null || item.State is PersistentJobItemState.Pending or PersistentJobItemState.Processing or PersistentJobItemState.Cancelled)
+        if (item.RelativePath is null || item.State is PersistentJobItemState.Pending or PersistentJobItemState.Running or PersistentJobItemState.Cancelled)
             return;
         // The message defaults to the error text and then to the state name. A Message property in
         // ResultJson replaces it when present.
         var message = item.ErrorMessage ?? item.State.ToString();
         var category = item.State switch
         {
-            PersistentJobItemState.Unchanged => JobResultCategory.NoAction,
-            PersistentJobItemState.Deferred or PersistentJobItemState.NotSynchronized => JobResultCategory.Deferred,
-            PersistentJobItemState.Skipped => JobResultCategory.MissingOrMismatch,
-            _ => JobResultCategory.IssueBlocking
+            PersistentJobItemState.Skipped => JobResultCategory.Unchanged,
+            PersistentJobItemState.Deferred or PersistentJobItemState.NotSynchronized => JobResultCategory.Skipped,
+            PersistentJobItemState.Skipped => JobResultCategory.Findings,
+            _ => JobResultCategory.Errors
         };
         if (item.ResultJson is not null)
         {
@@ -206,17 +206,17 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
             if (values.TryGetValue("Message", out var value)) message = value.GetString() ?? message;
             // Any positive mismatch count or a true MarkedMissing or RemovedObservation flag turns
             // the item into MissingOrMismatch. Property names match case-insensitively.
-            if (values.TryGetValue("IntegrityMismatches", out var integrity) && integrity.GetInt64() > 0 || values.TryGetValue("ManifestCandidateMismatches", out var candidate) && candidate.GetInt64() > 0 || values.TryGetValue("MarkedMissing", out var missing) && missing.GetBoolean() || values.TryGetValue("RemovedObservation", out var removed) && removed.GetBoolean()) category = JobResultCategory.MissingOrMismatch;
+            if (values.TryGetValue("IntegrityMismatches", out var integrity) && integrity.GetInt64() > 0 || values.TryGetValue("ManifestCandidateMismatches", out var candidate) && candidate.GetInt64() > 0 || values.TryGetValue("MarkedMissing", out var missing) && missing.GetBoolean() || values.TryGetValue("RemovedObservation", out var removed) && removed.GetBoolean()) category = JobResultCategory.Findings;
             // A result with RequestedStreamCount and State is classified from its media state, and
             // this replaces any category set above, including MissingOrMismatch from the mismatch
             // counters. Deferred and NotSynchronized items keep Deferred.
             if (item.State is not PersistentJobItemState.Deferred and not PersistentJobItemState.NotSynchronized && values.TryGetValue("RequestedStreamCount", out _) && values.TryGetValue("State", out var state)) category = (MediaState)state.GetInt32() switch
             {
-                MediaState.Unchecked => JobResultCategory.NoAction,
-                MediaState.FastChecksumKnown => JobResultCategory.MissingOrOutdated,
-                MediaState.IntegrityMismatch => JobResultCategory.MissingOrMismatch,
-                MediaState.Ok => JobResultCategory.Deferred,
-                _ => JobResultCategory.IssueBlocking
+                MediaState.NotChecked => JobResultCategory.Unchanged,
+                MediaState.FastChecksumKnown => JobResultCategory.Findings,
+                MediaState.IntegrityMismatch => JobResultCategory.Findings,
+                MediaState.Valid => JobResultCategory.Skipped,
+                _ => JobResultCategory.Errors
             };
         }
         // Items whose result carries SourceFileId return early, so nothing is stored for them

@@ -267,7 +267,7 @@ AND (payload IS NOT NULL)=$canApply ORDER BY id LIMIT $limit OFFSET $offset;
                     if (reader.IsDBNull(0) || action is ComparisonAction.Copy or ComparisonAction.RemoveExtra || !reader.IsDBNull(3))
                     {
                         claims.Add(new ResourceClaimDefinition(
-                            ResourceKind.ArchiveRelativePath,
+                            ResourceKind.RelativePath,
                             ResourceClaimKeys.RelativePath(archive.Id, reader.GetString(1)),
                             ResourceEffect.Read | ResourceEffect.Write | (action == ComparisonAction.Copy ? ResourceEffect.CreateDestination : 0),
                             reader.GetString(1)));

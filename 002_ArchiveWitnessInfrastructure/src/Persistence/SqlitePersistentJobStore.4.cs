@@ -44,7 +44,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     ResourceEffect write = ResourceEffect.Read | ResourceEffect.Write | ResourceEffect.FileSystem;
                     // A whole-folder removal takes one subtree claim. Otherwise each file path is
                     // claimed on its own in the loop below.
-                    if (entireFolder) claims.Add(new(ResourceKind.RelativeScope, ResourceClaimKeys.Subtree(archive.Id, folder), write, folder));
+                    if (entireFolder) claims.Add(new(ResourceKind.RelativePath, ResourceClaimKeys.Subtree(archive.Id, folder), write, folder));
                     await using (SqliteCommand paths = connection.CreateCommand())
                     {
                         paths.CommandText = "SELECT file_id,path FROM removal_plan WHERE directory=0;";
@@ -54,7 +54,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                             // Rows without a file id still get a path claim but add no file
                             // dependency.
                             if (!reader.IsDBNull(0)) files.Add(Guid.Parse(reader.GetString(0)));
-                            if (!entireFolder) claims.Add(new(ResourceKind.RelativeScope, ResourceClaimKeys.RelativePath(archive.Id, reader.GetString(1)), write, reader.GetString(1)));
+                            if (!entireFolder) claims.Add(new(ResourceKind.RelativePath, ResourceClaimKeys.RelativePath(archive.Id, reader.GetString(1)), write, reader.GetString(1)));
                         }
                     }
                     await using SqliteCommand groups = connection.CreateCommand();
@@ -71,7 +71,7 @@ JOIN files file ON file.id=plan.file_id WHERE file.duplicate_state <> $unique AN
                         // The descriptor is the algorithm enum name, a colon, and the stored
                         // digest text.
                         string descriptor = $"{(FileDigestAlgorithm)groupReader.GetInt32(0)}:{groupReader.GetString(1)}";
-                        claims.Add(new(ResourceKind.Database, ResourceClaimKeys.DuplicateGroup(archive.Id, descriptor), ResourceEffect.Database,
+                        claims.Add(new(ResourceKind.DuplicateGroup, ResourceClaimKeys.DuplicateGroup(archive.Id, descriptor), ResourceEffect.Database,
                             LegacyOperationText.Template(OperationReason.DuplicateMetadataChanged)));
                     }
                     return new PreparedJobDependencies(files, claims);

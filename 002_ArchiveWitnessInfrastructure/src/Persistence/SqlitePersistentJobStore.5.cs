@@ -54,7 +54,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     // With no master region the whole master archive is held for scanning;
                     // otherwise only the region, normalised to one trailing slash so "a/" and
                     // "a\\" give the same key.
-                    resources[(change.MasterRegion.Length == 0 ? ResourceKind.Archive : ResourceKind.RelativePath, master)] = new(change.MasterRegion.Length == 0 ? ResourceKind.Archive : ResourceKind.RelativePath, master, ResourceEffect.Scan, LegacyOperationText.Template(OperationReason.MasterArchiveReadLock, false));
+                    resources[(change.MasterRegion.Length == 0 ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master)] = new(change.MasterRegion.Length == 0 ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master, ResourceEffect.Scan, LegacyOperationText.Template(OperationReason.MasterArchiveReadLock, false));
                 }
                 foreach (var digest in JsonSerializer.Deserialize<FileDigestReference[]>(reader.GetString(5))!
                     .Select(reference => new FileDigestValue(reference.Algorithm, reference.Digest))

@@ -1,5 +1,4 @@
 using System.Text.Json;
-using ArchiveWitness.Core.Application;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
@@ -7,15 +6,13 @@ namespace ArchiveWitness.Infrastructure.Persistence;
 public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFileSelectionJobStore, IArchiveRemovalPlanStore, IArchiveSyncCopyPlanStore, IManifestImportPlanStore
 {
     #region IManifestImportPlanStore
-    public async ValueTask<IManifestImportPlan> CreateManifestPlanAsync(
-        ArchiveMemberProfile archive,
-        MappingProfileSnapshot profile,
-        IChecksumManifest manifest,
+    public async Task<IManifestImportPlan> PrepareManifestImportAsync(
+        ArchiveCatalog archive,
+        ManifestImportProfile profile,
         IAsyncEnumerable<ComparisonPageRow> selection,
-        bool includeUnchangedInReview,
-        IProgress<long>? rowProgress,
-        DigestAlgorithmPolicy digestPolicy,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        DigestAlgorithmPolicy? digestPolicy = null,
+        bool includeUnchangedInReview = false)
     {
         // The connection is handed to the returned plan because the temp table lives only on this
         // connection; it is disposed here only when building fails.
@@ -83,7 +80,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     if (!reviewOnly && action is ComparisonAction.Changed or ComparisonAction.RemovedButKept)
                     {
                         PeerCatalogFileSnapshot? existing = comparison.Right.File;
-                        if (existing is not null && existing.PresenceState != PresenceState.Deleted &&
+                        if (existing is not null && existing.PresenceState != PresenceState.AcceptedMissing &&
                             comparison.Manifest.Entries.Any(entry => configured.Contains(entry.Algorithm) && existing.ActiveReferences.ContainsKey(entry.Algorithm)))
                         {
                             HashSet<FileDigestAlgorithm> supplied = comparison.Manifest.Entries.Select(entry => entry.Algorithm).ToHashSet();

@@ -13,11 +13,11 @@ public sealed partial class SqlitePersistentJobStore :
     IArchiveSyncCopyPlanStore,
     IManifestImportPlanStore
 {
-    public async Task EnqueueSelectionAsync(
-        OperationJob job,
-        ArchiveWitness.Core.Services.FileCriteriaSelection selection,
+    public async Task SaveJobWithFileSelectionAsync(
+        PersistentJobRecord job,
         IReadOnlyList<ArchiveWitness.Core.Services.ResourceClaimDefinition> additionalClaims,
-        CancellationToken cancellationToken = default)
+        ArchiveWitness.Core.Services.DurableFileSelectionSnapshot selection,
+        CancellationToken cancellationToken)
     {
         ArgumentNullException.ThrowIfNull(job);
         ArgumentNullException.ThrowIfNull(additionalClaims);

@@ -132,7 +132,7 @@ public sealed partial class SqlitePersistentJobStore
                 validate.Parameters.AddWithValue("$left", left.Id.ToString("D")); validate.Parameters.AddWithValue("$right", right.Id.ToString("D"));
                 validate.Parameters.AddWithValue("$leftRoot", left.RootPath); validate.Parameters.AddWithValue("$rightRoot", right.RootPath);
                 validate.Parameters.AddWithValue("$present", (int)ArchiveFilePresenceState.Present); validate.Parameters.AddWithValue("$match", (int)ArchiveStatusConfirmation.Match);
-                validate.Parameters.AddWithValue("$protected", (int)FileScopeTreatment.ArchiveProtected); validate.Parameters.AddWithValue("$expected", (int)ArchiveLocationRole.ExpectedWorkingCopy);
+                validate.Parameters.AddWithValue("$protected", (int)FileScopeTreatment.Protected); validate.Parameters.AddWithValue("$expected", (int)ArchiveLocationRole.ExpectedWorkingCopy);
                 validate.Parameters.AddWithValue("$acceptedMissing", (int)ArchiveFilePresenceState.AcceptedMissing);
                 if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonChanged));
             }

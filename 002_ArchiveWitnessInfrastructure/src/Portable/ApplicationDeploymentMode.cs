@@ -7,7 +7,10 @@ namespace ArchiveWitness.Infrastructure.Portable;
 public enum ApplicationDeploymentMode
 {
     Portable,
-    Installed
+    Installed,
+    // The name ApplicationPaths uses for an installed copy, whose data sits in the protected user
+    // profile rather than beside the program.
+    InstalledProtected = Installed
 }
 
 /// <summary>

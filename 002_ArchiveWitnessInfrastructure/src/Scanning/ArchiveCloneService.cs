@@ -77,7 +77,7 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
         // Files whose scope treatment is ComparisonOnly are not copied; they are recorded below as
         // skipped and do not count toward the space needed.
         ArchiveInventoryFile[] selected = discovered.Files
-            .Where(file => definition.CopyScope.Evaluate(file.RelativePath) != FileScopeTreatment.ComparisonOnly)
+            .Where(file => definition.CopyScope.Evaluate(file.RelativePath) != FileScopeTreatment.InventoryOnly)
             .ToArray();
         // Negative sizes count as zero, so an unreadable size cannot lower the required total.
         long required = selected.Sum(file => Math.Max(0, file.Size));
@@ -93,9 +93,9 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
                 discoveryPaths[error] = file.RelativePath;
 
         IEnumerable<CloneDiscoveryResult> discoveryResults = discovered.Files
-            .Where(file => definition.CopyScope.Evaluate(file.RelativePath) == FileScopeTreatment.ComparisonOnly)
+            .Where(file => definition.CopyScope.Evaluate(file.RelativePath) == FileScopeTreatment.InventoryOnly)
             .Select(file => new CloneDiscoveryResult(CloneResultCategory.Skipped, file.RelativePath, LegacyOperationText.Template(OperationReason.LegacyCloneScopeExcluded)))
-            .Concat(discovered.Errors.Select(error => new CloneDiscoveryResult(CloneResultCategory.Failure, discoveryPaths.GetValueOrDefault(error), error)));
+            .Concat(discovered.Errors.Select(error => new CloneDiscoveryResult(CloneResultCategory.Failed, discoveryPaths.GetValueOrDefault(error), error)));
         foreach (var batch in discoveryResults.Chunk(BatchSize))
         {
             await _checkpoints.SaveCloneDiscoveryResultsAsync(jobId, definition.Target.Id, batch, token).ConfigureAwait(false);
@@ -145,11 +145,11 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
             preparedItems += items.Count;
             // Reported once per batch; with 1200 selected files the counts read 500, 1000, then
             // 1200.
-            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Comparing, selected.Length, preparedItems, 0, required, 0, null, new OperationNotice(OperationReason.CloneInventoryAccumulated, preparedItems, (long)selected.Length), discovered.Errors.Count, "files", AllowZeroTotal: true));
+            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Cataloging, selected.Length, preparedItems, 0, required, 0, null, new OperationNotice(OperationReason.CloneInventoryAccumulated, preparedItems, (long)selected.Length), discovered.Errors.Count, "files", AllowZeroTotal: true));
         }
         foreach (string error in discovered.Errors)
         {
-            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Comparing, selected.Length, 0, 0, required, 0, null, error, discovered.Errors.Count, "files", AllowZeroTotal: true));
+            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Cataloging, selected.Length, 0, 0, required, 0, null, error, discovered.Errors.Count, "files", AllowZeroTotal: true));
         }
         // Skipped count is all discovered files minus the selected ones, e.g. 1200 discovered and
         // 1150 selected gives 50.
@@ -163,12 +163,12 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
     /// One marker per job under the fixed key "!inventory", carrying the summary as its result.
     /// </summary>
     private static PersistentJobItemRecord InventoryMarker(Guid jobId, Guid archiveId, ArchiveCloneSummary summary, DateTimeOffset now)
-        => new(jobId, InventoryKey, archiveId, null, null, PersistentJobItemState.Succeeded, 0, 0, null, 0, JsonSerializer.Serialize(summary), null, null, now, now, now, now);
+        => new(jobId, InventoryKey, archiveId, null, null, PersistentJobItemState.Completed, 0, 0, null, 0, JsonSerializer.Serialize(summary), null, null, now, now, now, now);
 
     internal async Task<PersistentJobItemRecord> CompleteCopyCleanupAsync(PersistentJobItemRecord item, ArchiveCatalog target, CancellationToken token)
     {
         // Only succeeded items can still hold a pending rollback cleanup.
-        if (item.State != PersistentJobItemState.Succeeded)
+        if (item.State != PersistentJobItemState.Completed)
         {
             return item;
         }

@@ -9,7 +9,7 @@ public sealed record ArchiveInventoryFile(
     DateTimeOffset LastWriteTimeUtc,
     bool MetadataReadable,
     string? MetadataError = null,
-    FileScopeTreatment ScopeTreatment = FileScopeTreatment.NotApplicable);
+    FileScopeTreatment ScopeTreatment = FileScopeTreatment.Protected);
 
 public sealed record ArchiveInventoryGap(string RelativePathPrefix, string FullPath, string Error);
 

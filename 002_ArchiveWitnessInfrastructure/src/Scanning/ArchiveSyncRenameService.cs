@@ -118,7 +118,7 @@ internal sealed class ArchiveSyncRenameService(
                 CompletedAtUtc = clock.UtcNow
             };
             await jobs.SaveJobItemAsync(failed, token).ConfigureAwait(false);
-            await jobs.SaveJobResultsAsync(saved.JobId, [new JobFileResult(JobResultCategory.Failed,
+            await jobs.SaveJobResultsAsync(saved.JobId, [new JobFileResult(JobResultCategory.Errors,
                 saved.ItemKey, saved.ArchiveId, plan.TargetFileId, change.Target?.RelativePath, message)], token)
                 .ConfigureAwait(false);
             return failed;

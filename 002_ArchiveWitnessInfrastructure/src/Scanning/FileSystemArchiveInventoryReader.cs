@@ -116,7 +116,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
             if (ShouldReportDiscoveryProgress(files.Count, processedDirectories, errors.Count, lastReportedFiles, lastReportedDirectories, lastReportedWarnings))
             {
                 progress?.Report(new ArchiveScanProgress(
-                    ArchiveScanPhase.DiscoveringFiles,
+                    ArchiveScanPhase.Discovering,
                     0,
                     files.Count,
                     0,
@@ -138,7 +138,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
         foreach (string warning in errors)
         {
             progress?.Report(new ArchiveScanProgress(
-                ArchiveScanPhase.DiscoveringFiles,
+                ArchiveScanPhase.Discovering,
                 0,
                 files.Count,
                 0,
@@ -150,7 +150,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
         }
 
         progress?.Report(new ArchiveScanProgress(
-            ArchiveScanPhase.DiscoveringFiles,
+            ArchiveScanPhase.Discovering,
             0,
             files.Count,
             0,
@@ -263,7 +263,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
         // A single summary report is sent, with both done and total set to the number of distinct
         // requests, not to the files actually measured.
         progress?.Report(new ArchiveScanProgress(
-            ArchiveScanPhase.DiscoveringFiles,
+            ArchiveScanPhase.Discovering,
             requested.Length,
             requested.Length,
             0,

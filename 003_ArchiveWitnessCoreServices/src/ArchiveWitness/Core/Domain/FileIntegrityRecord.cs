@@ -507,9 +507,9 @@ public sealed class FileIntegrityRecord
             throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_FileIntegrityRecord_ApproveCurrentContent_ContentCannotBeApproved_Text, false));
         }
 
-        // Approval needs freshly verified content and no open missing, move or duplicate finding.
+        // Approval needs freshly verified content and no open missing or move finding.
         if (PresenceState != PresenceState.Present || VerificationRequirement != VerificationRequirement.Current ||
-            ChecksumState is ChecksumState.Missing or ChecksumState.ProbableMove or ChecksumState.DuplicateCandidate)
+            ChecksumState is ChecksumState.Missing or ChecksumState.ProbableMove)
         {
             throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_FileIntegrityRecord_ApproveCurrentContent_ContentCannotBeApproved_Text_Variant2, false));
         }
@@ -614,7 +614,7 @@ public sealed class FileIntegrityRecord
     public void InheritCurrentMediaValidation(MediaState state, string? error)
     {
         MediaState = state;
-        LastError = state is MediaState.Invalid or MediaState.RequiresMigration or MediaState.Mixed or MediaState.UnsupportedMediaVersion ? error : LastError;
+        LastError = state is MediaState.Invalid or MediaState.Failed or MediaState.TimedOut or MediaState.Incomplete ? error : LastError;
     }
 
     public void SetDuplicateState(DuplicateState state)

@@ -37,7 +37,7 @@ public sealed record LicenseState(
     /// Only these three kinds count as full licences; Unlicensed and every other kind return false.
     /// </summary>
     public bool IsFullyLicensed =>
-        Kind is LicenseStateKind.Development or LicenseStateKind.GithubHosted or LicenseStateKind.PushToken;
+        Kind is LicenseStateKind.ActiveBeta or LicenseStateKind.ActiveTrial or LicenseStateKind.ActivePerpetual;
 }
 
 public sealed record LicenseVerificationResult(

@@ -50,7 +50,13 @@ public enum LicenseStateKind
     ActivePerpetual,
     Expired,
     Invalid,
-    ServiceUnavailable
+    ServiceUnavailable,
+    // Names the App uses for the kinds above.
+    BetaLicensed = ActiveBeta,
+    PerpetualLicensed = ActivePerpetual,
+    PaidLicensed = ActivePerpetual,
+    ExpiredTrial = Expired,
+    InvalidTampered = Invalid
 }
 
 /// <summary>
@@ -70,13 +76,32 @@ public enum LicenseCapability
     ComparePeers,
     ValidateMedia,
     Restore,
-    PhysicalArchiveWrite
+    PhysicalArchiveWrite,
+    // Names the App uses for the capabilities above; none joins an evidence-safe capability.
+    NormalOperations = ObserveArchive,
+    JobCreation = ObserveArchive,
+    BackgroundJobs = ObserveArchive,
+    CatalogScanMediaProcessingReviewReport = ObserveArchive,
+    FilesystemHashManifestCopyMedia = ObserveArchive,
+    AdHocChecksumVerification = ObserveArchive,
+    RemovableVolumes = ObserveArchive,
+    UseCatalogAndReports = ObserveArchive,
+    DestructiveMutation = ChangeAuthority,
+    PeerComparison = ComparePeers,
+    ControlledWrite = PhysicalArchiveWrite,
+    ControlledWrites = PhysicalArchiveWrite,
+    ArchiveMaintenance = PhysicalArchiveWrite,
+    ArchiveSync = PhysicalArchiveWrite,
+    CrossArchiveClone = PhysicalArchiveWrite
 }
 
 public enum LicenseServiceMode
 {
     Beta,
-    Production
+    Production,
+    // Names the App uses for the modes above.
+    Staging = Beta,
+    Online = Production
 }
 
 public enum PerpetualLicenseStatus
