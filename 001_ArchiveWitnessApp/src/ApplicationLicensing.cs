@@ -16,8 +16,8 @@ internal static class ApplicationLicensing
         var verifier = new ArchiveWitness.Infrastructure.Licensing.SignedEntitlementVerifier(
             ArchiveWitness.Infrastructure.Licensing.LicensingPublicKeyRing.LoadEmbedded(typeof(App).Assembly, "ArchiveWitness.LicensingKeys."));
         // An 8 second timeout keeps an unreachable licence service from stalling activation for
-        // long.
-        httpClient = new HttpClient { BaseAddress = new("https://license.example/"), Timeout = TimeSpan.FromSeconds(8) };
+        // long. ARCHIVEWITNESS_LICENSING_URL, when set, points the client at another service.
+        httpClient = new HttpClient { BaseAddress = new(Environment.GetEnvironmentVariable("ARCHIVEWITNESS_LICENSING_URL") is { Length: > 0 } url ? url : "https://license.example/"), Timeout = TimeSpan.FromSeconds(8) };
         return new LicenseManager(
             identity,
             cache,

@@ -160,7 +160,7 @@ public sealed class App : Application
                 new AvaloniaUserInteractionService(window, fileFinder, paths.DataRoot),
                 clock,
                 writeAccess,
-                new ControlledArchiveWriteService(catalog, writeAccess, new SystemArchiveFileOperations(), auditStore, clock),
+                new ControlledArchiveWriteService(catalog, writeAccess, new SystemArchiveFileOperations(), auditStore, clock, fileHasher, mediaValidator),
                 new SqliteDuplicateDecisionService(paths.DatabasePath),
                 new ArchiveManagementService(catalog, auditStore),
                 new SqlitePersistentJobStore(paths.DatabasePath),

@@ -42,5 +42,5 @@ public interface IArchiveManagementService
         string? suggestedRootPath,
         DateTimeOffset changedAtUtc,
         string reason,
-        CancellationToken cancellationToken);
+        CancellationToken cancellationToken = default);
 }

@@ -10,7 +10,7 @@ public interface ICatalogStore
 {
     Task InitializeAsync(CancellationToken cancellationToken = default);
     Task<IReadOnlyList<ArchiveCatalog>> GetArchivesAsync(CancellationToken cancellationToken = default);
-    Task UpsertArchiveAsync(ArchiveCatalog archive, CancellationToken cancellationToken);
+    Task UpsertArchiveAsync(ArchiveCatalog archive, CancellationToken cancellationToken = default);
     Task DeleteArchiveAsync(Guid archiveId, DateTimeOffset deletedAtUtc, CancellationToken cancellationToken);
     /// <summary>
     /// A null archiveId asks for statistics without an archive filter.
@@ -23,7 +23,7 @@ public interface ICatalogStore
         string note,
         CancellationToken cancellationToken);
     Task<FileIntegrityRecord?> GetFileAsync(Guid fileId, CancellationToken cancellationToken = default);
-    Task<IReadOnlyList<FileIntegrityRecord>> GetFilesForArchiveAsync(Guid archiveId, CancellationToken cancellationToken);
+    Task<IReadOnlyList<FileIntegrityRecord>> GetFilesForArchiveAsync(Guid archiveId, CancellationToken cancellationToken = default);
     Task<IReadOnlyList<FileIntegrityRecord>> SearchFilesAsync(FileSearchQuery query, CancellationToken cancellationToken);
     Task ApproveFileAsync(FileIntegrityRecord file, ApprovedVersionChange change, CancellationToken cancellationToken);
     Task SaveMediaValidationAsync(

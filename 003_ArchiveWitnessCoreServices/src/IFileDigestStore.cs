@@ -5,7 +5,7 @@ namespace ArchiveWitness.Core.Services;
 public interface IFileDigestStore
 {
     Task<DigestAlgorithmPolicy> GetArchiveHashPolicyAsync(Guid archiveId, CancellationToken cancellationToken);
-    Task SetArchiveHashPolicyAsync(Guid archiveId, DigestAlgorithmPolicy policy, DateTimeOffset changedAtUtc, CancellationToken cancellationToken);
+    Task SetArchiveHashPolicyAsync(Guid archiveId, DigestAlgorithmPolicy policy, DateTimeOffset changedAtUtc, CancellationToken cancellationToken = default);
     /// <summary>
     /// Sets the policy one archive at a time with the same timestamp; duplicate ids are applied
     /// once, and a failure stops the loop, leaving earlier archives already changed.

@@ -11,7 +11,7 @@ public interface IMediaValidator
 
     bool Supports(string path);
 
-    Task<MediaValidatorInfo> GetInfoAsync(CancellationToken cancellationToken);
+    Task<MediaValidatorInfo> GetInfoAsync(CancellationToken cancellationToken = default);
 
     Task<MediaValidationResult> ValidateAsync(
         MediaValidationRequest request,

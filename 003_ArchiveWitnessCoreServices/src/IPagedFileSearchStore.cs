@@ -22,7 +22,7 @@ public sealed record FileSelectionSummary(
 public interface IPagedFileSearchStore
 {
     Task<FileSearchPage> SearchFilePageAsync(FileSearchQuery query, CancellationToken cancellationToken);
-    Task<FileSelectionSummary> SummarizeFileSelectionAsync(FileSearchQuery query, CancellationToken cancellationToken);
+    Task<FileSelectionSummary> SummarizeFileSelectionAsync(FileSearchQuery query, CancellationToken cancellationToken = default);
 
     /// <summary>
     /// Default implementation returns null without searching, so a store that does not override it

@@ -4,15 +4,34 @@ namespace ArchiveWitness.Core.Services;
 /// The saved form of a drive read policy (buffer size, read attempts and timeouts), as the settings
 /// dialog edits it; <see cref="ToHashingOptions"/> turns it into the options the hasher reads.
 /// </summary>
-public sealed record ReadPolicySettings(
-    int BufferSizeKiB,
-    int MaxReadAttempts,
-    int RetryDelaySeconds,
-    int OpenTimeoutSeconds,
-    int StallTimeoutSeconds,
-    int? PerFileTimeoutMinutes = null,
-    HashRetryPolicy RetryPolicy = HashRetryPolicy.TransientAccessOnly)
+public sealed record ReadPolicySettings
 {
+    public ReadPolicySettings(
+        int bufferSizeKiB,
+        int maxReadAttempts,
+        int retryDelaySeconds,
+        int openTimeoutSeconds,
+        int stallTimeoutSeconds,
+        int? perFileTimeoutMinutes = null,
+        HashRetryPolicy retryPolicy = HashRetryPolicy.TransientAccessOnly)
+    {
+        BufferSizeKiB = bufferSizeKiB;
+        MaxReadAttempts = maxReadAttempts;
+        RetryDelaySeconds = retryDelaySeconds;
+        OpenTimeoutSeconds = openTimeoutSeconds;
+        StallTimeoutSeconds = stallTimeoutSeconds;
+        PerFileTimeoutMinutes = perFileTimeoutMinutes;
+        RetryPolicy = retryPolicy;
+    }
+
+    public int BufferSizeKiB { get; init; }
+    public int MaxReadAttempts { get; init; }
+    public int RetryDelaySeconds { get; init; }
+    public int OpenTimeoutSeconds { get; init; }
+    public int StallTimeoutSeconds { get; init; }
+    public int? PerFileTimeoutMinutes { get; init; }
+    public HashRetryPolicy RetryPolicy { get; init; }
+
     /// <summary>
     /// The ordinary drive defaults, matching <see cref="HashingOptions.Default"/>.
     /// </summary>

@@ -53,8 +53,8 @@ public sealed class ArchiveSettingsResolver
 
     public Task<EffectiveArchiveSettings> ResolveAsync(
         ArchiveCatalog archive,
-        bool forceReadGently,
-        CancellationToken cancellationToken)
+        bool forceReadGently = false,
+        CancellationToken cancellationToken = default)
     {
         ArgumentNullException.ThrowIfNull(archive);
         // Read once on the caller's thread so the background work uses one consistent snapshot.

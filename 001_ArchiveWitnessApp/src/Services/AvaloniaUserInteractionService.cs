@@ -377,8 +377,10 @@ public sealed class AvaloniaUserInteractionService(
         dialog.Opened += (_, _) => UsageTipTours.ShowInitialWorkflowStage(
             dialog,
             _usageTipsHost,
-            new UsageTipStep(dialog.SecondaryActionButton, Text.App_Onboarding.ConfirmContentReadAsync_ThisEstablishesOnlyThe_Text),
-            new UsageTipStep(dialog.PrimaryActionButton, Text.App_Onboarding.ConfirmContentReadAsync_ThisIsRecommendedBut_Text));
+            [
+                new UsageTipStep(dialog.SecondaryActionButton, Text.App_Onboarding.ConfirmContentReadAsync_ThisEstablishesOnlyThe_Text),
+                new UsageTipStep(dialog.PrimaryActionButton, Text.App_Onboarding.ConfirmContentReadAsync_ThisIsRecommendedBut_Text)
+            ]);
         return await dialog.ShowDialog<ContentReadConfirmationResult?>(_owner)
             ?? new ContentReadConfirmationResult(false, false);
     }
@@ -481,7 +483,7 @@ public sealed class AvaloniaUserInteractionService(
             content,
             primaryButtonText,
             Text.Shared_Dialogs.ConfirmDestructiveAsync_Cancel_Text,
-            isDestructive: true);
+            destructive: true);
         return await dialog.ShowDialog<bool>(_owner);
     }
 

@@ -54,23 +54,23 @@ public static partial class ManifestCommandLine {
                 var clock = new SystemClock(); await demandLicense(clock);
                 var settings = await new JsonApplicationSettingsStore(paths.SettingsPath).LoadAsync();
                 var profile = (settings.ManifestImportProfiles ?? []).SingleOrDefault(p => p.Id == options.ProfileId) ?? throw new InvalidOperationException(Cli_ManifestImport.RunAsync_ImportProfileNotFound_Text);
-                if (profile.Mode != ManifestImportMode.ComparisonOnly) throw new InvalidOperationException(Cli_ManifestImport.RunAsync_ThisCommandRequiresAn_Text);
+                if (profile.Mode != ManifestImportMode.ImportExternalResults) throw new InvalidOperationException(Cli_ManifestImport.RunAsync_ThisCommandRequiresAn_Text);
                 // Recording missing files needs a coverage that lists the full set; with no
                 // coverage or fallback-only coverage, absence means nothing.
-                if (options.RecordMissing && profile.Coverage is ManifestCoverage.None or ManifestCoverage.FallbackOnly) throw new InvalidOperationException(Cli_ManifestImport.RunAsync_RecordMissingRequiresA_Text);
+                if (options.RecordMissing && profile.Coverage is ManifestCoverage.ManifestSubset or ManifestCoverage.IgnoreUnmatched) throw new InvalidOperationException(Cli_ManifestImport.RunAsync_RecordMissingRequiresA_Text);
                 // Command-line values override the saved profile only for this run; the profile in
                 // settings is not written back. A given --check-time also marks the time source as
-                // CommandLine.
-                profile = profile with { ManifestPath = options.ManifestPath ?? profile.ManifestPath, CheckTimeUtc = options.CheckTimeUtc ?? profile.CheckTimeUtc, TimeSource = options.CheckTimeUtc.HasValue ? ManifestTimeSource.CommandLine : profile.TimeSource };
-                var document = await ChecksumManifestDocument.ReadAsync(profile.ManifestPath, profile.AmbiguousAlgorithm);
+                // Custom.
+                profile = profile with { ManifestPath = options.ManifestPath ?? profile.ManifestPath, CheckTimeUtc = options.CheckTimeUtc ?? profile.CheckTimeUtc, TimeSource = options.CheckTimeUtc.HasValue ? ManifestTimeSource.Custom : profile.TimeSource };
+                var document = await ChecksumManifestDocument.ReadAsync(profile.ManifestPath, profile.AmbiguousAlgorithm, CancellationToken.None);
                 // The manifest may supply or refine the check time, so it is resolved after
                 // reading the document and before the profile is used for comparison and the job
                 // definition.
-                profile = profile with { CheckTimeUtc = document.ResolveTime(profile).Time };
-                var catalog = new LocationAwareCatalogStore(paths.DatabasePath); await catalog.InitializeAsync();
-                var archive = (await catalog.GetArchivesAsync()).SingleOrDefault(candidate => candidate.Id == profile.ArchiveId) ?? throw new InvalidOperationException(Cli_ManifestImport.RunAsync_TheProfileSArchive_Text);
+                profile = profile with { CheckTimeUtc = document.ResolveTime(profile).Value };
+                var catalog = new LocationAwareCatalogStore(paths.DatabasePath); await catalog.InitializeAsync(CancellationToken.None);
+                var archive = (await catalog.GetArchivesAsync(CancellationToken.None)).SingleOrDefault(candidate => candidate.Id == profile.ArchiveId) ?? throw new InvalidOperationException(Cli_ManifestImport.RunAsync_TheProfileSArchive_Text);
                 var settingsSnapshot = settings;
-                var scanSettings = await new ArchiveSettingsResolver(catalog, () => settingsSnapshot).ResolveAsync(archive, false);
+                var scanSettings = await new ArchiveSettingsResolver(catalog, () => settingsSnapshot).ResolveAsync(archive, false, CancellationToken.None);
                 var algorithmWarning = ManifestComparisonPolicy.AlgorithmWarning(document.Entries.Select(entry => entry.Algorithm), scanSettings.DigestPolicy);
                 if (algorithmWarning.Length > 0) await errorOutput.WriteLineAsync(algorithmWarning);
                 var jobs = new SqlitePersistentJobStore(paths.DatabasePath);
@@ -80,7 +80,7 @@ public static partial class ManifestCommandLine {
                 // mappingConflicts is only final after that await; it counts manifest rows with a
                 // mapping conflict that the policy sends to Review, and each row's action is
                 // rewritten for this unattended command.
-                long mappingConflicts = 0; IAsyncEnumerable<ComparisonPageRow> rows() { return read(); async IAsyncEnumerable<ComparisonPageRow> read() { await using var reader = session.ReadSelectionAsync(new ComparisonQuery(), null).GetAsyncEnumerator(); while (await reader.MoveNextAsync()) { var row = reader.Current; if (row.Comparison.Manifest.MappingConflict && ManifestComparisonPolicy.Evaluate(row.Comparison).Status == "Review") mappingConflicts++; yield return row with { Action = ManifestComparisonPolicy.ExternalCommandAction(row.Comparison, options.RecordMissing) }; } } }
+                long mappingConflicts = 0; IAsyncEnumerable<ComparisonPageRow> rows() { return read(); async IAsyncEnumerable<ComparisonPageRow> read() { await using var reader = session.ReadSelectionAsync(new ComparisonQuery(), null, CancellationToken.None).GetAsyncEnumerator(); while (await reader.MoveNextAsync()) { var row = reader.Current; if (row.Comparison.Manifest.MappingConflict && ManifestComparisonPolicy.Evaluate(row.Comparison).Status == "Review") mappingConflicts++; yield return row with { Action = ManifestComparisonPolicy.ExternalCommandAction(row.Comparison, options.RecordMissing) }; } } }
                 var prepared = await jobs.PrepareManifestImportAsync(archive, profile, rows(), CancellationToken.None, scanSettings.DigestPolicy); await using var _ = prepared;
                 // Read only after preparation has drained rows(); reading it earlier would always
                 // report zero.
@@ -101,7 +101,7 @@ public static partial class ManifestCommandLine {
                 var record = new PersistentJobRecord(id, "checksum.manifest-reconcile", 1, string.Format(CultureInfo.CurrentCulture, Cli_ManifestImport.RunAsync_ImportExternalChecks_Text, archive.Name), PersistentJobState.Queued, JsonSerializer.Serialize(definition), [archive.Id], [], 28, 1, Cli_ManifestImport.RunAsync_ImportingExternalChecks_Text, Cli_ManifestImport.RunAsync_ImportingExternalChecks_Text, "", "", "", 0, true, prepared.Files, 0, 0, 0, 0, null, null, false, clock.UtcNow, clock.UtcNow, clock.UtcNow, null, ApplicationBuildInfo.Version, log, false);
                 // The job is saved as Queued together with its claims before it runs, so a crash
                 // leaves a record that can be resumed.
-                await prepared.SaveJobAsync(record, dependencies.Claims); int exit;
+                await prepared.SaveJobAsync(record, dependencies.Claims, CancellationToken.None); int exit;
                 try {
                     // Only progress reports that carry a current path are written to the log.
                     var progress = new ArchiveScanProgressReporter(value => { if (value.CurrentPath is { } current) writer.WriteLine(Stamp(OperationNoticeText.Render(value.Notice) + " — \"" + current + "\"")); });
@@ -111,7 +111,7 @@ public static partial class ManifestCommandLine {
                         await writer.WriteLineAsync(Stamp(message));
                         // Skipped items count as completed for progress. Without failures the job
                         // waits for acknowledgement rather than finishing outright.
-                        await jobs.SaveJobAsync(record with { State = summary.Failed > 0 ? PersistentJobState.CompletedWithErrors : PersistentJobState.AwaitingAcknowledgement, CurrentMessage = message, TotalItems = prepared.Files, CompletedItems = summary.Completed + summary.Skipped, FailedItems = summary.Failed, ProgressPercent = 100, IsIndeterminate = false, UpdatedAtUtc = clock.UtcNow, CompletedAtUtc = clock.UtcNow });
+                        await jobs.SaveJobAsync(record with { State = summary.Failed > 0 ? PersistentJobState.CompletedWithErrors : PersistentJobState.CompletedWithFindings, CurrentMessage = message, TotalItems = prepared.Files, CompletedItems = summary.Completed + summary.Skipped, FailedItems = summary.Failed, ProgressPercent = 100, IsIndeterminate = false, UpdatedAtUtc = clock.UtcNow, CompletedAtUtc = clock.UtcNow }, CancellationToken.None);
                         await output.WriteLineAsync(JsonSerializer.Serialize(new { JobId = id, Completed = summary.Completed, Skipped = summary.Skipped, Failed = summary.Failed, Log = log}));
                         // Exit codes: 0 success, 1 finished with failures, 3 interrupted but kept,
                         // 2 other errors, 4 licence refusal.
@@ -120,7 +120,7 @@ public static partial class ManifestCommandLine {
                 } catch (Exception exception) {
                     // The job stays in the store as Interrupted so it can be resumed; the log
                     // records the reason first.
-                    await writer.WriteLineAsync(Stamp(string.Format(CultureInfo.CurrentCulture, Cli_ManifestImport.RunAsync_Interrupted_Text, exception.Message))); await jobs.SaveJobAsync(record with { State = PersistentJobState.Interrupted, CurrentMessage = exception.Message, UpdatedAtUtc = clock.UtcNow }); await errorOutput.WriteLineAsync(string.Format(CultureInfo.CurrentCulture, Cli_ManifestImport.RunAsync_JobRetainedResumeIn_Text, id, exception.Message)); exit = 3;
+                    await writer.WriteLineAsync(Stamp(string.Format(CultureInfo.CurrentCulture, Cli_ManifestImport.RunAsync_Interrupted_Text, exception.Message))); await jobs.SaveJobAsync(record with { State = PersistentJobState.Interrupted, CurrentMessage = exception.Message, UpdatedAtUtc = clock.UtcNow }, CancellationToken.None); await errorOutput.WriteLineAsync(string.Format(CultureInfo.CurrentCulture, Cli_ManifestImport.RunAsync_JobRetainedResumeIn_Text, id, exception.Message)); exit = 3;
                 } return exit;
             } finally { guard.Dispose(); }
         } catch (LicenseCapabilityException exception) { await errorOutput.WriteLineAsync(exception.Message); return 4; }
@@ -143,17 +143,17 @@ public static partial class ManifestCommandLine {
         var all = await jobs.GetStartupJobsAsync(0, CancellationToken.None); var records = all.ToDictionary(job => job.Id); var selected = required.FileIds.ToHashSet();
         // File-level check: an active job whose items share any file id with this import blocks
         // it, whatever claims that job recorded.
-        foreach (var job in all.Where(job => ResourceClaimPolicy.IsActive(new ResourceClaim(job.Id, job.Name, job.State, ResourceKind.File, ""))))
+        foreach (var job in all.Where(job => ResourceClaimPolicy.IsActive(new ResourceClaim(job.Id, job.Name, job.State, ResourceKind.File, "", ResourceEffect.None))))
             if ((await jobs.GetJobItemFileIdsAsync(job.Id, CancellationToken.None)).Any(selected.Contains)) throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, Cli_ManifestImport.CheckClaimsAsync_ImportIsUnavailableBecause_Text, job.Name));
         // OR-ing every ResourceEffect value claims all effects, so any overlapping active claim of
         // any kind blocks the import.
         var all_effects = Enum.GetValues<ResourceEffect>().Aggregate(ResourceEffect.None, (e, effect) => e | effect);
         var dependencies = required.Claims.Select(claim => new ActionResourceDependency(claim.ResourceKind, claim.ResourceKey, all_effects, Cli_ManifestImport.CheckClaimsAsync_ReviewedEvidence_Text))
             .Concat(selected.Select(id => new ActionResourceDependency(ResourceKind.File, ResourceClaimKeys.File(id), all_effects, Cli_ManifestImport.CheckClaimsAsync_ReviewedFiles_Text)))
-            .Concat(new[] { ResourceKind.Archive, ResourceKind.CheckingScope }.Select(kind => new ActionResourceDependency(kind, ResourceClaimKeys.Archive(archiveId), all_effects, Cli_ManifestImport.CheckClaimsAsync_ArchiveRecords_Text)));
+            .Concat(new[] { ResourceKind.ArchiveInventory, ResourceKind.ArchiveReferenceSet }.Select(kind => new ActionResourceDependency(kind, ResourceClaimKeys.Archive(archiveId), all_effects, Cli_ManifestImport.CheckClaimsAsync_ArchiveRecords_Text)));
         // Claims whose job is not among the startup jobs are dropped, since their name and state
         // cannot be looked up.
-        var availability = ResourceClaimPolicy.Evaluate((await jobs.GetResourceClaimsAsync()).Where(claim => records.ContainsKey(claim.JobId)).Select(claim => new ResourceClaim(claim.JobId, records[claim.JobId].Name, records[claim.JobId].State, claim.ResourceKind, claim.ResourceKey, claim.Effects, claim.DisplayName)), dependencies, Cli_ManifestImport.CheckClaimsAsync_Import_Text);
+        var availability = ResourceClaimPolicy.Evaluate((await jobs.GetResourceClaimsAsync(null, CancellationToken.None)).Where(claim => records.ContainsKey(claim.JobId)).Select(claim => new ResourceClaim(claim.JobId, records[claim.JobId].Name, records[claim.JobId].State, claim.ResourceKind, claim.ResourceKey, claim.Effects, claim.DisplayName)), dependencies, Cli_ManifestImport.CheckClaimsAsync_Import_Text);
         if (!availability.IsAllowed) throw new InvalidOperationException(availability.Explanation);
     }
 }

@@ -90,7 +90,6 @@ public class Comparison_ManifestImport
     public static string ManifestWorkbench_ReviewManifestImportAsync_NoImportActions_Text => L("ManifestWorkbench_ReviewManifestImportAsync_NoImportActions_Text");
     public static string ManifestWorkbench_ReviewManifestImportAsync_NoneOfTheSelected_Text => L("ManifestWorkbench_ReviewManifestImportAsync_NoneOfTheSelected_Text");
     public static string ManifestWorkbench_ReviewManifestImportAsync_OnAffectedFilesReferences_referenceWarning => L("ManifestWorkbench_ReviewManifestImportAsync_OnAffectedFilesReferences_referenceWarning");
-    public static string ManifestWorkbench_ReviewManifestImportAsync_ReconnectBeforeRemovingFiles_Text => L("ManifestWorkbench_ReviewManifestImportAsync_ReconnectBeforeRemovingFiles_Text");
     public static string ManifestWorkbench_ReviewManifestImportAsync_ReplaceSavedReferences_Text => L("ManifestWorkbench_ReviewManifestImportAsync_ReplaceSavedReferences_Text");
     public static string ManifestWorkbench_ReviewManifestImportAsync_ReplaceSavedReferences_Text_Variant2 => L("ManifestWorkbench_ReviewManifestImportAsync_ReplaceSavedReferences_Text_Variant2");
     public static string ManifestWorkbench_ReviewManifestImportAsync_SelectedIn_Text => L("ManifestWorkbench_ReviewManifestImportAsync_SelectedIn_Text");

@@ -1276,81 +1276,10 @@ namespace ArchiveWitness.App.Text {
                 return ResourceManager.GetString("Restoration_ValidateRestoreReviewAsync_TheSelectedFilesAre_Text", resourceCulture);
             }
         }
-        public static string ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptMissingSavedChecksums {
-            get {
-                return ResourceManager.GetString("ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptMissingSavedChecksums", resourceCulture);
-            }
-        }
 
         public static string ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptingAMissingFile_Text {
             get {
                 return ResourceManager.GetString("ArchiveLifecycle_AcceptMissingSelectedAsync_AcceptingAMissingFile_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_RestoredFromCopyAReplaced_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_RestoredFromCopyAReplaced_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_SaveACopyOf_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_SaveACopyOf_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_TheCopyWasRestored_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_TheCopyWasRestored_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_TheOperationCouldNot_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_TheOperationCouldNot_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_ThePreviousFileWas_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_ThePreviousFileWas_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_TheSelectedFileHasSince_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_TheSelectedFileHasSince_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_TheSelectedFilesAre_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_TheSelectedFilesAre_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_TheSourceArchiveLocation_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_TheSourceArchiveLocation_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_TheSourceVersionCannot_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_TheSourceVersionCannot_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_TheTargetArchiveCannot_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_TheTargetArchiveCannot_Text", resourceCulture);
-            }
-        }
-
-        public static string Restoration_QueuePeerRestoreAsync_WeCouldNotUpdateThatLocation_Text {
-            get {
-                return ResourceManager.GetString("Restoration_QueuePeerRestoreAsync_WeCouldNotUpdateThatLocation_Text", resourceCulture);
             }
         }
     }

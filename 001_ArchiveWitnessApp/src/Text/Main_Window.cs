@@ -79,7 +79,5 @@ public class Main_Window
     public static string UpdateHeaderLayout_Search_Text => L("UpdateHeaderLayout_Search_Text");
     public static string UpdateHeaderLayout_SearchPathsFilenamesChecksum_Text => L("UpdateHeaderLayout_SearchPathsFilenamesChecksum_Text");
     public static string Window_Development_Title => L("Window_Development_Title");
-    public static string QueuePeerDesiredVersionAsync_MakeThisCopyMatchAn_Text => L("QueuePeerDesiredVersionAsync_MakeThisCopyMatchAn_Text");
-    public static string QueuePeerRestoreAsync_RestoreOneExactFile_Text => L("QueuePeerRestoreAsync_RestoreOneExactFile_Text");
     private static string L(string id) => ResourceManager.GetString(id, resourceCulture);
 }

@@ -15,7 +15,7 @@ public static class ApplicationAppearance
         application.RequestedThemeVariant = settings.Theme switch
         {
             ApplicationTheme.Light => Avalonia.Styling.ThemeVariant.Light,
-            ApplicationTheme.Contrast => Avalonia.Styling.ThemeVariant.Default,
+            ApplicationTheme.System => Avalonia.Styling.ThemeVariant.Default,
             _ => Avalonia.Styling.ThemeVariant.Dark
         };
         // An out-of-range value read from stored settings falls back to Comfortable rather than

@@ -10,11 +10,11 @@ public sealed class PeerComparisonStatusToneConverter : IValueConverter
     public object Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
         => value is PeerComparisonStatus status ? status switch
         {
-            PeerComparisonStatus.MissingInCurrent or PeerComparisonStatus.Unavailable => StatusTone.ComparisonMissing,
+            PeerComparisonStatus.MissingOnLeft or PeerComparisonStatus.MissingOnRight => StatusTone.ComparisonMissing,
             PeerComparisonStatus.Matching => StatusTone.ComparisonMatching,
             PeerComparisonStatus.Differing => StatusTone.ComparisonDiffering,
-            PeerComparisonStatus.AlreadyNeedsVerification => StatusTone.ComparisonNeedsVerification,
-            PeerComparisonStatus.Conflict => StatusTone.ComparisonConflict,
+            PeerComparisonStatus.NeedsVerification => StatusTone.ComparisonNeedsVerification,
+            PeerComparisonStatus.MappingConflict => StatusTone.ComparisonConflict,
             _ => StatusTone.ComparisonNeutral
         } : StatusTone.ComparisonNeutral;
 

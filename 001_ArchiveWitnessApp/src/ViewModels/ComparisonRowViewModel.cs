@@ -74,27 +74,27 @@ public sealed class ComparisonRowViewModel : ViewModelBase
                 if (evidence.MappingConflict)
                     return Text.Comparison_ManifestImport.Sync_InspectorNotes_TheListedPathsOr_Text;
                 if (evidence.PreviousRemoval is not null &&
-                    evidence.Mode != ManifestImportMode.AcceptRemoval)
+                    evidence.Mode != ManifestImportMode.CompareOnly)
                     return OperationNoticeText.Render(
                         _syncProposal?.Notice ?? default);
-                if (evidence.Mode == ManifestImportMode.RecordUnexpected &&
-                    _syncProposal?.Action == ComparisonAction.FinalizeManifestRemoval)
+                if (evidence.Mode == ManifestImportMode.ImportExternalResults &&
+                    _syncProposal?.Action == ComparisonAction.RemoveUnexpectedRecord)
                     return OperationNoticeText.Render(
                         _syncProposal?.Notice ?? default);
                 // A lifted comparison is false when either timestamp is null, so this note needs a
                 // verified right file and a check time.
-                if (evidence.Mode == ManifestImportMode.RecordUnexpected &&
+                if (evidence.Mode == ManifestImportMode.ImportExternalResults &&
                     Row.Right.File?.LastVerifiedAtUtc > evidence.CheckTimeUtc)
                     return Text.Comparison_ManifestImport.Sync_InspectorNotes_ThisCheckIsOlder_Text;
-                if (_syncProposal?.Action == ComparisonAction.Unknown &&
-                    evidence.Mode != ManifestImportMode.AcceptRemoval &&
+                if (_syncProposal?.Action == ComparisonAction.Skip &&
+                    evidence.Mode != ManifestImportMode.CompareOnly &&
                     (evidence.Entries.Count == 0 || Row.Right.File is null))
                     return Text.Comparison_ManifestImport.Sync_InspectorNotes_ThisFileIsOutside_Text;
                 // Past this point the remaining notes apply only to rows whose proposal is
-                // CompareList.
-                if (_syncProposal?.Action != ComparisonAction.CompareList)
+                // Review.
+                if (_syncProposal?.Action != ComparisonAction.Review)
                     return "";
-                if (evidence.TargetScope != FileScopeTreatment.Compared)
+                if (evidence.TargetScope != FileScopeTreatment.Protected)
                     return Text.Comparison_ManifestImport.Sync_InspectorNotes_ThisPathIsOutside_Text;
                 if (evidence.Entries.Count == 0)
                     return Text.Comparison_ManifestImport.Sync_InspectorNotes_ThisArchiveFileIs_Text;
@@ -102,19 +102,19 @@ public sealed class ComparisonRowViewModel : ViewModelBase
                     return Text.Comparison_ManifestImport.Sync_InspectorNotes_ThereIsNoArchive_Text;
                 return OperationNoticeText.Render(_syncProposal.Notice);
             }
-            if (_syncProposal?.Action == ComparisonAction.CompareList)
+            if (_syncProposal?.Action == ComparisonAction.Review)
                 return OperationNoticeText.Render(_syncProposal.Notice);
             if (Row.Left.File?.HasCurrentContentEvidence == true &&
                 Row.Right.File?.HasCurrentContentEvidence == true &&
-                _syncProposal?.Action is ComparisonAction.UpdateMasterFingerprintFromAuthoritativeCheck or
-                    ComparisonAction.UpdateFingerprintFromFullComparison)
+                _syncProposal?.Action is ComparisonAction.UpdateEvidenceLeft or
+                    ComparisonAction.UpdateEvidenceRight)
             {
                 // Source and target swap with the action, so the listed differences always run
                 // from the side that supplies the evidence to the side being updated.
-                var source = _syncProposal.Action == ComparisonAction.UpdateFingerprintFromFullComparison
+                var source = _syncProposal.Action == ComparisonAction.UpdateEvidenceRight
                     ? Row.Left.File
                     : Row.Right.File;
-                var target = _syncProposal.Action == ComparisonAction.UpdateFingerprintFromFullComparison
+                var target = _syncProposal.Action == ComparisonAction.UpdateEvidenceRight
                     ? Row.Right.File
                     : Row.Left.File;
                 return Text.Comparison_ArchiveSync.Sync_InspectorNotes_ArchiveEvidenceDiffers_Text +
@@ -125,7 +125,7 @@ public sealed class ComparisonRowViewModel : ViewModelBase
             // Without a more specific note, this falls back to the label of the first
             // exact-content peer, or empty when none exists.
             return Row.SourceCandidates.FirstOrDefault(candidate =>
-                    candidate.Relationship == PeerSourceRelationship.ExactContentMatch)
+                    candidate.Relationship == PeerSourceRelationship.MappedPeer)
                 ?.EvidenceLabel ?? "";
         }
     }
@@ -184,11 +184,11 @@ public sealed class ComparisonRowViewModel : ViewModelBase
 
     public static string StatusLabel(PeerComparisonStatus status) => status switch
     {
-        PeerComparisonStatus.MissingLeft => Text.Comparison_ArchiveSync.StatusLabel_MissingLeft_Text,
-        PeerComparisonStatus.MissingRight => Text.Comparison_ArchiveSync.StatusLabel_MissingRight_Text,
+        PeerComparisonStatus.MissingOnLeft => Text.Comparison_ArchiveSync.StatusLabel_MissingLeft_Text,
+        PeerComparisonStatus.MissingOnRight => Text.Comparison_ArchiveSync.StatusLabel_MissingRight_Text,
         PeerComparisonStatus.Matching => Text.Comparison_ArchiveSync.StatusLabel_Matching_Text,
         PeerComparisonStatus.Differing => Text.Comparison_ArchiveSync.StatusLabel_Differing_Text,
-        PeerComparisonStatus.IntegrityCheckNeeded => Text.Comparison_ArchiveSync.StatusLabel_IntegrityCheckNeeded_Text,
+        PeerComparisonStatus.NeedsVerification => Text.Comparison_ArchiveSync.StatusLabel_IntegrityCheckNeeded_Text,
         PeerComparisonStatus.MappingConflict => Text.Comparison_ArchiveSync.StatusLabel_MappingConflict_Text,
         _ => status.ToString().ToUpperInvariant()
     };
@@ -228,9 +228,9 @@ public sealed class ComparisonRowViewModel : ViewModelBase
         // Only manifest rows whose proposal offers removal are affected; the menu is rebuilt only
         // when the removal entry's availability differs from canRemove.
         if (Row.Manifest is null || _syncProposal?.Choices.Contains(
-                ComparisonAction.RemoveManifestFileFromArchive) != true) return;
+                ComparisonAction.RemoveRight) != true) return;
         if (SyncActionChoices.Any(choice => choice.Action ==
-                    ComparisonAction.RemoveManifestFileFromArchive
+                    ComparisonAction.RemoveRight
                 && choice.IsAvailable) != canRemove)
         {
             // Keeps the current selection when rebuilding so toggling permission does not reset
@@ -245,11 +245,11 @@ public sealed class ComparisonRowViewModel : ViewModelBase
         // Only manifest removal can be unavailable, and only while manifest files may not be
         // removed.
         bool Available(ComparisonAction action) => !manifest ||
-            action != ComparisonAction.RemoveManifestFileFromArchive || canRemoveManifestFiles;
-        // VerifyManifestFile is never offered; an unavailable action stays listed, marked
+            action != ComparisonAction.RemoveRight || canRemoveManifestFiles;
+        // CheckFile is never offered; an unavailable action stays listed, marked
         // unavailable, only when it is the current selection so that selection still has an entry.
         var choices = _syncProposal!.Choices
-            .Where(action => action != ComparisonAction.VerifyManifestFile &&
+            .Where(action => action != ComparisonAction.CheckFile &&
                 (Available(action) || action == selected))
             .OrderBy(action => ProposalOrder(action))
             .Select(action => new ComparisonActionChoice(action,
@@ -273,13 +273,13 @@ public sealed class ComparisonRowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Sort key putting CompareList first, then Unknown, with all other actions after in their
+    /// Sort key putting Review first, then Skip, with all other actions after in their
     /// original relative order.
     /// </summary>
     public static int ProposalOrder(ComparisonAction? action) => action switch
     {
-        ComparisonAction.CompareList => 0,
-        ComparisonAction.Unknown => 1,
+        ComparisonAction.Review => 0,
+        ComparisonAction.Skip => 1,
         null => 2,
         _ => 3
     };
@@ -289,29 +289,29 @@ public sealed class ComparisonRowViewModel : ViewModelBase
     /// </summary>
     public static string ActionLabel(ComparisonAction action, bool manifest = false) => action switch
     {
-        ComparisonAction.Unknown => Text.Comparison_Workbench.Sync_ActionLabel_Skip_Text,
-        ComparisonAction.CompareList => Text.Comparison_Workbench.Sync_ActionLabel_Review_Text,
-        ComparisonAction.CopyToMaster => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToRight_Text,
-        ComparisonAction.CopyFromMaster => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToLeft_Text,
-        ComparisonAction.CopyLeftToRight => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToLeft_Text,
-        ComparisonAction.CopyRightToLeft => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToRight_Text,
-        ComparisonAction.CopyToExplicitPath => Text.Comparison_ArchiveSync.Sync_ActionLabel_RemoveFromLeft_Text,
-        ComparisonAction.RemoveManifestFileFromArchive => manifest
+        ComparisonAction.Skip => Text.Comparison_Workbench.Sync_ActionLabel_Skip_Text,
+        ComparisonAction.Review => Text.Comparison_Workbench.Sync_ActionLabel_Review_Text,
+        ComparisonAction.CopyLeftToRight => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToRight_Text,
+        ComparisonAction.CopyRightToLeft => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToLeft_Text,
+        ComparisonAction.ReplaceLeft => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToLeft_Text,
+        ComparisonAction.ReplaceRight => Text.Comparison_ArchiveSync.Sync_ActionLabel_CopyToRight_Text,
+        ComparisonAction.RemoveLeft => Text.Comparison_ArchiveSync.Sync_ActionLabel_RemoveFromLeft_Text,
+        ComparisonAction.RemoveRight => manifest
             ? Text.Comparison_ManifestImport.Sync_ActionLabel_RemoveFromArchive_Text
             : Text.Comparison_ArchiveSync.Sync_ActionLabel_RemoveFromRight_Text,
-        ComparisonAction.UpdateMasterFingerprintFromAuthoritativeCheck => Text.Comparison_ArchiveSync.Sync_ActionLabel_UpdateEvidenceOnLeft_Text,
-        ComparisonAction.UpdateFingerprintFromFullComparison => Text.Comparison_ArchiveSync.Sync_ActionLabel_UpdateEvidenceOnRight_Text,
-        ComparisonAction.ReplaceMasterFingerprintFromAuthoritativeCheck => Text.Comparison_ArchiveSync.Sync_ActionLabel_RenameOnLeft_Text,
-        ComparisonAction.ReplaceFingerprintFromFullComparison => Text.Comparison_ArchiveSync.Sync_ActionLabel_RenameOnRight_Text,
-        ComparisonAction.SnapshotManifestToArchive => Text.Comparison_ManifestImport.Sync_ActionLabel_SaveReferenceChecksums_Text,
-        ComparisonAction.RecordExternalManifestObservation => Text.Comparison_ManifestImport.Sync_ActionLabel_RecordExternalObservation_Text,
-        ComparisonAction.RecordManifestObservationAs => Text.Comparison_ManifestImport.Sync_ActionLabel_RecordAndSaveAs_Text,
-        ComparisonAction.RecordObservedManifestFileAsUnexpected => Text.Comparison_ManifestImport.Sync_ActionLabel_MarkUnexpected_Text,
-        ComparisonAction.CopyFromManifestToArchive => Text.Comparison_ManifestImport.Sync_ActionLabel_CreateExpectedFileAnd_Text,
-        ComparisonAction.RecordManifestFileMissing => Text.Comparison_ManifestImport.Sync_ActionLabel_RecordMissing_Text,
-        ComparisonAction.EstablishManifestRemovalIntent => Text.Comparison_ManifestImport.Sync_ActionLabel_AcceptRemoval_Text,
-        ComparisonAction.FinalizeManifestRemoval => Text.Comparison_ManifestImport.Sync_ActionLabel_RemoveUnexpectedRecord_Text,
-        ComparisonAction.VerifyManifestFile => Text.Comparison_ManifestImport.Sync_ActionLabel_CheckFiles_Text,
+        ComparisonAction.UpdateEvidenceLeft => Text.Comparison_ArchiveSync.Sync_ActionLabel_UpdateEvidenceOnLeft_Text,
+        ComparisonAction.UpdateEvidenceRight => Text.Comparison_ArchiveSync.Sync_ActionLabel_UpdateEvidenceOnRight_Text,
+        ComparisonAction.RenameLeft => Text.Comparison_ArchiveSync.Sync_ActionLabel_RenameOnLeft_Text,
+        ComparisonAction.RenameRight => Text.Comparison_ArchiveSync.Sync_ActionLabel_RenameOnRight_Text,
+        ComparisonAction.SaveManifestReference => Text.Comparison_ManifestImport.Sync_ActionLabel_SaveReferenceChecksums_Text,
+        ComparisonAction.RecordExternalObservation => Text.Comparison_ManifestImport.Sync_ActionLabel_RecordExternalObservation_Text,
+        ComparisonAction.RecordAndSaveManifestReference => Text.Comparison_ManifestImport.Sync_ActionLabel_RecordAndSaveAs_Text,
+        ComparisonAction.MarkUnexpected => Text.Comparison_ManifestImport.Sync_ActionLabel_MarkUnexpected_Text,
+        ComparisonAction.CreateExpectedMissing => Text.Comparison_ManifestImport.Sync_ActionLabel_CreateExpectedFileAnd_Text,
+        ComparisonAction.RecordMissing => Text.Comparison_ManifestImport.Sync_ActionLabel_RecordMissing_Text,
+        ComparisonAction.AcceptManifestRemoval => Text.Comparison_ManifestImport.Sync_ActionLabel_AcceptRemoval_Text,
+        ComparisonAction.RemoveUnexpectedRecord => Text.Comparison_ManifestImport.Sync_ActionLabel_RemoveUnexpectedRecord_Text,
+        ComparisonAction.CheckFile => Text.Comparison_ManifestImport.Sync_ActionLabel_CheckFiles_Text,
         _ => throw new ArgumentOutOfRangeException(nameof(action))
     };
 

@@ -11,10 +11,10 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 {
     private static readonly ManifestCoverageChoice[] CoverageChoices =
     [
-        new(Core.Services.ManifestCoverage.ManifestShouldExactlyMatchArchive, Text.Comparison_ManifestImport.Manifest_CoverageChoices_ManifestShouldExactlyMatch_Text),
-        new(Core.Services.ManifestCoverage.ManifestIsASubsetOfArchive, Text.Comparison_ManifestImport.Manifest_CoverageChoices_ManifestIsASubset_Text),
-        new(Core.Services.ManifestCoverage.ArchiveIsASubsetOfManifest, Text.Comparison_ManifestImport.Manifest_CoverageChoices_ArchiveIsASubset_Text),
-        new(Core.Services.ManifestCoverage.IDontCare, Text.Comparison_ManifestImport.Manifest_CoverageChoices_DonTWorryAbout_Text),
+        new(Core.Services.ManifestCoverage.ExactMatch, Text.Comparison_ManifestImport.Manifest_CoverageChoices_ManifestShouldExactlyMatch_Text),
+        new(Core.Services.ManifestCoverage.ManifestSubset, Text.Comparison_ManifestImport.Manifest_CoverageChoices_ManifestIsASubset_Text),
+        new(Core.Services.ManifestCoverage.ArchiveSubset, Text.Comparison_ManifestImport.Manifest_CoverageChoices_ArchiveIsASubset_Text),
+        new(Core.Services.ManifestCoverage.IgnoreUnmatched, Text.Comparison_ManifestImport.Manifest_CoverageChoices_DonTWorryAbout_Text),
     ];
 
     partial void OnHasPendingConfigurationChangesChanged(bool value)
@@ -64,7 +64,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             {
                 // Drops the proposed-action filter when that column is hidden, so no filter is
                 // left on a column the user cannot see.
-                _filters.Remove(ComparisonColumn.ProposedAction);
+                _filters.Remove(ComparisonColumn.Action);
             }
             OnPropertyChanged(nameof(ManifestMode));
             OnPropertyChanged(nameof(ShowManifestAutomation));
@@ -78,7 +78,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         OnPropertyChanged(nameof(BulkActions));
         // Delete actions are only kept while mode index is 0; any other mode clears a chosen
         // delete.
-        if (value != 0 && BulkAction?.Action is ComparisonAction.DeleteLeft or ComparisonAction.DeleteRight)
+        if (value != 0 && BulkAction?.Action is ComparisonAction.RemoveLeft or ComparisonAction.RemoveRight)
         {
             BulkAction = null;
         }
@@ -89,7 +89,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     {
         OnPropertyChanged(nameof(BulkActions));
         // An archive-status bulk action is cleared once archive-status sync is turned off.
-        if (!value && BulkAction?.Action is ComparisonAction.SyncArchiveStatusToLeft or ComparisonAction.SyncArchiveStatusToRight)
+        if (!value && BulkAction?.Action is ComparisonAction.UpdateEvidenceLeft or ComparisonAction.UpdateEvidenceRight)
         {
             BulkAction = null;
         }
@@ -123,7 +123,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 
         public SyncFolderNode? Anchor { get; set; }
 
-        public List<(SyncFolderNode Folder, bool Selected)> Selection { get; } = new();
+        public List<(SyncFolderNode Node, bool Include)> Selection { get; } = new();
     }
 
     /// <summary>
@@ -155,17 +155,17 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     }
 
     /// <summary>
-    /// Passes on only rows whose manifest policy offers a redirect, each rewritten to that action;
+    /// Passes on only rows whose manifest policy offers a file check, each rewritten to that action;
     /// rows without the choice are dropped, not passed through unchanged.
     /// </summary>
     internal static async IAsyncEnumerable<ComparisonPageRow> WithManifestRedirectCandidates(IAsyncEnumerable<ComparisonPageRow> selection)
     {
         await foreach (var row in selection)
         {
-            if (ManifestComparisonPolicy.Evaluate(row.Comparison).Proposal.Choices.Contains(ComparisonAction.UseManifestRedirect))
+            if (ManifestComparisonPolicy.Evaluate(row.Comparison).Proposal.Choices.Contains(ComparisonAction.CheckFile))
             {
                 // The with-expression yields a copy, so the incoming row is left untouched.
-                yield return row with { Action = ComparisonAction.UseManifestRedirect };
+                yield return row with { Action = ComparisonAction.CheckFile };
             }
         }
     }

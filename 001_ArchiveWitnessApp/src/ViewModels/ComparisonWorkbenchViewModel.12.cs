@@ -11,7 +11,14 @@ namespace ArchiveWitness.App.ViewModels;
 
 public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsyncDisposable
 {
-    private async Task SaveLinkAsync(CancellationToken token)
+    /// <summary>
+    /// True when the link joins the same two archives, in either order.
+    /// </summary>
+    private static bool IsExactPair(PeerArchiveLink link, PeerArchiveChoiceViewModel left, PeerArchiveChoiceViewModel right) =>
+        link.LeftArchiveId == left.Id && link.RightArchiveId == right.Id ||
+        link.LeftArchiveId == right.Id && link.RightArchiveId == left.Id;
+
+    private async Task SaveLinkAsync(CancellationToken token = default)
     {
         if (IsManifestImport)
         {
@@ -42,10 +49,10 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             // A different link for the same archive pair is rejected; the link being edited is
             // excluded by its id.
             if (Links.Any(link => link.Link.Id != id && IsExactPair(link.Link, left, right))) throw new InvalidOperationException(Comparison_ArchiveSync.SaveLinkAsync_TheseArchivesAlreadyHave_Text);
-            // Serializes repository writes so two saves of the same link cannot interleave.
+            // Serializes store writes so two saves of the same link cannot interleave.
             await _saveGate.WaitAsync(token);
             PeerArchiveLink saved;
-            try { saved = await Task.Run(() => _repository.SaveLink(draft, mappings), token); }
+            try { saved = await _store.SaveLinkAsync(draft, mappings, token); }
             finally { _saveGate.Release(); }
             // Stale result: the view model was disposed or the user switched links during the
             // save, so nothing here may touch the current state.
@@ -86,7 +93,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
                 if (_disposed || generation != _linkGeneration || session != _session) return;
                 _previewMode = saved.SyncMode; _previewArchiveData = saved.SyncArchiveStatus;
                 await RefreshFolderSummariesAsync();
-                await LoadPageAsync(_pageIndex, refreshCounts: true);
+                await LoadPageAsync(_pageIndex);
             }
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
@@ -117,11 +124,11 @@ public sealed record ManifestExecutionRequest(
 public sealed record ManifestCoverageChoice(ManifestCoverage Coverage, string Label)
 {
     /// <summary>
-    /// Complementary fills both sides; Overlap fills neither, only the shared entries.
+    /// ExactMatch fills both sides; IgnoreUnmatched fills neither, only the shared entries.
     /// </summary>
-    public bool FillManifest => Coverage is ManifestCoverage.ArchiveOnly or ManifestCoverage.Complementary;
-    public bool FillArchive => Coverage is ManifestCoverage.ManifestOnly or ManifestCoverage.Complementary;
-    public bool FillOverlap => Coverage == ManifestCoverage.Overlap;
+    public bool FillManifest => Coverage is ManifestCoverage.ArchiveSubset or ManifestCoverage.ExactMatch;
+    public bool FillArchive => Coverage is ManifestCoverage.ManifestSubset or ManifestCoverage.ExactMatch;
+    public bool FillOverlap => Coverage == ManifestCoverage.IgnoreUnmatched;
     public override string ToString() => Label;
 }
 

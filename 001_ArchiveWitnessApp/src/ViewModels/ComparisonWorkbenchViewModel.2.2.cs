@@ -83,6 +83,13 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     public bool CanMoveMappingUp => OrderedPathMappingEditorPolicy.CanMoveUp(Mappings, SelectedMapping);
     public bool CanMoveMappingDown => OrderedPathMappingEditorPolicy.CanMoveDown(Mappings, SelectedMapping);
     public bool CanFindMissingCounterpart => ShowFindMissingCounterpart && !IsBusy && !HasPendingConfigurationChanges;
+    /// <summary>
+    /// One selected row can look for its counterpart: in checksum-list mode a listed entry with
+    /// checksums, otherwise a row missing on exactly one side of the selected link.
+    /// </summary>
+    public bool ShowFindMissingCounterpart => !HasMultipleSelection && (IsManifestImport
+        ? _manifestArchive is not null && SelectedResult?.Row.Manifest is { Entries.Count: > 0 }
+        : SelectedLink is not null && GetMissingCounterpartSide(SelectedResult) is not null);
     public bool HasSelectedResult => SelectedResult is not null;
     public ComparisonFileDetails? LeftFileDetails => SelectedResult is { } result
         ? DescribeFile(result, result.Row.Left, IsManifestImport ? Text.Comparison_ManifestImport.LeftFileDetails_ChecksumFile_Text : Text.Comparison_ArchiveSync.LeftFileDetails_LeftFile_Text)
@@ -107,7 +114,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         if (_initialized)
             return;
         _initialized = true;
-        var links = await Task.Run(() => _store.GetLinksAsync());
+        var links = await Task.Run(() => _store.GetLinksAsync(CancellationToken.None));
         _loadingSelection = true;
         foreach (var link in links)
             Links.Add(LinkChoice(link));
@@ -149,8 +156,8 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         {
             var saved = await Task.Run(async () =>
             {
-                var link = await _store.GetLinkAsync(selection.Id) ?? throw new InvalidOperationException(Text.Comparison_ArchiveSync.LoadLinkAsync_ThePeerLinkNo_Text);
-                return (link, Mappings: await _store.GetMappingsAsync(selection.Id));
+                var link = await _store.GetLinkAsync(selection.Id, CancellationToken.None) ?? throw new InvalidOperationException(Text.Comparison_ArchiveSync.LoadLinkAsync_ThePeerLinkNo_Text);
+                return (link, Mappings: await _store.GetMappingsAsync(selection.Id, CancellationToken.None));
             });
             // The loaded link is applied only if no newer load started and it is still the
             // selected link.
@@ -171,7 +178,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             LinkName = saved.link.Name;
             SyncModeIndex = (int)saved.link.SyncMode;
             SyncArchiveStatus = saved.link.SyncArchiveStatus;
-            DeletePermanently = saved.link.RemovalMode == ArchiveDeleteMode.Remove;
+            DeletePermanently = saved.link.RemovalMode == ArchiveDeleteMode.Permanent;
             ClearMappings();
             foreach (var mapping in saved.Mappings)
                 AddMappingRow(new OrderedPathMappingRowViewModel(mapping.Id, mapping.LeftPrefix, mapping.RightPrefix));

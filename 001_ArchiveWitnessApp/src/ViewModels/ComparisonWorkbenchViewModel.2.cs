@@ -28,7 +28,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     /// unless it is allowed.
     /// </summary>
     public IReadOnlyList<ComparisonProposalChoice> ManifestBulkActions => [.. new ComparisonProposalChoice[] { new(null, Text.Comparison_ManifestImport.Manifest_ManifestBulkActions_RecommendedAction_Text) }
-        .Concat(ManifestComparisonPolicy.Actions(ManifestMode).Where(action => action != ComparisonAction.RemoveObsoleteArchiveFile || CanProposeManifestFileRemoval)
+        .Concat(ManifestComparisonPolicy.Actions(ManifestMode).Where(action => action != ComparisonAction.RemoveRight || CanProposeManifestFileRemoval)
         .Select(action => new ComparisonProposalChoice(action, ComparisonRowViewModel.ActionLabel(action, true)))).OrderBy(choice => ComparisonRowViewModel.ProposalOrder(choice.Action))];
     public string SourceMappingHeading => IsManifestImport ? Text.Comparison_ManifestImport.Manifest_SourceMappingHeading_ChecksumFilePathOr_Text : Text.Comparison_ArchiveSync.Manifest_SourceMappingHeading_LeftPathOrPattern_Text;
     public string TargetMappingHeading => IsManifestImport ? Text.Comparison_ManifestImport.Manifest_TargetMappingHeading_ArchivePathOrPattern_Text : Text.Comparison_ArchiveSync.Manifest_TargetMappingHeading_RightPathOrPattern_Text;
@@ -99,7 +99,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         _manifestSnapshotProfile = null;
         _manifestSourceWarningPending = false;
         _manifestDocument = null;
-        _manifestTimeSource = ManifestTimeSource.ChecksumFileCreation;
+        _manifestTimeSource = ManifestTimeSource.Automatic;
         RequiresManifestAlgorithm = false;
         ManifestTimeDescription = "";
         ManifestAlgorithmWarning = "";
@@ -146,13 +146,13 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     {
         if (!CanModifyManifestTime || _manifestDocument is not { } document) return;
         var result = await GetPeerInteraction().ModifyManifestTimeAsync(document.Times,
-            new(_manifestTimeSource is ManifestTimeSource.ChecksumFileCreation && _manifestTimeOverride is not null
-                ? ManifestTimeSource.CustomTimeUtc : _manifestTimeSource, _manifestTimeOverride));
+            new(_manifestTimeSource is ManifestTimeSource.Automatic && _manifestTimeOverride is not null
+                ? ManifestTimeSource.Custom : _manifestTimeSource, _manifestTimeOverride));
         if (result is null) return;
         _manifestTimeSource = result.Source;
         // The override is kept only for a custom time, so switching back to another source
         // discards it.
-        _manifestTimeOverride = result.Source == ManifestTimeSource.CustomTimeUtc ? result.CustomTimeUtc : null;
+        _manifestTimeOverride = result.Source == ManifestTimeSource.Custom ? result.CustomTimeUtc : null;
         MarkPeerConfigurationDirty(300);
     }
 
@@ -169,10 +169,10 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         // The name follows the file only while it is empty or still the default, so a name the
         // user typed is kept.
         if (string.IsNullOrEmpty(LinkName) || LinkName == Text.Comparison_ManifestImport.Manifest_BeginManifestProfile_NewImportProfile_LinkName) LinkName = Path.GetFileNameWithoutExtension(path);
-        // A new file has its own times, so any earlier override is dropped and creation time is
-        // used again.
+        // A new file has its own times, so any earlier override is dropped and the time is
+        // chosen automatically again.
         _manifestTimeOverride = null;
-        _manifestTimeSource = ManifestTimeSource.ChecksumFileCreation;
+        _manifestTimeSource = ManifestTimeSource.Automatic;
         _loadingSelection = false;
         MarkPeerConfigurationDirty(300);
     }
@@ -184,8 +184,8 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         return new(_manifestDraftId, _manifestArchive!.Id, LinkName.Trim(), Path.GetFullPath(ManifestPath.Trim()), ManifestMode,
             SelectedCoverage, OrderedPathMappingPolicy.NormalizeAndValidate(Mappings.Select((mapping, index) =>
                 new OrderedPathMapping(mapping.Id, index, mapping.SourcePrefix, mapping.TargetPrefix)).ToArray()),
-            _manifestTimeOverride, DeletePermanently ? ArchiveDeleteMode.Permanent : ArchiveDeleteMode.Trash,
-            ManifestAlgorithmIndex switch { 1 => FileDigestAlgorithm.Blake3, 2 => FileDigestAlgorithm.Sha256, _ => null }, _manifestTimeSource);
+            _manifestTimeOverride, DeletePermanently ? ArchiveDeleteMode.Permanent : ArchiveDeleteMode.RecycleBin,
+            ManifestAlgorithmIndex switch { 1 => FileDigestAlgorithm.Sha256, 2 => FileDigestAlgorithm.Blake3, _ => null }, _manifestTimeSource);
     }
 
     private async Task SaveManifestProfileAsync(CancellationToken token)
@@ -243,7 +243,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             profile.Coverage == previous.Coverage && profile.AmbiguousAlgorithm == previous.AmbiguousAlgorithm && profile.TimeSource == previous.TimeSource &&
             (profile.CheckTimeUtc is null || profile.CheckTimeUtc == previous.CheckTimeUtc) && profile.Mappings.SequenceEqual(previous.Mappings))
             _manifestSnapshotProfile = previous with { Name = profile.Name, RemovalMode = profile.RemovalMode };
-        else await RefreshSavedConfigurationAsync(keepBusySelection: true);
+        else await RefreshSavedConfigurationAsync(preserveView: true);
     }
 
     private async Task DeleteManifestProfileAsync()

@@ -102,14 +102,14 @@ public sealed partial class ComparisonWorkbenchViewModel
             // Clearing the local hands ownership to _session, so finally does not dispose it.
             opened = null;
             _manifestSnapshotProfile = profile;
-            // The default coverage filter is applied once. Match coverage means no filter; any
+            // The default coverage filter is applied once. ExactMatch coverage means no filter; any
             // other coverage becomes a column filter.
             if (_manifestDefaultFilter)
             {
-                if (profile.Coverage == ManifestCoverage.Match)
-                    _filters.Remove(ComparisonColumn.ManifestCoverage);
+                if (profile.Coverage == ManifestCoverage.ExactMatch)
+                    _filters.Remove(ComparisonColumn.Comparison);
                 else
-                    _filters[ComparisonColumn.ManifestCoverage] = new ComparisonColumnFilter("", coverage: profile.Coverage);
+                    _filters[ComparisonColumn.Comparison] = new ComparisonColumnFilter("", DefaultManifestCoverage: profile.Coverage);
                 _manifestDefaultFilter = false;
                 OnPropertyChanged(nameof(HasFilters));
             }
@@ -172,9 +172,9 @@ public sealed partial class ComparisonWorkbenchViewModel
         await YieldRenderAsync();
         try
         {
-            var rows = session.ReadSelectionAsync(query, ids);
+            var rows = session.ReadSelectionAsync(query, ids, CancellationToken.None);
             if (checkFiles)
-                rows = CheckOnly(rows);
+                rows = WithManifestRedirectCandidates(rows);
             // No cancellation token is passed, so once started the actions are not cancelled from
             // here.
             await _executeManifest(

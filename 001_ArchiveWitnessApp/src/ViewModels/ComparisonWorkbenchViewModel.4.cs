@@ -58,7 +58,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 
         // A removed file shows the accepted-removal text instead of its presence state and
         // location role.
-        var presence = file.PresenceState != PresenceState.Removed ?
+        var presence = file.PresenceState != PresenceState.AcceptedMissing ?
             $"{file.PresenceState} · {ComparisonRowViewModel.StateLabel(file.LocationRole.ToString())}" :
             Text.Comparison_Workbench.DescribeFile_AcceptedRemoval_Text;
         // Digests that exist but are no longer current content evidence are labelled as needing a
@@ -73,7 +73,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         {
             ChecksumState.Unreadable => Text.Comparison_Workbench.DescribeFile_Unreadable_Text,
             ChecksumState.ChangedDuringRead => Text.Comparison_Workbench.DescribeFile_ChangedDuringCheck_Text,
-            ChecksumState.IntegrityError => Text.Comparison_Workbench.DescribeFile_CheckFailed_Text,
+            ChecksumState.Failed => Text.Comparison_Workbench.DescribeFile_CheckFailed_Text,
             _ when file.PresenceState != PresenceState.Present => "—",
             _ when file.ActiveReferences.Count == 0 => Text.Comparison_Workbench.DescribeFile_NotEstablished_Text,
             _ when !file.HasCurrentContentEvidence => Text.Comparison_Workbench.DescribeFile_CheckNeeded_Text,
@@ -243,7 +243,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         try
         {
             if (IsManifestImport)
-                await RefreshManifestComparisonAsync(preserveView, saveProfileFirst: true);
+                await RefreshManifestComparisonAsync(preserveView, showSelectionWarning: true);
             else
                 await RefreshComparisonForDisplayAsync(preserveView);
         }
@@ -364,9 +364,9 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         if (selected.Row.Manifest is not null) return selected.StatusText;
         var meaning = selected.Row.Status switch
         {
-            PeerComparisonStatus.Match => Text.Comparison_Workbench.DescribeMatch_TheLatestChecksumsAgree_Text,
-            PeerComparisonStatus.Different => Text.Comparison_Workbench.DescribeMatch_TheLatestChecksumsDisagree_Text,
-            PeerComparisonStatus.NeedsCheck => Text.Comparison_Workbench.DescribeMatch_TheComparisonNeedsCurrent_Text,
+            PeerComparisonStatus.Matching => Text.Comparison_Workbench.DescribeMatch_TheLatestChecksumsAgree_Text,
+            PeerComparisonStatus.Differing => Text.Comparison_Workbench.DescribeMatch_TheLatestChecksumsDisagree_Text,
+            PeerComparisonStatus.NeedsVerification => Text.Comparison_Workbench.DescribeMatch_TheComparisonNeedsCurrent_Text,
             _ => ""
         };
         return meaning.Length == 0 ? selected.StatusText : $"{selected.StatusText}\n{meaning}";
@@ -378,8 +378,6 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         var manifest = row.Manifest;
         if (manifest is null)
         {
-            // Rows excluded as local history are not matched by any rule.
-            if (row.Status == PeerComparisonStatus.ExcludedLocalHistory) return "";
             var savedRule = _savedMappings.FirstOrDefault(rule => rule.Id == row.MappingId);
             if (savedRule is not null)
                 return string.Format(CultureInfo.CurrentCulture, Text.Comparison_Workbench.DescribeMapping_Mapping_Text,

@@ -52,15 +52,15 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         PeerCatalogFileSnapshot snapshot;
         try
         {
-            snapshot = await _store.GetFileSnapshotAsync(candidate.File.FileId).ConfigureAwait(true)
+            snapshot = await _store.GetFileSnapshotAsync(candidate.File.FileId, CancellationToken.None).ConfigureAwait(true)
                 ?? throw new InvalidOperationException(Comparison_ArchiveSync.M8_1_FindMissingCounterpartAsync_TheSelectedFileIs_Text);
             // The candidate must still exist, be present, and belong to the missing side's
             // archive. A stale result from the finder is rejected here rather than saved.
             if (snapshot.ArchiveId != leftArchive.Id || !snapshot.IsPresent)
                 throw new InvalidOperationException(Comparison_ArchiveSync.M8_1_FindMissingCounterpartAsync_TheSelectedFileIs_Text_Variant2);
-            // Only normal-scope files in the primary library may be mapped.
-            if (snapshot.LocationRole != LocationRole.PrimaryLibrary ||
-                snapshot.ScopeTreatment != FileScopeTreatment.Normal)
+            // Only protected files at their expected location may be mapped.
+            if (snapshot.LocationRole != LocationRole.Expected ||
+                snapshot.ScopeTreatment != FileScopeTreatment.Protected)
                 throw new InvalidOperationException(Comparison_ArchiveSync.M8_1_FindMissingCounterpartAsync_PeerMappingsCompareProtected_Text);
         }
         catch (Exception ex)
@@ -86,7 +86,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         {
             var confirmation = await interaction.ConfirmWithPreferenceAsync(
                 Comparison_ArchiveSync.M8_1_FindMissingCounterpartAsync_SaveExactPeerMapping_Text,
-                new(string.Format(CultureInfo.CurrentCulture,
+                new UserDialogContent(string.Format(CultureInfo.CurrentCulture,
                     Comparison_ArchiveSync.M8_1_FindMissingCounterpartAsync_SaveTheseTwoExact_Text, link.Name, Environment.NewLine, Environment.NewLine) +
                     string.Format(CultureInfo.CurrentCulture,
                         Comparison_ArchiveSync.M8_1_FindMissingCounterpartAsync_Left_Text, DisplayPath(leftPath), Environment.NewLine) +
@@ -112,7 +112,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             // clock value.
             var mappings = PeerComparisonService.PrependExactFileMapping(link.Id, Guid.CreateVersion7(),
                 leftPath, rightPath, CapturePeerMappings(link.Id));
-            await _store.SaveLinkAsync(updated, mappings).ConfigureAwait(true);
+            await _store.SaveLinkAsync(updated, mappings, CancellationToken.None).ConfigureAwait(true);
             saved = true;
         }
         catch (Exception ex)
@@ -142,7 +142,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 
         // The link is reloaded from the store so the view reflects what was persisted. Pending
         // changes are then cleared, since the loaded state now equals the stored one.
-        var persisted = await _store.GetLinkAsync(link.Id).ConfigureAwait(true)
+        var persisted = await _store.GetLinkAsync(link.Id, CancellationToken.None).ConfigureAwait(true)
             ?? throw new InvalidOperationException(Comparison_ArchiveSync.M8_1_FindMissingCounterpartAsync_ThePeerLinkNo_Text);
         await LoadLinkAsync(LinkChoice(persisted)).ConfigureAwait(true);
         HasPendingConfigurationChanges = false;
@@ -157,8 +157,8 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         // no selection, yields null.
         return selected?.Row.Status switch
         {
-            PeerComparisonStatus.LeftMissing => PeerComparisonSideKind.Left,
-            PeerComparisonStatus.RightMissing => PeerComparisonSideKind.Right,
+            PeerComparisonStatus.MissingOnLeft => PeerComparisonSideKind.Left,
+            PeerComparisonStatus.MissingOnRight => PeerComparisonSideKind.Right,
             _ => null
         };
     }
@@ -214,12 +214,12 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         var actionLabel = folder.CommonAction switch
         {
             ComparisonAction.Skip => Comparison_Workbench.Folders_ApplyFolderSummary_Skip_Text,
-            ComparisonAction.KeepLeft or ComparisonAction.CopyLeftToRight => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_CopyTo_Text, RightArchive?.Name),
-            ComparisonAction.KeepRight or ComparisonAction.CopyRightToLeft => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_CopyTo_Text_Variant2, LeftArchive?.Name),
+            ComparisonAction.ReplaceRight or ComparisonAction.CopyLeftToRight => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_CopyTo_Text, RightArchive?.Name),
+            ComparisonAction.ReplaceLeft or ComparisonAction.CopyRightToLeft => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_CopyTo_Text_Variant2, LeftArchive?.Name),
             ComparisonAction.RemoveLeft => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_RemoveFrom_Text, LeftArchive?.Name),
             ComparisonAction.RemoveRight => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_RemoveFrom_Text_Variant2, RightArchive?.Name),
-            ComparisonAction.UpdateLeftMetadata => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_UpdateEvidenceOn_Text, LeftArchive?.Name),
-            ComparisonAction.UpdateRightMetadata => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_UpdateEvidenceOn_Text_Variant2, RightArchive?.Name),
+            ComparisonAction.UpdateEvidenceLeft => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_UpdateEvidenceOn_Text, LeftArchive?.Name),
+            ComparisonAction.UpdateEvidenceRight => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_UpdateEvidenceOn_Text_Variant2, RightArchive?.Name),
             ComparisonAction.RenameLeft => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_RenameIn_Text, LeftArchive?.Name),
             ComparisonAction.RenameRight => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Folders_ApplyFolderSummary_RenameIn_Text_Variant2, RightArchive?.Name),
             null => Comparison_Workbench.Folders_ApplyFolderSummary_MultipleActions_Text,
@@ -229,6 +229,25 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         node.ActionSummary = (folder.NeedsReview ? Comparison_Workbench.Folders_ApplyFolderSummary_NeedsReview_Text : "")
             + (folder.IsRecommended ? Comparison_Workbench.Folders_ApplyFolderSummary_RecommendedActions_Text : "")
             + actionLabel;
+    }
+
+    /// <summary>
+    /// Yields every loaded folder depth-first, each parent before its children. A folder's children
+    /// are taken, from a copy, only after the caller has handled the folder, so the caller may
+    /// rewrite them; placeholders and the children of unloaded folders are skipped.
+    /// </summary>
+    private static IEnumerable<SyncFolderNode> EnumerateFolderTree(IEnumerable<SyncFolderNode> roots)
+    {
+        var pending = new Stack<SyncFolderNode>(roots.ToArray().Reverse());
+        while (pending.Count > 0)
+        {
+            var node = pending.Pop();
+            if (node.IsPlaceholder || !node.Loaded)
+                continue;
+            yield return node;
+            foreach (var child in node.Children.ToArray().Reverse())
+                pending.Push(child);
+        }
     }
 
     private async Task RefreshFolderSummariesAsync(bool refreshStructure = false)

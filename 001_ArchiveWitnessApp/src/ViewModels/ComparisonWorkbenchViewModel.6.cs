@@ -242,7 +242,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             // fresh token while the tree is kept.
             _folderCancellation?.Dispose();
             _folderCancellation = new();
-            await RefreshFolderSummariesAsync(preserveReadableFailures: true);
+            await RefreshFolderSummariesAsync(refreshStructure: true);
         }
         else await ResetFoldersAsync();
         ClearSelection();
@@ -268,10 +268,10 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         _allMatchingQuery is not null || _selectedIds.Count == _matchingCount && Results.All(row => _selectedIds.Contains(row.Id)));
     public string SelectAllMatchingText => string.Format(CultureInfo.CurrentCulture, Comparison_Workbench.Paging_SelectAllMatchingText_SelectAllMatchingFiles_Text, _matchingCount);
     public bool CanApplyBulk => ShowProposedActions && !IsBusy && !HasPendingConfigurationChanges && BulkAction is not null && (_selectedIds.Count > 0 || _allMatchingQuery is not null)
-        && (!IsManifestImport || BulkAction.Action is not ComparisonAction.MarkForContentDeletion || CanProposeManifestFileRemoval);
+        && (!IsManifestImport || BulkAction.Action is not ComparisonAction.RemoveRight || CanProposeManifestFileRemoval);
     public bool HasFilters => _filters.Count > 0 || SearchText.Length > 0;
     public IReadOnlyList<ComparisonProposalChoice> BulkActions => IsManifestImport ? ManifestBulkActions : new[] { new ComparisonProposalChoice(null, Comparison_Workbench.Paging_BulkActions_RecommendedAction_Text) }.Concat(Enum.GetValues<ComparisonAction>().Where(a =>
-        (int)a <= 11 && a is not (ComparisonAction.QuarantineTarget or ComparisonAction.RestoreQuarantinedTarget)
-        && (SyncArchiveStatus || a is not (ComparisonAction.MarkArchiveOutOfDate or ComparisonAction.MarkArchiveCurrent))
-        && (SyncModeIndex == 0 || a is not (ComparisonAction.AddToLeft or ComparisonAction.UpdateTargetFile))).Select(a => new ComparisonProposalChoice(a, ActionLabel(a)))).OrderBy(choice => ComparisonRowViewModel.ProposalOrder(choice.Action)).ToArray();
+        (int)a <= 11 && a is not (ComparisonAction.RenameLeft or ComparisonAction.RenameRight)
+        && (SyncArchiveStatus || a is not (ComparisonAction.UpdateEvidenceLeft or ComparisonAction.UpdateEvidenceRight))
+        && (SyncModeIndex == 0 || a is not (ComparisonAction.RemoveLeft or ComparisonAction.RemoveRight))).Select(a => new ComparisonProposalChoice(a, ActionLabel(a)))).OrderBy(choice => ComparisonRowViewModel.ProposalOrder(choice.Action)).ToArray();
 }

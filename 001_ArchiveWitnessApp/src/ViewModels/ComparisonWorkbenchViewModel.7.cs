@@ -14,7 +14,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     /// Each call supersedes any earlier load or bulk action still in flight.
     /// </summary>
     public async Task LoadPageAsync(
-        long page,
+        long page = 0,
         bool clearSelection = true,
         IReadOnlySet<(Guid MappingId, string RelativeKey)>? restoredSelection = null,
         bool resetPresentation = false)
@@ -104,7 +104,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
                     row.Id = item.Id;
                     row.ConfigureSyncPreview(
                         _previewMode,
-                        PeerComparisonSideKind.None,
+                        PeerComparisonSideKind.Left,
                         item.Action,
                         _previewArchiveData,
                         canPropose);
@@ -255,14 +255,14 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         {
             ComparisonColumn.Action =>
                 Enum.GetValues<ComparisonAction>().Select(action => ((int)action).ToString(System.Globalization.CultureInfo.InvariantCulture)),
-            ComparisonColumn.Isolated =>
+            ComparisonColumn.Comparison =>
                 IsManifestImport
                     ? ManifestComparisonPolicy.Statuses(ManifestMode)
                     : Enum.GetNames<PeerComparisonStatus>(),
-            ComparisonColumn.ScopeState or ComparisonColumn.CheckScope => Enum.GetNames<FileScopeTreatment>(),
-            ComparisonColumn.LeftState or ComparisonColumn.CheckLeft => Enum.GetNames<LocationRole>(),
-            ComparisonColumn.RightHash when !IsManifestImport => Enum.GetNames<ChecksumState>(),
-            ComparisonColumn.CheckSha256 => Enum.GetNames<ChecksumState>(),
+            ComparisonColumn.LeftProtection or ComparisonColumn.RightProtection => Enum.GetNames<FileScopeTreatment>(),
+            ComparisonColumn.LeftLocation or ComparisonColumn.RightLocation => Enum.GetNames<LocationRole>(),
+            ComparisonColumn.LeftChecksum when !IsManifestImport => Enum.GetNames<ChecksumState>(),
+            ComparisonColumn.RightChecksum => Enum.GetNames<ChecksumState>(),
             _ => null
         };
         // Distinct guards against repeated values, which ToDictionary would reject. Leading marker
@@ -278,7 +278,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             return Text.Comparison_Workbench.Paging_ColumnLabel_Blank_Text;
         if (column == ComparisonColumn.Action && int.TryParse(value, out var action))
             return ComparisonRowViewModel.ActionLabel((ComparisonAction)action, IsManifestImport);
-        if (column != ComparisonColumn.Isolated)
+        if (column != ComparisonColumn.Comparison)
             return ComparisonRowViewModel.StateLabel(value);
         if (!IsManifestImport)
             return Enum.TryParse<PeerComparisonStatus>(value, out var status)
@@ -459,13 +459,13 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             HasPendingConfigurationChanges ||
             !Results.Contains(row) ||
             session.Id != ComparisonId ||
-            IsManifestImport && selected.Action == ComparisonAction.Delete &&
+            IsManifestImport && selected.Action == ComparisonAction.RemoveRight &&
             !CanProposeManifestFileRemoval)
             return;
         var version = _requestVersion;
         try
         {
-            await session.ApplyActionAsync(new ComparisonQuery(""), [row.Id], selected.Action);
+            await session.ApplyActionAsync(new ComparisonQuery(""), [row.Id], selected.Action, CancellationToken.None);
             if (session != _session)
                 return;
             await RefreshFolderSummariesAsync(false);

@@ -28,7 +28,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 		if (IsManifestImport)
 		{
 			bool removal = CanProposeManifestFileRemoval;
-			if (!removal && BulkAction?.Action == ComparisonAction.MarkRemoved)
+			if (!removal && BulkAction?.Action == ComparisonAction.RemoveRight)
 				BulkAction = null;
 			foreach (var row in Results)
 				row.RefreshManifestRemovalChoices(removal);
@@ -74,7 +74,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 				if (_copyAdditions is null || _session is null || IsBusy || HasPageError ||
 					HasPendingConfigurationChanges ||
 					SelectedLink?.Link.SyncMode != _previewMode ||
-					SelectedLink.Link.SyncMaster != PeerComparisonSideKind.None ||
+					SelectedLink.Link.SyncMaster != PeerComparisonSideKind.Left ||
 					SelectedLink.Link.SyncArchiveStatus != _previewArchiveData ||
 					_selectedIds.Count == 0 && _allMatchingQuery is null ||
 					!_syncSelectionKnown ||
@@ -139,26 +139,26 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 			// label order.
 			_comparisonSummary = string.Join("\n", overview.StatusCounts
 				.OrderByDescending(pair => pair.Value)
-				.ThenBy(pair => ColumnLabel(ComparisonColumn.Status, pair.Key), StringComparer.CurrentCulture)
+				.ThenBy(pair => ColumnLabel(ComparisonColumn.Comparison, pair.Key), StringComparer.CurrentCulture)
 				.Select(pair => string.Format(CultureInfo.CurrentCulture,
 					Text.Comparison_Workbench.Summary_StatusCount,
-					ColumnLabel(ComparisonColumn.Status, pair.Key), pair.Value)));
+					ColumnLabel(ComparisonColumn.Comparison, pair.Key), pair.Value)));
 			OnPropertyChanged(nameof(SelectionSummary));
-			// Unchanged and Merge rows are not counted as actions, so a selection of only those
+			// Skip and Review rows are not counted as actions, so a selection of only those
 			// gives zero and keeps manifest apply disabled.
 			_syncActionCount = hasSelection
-				? overview.ActionCounts.Where(pair => pair.Key is not ComparisonAction.Unchanged and not ComparisonAction.Merge).Sum(pair => pair.Value)
+				? overview.ActionCounts.Where(pair => pair.Key is not ComparisonAction.Skip and not ComparisonAction.Review).Sum(pair => pair.Value)
 				: 0;
 			// Only actions that write to the left archive need left write access;
-			// RenameRightToLeft appears here with no matching rename toward the right.
+			// RenameLeft appears here with no matching rename toward the right.
 			_syncWritesLeft = hasSelection && overview.ActionCounts.Keys.Any(action =>
-				action is ComparisonAction.CopyRightToLeft or ComparisonAction.UpdateRightToLeft or
-				ComparisonAction.RenameRightToLeft or ComparisonAction.DeleteLeft);
-			// MarkRemoved counts as a right-side write, so in manifest mode it needs
+				action is ComparisonAction.CopyRightToLeft or ComparisonAction.ReplaceLeft or
+				ComparisonAction.RenameLeft or ComparisonAction.RemoveLeft);
+			// RemoveRight counts as a right-side write, so in manifest mode it needs
 			// CanProposeManifestFileRemoval.
 			_syncWritesRight = hasSelection && overview.ActionCounts.Keys.Any(action =>
-				action is ComparisonAction.CopyLeftToRight or ComparisonAction.UpdateLeftToRight or
-				ComparisonAction.DeleteRight or ComparisonAction.MarkRemoved);
+				action is ComparisonAction.CopyLeftToRight or ComparisonAction.ReplaceRight or
+				ComparisonAction.RemoveRight);
 			_syncSelectionKnown = true;
 		}
 		catch (OperationCanceledException)

@@ -1,5 +1,3 @@
-using ArchiveWitness.App.Controls;
-using ArchiveWitness.App.Models;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core;
 using ArchiveWitness.Core.Services;
@@ -42,12 +40,12 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         _manifestDraftId = profile.Id;
         LinkName = profile.Name;
         ManifestPath = profile.ManifestPath;
-        // The index order is fixed by the mode choices: 0 checks archived copies when deleting, 1
-        // is complete, and any other mode maps to 2.
+        // The index order is fixed by the mode choices: 0 imports external results, 1 imports
+        // saved checksums, and any other mode maps to 2.
         SyncModeIndex = profile.Mode switch
         {
-            ManifestImportMode.Complete => 1,
-            ManifestImportMode.CheckArchivedWhenDeleting => 0,
+            ManifestImportMode.ImportSavedChecksums => 1,
+            ManifestImportMode.ImportExternalResults => 0,
             _ => 2
         };
         // If the stored coverage is not among the choices, the last choice is used instead.
@@ -55,12 +53,13 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         ManifestCoverageIndex = coverageIndex >= 0 ? coverageIndex : CoverageChoices.Length - 1;
         _manifestTimeOverride = profile.CheckTimeUtc;
         _manifestTimeSource = profile.TimeSource;
-        DeletePermanently = profile.RemovalMode == ArchiveDeleteMode.PermanentlyDelete;
-        // Md5 maps to 2 and Xxh128 maps to 1. Any other algorithm falls back to index 0.
+        DeletePermanently = profile.RemovalMode == ArchiveDeleteMode.Permanent;
+        // The indexes follow ManifestAlgorithmOptions: Sha256 maps to 1 and Blake3 to 2. Any other
+        // algorithm falls back to index 0.
         ManifestAlgorithmIndex = profile.AmbiguousAlgorithm switch
         {
-            FileDigestAlgorithm.Xxh128 => 1,
-            FileDigestAlgorithm.Md5 => 2,
+            FileDigestAlgorithm.Sha256 => 1,
+            FileDigestAlgorithm.Blake3 => 2,
             _ => 0
         };
         // The old mappings are cleared first so the profile's rows replace them rather than adding
@@ -99,18 +98,18 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         }
         // Free-text fields wait 800 ms before saving, which is longer than the 300 ms used for
         // discrete pickers, so typing does not trigger a save on every keystroke.
-        MarkPeerConfigurationDirty(debounceMilliseconds: 800);
+        MarkPeerConfigurationDirty(delayMilliseconds: 800);
     }
     partial void OnManifestCoverageIndexChanged(int value)
     {
         // A coverage change resets the result filter to its default for the new coverage.
         _manifestDefaultFilter = true;
-        MarkPeerConfigurationDirty(debounceMilliseconds: 300);
+        MarkPeerConfigurationDirty(delayMilliseconds: 300);
     }
 
     partial void OnManifestAlgorithmIndexChanged(int value)
     {
-        MarkPeerConfigurationDirty(debounceMilliseconds: 300);
+        MarkPeerConfigurationDirty(delayMilliseconds: 300);
     }
 
     /// <summary>
@@ -142,14 +141,14 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     {
         OnPropertyChanged(nameof(FolderSideTooltip));
         OnPropertyChanged(nameof(BulkActions));
-        MarkPeerConfigurationDirty(debounceMilliseconds: 300);
+        MarkPeerConfigurationDirty(delayMilliseconds: 300);
     }
 
     partial void OnRightArchiveChanged(PeerArchiveChoiceViewModel? value)
     {
         OnPropertyChanged(nameof(FolderSideTooltip));
         OnPropertyChanged(nameof(BulkActions));
-        MarkPeerConfigurationDirty(debounceMilliseconds: 300);
+        MarkPeerConfigurationDirty(delayMilliseconds: 300);
     }
 
     partial void OnSelectedMappingChanged(OrderedPathMappingRowViewModel? value)
@@ -166,7 +165,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         NotifyDesiredVersionAvailability();
     }
 
-    partial void OnLinkNameChanged(string value) => MarkPeerConfigurationDirty(debounceMilliseconds: 800);
+    partial void OnLinkNameChanged(string value) => MarkPeerConfigurationDirty(delayMilliseconds: 800);
     partial void OnSearchTextChanged(string value)
     {
         OnPropertyChanged(nameof(HasFilters));

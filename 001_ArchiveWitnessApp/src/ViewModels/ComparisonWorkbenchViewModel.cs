@@ -54,7 +54,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             HasMultipleSelection ||
             SelectedLink is null ||
             SelectedResult is not { } selected ||
-            selected.Row.Status != PeerComparisonStatus.Differ ||
+            selected.Row.Status != PeerComparisonStatus.Differing ||
             IsBusy && requireIdle)
         {
             return false;
@@ -239,7 +239,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             return Text.Comparison_ArchiveSync.DesiredVersion_RefreshComparisonAfterCatalogChangeAsync_ThePeerComparisonIs_Text;
         }
 
-        await RefreshComparisonForDisplayAsync(forceRefresh: false).ConfigureAwait(true);
+        await RefreshComparisonForDisplayAsync(preserveView: false).ConfigureAwait(true);
         // A refresh that completes but leaves a page error is reported as a failure using that
         // error text.
         return HasPageError ? PageError : null;
@@ -320,18 +320,18 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
             _ => algorithm.ToString()
         };
     /// <summary>
-    /// SyncModeIndex 0 is Recovery and 1 is Exact; every other value, including negatives, maps to
-    /// Additive.
+    /// SyncModeIndex 0 is ImportExternalResults and 1 is ImportSavedChecksums; every other value,
+    /// including negatives, maps to CompareOnly.
     /// </summary>
     public ManifestImportMode ManifestMode => SyncModeIndex switch
     {
-        0 => ManifestImportMode.Recovery,
-        1 => ManifestImportMode.Exact,
-        _ => ManifestImportMode.Additive
+        0 => ManifestImportMode.ImportExternalResults,
+        1 => ManifestImportMode.ImportSavedChecksums,
+        _ => ManifestImportMode.CompareOnly
     };
 
     public bool ShowManifestAutomation =>
-        IsManifestImport && ManifestMode == ManifestImportMode.Recovery;
+        IsManifestImport && ManifestMode == ManifestImportMode.ImportExternalResults;
 
     /// <summary>
     /// Manifest time can change only when a manifest is loaded, nothing is running and no
@@ -350,7 +350,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     /// </summary>
     private ManifestCoverage SelectedCoverage =>
         CoverageChoices.ElementAtOrDefault(ManifestCoverageIndex)?.Coverage ??
-        ManifestCoverage.AllActiveFiles;
+        ManifestCoverage.ExactMatch;
     public bool HasManifestAlgorithmWarning => ManifestAlgorithmWarning.Length > 0;
 
     private readonly IPeerComparisonStore _store;
@@ -370,10 +370,10 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     public bool IsManifestImport => _manifestArchive is not null;
     public bool IsArchiveSync => !IsManifestImport;
     /// <summary>
-    /// Proposed actions are hidden only for additive manifest imports.
+    /// Proposed actions are hidden only for compare-only manifest imports.
     /// </summary>
     public bool ShowProposedActions =>
-        !IsManifestImport || ManifestMode != ManifestImportMode.Additive;
+        !IsManifestImport || ManifestMode != ManifestImportMode.CompareOnly;
 
     /// <summary>
     /// The list item's online state takes precedence; without one, the catalogue's flag is used,
@@ -412,7 +412,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     private long _matchingCount;
     private ComparisonQuery? _allMatchingQuery;
     private long _allMatchingCount;
-    private ComparisonColumn _sort = ComparisonColumn.Path;
+    private ComparisonColumn _sort = ComparisonColumn.LeftPath;
     private bool _descending;
     private bool _changingQuery;
     private ArchiveCatalog? _manifestArchive;

@@ -76,6 +76,13 @@ public sealed partial class FileRowViewModel : ViewModelBase
             _ => Record.ScopeTreatment.ToString(),
         };
     /// <summary>
+    /// A present unexpected file recorded as the possible new location of a missing expected file,
+    /// whose relocation review is still open (pending or deferred).
+    /// </summary>
+    public bool CanReviewMove => Record.IsObservedOnly && Record.PresenceState == PresenceState.Present
+        && Record.RelatedExpectedFileId is not null
+        && Record.RelocationReviewState is RelocationReviewState.Pending or RelocationReviewState.Deferred;
+    /// <summary>
     /// During a move review the expected path is the previous one; otherwise a row outside its
     /// expected location has no expected path to show.
     /// </summary>
@@ -110,7 +117,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
     /// True when a current digest exists but the record still demands verification, so that digest
     /// may predate the latest bytes.
     /// </summary>
-    public bool RelationshipUsesNonCurrentHash => Record.CurrentDigest is not null && Record.VerificationRequirement != VerificationRequirement.None;
+    public bool RelationshipUsesNonCurrentHash => Record.CurrentDigest is not null && Record.VerificationRequirement != VerificationRequirement.Current;
     /// <summary>
     /// The order of the checks sets precedence: scope first, then presence, move review,
     /// unexpected-file states, read failures, missing configured references, and last the plain
@@ -127,12 +134,12 @@ public sealed partial class FileRowViewModel : ViewModelBase
 
             if (Record.PresenceState == PresenceState.Missing)
             {
-                return Record.DuplicateState == DuplicateState.Removed
+                return Record.DuplicateState == DuplicateState.RemovedCopy
                     ? AppText.Main_FileInspector.Checksum_RemovedDuplicateCopy_Text
                     : AppText.Main_FileInspector.Checksum_Missing_Text;
             }
 
-            if (Record.PresenceState == PresenceState.Removed)
+            if (Record.PresenceState == PresenceState.AcceptedMissing)
                 return AppText.Main_FileInspector.Checksum_AcceptedDeletion_Text;
 
             if (CanReviewMove)
@@ -151,7 +158,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
                 return AppText.Main_FileInspector.Checksum_Mismatch_Text;
             if (Record.ChecksumState == ChecksumState.Unreadable)
                 return AppText.Main_FileInspector.Checksum_Unreadable_Text;
-            if (Record.ChecksumState == ChecksumState.FileChangedDuringRead)
+            if (Record.ChecksumState == ChecksumState.ChangedDuringRead)
                 return AppText.Main_FileInspector.Checksum_ChangedDuringRead_Text;
             if (Record.ChecksumState == ChecksumState.Failed)
                 return AppText.Main_FileInspector.IntegrityStatus_Failed_Label;
@@ -168,9 +175,9 @@ public sealed partial class FileRowViewModel : ViewModelBase
 
             return Record.ChecksumState switch
             {
-                ChecksumState.None => AppText.Main_FileInspector.Checksum_NotCompared_Text,
-                ChecksumState.Calculated => AppText.Main_FileInspector.Checksum_CalculatedNotAccepted_Text,
-                ChecksumState.FileChangedDuringRead => AppText.Main_FileInspector.Checksum_ChangedDuringRead_Text,
+                ChecksumState.NotChecked => AppText.Main_FileInspector.Checksum_NotCompared_Text,
+                ChecksumState.BaselineCreated => AppText.Main_FileInspector.Checksum_CalculatedNotAccepted_Text,
+                ChecksumState.ChangedDuringRead => AppText.Main_FileInspector.Checksum_ChangedDuringRead_Text,
                 _ => Record.ChecksumState.ToString().ToUpperInvariant(),
             };
         }
@@ -182,7 +189,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
             if (Record.PresenceState == PresenceState.Missing)
                 return string.Format(CultureInfo.CurrentCulture,
                     AppText.Main_FileInspector.LocationExpectation_ExpectedAtCurrentlyMissing_Text, Record.RelativePath);
-            if (Record.PresenceState == PresenceState.Removed)
+            if (Record.PresenceState == PresenceState.AcceptedMissing)
                 return string.Format(CultureInfo.CurrentCulture,
                     AppText.Main_FileInspector.LocationExpectation_RemovalAccepted_Text, Record.DisplayRelativePath);
 
@@ -197,9 +204,9 @@ public sealed partial class FileRowViewModel : ViewModelBase
             if (CanReviewMove)
                 return string.Format(CultureInfo.CurrentCulture,
                     AppText.Main_FileInspector.LocationExpectation_ExpectedObservedNotAccepted_Text, ExpectedRelativePath, CandidateRelativePath);
-            if (Record.IsObservedOnly && Record.DuplicateState == DuplicateState.Review)
+            if (Record.IsObservedOnly && Record.DuplicateState == DuplicateState.Unauthorized)
                 return AppText.Main_FileInspector.LocationExpectation_UnexpectedLocationPendingDuplicate_Text;
-            if (Record.IsObservedOnly && Record.RelocationReviewState == RelocationReviewState.Declined)
+            if (Record.IsObservedOnly && Record.RelocationReviewState == RelocationReviewState.Rejected)
                 return AppText.Main_FileInspector.LocationExpectation_UnexpectedSeparateFileLocation_Text;
             if (Record.IsObservedOnly)
                 return AppText.Main_FileInspector.LocationExpectation_UnexpectedLocationReadBefore_Text;
@@ -211,7 +218,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
     public string LocationStatus => Record.PresenceState switch
     {
         PresenceState.Missing => AppText.Main_FileInspector.LocationStatus_Missing_Text,
-        PresenceState.Removed => AppText.Main_FileInspector.LocationStatus_RemovalAccepted_Text,
+        PresenceState.AcceptedMissing => AppText.Main_FileInspector.LocationStatus_RemovalAccepted_Text,
         _ => CanReviewMove ? LocationReviewFinding : Record.IsObservedOnly ? AppText.Main_FileInspector.LocationStatus_Unexpected_Text : AppText.Main_FileInspector.LocationStatus_Expected_Text
     };
     /// <summary>
@@ -222,25 +229,30 @@ public sealed partial class FileRowViewModel : ViewModelBase
     {
         PresenceState.Missing => StatusTone.Problem,
         _ when CanReviewMove || Record.IsObservedOnly => StatusTone.Attention,
-        PresenceState.Removed => StatusTone.Neutral,
+        PresenceState.AcceptedMissing => StatusTone.Neutral,
         _ => StatusTone.Good
     };
     /// <summary>
     /// A test result stored on the record always wins; the history-derived state is only consulted
     /// when the record says NotTested.
     /// </summary>
-    private MediaState EffectiveMediaState => Record.MediaState != MediaState.NotTested
+    private MediaState EffectiveMediaState => Record.MediaState != MediaState.NotChecked
         ? Record.MediaState
-        : _latestCurrentMediaState ?? MediaState.NotTested;
+        : _latestCurrentMediaState ?? MediaState.NotChecked;
+    /// <summary>
+    /// True when the latest media test set by SetMediaHistory is known to have been made on this
+    /// file version (same size, write time and bytes), so its result stands for the current file.
+    /// </summary>
+    public bool LatestMediaHistoryAppliesToCurrentFile => _latestCurrentMediaState is not null;
     /// <summary>
     /// A retest is suggested only when nothing current is known and the latest history result was
     /// taken from different bytes or a different file version.
     /// </summary>
-    public bool NeedsMediaRetest => EffectiveMediaState == MediaState.NotTested && (_latestMediaBytesDiffer || _latestMediaFileVersionDiffers);
+    public bool NeedsMediaRetest => EffectiveMediaState == MediaState.NotChecked && (_latestMediaBytesDiffer || _latestMediaFileVersionDiffers);
     public string Media => EffectiveMediaState switch
     {
-        MediaState.NotTested => NeedsMediaRetest ? AppText.Main_FileInspector.Media_RetestNeeded_Text : AppText.Main_FileInspector.Media_NotTested_Text,
-        MediaState.Passed => AppText.Main_FileInspector.Media_Passed_Text,
+        MediaState.NotChecked => NeedsMediaRetest ? AppText.Main_FileInspector.Media_RetestNeeded_Text : AppText.Main_FileInspector.Media_NotTested_Text,
+        MediaState.Valid => AppText.Main_FileInspector.Media_Passed_Text,
         MediaState.Warning => AppText.Main_FileInspector.Media_Warning_Text,
         MediaState.Invalid => AppText.Main_FileInspector.Media_InvalidMedia_Text,
         MediaState.Unsupported => AppText.Main_FileInspector.Media_Unsupported_Text,
@@ -255,8 +267,8 @@ public sealed partial class FileRowViewModel : ViewModelBase
     /// </summary>
     public StatusTone MediaTone => EffectiveMediaState switch
     {
-        MediaState.NotTested when _latestMediaBytesDiffer || _latestMediaFileVersionDiffers => StatusTone.Attention,
-        MediaState.Passed => StatusTone.Good,
+        MediaState.NotChecked when _latestMediaBytesDiffer || _latestMediaFileVersionDiffers => StatusTone.Attention,
+        MediaState.Valid => StatusTone.Good,
         MediaState.Warning or MediaState.TimedOut or MediaState.Incomplete => StatusTone.Attention,
         MediaState.Invalid or MediaState.Failed => StatusTone.Problem,
         MediaState.Unsupported => StatusTone.Information,
@@ -268,10 +280,10 @@ public sealed partial class FileRowViewModel : ViewModelBase
     /// </summary>
     public string MediaStatusDetails => EffectiveMediaState switch
     {
-        MediaState.NotTested when _latestMediaBytesDiffer => AppText.Main_FileInspector.MediaStatusDetails_RetestNeededTheLast_Text,
-        MediaState.NotTested when _latestMediaFileVersionDiffers => AppText.Main_FileInspector.MediaStatusDetails_RetestNeededTheFile_Text,
-        MediaState.NotTested => AppText.Main_FileInspector.MediaStatusDetails_NoMediaTestHas_Text,
-        MediaState.Passed => AppText.Main_FileInspector.MediaStatusDetails_PassedTheFullMedia_Text,
+        MediaState.NotChecked when _latestMediaBytesDiffer => AppText.Main_FileInspector.MediaStatusDetails_RetestNeededTheLast_Text,
+        MediaState.NotChecked when _latestMediaFileVersionDiffers => AppText.Main_FileInspector.MediaStatusDetails_RetestNeededTheFile_Text,
+        MediaState.NotChecked => AppText.Main_FileInspector.MediaStatusDetails_NoMediaTestHas_Text,
+        MediaState.Valid => AppText.Main_FileInspector.MediaStatusDetails_PassedTheFullMedia_Text,
         MediaState.Warning => AppText.Main_FileInspector.MediaStatusDetails_WarningTheMediaDecoded_Text,
         MediaState.Invalid => AppText.Main_FileInspector.MediaStatusDetails_TheCurrentFileVersion_Text,
         MediaState.Unsupported => AppText.Main_FileInspector.MediaStatusDetails_TheCurrentFileIs_Text,
@@ -328,7 +340,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
         // Media properties are raised only when their output can have changed: history appeared or
         // vanished, a retest condition holds, or the record itself has no test result and so
         // depends on the values just set.
-        if (hadHistory != _hasMediaHistory || mediaBytesDiffer || fileVersionDiffers || Record.MediaState == MediaState.NotTested)
+        if (hadHistory != _hasMediaHistory || mediaBytesDiffer || fileVersionDiffers || Record.MediaState == MediaState.NotChecked)
         {
             OnPropertyChanged(nameof(Media));
             OnPropertyChanged(nameof(MediaTone));
@@ -338,17 +350,17 @@ public sealed partial class FileRowViewModel : ViewModelBase
 
     public string Duplicate => Record.DuplicateState switch
     {
-        DuplicateState.Review => AppText.Main_FileInspector.Duplicate_Review_Text,
-        DuplicateState.Accepted => AppText.Main_FileInspector.Duplicate_Accepted_Text,
-        DuplicateState.Removed => AppText.Main_FileInspector.Duplicate_RemovedCopy_Text,
+        DuplicateState.Unauthorized => AppText.Main_FileInspector.Duplicate_Review_Text,
+        DuplicateState.Authorized => AppText.Main_FileInspector.Duplicate_Accepted_Text,
+        DuplicateState.RemovedCopy => AppText.Main_FileInspector.Duplicate_RemovedCopy_Text,
         _ => "—"
     };
-    public bool HasDuplicateRelationship => Record.DuplicateState != DuplicateState.None;
+    public bool HasDuplicateRelationship => Record.DuplicateState != DuplicateState.Unique;
     public string DuplicateRelationship => Record.DuplicateState switch
     {
-        DuplicateState.Review => AppText.Main_FileInspector.DuplicateRelationship_DuplicateRelationshipNeedsReview_Text,
-        DuplicateState.Accepted => AppText.Main_FileInspector.DuplicateRelationship_AcceptedDuplicateRelationship_Text,
-        DuplicateState.Removed => AppText.Main_FileInspector.DuplicateRelationship_DuplicateCopyWasRemoved_Text,
+        DuplicateState.Unauthorized => AppText.Main_FileInspector.DuplicateRelationship_DuplicateRelationshipNeedsReview_Text,
+        DuplicateState.Authorized => AppText.Main_FileInspector.DuplicateRelationship_AcceptedDuplicateRelationship_Text,
+        DuplicateState.RemovedCopy => AppText.Main_FileInspector.DuplicateRelationship_DuplicateCopyWasRemoved_Text,
         _ => string.Empty,
     };
 
@@ -430,7 +442,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
             {
                 case PresenceState.Missing:
                     return AppText.Main_FileInspector.IntegrityStatus_Missing_Text;
-                case PresenceState.Removed:
+                case PresenceState.AcceptedMissing:
                     return AppText.Main_FileInspector.IntegrityStatus_RemovalAccepted_Text;
             }
 
@@ -441,19 +453,19 @@ public sealed partial class FileRowViewModel : ViewModelBase
 
             if (Record.ChecksumState == ChecksumState.Failed)
                 return AppText.Main_FileInspector.IntegrityStatus_Failed_Label;
-            if (Record.ChecksumState == ChecksumState.FileChangedDuringRead)
+            if (Record.ChecksumState == ChecksumState.ChangedDuringRead)
                 return AppText.Main_FileInspector.IntegrityStatus_ChangedDuringRead_Text;
 
             if (!_hasAnyAcceptedDigestReference)
                 return AppText.Main_FileInspector.IntegrityStatus_NotEstablished_Text;
 
-            if (Record.VerificationRequirement != VerificationRequirement.None)
+            if (Record.VerificationRequirement != VerificationRequirement.Current)
                 return AppText.Main_FileInspector.IntegrityStatus_CheckNeeded_Text;
 
             return Record.ChecksumState switch
             {
                 ChecksumState.Mismatch => AppText.Main_FileInspector.IntegrityStatus_Mismatch_Text,
-                ChecksumState.Matched => AppText.Main_FileInspector.IntegrityStatus_Match_Text,
+                ChecksumState.Match => AppText.Main_FileInspector.IntegrityStatus_Match_Text,
                 _ => AppText.Main_FileInspector.IntegrityStatus_CheckNeeded_Text
             };
         }
@@ -471,19 +483,19 @@ public sealed partial class FileRowViewModel : ViewModelBase
             {
                 case PresenceState.Missing:
                     return StatusTone.Problem;
-                case PresenceState.Removed:
+                case PresenceState.AcceptedMissing:
                     return StatusTone.Neutral;
             }
 
-            if (Record.ChecksumState is ChecksumState.Unreadable or ChecksumState.Failed or ChecksumState.FileChangedDuringRead)
+            if (Record.ChecksumState is ChecksumState.Unreadable or ChecksumState.Failed or ChecksumState.ChangedDuringRead)
                 return StatusTone.Problem;
-            if (!_hasAnyAcceptedDigestReference || Record.VerificationRequirement != VerificationRequirement.None)
+            if (!_hasAnyAcceptedDigestReference || Record.VerificationRequirement != VerificationRequirement.Current)
                 return StatusTone.Attention;
 
             return Record.ChecksumState switch
             {
                 ChecksumState.Mismatch => StatusTone.Problem,
-                ChecksumState.Matched => StatusTone.Good,
+                ChecksumState.Match => StatusTone.Good,
                 _ => StatusTone.Attention
             };
         }
@@ -499,18 +511,18 @@ public sealed partial class FileRowViewModel : ViewModelBase
             {
                 case PresenceState.Missing:
                     return StatusTone.Problem;
-                case PresenceState.Removed:
+                case PresenceState.AcceptedMissing:
                     return StatusTone.Neutral;
             }
 
-            if (Record.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Failed or ChecksumState.FileChangedDuringRead)
+            if (Record.ChecksumState is ChecksumState.Mismatch or ChecksumState.Unreadable or ChecksumState.Failed or ChecksumState.ChangedDuringRead)
                 return StatusTone.Problem;
             if (HasMissingConfiguredDigestReferences)
                 return StatusTone.Attention;
 
-            if (Record.ChecksumState == ChecksumState.Matched)
+            if (Record.ChecksumState == ChecksumState.Match)
                 return StatusTone.Good;
-            if (Record.IsObservedOnly || Record.ChecksumState == ChecksumState.Calculated)
+            if (Record.IsObservedOnly || Record.ChecksumState == ChecksumState.BaselineCreated)
                 return StatusTone.Attention;
             return StatusTone.Information;
         }
@@ -522,16 +534,16 @@ public sealed partial class FileRowViewModel : ViewModelBase
     public bool CanApprove => Record.IsContentProtected && Record.IsExpectedLocation && HasAnyAcceptedDigestReference
         && Record.PresenceState == PresenceState.Present
         && Record.RelocationReviewState == RelocationReviewState.None
-        && Record.VerificationRequirement == VerificationRequirement.None
-        && Record.CurrentDigest is not null && Record.ChecksumState is not ChecksumState.Unreadable and not ChecksumState.Failed and not ChecksumState.FileChangedDuringRead
+        && Record.VerificationRequirement == VerificationRequirement.Current
+        && Record.CurrentDigest is not null && Record.ChecksumState is not ChecksumState.Unreadable and not ChecksumState.Failed and not ChecksumState.ChangedDuringRead
         && (Record.ApprovedDigest is null || Record.ApprovedDigest != Record.CurrentDigest);
     public bool CanAcceptAsExpected => Record.IsObservedOnly && Record.PresenceState == PresenceState.Present
-        && Record.DuplicateState == DuplicateState.None
-        && Record.RelocationReviewState is RelocationReviewState.None or RelocationReviewState.Declined
+        && Record.DuplicateState == DuplicateState.Unique
+        && Record.RelocationReviewState is RelocationReviewState.None or RelocationReviewState.Rejected
         && (Record.ScopeTreatment == FileScopeTreatment.InventoryOnly
             || (Record.ScopeTreatment == FileScopeTreatment.Protected
                 && Record.CurrentDigest is not null
-                && Record.VerificationRequirement == VerificationRequirement.None));
+                && Record.VerificationRequirement == VerificationRequirement.Current));
     /// <summary>
     /// Narrows CanAcceptAsExpected to protected files; the repeated digest and requirement checks
     /// already hold through that property.
@@ -539,11 +551,11 @@ public sealed partial class FileRowViewModel : ViewModelBase
     public bool CanAcceptLocationAndSaveChecksum => CanAcceptAsExpected
         && Record.ScopeTreatment == FileScopeTreatment.Protected
         && Record.CurrentDigest is not null
-        && Record.VerificationRequirement == VerificationRequirement.None;
+        && Record.VerificationRequirement == VerificationRequirement.Current;
     public bool CanAuthorizeDuplicate => Record.IsContentProtected && Record.PresenceState == PresenceState.Present
-        && Record.DuplicateState == DuplicateState.Review
-        && Record.CurrentDigest is not null && Record.VerificationRequirement == VerificationRequirement.None
-        && Record.ChecksumState is ChecksumState.Matched or ChecksumState.Calculated;
+        && Record.DuplicateState == DuplicateState.Unauthorized
+        && Record.CurrentDigest is not null && Record.VerificationRequirement == VerificationRequirement.Current
+        && Record.ChecksumState is ChecksumState.Match or ChecksumState.BaselineCreated;
     public bool CanAcceptMissing => Record.IsExpectedLocation && Record.PresenceState == PresenceState.Missing;
     public bool HasApprovedHash => ReferenceDigest is not null;
     public bool HasCurrentHash => Record.CurrentDigest is not null;
@@ -561,7 +573,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
         : Record.LastVerifiedAtUtc is null ? "—" : VerificationSortKey.ToString();
     public bool VerifiedThisSession => Record.LastVerifiedAtUtc is { } verifiedAt && verifiedAt >= _sessionStartedAtUtc;
     public bool NeedsVerification => Record.ScopeTreatment == FileScopeTreatment.Protected
-        && (Record.PresenceState != PresenceState.Present || Record.VerificationRequirement != VerificationRequirement.None);
+        && (Record.PresenceState != PresenceState.Present || Record.VerificationRequirement != VerificationRequirement.Current);
     /// <summary>
     /// A file needing verification is never also called stale, and a check during this session
     /// overrides age.
@@ -742,11 +754,11 @@ public sealed partial class FileRowViewModel : ViewModelBase
     public string VerificationReason => Record.PresenceState switch
     {
         PresenceState.Missing => AppText.Main_FileInspector.VerificationReason_TheExpectedPathIs_Text,
-        PresenceState.Removed => AppText.Main_FileInspector.VerificationReason_YouAcceptedThisExpected_Text,
+        PresenceState.AcceptedMissing => AppText.Main_FileInspector.VerificationReason_YouAcceptedThisExpected_Text,
         _ when Record.IsObservedOnly && Record.CurrentDigest is null => AppText.Main_FileInspector.VerificationReason_TheUnexpectedFileHas_Text,
         _ when Record.IsObservedOnly => AppText.Main_FileInspector.VerificationReason_TheUnexpectedFileS_Text,
-        _ when Record.VerificationRequirement == VerificationRequirement.LocationAccepted => AppText.Main_FileInspector.VerificationReason_TheLocationWasAccepted_Text,
-        _ when Record.VerificationRequirement == VerificationRequirement.ForceFullVerification => Record.LastError ?? AppText.Main_FileInspector.VerificationReason_AFreshFullContent_Text,
+        _ when Record.VerificationRequirement == VerificationRequirement.AcceptedWithoutVerification => AppText.Main_FileInspector.VerificationReason_TheLocationWasAccepted_Text,
+        _ when Record.VerificationRequirement == VerificationRequirement.NeedsVerification => Record.LastError ?? AppText.Main_FileInspector.VerificationReason_AFreshFullContent_Text,
         _ => AppText.Main_FileInspector.VerificationReason_Current_Text
     };
 
@@ -763,12 +775,12 @@ public sealed partial class FileRowViewModel : ViewModelBase
             findings.Add(new(AppText.Main_FileInspector.GetActionFindings_ChecksumMismatch_Text, Record.LastError ?? AppText.Main_FileInspector.GetActionFindings_TheLatestCompleteRead_Text));
         if (Record.ChecksumState == ChecksumState.Unreadable)
             findings.Add(new(AppText.Main_FileInspector.GetActionFindings_Recover_Text, AppText.Main_FileInspector.GetActionFindings_TheFileCouldNot_Text));
-        else if (Record.ChecksumState is ChecksumState.FileChangedDuringRead or ChecksumState.Failed)
-            findings.Add(new(AppText.Main_FileInspector.GetActionFindings_Retry_Text, Record.ChecksumState == ChecksumState.FileChangedDuringRead
+        else if (Record.ChecksumState is ChecksumState.ChangedDuringRead or ChecksumState.Failed)
+            findings.Add(new(AppText.Main_FileInspector.GetActionFindings_Retry_Text, Record.ChecksumState == ChecksumState.ChangedDuringRead
                 ? AppText.Main_FileInspector.GetActionFindings_TheFileChangedWhile_Text
                 : AppText.Main_FileInspector.GetActionFindings_TheContentReadFailed_Text));
         if (Record.PresenceState == PresenceState.Missing)
-            findings.Add(Record.DuplicateState == DuplicateState.Removed
+            findings.Add(Record.DuplicateState == DuplicateState.RemovedCopy
                 ? new(AppText.Main_FileInspector.GetActionFindings_RemovedDuplicateCopy_Text, AppText.Main_FileInspector.GetActionFindings_AnotherExpectedFileWith_Text)
                 : new(AppText.Main_FileInspector.GetActionFindings_Missing_Text, AppText.Main_FileInspector.GetActionFindings_RestoreTheFileOr_Text));
         if (CanReviewMove)
@@ -796,7 +808,7 @@ public sealed partial class FileRowViewModel : ViewModelBase
             && Record.PresenceState == PresenceState.Present && NeedsVerification && !IsChecksumMismatch)
             findings.Add(new(AppText.Main_FileInspector.GetActionFindings_CheckIntegrity_Text,
                 string.Format(CultureInfo.CurrentCulture, AppText.Main_FileInspector.GetActionFindings_UseCheckFileTo_Text_Variant3, VerificationReason)));
-        if (Record.DuplicateState == DuplicateState.Review)
+        if (Record.DuplicateState == DuplicateState.Unauthorized)
         {
             var staleClause = RelationshipUsesNonCurrentHash ? AppText.Main_FileInspector.GetActionFindings_TheChecksumIsOlder_Text : string.Empty;
             var duplicateRelationship = Record.IsObservedOnly

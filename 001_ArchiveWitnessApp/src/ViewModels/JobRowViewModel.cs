@@ -63,6 +63,32 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
     [ObservableProperty]
     private bool isIndeterminate;
 
+    /// <summary>
+    /// A new queued job with a fresh id. Its log file goes under jobLogDirectory, or under the
+    /// default data folder when none is given (see TryCreateLogFilePath). Every job of this version
+    /// keeps its per-file results, so enableFileResults only states the caller's expectation.
+    /// </summary>
+    public JobRowViewModel(string name, CancellationTokenSource cancellation, bool enableFileResults = true, string? jobLogDirectory = null)
+        : this(
+            Guid.CreateVersion7(),
+            name,
+            cancellation,
+            "QUEUED",
+            Text.Main_Jobs.JobRowViewModel_JobQueued_Text,
+            string.Empty,
+            "—",
+            "—",
+            0,
+            true,
+            DateTimeOffset.UtcNow,
+            null,
+            null,
+            CurrentApplicationVersion,
+            string.IsNullOrWhiteSpace(name) ? null : TryCreateLogFilePath(name, jobLogDirectory),
+            restored: false)
+    {
+    }
+
     private JobRowViewModel(
         Guid id,
         string name,
@@ -525,8 +551,8 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
         // The hash rate window restarts each time the hash phase is entered. On the very first
         // report, the window opened by Start is kept unless it was already cleared. The completed
         // count at entry becomes the baseline, so items finished earlier do not inflate the rate.
-        if (value.Phase == ArchiveScanPhase.Hash &&
-            _lastReportedPhase != ArchiveScanPhase.Hash)
+        if (value.Phase == ArchiveScanPhase.Hashing &&
+            _lastReportedPhase != ArchiveScanPhase.Hashing)
         {
             if (_lastReportedPhase is not null)
                 _mediaRateStartedAtUtc = DateTimeOffset.UtcNow;
@@ -578,7 +604,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
         // The copy speed is the average since StartedAtUtc, so it includes paused time. For
         // example, 600 MB done in 60 s gives 10 MB/s, and with 1,200 MB in total the remaining 600
         // MB gives an ETA of 60 s. Other phases leave Throughput and Eta as they were.
-        if (value.Phase == ArchiveScanPhase.Copy &&
+        if (value.CopyPhase is not null &&
             value.CompletedBytes > 0 &&
             value.TotalBytes > 0)
         {
@@ -590,7 +616,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
             if (value.TotalBytes > value.CompletedBytes && bytesPerSecond > 0)
                 Eta = DisplayFormatting.Duration(TimeSpan.FromSeconds((value.TotalBytes - value.CompletedBytes) / bytesPerSecond));
         }
-        else if (value.Phase == ArchiveScanPhase.Hash)
+        else if (value.Phase == ArchiveScanPhase.Hashing)
         {
             if (_mediaRateStartedAtUtc is null)
             {
@@ -604,7 +630,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
             Throughput = rate.Throughput;
             Eta = rate.Remaining;
         }
-        else if (value.Phase is ArchiveScanPhase.Walk or ArchiveScanPhase.Compare)
+        else if (value.Phase is ArchiveScanPhase.Discovering or ArchiveScanPhase.Cataloging)
         {
             Throughput = "—";
             Eta = "—";
@@ -620,7 +646,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
         // Only completions in the copy and hash phases bump the result version. Watchers compare
         // this number to notice new per-file results.
         if (itemCompleted &&
-            value.Phase is ArchiveScanPhase.Copy or ArchiveScanPhase.Hash)
+            (value.Phase == ArchiveScanPhase.Hashing || value.CopyPhase is not null))
         {
             Interlocked.Increment(ref _completedFileResultVersion);
         }
@@ -631,7 +657,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
             {
                 AddLog(FormatProgressMessage(value, message));
             }
-            else if (value.Phase == ArchiveScanPhase.Copy && isNewPath && noisyFileContents)
+            else if (value.CopyPhase is not null && isNewPath && noisyFileContents)
             {
                 AddLog(string.Format(
                     CultureInfo.CurrentCulture,
@@ -643,7 +669,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
             // Finalize messages are logged, except saving-file-list ticks in the middle. Those are
             // logged only at zero and at completion. With 10 items, ticks at 0 and 10 are logged
             // and ticks 1 to 9 are not.
-            if (value.Phase == ArchiveScanPhase.Finalize &&
+            if (value.Phase == ArchiveScanPhase.Finalizing &&
                 (!isSavingFileList ||
                  value.CompletedItems == 0 ||
                  value.CompletedItems >= value.TotalItems))
@@ -1059,8 +1085,8 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
         "COMPLETED" => PersistentJobState.Completed,
         "COMPLETED WITH ERRORS" => PersistentJobState.CompletedWithErrors,
         "COMPLETED WITH WARNINGS" => PersistentJobState.CompletedWithWarnings,
-        "COMPLETED — REVIEW REQUIRED" => PersistentJobState.CompletedReviewRequired,
-        "COMPLETED — TARGET MISMATCH" => PersistentJobState.CompletedReviewRequired,
+        "COMPLETED — REVIEW REQUIRED" => PersistentJobState.CompletedWithFindings,
+        "COMPLETED — TARGET MISMATCH" => PersistentJobState.CompletedWithFindings,
         "FAILED" => PersistentJobState.Failed,
         "INTERRUPTED" => PersistentJobState.Interrupted,
         "SKIPPED" => PersistentJobState.Skipped,
@@ -1072,7 +1098,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
     /// state string.
     /// </summary>
     private static string ToStateCode(PersistentJobRecord record) =>
-        record.State == PersistentJobState.CompletedReviewRequired &&
+        record.State == PersistentJobState.CompletedWithFindings &&
         string.Equals(record.Kind, "peer.desired-version-authority", StringComparison.Ordinal)
             ? "COMPLETED — TARGET MISMATCH"
             : record.State switch
@@ -1080,7 +1106,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
                 PersistentJobState.WaitingForResource => "WAITING FOR RESOURCE",
                 PersistentJobState.CompletedWithErrors => "COMPLETED WITH ERRORS",
                 PersistentJobState.CompletedWithWarnings => "COMPLETED WITH WARNINGS",
-                PersistentJobState.CompletedReviewRequired => "COMPLETED — REVIEW REQUIRED",
+                PersistentJobState.CompletedWithFindings => "COMPLETED — REVIEW REQUIRED",
                 _ => record.State.ToString().ToUpperInvariant()
             };
     private static string ToDisplayState(PersistentJobState state) => state switch
@@ -1095,7 +1121,7 @@ public sealed partial class JobRowViewModel : ViewModelBase, IResumableJobContro
         PersistentJobState.Completed => Text.Main_Jobs.ToDisplayState_Completed_Text,
         PersistentJobState.CompletedWithErrors => Text.Main_Jobs.ToDisplayState_CompletedWithErrors_Text,
         PersistentJobState.CompletedWithWarnings => Text.Main_Jobs.ToDisplayState_CompletedWithWarnings_Text,
-        PersistentJobState.CompletedReviewRequired => Text.Main_Jobs.ToDisplayState_CompletedReviewRequired_Text,
+        PersistentJobState.CompletedWithFindings => Text.Main_Jobs.ToDisplayState_CompletedReviewRequired_Text,
         PersistentJobState.Failed => Text.Main_Jobs.ToDisplayState_Failed_Text,
         PersistentJobState.Interrupted => Text.Main_Jobs.ToDisplayState_Interrupted_Text,
         PersistentJobState.Skipped => Text.Main_Jobs.ToDisplayState_Skipped_Text,

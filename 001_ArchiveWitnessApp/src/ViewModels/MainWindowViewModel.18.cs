@@ -275,26 +275,9 @@ public sealed partial class MainWindowViewModel
                 acceptedDeletions,
                 FileTablePageSize,
                 (long)_fileResultPageIndex * FileTablePageSize);
-            var (page, records, digestDisplayValues, digestPolicies, selectionSummary) = await Task.Run(async () =>
-            {
-                FileSearchPage page;
-                if (_catalogStore is IPagedFileSearchStore pagedStore)
-                {
-                    page = await pagedStore.SearchFilePageAsync(query, cancellation.Token);
-                }
-                else
-                {
-                    page = await LoadFallbackPageAsync(query, cancellation.Token);
-                }
-
-                var digestValues = await LoadDigestDisplayValuesAsync(page.Records, cancellation.Token);
-                var digestPolicies = await LoadEffectiveDigestPoliciesAsync(page.Records, cancellation.Token);
-                // An all-matching selection is summarized again, so its counts follow the catalog.
-                FileSelectionSummary? summary = preservedAllMatchingQuery is not null && _catalogStore is IPagedFileSearchStore summaryStore
-                    ? await summaryStore.SummarizeFileSelectionAsync(preservedAllMatchingQuery, cancellation.Token)
-                    : null;
-                return (Page: page, page.Records, DigestDisplayValues: digestValues, DigestPolicies: digestPolicies, SelectionSummary: summary);
-            }, cancellation.Token).ConfigureAwait(true);
+            var (page, records, digestDisplayValues, digestPolicies, selectionSummary) = await Task.Run(
+                () => LoadFileSearchDataAsync(query, preservedAllMatchingQuery, reuseKnownTotalCount, cancellation),
+                cancellation.Token).ConfigureAwait(true);
             if (!IsCurrentFileRequest())
             {
                 return;

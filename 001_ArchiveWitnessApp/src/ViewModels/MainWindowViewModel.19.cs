@@ -318,6 +318,22 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         return job;
     }
 
+    /// <summary>
+    /// While a job that changes catalog facts runs, the visible file rows are reloaded once per
+    /// catalog presentation interval, so the table follows the job. Cancelling the token ends it.
+    /// </summary>
+    private async Task RefreshCatalogPresentationWhileJobRunsAsync(JobRowViewModel job, CancellationToken cancellationToken)
+    {
+        while (true)
+        {
+            await Task.Delay(_catalogPresentationRefreshInterval, cancellationToken);
+            if (job.IsRunning && !_applicationExitRequested)
+            {
+                await RefreshCatalogViewAsync(SelectedFile?.Id);
+            }
+        }
+    }
+
     /// <summary>Makes an already-saved snapshot visible to the runner.</summary>
     private void PublishQueuedOperation(QueuedArchiveOperation operation)
     {
@@ -360,7 +376,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 operation.Job.Name);
             RefreshOperationQueueContext();
             if (!_applicationExitRequested)
-                await _interaction.ShowJobDetailsAsync(operation.Job, showCompletionDialog: true);
+                await _interaction.ShowJobDetailsAsync(operation.Job, true);
         }
         finally
         {

@@ -162,7 +162,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         if (managedFileIds.Count > 0)
         {
             await ReloadArchivePresentationAsync(archive.Id);
-            ArchiveScanOptions readOptions = new(HashingOptions: HashingOptions.Default, UseCache: true, CancelDropped: false, IncludeSnapshot: true, ReadScope: ArchiveContentReadScope.SelectedFiles, Resume: false, SelectedFileIds: managedFileIds);
+            ArchiveScanOptions readOptions = new(HashingOptions.Default, HashFiles: true, SkipFilesWhoseMetadataIsUnchanged: false, ApproveSuccessfulReads: true, ContentReadScope: ArchiveContentReadScope.SelectedFiles, IncludedFileIds: managedFileIds);
             await RunArchiveOperationAsync(archive, readOptions, ArchiveText.ChecksumManifests_ExecuteManagedManifestExportAsync_ReadManagedChecksumFiles_Text);
             job.RecordNote(string.Format(CultureInfo.CurrentCulture, ArchiveText.ChecksumManifests_ExecuteManagedManifestExportAsync_QueuedAContentRead_Text, managedFileIds.Count, managedFileIds.Count == 1 ? string.Empty : ArchiveText.ChecksumManifests_ExecuteManagedManifestExportAsync_S_Text));
         }

@@ -62,7 +62,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         }
 
         var records = await _jobStore.GetStartupJobsAsync(MainJobsPaneHistoryLimit, cancellationToken);
-        var persistedClaims = (await _jobStore.GetResourceClaimsAsync(cancellationToken: cancellationToken)).ToLookup(claim => claim.JobId);
+        var persistedClaims = (await _jobStore.GetResourceClaimsAsync(null, cancellationToken)).ToLookup(claim => claim.JobId);
         var restored = 0;
         foreach (var original in records)
         {
@@ -422,7 +422,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
     /// <summary>
     /// Cancels a job that is not running: a queued job leaves the queue, and a paused or
-    /// interrupted one gives up its saved work. The final snapshot releases its resource claims.
+    /// interrupted one gives up its saved work, unless it left file changes to roll back, in which
+    /// case it stays paused as a running cancellation does. The final snapshot releases its
+    /// resource claims.
     /// </summary>
     private async Task CancelIdleJobAsync(JobRowViewModel job)
     {
@@ -432,13 +434,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         }
         _pendingOperations.RemoveAll(operation => ReferenceEquals(operation.Job, job));
         job.SetIdleCancellationPending(true);
+        async Task CancelAndSaveAsync()
+        {
+            var metadata = _jobMetadata.GetValueOrDefault(job.Id);
+            await FinalizeRunningCancellationAsync(job, metadata?.Kind ?? string.Empty);
+            if (metadata is not null)
+            {
+                await PersistFinalJobSnapshotAsync(job, metadata, CancellationToken.None);
+            }
+        }
         try
         {
-            job.Cancellation.Cancel();
-            job.Complete("CANCELLED", Text.Main_Jobs.CancelAsync_CancellationRequested_Text);
-            var write = _jobMetadata.TryGetValue(job.Id, out var metadata)
-                ? PersistFinalJobSnapshotAsync(job, metadata, CancellationToken.None)
-                : Task.CompletedTask;
+            var write = CancelAndSaveAsync();
             _idleCancellationWrites[job.Id] = write;
             await write;
         }
@@ -541,7 +548,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         {
             // An archive missing from Archives still yields a key built from its ID, so it is
             // never left without a key.
-            var catalog = Archives.FirstOrDefault(item => item.Catalog.ArchiveId == archiveId)?.Catalog;
+            var catalog = Archives.FirstOrDefault(item => item.Catalog?.Id == archiveId)?.Catalog;
             yield return catalog is null
                 ? string.Format(CultureInfo.CurrentCulture,
                     Text.Main_Jobs.OperationQueue_ResolveDefaultResourceKeys_Archive_Text, archiveId)

@@ -39,7 +39,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 static claim => (claim.ResourceKind, claim.ResourceKey),
                 ResourceClaimDefinitionIdentityComparer.Instance)
             .Select(static group => new ResourceClaimDefinition(
-                group.Key.ResourceKind,
+                group.Key.Item1,
                 group.Key.ResourceKey,
                 group.Aggregate(ResourceEffect.None, static (effects, claim) =>
                     effects | claim.Effects),
@@ -200,7 +200,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     private async Task<ResourceClaimDefinition[]> CreateArchiveScanClaimDefinitionsAsync(
         ArchiveCatalog archive,
         ArchiveScanOptions options,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken = default)
     {
         // Without hashing no file content is read, so the archive-level claims from the scan
         // changes are enough.
@@ -234,7 +234,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 cancellationToken);
         // Files no longer present get no lease.
         archiveFiles = archiveFiles
-            .Where(file => file.IsCurrentlyPresent)
+            .Where(file => file.PresenceState == PresenceState.Present)
             .ToArray();
 
         // Collect the digest algorithms already referenced per file for the scopes
@@ -268,23 +268,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             .Distinct()
             .ToArray();
 
-        // Row and duplicate-group leases cover only content-protected, verified files that the
-        // planner says will actually be read.
+        // Row and duplicate-group leases cover every present, content-protected file the scan may
+        // read.
         var claimFiles = archiveFiles
             .Where(file => file.IsContentProtected &&
                            file.PresenceState == PresenceState.Present)
-            .Where(file => ArchiveContentPlanner.RequiresContentRead(
-                options.ContentReadScope ?? ArchiveContentReadScope.AllFilesWithReferenceChecksum,
-                options.HashFiles,
-                options.SkipUnchanged,
-                options.ForceRead,
-                options.Hashing,
-                options.ScopedFileIds,
-                archive,
-                file,
-                options.FileScopePolicy,
-                options.EvidenceChecksums,
-                referenceAlgorithms.GetValueOrDefault(file.Id)))
             .ToArray();
 
         var changes = GetArchiveScanChanges(options);

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Linq;
 using System.Text.Json;
 using ArchiveWitness.App.Text;
+using AppText = ArchiveWitness.App.Text;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.Core.Licensing;
 using ArchiveWitness.Core.Services;
@@ -315,6 +316,33 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 : null,
             ShowHistoricalResultInArchiveAsync,
             (query, facet, cancellation) => _jobStore.GetJobResultChoicesAsync(job.Id, query, facet, cancellation));
+    }
+
+    /// <summary>
+    /// Shows a job result's file in the main window: its archive is selected and the file table
+    /// searches for the file's path, with the file selected while it is still catalogued.
+    /// </summary>
+    private async Task ShowHistoricalResultInArchiveAsync(JobFileResult result)
+    {
+        if (result.ArchiveId is not { } archiveId ||
+            Archives.FirstOrDefault(item => item.Id == archiveId) is not { } archive)
+        {
+            return;
+        }
+        await PersistSelectedArchiveAsync(archive.Id);
+        _suppressSelectedArchiveRefresh = true;
+        try
+        {
+            SelectedArchive = archive;
+        }
+        finally
+        {
+            _suppressSelectedArchiveRefresh = false;
+        }
+        ClearFilePresentation();
+        _fileResultPageIndex = 0;
+        SearchText = result.RelativePath ?? string.Empty;
+        await RefreshFilesAsync(result.FileId, result.FileId is { } fileId ? [fileId] : null);
     }
 
     [RelayCommand]

@@ -59,7 +59,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // Settings are rebuilt at queue time, so the hashing, gentle-read mode and file scope
             // policy always come from the current archive settings. Only explicitly chosen hash
             // algorithms survive from the caller's options.
-            var refreshedSettings = await Task.Run(() => BuildEffectiveArchiveSettingsAsync(archive));
+            var refreshedSettings = await Task.Run(() => _archiveSettingsResolver.ResolveAsync(archive, false, CancellationToken.None));
             var freshHashing = refreshedSettings.Hashing;
             if (options.UseExplicitHashAlgorithms)
                 freshHashing = freshHashing with
@@ -78,17 +78,17 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // snapshot is given, the queue is handed the snapshot instead and no claims are
             // passed.
             PreparedResourceClaimSet? fileClaims = fileSelectionSnapshot is null
-                ? await Task.Run(() => PrepareEffectiveFileResourceClaimsAsync(
+                ? PrepareResourceClaimSet(await Task.Run(() => CreateArchiveScanClaimDefinitionsAsync(
                     archive,
-                    options.FileScopePolicy,
-                    useFilePolicyOverride: false))
+                    options,
+                    CancellationToken.None)))
                 : null;
             // completedSummary is captured by both closures. It stays null until the scan
             // finishes, so afterCompletion throws if the queue runs it without a summary having
             // been recorded.
             ArchiveScanSummary? completedSummary = null;
             string operationDescription = $"{operationName} — {archive.Name}";
-            var archiveKey = new DurableResourceKey<Guid>(archive.Id);
+            Guid[] archiveKey = [archive.Id];
             var factFingerprint = GetArchiveScanChanges(options);
             var durableFacts = OperationFacts.PhysicalPaths | OperationFacts.Inventory;
             string? message = options.HashFiles
@@ -130,18 +130,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 message,
                 executeAsync,
                 onCompleted,
-                activeJob: null,
+                existingJob: null,
                 incremental,
                 jobKind,
                 totalSkeletons,
                 durableInput,
-                observeReview: null,
-                launchResources: fileClaims?.Definitions,
-                inputSnapshot: fileSelectionSnapshot,
-                afterCompletion: afterCompletion is null
+                resourceKeys: null,
+                claimDefinitions: fileClaims?.Definitions,
+                fileSelectionSnapshot: fileSelectionSnapshot,
+                afterResourceReleaseAsync: afterCompletion is null
                     ? null
                     : () => afterCompletion(completedSummary ?? throw new InvalidOperationException(Text.Main_Jobs.ArchiveOperationFinishedWithoutASummary_RunArchiveOperationAsync_Variant2)),
-                durableResources: fileClaims);
+                preparedClaimSet: fileClaims);
         }
         finally
         {

@@ -514,7 +514,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 job.Complete("COMPLETED", successMessage);
                 StatusMessage = successMessage;
             },
-            describe: job =>
+            configureJob: job =>
             {
                 foreach (var target in targets)
                 {
@@ -526,8 +526,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
                 job.RecordNote(requestNote);
             },
-            startImmediately: true,
-            action: "archive.file-scope-policy");
+            operationKind: "archive.file-scope-policy");
         return true;
     }
 

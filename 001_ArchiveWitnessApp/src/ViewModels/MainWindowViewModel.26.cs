@@ -41,11 +41,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         {
             // The file list is reloaded while keeping the focused file and the multi-selection by
             // id. Counters are kept, and the result page goes back to the start.
+            _fileResultPageIndex = 0;
             await RefreshFilesAsync(
                 SelectedFile?.Id,
-                [.. _selectedFiles.Select(static file => file.Id)],
-                resetCounters: false,
-                resetResultPage: true);
+                [.. _selectedFiles.Select(static file => file.Id)]);
         }
     }
 
@@ -86,16 +85,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         {
             var options = new ArchiveScanOptions(
                 HashingOptions.Default,
-                SaveChanges: true,
-                VerifyStoredHashes: true,
-                UpdateBaselinesOnMatch: true,
-                Scope: ArchiveContentReadScope.ConfiguredFilesMissingDigestReferences,
-                UseRecoveryMode: choice.UseRecoveryMode);
+                HashFiles: true,
+                SkipFilesWhoseMetadataIsUnchanged: false,
+                ApproveSuccessfulReads: true,
+                ContentReadScope: ArchiveContentReadScope.ConfiguredFilesMissingDigestReferences,
+                RecoveryMode: choice.UseRecoveryMode);
             await RunArchiveOperationAsync(
                     archive,
                     options,
                     Settings_OfferToFillInheritedDigestPoliciesAsync_FillMissingChecksumValues_Text_Variant2,
-                    onSuccess: null);
+                    afterCompletion: null);
         }
     }
 
@@ -246,7 +245,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // The page index is reset here and the refresh below passes resetResultPage false, so
             // the reset happens exactly once, before the reload.
             _fileResultPageIndex = 0;
-            RefreshFilesAsync(null, null, resetCounters: true, resetResultPage: false);
+            RefreshFilesAsync(null, null);
             if (value?.Catalog is not null)
             {
                 OfferToLocateUnavailableArchiveAsync(value, false);

@@ -33,7 +33,21 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         OperationFacts Changes,
         OperationFacts DependsOn,
         string StartMessage,
-        bool ShowFailureDialog);
+        bool ShowFailureDialog)
+    {
+        /// <summary>
+        /// The archives whose files the job writes, which need file changes enabled: the target of
+        /// a clone or peer restore, and every archive of a removal, sync copy or desired-version
+        /// change.
+        /// </summary>
+        public IReadOnlyList<Guid> WriteTargets => Kind switch
+        {
+            CloneOperationKind => ArchiveIds.Count > 1 ? [ArchiveIds[1]] : [],
+            "archive.transactional-restore" => ArchiveIds.Count > 0 ? [ArchiveIds[0]] : [],
+            RemovalOperationKind or SyncCopyOperationKind or PeerDesiredVersionOperationKind => ArchiveIds,
+            _ => []
+        };
+    }
 
     /// <summary>
     /// Index is keyed with the identity comparer, so each kind and case-folded key maps to one

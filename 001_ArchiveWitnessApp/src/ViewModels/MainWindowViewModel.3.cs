@@ -177,6 +177,65 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             preparedClaims ?? PrepareResourceClaimSet(_jobClaimDefinitions.GetValueOrDefault(existing?.Id ?? Guid.Empty, Array.Empty<ResourceClaimDefinition>()), true),
             plan);
     }
+    /// <summary>
+    /// Runs a reviewed removal. The job may run later than it was queued, so the archive is read
+    /// again from the catalogue and its root probed; a changed identity, a disconnected volume or
+    /// disabled file changes pause the job instead of removing files.
+    /// </summary>
+    private async Task RunRemovalAsync(JobRowViewModel job, ArchiveRemovalDefinition definition, CancellationToken token)
+    {
+        IReadOnlyList<ArchiveCatalog> archives = await _catalogStore.GetArchivesAsync(token);
+        if (!archives.Any(archive => archive.Id == definition.Archive.Id
+                && archive.RootPath == definition.Archive.RootPath
+                && archive.VolumeIdentity == definition.Archive.VolumeIdentity))
+            throw new JobPauseRequestedException(Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_TheArchiveIdentityOr_Text);
+        var probe = await ArchiveRootIdentityProbe.ProbeAsync(definition.Archive, token);
+        if (!probe.IsAvailable || !IsWriteEnabledFor(definition.Archive.Id))
+            throw new JobPauseRequestedException(Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_ReconnectTheReviewedArchive_Text + probe.Message);
+        var executor = new ArchiveWitness.Infrastructure.Files.ArchiveRemovalService(
+            _jobStore, (IArchiveRemovalCheckpointStore)_catalogStore, _controlledWrites, _clock);
+        var progress = new Progress<ArchiveScanProgress>(job.Report);
+        ArchiveRemovalSummary summary;
+        try
+        {
+            // Removal runs on the thread pool so file I/O does not hold the UI dispatcher;
+            // duplicate states are refreshed only after it succeeds.
+            summary = await Task.Run(() => executor.RunAsync(job.Id, definition, job, progress, token), token);
+            await _catalogStore.RefreshDuplicateStatesAsync(definition.Archive.Id, token);
+        }
+        finally
+        {
+            // The view is reloaded even when removal throws, so it matches what was removed; a
+            // failed reload is only noted, so it cannot hide the removal outcome.
+            if (!_applicationExitRequested)
+            {
+                try
+                {
+                    await ReloadArchivesAsync(definition.Archive.Id, false, null, true, true);
+                    await WaitForCatalogPresentationIdleAsync();
+                }
+                catch (Exception exception)
+                {
+                    job.RecordNote(Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_SavedRemovalResultsCould_Text + exception.Message);
+                }
+            }
+        }
+        var result = await BuildJobResultSummaryAsync(job, string.Format(
+            System.Globalization.CultureInfo.CurrentCulture,
+            Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_RemovedFilesAndEmpty_Text,
+            summary.Removed, summary.Directories, summary.Failed), string.Empty, token);
+        job.Complete(summary.Failed == 0 ? "COMPLETED" : "COMPLETED WITH ERRORS", result);
+    }
+
+    private static void ConfigureRemovalJob(JobRowViewModel job, ArchiveRemovalDefinition definition) =>
+        job.RecordNote(string.Format(
+            System.Globalization.CultureInfo.CurrentCulture,
+            Text.Comparison_ArchiveSync.Removal_QueueRemovalOperation_ArchiveRootFolderWhole_Text,
+            definition.Archive.RootPath,
+            definition.Folder,
+            definition.EntireFolder,
+            definition.Mode));
+
     private async Task ResumeRemovalAsync(JobRowViewModel job, DurableOperationMetadata metadata)
     {
         if (!await EnsureLicenseCapabilityAsync(LicenseCapability.ArchiveMaintenance))
@@ -227,11 +286,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     }
     private async Task ReviewSyncChecksAsync(SyncSelectionRequest request, IUserInteractionService interaction, CancellationToken token)
     {
-        // Availability is read before the analysis wait and passed to the refresh, so the refresh
-        // sees the state at the time of the request.
-        var leftOnline = IsArchiveContentAvailable(request.Left.Id);
-        var rightOnline = IsArchiveContentAvailable(request.Right.Id);
-        var groups = await Task.Run(async () => await request.WaitForRelevantSyncAnalysisAsync(token).ConfigureAwait(false), token);
+        // Every present file of the selection is checked in its own archive.
+        var leftFiles = new List<Guid>();
+        var rightFiles = new List<Guid>();
+        await foreach (var row in request.Selection.WithCancellation(token))
+        {
+            if (row.Comparison.Left.File is { IsPresent: true } left) leftFiles.Add(left.FileId);
+            if (row.Comparison.Right.File is { IsPresent: true } right) rightFiles.Add(right.FileId);
+        }
+        (ArchiveCatalog, List<Guid>)[] groups = [(request.Left, leftFiles), (request.Right, rightFiles)];
         // Counts are widened to long before summing so a very large selection cannot overflow.
         var eligible = groups.Sum(group => (long)group.Item2.Count);
         // When no file is eligible, nothing is shown and nothing is queued.
@@ -252,7 +315,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // archives are still queued.
             if (IsArchiveContentAvailable(archive.Id))
             {
-                await QueueSelectedChecksAsync(archive, files.ToArray(), includeUnavailable: confirmation.UseRecoveryMode, Text.Comparison_Workbench.CheckFiles_SyncJobName, summary => request.RefreshAfterChecksAsync(summary, leftOnline, rightOnline, token));
+                await QueueSelectedChecksAsync(archive, files.ToArray(), confirmation.UseRecoveryMode, Text.Comparison_Workbench.CheckFiles_SyncJobName, _ => request.AfterCompletion());
             }
         }
     }

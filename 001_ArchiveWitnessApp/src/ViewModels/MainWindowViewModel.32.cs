@@ -121,7 +121,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 summary.FailedFiles) + (summary.VerifiedFiles > 0
                 ? Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_CopiesWereVerifiedBy_Text
                 : ""),
-            cancellationToken: token);
+            string.Empty,
+            token);
         // A single failed file is enough to mark the job as completed with errors, even when every
         // other file succeeded.
         job.Complete(summary.FailedFiles > 0 ? "COMPLETED WITH ERRORS" : "COMPLETED", finalMessage);

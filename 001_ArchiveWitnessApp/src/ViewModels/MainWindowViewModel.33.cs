@@ -177,7 +177,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 {
                     // Deferred until queued operations finish, because this job still holds the
                     // verification and relocation scope it would otherwise contend with.
-                    _ = RunAfterQueuedOperationsAsync(async () => await VerifyFilesAsync([returned]));
+                    _ = RunAfterQueuedOperationsAsync(async () => await SelectFilesAsync(returned));
                 }
             }
     }

@@ -43,10 +43,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 definition = null;
             }
 
-            // A catalog decision resumes only as Accept or Reject on exactly one archive.
+            // A catalog decision resumes only as location acceptance or missing-file removal on
+            // exactly one archive.
             // Unreadable JSON becomes null above, so it falls to the message below and does not
             // throw.
-            if (definition?.Action is FileAcceptanceFilter.Accept or FileAcceptanceFilter.Reject
+            if (definition?.Action is FileAcceptanceFilter.Locations or FileAcceptanceFilter.Removals
                 && metadata.ArchiveIds.Count == 1)
             {
                 // TryPrepareForResume is called after every check that can fail, so a failed load
@@ -169,15 +170,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 metadata.Changes,
                 metadata.DependsOn,
                 metadata.StartMessage,
-                (progress, token) => new ChecksumManifestJobService(
-                        _mediaValidator?.FfprobePath,
-                        _catalogStore,
-                        _evidenceStore,
-                        _localSettings.Load().Transfers,
-                        _httpExchange,
-                        _sshExchange,
-                        _localInterop)
-                    .ApplyAsync(request, progress, token),
+                (runningJob, token) => ExecuteChecksumManifestWorkbenchJobAsync(runningJob, request, token),
                 existingJob: job,
                 showFailureDialog: metadata.ShowFailureDialog,
                 operationKind: metadata.Kind,
@@ -254,8 +247,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 metadata.Changes,
                 metadata.DependsOn,
                 metadata.StartMessage,
-                (progress, token) => new MediaValidator(_mediaValidator.FfmpegPath, _mediaValidator.FfprobePath, _localSettings.Load().Transfers)
-                    .ValidateAsync(job.Id, mediaDefinition, progress, token),
+                (runningJob, token) => ExecuteMediaValidationJobAsync(runningJob, mediaDefinition, token),
                 existingJob: job,
                 showFailureDialog: metadata.ShowFailureDialog,
                 operationKind: metadata.Kind,
@@ -289,9 +281,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             }
 
             var archives = await _catalogStore.GetArchivesAsync();
-            // The saved archive id is a string, so ids are compared as text. A deleted archive
-            // gives null and ends the resume.
-            var archive = archives.FirstOrDefault(candidate => candidate.Id.ToString() == definition.ArchiveId);
+            // A deleted archive gives null and ends the resume.
+            var archive = archives.FirstOrDefault(candidate => candidate.Id == definition.ArchiveId);
             if (archive is null)
             {
                 await _interaction.ShowMessageAsync(Text.Main_Jobs.ResumableJobs_ResumeJobAsync_ResumeUnavailable_Text,
@@ -361,12 +352,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 metadata.Changes,
                 metadata.DependsOn,
                 metadata.StartMessage,
-                (progress, token) => new ArchiveScanService(
-                        Path.Combine(AppPaths.GetScansDirectory(), $"{job.Id}.db"),
-                        _catalogStore,
-                        transferSettings: _localSettings.Load().Transfers,
-                        imageMipmapCatalogService: _imageMipmapCatalog)
-                    .ScanAsync(job.Id, archive.RootPath, options, progress, token),
+                (runningJob, token) => ExecuteArchiveScanJobAsync(runningJob, archive, options, archiveOperationName, token),
                 existingJob: job,
                 showFailureDialog: metadata.ShowFailureDialog,
                 operationKind: metadata.Kind,

@@ -24,8 +24,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// </summary>
     private async Task ReviewSyncCopiesAsync(
         SyncSelectionRequest request,
-        CancellationToken token,
-        IUserInteractionService interaction)
+        IUserInteractionService interaction,
+        CancellationToken token)
     {
         if (!await EnsureLicenseCapabilityAsync(LicenseCapability.ArchiveSync))
         {
@@ -39,8 +39,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             throw new NotSupportedException(ArchiveWitness.App.Text.Comparison_ArchiveSync.SyncCopy_ReviewSyncCopiesAsync_DurableSyncCopyingIs_Text);
         }
 
-        var leftPolicy = await _archiveSettingsResolver.ResolveAsync(request.Left, includeProtected: false, token);
-        var rightPolicy = await _archiveSettingsResolver.ResolveAsync(request.Right, includeProtected: false, token);
+        var leftPolicy = await _archiveSettingsResolver.ResolveAsync(request.Left, false, token);
+        var rightPolicy = await _archiveSettingsResolver.ResolveAsync(request.Right, false, token);
         // Both sides hash with the union of their digest algorithms, so each archive ends up with
         // digests the other expects. Distinct keeps the first occurrence, so left's order comes
         // first.
@@ -90,7 +90,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 EnsurePreparedDependenciesAvailable(
                     requiredArchive,
                     dependencies,
-                    message: ArchiveWitness.App.Text.Comparison_ArchiveSync.SyncCopy_ReviewSyncCopiesAsync_SyncCopying_Text);
+                    operation: ArchiveWitness.App.Text.Comparison_ArchiveSync.SyncCopy_ReviewSyncCopiesAsync_SyncCopying_Text);
             }
             var accepted = await interaction.ReviewSyncCopyAsync(
                 plan,
@@ -115,7 +115,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 // and throws.
                 var available = await Task.Run(
                     () => DriveInfo.GetDrives()
-                        .Where(drive => PathContainment.IsContainedOrSame(drive.RootDirectory.FullName, destination.RootPath))
+                        .Where(drive => destination.RootPath.StartsWith(drive.RootDirectory.FullName, OperatingSystem.IsWindows() ? StringComparison.OrdinalIgnoreCase : StringComparison.Ordinal))
                         .Select(drive => drive.AvailableFreeSpace)
                         .DefaultIfEmpty(-1L)
                         .Max(),
@@ -185,11 +185,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 EnsurePreparedDependenciesAvailable(
                     requiredArchive,
                     dependencies,
-                    message: ArchiveWitness.App.Text.Comparison_ArchiveSync.SyncCopy_ReviewSyncCopiesAsync_SyncCopying_Text);
+                    operation: ArchiveWitness.App.Text.Comparison_ArchiveSync.SyncCopy_ReviewSyncCopiesAsync_SyncCopying_Text);
             }
             // Claims are acquired on the thread pool, so the UI thread is not held while they are
             // taken.
-            claims = await Task.Run(() => AcquirePreparedClaims(dependencies), token);
+            claims = await Task.Run(() => PrepareResourceClaimSet(dependencies.Claims, true), token);
 
             var definition = new ArchiveSyncCopyDefinition(
                 request.Link,

@@ -23,6 +23,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     /// Opens the licence dialog and applies the chosen action. Closing the dialog without a choice
     /// leaves the licence state as it was, and no status message is shown.
     /// </summary>
+    [RelayCommand]
     private async Task ShowLicensingAsync()
     {
         if (_licenseManager is null)
@@ -49,8 +50,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             LicenseDetail,
             !_licenseState.IsFullyLicensed && _licenseOptions?.Mode == LicenseServiceMode.Online,
             _licenseOptions?.TrialAvailable == true,
-            CanAccessApplication: !_licenseState.IsFullyLicensed,
-            CompatibilityOnly: _licenseState.Kind == LicenseStateKind.ExpiredTrial));
+            ShowActivation: !_licenseState.IsFullyLicensed,
+            ShowDeactivation: _licenseState.Kind == LicenseStateKind.ActivePerpetual));
 
         if (result is null)
         {

@@ -26,6 +26,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
     {
         if (_jobStore is not IManifestImportPlanStore plans)
             throw new InvalidOperationException(Comparison_ManifestImport.ManifestWorkbench_ReviewManifestImportAsync_DurableManifestImportsAre_Text);
+        // A plan that writes needs controlled writes and file changes enabled for the archive.
+        void EnsurePreparedSessionGateAvailable(bool writes)
+        {
+            if (writes && (_controlledWrites is null || !IsWriteEnabledFor(request.Archive.Id)))
+                throw new InvalidOperationException(string.Format(
+                    CultureInfo.CurrentCulture,
+                    Comparison_ManifestImport.ManifestWorkbench_ReviewManifestImportAsync_EnableFileChangesFor_Text,
+                    request.Archive.Name));
+        }
 
         EffectiveArchiveSettings effective = await _archiveSettingsResolver.ResolveAsync(
             request.Archive,
@@ -79,7 +88,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             }
             else
             {
-                bool writes = plan.Counts.ContainsKey(ComparisonAction.Repair);
+                bool writes = plan.Counts.ContainsKey(ComparisonAction.RemoveRight);
                 // Only a plan that contains Repair actions needs writes, so a read-only import can
                 // pass this gate even when writes are unavailable.
                 EnsurePreparedSessionGateAvailable(writes);
@@ -124,15 +133,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 EnsurePreparedDependenciesAvailable(
                     request.Archive.Id,
                     dependencies,
-                    text: Comparison_ManifestImport.ManifestWorkbench_ReviewManifestImportAsync_ManifestImport_Text);
+                    operation: Comparison_ManifestImport.ManifestWorkbench_ReviewManifestImportAsync_ManifestImport_Text);
                 // Claims are built on the thread pool, presumably because a large dependency set
                 // would otherwise stall the UI thread; the token cancels only the scheduling of
                 // this work.
                 PreparedResourceClaimSet claims = await Task.Run(
-                    () => PreparedResourceClaimSet.FromDependencies(
-                        dependencies,
-                        writes,
-                        MaximumRetainedFileReads),
+                    () => PrepareResourceClaimSet(dependencies.Claims, true),
                     token);
                 // The definition records the decision to write and the digest policy as they were
                 // at review time, so a resumed job applies the same settings even if the archive
@@ -175,32 +181,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 CultureInfo.CurrentCulture,
                 Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ImportChecksumEvidence_Text,
                 definition.Archive.Name),
-            definition.Archive.Id,
+            [definition.Archive.Id],
             OperationFacts.None | OperationFacts.None | OperationFacts.None |
             (definition.RequiresWrites ? OperationFacts.PhysicalPaths : OperationFacts.None),
             OperationFacts.ContentHashes,
             Comparison_ManifestImport.ManifestWorkbench_QueueManifestReconciliation_ApplyingReviewedChecksumFile_Text,
-            (job, token) => RunJobAsync(
-                job,
-                async (next, _) =>
-                {
-                    // The token from the enclosing callback is passed, not the inner one that is
-                    // discarded, so cancelling the job stops the reconciliation. afterCompletion
-                    // runs only if the reconciliation did not throw.
-                    await RunManifestReconciliationAsync(next, definition, token);
-                    if (afterCompletion is not null)
-                        await afterCompletion();
-                }),
+            // afterCompletion runs only if the reconciliation did not throw.
+            (job, token) => QueueManifestImportLoggedAsync(job, definition, afterCompletion, token),
             existingJob: existing,
-            participatesInSequentialQueue: true,
-            durableOperationKind: ManifestReconcileOperationKind,
-            durableOperationSchemaVersion: 1,
-            durableDefinitionJson: JsonSerializer.Serialize(definition),
-            acceptedOutputSummary: definition.RequiresWrites
-                ? null
-                : Array.Empty<string>(),
-            preparedResourceClaims: claims,
-            preparedResource: plan);
+            operationKind: ManifestReconcileOperationKind,
+            definitionVersion: 1,
+            definitionJson: JsonSerializer.Serialize(definition),
+            preparedClaimSet: claims,
+            preparedPlan: plan);
     }
 
     private Task ResumeManifestReconciliationAsync(

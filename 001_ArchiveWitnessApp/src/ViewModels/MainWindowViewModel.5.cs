@@ -323,12 +323,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         if (fileScopeChanged && !QueueDeferredFileScopePolicyChange(item, current, change.State))
             return false;
         if (digestChanged)
-            await RefreshFilesAsync(SelectedFile?.Id, [.. _selectedFiles.Select(file => file.Id)], saveRefreshMark: false, suppressArchiveContextReload: true);
+            await RefreshFilesAsync(SelectedFile?.Id, [.. _selectedFiles.Select(file => file.Id)]);
         // The fill runs only after the new policy is saved and files are refreshed, so it reads
         // against the new algorithm set.
         if (fillChoice.PrimarySelected)
         {
-            var fillOptions = new ArchiveScanOptions(contentReadScope: ArchiveContentReadScope.ConfiguredFilesMissingDigestReferences, useRecoveryMode: fillChoice.UseRecoveryMode);
+            var fillOptions = new ArchiveScanOptions(HashingOptions.Default, true, false, true, ArchiveContentReadScope.ConfiguredFilesMissingDigestReferences, fillChoice.UseRecoveryMode);
             await RunArchiveOperationAsync(
                 item.Catalog,
                 fillOptions,

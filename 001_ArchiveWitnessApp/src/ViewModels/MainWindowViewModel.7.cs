@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             var startupOptions = ArchiveScanOptions.StartupRefresh with { FileScopePolicy = effective.FileScopePolicy };
             startupJobs.Add(QueueOperation(
                 string.Format(CultureInfo.CurrentCulture, Text.Main_Archives.ControlledWrites_RefreshOnlineArchivesAtStartupAsync_StartupRefresh_Text, archive.Name),
-                archive.Id,
+                [archive.Id],
                 OperationFacts.None | OperationFacts.None,
                 OperationFacts.PhysicalPaths | OperationFacts.None,
                 Text.Main_Archives.ControlledWrites_RefreshOnlineArchivesAtStartupAsync_StartingAutomaticMetadataOnly_Text,
@@ -345,13 +345,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
         QueueOperation(
             registration.Job.Name,
-            archive.Id,
+            [archive.Id],
             facts,
             OperationFacts.PhysicalPaths,
             Text.Main_Archives.UserFeedback_RegisterArchiveAsync_StartingTheFirstFile_Text,
             async (_, _) => await CompleteArchiveRegistrationAsync(registration),
-            resourceKey: GetStorageResourceKey(archive.RootPath, archive.VolumeIdentity),
-            adoptedJob: registration.Job);
+            resourceKeys: [GetStorageResourceKey(archive.RootPath, archive.VolumeIdentity)],
+            existingJob: registration.Job);
 
         RequestInitialUsageTipsSummary();
     }
@@ -383,7 +383,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         var archive = item.Catalog;
         QueueOperation(
             string.Format(CultureInfo.CurrentCulture, Text.Main_LocationActions.LocationDecisions_RemoveArchiveWithLogAsync_RemoveArchive_Text_Variant2, item.Name),
-            archive.Id,
+            [archive.Id],
             OperationFacts.Inventory | OperationFacts.PhysicalPaths | OperationFacts.None,
             OperationFacts.None,
             Text.Main_LocationActions.LocationDecisions_RemoveArchiveWithLogAsync_RemovingArchiveWitnessRecords_Text,

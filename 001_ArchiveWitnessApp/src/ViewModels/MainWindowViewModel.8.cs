@@ -137,7 +137,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     ArchiveWitness.App.Text.Main_LocationActions.MatchingAcceptance_AcceptMatchingFilesAsync_File_Text);
                 // Scan jobs are awaited one after another in group order; the continue keeps a
                 // content action from also queueing a decision job.
-                await RunArchiveOperationAsync(catalog, options, title, snapshot: declaration);
+                await RunArchiveOperationAsync(catalog, options, title, fileSelectionSnapshot: declaration);
                 continue;
             }
 
@@ -150,7 +150,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     ResourceEffect.None
                         | ResourceEffect.UpdateMetadata
                         | ResourceEffect.None,
-                    true));
+                    true,
+                    false));
         }
     }
 
@@ -169,7 +170,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // The same fact set is passed for both fact arguments.
         QueueOperation(
             title,
-            new Optional<Guid>(archiveId),
+            [archiveId],
             Core.Services.OperationFacts.ArchiveIdentity
                 | Core.Services.OperationFacts.None
                 | Core.Services.OperationFacts.None,
@@ -184,8 +185,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             SelectionDecisionOperationKind,
             definitionVersion: 1,
             definitionJson: retained?.DefinitionJson ?? JsonSerializer.Serialize(definition),
-            resourceClaims: resourceClaims,
-            selectionSnapshot: snapshot);
+            claimDefinitions: resourceClaims,
+            fileSelectionSnapshot: snapshot);
     }
 
     private async Task ExecuteSelectionDecisionAsync(
@@ -203,7 +204,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         }
 
         IResumableJobControl control = job;
-        Core.Services.FilePathKey? cursor = null;
+        string? cursor = null;
         long completed = 0;
         long applied = 0;
         // Total comes from the file claims recorded for this job and is 0 when none were recorded,
@@ -220,9 +221,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             }
 
             var items = await Task.Run(
-                () => _jobStore.ImportJobSnapshotAsync(
+                () => _jobStore.GetJobItemsPageAsync(
                     job.Id,
-                    Core.Services.PersistentJobResource.File,
                     cursor,
                     200,
                     token),
@@ -238,29 +238,27 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             completed += items.Count;
             // Items already marked Completed count as applied; on a resumed job they come from an
             // earlier run and are not sent to the store again.
-            applied += items.Count(item => item.Outcome == Core.Services.PersistentJobItemOutcome.Completed);
-            // Only pending items whose recorded effect is exactly the effect set queued by
-            // AcceptMatchingFilesAsync are applied; items recorded with any other effect
-            // combination are counted as completed but left alone.
-            var pending = items
-                .Where(item => item.Outcome == Core.Services.PersistentJobItemOutcome.Pending)
-                .Where(item => item.ResourceEffect == (long)(Core.Services.ResourceEffect.None
-                    | Core.Services.ResourceEffect.UpdateMetadata
-                    | Core.Services.ResourceEffect.None))
-                .Select(item => item.ResourceId)
+            applied += items.Count(item => item.State == PersistentJobItemState.Completed);
+            // Only pending items of a catalogued file are applied; the others are counted as
+            // completed but left alone.
+            var pendingItems = items
+                .Where(item => item.State == PersistentJobItemState.Pending && item.FileId is not null)
                 .ToArray();
+            var pending = pendingItems.Select(item => item.FileId!.Value).ToArray();
             if (pending.Length != 0)
             {
+                var now = _clock.UtcNow;
                 var result = await Task.Run(
-                    () => bulk.ApplyBulkCatalogDecisionAsync(
-                        job.Id,
-                        job.LeaseToken,
-                        definition.Action,
-                        pending,
-                        Core.Services.PersistentJobResource.File,
-                        token),
+                    () => definition.Action == Core.Services.FileAcceptanceFilter.Removals
+                        ? bulk.ApplyAcceptedRemovalsAsync(pending, now, Main_LocationActions.MatchingAcceptance_ExecuteSelectionDecisionAsync_UserAcceptedTheseMissing_Text, null, token, job.Id)
+                        : bulk.ApplyObservedLocationAcceptanceAsync(pending, now, Main_LocationActions.MatchingAcceptance_ExecuteSelectionDecisionAsync_UserAcceptedTheseLocations_Text, null, token, job.Id),
                     token);
                 applied += result.AppliedItems;
+                // The applied items are saved as completed, so a resumed job does not send them
+                // to the store again.
+                await _jobStore.SaveJobItemsAsync(
+                    pendingItems.Select(item => item with { State = PersistentJobItemState.Completed, UpdatedAtUtc = now, CompletedAtUtc = now }).ToArray(),
+                    token);
             }
 
             job.Report(CreateCatalogDecisionProgress(

@@ -27,7 +27,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         ArchiveCatalog? archive = await GetArchiveAsync(record.ArchiveId);
         EffectiveArchiveSettings effective = await _archiveSettingsResolver.ResolveAsync(
             archive,
-            raiseConflicts: false,
+            false,
             cancellationToken);
         FileDigestAlgorithm[] configuredAlgorithms = effective.DigestPolicy.AllAlgorithms.ToArray();
         IReadOnlyList<FileDigestObservation> observations = await digestStore.GetFileDigestObservationsAsync(
@@ -356,9 +356,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     await results.DisposeAsync();
                 }
             },
-            fileClaims: CreateFileClaimDefinitions(
+            claimDefinitions: CreateFileClaimDefinitions(
                 capturedPreviews.SelectMany(preview => preview.Members),
                 ResourceEffect.UpdateMetadata | ResourceEffect.PhysicalWrite,
-                includeRelatedReferences: true));
+                includeDuplicateGroups: true));
     }
 }

@@ -166,7 +166,7 @@ public sealed partial class MainWindowViewModel
                         _clock.UtcNow),
                     FormatEvidenceChecksums(
                         readyEvidence[candidates[0].Id].Digests,
-                        perSecondSuffix: false))
+                        inline: false))
                 : string.Format(
                     CultureInfo.CurrentCulture,
                     Text.Main_FileChecks.BaselineApproval_ApproveBaselinesSelectedAsync_ChooseTheEvidenceFor_evidenceSummary,
@@ -384,11 +384,10 @@ public sealed partial class MainWindowViewModel
                     job.Complete("COMPLETED", message);
                     StatusMessage = message;
                 },
-                requiredChecksum: true,
-                claims: CreateFileClaimDefinitions(
+                claimDefinitions: CreateFileClaimDefinitions(
                     readyCandidates.Select(static candidate => candidate.Record),
                     ResourceEffect.UpdateReferenceChecksum | ResourceEffect.None,
-                    replaceCurrentApproved: true,
+                    true,
                     false));
         }
 
@@ -402,13 +401,13 @@ public sealed partial class MainWindowViewModel
             var selected = archiveGroup.ToArray();
             var options = new ArchiveScanOptions(
                 HashingOptions.Default,
-                CheckChanges: true,
-                VerifyIntegrity: false,
-                RefreshTechnicalMetadata: true,
+                HashFiles: true,
+                SkipFilesWhoseMetadataIsUnchanged: false,
+                ApproveSuccessfulReads: false,
                 ContentReadScope: ArchiveContentReadScope.AcceptCurrentVersions,
                 RecoveryMode: useRecoveryMode,
-                SpecificFileIds: [.. selected.Select(static file => file.Id)],
-                ForceRediscoveryVersion: decisionEvidenceChoice);
+                IncludedFileIds: [.. selected.Select(static file => file.Id)],
+                DecisionEvidenceChoice: decisionEvidenceChoice);
             await RunArchiveOperationAsync(
                 archive,
                 options,

@@ -48,7 +48,7 @@ public sealed partial class MainWindowViewModel
         }
         var candidateIsNetworkPath = WindowsVolumeIdentity.IsNetworkPath(fullPath);
         var candidateIdentity = candidateIsNetworkPath ? null
-            : await Task.Run(() => WindowsVolumeIdentity.TryGetForPath(fullPath));
+            : await Task.Run(() => WindowsVolumeIdentity.TryGet(fullPath));
         // On Windows a local folder must yield a volume identity before reconnecting; network
         // paths skip the lookup and carry a null identity, and on other systems a missing identity
         // is allowed through.
@@ -100,15 +100,12 @@ public sealed partial class MainWindowViewModel
                 Main_Archives.ArchiveManagement_ReconnectArchiveAsync_ReconnectArchive_Text_Variant3, item.Name),
             [archiveId], OperationFacts.Inventory, OperationFacts.None,
             Main_Archives.ArchiveManagement_ReconnectArchiveAsync_UpdatingTheReviewedArchive_Text,
-            async (_, _) =>
-            {
-                // The new root and identity are written only inside the queued operation, after
-                // the user has confirmed; a cancel above leaves the catalog untouched.
-                await _catalogStore.UpdateArchiveRootAsync(archiveId, fullPath,
-                    candidateIdentity, _clock.UtcNow);
-            },
-            operationType: "legacy.in-session",
-            payloadJson: "{}",
+            // The new root and identity are written only inside the queued operation, after the
+            // user has confirmed; a cancel above leaves the catalog untouched.
+            (job, token) => AnnotateInterruptedMissingArchiveReconnectionJobAsync(job, archiveId, fullPath,
+                candidateIdentity, token),
+            operationKind: "legacy.in-session",
+            definitionJson: "{}",
             resourceKeys: new[]
             {
                 GetStorageResourceKey(item.RootPath, item.Catalog.VolumeIdentity),
@@ -383,7 +380,7 @@ public sealed partial class MainWindowViewModel
     }
     public async Task OfferToLocateSelectedArchiveAsync()
     {
-        if (SelectedArchive is { Catalog: not null } selected) await OfferToLocateUnavailableArchiveAsync(selected, promptForFolder: false);
+        if (SelectedArchive is { Catalog: not null } selected) await OfferToLocateUnavailableArchiveAsync(selected, force: false);
     }
     public async Task RetryArchiveRootAsync(ArchiveListItemViewModel item)
     {
@@ -400,6 +397,6 @@ public sealed partial class MainWindowViewModel
                 CultureInfo.CurrentCulture,
                 Main_Archives.VolumeIdentity_RetryArchiveRootAsync_IsOnline_StatusMessage,
                 current.Name);
-        else await OfferToLocateUnavailableArchiveAsync(current, promptForFolder: true);
+        else await OfferToLocateUnavailableArchiveAsync(current, force: true);
     }
 }

@@ -103,30 +103,25 @@ public sealed partial class MainWindowViewModel
             existingJob is null
                 ? job =>
                 {
-                    job.DurableOperationCompleted += (_, args) =>
+                    job.SnapshotChanged += (_, _) =>
                     {
                         // A fresh job completes the task from its own body, so this handler only
                         // covers a run that ended without setting a result; the null check also
-                        // ends here when no caller is waiting.
-                        if (completion?.Task.IsCompleted != false)
+                        // ends here when no caller is waiting, and a job that still runs or waits
+                        // keeps the caller waiting.
+                        if (completion?.Task.IsCompleted != false || job.RetainsExecutionState)
                         {
                             return;
                         }
 
-                        if (args.Result is PeerDesiredVersionResult result)
+                        if (job.State == "CANCELLED")
                         {
-                            completion.TrySetResult(result);
-                        }
-                        else if (args.ErrorMessage is not null)
-                        {
-                            completion.TrySetException(
-                                new InvalidOperationException(args.ErrorMessage, args.Exception));
+                            // A cancelled run is passed on as a cancellation rather than hanging.
+                            completion.TrySetCanceled();
                         }
                         else
                         {
-                            // With no result and no error message the run is taken as cancelled,
-                            // so the awaiting caller sees a cancellation rather than hanging.
-                            completion.TrySetCanceled();
+                            completion.TrySetException(new InvalidOperationException(job.CurrentFile));
                         }
                     };
                 }
@@ -292,7 +287,7 @@ public sealed partial class MainWindowViewModel
             .. CreateFileClaimDefinitions(
                 [targetFile],
                 peerDesiredVersionEffect,
-                includeCandidateStaging: true),
+                includeDuplicateGroups: true),
             .. CreateArchiveClaimDefinitions([targetFile.ArchiveId], OperationFacts.Inventory)
         ]);
     }
@@ -371,29 +366,20 @@ public sealed partial class MainWindowViewModel
             item.Id,
             false,
             null,
-            () => MainWindowViewModel.CurrentInteractiveOperationTimeout);
+            GetManifestImportPageSize);
         workbench.ConfigureManifestImport(
             item.Catalog,
             _settings.ManifestImportProfiles ?? [],
-            async profiles =>
-            {
-                // Profiles and workspace changes are written to settings immediately, so edits
-                // made in the workbench persist even if it is later closed without applying
-                // anything.
-                _settings.ManifestImportProfiles = profiles;
-                await _settingsStore.SaveAsync(_settings, CancellationToken.None).ConfigureAwait(false);
-            },
+            // Profiles and workspace changes are written to settings immediately, so edits made in
+            // the workbench persist even if it is later closed without applying anything.
+            profiles => SaveManifestImportProfileAsync(item, profiles),
             ReviewManifestImportAsync,
             IsWriteEnabledFor,
-            cancellationToken => CaptureFileInspectionPolicyAsync(item.Catalog, cancellationToken),
+            async cancellationToken => await ResolveManifestImportPoliciesAsync(item, cancellationToken),
             item);
         workbench.ConfigureWorkspace(
             _settings.ManifestImportWorkspace,
-            async value =>
-            {
-                _settings.ManifestImportWorkspace = value;
-                await _settingsStore.SaveAsync(_settings, CancellationToken.None).ConfigureAwait(false);
-            });
+            SaveManifestImportWorkspacePreferencesAsync);
         await _interaction.ShowComparisonWorkbenchAsync(workbench).ConfigureAwait(true);
     }
 }

@@ -171,7 +171,7 @@ public sealed partial class MainWindowViewModel
         TimeSpan timeoutLimit = configuredTimeout ?? TimeSpan.FromDays(2);
         var definition = new MediaValidationJobDefinition(
             candidateIds,
-            MediaValidationLevel.Standard,
+            MediaValidationLevel.Normal,
             timeoutLimit,
             readGently,
             "ffmpeg-audio-video-streams",
@@ -208,11 +208,11 @@ public sealed partial class MainWindowViewModel
                 job.RecordNote(AppText.ArchiveLifecycle_ValidateMediaAsync_FormatHandlingIsProbe_Text);
                 job.RecordNote(AppText.ArchiveLifecycle_ValidateMediaAsync_TheMediaTestReads_Text);
             },
-            createdBySettingsRevisionIsAuthoritative: true,
-            workKind: "media.validation",
-            payloadSchemaVersion: 1,
-            payloadJson: JsonSerializer.Serialize(definition),
-            resourceClaims: CreateFileClaimDefinitions(candidates.Select(static candidate => candidate.Record),
+            showFailureDialog: true,
+            operationKind: "media.validation",
+            definitionVersion: 1,
+            definitionJson: JsonSerializer.Serialize(definition),
+            claimDefinitions: CreateFileClaimDefinitions(candidates.Select(static candidate => candidate.Record),
                 ResourceEffect.ReadContent | ResourceEffect.ReadContent | ResourceEffect.ReadContent));
     }
 
@@ -317,7 +317,7 @@ public sealed partial class MainWindowViewModel
             // timeout and gentle-reading setting.
             var definition = new MediaValidationJobDefinition(
                 Array.Empty<Guid>(),
-                MediaValidationLevel.Standard,
+                MediaValidationLevel.Normal,
                 settings.Hashing.PerFileTimeout ?? TimeSpan.FromDays(2),
                 settings.ReadGently,
                 "ffmpeg-audio-video-streams",
@@ -332,16 +332,18 @@ public sealed partial class MainWindowViewModel
                 OperationFacts.MediaResults | OperationFacts.ContentHashes | OperationFacts.PhysicalPaths,
                 AppText.ArchiveLifecycle_ValidateAllMatchingMediaAsync_PreparingACompleteMedia_Text,
                 (job, token) => ExecuteMediaValidationJobAsync(job, definition, token),
-                createdBySettingsRevisionIsAuthoritative: true,
-                workKind: "media.validation",
-                payloadSchemaVersion: 1,
-                payloadJson: JsonSerializer.Serialize(definition),
-                resourceClaims: Array.Empty<ResourceClaimDefinition>(),
-                fileSelection: new DurableFileSelectionSnapshot(
+                showFailureDialog: true,
+                operationKind: "media.validation",
+                definitionVersion: 1,
+                definitionJson: JsonSerializer.Serialize(definition),
+                claimDefinitions: Array.Empty<ResourceClaimDefinition>(),
+                fileSelectionSnapshot: new DurableFileSelectionSnapshot(
                     query,
                     ResourceEffect.ReadContent |
                     ResourceEffect.ReadContent |
-                    ResourceEffect.ReadContent));
+                    ResourceEffect.ReadContent,
+                    false,
+                    false));
         }
 
         StatusMessage = groups.Count == 1

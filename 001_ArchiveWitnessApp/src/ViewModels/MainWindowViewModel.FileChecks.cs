@@ -21,7 +21,7 @@ public sealed partial class MainWindowViewModel
         // per-selection flow.
         if (HasAllMatchingSelection)
         {
-            await ReadAllMatchingAsync(saveChecksums: true);
+            await ReadAllMatchingAsync(saveMissingChecksums: true);
             return;
         }
 
@@ -146,8 +146,8 @@ public sealed partial class MainWindowViewModel
                     ? string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_SaveChecksum_Text_Variant3, selectedReusable[0].FileName)
                     : string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_SaveChecksumsForFiles_Text, reusableIds.Length),
                 selectedReusable.Select(row => row.Record.ArchiveId).Distinct().ToArray(),
-                JobFacts.ArchiveFile,
-                JobFacts.ArchiveReading,
+                OperationFacts.ContentHashes | OperationFacts.References,
+                OperationFacts.PhysicalPaths,
                 Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_RecheckingTheSelectedCalculated_Text,
                 async (job, token) =>
                 {
@@ -192,7 +192,7 @@ public sealed partial class MainWindowViewModel
                         // record so the two match.
                         var recordedAt = _clock.UtcNow;
                         var version = record.ApproveCurrentContent(recordedAt,
-                            string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_UserChoseUsedThe_Text, decisionEvidenceChoice, evidence.ObservedAtUtc, FormatEvidenceChecksums(evidence.Digests, includeSizes: true)));
+                            string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_UserChoseUsedThe_Text, decisionEvidenceChoice, evidence.ObservedAtUtc, FormatEvidenceChecksums(evidence.Digests, inline: true)));
                         await digestStore!.AcceptCalculatedDigestVersionAsync(
                             record,
                             version,
@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel
                             evidence.ObservedAtUtc,
                             DigestEvidenceSource.ForJob(string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_UserChoseAndSaved_Text, decisionEvidenceChoice, evidence.ObservedAtUtc), job.Id),
                             token);
-                        job.RecordNote(string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_SavedCompleteCalculatedEvidence_Text, record.RelativePath, evidence.ObservedAtUtc, FormatEvidenceChecksums(evidence.Digests, includeSizes: true)));
+                        job.RecordNote(string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_SavedCompleteCalculatedEvidence_Text, record.RelativePath, evidence.ObservedAtUtc, FormatEvidenceChecksums(evidence.Digests, inline: true)));
                         accepted++;
                         await results.AddAsync(record, candidateId, JobResultCategory.Completed,
                             Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_SavedTheReviewedComplete_Text);
@@ -240,17 +240,15 @@ public sealed partial class MainWindowViewModel
             var files = group.ToArray();
             var options = new ArchiveScanOptions(
                 Hashing: HashingOptions.Default,
-                VerifyKnown: true,
-                CopyExpectedBeforeHashing: false,
-                CopyExpectedOnHashMismatch: false,
-                ReadScopeOverride: ArchiveContentReadScope.CheckSelectedFiles,
-                UseRecoveryMode: useRecoveryMode,
-                RequestedFileIds: files.Select(file => file.Id).ToArray(),
+                HashFiles: true,
+                SkipFilesWhoseMetadataIsUnchanged: false,
+                ApproveSuccessfulReads: true,
+                ContentReadScope: ArchiveContentReadScope.CheckSelectedFiles,
+                RecoveryMode: useRecoveryMode,
+                IncludedFileIds: files.Select(file => file.Id).ToArray(),
                 FileScopePolicy: null,
-                RefreshExistingChecksumSelection: false,
-                SelectedProjectionFiles: null,
                 InventoryChangeGuard: null,
-                ReferenceDecisionEvidenceChoice: decisionEvidenceChoice);
+                DecisionEvidenceChoice: decisionEvidenceChoice);
             await RunArchiveOperationAsync(archive, options,
                 files.Length == 1
                     ? string.Format(CultureInfo.CurrentCulture, Main_FileChecks.SelectedChecksumSaving_SaveSelectedChecksumsAsync_SaveChecksum_Text_Variant4, files[0].FileName)

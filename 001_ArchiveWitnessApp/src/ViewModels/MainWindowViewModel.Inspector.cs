@@ -121,7 +121,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             : string.IsNullOrWhiteSpace(format) ? Main_FileInspector.Settings_FormatMediaFormat_NotRecognized_Text : format;
 
     private static string FormatMediaValidationLevel(MediaValidationLevel level) =>
-        level == MediaValidationLevel.NativeVerification
+        level == MediaValidationLevel.Normal
             ? Main_FileInspector.Settings_FormatMediaValidationLevel_FullDecode_Text
             : level.ToString();
 

@@ -65,8 +65,8 @@ public sealed partial class MainWindowViewModel
         QueueOperation(
             candidates.Length == 1 ? string.Format(CultureInfo.CurrentCulture, Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsAsync_AcceptObservedLocation_Text, candidates[0].FileName) : string.Format(CultureInfo.CurrentCulture, Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsAsync_AcceptObservedLocations_Text, candidates.Length),
             archiveIds,
-            ArchiveWitnessOperationFacts.FilesystemWrite | ArchiveWitnessOperationFacts.CatalogMutation,
-            ArchiveWitnessOperationFacts.ArchiveScope,
+            OperationFacts.LocationFindings | OperationFacts.Inventory,
+            OperationFacts.Inventory,
             Text.Main_FileInspector.SelectionContext_AcceptObservedLocationsAsync_RecheckingTheSelectedObserved_Text,
             async (job, token) =>
             {
@@ -91,7 +91,7 @@ public sealed partial class MainWindowViewModel
                         // without a pending move/rename or possible-copy suggestion are adopted;
                         // the store is re-read per id because the file may have changed between
                         // confirmation and the time this queued job runs.
-                        if (current is null || !current.IsObservedOnly || current.PresenceState != FilePresenceState.Observed ||
+                        if (current is null || !current.IsObservedOnly || current.PresenceState != PresenceState.Present ||
                             current.RelocationReviewState == RelocationReviewState.Pending ||
                             current.RelocationReviewState == RelocationReviewState.Pending)
                         {
@@ -133,6 +133,5 @@ public sealed partial class MainWindowViewModel
         null,
         (OperationNotice)value.Phase,
         0,
-        Text.Main_FileInspector.SelectionContext_CreateCatalogDecisionProgress_Decisions_Text,
-        ShowTransferRate: true);
+        Text.Main_FileInspector.SelectionContext_CreateCatalogDecisionProgress_Decisions_Text);
 }

@@ -50,9 +50,10 @@ public static class OrderedPathMappingEditorPolicy
                && (mapping.IsRootFallback || mappings[index + 1].IsSpecificMapping);
     }
 
-    public static void MoveUp(
-        ObservableCollection<OrderedPathMappingRowViewModel> mappings,
-        OrderedPathMappingRowViewModel mapping)
+    public static void MoveUp<TRow>(
+        ObservableCollection<TRow> mappings,
+        TRow mapping)
+        where TRow : OrderedPathMappingRowViewModel
     {
         ArgumentNullException.ThrowIfNull(mappings);
         ArgumentNullException.ThrowIfNull(mapping);
@@ -68,9 +69,10 @@ public static class OrderedPathMappingEditorPolicy
         mappings.Move(index, index - 1);
     }
 
-    public static void MoveDown(
-        ObservableCollection<OrderedPathMappingRowViewModel> mappings,
-        OrderedPathMappingRowViewModel mapping)
+    public static void MoveDown<TRow>(
+        ObservableCollection<TRow> mappings,
+        TRow mapping)
+        where TRow : OrderedPathMappingRowViewModel
     {
         ArgumentNullException.ThrowIfNull(mappings);
         ArgumentNullException.ThrowIfNull(mapping);

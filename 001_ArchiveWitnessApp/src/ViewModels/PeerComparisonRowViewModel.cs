@@ -8,7 +8,7 @@ public sealed class PeerComparisonRowViewModel : ViewModelBase
     /// Every display string is computed once here, so later changes to the row are not reflected in
     /// these properties.
     /// </summary>
-    public PeerComparisonRowViewModel(PeerComparisonRow row)
+    public PeerComparisonRowViewModel(ComparisonRow row)
     {
         Row = row ?? throw new ArgumentNullException(nameof(row));
 
@@ -17,11 +17,11 @@ public sealed class PeerComparisonRowViewModel : ViewModelBase
         // Unknown statuses fall back to their enum name in upper case, so new values still show.
         StatusText = row.Status switch
         {
-            PeerComparisonStatus.MissingLeft => "MISSING LEFT",
-            PeerComparisonStatus.MissingRight => "MISSING RIGHT",
+            PeerComparisonStatus.MissingOnLeft => "MISSING LEFT",
+            PeerComparisonStatus.MissingOnRight => "MISSING RIGHT",
             PeerComparisonStatus.Matching => "MATCHING",
             PeerComparisonStatus.Differing => "DIFFERING",
-            PeerComparisonStatus.RequiresVerification => "INTEGRITY CHECK NEEDED",
+            PeerComparisonStatus.NeedsVerification => "INTEGRITY CHECK NEEDED",
             PeerComparisonStatus.MappingConflict => "MAPPING CONFLICT",
             _ => row.Status.ToString().ToUpperInvariant()
         };
@@ -43,7 +43,7 @@ public sealed class PeerComparisonRowViewModel : ViewModelBase
                 row.SourceCandidates.Select(FormatCandidate));
     }
 
-    public PeerComparisonRow Row { get; }
+    public ComparisonRow Row { get; }
     public string LeftPath { get; }
     public string RightPath { get; }
     public string StatusText { get; }
@@ -63,7 +63,7 @@ public sealed class PeerComparisonRowViewModel : ViewModelBase
         if (side.File is null) return "No saved file record";
         if (side.File.PresenceState != Core.Domain.PresenceState.Present)
             return side.File.PresenceState.ToString();
-        if (side.File.VerificationRequirement != Core.Domain.VerificationRequirement.None)
+        if (side.File.VerificationRequirement != Core.Domain.VerificationRequirement.Current)
             return "Present • integrity check needed";
         if (side.File.CurrentDigests.Count == 0) return "Present • no current checksum";
         // Digest keys are sorted so the text is stable across runs, e.g. "Present • MD5, SHA256".
@@ -76,8 +76,8 @@ public sealed class PeerComparisonRowViewModel : ViewModelBase
         var relationship = candidate.Relationship switch
         {
             PeerSourceRelationship.MappedPeer => "Mapped peer",
-            PeerSourceRelationship.AcceptedDuplicate => "Accepted duplicate",
-            PeerSourceRelationship.PreviousDuplicate => "Earlier duplicate relationship",
+            PeerSourceRelationship.AuthorizedDuplicate => "Accepted duplicate",
+            PeerSourceRelationship.HistoricalAuthorizedDuplicate => "Earlier duplicate relationship",
             _ => candidate.Relationship.ToString()
         };
         // Eligibility only marks a possible source; the text states it must be read and checked

@@ -255,7 +255,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			var mappings = Mappings
 				.Select((mapping, index) => new PeerSubtreeMapping(mapping.Id, linkId, index, mapping.LeftPrefix, mapping.RightPrefix))
 				.ToArray();
-			var saved = await store.SaveLinkAsync(link, mappings).ConfigureAwait(true);
+			var saved = await store.SaveLinkAsync(link, mappings, CancellationToken.None).ConfigureAwait(true);
 			await ReloadLinksAsync(saved.Id).ConfigureAwait(true);
 			StatusMessage = "Peer link and ordered path mappings saved. No archive files were read.";
 		} catch (Exception exception) {
@@ -282,7 +282,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 
 		IsBusy = true;
 		try {
-			await store.DeleteLinkAsync(selected.Id, clock.UtcNow).ConfigureAwait(true);
+			await store.DeleteLinkAsync(selected.Id, clock.UtcNow, CancellationToken.None).ConfigureAwait(true);
 			await ReloadLinksAsync().ConfigureAwait(true);
 			BeginNewLink();
 			StatusMessage = "Peer link and its saved views were removed. Archive evidence was not changed.";
@@ -302,7 +302,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 
 		IsBusy = true;
 		try {
-			var result = await store.CompareAsync(selected.Id, CreateDefinition()).ConfigureAwait(true);
+			var result = await store.CompareAsync(selected.Id, CreateDefinition(), CancellationToken.None).ConfigureAwait(true);
 			Results.Clear();
 			foreach (var row in result.Rows) {
 				Results.Add(new PeerComparisonRowViewModel(row));
@@ -338,7 +338,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 				CreateDefinition(),
 				existing?.View.CreatedAtUtc ?? now,
 				now);
-			var saved = await store.SaveViewAsync(view).ConfigureAwait(true);
+			var saved = await store.SaveViewAsync(view, CancellationToken.None).ConfigureAwait(true);
 			await ReloadViewsAsync(saved.Id).ConfigureAwait(true);
 			StatusMessage = $"Saved comparison view “{saved.Name}”.";
 		} catch (Exception exception) {
@@ -365,7 +365,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 
 		IsBusy = true;
 		try {
-			await store.DeleteViewAsync(selected.Id, clock.UtcNow).ConfigureAwait(true);
+			await store.DeleteViewAsync(selected.Id, clock.UtcNow, CancellationToken.None).ConfigureAwait(true);
 			await ReloadViewsAsync().ConfigureAwait(true);
 			SavedViewName = string.Empty;
 			StatusMessage = "Saved comparison view removed.";
@@ -397,7 +397,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 
 	private async Task ReloadLinksAsync(Guid? selectLinkId = null) {
 		var archiveNames = Archives.ToDictionary(archive => archive.Id, archive => archive.Name);
-		var links = await store.GetLinksAsync().ConfigureAwait(true);
+		var links = await store.GetLinksAsync(CancellationToken.None).ConfigureAwait(true);
 		loadingSelection = true;
 		Links.Clear();
 		foreach (var link in links) {
@@ -436,7 +436,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			LeftArchive = Archives.FirstOrDefault(archive => archive.Id == selection.Link.LeftArchiveId);
 			RightArchive = Archives.FirstOrDefault(archive => archive.Id == selection.Link.RightArchiveId);
 			LinkName = selection.Name;
-			var mappings = await store.GetMappingsAsync(selection.Id).ConfigureAwait(true);
+			var mappings = await store.GetMappingsAsync(selection.Id, CancellationToken.None).ConfigureAwait(true);
 			ClearMappings();
 			foreach (var mapping in mappings) {
 				AddMappingRow(new PeerMappingRowViewModel(mapping.Id, mapping.LeftPrefix, mapping.RightPrefix));
@@ -474,7 +474,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 				return;
 			}
 
-			foreach (var view in await store.GetSavedViewsAsync(selectedLink.Id).ConfigureAwait(true)) {
+			foreach (var view in await store.GetSavedViewsAsync(selectedLink.Id, CancellationToken.None).ConfigureAwait(true)) {
 				SavedViews.Add(new PeerSavedViewChoiceViewModel(view));
 			}
 
@@ -506,7 +506,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			statuses |= PeerComparisonStatusFilter.Differing;
 		}
 		if (ShowNeedsVerification) {
-			statuses |= PeerComparisonStatusFilter.NeedsIntegrityCheck;
+			statuses |= PeerComparisonStatusFilter.NeedsVerification;
 		}
 		if (ShowMappingConflicts) {
 			statuses |= PeerComparisonStatusFilter.MappingConflict;
@@ -521,7 +521,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		ShowMissingOnRight = definition.Statuses.HasFlag(PeerComparisonStatusFilter.MissingOnRight);
 		ShowMatching = definition.Statuses.HasFlag(PeerComparisonStatusFilter.Matching);
 		ShowDiffering = definition.Statuses.HasFlag(PeerComparisonStatusFilter.Differing);
-		ShowNeedsVerification = definition.Statuses.HasFlag(PeerComparisonStatusFilter.NeedsIntegrityCheck);
+		ShowNeedsVerification = definition.Statuses.HasFlag(PeerComparisonStatusFilter.NeedsVerification);
 		ShowMappingConflicts = definition.Statuses.HasFlag(PeerComparisonStatusFilter.MappingConflict);
 		RestorableOnly = definition.RestorableOnly;
 	}
@@ -568,7 +568,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			PeerComparisonStatus.MissingOnRight => PeerComparisonStatusFilter.MissingOnRight,
 			PeerComparisonStatus.Matching => PeerComparisonStatusFilter.Matching,
 			PeerComparisonStatus.Differing => PeerComparisonStatusFilter.Differing,
-			PeerComparisonStatus.NeedsIntegrityCheck => PeerComparisonStatusFilter.NeedsIntegrityCheck,
+			PeerComparisonStatus.NeedsVerification => PeerComparisonStatusFilter.NeedsVerification,
 			PeerComparisonStatus.MappingConflict => PeerComparisonStatusFilter.MappingConflict,
 			_ => PeerComparisonStatusFilter.None
 		};
@@ -893,7 +893,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 					ValidateMediaBeforeRestore,
 					clock.UtcNow)).ConfigureAwait(true);
 				if (!restore.Succeeded) {
-					stoppedMessage = $"Batch restore stopped after {completed:N0} completed file{(completed == 1 ? string.Empty : "s")}. {restore.Message}";
+					stoppedMessage = $"Batch restore stopped after {completed:N0} completed file{(completed == 1 ? string.Empty : "s")}. {Text.OperationNoticeText.Render(restore.Notice)}";
 					break;
 				}
 				completed++;
@@ -950,7 +950,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 
 		if (result is not null) {
 			var refreshFailure = await RefreshComparisonAfterCatalogChangeAsync().ConfigureAwait(true);
-			var outcome = AppendRefreshFailure(result.Message, refreshFailure);
+			var outcome = AppendRefreshFailure(Text.OperationNoticeText.Render(result.Notice), refreshFailure);
 			StatusMessage = outcome;
 			await interaction.ShowMessageAsync(
 				result.Succeeded ? "Restore complete" : "Restore stopped",
@@ -979,7 +979,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			// Always asks for the default, unfiltered definition so remediationAllResults holds
 			// every row. Filters are then applied locally, which lets them change without another
 			// store call.
-			var result = await store.CompareAsync(selected.Id, PeerComparisonViewDefinition.Default).ConfigureAwait(true);
+			var result = await store.CompareAsync(selected.Id, PeerComparisonViewDefinition.Default, CancellationToken.None).ConfigureAwait(true);
 			remediationAllResults.Clear();
 			remediationAllResults.AddRange(result.Rows.Select(row => new PeerComparisonRowViewModel(row)));
 			ApplyRemediationFilters();
@@ -1107,14 +1107,14 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		IsBusy = true;
 		PeerCatalogFileSnapshot snapshot;
 		try {
-			snapshot = await store.GetFileSnapshotAsync(selection.File.FileId).ConfigureAwait(true)
+			snapshot = await store.GetFileSnapshotAsync(selection.File.FileId, CancellationToken.None).ConfigureAwait(true)
 				?? throw new InvalidOperationException("The selected file is no longer available. Refresh the archive and try again.");
 			// The snapshot is read again from the store because the finder's choice may be stale.
 			// It must still be present, in the missing archive, and a Protected, included file.
 			if (snapshot.ArchiveId != missingArchiveId || !snapshot.IsPresent) {
 				throw new InvalidOperationException("The selected file is no longer present on the missing side. Refresh the comparison and try again.");
 			}
-			if (snapshot.LocationRole != LocationRole.Protected || snapshot.ScopeTreatment != FileScopeTreatment.Include) {
+			if (snapshot.LocationRole != LocationRole.Expected || snapshot.ScopeTreatment != FileScopeTreatment.Protected) {
 				throw new InvalidOperationException("Peer mappings compare Protected expected files. Review this file's location and scope separately before saving it as a peer counterpart.");
 			}
 		} catch (Exception exception) {
@@ -1161,7 +1161,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 				leftPath,
 				rightPath,
 				updatedMappings);
-			await store.SaveLinkAsync(updatedLink, mappings).ConfigureAwait(true);
+			await store.SaveLinkAsync(updatedLink, mappings, CancellationToken.None).ConfigureAwait(true);
 			saved = true;
 		} catch (Exception exception) {
 			StatusMessage = exception.Message;
@@ -1296,7 +1296,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			var mappings = Mappings
 				.Select((mapping, index) => new PeerSubtreeMapping(mapping.Id, linkId, index, mapping.LeftPrefix, mapping.RightPrefix))
 				.ToArray();
-			var saved = await store.SaveLinkAsync(link, mappings).ConfigureAwait(true);
+			var saved = await store.SaveLinkAsync(link, mappings, CancellationToken.None).ConfigureAwait(true);
 			savedId = saved.Id;
 			HasPendingConfigurationChanges = false;
 		}
@@ -1342,7 +1342,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		IsBusy = true;
 		try
 		{
-			await store.DeleteLinkAsync(selected.Id, clock.UtcNow).ConfigureAwait(true);
+			await store.DeleteLinkAsync(selected.Id, clock.UtcNow, CancellationToken.None).ConfigureAwait(true);
 			deleted = true;
 		}
 		catch (Exception exception)
@@ -1376,7 +1376,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		IsBusy = true;
 		try
 		{
-			var result = await store.CompareAsync(selected.Id, PeerComparisonViewDefinition.Default).ConfigureAwait(true);
+			var result = await store.CompareAsync(selected.Id, PeerComparisonViewDefinition.Default, CancellationToken.None).ConfigureAwait(true);
 			var rows = result.Rows.Select(row => new PeerComparisonRowViewModel(row)).ToArray();
 			remediationAllResults.Clear();
 			remediationAllResults.AddRange(rows);
@@ -1439,7 +1439,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 				CreateDefinition(),
 				existing?.View.CreatedAtUtc ?? now,
 				now);
-			var saved = await store.SaveViewAsync(view).ConfigureAwait(true);
+			var saved = await store.SaveViewAsync(view, CancellationToken.None).ConfigureAwait(true);
 			await ReloadViewsAsync(saved.Id).ConfigureAwait(true);
 			StatusMessage = $"Saved comparison view “{saved.Name}”.";
 		}
@@ -1476,7 +1476,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		IsBusy = true;
 		try
 		{
-			await store.DeleteViewAsync(selected.Id, clock.UtcNow).ConfigureAwait(true);
+			await store.DeleteViewAsync(selected.Id, clock.UtcNow, CancellationToken.None).ConfigureAwait(true);
 			await ReloadViewsAsync().ConfigureAwait(true);
 			SavedViewName = string.Empty;
 			StatusMessage = "Saved comparison view removed.";
@@ -1692,7 +1692,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		return false;
 	}
 
-	private static IEnumerable<string> EnumerateDigestText(PeerComparisonRow row)
+	private static IEnumerable<string> EnumerateDigestText(ComparisonRow row)
 	{
 		if (row.Left.File is { } left)
 		{
@@ -1726,7 +1726,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		}
 	}
 
-	private static string FormatSelectedEvidence(PeerComparisonRow? row)
+	private static string FormatSelectedEvidence(ComparisonRow? row)
 	{
 		if (row is null)
 		{
@@ -1740,7 +1740,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		{
 			return $"{DisplayStatus(row.Status)}. A possible restore source is available, but Archive Witness has not read it and checked its integrity again yet.";
 		}
-		var relationship = row.SourceCandidates.FirstOrDefault(candidate => candidate.Relationship == PeerSourceRelationship.PreviousDuplicate);
+		var relationship = row.SourceCandidates.FirstOrDefault(candidate => candidate.Relationship == PeerSourceRelationship.HistoricalAuthorizedDuplicate);
 		if (relationship is not null)
 		{
 			return relationship.EvidenceLabel;
@@ -1748,7 +1748,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		return row.Status switch {
 			PeerComparisonStatus.Matching => "The latest saved checksum observations agree. This comparison did not read either file.",
 			PeerComparisonStatus.Differing => "Both mapped files are present and their latest saved checksums disagree. A difference does not show which version to keep. Make that decision first. Restore is offered only when the target is Missing or Mismatch and a possible source has matching saved evidence; the source is still read again before any change.",
-			PeerComparisonStatus.NeedsIntegrityCheck => "There is not enough current saved checksum evidence to compare these files.",
+			PeerComparisonStatus.NeedsVerification => "There is not enough current saved checksum evidence to compare these files.",
 			PeerComparisonStatus.MissingOnLeft => "The mapped file is missing on the left side.",
 			PeerComparisonStatus.MissingOnRight => "The mapped file is missing on the right side.",
 			_ => DisplayStatus(row.Status)
@@ -1767,9 +1767,9 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			var path = $"{candidate.SourceArchiveName} — {DisplayPath(candidate.SourceRelativePath)}";
 			return candidate.Relationship switch
 			{
-				PeerSourceRelationship.PreviousDuplicate => candidate.EvidenceLabel + Environment.NewLine + "Previous duplicate: " + path,
+				PeerSourceRelationship.HistoricalAuthorizedDuplicate => candidate.EvidenceLabel + Environment.NewLine + "Previous duplicate: " + path,
 				PeerSourceRelationship.AuthorizedDuplicate => "Accepted duplicate: " + path + Environment.NewLine + (candidate.IsRestoreEligible ? "Current saved evidence matches the target's saved checksum." : "Not a current restore source."),
-				PeerSourceRelationship.Peer => "Mapped peer: " + path + Environment.NewLine + (candidate.IsRestoreEligible ? "Current saved evidence matches the target's saved checksum." : "Not a current restore source."),
+				PeerSourceRelationship.MappedPeer => "Mapped peer: " + path + Environment.NewLine + (candidate.IsRestoreEligible ? "Current saved evidence matches the target's saved checksum." : "Not a current restore source."),
 				_ => $"{candidate.Relationship}: {path}"
 			};
 		}));
@@ -1782,7 +1782,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		{
 			return "Exact peer mapping — " + DisplayPath(row.LeftPath) + " ↔ " + DisplayPath(row.RightPath);
 		}
-		var duplicate = row.Row.SourceCandidates.FirstOrDefault(candidate => candidate.Relationship == PeerSourceRelationship.PreviousDuplicate);
+		var duplicate = row.Row.SourceCandidates.FirstOrDefault(candidate => candidate.Relationship == PeerSourceRelationship.HistoricalAuthorizedDuplicate);
 		if (duplicate is not null)
 		{
 			return duplicate.EvidenceLabel;
@@ -1792,7 +1792,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		{
 			return "Authorized duplicate — " + authorized.SourceArchiveName + " — " + DisplayPath(authorized.SourceRelativePath);
 		}
-		var peer = row.Row.SourceCandidates.FirstOrDefault(candidate => candidate.Relationship == PeerSourceRelationship.Peer);
+		var peer = row.Row.SourceCandidates.FirstOrDefault(candidate => candidate.Relationship == PeerSourceRelationship.MappedPeer);
 		return peer is null ? string.Empty : "Mapped peer — " + peer.SourceArchiveName;
 	}
 
@@ -1820,7 +1820,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			PeerComparisonStatus.MissingOnRight => "Missing on right",
 			PeerComparisonStatus.Matching => "Matching",
 			PeerComparisonStatus.Differing => "Differing",
-			PeerComparisonStatus.NeedsIntegrityCheck => "Integrity check needed",
+			PeerComparisonStatus.NeedsVerification => "Integrity check needed",
 			PeerComparisonStatus.MappingConflict => "Mapping conflict",
 			_ => status.ToString()
 		};
@@ -1964,7 +1964,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 			var mappings = Mappings
 				.Select((mapping, index) => new PeerSubtreeMapping(mapping.Id, linkId, index, mapping.LeftPrefix, mapping.RightPrefix))
 				.ToArray();
-			var saved = await store.SaveLinkAsync(link, mappings).ConfigureAwait(true);
+			var saved = await store.SaveLinkAsync(link, mappings, CancellationToken.None).ConfigureAwait(true);
 			savedId = saved.Id;
 			HasPendingConfigurationChanges = false;
 		}
@@ -2056,7 +2056,7 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 		OnPropertyChanged(propertyName);
 	}
 
-	private static string FormatSelectedCandidatesConcise(PeerComparisonRow? row)
+	private static string FormatSelectedCandidatesConcise(ComparisonRow? row)
 	{
 		if (row is null || row.SourceCandidates.Count == 0)
 		{
@@ -2070,9 +2070,9 @@ public sealed partial class PeerComparisonWindowViewModel : ViewModelBase {
 				: string.Empty;
 			return candidate.Relationship switch
 			{
-				PeerSourceRelationship.PreviousDuplicate => "Previous duplicate: " + path + restoreNote,
+				PeerSourceRelationship.HistoricalAuthorizedDuplicate => "Previous duplicate: " + path + restoreNote,
 				PeerSourceRelationship.AuthorizedDuplicate => "Authorized duplicate: " + path + restoreNote,
-				PeerSourceRelationship.Peer => "Mapped peer: " + path + restoreNote,
+				PeerSourceRelationship.MappedPeer => "Mapped peer: " + path + restoreNote,
 				_ => $"{candidate.Relationship}: {path}{restoreNote}"
 			};
 		}));

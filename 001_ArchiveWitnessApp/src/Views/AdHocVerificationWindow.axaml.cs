@@ -346,7 +346,7 @@ public sealed partial class AdHocVerificationWindow : Window
             return;
         }
 
-        ExpectedChecksum? expected = null;
+        FileDigestValue? expected = null;
         FileDigestAlgorithm[] algorithms;
         if (PasteModeButton.IsChecked == true)
         {
@@ -503,7 +503,7 @@ public sealed partial class AdHocVerificationWindow : Window
             : result.State switch
             {
                 AdHocVerificationState.Mismatch => ArchiveWitness.App.Text.Tools_Checksums.ShowResult_TheFileWasRead_Text,
-                AdHocVerificationState.Failed => result.ExpectedChecksum is null
+                AdHocVerificationState.UnableToVerify => result.ExpectedChecksum is null
                     ? ArchiveWitness.App.Text.Tools_Checksums.ShowResult_ChecksumCalculationCouldNot_Text
                     : ArchiveWitness.App.Text.Tools_Checksums.ShowResult_IntegrityCheckCouldNot_Text,
                 AdHocVerificationState.Cancelled => ArchiveWitness.App.Text.Tools_Checksums.ShowResult_ReadCancelledNoArchive_Text,
@@ -533,7 +533,7 @@ public sealed partial class AdHocVerificationWindow : Window
         {
             AdHocVerificationState.Match => ArchiveWitness.App.Text.Tools_Checksums.ResultHeading_Match_Text,
             AdHocVerificationState.Mismatch => ArchiveWitness.App.Text.Tools_Checksums.ResultHeading_Mismatch_Text,
-            AdHocVerificationState.NotComparable => ArchiveWitness.App.Text.Tools_Checksums.ResultHeading_Calculated_Text,
+            AdHocVerificationState.Hashed => ArchiveWitness.App.Text.Tools_Checksums.ResultHeading_Calculated_Text,
             AdHocVerificationState.Cancelled => "CANCELLED",
             _ => comparisonMode ? ArchiveWitness.App.Text.Tools_Checksums.ResultHeading_UnableToCheck_Text : ArchiveWitness.App.Text.Tools_Checksums.ResultHeading_UnableToCalculate_Text
         };

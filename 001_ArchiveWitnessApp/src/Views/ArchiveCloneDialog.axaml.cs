@@ -41,5 +41,5 @@ public sealed partial class ArchiveCloneDialog : Window
         CloneButton.Click += (_, _) => { if (string.IsNullOrWhiteSpace(NameBox.Text) || string.IsNullOrWhiteSpace(DestinationBox.Text)) { ValidationText.Text = Main_Archives.ArchiveCloneDialog_ChooseANameAnd_Text; return; } Close(new ArchiveCloneInput(NameBox.Text.Trim(), DestinationBox.Text.Trim(), _scope, PeerToggle.IsChecked == true)); };
     }
 
-    private void UpdateScopeText() => ScopeText.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, Main_Archives.UpdateScopeText_DefaultOrderedRules_Text, _scope.DefaultTreatment == FileScopeTreatment.Skip ? Main_Archives.UpdateScopeText_Skip_Text : Main_Archives.UpdateScopeText_Copy_Text, _scope.Rules.Count);
+    private void UpdateScopeText() => ScopeText.Text = string.Format(System.Globalization.CultureInfo.CurrentCulture, Main_Archives.UpdateScopeText_DefaultOrderedRules_Text, _scope.DefaultTreatment == FileScopeTreatment.Excluded ? Main_Archives.UpdateScopeText_Skip_Text : Main_Archives.UpdateScopeText_Copy_Text, _scope.Rules.Count);
 }

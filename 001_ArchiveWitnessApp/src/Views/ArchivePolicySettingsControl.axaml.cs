@@ -21,7 +21,7 @@ public sealed partial class ArchivePolicySettingsControl : UserControl
         FileScopePolicy.Default,
         readGently: false,
         startupRefreshEnabled: true,
-        prepareOpenWriteEnabled: false,
+        useGlobalDefaults: false,
         openWriteEnabled: false);
     /// <summary>
     /// This flag is set while LoadState writes to the controls. The handlers check it so that

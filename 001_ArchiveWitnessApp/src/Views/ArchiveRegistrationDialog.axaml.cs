@@ -19,7 +19,7 @@ public sealed partial class ArchiveRegistrationDialog : Window
             Main_Archives.ArchiveRegistrationDialog_ArchiveRoot_Text,
             Main_Archives.ArchiveRegistrationDialog_Archive_Text,
             DigestAlgorithmPolicy.Default,
-            ArchiveRegistrationPolicy.DiscoverHere,
+            ArchiveRegistrationPolicy.AskEveryTime,
             FileScopePolicy.Default,
             defaultReadGently: false,
             defaultStartupRefreshEnabled: true,

@@ -13,13 +13,13 @@ public sealed partial class ArchiveSettingsDialog : Window
         ArchiveWitness.App.Text.App_Settings.ArchiveSettingsDialog_Archive_Text,
         ArchiveWitness.App.Text.App_Settings.ArchiveSettingsDialog_Root_Text,
         null,
-        canRemove: true,
-        policySettings: ArchivePolicySettingsState.CreateFromDefaults(
+        CanRemove: true,
+        PolicySettings: ArchivePolicySettingsState.CreateFromDefaults(
             ArchiveWitness.Core.Services.DigestAlgorithmPolicy.Default,
             ArchiveWitness.Core.Services.FileScopePolicy.Default,
-            isV2Archive: false,
-            trackLastVerified: true,
-            ignoreHardwareMaintenanceFiles: false)))
+            readGently: false,
+            startupRefreshEnabled: true,
+            useGlobalDefaults: true)))
     {
     }
 
@@ -35,7 +35,7 @@ public sealed partial class ArchiveSettingsDialog : Window
             ? ArchiveWitness.App.Text.App_Settings.ArchiveSettingsDialog_YouCanReviewOr_Text
             : string.Format(CultureInfo.CurrentCulture, ArchiveWitness.App.Text.App_Settings.ArchiveSettingsDialog_ArchiveWitnessDetectedA_Text, context.SuggestedRootPath);
         RemoveButton.IsEnabled = context.CanRemove;
-        PolicySettingsControl.LoadState(context.PolicySettings, isV2Archive: true);
+        PolicySettingsControl.LoadState(context.PolicySettings);
         PolicySettingsControl.SaveChangeAsync = context.SavePolicySettingsAsync;
         PolicySettingsControl.DeferDigestChanges = true;
         PolicySettingsControl.DeferFileScopeChanges = true;

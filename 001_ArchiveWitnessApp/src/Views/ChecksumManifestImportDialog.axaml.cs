@@ -161,9 +161,9 @@ public sealed partial class ChecksumManifestImportDialog : Window
     private void Submit()
     {
         // Only visible rows are submitted, so rows hidden by the coverage mode are never sent,
-        // even if they hold a non-deferred action. Rows left at LeaveDeferred are omitted.
+        // even if they hold a non-deferred action. Rows left at DoNothing are omitted.
         var decisions = _visibleRows
-            .Where(row => row.SelectedAction.Value is not ChecksumManifestRowAction.LeaveDeferred)
+            .Where(row => row.SelectedAction.Value is not ChecksumManifestRowAction.DoNothing)
             .Select(row => new ChecksumManifestReviewDecision(row.Item, row.SelectedAction.Value))
             .ToArray();
         // An empty result is rejected rather than closing, so a non-null ReviewResult always

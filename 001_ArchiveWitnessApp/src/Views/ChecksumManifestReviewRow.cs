@@ -47,7 +47,7 @@ public sealed class ChecksumManifestReviewRow : ViewModelBase
     /// and the resolved path itself otherwise.
     /// </summary>
     public string ResolvedPath =>
-        !Item.IsResolved
+        Item.FileId is null
             ? "Unresolved"
             : Item.RelativePath.Equals(
                 Item.SourceRelativePath,
@@ -56,7 +56,7 @@ public sealed class ChecksumManifestReviewRow : ViewModelBase
                 : Item.RelativePath;
 
     public string ResolutionMethod => Item.ResolutionMethod ??
-                                      (Item.IsResolved ? "Exact path" : "Find file…");
+                                      (Item.FileId is not null ? "Exact path" : "Find file…");
 
     /// <summary>
     /// A file can only be looked up for rows that came from the checksum file; archive-only rows

@@ -123,12 +123,12 @@ public sealed partial class ComparisonReviewDialog : Window
             ArchiveWitness.App.Text.Comparison_ArchiveSync.ComparisonReviewDialog_ToApplyWithNo_Text, plan.Files, plan.Unchanged);
         ModeSummary.Text = profile.Mode switch
         {
-            ManifestImportMode.SavedReference => ArchiveWitness.App.Text.Comparison_ManifestImport.ComparisonReviewDialog_ImportAsSavedReference_Text,
-            ManifestImportMode.ExternalCheck => ArchiveWitness.App.Text.Comparison_ManifestImport.ComparisonReviewDialog_ImportAsExternalCheck_Text,
+            ManifestImportMode.ImportSavedChecksums => ArchiveWitness.App.Text.Comparison_ManifestImport.ComparisonReviewDialog_ImportAsSavedReference_Text,
+            ManifestImportMode.ImportExternalResults => ArchiveWitness.App.Text.Comparison_ManifestImport.ComparisonReviewDialog_ImportAsExternalCheck_Text,
             _ => ArchiveWitness.App.Text.Comparison_ManifestImport.ComparisonReviewDialog_CompareOnly_Text
         };
         // Deletion wording and the permanent warning appear only when the plan contains removals.
-        if (plan.Counts.ContainsKey(ComparisonAction.Remove))
+        if (plan.Counts.ContainsKey(ComparisonAction.RemoveLeft) || plan.Counts.ContainsKey(ComparisonAction.RemoveRight))
         {
             var permanent = profile.RemovalMode == ArchiveDeleteMode.Permanent;
             ModeSummary.Text += permanent

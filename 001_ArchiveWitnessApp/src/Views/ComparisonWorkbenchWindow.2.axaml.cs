@@ -186,7 +186,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
             // by hand.
             if (error is not null)
             {
-                _model?.StatusDetail = error;
+                _model?.StatusMessage = error;
                 await TopLevel.GetTopLevel(this)!.Clipboard!.SetTextAsync(path);
             }
         };
@@ -257,7 +257,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         // both, with the list holding extensions.
         bool textColumn = identity is ComparisonColumn.LeftPath or ComparisonColumn.RightPath;
         bool fileColumn = identity is ComparisonColumn.LeftPath or ComparisonColumn.RightPath;
-        var text = new TextBox { Text = current?.Text ?? "", PlaceholderText = Text.Comparison_Workbench.ShowFilter_Contains_PlaceholderText };
+        var text = new TextBox { Text = current?.Text ?? "", Watermark = Text.Comparison_Workbench.ShowFilter_Contains_PlaceholderText };
         var content = new StackPanel { Spacing = 8 };
         if (current?.DefaultManifestCoverage is not null)
             content.Children.Add(new TextBlock { Text = Text.Comparison_Workbench.ShowFilter_ShowingPathsWithinThe_Text, TextWrapping = Avalonia.Media.TextWrapping.Wrap });

@@ -88,7 +88,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         // Handled on LostFocus, so edits are processed when the field is left, not on every
         // keystroke.
         editor.AddHandler(InputElement.LostFocusEvent, MappingField_LostFocus, RoutingStrategies.Bubble | RoutingStrategies.Direct);
-        editor.PlaceholderText = placeholder;
+        editor.Watermark = placeholder;
         ToolTip.SetTip(editor, tooltip);
         return editor;
     }

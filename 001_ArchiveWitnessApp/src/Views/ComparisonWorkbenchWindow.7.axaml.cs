@@ -1,5 +1,6 @@
 namespace ArchiveWitness.App.Views
 {
+    using global::Avalonia;
     using global::Avalonia.Controls;
     using global::Avalonia.Controls.Shapes;
     using global::Avalonia.Data;

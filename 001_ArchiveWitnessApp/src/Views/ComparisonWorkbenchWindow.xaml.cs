@@ -59,7 +59,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         };
         ComparisonInspectorScroll.AddHandler(
             GotFocusEvent,
-            delegate(object? _, FocusChangedEventArgs args)
+            delegate(object? _, GotFocusEventArgs args)
             {
                 // The inspector scrolls a focused control into view only for keyboard navigation.
                 // Pointer focus leaves the scroll position alone.
@@ -212,7 +212,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
                 if (_model is not null
                     && args.Source is TreeViewItem { DataContext: SyncFolderNode node })
                 {
-                    await _model.LoadFolderChildrenAsync(node, expandFolderState: false);
+                    await _model.LoadFolderChildrenAsync(node);
                     RestoreFolderSelection(this, EventArgs.Empty);
                 }
             },
@@ -244,7 +244,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
                 {
                     _model.SetSelectedFolders(
                         FolderTree.SelectedItems.OfType<SyncFolderNode>(),
-                        focusComparison: true);
+                        loadPage: true);
                 }
                 else
                 {

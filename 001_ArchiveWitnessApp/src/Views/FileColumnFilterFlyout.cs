@@ -118,16 +118,16 @@ internal sealed class FileColumnFilterFlyout
             case "Action":
                 BuildSearchableEnumFilter([
                         (Main_FileTable.BuildStaticContent_Blank_Text, FileActionFilter.Blank),
-                        (Main_FileTable.BuildStaticContent_AcceptCurrentVersion_Text, FileActionFilter.Accept),
+                        (Main_FileTable.BuildStaticContent_AcceptCurrentVersion_Text, FileActionFilter.AcceptCurrentVersion),
                         (Main_FileTable.BuildStaticContent_ChecksumMismatch_Text, FileActionFilter.ChecksumMismatch),
-                        (Main_FileTable.BuildStaticContent_RecoverOrRetry_Text, FileActionFilter.Recover),
+                        (Main_FileTable.BuildStaticContent_RecoverOrRetry_Text, FileActionFilter.RecoverOrRetry),
                         (Main_FileTable.BuildStaticContent_Missing_Text, FileActionFilter.Missing),
                         (Main_FileTable.BuildStaticContent_ReviewMoveOrRename_Text, FileActionFilter.ReviewMoveOrRename),
                         (Main_FileTable.BuildStaticContent_CheckUnexpectedFile_Text, FileActionFilter.CheckUnexpectedFile),
                         (Main_FileTable.BuildStaticContent_AcceptLocation_Text, FileActionFilter.AcceptLocation),
                         (Main_FileTable.BuildStaticContent_SaveChecksum_Text, FileActionFilter.SaveChecksum),
-                        (Main_FileTable.BuildStaticContent_AddMissingChecksums_Text, FileActionFilter.AddMissingChecksum),
-                        (Main_FileTable.BuildStaticContent_CheckIntegrity_Text, FileActionFilter.ConfirmIntegrity),
+                        (Main_FileTable.BuildStaticContent_AddMissingChecksums_Text, FileActionFilter.AddMissingChecksums),
+                        (Main_FileTable.BuildStaticContent_CheckIntegrity_Text, FileActionFilter.CheckIntegrity),
                         (Main_FileTable.BuildStaticContent_ReviewDuplicate_Text, FileActionFilter.ReviewDuplicate),
                         (Main_FileTable.BuildStaticContent_MediaProblem_Text, FileActionFilter.MediaProblem)],
                     current.ActionStates,
@@ -135,35 +135,35 @@ internal sealed class FileColumnFilterFlyout
                 break;
             case "Checksum":
                 BuildEnumFilter([
-                        (Main_FileTable.BuildStaticContent_NotCompared_Text, ChecksumState.Pending),
-                        (Main_FileTable.BuildStaticContent_CalculatedNotAccepted_Text, ChecksumState.Hashed),
-                        (Main_FileTable.BuildStaticContent_Match_Text, ChecksumState.Matched),
+                        (Main_FileTable.BuildStaticContent_NotCompared_Text, ChecksumState.NotChecked),
+                        (Main_FileTable.BuildStaticContent_CalculatedNotAccepted_Text, ChecksumState.BaselineCreated),
+                        (Main_FileTable.BuildStaticContent_Match_Text, ChecksumState.Match),
                         (Main_FileTable.BuildStaticContent_Mismatch_Text, ChecksumState.Mismatch),
                         (Main_FileTable.BuildStaticContent_Unreadable_Text, ChecksumState.Missing),
-                        (Main_FileTable.BuildStaticContent_ChangedDuringRead_Text, ChecksumState.Changed),
+                        (Main_FileTable.BuildStaticContent_ChangedDuringRead_Text, ChecksumState.ChangedDuringRead),
                         (Main_FileTable.BuildStaticContent_Failed_Text, ChecksumState.Failed)],
                     current.ChecksumStates,
                     values => current with { ChecksumStates = values }, true);
                 break;
             case "Media":
                 BuildEnumFilter([
-                        (Main_FileTable.BuildStaticContent_NotTested_Text, MediaState.NotTested),
-                        (Main_FileTable.BuildStaticContent_Passed_Text, MediaState.Passed),
+                        (Main_FileTable.BuildStaticContent_NotTested_Text, MediaState.NotChecked),
+                        (Main_FileTable.BuildStaticContent_Passed_Text, MediaState.Valid),
                         (Main_FileTable.BuildStaticContent_Warning_Text, MediaState.Warning),
                         (Main_FileTable.BuildStaticContent_Invalid_Text, MediaState.Invalid),
                         (Main_FileTable.BuildStaticContent_Unsupported_Text, MediaState.Unsupported),
                         (Main_FileTable.BuildStaticContent_TestFailed_Text, MediaState.Failed),
                         (Main_FileTable.BuildStaticContent_TimedOut_Text, MediaState.TimedOut),
-                        (Main_FileTable.BuildStaticContent_Incomplete_Text, MediaState.Partial)],
+                        (Main_FileTable.BuildStaticContent_Incomplete_Text, MediaState.Incomplete)],
                     current.MediaStates,
                     values => current with { MediaStates = values }, true);
                 break;
             case "Duplicate":
                 BuildEnumFilter([
-                        (Main_FileTable.BuildStaticContent_NoDuplicateFinding_Text, DuplicateState.NotEvaluated),
-                        (Main_FileTable.BuildStaticContent_Review_Text, DuplicateState.Review),
-                        (Main_FileTable.BuildStaticContent_Accepted_Text, DuplicateState.Accepted),
-                        (Main_FileTable.BuildStaticContent_RemovedCopy_Text, DuplicateState.Removed)],
+                        (Main_FileTable.BuildStaticContent_NoDuplicateFinding_Text, DuplicateState.Unique),
+                        (Main_FileTable.BuildStaticContent_Review_Text, DuplicateState.Unauthorized),
+                        (Main_FileTable.BuildStaticContent_Accepted_Text, DuplicateState.Authorized),
+                        (Main_FileTable.BuildStaticContent_RemovedCopy_Text, DuplicateState.RemovedCopy)],
                     current.DuplicateStates,
                     values => current with { DuplicateStates = values }, true);
                 break;
@@ -217,7 +217,7 @@ internal sealed class FileColumnFilterFlyout
 
     private void BuildFolderFilter(FileColumnFilterCriteria current)
     {
-        _folderText = new TextBox { PlaceholderText = Main_FileTable.BuildFolderFilter_FolderPathContains_PlaceholderText, Text = current.FolderText ?? string.Empty };
+        _folderText = new TextBox { Watermark = Main_FileTable.BuildFolderFilter_FolderPathContains_PlaceholderText, Text = current.FolderText ?? string.Empty };
         _body.Children.Add(_folderText);
         foreach (var prefix in current.FolderPrefixes ?? [])
             _selectedFolders.Add(prefix);
@@ -236,7 +236,7 @@ internal sealed class FileColumnFilterFlyout
 
     private void BuildFileFilter(FileColumnFilterCriteria current)
     {
-        _fileText = new TextBox { PlaceholderText = Main_FileTable.BuildFileFilter_FilenameContains_PlaceholderText, Text = current.FileNameText ?? string.Empty };
+        _fileText = new TextBox { Watermark = Main_FileTable.BuildFileFilter_FilenameContains_PlaceholderText, Text = current.FileNameText ?? string.Empty };
         _body.Children.Add(_fileText);
         _extensionHost = new StackPanel { Spacing = 4 };
         _extensionHost.Children.Add(CreateLoadingPanel(Main_FileTable.BuildFileFilter_LoadingExtensions_Text));
@@ -294,13 +294,13 @@ internal sealed class FileColumnFilterFlyout
             (Main_FileTable.BuildIntegrityFilter_CheckNeeded_Text, FileIntegrityFilter.CheckNeeded),
             (Main_FileTable.BuildIntegrityFilter_Match_Text, FileIntegrityFilter.Match),
             (Main_FileTable.BuildIntegrityFilter_Mismatch_Text, FileIntegrityFilter.Mismatch),
-            (Main_FileTable.BuildIntegrityFilter_UnreadableFailedRead_Text, FileIntegrityFilter.Unknown),
+            (Main_FileTable.BuildIntegrityFilter_UnreadableFailedRead_Text, FileIntegrityFilter.Unreadable),
             (Main_FileTable.BuildIntegrityFilter_Missing_Text, FileIntegrityFilter.Missing)],
             current.IntegrityStates);
         _body.Children.Add(new TextBlock { Text = Main_FileTable.BuildIntegrityFilter_EvidenceStatus_Text, FontWeight = FontWeight.SemiBold });
         _body.Children.Add(statePanel);
-        var minimum = new TextBox { PlaceholderText = Main_FileTable.BuildIntegrityFilter_Minimum_PlaceholderText, Text = current.MinimumVerificationAgeDays?.ToString() ?? string.Empty };
-        var maximum = new TextBox { PlaceholderText = Main_FileTable.BuildIntegrityFilter_Maximum_PlaceholderText, Text = current.MaximumVerificationAgeDays?.ToString() ?? string.Empty };
+        var minimum = new TextBox { Watermark = Main_FileTable.BuildIntegrityFilter_Minimum_PlaceholderText, Text = current.MinimumVerificationAgeDays?.ToString() ?? string.Empty };
+        var maximum = new TextBox { Watermark = Main_FileTable.BuildIntegrityFilter_Maximum_PlaceholderText, Text = current.MaximumVerificationAgeDays?.ToString() ?? string.Empty };
         var ageRange = new Grid { ColumnDefinitions = new ColumnDefinitions("*,*"), ColumnSpacing = 8 };
         Grid.SetColumn(maximum, 1);
         ageRange.Children.Add(minimum);
@@ -335,7 +335,7 @@ internal sealed class FileColumnFilterFlyout
             "SHA-1" => current.Sha1Text,
             _ => current.Md5Text
         };
-        var text = new TextBox { PlaceholderText = string.Format(System.Globalization.CultureInfo.CurrentCulture, Main_FileTable.BuildDigestFilter_Contains_PlaceholderText, _column), Text = current32 ?? string.Empty };
+        var text = new TextBox { Watermark = string.Format(System.Globalization.CultureInfo.CurrentCulture, Main_FileTable.BuildDigestFilter_Contains_PlaceholderText, _column), Text = current32 ?? string.Empty };
         _body.Children.Add(text);
         _readCriteria = () => _column switch
         {
@@ -517,7 +517,7 @@ internal sealed class FileColumnFilterFlyout
     private async Task LoadThirdLevelForRootAsync(FolderFilterNode root)
     {
         var descendants = await _viewModel.LoadFolderFilterDescendantsAsync(
-            root.Path, maximumDepth: 2, _loadingCancellation.Token);
+            root.Path, levels: 2, _loadingCancellation.Token);
         // Placeholders are excluded so only real second-level nodes can become parents of the new
         // paths.
         var current = root.Children.Where(node => !node.IsLoadingPlaceholder).ToDictionary(node => node.Path, StringComparer.OrdinalIgnoreCase);
@@ -642,7 +642,7 @@ internal sealed class FileColumnFilterFlyout
     private static (TextBox Text, ComboBox Unit) CreateSizeInput(string watermark, long? bytes)
     {
         var (text, unit) = FormatSizeInput(bytes);
-        return (new TextBox { PlaceholderText = watermark, Text = text },
+        return (new TextBox { Watermark = watermark, Text = text },
             new ComboBox { ItemsSource = SizeUnits, SelectedItem = unit, MinWidth = 72 });
     }
 

@@ -72,7 +72,7 @@ public sealed partial class FileScopePolicyDialog : Window
 
     private void AddRule(FileScopeRule rule)
     {
-        var pattern = new TextBox { Text = rule.Pattern, PlaceholderText = App_Settings.AddRule_Flac_PlaceholderText };
+        var pattern = new TextBox { Text = rule.Pattern, Watermark = App_Settings.AddRule_Flac_PlaceholderText };
         var treatment = new ComboBox
         {
             ItemsSource = _treatments,

@@ -191,21 +191,23 @@ public sealed partial class FindFileDialog : Window
             var warning = new MessageDialog(
                 FileFinderText.BrowseAsync_FileIsOutsideThis_Text,
                 string.Format(CultureInfo.CurrentCulture, FileFinderText.BrowseAsync_ChooseAFileInside_Text, root),
-                FileFinderText.BrowseAsync_Ok_Text);
+                FileFinderText.BrowseAsync_Ok_Text,
+                string.Empty);
             await warning.ShowDialog<bool>(this);
             return;
         }
 
         // Only files recorded for this archive resolve to a candidate. A null result means the
         // file is inside the folder but has no saved record.
-        var candidate = await _finder.ResolveBrowsedPathAsync(_request.FinderRequest.ArchiveId, relativePath);
+        var candidate = await _finder.ResolveBrowsedPathAsync(_request.FinderRequest.ArchiveId, relativePath, CancellationToken.None);
         if (candidate is null)
         {
             StatusText.Text = FileFinderText.BrowseAsync_ThatFileIsInside_Text;
             await new MessageDialog(
                 FileFinderText.BrowseAsync_FileIsNotIn_Text,
                 FileFinderText.BrowseAsync_ThatFileIsInside_Text_Variant2,
-                FileFinderText.BrowseAsync_Ok_Text).ShowDialog<bool>(this);
+                FileFinderText.BrowseAsync_Ok_Text,
+                string.Empty).ShowDialog<bool>(this);
             return;
         }
 

@@ -42,7 +42,7 @@ public sealed partial class JobSummaryDialog : Window
 	private bool _closed;
 	private Func<CancellationToken, Task<JobReviewContext?>>? _reviewProvider;
 	private JobReviewContext? _review;
-	private JobResultCategory _category = JobResultCategory.Failed;
+	private JobResultCategory _category = JobResultCategory.Errors;
 	private int _resultPage;
 	private bool _hasNextResultPage;
 	private bool _sortByDetail;
@@ -209,7 +209,7 @@ public sealed partial class JobSummaryDialog : Window
 		// refused until this timestamp passes, and the transparent InputShield covers the window
 		// for the same span.
 		_clickGuardUntil = Stopwatch.GetTimestamp() + 2 * Stopwatch.Frequency;
-		_category = JobResultCategory.Failed;
+		_category = JobResultCategory.Errors;
 		InputShield.IsVisible = true;
 		InteractionNotice.IsVisible = true;
 		var guard = _clickGuardUntil;
@@ -395,7 +395,7 @@ public sealed partial class JobSummaryDialog : Window
 			var selected = detail ? _details : _extensions;
 			var cancellation = CancellationTokenSource.CreateLinkedTokenSource(_reviewCancellation.Token);
 			var token = cancellation.Token;
-			var path = new TextBox { Text = _pathFilter, PlaceholderText = Text.Main_Jobs.OnResultFilterClick_FilePathContains_PlaceholderText };
+			var path = new TextBox { Text = _pathFilter, Watermark = Text.Main_Jobs.OnResultFilterClick_FilePathContains_PlaceholderText };
 			var content = new StackPanel { Spacing = 8 };
 			if (!detail)
 				content.Children.Add(path);
@@ -449,7 +449,7 @@ public sealed partial class JobSummaryDialog : Window
 			flyout.ShowAt(sender as Button);
 			// Choices are loaded with the current filters but a fixed sort and only the first 1000
 			// rows.
-			var query = new JobResultQuery(_category, 0, 1000, _pathFilter, SortByDetail: false, SortDescending: false, _extensions, _details);
+			var query = new JobResultQuery(_category, 0, 1000, _pathFilter, SortByDetail: false, Descending: false, _extensions, _details);
 			try
 			{
 				var load = review.LoadChoices;

@@ -37,7 +37,7 @@ public sealed partial class LicenseDialog : Window
         // all describe deactivation.
         _keyAction = request.ShowDeactivation
             ? LicenseDialogAction.Deactivate
-            : LicenseDialogAction.ActivateKey;
+            : LicenseDialogAction.Activate;
         KeyTitleText.Text = request.ShowDeactivation
             ? App_Licensing.LicenseDialog_DeactivateThisDevice_Text
             : App_Licensing.LicenseDialog_EnterAnActivationKey_Text;

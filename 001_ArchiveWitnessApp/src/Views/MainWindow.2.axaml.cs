@@ -287,7 +287,7 @@ public sealed partial class MainWindow : Window
             // The button grows toward its full label width but never below the truncated-label
             // width, even if that pushes things past the toolbar.
             SelectedArchiveButton.Width = Math.Max(maximumButtonWidth, selectedWidth);
-            MainSearchBox.PlaceholderText = toolbarWidth -
+            MainSearchBox.Watermark = toolbarWidth -
                 SelectedArchiveButton.Width < 180
                     ? "Search"
                     : "Search paths, filenames, checksum";
@@ -425,7 +425,7 @@ public sealed partial class MainWindow : Window
             // The window opens only after the capability check passes. The key is marked handled
             // either way.
             if (await viewModel.EnsureLicenseCapabilityAsync(
-                    LicenseCapability.CustomArchiveReport))
+                    LicenseCapability.AdHocChecksumVerification))
             {
                 OpenAdHocVerification();
             }
@@ -437,7 +437,7 @@ public sealed partial class MainWindow : Window
     {
         var viewModel = DataContext as MainWindowViewModel;
         if (viewModel is not null && await viewModel.EnsureLicenseCapabilityAsync(
-                LicenseCapability.CustomArchiveReport))
+                LicenseCapability.AdHocChecksumVerification))
         {
             OpenAdHocVerification();
         }

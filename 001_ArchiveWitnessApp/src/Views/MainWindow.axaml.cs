@@ -99,9 +99,9 @@ public sealed partial class MainWindow : Window
         Opened += (_, _) =>
         {
             // The overlay panel that holds the system caption buttons is found by name from the
-            // visual root. It only exists once the window is open, which is why this runs in
-            // Opened and not in the constructor.
-            _captionButtonsPanel = this.GetVisualAncestors().Last().GetVisualDescendants()
+            // visual root, the window itself when nothing hosts it. It only exists once the window
+            // is open, which is why this runs in Opened and not in the constructor.
+            _captionButtonsPanel = (this.GetVisualAncestors().LastOrDefault() ?? this).GetVisualDescendants()
                 .OfType<Control>()
                 .FirstOrDefault(control => control.Name == "PART_OverlayPanel");
             if (_captionButtonsPanel is not null)

@@ -28,13 +28,13 @@ public sealed partial class ManifestImportTimeDialog : Window
         {
             // Resolve returns a concrete source, so the stored selection can be matched against
             // exactly one radio button below.
-            selected = choices.Resolve(current).source;
+            selected = choices.Resolve(current).Source;
         }
         catch (ArgumentException)
         {
-            // An unresolvable stored selection falls back to whatever FileTime resolves to, so the
+            // An unresolvable stored selection falls back to whatever Modified resolves to, so the
             // dialog still opens with a time preselected.
-            selected = choices.Resolve(new ManifestTimeSelection(ManifestTimeSource.FileTime)).source;
+            selected = choices.Resolve(new ManifestTimeSelection(ManifestTimeSource.Modified)).Source;
         }
 
         // Stated and filename times are offered only when the file provides them. If the resolved
@@ -42,14 +42,14 @@ public sealed partial class ManifestImportTimeDialog : Window
         // disabled.
         if (choices.StatedUtc is { } stated)
         {
-            AddOption(ManifestTimeSource.StatedTimestamp,
+            AddOption(ManifestTimeSource.StatedInFile,
                 Comparison_ManifestImport.ManifestImportTimeDialog_TimeStatedExplicitlyIn_Text, stated,
                 ref selected);
         }
 
         if (choices.FilenameUtc is { } filename)
         {
-            AddOption(ManifestTimeSource.FilenameTimestamp,
+            AddOption(ManifestTimeSource.Filename,
                 Comparison_ManifestImport.ManifestImportTimeDialog_TimestampIdentifiedInThe_Text, filename,
                 ref selected);
         }
@@ -63,11 +63,11 @@ public sealed partial class ManifestImportTimeDialog : Window
         AddOption(ManifestTimeSource.Custom, Comparison_ManifestImport.ManifestImportTimeDialog_CustomTime_Text, null,
             ref selected);
 
-        // The custom box is prefilled with the stored custom time, or else the FileTime default,
+        // The custom box is prefilled with the stored custom time, or else the Modified default,
         // in local time with its offset.
         CustomTime.Text = (current.CustomTimeUtc
-                           ?? choices.Resolve(new ManifestTimeSelection(ManifestTimeSource.FileTime))
-                               .timeUtc).ToLocalTime()
+                           ?? choices.Resolve(new ManifestTimeSelection(ManifestTimeSource.Modified))
+                               .Utc).ToLocalTime()
             .ToString("yyyy-MM-dd HH:mm:ss zzz", CultureInfo.InvariantCulture);
         ToolTip.SetTip(CustomTime,
             Comparison_ManifestImport.ManifestImportTimeDialog_EnterAnIsoTimestamp_Text);

@@ -102,13 +102,13 @@ public sealed class PeerComparisonStatusBackgroundConverter : IValueConverter
         value is PeerComparisonStatus status
             ? status switch
             {
-                PeerComparisonStatus.FirstMissing or
-                    PeerComparisonStatus.SecondMissing => MissingBrush,
+                PeerComparisonStatus.MissingOnLeft or
+                    PeerComparisonStatus.MissingOnRight => MissingBrush,
                 PeerComparisonStatus.Matching => MatchingBrush,
                 PeerComparisonStatus.Differing => DifferingBrush,
                 PeerComparisonStatus.NeedsVerification =>
                     NeedsVerificationBrush,
-                PeerComparisonStatus.Conflict => ConflictBrush,
+                PeerComparisonStatus.MappingConflict => ConflictBrush,
                 _ => NeutralBrush
             }
             : NeutralBrush;

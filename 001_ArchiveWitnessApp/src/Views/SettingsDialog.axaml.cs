@@ -115,13 +115,13 @@ public sealed partial class SettingsDialog : Window
         ThemeBox.SelectedIndex = (int)settings.Theme;
         DensityBox.SelectedIndex = (int)settings.Density;
         RegistrationPolicyBox.SelectedIndex = (int)settings.RegistrationPolicy;
-        bool startupRefreshEnabled = settings.StartupRefresh == StartupRefreshBehavior.RefreshDirectArchiveFilesOnStartup;
+        bool startupRefreshEnabled = settings.StartupRefresh == StartupRefreshBehavior.RefreshOnlineArchives;
         PolicySettingsControl.LoadState(ArchivePolicySettingsState.CreateFromDefaults(
             settings.DefaultDigestPolicy,
             settings.DefaultFileScopePolicy,
             settings.DefaultReadGently,
             startupRefreshEnabled,
-            reportCompletedPass: false,
+            useGlobalDefaults: false,
             settings.DefaultOpenWriteEnabled),
             false,
             true);
@@ -219,8 +219,8 @@ public sealed partial class SettingsDialog : Window
             Theme = (ApplicationTheme)Math.Max(0, ThemeBox.SelectedIndex),
             Density = (InterfaceDensity)Math.Max(0, DensityBox.SelectedIndex),
             StartupRefresh = policyState.StartupRefreshEnabled
-                ? StartupRefreshBehavior.RefreshDirectArchiveFilesOnStartup
-                : StartupRefreshBehavior.DisplayOnly,
+                ? StartupRefreshBehavior.RefreshOnlineArchives
+                : StartupRefreshBehavior.DoNotRefresh,
             RegistrationPolicy = (ArchiveRegistrationPolicy)Math.Max(0, RegistrationPolicyBox.SelectedIndex),
             DefaultReadGently = policyState.ReadGently,
             DefaultOpenWriteEnabled = policyState.OpenWriteEnabled,
@@ -231,7 +231,7 @@ public sealed partial class SettingsDialog : Window
                 normalOpenTimeout,
                 normalStallTimeout,
                 normalPerFileTimeout,
-                HashRetryPolicy.Normal),
+                HashRetryPolicy.TransientAccessOnly),
             DelicateReadPolicy = new ReadPolicySettings(
                 delicateBufferKiB,
                 maxReadAttempts: 1,
@@ -239,7 +239,7 @@ public sealed partial class SettingsDialog : Window
                 delicateOpenTimeout,
                 delicateStallTimeout,
                 delicatePerFileTimeout,
-                HashRetryPolicy.Delicate),
+                HashRetryPolicy.None),
             DefaultHashAlgorithms = defaultDigestPolicy.AllAlgorithms,
             DefaultPrimaryHashAlgorithm = defaultDigestPolicy.Primary,
             DefaultDigestPreferenceMode = defaultDigestPolicy.PreferenceMode,

@@ -484,29 +484,30 @@ public sealed class UsageTipOverlay : Canvas
             top = ClampToViewport(focus.Center.Y - size.Height / 2, size.Height, Bounds.Height);
             start = new Point(focus.Right, focus.Center.Y);
             // The bubble end of the connector is kept 16 inside its top and bottom edges so it
-            // meets the card away from the corners.
-            endpoint = new Point(left, Math.Clamp(start.Y, top + 16, top + size.Height - 16));
+            // meets the card away from the corners; a bubble not yet measured (under 32 high)
+            // gets its top edge plus 16.
+            endpoint = new Point(left, Math.Clamp(start.Y, top + 16, Math.Max(top + 16, top + size.Height - 16)));
         }
         else if (focus.Left - gap - size.Width >= edge)
         {
             left = focus.Left - gap - size.Width;
             top = ClampToViewport(focus.Center.Y - size.Height / 2, size.Height, Bounds.Height);
             start = new Point(focus.Left, focus.Center.Y);
-            endpoint = new Point(left + size.Width, Math.Clamp(start.Y, top + 16, top + size.Height - 16));
+            endpoint = new Point(left + size.Width, Math.Clamp(start.Y, top + 16, Math.Max(top + 16, top + size.Height - 16)));
         }
         else if (focus.Bottom + gap + size.Height <= Bounds.Height - edge)
         {
             left = ClampToViewport(focus.Center.X - size.Width / 2, size.Width, Bounds.Width);
             top = focus.Bottom + gap;
             start = new Point(focus.Center.X, focus.Bottom);
-            endpoint = new Point(Math.Clamp(start.X, left + 16, left + size.Width - 16), top);
+            endpoint = new Point(Math.Clamp(start.X, left + 16, Math.Max(left + 16, left + size.Width - 16)), top);
         }
         else
         {
             left = ClampToViewport(focus.Center.X - size.Width / 2, size.Width, Bounds.Width);
             top = ClampToViewport(focus.Top - gap - size.Height, size.Height, Bounds.Height);
             start = new Point(focus.Center.X, focus.Top);
-            endpoint = new Point(Math.Clamp(start.X, left + 16, left + size.Width - 16), top + size.Height);
+            endpoint = new Point(Math.Clamp(start.X, left + 16, Math.Max(left + 16, left + size.Width - 16)), top + size.Height);
         }
 
         SetLeft(_bubble, left);

@@ -9,7 +9,7 @@ internal static class UsageTipTours
         Window window,
         IUsageTipsHost? host,
         string category,
-        IReadOnlyList<UsageTipStep> steps)
+        params IReadOnlyList<UsageTipStep> steps)
     {
         // A null host or a false answer both skip the tour; "!= true" folds the nullable result
         // into one check.

@@ -26,12 +26,12 @@ public sealed class ArchiveRemovalService(
             // removed again, so the totals after a restart match an uninterrupted run.
             foreach (var saved in page) {
                 cancellationToken.ThrowIfCancellationRequested();
-                if (control.IsPauseRequested) throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.JobPauseRequested));
+                if (control.IsPauseRequested) throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RunAsync_RemovalPausedCompletedEntries_Text));
                 // The cursor advances before any work on the item, so the next page starts after
                 // this key whatever happens to the item.
                 after = saved.ItemKey;
                 var plan = JsonSerializer.Deserialize<ArchiveRemovalItem>(saved.ResultJson)
-                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.JobPlanCorrupted));
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RunAsync_TheReviewedRemovalEntry_Text));
                 if (saved.State is PersistentJobItemState.Completed or PersistentJobItemState.Failed) {
                     if (saved.State == PersistentJobItemState.Failed) failed++;
                     else if (plan.IsDirectory) directories++;
@@ -44,8 +44,8 @@ public sealed class ArchiveRemovalService(
                 else if (plan.IsDirectory) directories++;
                 else removed++;
                 var code = item.ErrorMessage ?? (plan.IsDirectory
-                    ? LegacyOperationText.Template(OperationReason.RemovalProgressEmptyFolder)
-                    : LegacyOperationText.Template(OperationReason.RemovalProgressFile));
+                    ? LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RunAsync_RemovedTheReviewedEmpty_Text)
+                    : LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RunAsync_RemovedTheReviewedFile_Text));
                 completed++;
                 progress?.Report(new ArchiveScanProgress(
                     ArchiveScanPhase.Finalizing,
@@ -77,7 +77,7 @@ public sealed class ArchiveRemovalService(
                 // found in Copying or Removing without it may or may not have been removed, so it
                 // fails instead of being retried.
                 if (saved.State is PersistentJobItemState.Running or PersistentJobItemState.Running)
-                    throw new IOException(LegacyOperationText.Template(OperationReason.RemovalRevalidationChanged));
+                    throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RemoveItemAsync_AnEarlierRemovalAttempt_Text));
                 // This Copying record is saved before the removal. A crash during the write leaves
                 // that state behind, and the check above then sees it.
                 item = saved with { State = PersistentJobItemState.Running, Attempts = saved.Attempts + 1, StartedAtUtc = clock.UtcNow, UpdatedAtUtc = clock.UtcNow };
@@ -100,26 +100,26 @@ public sealed class ArchiveRemovalService(
                 // PHYSICAL REGION COMMITTED: the entry cannot be revoked.
                 await jobs.SaveJobItemAsync(item, CancellationToken.None).ConfigureAwait(false);
             }
-            var message = plan.IsDirectory ? LegacyOperationText.Template(OperationReason.RemovedEmptyFolder) :
-                definition.Mode == ArchiveDeleteMode.RecycleBin ? LegacyOperationText.Template(OperationReason.RemovedFileMovedToTrash) : LegacyOperationText.Template(OperationReason.RemovedFile);
+            var message = plan.IsDirectory ? LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RemoveItemAsync_RemovedTheReviewedEmpty_Text) :
+                definition.Mode == ArchiveDeleteMode.RecycleBin ? LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RemoveItemAsync_RecycledTheReviewedFile_Text) : LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RemoveItemAsync_PermanentlyDeletedTheReviewed_Text);
             // CancellationToken.None is used here because the removal has already happened, and
             // cancelling would leave it done but not recorded.
-            await checkpoints.CommitRemovalAsync(item with { State = PersistentJobItemState.Completed, CompletedAtUtc = clock.UtcNow, UpdatedAtUtc = clock.UtcNow, CompletedBytes = saved.ExpectedSize }, completed: true, message, clock.UtcNow, CancellationToken.None).ConfigureAwait(false);
+            await checkpoints.CommitRemovalAsync(item with { State = PersistentJobItemState.Completed, CompletedAtUtc = clock.UtcNow, UpdatedAtUtc = clock.UtcNow, CompletedBytes = saved.ExpectedSize }, removed: true, message, clock.UtcNow, CancellationToken.None).ConfigureAwait(false);
             return item with { State = PersistentJobItemState.Completed, CompletedBytes = saved.ExpectedSize };
         } catch (Exception exception) {
             // After a physical removal the item is neither marked failed nor retried. The job
             // pauses, and the saved Removed flag lets a resume skip straight to the commit.
-            if (physicalRemoved) throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.OperationAfterPhysicalEffect) + exception.Message);
+            if (physicalRemoved) throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RemoveItemAsync_APathWasRemoved_Text) + exception.Message);
             if (exception is OperationCanceledException) throw;
             // Only the expected IO, access, state and support errors mark the item Failed. Any
             // other exception pauses the job without recording a result.
             if (exception is not (IOException or UnauthorizedAccessException or InvalidOperationException or NotSupportedException)) {
-                throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.OperationPausedSafely) + exception.Message);
+                throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RemoveItemAsync_RemovalCouldNotSave_Text) + exception.Message);
             }
             var message = exception.Message;
             await checkpoints.CommitRemovalAsync(
                 item with { State = PersistentJobItemState.Failed, ErrorMessage = message, UpdatedAtUtc = clock.UtcNow, CompletedAtUtc = clock.UtcNow },
-                completed: false,
+                removed: false,
                 message,
                 clock.UtcNow,
                 CancellationToken.None).ConfigureAwait(false);

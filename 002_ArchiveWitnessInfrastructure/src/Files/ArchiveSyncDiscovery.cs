@@ -9,26 +9,26 @@ internal static class ArchiveSyncDiscovery {
     /// root does not pass as an absent path.
     /// </summary>
     internal static void VerifyPathStillAbsent(ArchiveSyncFileChange change, ArchiveCatalog master) {
-        if (change.MasterArchiveId != master.Id) throw new IOException(LegacyOperationText.Template(OperationReason.SyncMasterChanged));
+        if (change.MasterArchiveId != master.Id) throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterArchiveChanged_Text));
         var path = TransactionalControlledArchiveWriteService.ValidateRemovalPath(master, change.MasterPath);
         try {
             // If this call succeeds, something exists at the path again, whether a file, a folder
             // or a link.
             File.GetAttributes(path);
-            throw new IOException(LegacyOperationText.Template(OperationReason.SyncPathReappeared));
+            throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterArchiveChanged_Text));
         } catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException) {
             if ((File.GetAttributes(master.RootPath) & FileAttributes.Directory) == 0)
-                throw new IOException(LegacyOperationText.Template(OperationReason.SyncMasterRootNotDirectory));
+                throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterArchiveChanged_Text));
         }
     }
 
     internal static void VerifyAbsent(IReadOnlyList<ArchiveSyncFileChange> changes, ArchiveCatalog left, ArchiveCatalog right, CancellationToken token) {
         // CreateDirectory changes with a left or right destination are skipped. The rest are
         // grouped so each master region is walked only once.
-        foreach (var group in changes.Where(change => !(change.OperationKind == ArchiveSyncOperationKind.CreateDirectory && change.DestinationSide is CatalogSide.Left or CatalogSide.Right))
+        foreach (var group in changes.Where(change => !(change.OperationKind == ArchiveSyncOperationKind.CreateDirectory && change.DestinationSide is PeerComparisonSideKind.Left or PeerComparisonSideKind.Right))
                      .GroupBy(change => (change.MasterArchiveId, change.MasterRegion, change.RecursiveRegion))) {
             var master = group.Key.MasterArchiveId == left.Id ? left : right;
-            if (master.Id != group.Key.MasterArchiveId) throw new IOException(LegacyOperationText.Template(OperationReason.SyncUnexpectedMaster));
+            if (master.Id != group.Key.MasterArchiveId) throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AMasterFolderIs_Text));
             var root = Path.GetFullPath(master.RootPath);
             var region = group.Key.MasterRegion;
             var regionPath = region.Length == 0 ? root : TransactionalControlledArchiveWriteService.ValidateRemovalPath(master, region);
@@ -48,7 +48,7 @@ internal static class ArchiveSyncDiscovery {
                     var entry = Directory.EnumerateFileSystemEntries(current).FirstOrDefault(path => string.Equals(path, next, StringComparison.OrdinalIgnoreCase));
                     if (entry is null) { regionPath = string.Empty; break; }
                     if ((File.GetAttributes(entry) & FileAttributes.Directory) == 0)
-                        throw new IOException(LegacyOperationText.Template(OperationReason.SyncAncestorNotDirectory));
+                        throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AFileOrFolder_Text));
                     // Each ancestor found is checked again through ValidateRemovalPath before its
                     // contents are listed.
                     current = TransactionalControlledArchiveWriteService.ValidateRemovalPath(master, Path.GetRelativePath(root, entry));
@@ -67,8 +67,8 @@ internal static class ArchiveSyncDiscovery {
                     // Any reparse point inside the region is rejected, not followed, so the walk
                     // never leaves the region through a link.
                     if ((kind & FileAttributes.ReparsePoint) != 0)
-                        throw new IOException(LegacyOperationText.Template(OperationReason.SyncReparseAppeared));
-                    if (removedPaths.Contains(Path.GetFullPath(entry))) throw new IOException(LegacyOperationText.Template(OperationReason.SyncRemovedEntryReappeared));
+                        throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AFileOrFolder_Text));
+                    if (removedPaths.Contains(Path.GetFullPath(entry))) throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AFileOrFolder_Text));
                     // Subdirectories are visited only for recursive regions. Otherwise just the
                     // region's direct entries are checked.
                     if (group.Key.RecursiveRegion && (kind & FileAttributes.Directory) != 0) pending.Push(entry);

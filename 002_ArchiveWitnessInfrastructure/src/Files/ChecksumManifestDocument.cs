@@ -35,7 +35,7 @@ public sealed record ChecksumManifestDocument(
             throw new InvalidOperationException(string.Join("\n", Errors.Take(20)));
         if (Entries.Count == 0)
             throw new InvalidOperationException(
-                LegacyOperationText.Template(OperationReason.ManifestHasNoEntries, false));
+                LegacyOperationText.Template(OperationReason.Comparison_ChecksumManifestDocument_RequireValidEntries_ThisFileContainsNo_Text, false));
     }
 
     public static Task<ChecksumManifestDocument> InspectAsync(
@@ -46,7 +46,7 @@ public sealed record ChecksumManifestDocument(
             // Files over 100 MiB (104,857,600 bytes) are refused before any text is read.
             if (!info.Exists || info.Length > 100L * 1024 * 1024)
                 throw new InvalidOperationException(
-                    LegacyOperationText.Template(OperationReason.ManifestUnavailable, false));
+                    LegacyOperationText.Template(OperationReason.Comparison_ChecksumManifestDocument_InspectAsync_ChooseAnExistingChecksum_Text, false));
             var length = info.Length;
             var write = info.LastWriteTimeUtc;
             var created = info.CreationTimeUtc;
@@ -56,7 +56,7 @@ public sealed record ChecksumManifestDocument(
             info.Refresh();
             if (info.Length != length || info.LastWriteTimeUtc != write)
                 throw new InvalidOperationException(
-                    LegacyOperationText.Template(OperationReason.ManifestChangedWhileReading, false));
+                    LegacyOperationText.Template(OperationReason.Comparison_ChecksumManifestDocument_InspectAsync_TheChecksumFileChanged_Text, false));
             var fileExtension = Path.GetExtension(path);
             var extensionAlgorithm = fileExtension.ToLowerInvariant() switch
             {
@@ -69,8 +69,7 @@ public sealed record ChecksumManifestDocument(
             };
             var manifest = ChecksumManifest.Parse(
                 text,
-                extensionAlgorithm,
-                verifyFilenameAlgorithmConsistency: true);
+                extensionAlgorithm);
             var ambiguous = false;
             // A 64-hex digest fits both SHA-256 and BLAKE3, so only an unlabelled manifest with
             // such entries needs this check; a known extension already decides it.
@@ -105,8 +104,7 @@ public sealed record ChecksumManifestDocument(
                 if (effective is FileDigestAlgorithm.Sha256 or FileDigestAlgorithm.Blake3)
                     manifest = ChecksumManifest.Parse(
                         text,
-                        effective,
-                        verifyFilenameAlgorithmConsistency: true);
+                        effective);
             }
             var times = new ManifestTimeChoices(
                 ManifestTimePolicy.DetectStatedTime(text),

@@ -3,7 +3,7 @@ using ArchiveWitness.Core.Services;
 
 namespace ArchiveWitness.Infrastructure.Files;
 
-public sealed class ControlledArchiveWriteService : IControlledArchiveWriteService
+public sealed partial class ControlledArchiveWriteService : IControlledArchiveWriteService
 {
     private readonly ICatalogStore _catalogStore;
     private readonly IArchiveWriteAccess _writeAccess;
@@ -16,13 +16,17 @@ public sealed class ControlledArchiveWriteService : IControlledArchiveWriteServi
         IArchiveWriteAccess writeAccess,
         IArchiveFileOperations fileOperations,
         IArchiveWriteAuditStore auditStore,
-        IClock clock)
+        IClock clock,
+        IFileCopyHasher? hasher = null,
+        IMediaValidator? mediaValidator = null)
     {
         _catalogStore = catalogStore ?? throw new ArgumentNullException(nameof(catalogStore));
         _writeAccess = writeAccess ?? throw new ArgumentNullException(nameof(writeAccess));
         _fileOperations = fileOperations ?? throw new ArgumentNullException(nameof(fileOperations));
         _auditStore = auditStore ?? throw new ArgumentNullException(nameof(auditStore));
         _clock = clock ?? throw new ArgumentNullException(nameof(clock));
+        _hasher = hasher ?? new Sha256FileHasher();
+        _mediaValidator = mediaValidator;
     }
 
     public bool SupportsRecycleBin => _fileOperations.SupportsRecycleBin;

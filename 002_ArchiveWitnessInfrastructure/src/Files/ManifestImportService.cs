@@ -7,13 +7,13 @@ namespace ArchiveWitness.Infrastructure.Files;
 /// Runs a manifest import job over its saved items, so a paused or interrupted run can be resumed
 /// without redoing items already recorded as finished.
 /// </summary>
-public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumManifestStore manifests, IArchiveRemovalCheckpointStore removals, IControlledArchiveWriteService writes, IClock clock)
+public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumManifestStore manifests, IArchiveRemovalCheckpointStore? removals = null, IControlledArchiveWriteService? writes = null, IClock? clock = null)
 {
 	private readonly IPersistentJobStore _jobs = jobs;
 	private readonly IChecksumManifestStore _manifests = manifests;
-	private readonly IArchiveRemovalCheckpointStore _removals = removals;
-	private readonly IControlledArchiveWriteService _writes = writes;
-	private readonly IClock _clock = clock;
+	private readonly IArchiveRemovalCheckpointStore? _removals = removals;
+	private readonly IControlledArchiveWriteService? _writes = writes;
+	private readonly IClock _clock = clock ?? new SystemClock();
 	public async Task<ManifestImportSummary> RunAsync(Guid jobId, ManifestImportDefinition definition, IResumableJobControl control, IProgress<ArchiveScanProgress>? progress, CancellationToken cancellationToken)
 	{
 		var completed = 0L;
@@ -69,14 +69,14 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 					cancellationToken.ThrowIfCancellationRequested();
 					if (control.IsPauseRequested)
 					{
-						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.JobPausedAfterCurrentFile));
+						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestActions_Text));
 					}
 					var token = control.BeginCurrentItem(cancellationToken);
 					try
 					{
 						// Some callers never set up removal, so its absence is reported only when
 						// a removal item actually appears.
-						var current = await (removal ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveDeletionUnavailable))).RemoveItemAsync(saved, new ArchiveRemovalDefinition(definition.Archive, "", AlsoRemoveShadows: false, definition.Profile.RemovalMode, definition.ConfirmedAtUtc, definition.Files, 0L, 0L), token).ConfigureAwait(continueOnCapturedContext: false);
+						var current = await (removal ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_AppliedActionsSkippedErrors_Text))).RemoveItemAsync(saved, new ArchiveRemovalDefinition(definition.Archive, "", EntireFolder: false, definition.Profile.RemovalMode, definition.ConfirmedAtUtc, definition.Files, 0L, 0L), token).ConfigureAwait(continueOnCapturedContext: false);
 						if (current.State == PersistentJobItemState.Completed)
 						{
 							completed++;
@@ -85,7 +85,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 						{
 							failed++;
 						}
-						ReportFile(saved.RelativePath, current.ErrorMessage ?? ((definition.Profile.RemovalMode == ArchiveDeleteMode.RecycleBin) ? LegacyOperationText.Template(OperationReason.RemovalMovedToRecycleBin) : LegacyOperationText.Template(OperationReason.RemovalDeleted)), completed + skipped + failed);
+						ReportFile(saved.RelativePath, current.ErrorMessage ?? ((definition.Profile.RemovalMode == ArchiveDeleteMode.RecycleBin) ? LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PhysicalRemovalServicesAre_Text) : LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PermanentlyDeletedTheReviewed_Text)), completed + skipped + failed);
 					}
 					finally
 					{
@@ -100,7 +100,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 					cancellationToken.ThrowIfCancellationRequested();
 					if (control.IsPauseRequested)
 					{
-						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.JobPausedBeforeManifestBatch));
+						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestActions_Text));
 					}
 					var token2 = control.BeginCurrentItem(cancellationToken);
 					try
@@ -126,7 +126,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 						// Items are grouped by their decision into the matching argument lists.
 						// FileIdsFor leaves out items that have no existing file on the right
 						// side.
-						var request = new ChecksumManifestApplyRequest(definition.Archive.Id, definition.Profile.ManifestPath, EntriesFor(ComparisonAction.Add), EntriesFor(ComparisonAction.Replace), EntriesFor(ComparisonAction.TrustAndAdd), FileIdsFor(ComparisonAction.TrustExisting), _clock.UtcNow, jobId, definition.Profile.CheckTimeUtc, WriteTxtCompanion: true, FileIdsFor(ComparisonAction.Remove), definition.DigestPolicy.AllAlgorithms, definition.DigestPolicy.Primary, array, EntriesFor(ComparisonAction.UpdateMetadata), FileIdsFor(ComparisonAction.ReEvaluateReadError), FileIdsFor(ComparisonAction.None));
+						var request = new ChecksumManifestApplyRequest(definition.Archive.Id, definition.Profile.ManifestPath, EntriesFor(ComparisonAction.SaveManifestReference), EntriesFor(ComparisonAction.CreateExpectedMissing), EntriesFor(ComparisonAction.RecordExternalObservation), FileIdsFor(ComparisonAction.MarkUnexpected), _clock.UtcNow, jobId, definition.Profile.CheckTimeUtc, definition.Profile.Mode == ManifestImportMode.ImportSavedChecksums, FileIdsFor(ComparisonAction.RecordMissing), definition.DigestPolicy.AllAlgorithms, definition.DigestPolicy.Primary, array, EntriesFor(ComparisonAction.RecordAndSaveManifestReference), FileIdsFor(ComparisonAction.AcceptManifestRemoval), FileIdsFor(ComparisonAction.RemoveUnexpectedRecord));
 						var result = await _manifests.ApplyChecksumManifestDecisionsAsync(request, token2).ConfigureAwait(continueOnCapturedContext: false);
 						// Per-file progress counts continue from the running total. For example,
 						// with 10 already counted and 3 file results, the reports read 11, 12 and
@@ -145,14 +145,14 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 					{
 						// A SQLite error here, such as a locked store, is turned into a pause so
 						// the job can be resumed later instead of being marked failed.
-						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.JobPausedRetryableStoreLockWithMessage) + ex.Message);
+						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestActions_Text) + ex.Message);
 					}
 					finally
 					{
 						control.EndCurrentItem();
 					}
 				}
-				progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, definition.Files, completed + skipped + failed, failed, 0L, 0L, null, new OperationNotice(OperationReason.ManifestImportVerified, completed, skipped, failed)));
+				progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, definition.Files, completed + skipped + failed, failed, 0L, 0L, null, new OperationNotice(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestActions_Text, completed, skipped, failed)));
 			}
 			return new ManifestImportSummary(completed, failed, skipped);
 		}

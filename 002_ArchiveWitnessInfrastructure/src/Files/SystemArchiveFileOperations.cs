@@ -18,7 +18,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
         info.Refresh();
         if (!info.Exists)
         {
-            throw new FileNotFoundException(LegacyOperationText.Template(OperationReason.FileOrFolderNoLongerExists), fullPath);
+            throw new FileNotFoundException(LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_GetMetadata_TheReviewedSourceFile_Text), fullPath);
         }
 
         return new FileMetadataSnapshot(
@@ -42,7 +42,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
         {
             throw new IOException(string.Format(
                 CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.DestinationAlreadyExists),
+                LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_MoveAsync_TheDestinationAlreadyExists_Text),
                 destinationFullPath));
         }
 
@@ -70,7 +70,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
         {
             throw new IOException(string.Format(
                 CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.CopyDestinationAlreadyExists),
+                LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_CopyFileAsync_TheStagedDestinationAlready_Text),
                 destinationFullPath));
         }
 
@@ -117,7 +117,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
 
         if (!File.Exists(stagedFullPath))
         {
-            throw new FileNotFoundException(LegacyOperationText.Template(OperationReason.StagedFileMissing), stagedFullPath);
+            throw new FileNotFoundException(LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_ReplaceStagedFileAsync_TheVerifiedStagedRestore_Text), stagedFullPath);
         }
 
         var parent = Path.GetDirectoryName(targetFullPath);
@@ -136,7 +136,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
 
         if (string.IsNullOrWhiteSpace(backupFullPath))
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ReplaceExistingFileRequiresBackupPath));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_ReplaceStagedFileAsync_TheRollbackBackupPath_Text));
         }
 
         // A backup path that already exists would make the swap fail or lose data, so both a file
@@ -145,7 +145,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
         {
             throw new IOException(string.Format(
                 CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.BackupAlreadyExists),
+                LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_ReplaceStagedFileAsync_TheRollbackBackupPath_Text),
                 backupFullPath));
         }
 
@@ -190,7 +190,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
         {
             if (!SupportsRecycleBin)
             {
-                throw new PlatformNotSupportedException(LegacyOperationText.Template(OperationReason.RecycleBinDeleteUnsupported));
+                throw new PlatformNotSupportedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ControlledArchiveWriteService_DeleteAsync_RecycleBinDeletionIs_Text));
             }
 
             return WindowsRecycleFile.RecycleAsync(fullPath, cancellationToken);

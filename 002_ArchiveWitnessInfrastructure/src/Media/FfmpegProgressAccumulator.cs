@@ -79,10 +79,10 @@ internal sealed class FfmpegProgressAccumulator
         bool frameValid = TryPositiveNumber("frame", out var frame) && frame > 1;
         if (frameValid)
             parts.Add(string.Format(CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.FramesArchived, false), frame.ToString("N0", CultureInfo.InvariantCulture)));
+                LegacyOperationText.Template(OperationReason.Media_FfmpegProgressAccumulator_FormatSnapshot_Frames_Text, false), frame.ToString("N0", CultureInfo.InvariantCulture)));
         if (TryPositiveNumber("fps", out var fps) && fps >= 0.1)
             parts.Add(string.Format(CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.Fps, false), fps.ToString("0.#", CultureInfo.InvariantCulture)));
+                LegacyOperationText.Template(OperationReason.Media_FfmpegProgressAccumulator_FormatSnapshot_Fps_Text, false), fps.ToString("0.#", CultureInfo.InvariantCulture)));
         var representativePosition = false;
         if (_fields.TryGetValue("out_time", out var outTime) &&
             TimeSpan.TryParse(outTime, CultureInfo.InvariantCulture, out var position) &&
@@ -123,7 +123,7 @@ internal sealed class FfmpegProgressAccumulator
             double ratio = Math.Min(99.9, 100.0 * frame / _totalFrames.Value);
             if (ratio >= 0.1)
                 parts.Insert(0, string.Format(CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FrameRatio, false),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegProgressAccumulator_FormatSnapshot_Finishing_Text, false),
                     ratio.ToString("0.#", CultureInfo.InvariantCulture),
                     _totalFrames.Value.ToString("N0", CultureInfo.InvariantCulture)));
         }
@@ -139,7 +139,7 @@ internal sealed class FfmpegProgressAccumulator
         if (parts.Count == 0)
             return null;
         var snapshot = _stage + ": " + string.Join(" • ", parts);
-        return finalSnapshot ? snapshot + LegacyOperationText.Template(OperationReason.Done, false) : snapshot;
+        return finalSnapshot ? snapshot + LegacyOperationText.Template(OperationReason.Media_FfmpegProgressAccumulator_FormatSnapshot_Finishing_Text, false) : snapshot;
     }
 
     private bool TryPositiveNumber(string key, out double result)

@@ -115,7 +115,7 @@ internal sealed class FfmpegStderrCollector : IDisposable
         var sourceSample = FormatForAudit(line, source);
         var collapsed = ContextAddress.Replace(sourceSample, match => string.Format(
             System.Globalization.CultureInfo.CurrentCulture,
-            LegacyOperationText.Template(OperationReason.FfmpegContextCollapsed, true),
+            LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Accept_Decoder_Text, true),
             match.Groups["name"].Value));
         string? timestampDetail = null;
         // The cheap substring test runs before the regex. The changing numbers are moved out of
@@ -125,15 +125,15 @@ internal sealed class FfmpegStderrCollector : IDisposable
         {
             timestampDetail = string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.FfmpegTimestampValues, true),
+                LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Accept_Offset_latestValues, true),
                 timestamp.Groups["left"].Value, timestamp.Groups["right"].Value);
-            collapsed = timestamp.Groups["head"].Value + LegacyOperationText.Template(OperationReason.FfmpegTimestampValuesCollapsed, true);
+            collapsed = timestamp.Groups["head"].Value + LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Accept_Offset_latestValues, true);
         }
         else if (collapsed.Contains("non monotonically increasing dts to muxer in stream ", StringComparison.Ordinal)
             && NonMonotonicDts.Match(collapsed) is { Success: true } dts)
         {
             timestampDetail = dts.Groups["left"].Value + " >= " + dts.Groups["right"].Value;
-            collapsed = dts.Groups["head"].Value + LegacyOperationText.Template(OperationReason.FfmpegDtsValuesCollapsed, true);
+            collapsed = dts.Groups["head"].Value + LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Accept_DtsDts_Text, true);
         }
         // Keys longer than 2048 chars are replaced by their SHA-256 hex, which bounds the memory
         // used per family key.
@@ -220,7 +220,7 @@ internal sealed class FfmpegStderrCollector : IDisposable
         else if (string.Equals(source, "ffprobe", StringComparison.Ordinal) && _previousPgsNotice
             && FfmpegMediaValidator.IsPgsProbeSizeAdvice(raw))
         {
-            body = LegacyOperationText.Template(OperationReason.FfmpegPgsProbeSizeNotice, true) + raw;
+            body = LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_FormatForAudit_OutsideTestScope_Text, true) + raw;
             _previousPgsNotice = false;
         }
         else
@@ -288,7 +288,7 @@ internal sealed class FfmpegStderrCollector : IDisposable
             && !TrySchedule(
                 string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FfmpegUploadAdviceSuppressed, true),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_SuppressedRepetitiveFfmpegSample_summary, true),
                     _suppressedUploadAdvice),
                 headers,
                 ref headerBudget)) { omittedHeaders++; }
@@ -296,7 +296,7 @@ internal sealed class FfmpegStderrCollector : IDisposable
             && !TrySchedule(
                 string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FfmpegUnattributedRepeats, true),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_UnattributedNativeFfmpegRepeat_summary, true),
                     _unattributedNativeRepeats),
                 headers,
                 ref headerBudget)) { omittedHeaders++; }
@@ -307,11 +307,11 @@ internal sealed class FfmpegStderrCollector : IDisposable
             if (family.AdditionalCount == 0) continue;
             var item = string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.FfmpegRepeatedFamily, true),
-                family.AdditionalCount) + (family.DifferentContexts ? LegacyOperationText.Template(OperationReason.FfmpegDifferentContexts, true) : "") + ": " + family.Example
+                LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true),
+                family.AdditionalCount) + (family.DifferentContexts ? LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_DifferentDecoderAddresses_Text, true) : "") + ": " + family.Example
                 + (family.LatestValues is null ? "" : string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FfmpegLatestValues, true),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true),
                     family.LatestValues));
             item = Sample(item);
             if (!TrySchedule(item, headers, ref headerBudget)) omittedHeaders++;
@@ -321,7 +321,7 @@ internal sealed class FfmpegStderrCollector : IDisposable
         {
             if (!TrySchedule(Sample(string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FfmpegRepeatedTailLine, true),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_OversizedLineSampleS_Text, true),
                     entry.AdditionalCount, entry.Sample)), headers, ref headerBudget)) omittedHeaders++;
         }
         var selected = new List<TailSample>();
@@ -344,24 +344,24 @@ internal sealed class FfmpegStderrCollector : IDisposable
         foreach (var line in headers) Append(line);
         if (hasOmissions)
         {
-            var marker = LegacyOperationText.Template(OperationReason.FfmpegOmissionMarker, true) + string.Format(
+            var marker = LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true) + string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.FfmpegOmittedFamilies, true), omittedRepeatedFamilies)
+                LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true), omittedRepeatedFamilies)
                 + string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FfmpegOmittedLines, true), omittedRepeatedLines)
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true), omittedRepeatedLines)
                 + string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FfmpegOmittedHeaders, true), omittedHeaders)
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true), omittedHeaders)
                 + string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.FfmpegOversizedSamples, true),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_OversizedLineSampleS_Text, true),
                     _oversizedSamples);
             AppendIfFits(marker);
         }
         foreach (var gap in omittedFamilies) Append(gap);
         if (_rawObserverFailure is not null)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.FfmpegRawObserverFailed, true), _rawObserverFailure);
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true), _rawObserverFailure);
         return _captured.ToString();
     }
     private static bool TrySchedule(string line, List<string> items, ref int budget)

@@ -262,7 +262,7 @@ public sealed class ArchiveManagementService : IArchiveManagementService
       operationId,
       eventType,
       archive.Id,
-      ParticipantId: null,
+      FileId: null,
       occurredAtUtc,
       payload), token);
 

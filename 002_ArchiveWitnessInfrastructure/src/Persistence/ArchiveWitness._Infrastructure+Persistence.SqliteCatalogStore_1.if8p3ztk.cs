@@ -67,7 +67,7 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IPagedFileSearch
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         // Cancelling calls Interrupt on the connection, which aborts a running SQLite statement at
         // once instead of waiting for the command to poll the token.
-        using var interruption = cancellationToken.Register(connection.Interrupt);
+        using var interruption = cancellationToken.Register(() => SQLitePCL.raw.sqlite3_interrupt(connection.Handle));
 
         try
         {

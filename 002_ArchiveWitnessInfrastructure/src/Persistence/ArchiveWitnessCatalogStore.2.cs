@@ -14,21 +14,6 @@ namespace ArchiveWitness.Infrastructure.Persistence;
 /// </summary>
 public sealed partial class ArchiveWitnessCatalogStore : ICatalogStore, IPagedFileSearchStore, IFileFilterFacetStore, IArchiveStatisticsSnapshotStore, IMoveMergeCatalogStore, IArchiveDuplicateCatalogStore, IMediaEvidenceStore, IBulkCatalogDecisionStore
 {
-    public Task MoveFileAsync(
-        FileIntegrityRecord file,
-        string previousRelativePath,
-        DateTimeOffset detectedAtUtc,
-        CancellationToken cancellationToken) => _inner.MoveFileAsync(
-            file, previousRelativePath, detectedAtUtc, cancellationToken);
-
-    public Task AcceptProbableMoveAsync(
-        FileIntegrityRecord file, DateTimeOffset acceptedAtUtc, CancellationToken cancellationToken) =>
-        _inner.AcceptProbableMoveAsync(file, acceptedAtUtc, cancellationToken);
-
-    public Task DeferProbableMoveAsync(
-        FileIntegrityRecord file, DateTimeOffset deferredAtUtc, CancellationToken cancellationToken) =>
-        _inner.DeferProbableMoveAsync(file, deferredAtUtc, cancellationToken);
-
     /// <summary>Preserves the original at its prior path and catalogs the duplicate separately as new.</summary>
     public async Task RejectProbableMoveAsync(
         FileIntegrityRecord originalFile,

@@ -154,7 +154,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
         // An empty id is rejected because the core routine treats a null archive, not an empty
         // one, as meaning all archives.
         if (archiveId == Guid.Empty)
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveIdentityMustBeNonEmpty), nameof(archiveId));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_ArchiveWitnessCatalogStore_RefreshDuplicateStatesAsync_AnArchiveIdentifierIs_Text), nameof(archiveId));
 
         return RefreshDuplicateStatesCoreAsync(archiveId, cancellationToken);
     }
@@ -166,7 +166,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
     {
         if (archiveId == Guid.Empty)
             throw new ArgumentException(
-                LegacyOperationText.Template(OperationReason.ArchiveIdentityMustBeNonEmpty),
+                LegacyOperationText.Template(OperationReason.Catalog_ArchiveWitnessCatalogStore_RefreshDuplicateStatesAsync_AnArchiveIdentifierIs_Text),
                 nameof(archiveId));
         ArgumentNullException.ThrowIfNull(digests);
 
@@ -254,7 +254,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
         command.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
         command.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
         command.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
-        command.Parameters.AddWithValue("$protectedScope", (int)ScopeTreatment.Protected);
+        command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
         // Ids are bound as "D"-format text to match how ids are stored and compared as strings.
         command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -323,7 +323,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
         command.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
         command.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
         command.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
-        command.Parameters.AddWithValue("$protectedScope", (int)ScopeTreatment.Protected);
+        command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
         // A null archive id binds as SQL NULL, which makes "$archiveId IS NULL" true, so every
         // archive is refreshed in one pass.
         command.Parameters.AddWithValue("$archiveId", archiveId is null ? DBNull.Value : archiveId.Value.ToString("D"));
@@ -374,7 +374,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
     /// overload that takes both.
     /// </summary>
     public Task AuthorizeDuplicateGroupAsync(ContentHash sha256, DateTimeOffset authorizedAtUtc, string? note, CancellationToken cancellationToken)
-        => throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Sha256DuplicateAuthorizationIdentityMaterializedOnly));
+        => throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_ArchiveWitnessCatalogStore_AuthorizeDuplicateGroupAsync_DuplicateAuthorizationRequiresAn_Text));
 
     public async Task AuthorizeDuplicateGroupAsync(Guid archiveId, FileDigestValue digest, DateTimeOffset authorizedAtUtc, string? note, CancellationToken cancellationToken)
     {
@@ -410,7 +410,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
             select.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
             select.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
             select.Parameters.AddWithValue("$currentVerification", (int)VerificationRequirement.Current);
-            select.Parameters.AddWithValue("$protectedScope", (int)ScopeTreatment.Protected);
+            select.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
             await using var reader = await select.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                 fileIds.Add(Guid.Parse(reader.GetString(0)));
@@ -418,7 +418,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
         // A group needs at least two qualifying copies. With zero or one, the method throws and
         // the transaction is rolled back on disposal, so nothing is written.
         if (fileIds.Count < 2)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.DuplicateAuthorizationRequiresCurrentCopies));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_ArchiveWitnessCatalogStore_AuthorizeDuplicateGroupAsync_DuplicateAuthorizationRequiresAn_Text));
         foreach (var id in fileIds)
         {
             await using var select = connection.CreateCommand();
@@ -520,7 +520,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
 
     public async Task<int> CountUnauthorizedDuplicateFilesAsync(Guid archiveId, CancellationToken cancellationToken)
     {
-        if (archiveId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.DuplicateCountArchiveIdentityMustBeNonEmpty), nameof(archiveId));
+        if (archiveId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_ArchiveWitnessCatalogStore_CountUnauthorizedDuplicateFilesAsync_AnArchiveIdentifierIs_Text), nameof(archiveId));
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         // Only observed-location, protected, present files are counted. Rows of other roles never
@@ -535,8 +535,8 @@ public sealed partial class ArchiveWitnessCatalogStore :
               AND duplicate_state = $unauthorized;
             """;
         command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-        command.Parameters.AddWithValue("$observed", (int)FileLocationRole.Observed);
-        command.Parameters.AddWithValue("$protectedScope", (int)ScopeTreatment.Protected);
+        command.Parameters.AddWithValue("$observed", (int)LocationRole.ObservedOnly);
+        command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
         command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.Unauthorized);
         // COUNT(*) always returns one row, so the scalar is never null here.

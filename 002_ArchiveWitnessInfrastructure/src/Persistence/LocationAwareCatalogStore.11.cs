@@ -36,11 +36,11 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         if (!managedRecoveryWrite && checkpoint.Item.State is
             PersistentJobItemState.Pending or PersistentJobItemState.Running or PersistentJobItemState.Interrupted)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneEvidenceStateInvalid), nameof(checkpoint));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text), nameof(checkpoint));
         }
         if (checkpoint.TargetFile is not null && checkpoint.TargetRead?.IsSuccess != true)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneTargetRecordedWithoutReadback), nameof(checkpoint));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text), nameof(checkpoint));
         }
         // TargetRead is known to be non-null here, because the check above rejected a target whose
         // read-back was not a success. The source and target digest sets must both be non-empty
@@ -53,12 +53,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
               sourceDigests.OrderBy(static value => value.Algorithm)
                   .SequenceEqual(targetDigests.OrderBy(static value => value.Algorithm))))
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneDigestProvenanceMismatch), nameof(checkpoint));
-        }
-        if (checkpoint.InheritedReferences.Any(static reference =>
-            reference.Algorithm == FileDigestAlgorithm.RecordedSize))
-        {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneSizeHasNoTrustReferences), nameof(checkpoint));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_CalculatedPrimaryDigestPersisted_Text), nameof(checkpoint));
         }
         // The writer lock is taken first and released last, after the transaction and connection
         // are disposed, so it spans the whole transaction.
@@ -86,7 +81,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 if ((PersistentJobItemState)itemReader.GetInt32(0) != checkpoint.Item.State ||
                     persistedResult != checkpoint.Item.ResultJson)
                 {
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.CloneEvidenceConflictsPersistedState));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text));
                 }
                 return checkpoint.Item;
             }
@@ -98,8 +93,8 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 await SaveCalculatedDigestsAsync(
                     connection, transaction, sourceFile, checkpoint.SourceRead.Digests, false,
                     string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.CloneValidatedSourceEvidence),
-                        checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.SyncOperation),
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
+                        checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
                         checkpoint.Item.JobId),
                     checkpoint.ObservedAtUtc, cancellationToken, checkpoint.SourceRead).ConfigureAwait(false);
             if (checkpoint.ConfirmingSourceRead is { IsSuccess: true, Digests.Count: > 0 } confirmingSourceRead)
@@ -107,7 +102,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 await SaveCalculatedDigestsAsync(
                     connection, transaction, sourceFile, confirmingSourceRead.Digests, false,
                     string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.AdoptSourceVersionSourceEvidence),
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_TheSourceCatalogFile_Text),
                         checkpoint.Item.JobId),
                     checkpoint.ObservedAtUtc, cancellationToken, confirmingSourceRead)
                     .ConfigureAwait(false);
@@ -140,7 +135,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 {
                     FileIntegrityRecord existingTarget =
                         await GetFileAsync(Guid.Parse(targetIdentity), cancellationToken).ConfigureAwait(false) ??
-                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.CloneArchiveIdResolutionFile));
+                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text));
                     // An accepted-missing expected file that shows up again keeps its row. The
                     // acceptance reason is archived and recorded in the audit.
                     if (existingTarget.IsExpectedLocation &&
@@ -192,7 +187,7 @@ AND NOT EXISTS(SELECT 1 FROM job_resource_claims WHERE resource_kind=$fileKind A
                         blockers.Parameters.AddWithValue("$interrupted", (int)PersistentJobItemState.Interrupted);
                         if (Convert.ToInt32(await blockers.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
                         {
-                            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.MissingLocationHasBlockingDependents));
+                            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text));
                         }
 
                         // The id the caller meant to create is kept only for the audit event. The
@@ -208,7 +203,7 @@ AND NOT EXISTS(SELECT 1 FROM job_resource_claims WHERE resource_kind=$fileKind A
                         if (checkpoint.TargetFile.IsManagedManifest)
                         {
                             targetFile.MarkAsManagedManifest(
-                                LegacyOperationText.Template(OperationReason.AcceptedRemovalReactivationRequiresReverification));
+                                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RemovalAcceptedDuringChecksum_note));
                         }
 
                         // The stored plan is rewritten to point at the reused identity, so the
@@ -242,7 +237,7 @@ AND NOT EXISTS(SELECT 1 FROM job_resource_claims WHERE resource_kind=$fileKind A
                         // Any other row already at this path cannot be reconciled, so the whole
                         // checkpoint fails.
                         throw new InvalidOperationException(
-                            LegacyOperationText.Template(OperationReason.ArchiveCloneSameLocationConflict));
+                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text));
                     }
                 }
             }
@@ -263,7 +258,7 @@ WHERE id=$file AND archive_id=$archive AND relative_path=$path;
                 c.Parameters.AddWithValue("$archive", existingSyncTarget.ArchiveId.ToString("D"));
                 c.Parameters.AddWithValue("$path", existingSyncTarget.RelativePath);
                 if (Convert.ToInt32(await c.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.SyncInstalledTargetIdentityNoLongerMatches));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheArchiveNoLonger_Text));
                 await using var references = connection.CreateCommand();
                 references.Transaction = transaction;
                 references.CommandText = """
@@ -278,7 +273,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
                 // reference added, superseded or changed since planning fails the checkpoint.
                 if (!installedReferences.OrderBy(reference => reference.Id)
                     .SequenceEqual(checkpoint.SyncChange.TargetReferences.OrderBy(reference => reference.Id)))
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.SyncInstalledTargetReferencesChanged));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
             }
             // A plain clone with no sync change always counts as a record. For sync, the
             // SyncArchiveStatus flag decides.
@@ -309,7 +304,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
                 }
                 FileScopeTreatment scopeTreatment = targetFile.ScopeTreatment;
                 targetFile = target ??
-                    new FileIntegrityRecord(targetFile.Id, targetFile.ArchiveId, targetFile.RelativePath, LocationRole.SimpleFile);
+                    new FileIntegrityRecord(targetFile.Id, targetFile.ArchiveId, targetFile.RelativePath, LocationRole.Expected);
                 // Only a freshly built record takes over the scope treatment. An existing target
                 // keeps its own.
                 if (target is null)
@@ -319,7 +314,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
                 bool bytesIdentityUnknown = ArchiveCloneEvidencePolicy.RecordSourceRead(
                     targetFile, checkpoint.TargetRead, missingLocation ? [] : installedReferences, checkpoint.ObservedAtUtc);
                 if (bytesIdentityUnknown)
-                    targetFile.RecordDigestEvidenceConflict(LegacyOperationText.Template(OperationReason.CloneTargetExistingEvidenceDiffers));
+                    targetFile.RecordDigestEvidenceConflict(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text));
             }
             // References match only when this is not a missing location, and either the target is
             // not a record or its active references equal the inherited ones as (algorithm,
@@ -339,7 +334,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
             if (installedReferences.Count > 0 && !referencesMatch)
             {
                 if (!missingLocation && checkpoint.SyncChange?.AdoptSourceVersion != true)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.SyncInstalledTargetDigestConflict));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_CalculatedPrimaryDigestPersisted_Text));
                 await using var c = connection.CreateCommand();
                 c.Transaction = transaction;
                 c.CommandText = """
@@ -371,10 +366,10 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
                 c.Parameters.AddWithValue("$file", targetFile.Id.ToString("D"));
                 c.Parameters.AddWithValue("$algorithm", (int)reference.Algorithm);
                 c.Parameters.AddWithValue("$digest", reference.Digest);
-                c.Parameters.AddWithValue("$provenance", (int)FileDigestProvenance.RestoredFromApproved);
+                c.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Calculated);
                 c.Parameters.AddWithValue("$source", string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.ArchiveCloneInheritedTrust),
-                    checkpoint.SyncChange is null ? LegacyOperationText.Template(OperationReason.ArchiveCloneSource) : LegacyOperationText.Template(OperationReason.SyncInheritedTrustSource),
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
+                    checkpoint.SyncChange is null ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text) : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
                     reference.Id, reference.FileId, checkpoint.Item.JobId, reference.Source));
                 c.Parameters.AddWithValue("$approved", Format(reference.ApprovedAtUtc));
                 await c.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -384,8 +379,8 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
             await SaveCalculatedDigestsAsync(
                 connection, transaction, targetFile, checkpoint.TargetRead.Digests, false,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.CloneReadBackReplicaEvidence),
-                    checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.SyncOperation),
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text),
+                    checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
                     checkpoint.Item.JobId),
                 checkpoint.ObservedAtUtc, cancellationToken, checkpoint.TargetRead).ConfigureAwait(false);
             if (targetIsRecord && checkpoint.SyncChange?.SourceState is { } sourceState)
@@ -414,25 +409,25 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
         if (checkpoint.DestinationMayBeDamaged)
         {
             ReviewedArchiveFile targetReference = checkpoint.SyncChange?.Target ??
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveCloneMissingTargetReferenceForFailure));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text));
             FileIntegrityRecord target = await GetFileAsync(targetReference.FileId, cancellationToken)
                 .ConfigureAwait(false) ??
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.DamagedTargetReferenceMissing));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text));
             if (target.ArchiveId != checkpoint.Item.ArchiveId ||
                 target.RelativePath != checkpoint.TargetRelativePath ||
                 checkpoint.TargetFile is not null)
             {
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.DamagedTargetEvidenceContradictionGuard));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text));
             }
             string reason = managedRecoveryWrite
-                ? LegacyOperationText.Template(OperationReason.ArchiveCloneManagedRecoveryPending)
-                : LegacyOperationText.Template(OperationReason.ArchiveCloneDelayFailureReason) + checkpoint.Item.ErrorMessage;
+                ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text)
+                : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text) + checkpoint.Item.ErrorMessage;
             // A managed recovery only notes the pending reason on the metadata without creating an
             // observation. Any other damage records a failed read observation with the item's
             // error message appended.
             if (managedRecoveryWrite)
                 target.RecordMetadataObservation(
-                    target.Size, target.LastWriteTimeUtc, reason, createObservation: false);
+                    target.Size, target.LastWriteTimeUtc, reason);
             else
                 target.RecordObservation(FileObservation.Failed(
                     target.Size, target.LastWriteTimeUtc, ChecksumState.Unreadable,
@@ -459,6 +454,9 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
                 TargetRoot = checkpoint.TargetRoot,
                 TargetRelativePath = checkpoint.TargetRelativePath,
                 PreparedCopy = checkpoint.Item.ResultJson,
+                // The job results query reads the item's plan and destination under these names.
+                ResultJson = checkpoint.Item.ResultJson,
+                TargetArchiveId = checkpoint.Item.ArchiveId,
                 checkpoint.Item.ExpectedSize,
                 checkpoint.Item.ExpectedLastWriteTimeUtc
             }, checkpoint.ObservedAtUtc, cancellationToken).ConfigureAwait(false);
@@ -475,10 +473,10 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
         ArgumentNullException.ThrowIfNull(target);
         // The target must already be located at the item's archive and exact relative path before
         // the database is checked.
-        if (item.Kind != ItemKind.File || item.State != PersistentJobItemState.Running ||
+        if (item.State != PersistentJobItemState.Running ||
             target.ArchiveId != item.ArchiveId || target.RelativePath != item.RelativePath)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.CloneTargetProgressOwnershipInvalid), nameof(item));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text), nameof(item));
         }
 
         await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
@@ -522,7 +520,7 @@ SELECT EXISTS(
         claim.Parameters.AddWithValue("$kind", ResourceKind.File.ToString());
         claim.Parameters.AddWithValue("$key", ResourceClaimKeys.File(target.Id));
         if (Convert.ToInt32(await claim.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.CloneTargetPersistenceGuardFailed));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text));
 
         await UpdateFileAsync(connection, transaction, target, cancellationToken).ConfigureAwait(false);
         // Once target progress is saved, no digest observation for the target is current.

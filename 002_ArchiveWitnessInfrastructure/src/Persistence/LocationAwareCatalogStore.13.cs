@@ -42,7 +42,7 @@ public sealed partial class LocationAwareCatalogStore :
         if (archiveId == Guid.Empty)
         {
             throw new ArgumentException(
-                LegacyOperationText.Template(OperationReason.RequiredIdentifierMissing, false),
+                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_FindChecksumMatchesAsync_ATargetArchiveIs_Text, false),
                 nameof(archiveId));
         }
         ArgumentNullException.ThrowIfNull(checksums);
@@ -99,7 +99,7 @@ ORDER BY evidence.strength, evidence.evidence_at_utc DESC,
 """;
             command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
             command.Parameters.AddWithValue(
-                "$present", (int)ArchiveWitness.Core.Models.EntryPresenceState.Present);
+                "$present", (int)PresenceState.Present);
             command.Parameters.AddWithValue(
                 "$excluded", (int)FileScopeTreatment.Excluded);
             command.Parameters.AddWithValue("$algorithm", (int)requestedChecksum.Algorithm);
@@ -139,85 +139,5 @@ ORDER BY evidence.strength, evidence.evidence_at_utc DESC,
             .ThenBy(match => match.File.RelativePath, StringComparer.OrdinalIgnoreCase)
             .ThenBy(match => match.Checksum.Algorithm)
             .ToArray();
-    }
-
-    public async Task<FileScopePolicy> GetArchiveFileScopePolicyAsync(
-        Guid archiveId,
-        CancellationToken cancellationToken)
-    {
-        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
-        FileScopeTreatment? treatment = null;
-        var rules = new List<FileScopeRule>();
-        await using (var command = connection.CreateCommand())
-        {
-            command.CommandText = """
-SELECT excluded_file_types, actor, reason_category, recorded_at_utc
-FROM file_scope_policies
-WHERE archive_id = $archiveId;
-""";
-            command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-            await using var reader = await command
-                .ExecuteReaderAsync(cancellationToken)
-                .ConfigureAwait(false);
-            // Column 0, excluded_file_types, is cast directly to the archive's scope treatment.
-            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-            {
-                treatment = (FileScopeTreatment)reader.GetInt32(0);
-                var actor = reader.IsDBNull(1) ? null : new LocalUserIdentity(reader.GetString(1));
-                var reason = reader.IsDBNull(2) ? null : new SafeLogText(reader.GetString(2));
-                return new FileScopePolicy(
-                    archiveId,
-                    treatment.Value,
-                    [],
-                    actor,
-                    reason,
-                    Parse(reader.GetString(3)));
-            }
-        }
-        await using (var command = connection.CreateCommand())
-        {
-            command.CommandText = """
-SELECT rule_id, treatment, extension, path_prefix, regular_expression, actor, reason_category, recorded_at_utc
-FROM file_scope_rules
-WHERE archive_id = $archiveId
-ORDER BY precedence ASC;
-""";
-            command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-            await using var reader = await command
-                .ExecuteReaderAsync(cancellationToken)
-                .ConfigureAwait(false);
-            while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-            {
-                var actor = reader.IsDBNull(5) ? null : new LocalUserIdentity(reader.GetString(5));
-                var reason = reader.IsDBNull(6) ? null : new SafeLogText(reader.GetString(6));
-                FileScopeExtension extension;
-                var reasonCategory = reader.IsDBNull(2) ? null : reader.GetString(2);
-                if (reasonCategory is not null &&
-                    !FileScopeExtension.TryParseCategory(reasonCategory, out extension) &&
-                    !FileScopeExtension.TryParse(reasonCategory, out extension))
-                {
-                    throw new FormatException("A stored file-scope extension is malformed.");
-                }
-                rules.Add(new FileScopeRule(
-                    reader.GetString(0),
-                    (FileScopeTreatment)reader.GetInt32(1),
-                    reader.IsDBNull(3) ? null : FileScopeExtension.Parse(reader.GetString(3)),
-                    reader.IsDBNull(4) ? null : reader.GetString(4),
-                    null,
-                    actor,
-                    reason,
-                    Parse(reader.GetString(7))));
-            }
-        }
-        // This point is reached only when the archive has no policy row.
-        if (treatment is null)
-        {
-            throw new FormatException("An archive file-scope policy is unavailable.");
-        }
-
-        return new FileScopePolicy(
-            archiveId,
-            treatment.Value,
-            rules);
     }
 }

@@ -1,3 +1,4 @@
+using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
 using System.IO.Compression;
@@ -64,11 +65,11 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 AND COALESCE(peer.current_digest_algorithm, peer.approved_digest_algorithm) = missing.approved_digest_algorithm
                 AND COALESCE(peer.current_digest, peer.approved_digest) = missing.approved_digest);
         """;
-        command.Parameters.AddWithValue("$unique", (int)DuplicateCopyState.UniqueFile);
-        command.Parameters.AddWithValue("$removedCopy", (int)DuplicateCopyState.RemovedCopy);
-        command.Parameters.AddWithValue("$expected", (int)DuplicateScope.ExpectedRoot);
-        command.Parameters.AddWithValue("$missing", (int)FilePresenceState.Missing);
-        command.Parameters.AddWithValue("$present", (int)FilePresenceState.Present);
+        command.Parameters.AddWithValue("$unique", (int)DuplicateState.Unique);
+        command.Parameters.AddWithValue("$removedCopy", (int)DuplicateState.RemovedCopy);
+        command.Parameters.AddWithValue("$expected", (int)LocationRole.Expected);
+        command.Parameters.AddWithValue("$missing", (int)PresenceState.Missing);
+        command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
         // The archive id is bound as hyphenated "D" text, so it must match how archive_id is
         // stored.

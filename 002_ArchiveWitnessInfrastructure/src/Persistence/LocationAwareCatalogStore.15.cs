@@ -46,10 +46,10 @@ WHERE ($archiveId IS NULL OR missing.archive_id = $archiveId)
   );
 """;
         command.Parameters.AddWithValue("$removedCopy", (int)DuplicateState.Unauthorized);
-        command.Parameters.AddWithValue("$expected", (int)CatalogLocationRole.ExpectedSource);
+        command.Parameters.AddWithValue("$expected", (int)LocationRole.Expected);
         command.Parameters.AddWithValue("$missing", (int)PresenceState.Missing);
         command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
-        command.Parameters.AddWithValue("$protectedScope", (int)CatalogScopeTreatment.Protected);
+        command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
         // The "D" text must match the stored archive_id form.
         command.Parameters.AddWithValue("$archiveId", archiveId is { } id ? id.ToString("D") : DBNull.Value);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);

@@ -38,7 +38,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             .FirstOrDefault(file => string.Equals(
                 file.RelativePath,
                 normalizedPath,
-                file.Scope.PathComparison));
+                StringComparison.OrdinalIgnoreCase));
         // Disposal runs in reverse order: the transaction, then the connection, then the writer
         // slot. The slot is therefore held until the transaction has ended.
         await using var _ = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
@@ -56,15 +56,13 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         }
 
         existing ??= FileIntegrityRecord.CreateExpected(archiveId, normalizedPath);
-        // makeCurrent is false, so this size and time are recorded as observations without
-        // becoming the accepted metadata.
+        // The size and time are recorded as a metadata observation of the written manifest.
         existing.RecordMetadataObservation(
             size,
             lastWriteTimeUtc,
-            LegacyOperationText.Template(OperationReason.ManagedManifestRegisteredExistingFile),
-            makeCurrent: false);
-        existing.MarkAsManagedManifest(LegacyOperationText.Template(OperationReason.ManifestRefreshRecordedPriorManualDecisions));
-        await UpdateFileAsync(connection, transaction, existing, cancellationToken, manualAccess: true)
+            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ManagedManifestWrittenBy_Text));
+        existing.MarkAsManagedManifest(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ManagedManifestWrittenBy_Text));
+        await UpdateFileAsync(connection, transaction, existing, cancellationToken)
             .ConfigureAwait(false);
         // Any current digest is demoted in the same transaction, so no earlier content stands as
         // accepted for this file.
@@ -88,7 +86,7 @@ UPDATE file_digest_observations SET is_current = 0 WHERE file_id = $fileId AND i
                 Path = existing.RelativePath,
                 Size = existing.Size,
                 LastWriteTimeUtc = existing.LastWriteTimeUtc,
-                Reason = LegacyOperationText.Template(OperationReason.ManagedManifestRegistrationRecorded)
+                Reason = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ManagedManifestWrittenBy_Text)
             },
             registeredAtUtc,
             cancellationToken).ConfigureAwait(false);

@@ -1,4 +1,5 @@
 using System.Text.Json;
+using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
 
@@ -86,14 +87,14 @@ public sealed partial class LocationAwareCatalogStore :
                                         digest_preference_mode = $preferenceMode WHERE id = $archiveId;
                     """;
                 update.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-                update.Parameters.AddWithValue("$mode", (int)HashAlgorithmDiversityMode.QuickAdditionalHash);
+                update.Parameters.AddWithValue("$mode", normalized.Secondary.Count > 0 ? 1 : 0);
                 update.Parameters.AddWithValue("$preferenceMode", (int)normalized.PreferenceMode);
                 // Zero affected rows means no such archive. Throwing here disposes the uncommitted
                 // transaction, which discards this archive's algorithm rows and all earlier
                 // archives' changes.
                 if (await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
                 {
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveUnknown));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SetArchiveHashPoliciesAsync_TheArchiveNoLonger_Text));
                 }
             }
             // Re-derive approval state under the new primary from the retained authoritative
@@ -159,8 +160,8 @@ public sealed partial class LocationAwareCatalogStore :
                 refresh.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
                 // Enum values are bound as their integer values, the same form the columns store.
                 refresh.Parameters.AddWithValue("$primary", (int)normalized.Primary);
-                refresh.Parameters.AddWithValue("$current", (int)ArchiveWitness.Core.Contracts.Integrity.VerificationRequirement.Current);
-                refresh.Parameters.AddWithValue("$needsVerification", (int)ArchiveWitness.Core.Contracts.Integrity.VerificationRequirement.NeedsVerification);
+                refresh.Parameters.AddWithValue("$current", (int)VerificationRequirement.Current);
+                refresh.Parameters.AddWithValue("$needsVerification", (int)VerificationRequirement.NeedsVerification);
                 refresh.Parameters.AddWithValue("$notChecked", (int)ChecksumState.NotChecked);
                 refresh.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
                 refresh.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
@@ -180,7 +181,7 @@ public sealed partial class LocationAwareCatalogStore :
                         primaryAlgorithm = normalized.Primary.ToString(),
                         secondaryAlgorithms = normalized.Secondary.Select(algorithm => algorithm.ToString()).ToArray(),
                         diversity = "AutomaticStorageAware",
-                        preferenceMode = LegacyOperationText.Template(OperationReason.AlwaysUseLatestDigest)
+                        preferenceMode = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SetArchiveHashPoliciesAsync_TheArchiveNoLonger_Text)
                     },
                     changedAtUtc,
                     cancellationToken)
@@ -413,7 +414,7 @@ public sealed partial class LocationAwareCatalogStore :
     public async Task<IReadOnlyList<FileDigestReference>> GetActiveArchiveDigestReferencesAsync(Guid archiveId, CancellationToken cancellationToken)
     {
         // Guid.Empty is rejected outright, unlike the file-id lookups, which silently drop it.
-        if (archiveId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveIdentifierMissing), nameof(archiveId));
+        if (archiveId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_GetActiveArchiveDigestReferencesAsync_AnArchiveIdentifierIs_Text), nameof(archiveId));
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var command = connection.CreateCommand();
         command.CommandText = """

@@ -100,12 +100,12 @@ public sealed partial class LocationAwareCatalogStore :
         // observation exists.
         update.Parameters.AddWithValue("$externalRead", recordsExternalCurrentRead ? 1 : 0);
         update.Parameters.AddWithValue("$at", Format(appliedAtUtc));
-        update.Parameters.AddWithValue("$current", (int)ContentVerificationRequirement.Current);
-        update.Parameters.AddWithValue("$needsVerification", (int)ContentVerificationRequirement.NeedsVerification);
-        update.Parameters.AddWithValue("$mismatch", (int)FileChecksumState.Mismatch);
-        update.Parameters.AddWithValue("$match", (int)FileChecksumState.Match);
-        update.Parameters.AddWithValue("$notChecked", (int)FileChecksumState.NotChecked);
-        update.Parameters.AddWithValue("$baselineCreated", (int)FileChecksumState.BaselineCreated);
+        update.Parameters.AddWithValue("$current", (int)VerificationRequirement.Current);
+        update.Parameters.AddWithValue("$needsVerification", (int)VerificationRequirement.NeedsVerification);
+        update.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
+        update.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
+        update.Parameters.AddWithValue("$notChecked", (int)ChecksumState.NotChecked);
+        update.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
         await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
@@ -135,15 +135,15 @@ public sealed partial class LocationAwareCatalogStore :
             ORDER BY f.relative_path COLLATE NOCASE;
             """;
         command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-        command.Parameters.AddWithValue("$expected", (int)PathLocationAuthority.LocationRole.Expected);
-        command.Parameters.AddWithValue("$protectedScope", (int)PathLocationAuthority.LocationScopeTreatment.Protected);
-        command.Parameters.AddWithValue("$managedManifestRole", (int)FileRole.ManagedChecksumManifest);
+        command.Parameters.AddWithValue("$expected", (int)LocationRole.Expected);
+        command.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
+        command.Parameters.AddWithValue("$managedManifestRole", (int)ArchiveFileRole.ManagedManifest);
         command.Parameters.AddWithValue("$algorithm", (int)algorithm);
         var entries = new List<ChecksumManifestEntry>();
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
-            entries.Add(new ChecksumManifestEntry(algorithm, reader.GetString(0), reader.GetString(1)));
+            entries.Add(new ChecksumManifestEntry(algorithm, reader.GetString(0), reader.GetString(1), entries.Count + 1));
         }
         return entries;
     }
@@ -194,7 +194,7 @@ public sealed partial class LocationAwareCatalogStore :
         reference.Parameters.AddWithValue("$fileId", fileId.ToString("D"));
         reference.Parameters.AddWithValue("$algorithm", (int)digest.Algorithm);
         reference.Parameters.AddWithValue("$digest", digest.Value);
-        reference.Parameters.AddWithValue("$provenance", (int)DigestProvenance.CurrentRead);
+        reference.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Calculated);
         reference.Parameters.AddWithValue("$source", source);
         reference.Parameters.AddWithValue("$approvedAtUtc", Format(approvedAtUtc));
         await reference.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -247,7 +247,7 @@ public sealed partial class LocationAwareCatalogStore :
         observation.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
         observation.Parameters.AddWithValue("$algorithm", (int)digest.Algorithm);
         observation.Parameters.AddWithValue("$digest", digest.Value);
-        observation.Parameters.AddWithValue("$provenance", (int)DigestProvenance.CurrentRead);
+        observation.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Calculated);
         observation.Parameters.AddWithValue("$source", source);
         // The observation is dated to the record's last verification when known, otherwise to the
         // approval time.
@@ -340,7 +340,7 @@ public sealed partial class LocationAwareCatalogStore :
                 observation.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
                 observation.Parameters.AddWithValue("$algorithm", (int)raw.Algorithm);
                 observation.Parameters.AddWithValue("$digest", raw.Value);
-                observation.Parameters.AddWithValue("$provenance", (int)DigestProvenance.CurrentRead);
+                observation.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Calculated);
                 observation.Parameters.AddWithValue("$source", referenceSource);
                 observation.Parameters.AddWithValue("$observedAtUtc", Format(calculatedAtUtc));
                 observation.Parameters.AddWithValue("$fileSize", observationRead?.Size ?? file.Size);
@@ -386,7 +386,7 @@ public sealed partial class LocationAwareCatalogStore :
                 retireCurrent.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
                 retireCurrent.Parameters.AddWithValue("$algorithm", (int)raw.Algorithm);
                 retireCurrent.Parameters.AddWithValue("$digest", raw.Value);
-                retireCurrent.Parameters.AddWithValue("$provenance", (int)DigestProvenance.CurrentRead);
+                retireCurrent.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Calculated);
                 retireCurrent.Parameters.AddWithValue("$source", referenceSource);
                 retireCurrent.Parameters.AddWithValue("$approvedAtUtc", Format(approvedAtUtc));
                 await retireCurrent.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -471,7 +471,7 @@ public sealed partial class LocationAwareCatalogStore :
         ArgumentException.ThrowIfNullOrWhiteSpace(result.PolicyId);
         if (result.PolicyVersion < 1)
         {
-            throw new ArgumentOutOfRangeException(nameof(result), ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.MediaPolicyVersionInvalid));
+            throw new ArgumentOutOfRangeException(nameof(result), ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text));
         }
 
         var source = result.SourceDigest?.Normalize();
@@ -486,7 +486,7 @@ public sealed partial class LocationAwareCatalogStore :
             or ArchiveWitness.Core.Domain.MediaState.Invalid
             && observedSource is null)
         {
-            throw new InvalidOperationException(ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.MediaSourceObservationRequired));
+            throw new InvalidOperationException(ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text));
         }
         // Size and write time must equal the in-memory record's exactly, so a result taken from an
         // older or newer version of the file is refused.
@@ -495,7 +495,7 @@ public sealed partial class LocationAwareCatalogStore :
                 || observedSource.LastWriteTimeUtc != file.LastWriteTimeUtc))
         {
             throw new ArchiveWitness.Core.Services.MediaEvidenceBindingException(
-                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.MediaSourceObservationMismatch));
+                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text));
         }
         // Without a source digest, the size and write time check above is the only binding.
         if (source is null)
@@ -536,7 +536,7 @@ public sealed partial class LocationAwareCatalogStore :
         if (matches != 1)
         {
             throw new ArchiveWitness.Core.Services.MediaEvidenceBindingException(
-                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.MediaSourceDigestMismatch));
+                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text));
         }
     }
 }

@@ -118,7 +118,7 @@ public sealed partial class LocationAwareCatalogStore :
             if (stream.StreamIndex < 0)
             {
                 throw new InvalidOperationException(LegacyOperationText.Template(
-                    OperationReason.MediaValidationArtifactMalformed));
+                    OperationReason.Catalog_LocationAwareCatalogStore_InsertMediaValidationAsync_AMediaStreamIndex_Text));
             }
 
             // A fresh command per stream, disposed at the end of each iteration.
@@ -265,7 +265,7 @@ public sealed partial class LocationAwareCatalogStore :
         {
             if (!insertIfMissing)
             {
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.CatalogFileNotFound));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_UpdateFileAsync_TheFileRecordChanged_Text));
             }
 
             // Runs in the same transaction as the failed update, so both leave the catalog
@@ -311,7 +311,7 @@ public sealed partial class LocationAwareCatalogStore :
         // failure.
         if (await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.UserOperationFailed));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_InsertFileAsync_TheApprovedFileCould_Text));
         }
     }
 

@@ -54,7 +54,7 @@ public sealed partial class LocationAwareCatalogStore
         command.Parameters.Add("$digest", SqliteType.Text);
         // Every copied reference is recorded as an approved external manifest, whatever provenance
         // it had on the source.
-        command.Parameters.AddWithValue("$provenance", (int)DigestReferenceProvenance.ApprovedExternalManifest);
+        command.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Imported);
         command.Parameters.Add("$source", SqliteType.Text);
         foreach (var reference in source)
         {
@@ -65,7 +65,7 @@ public sealed partial class LocationAwareCatalogStore
             command.Parameters["$digest"].Value = reference.Digest;
             // $at now carries the source approval time, not the supersede time used above.
             command.Parameters["$at"].Value = Format(reference.ApprovedAtUtc);
-            command.Parameters["$source"].Value = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveSyncReferenceProvenance), reference.Id, reference.FileId, jobId, reference.Source);
+            command.Parameters["$source"].Value = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance), reference.Id, reference.FileId, jobId, reference.Source);
             await command.ExecuteNonQueryAsync(token).ConfigureAwait(false);
         }
     }
@@ -89,7 +89,7 @@ public sealed partial class LocationAwareCatalogStore
             // Evidence is bound to the first target digest that also appears among the source
             // digests. Without a shared digest the evidence cannot be carried over.
             var matching = targetDigests.FirstOrDefault(digest => source.Digests.Any(other => other.Algorithm == digest.Algorithm && string.Equals(other.Value, digest.Value, StringComparison.OrdinalIgnoreCase)));
-            if (matching is null) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.ArchiveSyncMediaNoReviewedDigest));
+            if (matching is null) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_ReviewedArchiveSyncEvidence_Text));
             await using var history = connection.CreateCommand();
             history.Transaction = transaction;
             // The binding must point at the target's current observation of that digest; a digest
@@ -98,20 +98,20 @@ public sealed partial class LocationAwareCatalogStore
             history.Parameters.AddWithValue("$file", target.Id.ToString("D"));
             history.Parameters.AddWithValue("$algorithm", (int)matching.Algorithm);
             history.Parameters.AddWithValue("$digest", matching.Value);
-            var observation = await history.ExecuteScalarAsync(token).ConfigureAwait(false) as string ?? throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.ArchiveSyncNoDigestObservation));
+            var observation = await history.ExecuteScalarAsync(token).ConfigureAwait(false) as string ?? throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheArchiveNoLonger_Text));
             binding = new MediaSourceDigestBinding(Guid.Parse(observation), matching.Algorithm, matching.Value, target.Size, target.LastWriteTimeUtc);
         }
-        var lineageDiagnostic = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveSyncMediaInheritedFrom), sourceId, source.Media?.Id, jobId);
+        var lineageDiagnostic = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_ReplaceSyncReferencesAsync_ArchiveSyncEvidenceInherited_Value), sourceId, source.Media?.Id, jobId);
         // The placeholder is NotValidated and StructureOnly with zero duration. Inherited and
         // placeholder results both get a local read arrangement and the target's size and write
         // time.
-        var validation = (inherited ?? new MediaValidationResult(MediaState.NotChecked, MediaValidationLevel.Quick, LegacyOperationText.Template(OperationReason.ArchiveSyncInheritedMedia), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.ArchiveSyncMediaToolUnknown), null, "archive-sync-current-state", 1)) with
+        var validation = (inherited ?? new MediaValidationResult(MediaState.NotChecked, MediaValidationLevel.Quick, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_ReplaceSyncReferencesAsync_ArchiveSyncEvidenceInherited_Value), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance), null, "archive-sync-current-state", 1)) with
         {
             ReadArrangement = MediaReadArrangement.SeparateFilePass,
             SourceDigest = binding,
             SourceFile = new MediaSourceFileObservation(target.Size, target.LastWriteTimeUtc),
             JobLogFilePath = null,
-            Diagnostic = lineageDiagnostic + " " + (inherited?.Diagnostic ?? LegacyOperationText.Template(OperationReason.ArchiveSyncMediaToolUnknown))
+            Diagnostic = lineageDiagnostic + " " + (inherited?.Diagnostic ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance))
         };
         // The in-memory record is updated before the row is inserted, so the caller's copy matches
         // what is stored.
@@ -123,7 +123,7 @@ public sealed partial class LocationAwareCatalogStore
     {
         // The writer lock is held for the whole check. This method only reads and throws if the
         // rename is no longer valid.
-        using var writer = await _database.AcquireWriterAsync(token).ConfigureAwait(false);
+        await using var writer = await _database.AcquireWriterAsync(token).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(token).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction();
         var plan = JsonSerializer.Deserialize<ArchiveCloneItemPlan>(item.ResultJson)!;
@@ -132,16 +132,16 @@ public sealed partial class LocationAwareCatalogStore
 
     private async Task<(FileIntegrityRecord Source, FileIntegrityRecord Target)> ReadReviewedRenameAsync(PersistentJobItemRecord item, ArchiveCloneItemPlan plan, CancellationToken token)
     {
-        var change = plan.SyncChange ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveSyncReviewedChange));
+        var change = plan.SyncChange ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_ReviewedArchiveSyncEvidence_Text));
         // Only rename actions qualify, the target must belong to the item's archive, the plan ids
         // must match the reviewed files, and the new path must be non-blank and differ from the
         // current one.
-        if (change.Rename is null || change.Action is not (ComparisonAction.MatchedRename or ComparisonAction.RenameCandidate) ||
+        if (change.Rename is null || change.Action is not (ComparisonAction.RenameLeft or ComparisonAction.RenameRight) ||
             change.Source is null || change.Target is null || item.ArchiveId != change.Target.ArchiveId ||
             plan.SourceFileId != change.Source.FileId || plan.TargetFileId != change.Target.FileId ||
-            string.IsNullOrWhiteSpace(plan.TargetRelativePath) || plan.TargetRelativePath == change.Target.RelativePath) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveSyncReviewedRename));
-        var source = await GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveSyncSourceCurrentStateChanged));
-        var target = await GetFileAsync(plan.TargetFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveSyncTargetCurrentStateChanged));
+            string.IsNullOrWhiteSpace(plan.TargetRelativePath) || plan.TargetRelativePath == change.Target.RelativePath) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_CommitSyncRenameAsync_ReviewedArchiveSyncRename_Text));
+        var source = await GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
+        var target = await GetFileAsync(plan.TargetFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
         var peers = new SqlitePeerComparisonStore(_database.DatabasePath);
         var left = await peers.GetFileSnapshotAsync(source.Id, token).ConfigureAwait(false);
         var right = await peers.GetFileSnapshotAsync(target.Id, token).ConfigureAwait(false);
@@ -152,7 +152,7 @@ public sealed partial class LocationAwareCatalogStore
             !references.Where(reference => reference.FileId == source.Id).OrderBy(reference => reference.Id).SequenceEqual(plan.References.OrderBy(reference => reference.Id)) ||
             !references.Where(reference => reference.FileId == target.Id).OrderBy(reference => reference.Id).SequenceEqual(change.TargetReferences.OrderBy(reference => reference.Id)) ||
             !ArchiveSyncEvidencePolicy.SameCurrentState(left.CurrentState, change.SourceState) || !ArchiveSyncEvidencePolicy.SameCurrentState(right.CurrentState, change.TargetState) ||
-            !ArchiveSyncPlanner.CanRename(left, right)) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveSyncChangedSinceReview));
+            !ArchiveSyncPlanner.CanRename(left, right)) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
         return (source, target);
     }
 

@@ -26,7 +26,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         ArgumentException.ThrowIfNullOrWhiteSpace(note);
         IReadOnlyList<FileIntegrityRecord> members = await _inner.GetFilesForArchiveAsync(archiveId, cancellationToken).ConfigureAwait(false);
         FileIntegrityRecord[] groupMembers = members.Where(member =>
-            member.ScopeTreatment == ScopeTreatment.ProtectedByScope
+            member.ScopeTreatment == FileScopeTreatment.Protected
             && member.PresenceState == PresenceState.Present
             && member.VerificationRequirement == VerificationRequirement.Current
             && (member.ChecksumState is ChecksumState.BaselineCreated or ChecksumState.Match)
@@ -36,7 +36,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         // A single matching file is not a duplicate group.
         if (groupMembers.Length < 2)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.VerifiedDigestGroupInvalid));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_ADuplicateMemberChanged_Text));
         }
         // The writer is acquired before the connection and transaction and is declared first, so
         // it is disposed last and stays held through commit or rollback.
@@ -62,7 +62,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             // Ids are bound as "D"-format text and enums as ints. These must match how the rows
             // were stored.
             command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-            command.Parameters.AddWithValue("$protected", (int)ScopeTreatment.ProtectedByScope);
+            command.Parameters.AddWithValue("$protected", (int)FileScopeTreatment.Protected);
             command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
             command.Parameters.AddWithValue("$current", (int)VerificationRequirement.Current);
             command.Parameters.AddWithValue("$baseline", (int)ChecksumState.BaselineCreated);
@@ -79,7 +79,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         // currently proves to be a present, protected, compatible verification group at the moment of mutation.
         if (activeIdsBeforeAcceptance.Count < 2 || !activeIdsBeforeAcceptance.ToHashSet().SetEquals(groupMembers.Select(member => member.Id)))
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.VerifiedDigestGroupChanged));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_ADuplicateMemberChanged_Text));
         }
 
         int authenticatedMembers = 0;
@@ -95,7 +95,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             // already have an active reference. They add to both counters.
             if (file.IsObservedOnly)
             {
-                file.AdoptLocationAsExpected(LegacyOperationText.Template(OperationReason.NamedPathAdoptionAudit));
+                file.AdoptLocationAsExpected(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_ADuplicateMemberChanged_Text));
                 authenticatedMembers++;
                 missingReference = true;
             }
@@ -108,7 +108,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
 
             // Approval happens in memory first. The file row and then the approved version are
             // persisted from it.
-            FileDigestApproval approval = file.ApproveCurrentContent(acceptedAtUtc, LegacyOperationText.Template(OperationReason.VerifiedDigestGroupAcceptance));
+            ApprovedVersionChange approval = file.ApproveCurrentContent(acceptedAtUtc, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_ADuplicateMemberChanged_Text));
             await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             await InsertApprovedVersionAsync(connection, transaction, file, approval, cancellationToken).ConfigureAwait(false);
 

@@ -37,7 +37,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                     // Exactly one archive row must match. Throwing leaves the transaction
                     // uncommitted, so nothing from this call is persisted.
                     if (await policyCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
-                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.NotFound, false));
+                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Inventory_ArchiveScanContracts_ArchiveInventoryCircuitBreakerException_ExpectedPathsNotFound_Text, false));
                 }
 
                 // Stored rules are replaced wholesale. With an empty rule list, the archive ends
@@ -72,12 +72,12 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             foreach (var file in files)
             {
                 // Managed manifest files are always Effective, whatever the policy rules say.
-                var treatment = file.IsManagedManifest ? FileScopeTreatment.Effective : policy.Evaluate(file.RelativePath, true);
+                var treatment = file.IsManagedManifest ? FileScopeTreatment.Protected : policy.Evaluate(file.RelativePath, true);
                 file.SetScopeTreatment(treatment);
                 switch (file.ScopeTreatment)
                 {
-                    case FileScopeTreatment.Effective: effectiveCount++; break;
-                    case FileScopeTreatment.Retained: retainedCount++; break;
+                    case FileScopeTreatment.Protected: effectiveCount++; break;
+                    case FileScopeTreatment.InventoryOnly: retainedCount++; break;
                     case FileScopeTreatment.Excluded: ignoredCount++; break;
                 }
                 await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
@@ -93,7 +93,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                     defaultTreatment = policy.DefaultTreatment.ToString(),
                     rules = policy.Rules.Select(rule => new { rule.Pattern, Treatment = rule.Treatment.ToString() }).ToArray(),
                     effectiveCount, retainedCount, ignoredCount,
-                    reason = persistExplicitPolicy ? LegacyOperationText.Template(OperationReason.UserChange, false) : LegacyOperationText.Template(OperationReason.MigrationDefault, false)
+                    reason = persistExplicitPolicy ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptCalculatedDigestVersionCoreAsync_AtLeastOneConfigured_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptCalculatedDigestVersionCoreAsync_AtLeastOneConfigured_Text, false)
                 }, changedAtUtc, cancellationToken).ConfigureAwait(false);
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             // The writer is released right after the commit, so the duplicate refresh below runs

@@ -45,7 +45,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
         // This is checked before any transaction is opened.
         if (retainedReferences.Count > 0 && !request.TrustManifestAsBaseline)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.AddToSavedManifestRequiresBaseline));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text));
         }
 
         var retainedPaths = retainedReferences.Select(static entry => entry.RelativePath)
@@ -60,7 +60,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
                              (request.RecordMissingFileIds?.Count ?? 0) + retainedReferences.Count * 2L +
                              (request.AcceptRemovalFileIds?.Count ?? 0) + (request.RemoveUnexpectedFileIds?.Count ?? 0);
         var processedDecisions = 0L;
-        progress?.Report(new BulkCatalogDecisionProgress(0, totalDecisions, LegacyOperationText.Template(OperationReason.ApplyingResults)));
+        progress?.Report(new BulkCatalogDecisionProgress(0, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)));
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction();
 
@@ -69,7 +69,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
             processedDecisions += fileCount;
             // Progress is clamped so the reported count never exceeds the precomputed total.
             progress?.Report(new BulkCatalogDecisionProgress(Math.Min(processedDecisions, totalDecisions),
-                totalDecisions, LegacyOperationText.Template(OperationReason.ApplyingResults)));
+                totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)));
         }
 
         FileDigestAlgorithm primaryAlgorithm;
@@ -108,9 +108,8 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
         Task RecordFileResultAsync(string key, FileIntegrityRecord? file, string? fallbackPath,
             JobResultCategory category, string message)
         {
-            fileResults.Add(new JobFileResult(key, file?.ArchiveId, file?.Id,
-                file?.RelativePath ?? fallbackPath, 1, 0, 0,
-                category == JobResultCategory.Completed, category, message, [], []));
+            fileResults.Add(new JobFileResult(category, key, file?.ArchiveId, file?.Id,
+                file?.RelativePath ?? fallbackPath, message));
             return Task.CompletedTask;
         }
 
@@ -135,7 +134,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
                 needsReview += observation.Count();
                 await RecordFileResultAsync("external:" + observation.Key, file, observation.Key,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.ChangedSinceImportNotAccepted)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason)).ConfigureAwait(false);
                 DecisionProgress(observation.Count());
                 continue;
             }
@@ -185,7 +184,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
                 // group is used for the file's observation.
                 var sameDigest = observation.FirstOrDefault(entry => entry.Algorithm == primaryAlgorithm) ?? observation.First();
                 file.RecordObservation(FileObservation.Successful(file.Size, file.LastWriteTimeUtc,
-                    new FileDigestValue(sameDigest.Algorithm, sameDigest.Digest), observedAt: observedAt));
+                    new FileDigestValue(sameDigest.Algorithm, sameDigest.Digest), null, observedAt));
                 await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             }
             await using (var current = connection.CreateCommand())
@@ -218,9 +217,9 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
                 insert.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
                 insert.Parameters.AddWithValue("$algorithm", (int)digest.Algorithm);
                 insert.Parameters.AddWithValue("$digest", digest.Value);
-                insert.Parameters.AddWithValue("$provenance", (int)DigestProvenance.Manifest);
+                insert.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Imported);
                 insert.Parameters.AddWithValue("$source", FormatManifestEvidenceSource(
-                    LegacyOperationText.Template(OperationReason.ExternalObserverRecorded), request.SourceName, entry,
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheEarlierExternal_Text), request.SourceName, entry,
                     request.PresentationJobId));
                 insert.Parameters.AddWithValue("$observedAtUtc", Format(observedAt));
                 insert.Parameters.AddWithValue("$latest", latest ? 1 : 0);
@@ -240,9 +239,9 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
             {
                 await RecordFileResultAsync("external:" + observation.Key, file, observation.Key,
                     JobResultCategory.Completed,
-                    latest ? LegacyOperationText.Template(OperationReason.ExternalObservationApplied)
-                        : acceptedMissingLater ? LegacyOperationText.Template(OperationReason.OmissionAcceptedAfterObservation)
-                            : LegacyOperationText.Template(OperationReason.SupersededByNewerObservation)).ConfigureAwait(false);
+                    latest ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text)
+                        : acceptedMissingLater ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason)
+                            : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)).ConfigureAwait(false);
             }
             DecisionProgress(observation.Count());
         }
@@ -255,13 +254,13 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
             // location unless the manifest is trusted as baseline. Review counts use distinct
             // algorithms.
             if (!filesByPath.TryGetValue(entries.Key, out var file) ||
-                (!request.TrustManifestAsBaseline && file.LocationRole != LocationRole.Managed) ||
+                (!request.TrustManifestAsBaseline && !file.IsManagedManifest) ||
                 file.ScopeTreatment != FileScopeTreatment.InventoryOnly)
             {
                 needsReview += manifestEntries.Length;
                 await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.ManifestNotApplied)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text)).ConfigureAwait(false);
                 DecisionProgress(manifestEntries.Length);
                 continue;
             }
@@ -282,7 +281,7 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
             // audit event is written for the adoption.
             if (request.TrustManifestAsBaseline && file.IsObservedOnly && file.PresenceState == PresenceState.Present)
             {
-                var expectedPath = LegacyOperationText.Template(OperationReason.FileBecameExpected);
+                var expectedPath = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text);
                 file.AdoptLocationAsExpected(expectedPath);
                 await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
                 await InsertAuditEventAsync(connection, transaction, "file.location_accepted",
@@ -318,7 +317,7 @@ SELECT
                 {
                     throw new InvalidOperationException(
                         string.Format(CultureInfo.CurrentCulture,
-                            LegacyOperationText.Template(OperationReason.ManifestChangedSinceReview),
+                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text),
                             entry.RelativePath, entry.Algorithm));
                 }
                 // A single manifest digest that is not already an active reference (compared
@@ -357,15 +356,15 @@ SELECT
             {
                 await ApproveDigestReferenceAsync(connection, transaction, file.Id, entry,
                     string.Format(CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.BaselineObservedDigest),
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text),
                         request.SourceName, request.PresentationJobId),
                     request.AppliedAtUtc, cancellationToken).ConfigureAwait(false);
             }
             refresh.Add(file.Id);
             await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
                 JobResultCategory.Completed,
-                retainedPath ? LegacyOperationText.Template(OperationReason.RecordedAndSavedReference)
-                    : LegacyOperationText.Template(OperationReason.ManifestReferenceAccepted)).ConfigureAwait(false);
+                retainedPath ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text)
+                    : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason)).ConfigureAwait(false);
             DecisionProgress(manifestEntries.Length);
         }
 
@@ -380,7 +379,7 @@ SELECT
                     !checkpointPaths.TryGetValue(entries.Key, out var checkpoint) || checkpoint.FileId != existing.Id)
                 {
                     throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.ManifestLocationUnavailable), entries.Key));
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason), entries.Key));
                 }
                 existing.ArchiveAcceptedMissingForReappearance();
                 await UpdateFileAsync(connection, transaction, existing, cancellationToken).ConfigureAwait(false);
@@ -399,7 +398,7 @@ SELECT
             refresh.Add(file.Id);
             await RecordFileResultAsync("missing:" + entries.Key, file, entries.Key,
                 JobResultCategory.NewlyMissing,
-                LegacyOperationText.Template(OperationReason.MissingCurrentlyApprovedSaved)).ConfigureAwait(false);
+                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text)).ConfigureAwait(false);
             DecisionProgress(entries.Count());
         }
 
@@ -414,21 +413,21 @@ SELECT
                 ++needsReview;
                 await RecordFileResultAsync("unexpected:" + fileId, file, file?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.FileReconciliationChanged)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }
             await VerifyManifestTargetAsync(connection, transaction, request.ArchiveId, file.Id,
                 true, cancellationToken).ConfigureAwait(false);
             file.MarkLocationUnexpected(string.Format(CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.CurrentlyObservedInSacrificeSource), request.SourceName));
+                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppearedInTheArchive_Text), request.SourceName));
             await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             await SupersedeAllActiveDigestReferencesAsync(connection, transaction, file.Id,
                 request.AppliedAtUtc, cancellationToken).ConfigureAwait(false);
             refresh.Add(file.Id);
             ++unexpected;
             await RecordFileResultAsync("unexpected:" + fileId, file, file.RelativePath,
-                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.ObservedAsUnexpectedInSource)).ConfigureAwait(false);
+                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppearedInTheArchive_Text)).ConfigureAwait(false);
             DecisionProgress();
         }
 
@@ -445,21 +444,21 @@ SELECT
                 await RecordFileResultAsync("missing:" + fileId, null,
                     checkpoints.FirstOrDefault(candidate => candidate.FileId == fileId)?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.ExternalOmissionIdentityUnavailable)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ExternalCheckImportedFrom_Text)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }
             var observedAt = request.ObservedAtUtc ?? request.AppliedAtUtc;
             var stateBlock = file.PresenceState switch
             {
-                PresenceState.Missing => LegacyOperationText.Template(OperationReason.AlreadyMissing),
-                PresenceState.AcceptedMissing => LegacyOperationText.Template(OperationReason.AlreadyAcceptedMissing),
-                _ when file.LastVerifiedAtUtc > observedAt => LegacyOperationText.Template(OperationReason.NewerVerificationSupersedesOmission),
+                PresenceState.Missing => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text),
+                PresenceState.AcceptedMissing => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text),
+                _ when file.LastVerifiedAtUtc > observedAt => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text),
                 _ => null
             };
             if (stateBlock is null)
             {
-                file.MarkMissing(observedAt, LegacyOperationText.Template(OperationReason.RecordedByOperatorAsMissing));
+                file.MarkMissing(observedAt, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedMissingFromThe_Text));
                 await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             }
             await InsertAuditEventAsync(connection, transaction,
@@ -474,7 +473,7 @@ SELECT
                 stateBlock is null
                     ? JobResultCategory.NewlyMissing
                     : JobResultCategory.Completed,
-                stateBlock ?? LegacyOperationText.Template(OperationReason.OmissionRecordedAsMissing)).ConfigureAwait(false);
+                stateBlock ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedMissingFromThe_Text)).ConfigureAwait(false);
             DecisionProgress();
         }
 
@@ -487,17 +486,17 @@ SELECT
             // Only observed-only files in the Expected state can be removed. A null file is
             // blocked here, which makes the null-forgiving uses below valid.
             var block = file is { IsObservedOnly: true, PresenceState: PresenceState.Present } ? null
-                : LegacyOperationText.Template(OperationReason.OnlyObservedNotManagedFiles);
+                : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteObservedFileAsync_OnlyAnObservedOnly_Text);
             if (block is null && file!.LastVerifiedAtUtc > observedAt)
             {
-                block = LegacyOperationText.Template(OperationReason.RemovalDependsOnOlderObservation);
+                block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RemovalAcceptedDuringChecksum_note);
             }
             else if (block is null && checkpoint is not null && (!string.Equals(file!.RelativePath,
                          checkpoint.RelativePath, StringComparison.OrdinalIgnoreCase) ||
                      file!.Size != checkpoint.ExpectedSize ||
                      file.LastWriteTimeUtc != checkpoint.ExpectedLastWriteTimeUtc))
             {
-                block = LegacyOperationText.Template(OperationReason.FileChangedSinceRemovalRequest);
+                block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text);
             }
             if (block is null)
             {
@@ -506,7 +505,7 @@ SELECT
                         request.PresentationJobId }).ConfigureAwait(false);
                 await RecordFileResultAsync("remove-unexpected:" + fileId, file,
                     file!.RelativePath, JobResultCategory.RemovedObservations,
-                    LegacyOperationText.Template(OperationReason.ObservedRemovedByOperatorRequest)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_CalculatedByArchiveWitness_Text)).ConfigureAwait(false);
                 ++removed;
             }
             else
@@ -531,18 +530,18 @@ SELECT
                 await RecordFileResultAsync("accept-removal:" + fileId, file,
                     file?.RelativePath ?? checkpoints.FirstOrDefault(item => item.FileId == fileId)?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.RemovedFileNoLongerExpected)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_NoLongerHasA_Text)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }
-            var block = LegacyOperationText.Template(OperationReason.ExpectedFileRemovedAcceptedAsMissing);
+            var block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text);
             file.AcceptMissing(request.AppliedAtUtc, block);
             await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             await InsertAuditEventAsync(connection, transaction, "file.missing_accepted", request.ArchiveId,
                 file.Id, new { file.RelativePath, Reason = block, request.SourceName,
                     request.PresentationJobId }, request.AppliedAtUtc, cancellationToken).ConfigureAwait(false);
             await RecordFileResultAsync("accept-removal:" + fileId, file, file.RelativePath,
-                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.MissingApprovedByOperator)).ConfigureAwait(false);
+                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text)).ConfigureAwait(false);
             ++removalAccepted;
             DecisionProgress();
         }
@@ -560,7 +559,7 @@ SELECT
                 Accepted = accepted, MissingMoved = missingMoved, Observed = observed,
                 Unexpected = unexpected, RemovalAccepted = removalAccepted, Removed = removed,
                 NeedsReview = needsReview, RetainedReferences = retained,
-                Summary = LegacyOperationText.Template(OperationReason.SavedManifestWorkbenchApplied)
+                Summary = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text)
             }, request.AppliedAtUtc, cancellationToken).ConfigureAwait(false);
 
         // Every checkpoint row must match exactly one job item. Any other count throws and rolls
@@ -587,14 +586,14 @@ UPDATE job_items SET state=$state,completed_at_utc=$now,updated_at_utc=$now,file
                 ((SqliteParameter)checkpointCommand.Parameters["$key"]).Value = item.ItemKey;
                 ((SqliteParameter)checkpointCommand.Parameters["$path"]).Value = item.RelativePath;
                 if (await checkpointCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.FinalizingChangedManifestDecisionsStale));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text));
             }
         }
 
         // Nothing is persisted until this commit. Any exception before it leaves the transaction
         // uncommitted, and disposal rolls it back.
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        progress?.Report(new BulkCatalogDecisionProgress(totalDecisions, totalDecisions, LegacyOperationText.Template(OperationReason.Refreshing)));
+        progress?.Report(new BulkCatalogDecisionProgress(totalDecisions, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)));
         // The writer is disposed before the duplicate refresh, which runs outside the committed
         // transaction.
         await writer.DisposeAsync().ConfigureAwait(false);

@@ -75,4 +75,8 @@ public sealed partial class LocationAwareCatalogStore
     /// <summary>Reclassifies the archive's files under the policy without storing it.</summary>
     public Task<FileScopePolicyChangeResult> ApplyArchiveFileScopePolicyAsync(Guid archiveId, FileScopePolicy policy, DateTimeOffset changedAtUtc, CancellationToken cancellationToken)
         => SetArchiveFileScopePolicyAsync(archiveId, policy, false, changedAtUtc, cancellationToken);
+
+    /// <summary>The archive's stored scope policy; an unknown archive reads as the default policy.</summary>
+    public async Task<FileScopePolicy> GetArchiveFileScopePolicyAsync(Guid archiveId, CancellationToken cancellationToken)
+        => await GetFileScopePolicyAsync(archiveId, cancellationToken).ConfigureAwait(false) ?? FileScopePolicy.Default;
 }

@@ -251,7 +251,7 @@ public sealed partial class LocationAwareCatalogStore
         var plan = JsonSerializer.Deserialize<ArchiveCloneItemPlan>(item.ResultJson ?? "null")
             ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_CommitSyncRenameAsync_TheSavedRenameItem_Text, false));
         var (source, target) = await ReadReviewedRenameAsync(item, plan, token).ConfigureAwait(false);
-        var destination = plan.SyncChange?.TargetRelativePath ?? item.RelativePath
+        var destination = plan.TargetRelativePath ?? item.RelativePath
             ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_CommitSyncRenameAsync_ReviewedArchiveSyncRename_Text, false));
         target.AcceptSynchronizedRename(destination);
         target.SetScopeTreatment(destinationScope);
@@ -337,10 +337,10 @@ public sealed partial class LocationAwareCatalogStore
             var consistent = file.ChecksumState is ChecksumState.Match or ChecksumState.BaselineCreated;
             var canRestore = archive.IsOnline && consistent;
             var notice = !archive.IsOnline
-                ? OperationNotice.From(OperationReason.Catalog_LocationAwareCatalogStore_Restoration_FindRestoreCandidatesAsync_ArchiveIsOfflineOr_Text)
+                ? new OperationNotice(OperationReason.Catalog_LocationAwareCatalogStore_Restoration_FindRestoreCandidatesAsync_ArchiveIsOfflineOr_Text)
                 : !consistent
-                    ? OperationNotice.From(OperationReason.Catalog_LocationAwareCatalogStore_Restoration_FindRestoreCandidatesAsync_CurrentSourceChecksumsConflict_Text)
-                    : OperationNotice.From(OperationReason.Catalog_LocationAwareCatalogStore_Restoration_FindRestoreCandidatesAsync_MatchesTheSavedVersion_Text);
+                    ? new OperationNotice(OperationReason.Catalog_LocationAwareCatalogStore_Restoration_FindRestoreCandidatesAsync_CurrentSourceChecksumsConflict_Text)
+                    : new OperationNotice(OperationReason.Catalog_LocationAwareCatalogStore_Restoration_FindRestoreCandidatesAsync_MatchesTheSavedVersion_Text);
             candidates.Add(new ArchiveRestoreCandidate(file, archive, fileReferences, canRestore, notice));
         }
 
@@ -351,18 +351,45 @@ public sealed partial class LocationAwareCatalogStore
     {
         var files = new List<FileFinderCatalogFile>();
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) files.Add(ReadFileFinderFile(reader));
+        return files;
+    }
+
+    /// <summary>Reads the file columns id, archive, path, size, role, scope and presence, in that order.</summary>
+    private static FileFinderCatalogFile ReadFileFinderFile(SqliteDataReader reader) => new(
+        Guid.Parse(reader.GetString(0)),
+        Guid.Parse(reader.GetString(1)),
+        reader.GetString(2),
+        reader.GetInt64(3),
+        (LocationRole)reader.GetInt32(4),
+        (FileScopeTreatment)reader.GetInt32(5),
+        (PresenceState)reader.GetInt32(6));
+
+    /// <summary>
+    /// Reads every row the statement selects for the file as column-name to value maps, kept in
+    /// the audit record of a removed observed copy.
+    /// </summary>
+    private static async Task<IReadOnlyList<Dictionary<string, object?>>> ReadRemovalHistoryAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        string sql,
+        Guid fileId,
+        CancellationToken cancellationToken)
+    {
+        await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
+        command.CommandText = sql;
+        command.Parameters.AddWithValue("$file", fileId.ToString("D"));
+        var rows = new List<Dictionary<string, object?>>();
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
-            files.Add(new FileFinderCatalogFile(
-                Guid.Parse(reader.GetString(0)),
-                Guid.Parse(reader.GetString(1)),
-                reader.GetString(2),
-                reader.GetInt64(3),
-                (LocationRole)reader.GetInt32(4),
-                (FileScopeTreatment)reader.GetInt32(5),
-                (PresenceState)reader.GetInt32(6)));
+            var row = new Dictionary<string, object?>(StringComparer.Ordinal);
+            for (var index = 0; index < reader.FieldCount; index++)
+                row[reader.GetName(index)] = reader.IsDBNull(index) ? null : reader.GetValue(index);
+            rows.Add(row);
         }
 
-        return files;
+        return rows;
     }
 }

@@ -53,9 +53,9 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         // malformed batch changes nothing. A file id may still appear once in upserts and once in
         // removals, because each list is checked only against itself.
         if (upserts.Select(static file => file.Id).Distinct().Count() != upserts.Count)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.RefreshDuplicateUpsertIdentity));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_AMetadataRefreshBatch_Text));
         if (observedRemovals.Select(static removal => removal.File.Id).Distinct().Count() != observedRemovals.Count)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.RefreshDuplicateRemovalIdentity));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_AMetadataRefreshBatch_Text));
 
         // Both inputs are copied once so that the combined index below works on a fixed count.
         var uniqueUpserts = upserts.ToArray();
@@ -93,7 +93,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
                 if (index < uniqueUpserts.Length)
                 {
                     var file = uniqueUpserts[index];
-                    await UpdateFileAsync(connection, transaction, file, cancellationToken, contentRevisionProvenance: true).ConfigureAwait(false);
+                    await UpdateFileAsync(connection, transaction, file, cancellationToken, insertIfMissing: true).ConfigureAwait(false);
                     // Retain this attempt's final outcome in the same transaction as the record update.
                     if (presentationJobId is { } retainedJobId
                         && presentationResults?.TryGetValue(file.Id, out var retainedResult) == true)
@@ -109,7 +109,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
 
                     // No current observation may survive here. The `continue` below skips the
                     // listing observation that would otherwise be written for the current digest.
-                    if (file.VerificationRequirement != VerificationRequirement.None
+                    if (file.VerificationRequirement != VerificationRequirement.Current
                         || file.CurrentDigest is not { } current)
                     {
                         // Files that require verification, or have no current digest, are left without a current observation.
@@ -132,7 +132,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
                             file,
                             current,
                             file.LastVerifiedAtUtc ?? DateTimeOffset.UtcNow,
-                            LegacyOperationText.Template(OperationReason.ObservedInDirectoryListing),
+                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_AMetadataRefreshBatch_Text),
                             cancellationToken)
                         .ConfigureAwait(false);
                     continue;
@@ -253,7 +253,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction();
-        await UpdateFileAsync(connection, transaction, file, cancellationToken, contentRevisionProvenance: true).ConfigureAwait(false);
+        await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
         await InsertApprovedVersionAsync(connection, transaction, file, change, cancellationToken).ConfigureAwait(false);
 
         // When the change replaces accepted content, every active reference is superseded before
@@ -362,13 +362,13 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
             or PersistentJobItemState.Failed
             or PersistentJobItemState.Cancelled)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.MediaValidationCheckpointTerminalCommit));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_CommitMediaValidationCheckpointAsync_AMediaValidationCheckpoint_Text));
         }
 
         // The job item and the file must refer to the same file id. Otherwise evidence would be
         // recorded against one file while another item's state is saved.
         if (commit.Item.FileId != commit.File.Id)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.MediaValidationCheckpointIdentityMismatch));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_CommitMediaValidationCheckpointAsync_AMediaValidationCheckpoint_Text));
 
         await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
@@ -376,7 +376,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         // The source binding is checked before any write. If it fails, the file, the evidence and
         // the job item all stay unchanged.
         await ValidateMediaSourceBindingAsync(connection, transaction, commit.File, commit.Result, cancellationToken).ConfigureAwait(false);
-        await UpdateFileAsync(connection, transaction, commit.File, cancellationToken, contentRevisionProvenance: false).ConfigureAwait(false);
+        await UpdateFileAsync(connection, transaction, commit.File, cancellationToken).ConfigureAwait(false);
         await InsertMediaValidationAsync(connection, transaction, commit.File, commit.Result, commit.Item.JobId, cancellationToken).ConfigureAwait(false);
         // The job item state is saved in the same transaction as the evidence, so a committed
         // result and its item state cannot diverge.
@@ -423,11 +423,11 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
               AND location_role = $observed
               AND scope_treatment != $excludedScope;
             """;
-        command.Parameters.AddWithValue("$expected", (int)FileLocationRole.Expected);
-        command.Parameters.AddWithValue("$none", (int)FileRelocationReviewState.None);
+        command.Parameters.AddWithValue("$expected", (int)LocationRole.Expected);
+        command.Parameters.AddWithValue("$none", (int)RelocationReviewState.None);
         command.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-        command.Parameters.AddWithValue("$present", (int)FilePresenceState.Present);
-        command.Parameters.AddWithValue("$observed", (int)FileLocationRole.Observed);
+        command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
+        command.Parameters.AddWithValue("$observed", (int)LocationRole.ObservedOnly);
         command.Parameters.AddWithValue("$excludedScope", (int)FileScopeTreatment.Excluded);
         var adopted = await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         // The audit event is written even when zero rows were adopted, and it records the count.
@@ -477,7 +477,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         // Only observed-only records may be deleted. This guard checks the in-memory record, and
         // the SQL below repeats the role check against the stored row.
         if (!file.IsObservedOnly)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ObservedDeletionRoleMismatch));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteObservedFileAsync_OnlyAnObservedOnly_Text));
 
         // The audit event carries the last known path, digest and relocation link, because the row
         // that held them is deleted next.
@@ -502,10 +502,10 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         delete.Transaction = transaction;
         delete.CommandText = "DELETE FROM files WHERE id = $id AND location_role = $observed;";
         delete.Parameters.AddWithValue("$id", file.Id.ToString("D"));
-        delete.Parameters.AddWithValue("$observed", (int)FileLocationRole.Observed);
+        delete.Parameters.AddWithValue("$observed", (int)LocationRole.ObservedOnly);
         // Anything other than exactly one deleted row throws, for example when the row is already
         // gone or its stored role is no longer observed.
         if (await delete.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ObservedDeletionMissing));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteObservedFileAsync_OnlyAnObservedOnly_Text));
     }
 }

@@ -52,7 +52,7 @@ public sealed partial class SqliteCatalogStore :
             }
             catch (SqliteException exception) when (cancellationToken.IsCancellationRequested && exception.SqliteErrorCode == 9)
             {
-                throw new OperationCanceledException(LegacyOperationText.Template(OperationReason.FileCatalogSearchCanceled, false), exception, cancellationToken);
+                throw new OperationCanceledException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SearchFilePageAsync_TheSupersededCatalogQuery_Text, false), exception, cancellationToken);
             }
         }
         finally

@@ -88,10 +88,10 @@ SELECT EXISTS(
         // a connection.
         if (requested.Length == 0)
         {
-            progress?.Report(new BulkCatalogDecisionProgress(0, 0, LegacyOperationText.Template(OperationReason.BulkDecisionNoFilesSelected, false)));
+            progress?.Report(new BulkCatalogDecisionProgress(0, 0, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_TheReviewedFilesChanged_Text, false)));
             return new BulkCatalogDecisionResult(0, 0);
         }
-        progress?.Report(new BulkCatalogDecisionProgress(0, requested.Length, LegacyOperationText.Template(OperationReason.BulkDecisionPreparing, false)));
+        progress?.Report(new BulkCatalogDecisionProgress(0, requested.Length, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_PreparingDecisions_Text, false)));
 
         // The writer lock is taken before the connection and transaction, so every step below,
         // from the temp table to the commit, runs as one serialized write; disposal releases them
@@ -130,7 +130,7 @@ SELECT EXISTS(
         countCommand.CommandText = $"SELECT COUNT(*) FROM files AS file INNER JOIN temp.archive_witness_bulk_decisions AS requested ON requested.file_id = file.id WHERE {eligibilitySql};";
         configure(countCommand);
         var applicable = Convert.ToInt64(await countCommand.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
-        progress?.Report(new BulkCatalogDecisionProgress(0, requested.Length, string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.BulkDecisionEligibilityChecked, false), applicable)));
+        progress?.Report(new BulkCatalogDecisionProgress(0, requested.Length, string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text, false), applicable)));
         await using (var auditCommand = connection.CreateCommand())
         {
             auditCommand.Transaction = transaction;
@@ -148,7 +148,7 @@ WHERE {eligibilitySql};
             auditCommand.Parameters.AddWithValue("$job", presentationJobId is null ? DBNull.Value : presentationJobId.Value.ToString("D"));
             // Only the missing-accepted event type gets its own message; every other event type is
             // recorded as a verification request.
-            auditCommand.Parameters.AddWithValue("$message", eventType == "file.missing_accepted" ? LegacyOperationText.Template(OperationReason.BulkMissingAccepted, false) : LegacyOperationText.Template(OperationReason.BulkVerificationRequested, false));
+            auditCommand.Parameters.AddWithValue("$message", eventType == "file.missing_accepted" ? LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_LocationAcceptedChecksumAuthority_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text, false));
             configure(auditCommand);
             await auditCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
@@ -182,10 +182,10 @@ WHERE file.id IS NULL OR NOT ({eligibilitySql});
             state.CommandText = $"""
 UPDATE job_items SET state = CASE WHEN EXISTS
     (SELECT 1 FROM files AS file WHERE file.id=job_items.file_id AND {eligibilitySql})
-    THEN {(int)StatefulJobItemState.Success} ELSE {(int)StatefulJobItemState.Skipped} END,
+    THEN {(int)PersistentJobItemState.Completed} ELSE {(int)PersistentJobItemState.Skipped} END,
     updated_at_utc=$occurredAtUtc, completed_at_utc=$occurredAtUtc
 WHERE job_id=$job AND file_id IN (SELECT file_id FROM temp.archive_witness_bulk_decisions)
-    AND state IN ({(int)StatefulJobItemState.Pending},{(int)StatefulJobItemState.Running});
+    AND state IN ({(int)PersistentJobItemState.Pending},{(int)PersistentJobItemState.Running});
 """;
             state.Parameters.AddWithValue("$job", resultJob.ToString("D"));
             state.Parameters.AddWithValue("$occurredAtUtc", Format(occurredAtUtc));
@@ -209,11 +209,11 @@ WHERE EXISTS (SELECT 1 FROM temp.archive_witness_bulk_decisions AS requested WHE
         // before commit rolls back the audit rows and job item states written above.
         if (affected != applicable)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.BulkDecisionFilesChanged, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_TheReviewedFilesChanged_Text, false));
         }
 
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        progress?.Report(new BulkCatalogDecisionProgress(applicable, requested.Length, LegacyOperationText.Template(OperationReason.BulkDecisionComplete, false)));
+        progress?.Report(new BulkCatalogDecisionProgress(applicable, requested.Length, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text, false)));
         // The result pairs the distinct requested count with the number of files that were
         // changed.
         return new BulkCatalogDecisionResult(requested.Length, applicable);

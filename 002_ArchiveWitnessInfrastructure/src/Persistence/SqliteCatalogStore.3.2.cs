@@ -56,7 +56,7 @@ WHERE current_digest_algorithm = $sha256Algorithm
         command.Parameters.AddWithValue("$unique", (int)DuplicateState.Unique);
         command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.Unauthorized);
         command.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
-        command.Parameters.AddWithValue("$present", (int)FilePresence.Present);
+        command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         command.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
         command.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
         command.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
@@ -81,7 +81,7 @@ WHERE current_digest_algorithm = $sha256Algorithm
             select.CommandText = "SELECT id FROM files\r\nWHERE current_digest_algorithm = $sha256Algorithm\r\n  AND current_digest = $sha256\r\n  AND presence_state = $present\r\n  AND checksum_state IN ($baselineCreated, $match, $mismatch)\r\nORDER BY id;";
             select.Parameters.AddWithValue("$sha256", sha256.Value);
             select.Parameters.AddWithValue("$sha256Algorithm", (int)FileDigestAlgorithm.Sha256);
-            select.Parameters.AddWithValue("$present", (int)FilePresence.Present);
+            select.Parameters.AddWithValue("$present", (int)PresenceState.Present);
             select.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
             select.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
             select.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
@@ -115,7 +115,7 @@ ON CONFLICT(digest_algorithm, digest, file_id) DO UPDATE SET authorized_at_utc =
         // limited to the ids gathered above.
         update.CommandText = "UPDATE files SET duplicate_state = $authorized WHERE current_digest_algorithm = $sha256Algorithm AND current_digest = $sha256 AND presence_state = $present;";
         update.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
-        update.Parameters.AddWithValue("$present", (int)FilePresence.Present);
+        update.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         update.Parameters.AddWithValue("$sha256", sha256.Value);
         update.Parameters.AddWithValue("$sha256Algorithm", (int)FileDigestAlgorithm.Sha256);
         await update.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);

@@ -59,7 +59,9 @@ public sealed partial class SqliteCatalogStore :
         var command = connection.CreateCommand();
         command.CommandText = """
                               SELECT id, archive_id, relative_path, size, last_write_time_utc,
-                                     approved_sha256, current_sha256, approved_at_utc, last_verified_at_utc,
+                                     CASE WHEN approved_digest_algorithm = 0 THEN approved_digest END,
+                                     CASE WHEN current_digest_algorithm = 0 THEN current_digest END,
+                                     approved_at_utc, last_verified_at_utc,
                                      checksum_state, media_state, duplicate_state, peer_state, last_error,
                                      presence_state, verification_requirement, previous_relative_path,
                                      relocation_review_state, accepted_missing_at_utc, accepted_missing_note,
@@ -84,104 +86,6 @@ public sealed partial class SqliteCatalogStore :
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) files.Add(Rehydrate(reader));
         return files;
-    }
-
-    /// <summary>
-    /// This is an insert or full overwrite keyed on id. Every column is replaced by the record's
-    /// value, so a caller must pass a complete record; a field left null clears the stored value.
-    /// The caller supplies the transaction and commits.
-    /// </summary>
-    private static async Task UpsertFileCoreAsync(
-        SqliteConnection connection,
-        SqliteTransaction transaction,
-        FileIntegrityRecord file,
-        CancellationToken cancellationToken)
-    {
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = """
-                              INSERT INTO files(id, archive_id, relative_path, size, last_write_time_utc,
-                                  approved_sha256, current_sha256, approved_at_utc, last_verified_at_utc,
-                                  checksum_state, media_state, duplicate_state, peer_state, last_error,
-                                  presence_state, verification_requirement, previous_relative_path,
-                                  relocation_review_state, accepted_missing_at_utc, accepted_missing_note,
-                                  location_role, related_expected_file_id,
-                                  approved_digest_algorithm, approved_digest,
-                                  current_digest_algorithm, current_digest,
-                                  scope_treatment, file_role)
-                              VALUES ($id, $archiveId, $relativePath, $size, $lastWriteTimeUtc,
-                                  $approvedSha256, $currentSha256, $approvedAtUtc, $lastVerifiedAtUtc,
-                                  $checksumState, $mediaState, $duplicateState, $peerState, $lastError,
-                                  $presenceState, $verificationRequirement, $previousRelativePath,
-                                  $relocationReviewState, $acceptedMissingAtUtc, $acceptedMissingNote,
-                                  $locationRole, $relatedExpectedFileId,
-                                  $approvedDigestAlgorithm, $approvedDigest,
-                                  $currentDigestAlgorithm, $currentDigest,
-                                  $scopeTreatment, $fileRole)
-                              ON CONFLICT(id) DO UPDATE SET
-                                  archive_id = excluded.archive_id, relative_path = excluded.relative_path,
-                                  size = excluded.size, last_write_time_utc = excluded.last_write_time_utc,
-                                  approved_sha256 = excluded.approved_sha256, current_sha256 = excluded.current_sha256,
-                                  approved_at_utc = excluded.approved_at_utc, last_verified_at_utc = excluded.last_verified_at_utc,
-                                  checksum_state = excluded.checksum_state, media_state = excluded.media_state,
-                                  duplicate_state = excluded.duplicate_state, peer_state = excluded.peer_state,
-                                  last_error = excluded.last_error, presence_state = excluded.presence_state,
-                                  verification_requirement = excluded.verification_requirement,
-                                  previous_relative_path = excluded.previous_relative_path,
-                                  relocation_review_state = excluded.relocation_review_state,
-                                  accepted_missing_at_utc = excluded.accepted_missing_at_utc,
-                                  accepted_missing_note = excluded.accepted_missing_note,
-                                  location_role = excluded.location_role,
-                                  related_expected_file_id = excluded.related_expected_file_id,
-                                  approved_digest_algorithm = excluded.approved_digest_algorithm,
-                                  approved_digest = excluded.approved_digest,
-                                  current_digest_algorithm = excluded.current_digest_algorithm,
-                                  current_digest = excluded.current_digest,
-                                  scope_treatment = excluded.scope_treatment,
-                                  file_role = excluded.file_role;
-                              """;
-        command.Parameters.AddWithValue("$id", file.Id.ToString("D"));
-        command.Parameters.AddWithValue("$archiveId", file.ArchiveId.ToString("D"));
-        command.Parameters.AddWithValue("$relativePath", file.RelativePath);
-        command.Parameters.AddWithValue("$size", file.Size);
-        command.Parameters.AddWithValue("$lastWriteTimeUtc", Format(file.LastWriteTimeUtc));
-        command.Parameters.AddWithValue("$approvedSha256", Db(file.ApprovedSha256));
-        command.Parameters.AddWithValue("$currentSha256", Db(file.CurrentSha256));
-        // Optional timestamps are stored as NULL when absent, and otherwise in the same Format
-        // text used for every other time column.
-        command.Parameters.AddWithValue("$approvedAtUtc", file.ApprovedAtUtc.HasValue ? Format(file.ApprovedAtUtc.Value) : DBNull.Value);
-        command.Parameters.AddWithValue("$lastVerifiedAtUtc", file.LastVerifiedAtUtc.HasValue ? Format(file.LastVerifiedAtUtc.Value) : DBNull.Value);
-        command.Parameters.AddWithValue("$checksumState", (int)file.ChecksumState);
-        command.Parameters.AddWithValue("$mediaState", (int)file.MediaState);
-        command.Parameters.AddWithValue("$duplicateState", (int)file.DuplicateState);
-        command.Parameters.AddWithValue("$peerState", (int)file.PeerState);
-        command.Parameters.AddWithValue("$lastError", file.LastError ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$presenceState", (int)file.PresenceState);
-        command.Parameters.AddWithValue("$verificationRequirement", (int)file.VerificationRequirement);
-        command.Parameters.AddWithValue("$previousRelativePath", file.PreviousRelativePath ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$relocationReviewState", (int)file.RelocationReviewState);
-        command.Parameters.AddWithValue("$acceptedMissingAtUtc",
-            file.AcceptedMissingAtUtc.HasValue ? Format(file.AcceptedMissingAtUtc.Value) : DBNull.Value);
-        command.Parameters.AddWithValue("$acceptedMissingNote",
-            file.AcceptedMissingNote ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$locationRole", (int)file.LocationRole);
-        command.Parameters.AddWithValue("$relatedExpectedFileId",
-            file.RelatedExpectedFileId.HasValue
-                ? file.RelatedExpectedFileId.Value.ToString("D")
-                : DBNull.Value);
-        // Algorithm and digest are written as a pair: both null when the record has no digest,
-        // otherwise both set.
-        command.Parameters.AddWithValue("$approvedDigestAlgorithm",
-            file.ApprovedDigest is null ? DBNull.Value : (int)file.ApprovedDigest.Algorithm);
-        command.Parameters.AddWithValue("$approvedDigest",
-            file.ApprovedDigest?.Value ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$currentDigestAlgorithm",
-            file.CurrentDigest is null ? DBNull.Value : (int)file.CurrentDigest.Algorithm);
-        command.Parameters.AddWithValue("$currentDigest",
-            file.CurrentDigest?.Value ?? (object)DBNull.Value);
-        command.Parameters.AddWithValue("$scopeTreatment", (int)file.ScopeTreatment);
-        command.Parameters.AddWithValue("$fileRole", (int)file.FileRole);
-        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
     private static Task<int> GetExistingSchemaVersionAsync(

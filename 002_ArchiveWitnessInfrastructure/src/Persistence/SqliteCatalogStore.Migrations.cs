@@ -21,7 +21,7 @@ public sealed partial class SqliteCatalogStore :
 
         var existingSchemaVersion = await GetExistingSchemaVersionAsync(connection, cancellationToken)
             .ConfigureAwait(false);
-        if (existingSchemaVersion is not null)
+        if (existingSchemaVersion != 0)
         {
             if (existingSchemaVersion is 20 or 21)
             {
@@ -74,14 +74,14 @@ public sealed partial class SqliteCatalogStore :
 
             throw new NotSupportedException(string.Format(
                 CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.CatalogMigrationNotApplied, false),
+                LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_InitializeAsync_TheSelectedPreRelease_Text, false),
                 22,
                 existingSchemaVersion));
         }
 
         if (await HasUserSchemaObjectsAsync(connection, cancellationToken).ConfigureAwait(false))
         {
-            throw new NotSupportedException(LegacyOperationText.Template(OperationReason.CatalogVersionUnsupported, false));
+            throw new NotSupportedException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_InitializeAsync_TheSelectedPreRelease_Text, false));
         }
 
         await using var transaction = connection.BeginTransaction();

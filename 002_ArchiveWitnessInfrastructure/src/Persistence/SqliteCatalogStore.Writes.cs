@@ -22,7 +22,7 @@ public sealed partial class SqliteCatalogStore :
         if (archiveId == Guid.Empty)
         {
             throw new ArgumentException(
-                LegacyOperationText.Template(OperationReason.ArchiveIdRequired, false),
+                LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_GetRelationshipCandidatesAsync_AnArchiveIdentifierIs_Text, false),
                 nameof(archiveId));
         }
 

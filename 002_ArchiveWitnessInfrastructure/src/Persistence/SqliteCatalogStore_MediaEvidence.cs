@@ -16,7 +16,7 @@ public sealed partial class SqliteCatalogStore
         ArgumentNullException.ThrowIfNull(result);
         ArgumentException.ThrowIfNullOrWhiteSpace(result.Validator);
         ArgumentException.ThrowIfNullOrWhiteSpace(result.PolicyId);
-        if (result.PolicyVersion < 1) throw new ArgumentOutOfRangeException(nameof(result), LegacyOperationText.Template(OperationReason.MediaPolicyVersionInvalid, false));
+        if (result.PolicyVersion < 1) throw new ArgumentOutOfRangeException(nameof(result), LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text, false));
 
         // The writer lock is taken before the connection opens and is held until the commit, so
         // only one save runs at a time.
@@ -31,11 +31,11 @@ public sealed partial class SqliteCatalogStore
         // judged, so these states are rejected without an observation.
         if (result.State is MediaState.Valid or MediaState.Incomplete or MediaState.Invalid
             && sourceFile is null)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.MediaDefinitiveNeedsSource, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaStreamIndex_Text, false));
         // The observation must match the caller's record exactly, both size and UTC write time. A
         // result taken from an older copy of the file is refused here, before anything is written.
         if (sourceFile is not null && (sourceFile.FileSize != file.Size || sourceFile.LastWriteTimeUtc != file.LastWriteTimeUtc))
-            throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.MediaSourceStale, false));
+            throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaStreamIndex_Text, false));
         if (source is not null)
         {
             await using var sourceCheck = connection.CreateCommand();
@@ -67,7 +67,7 @@ public sealed partial class SqliteCatalogStore
             var currentSource = Convert.ToInt64(await sourceCheck.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
             // Anything other than exactly one matching row, including zero for a missing or
             // superseded observation, means the digest cannot back this result.
-            if (currentSource != 1) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.MediaSourceDigestUntrusted, false));
+            if (currentSource != 1) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaStreamIndex_Text, false));
         }
         // The file row is written in the same transaction as the validation, so a failure later on
         // leaves neither behind.
@@ -122,7 +122,7 @@ public sealed partial class SqliteCatalogStore
         // already inserted.
         foreach (var stream in result.Streams ?? [])
         {
-            if (stream.StreamIndex < 0) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ProbeBoundaryInvalid, false));
+            if (stream.StreamIndex < 0) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaStreamIndex_Text, false));
             await using var insertStream = connection.CreateCommand();
             insertStream.Transaction = transaction;
             insertStream.CommandText = """
@@ -156,7 +156,7 @@ public sealed partial class SqliteCatalogStore
     {
         // The public history call rejects the empty GUID. The internal latest-only call passes its
         // ids through unchecked.
-        if (fileId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.MediaFileIdentityRequired, false), nameof(fileId));
+        if (fileId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_GetMediaValidationHistoryAsync_AFileIdentifierIs_Text, false), nameof(fileId));
         return await ReadMediaEvidenceAsync([fileId], latestOnly: false, cancellationToken).ConfigureAwait(false);
     }
     internal Task<IReadOnlyList<MediaValidationEvidence>> GetLatestMediaValidationsAsync(IReadOnlyList<Guid> fileIds, CancellationToken cancellationToken)

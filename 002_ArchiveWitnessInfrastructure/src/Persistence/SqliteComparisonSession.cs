@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
 
@@ -91,23 +92,22 @@ internal sealed class SqliteComparisonSession : IComparisonSession
     private string ChoicesColumn => (_mode == ArchiveSyncMode.Mirror ? "mirror_choices" : "update_choices") + (_includeArchiveData ? "_data" : "");
 
     /// <summary>
-    /// Stored Remove and Copy are shown as RemoveDuplicate and AddDuplicate. ApplyActionAsync maps
-    /// them back the other way, so both mappings must change together.
+    /// Stored actions are shown as they are.
     /// </summary>
-    private string DisplayActionExpression => "CASE " + ActionExpression + " WHEN " + (int)ComparisonAction.Remove + " THEN " + (int)ComparisonAction.RemoveDuplicate + " WHEN " + (int)ComparisonAction.Copy + " THEN " + (int)ComparisonAction.AddDuplicate + " ELSE " + ActionExpression + " END";
+    private string DisplayActionExpression => ActionExpression;
 
     private string Column(ComparisonColumn column) => column switch
     {
-        ComparisonColumn.Left => "left_path",
+        ComparisonColumn.LeftPath => "left_path",
         ComparisonColumn.LeftProtection => "left_protection",
         ComparisonColumn.LeftLocation => "left_location",
         ComparisonColumn.LeftChecksum => "left_checksum",
         ComparisonColumn.Comparison => "comparison",
-        ComparisonColumn.ProposedAction => FormattableString.Invariant($"CAST({DisplayActionExpression} AS TEXT)"),
+        ComparisonColumn.Action => FormattableString.Invariant($"CAST({DisplayActionExpression} AS TEXT)"),
         ComparisonColumn.RightChecksum => "right_checksum",
         ComparisonColumn.RightLocation => "right_location",
         ComparisonColumn.RightProtection => "right_protection",
-        ComparisonColumn.Right => "right_path",
+        ComparisonColumn.RightPath => "right_path",
         ComparisonColumn.Evidence => "evidence",
         ComparisonColumn.RestoreSource => "restore_source",
         ComparisonColumn.LeftExtension => "sync_extension(left_path)",
@@ -152,12 +152,12 @@ internal sealed class SqliteComparisonSession : IComparisonSession
             // rows always remain visible.
             if (column == ComparisonColumn.Comparison && filter.DefaultManifestCoverage is { } coverage)
             {
-                if (coverage is ManifestCoverage.Expected or ManifestCoverage.Both)
+                if (coverage is ManifestCoverage.ManifestSubset or ManifestCoverage.IgnoreUnmatched)
                     parts.Add("(left_path<>'' OR comparison='Review')");
-                if (coverage is ManifestCoverage.Recorded or ManifestCoverage.Both)
+                if (coverage is ManifestCoverage.ArchiveSubset or ManifestCoverage.IgnoreUnmatched)
                     parts.Add("(right_path<>'' OR comparison='Review')");
             }
-            if (filter.Extensions is { Count: > 0 } && column is ComparisonColumn.Left or ComparisonColumn.Right)
+            if (filter.Extensions is { Count: > 0 } && column is ComparisonColumn.LeftPath or ComparisonColumn.RightPath)
             { parts.Add(FormattableString.Invariant($"sync_extension({Column(column)}) IN (SELECT value FROM json_each({parameter}e))")); command.Parameters.AddWithValue(parameter + "e", JsonSerializer.Serialize(filter.Extensions)); }
         }
         // "1" keeps the WHERE clause valid when no filter applies.
@@ -200,7 +200,7 @@ internal sealed class SqliteComparisonSession : IComparisonSession
         {
             // The count cache key is the query with its sort fields reset, so re-sorting or paging
             // reuses the count and only a filter change recounts.
-            string firstRowsSort = JsonSerializer.Serialize(query with { Sort = ComparisonColumn.Left, Descending = false, SortLabels = null, SortCulture = null });
+            string firstRowsSort = JsonSerializer.Serialize(query with { Sort = ComparisonColumn.LeftPath, Descending = false, SortLabels = null, SortCulture = null });
             // The cached count is cleared by SetDefaultsAsync and ApplyActionAsync, because both
             // can change the action column that filters read.
             if (_countPredicate != firstRowsSort)
@@ -231,7 +231,7 @@ internal sealed class SqliteComparisonSession : IComparisonSession
             var rows = new List<ComparisonPageRow>();
             await using (var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false))
                 while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
-                    rows.Add(new(reader.GetInt64(0), JsonSerializer.Deserialize<ComparisonRow>(reader.GetString(1)) ?? throw new InvalidDataException(LegacyOperationText.Template(OperationReason.IndexedRowMissing)), (ComparisonAction)reader.GetInt32(2), reader.GetBoolean(3)));
+                    rows.Add(new(reader.GetInt64(0), JsonSerializer.Deserialize<ComparisonRow>(reader.GetString(1)) ?? throw new InvalidDataException(LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_ReadPageAsync_TheComparisonRowIs_Text)), (ComparisonAction)reader.GetInt32(2), reader.GetBoolean(3)));
             return new ComparisonPage(rows, _matchingCount, _totalCount);
         }, cancellationToken);
     }
@@ -243,7 +243,7 @@ internal sealed class SqliteComparisonSession : IComparisonSession
         // The list of choices for a column ignores that column's own filter, so picking a value
         // does not hide the other values. Extension columns share their filter slot with the path
         // column.
-        var sourceColumn = column == ComparisonColumn.LeftExtension ? ComparisonColumn.Left : column == ComparisonColumn.RightExtension ? ComparisonColumn.Right : column;
+        var sourceColumn = column == ComparisonColumn.LeftExtension ? ComparisonColumn.LeftPath : column == ComparisonColumn.RightExtension ? ComparisonColumn.RightPath : column;
         command.CommandText = $"SELECT DISTINCT {Column(column)} FROM sync_rows WHERE {Where(command, query, sourceColumn)} ORDER BY 1 COLLATE NOCASE;";
         var values = new List<string>();
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
@@ -348,7 +348,7 @@ internal sealed class SqliteComparisonSession : IComparisonSession
         // File differences are appended only when both sides have a file and the summary does not
         // already report an archive data difference.
         string gap = row.Left.File is not null && row.Right.File is not null ? LegacyOperationText.Format(OperationNotice.Join(", ", ArchiveSyncEvidencePolicy.Differences(row.Left.File, row.Right.File)), false) : "";
-        string evidenceSummary = (manifest is null ? row.EvidenceSummary : LegacyOperationText.Format(manifest.Proposal.Notice)) + (gap.Length == 0 || row.EvidenceSummary.Contains(" Archive data differs: ", StringComparison.Ordinal) ? "" : LegacyOperationText.Template(OperationReason.FileGaps) + gap + ".");
+        string evidenceSummary = (manifest is null ? row.EvidenceSummary : LegacyOperationText.Format(manifest.Proposal.Notice)) + (gap.Length == 0 || row.EvidenceSummary.Contains(" Archive data differs: ", StringComparison.Ordinal) ? "" : LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_RowValues_ArchiveDataDiffers_Text) + gap + ".");
         var displayedRow = row with { EvidenceSummary = evidenceSummary };
         // The order of these values must match the column list in CreateRowCommand: the first 13
         // are text and the rest are integers.
@@ -527,9 +527,8 @@ internal sealed class SqliteComparisonSession : IComparisonSession
             // with them.
             command.Parameters.Clear();
             string choicesColumn = ChoicesColumn;
-            // The duplicate actions are display forms of Copy and Remove. A row that does not
-            // offer the duplicate action itself can still accept its plain counterpart.
-            int? replacement = action == ComparisonAction.AddDuplicate ? (int)ComparisonAction.Copy : action == ComparisonAction.RemoveDuplicate ? (int)ComparisonAction.Remove : null;
+            // Every action is stored as shown, so no row accepts a counterpart in its place.
+            int? replacement = null;
             // Choice masks store one bit per action value, for example Copy at value 3 gives 1 <<
             // 3 = 8. Action values must stay below 31 to fit in an int mask.
             int mask = action is null ? 0 : 1 << (int)action;
@@ -560,13 +559,13 @@ internal sealed class SqliteComparisonSession : IComparisonSession
             {
                 // This names the side whose source file must be present for the generic presence
                 // check in the automatic-action reasons.
-                string automaticGap = action is ComparisonAction.AddDuplicate or ComparisonAction.Copy or ComparisonAction.MarkMissing or ComparisonAction.CreateEvidence ? "Left" : "Right";
-                string reason = action is ComparisonAction.MarkMissing or ComparisonAction.RemovePeerFile ? LegacyOperationText.Template(OperationReason.ManualActionUnavailable)
-                    : action is ComparisonAction.ConfigureScope or ComparisonAction.CreateEvidence ? LegacyOperationText.Template(OperationReason.AutomaticActionUnavailable)
+                string automaticGap = action is ComparisonAction.CopyLeftToRight or ComparisonAction.ReplaceRight or ComparisonAction.UpdateEvidenceRight or ComparisonAction.RenameRight ? "Left" : "Right";
+                string reason = action is ComparisonAction.UpdateEvidenceLeft or ComparisonAction.UpdateEvidenceRight ? LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_ApplyActionAsync_EvidenceUpdatesNeedDifferent_Text)
+                    : action is ComparisonAction.RenameLeft or ComparisonAction.RenameRight ? LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_ApplyActionAsync_EvidenceUpdatesNeedDifferent_Text)
                     : $"CASE\n    WHEN comparison='MappingConflict' THEN 'The path has an ambiguous peer mapping.'\n    WHEN left_protection NOT IN ('','Protected') THEN 'The Left file is outside the Protected file scope.'\n    WHEN right_protection NOT IN ('','Protected') THEN 'The Right file is outside the Protected file scope.'\n    WHEN json_extract(payload,'$.{automaticGap}.File.PresenceState') IS NOT {(int)PresenceState.Present} THEN 'The {automaticGap} source file is not present.'\n    ELSE 'This action does not apply to this row. Refresh the comparison or choose another action.'\nEND";
                 // Manifest rows get their own reason ladder. The first matching WHEN decides, so
                 // the scope and conflict checks take precedence over the per-action messages.
-                reason = "CASE WHEN json_type(payload,'$.Manifest')='object' THEN\n    CASE\n        WHEN comparison='Unprotected' THEN 'The archive path is outside Protected file scope.'\n        WHEN comparison='Review' THEN 'Resolve the conflicting checksum-file mappings first.'\n        WHEN right_protection NOT IN ('','Protected') THEN 'The archive file is outside Protected file scope.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.SaveChecksum + " THEN 'This path already has an archive identity; use Save reference checksums instead.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.AddToArchive + " THEN 'This path has no archive identity; use Create expected file and save checksums instead.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.MarkUnexpected + " THEN 'Mark unexpected requires a present Expected archive-only location.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.ForgetMissing + " THEN 'Record missing requires an unlisted Expected archive location.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.AcceptRemoval + " THEN 'Accept removal requires an unlisted Expected file that is already Missing.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.RemoveUnexpected + " THEN 'Remove unexpected record requires an omitted Unexpected path with no newer check.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.RemovePeerFile + " THEN 'Removal requires an eligible, present archive file.'\n        ELSE 'This action is unavailable for this row in the selected import mode or file scope.'\n    END\nELSE " + reason + " END";
+                reason = "CASE WHEN json_type(payload,'$.Manifest')='object' THEN\n    CASE\n        WHEN comparison='Unprotected' THEN 'The archive path is outside Protected file scope.'\n        WHEN comparison='Review' THEN 'Resolve the conflicting checksum-file mappings first.'\n        WHEN right_protection NOT IN ('','Protected') THEN 'The archive file is outside Protected file scope.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.CreateExpectedMissing + " THEN 'This path already has an archive identity; use Save reference checksums instead.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.SaveManifestReference + " THEN 'This path has no archive identity; use Create expected file and save checksums instead.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.MarkUnexpected + " THEN 'Mark unexpected requires a present Expected archive-only location.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.RecordMissing + " THEN 'Record missing requires an unlisted Expected archive location.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.AcceptManifestRemoval + " THEN 'Accept removal requires an unlisted Expected file that is already Missing.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.RemoveUnexpectedRecord + " THEN 'Remove unexpected record requires an omitted Unexpected path with no newer check.'\n        WHEN " + (int)action + "=" + (int)ComparisonAction.RemoveRight + " THEN 'Removal requires an eligible, present archive file.'\n        ELSE 'This action is unavailable for this row in the selected import mode or file scope.'\n    END\nELSE " + reason + " END";
                 // Grouping by the reason text merges rows with the same message into one count.
                 command.CommandText = $"SELECT {reason}, COUNT(*) FROM sync_rows WHERE id IN (SELECT id FROM sync_selection) AND ({choicesColumn} & $mask)=0 GROUP BY 1;";
                 await using var rejectionReader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);

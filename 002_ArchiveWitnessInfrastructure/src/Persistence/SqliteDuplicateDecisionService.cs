@@ -1,3 +1,4 @@
+using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
 using SQLitePCL;
@@ -35,7 +36,7 @@ public sealed class SqliteDuplicateDecisionService : IDuplicateDecisionService
     {
         if (archiveId == Guid.Empty)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveIdentifierRequired, false), nameof(archiveId));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_SqliteDuplicateDecisionService_AuthorizeMembersAsync_AnArchiveIdentifierIs_Text, false), nameof(archiveId));
         }
 
         ArgumentNullException.ThrowIfNull(fileIds);
@@ -52,7 +53,7 @@ public sealed class SqliteDuplicateDecisionService : IDuplicateDecisionService
             .ToArray();
         if (authorizedIds.Length == 0)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.DuplicateAuthorizationMembersRequired, false), nameof(fileIds));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_SqliteDuplicateDecisionService_AuthorizeMembersAsync_AtLeastOneDuplicate_Text, false), nameof(fileIds));
         }
 
         // Holding the writer for the whole method keeps other writers from changing file presence
@@ -80,7 +81,7 @@ public sealed class SqliteDuplicateDecisionService : IDuplicateDecisionService
                 """;
             verify.Parameters.AddWithValue("$fileId", fileId.ToString("D"));
             verify.Parameters.AddWithValue("$archiveId", archiveId.ToString("D"));
-            verify.Parameters.AddWithValue("$present", (int)ImportedFilePresenceState.Present);
+            verify.Parameters.AddWithValue("$present", (int)PresenceState.Present);
             verify.Parameters.AddWithValue("$algorithm", (int)digest.Algorithm);
             verify.Parameters.AddWithValue("$digest", digest.Value);
             if (await verify.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is null)
@@ -113,7 +114,7 @@ public sealed class SqliteDuplicateDecisionService : IDuplicateDecisionService
             await using var promote = live.CreateCommand();
             promote.Transaction = transaction;
             promote.CommandText = "UPDATE files SET duplicate_state = $authorized WHERE id = $fileId;";
-            promote.Parameters.AddWithValue("$authorized", (int)DuplicateStatus.Authorized);
+            promote.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
             promote.Parameters.AddWithValue("$fileId", fileId.ToString("D"));
             await promote.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
@@ -122,7 +123,7 @@ public sealed class SqliteDuplicateDecisionService : IDuplicateDecisionService
         // disposing it without a commit discards nothing of value and no audit entry is written.
         if (acceptedFileIds.Count == 0)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.DuplicateAuthorizationNoEligibleMembers, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteDuplicateDecisionService_AuthorizeMembersAsync_AtLeastOneDuplicate_Text, false));
         }
 
         await using var auditCommand = live.CreateCommand();

@@ -1,5 +1,6 @@
 using System.Runtime.ExceptionServices;
 using System.Text.Json;
+using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using Microsoft.Data.Sqlite;
 
@@ -7,10 +8,11 @@ namespace ArchiveWitness.Infrastructure.Persistence;
 
 public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IArchiveSyncComparisonStore, IManifestComparisonStore
 {
-    public async Task<IComparisonSession> CreateAsync(
-        ChecksumManifestImportProfile profile,
+    public async Task<IComparisonSession> OpenManifestComparisonAsync(
+        ManifestImportProfile profile,
         IReadOnlyList<ChecksumManifestEntry> entries,
-        CancellationToken cancellationToken)
+        CancellationToken cancellationToken,
+        FileScopePolicy? fileScope = null)
     {
         ArgumentNullException.ThrowIfNull(profile);
         ArgumentNullException.ThrowIfNull(entries);
@@ -31,7 +33,7 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
                 // target.
                 query.CommandText = "SELECT relative_path FROM files WHERE archive_id=$archive AND presence_state<>$acceptedMissing;";
                 query.Parameters.AddWithValue("$archive", profile.ArchiveId.ToString("D"));
-                query.Parameters.AddWithValue("$acceptedMissing", (int)FilePresenceState.AcceptedMissing);
+                query.Parameters.AddWithValue("$acceptedMissing", (int)PresenceState.AcceptedMissing);
                 await using SqliteDataReader archiveRows = await query.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
                 while (await archiveRows.ReadAsync(cancellationToken).ConfigureAwait(false))
                 {
@@ -67,7 +69,7 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
                 // for display.
                 group.Add(entry with { RelativePath = comparisonPath, OriginalRelativePath = entry.SourceRelativePath });
             }
-            using CancellationTokenRegistration cancellationRegistration = cancellationToken.Register(() => connection.Interrupt());
+            using CancellationTokenRegistration cancellationRegistration = cancellationToken.Register(() => SQLitePCL.raw.sqlite3_interrupt(connection.Handle));
             await SqliteComparisonSession.CreateStorageAsync(connection, cancellationToken).ConfigureAwait(false);
             await using var transaction = connection.BeginTransaction(deferred: true);
             string? lastPath;
@@ -95,11 +97,11 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
                     DROP TABLE manifest_mapped_paths;
                     """;
                 command.Parameters.AddWithValue("$archive", profile.ArchiveId.ToString("D"));
-                command.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.ExcludedDisk);
+                command.Parameters.AddWithValue("$excluded", (int)FileScopeTreatment.Excluded);
                 // Group keys are the distinct mapped paths, passed as one JSON array and expanded
                 // with json_each instead of one parameter per path.
                 command.Parameters.AddWithValue("$paths", JsonSerializer.Serialize(comparisonGroups.Keys));
-                command.Parameters.AddWithValue("$acceptedMissing", (int)FilePresenceState.AcceptedMissing);
+                command.Parameters.AddWithValue("$acceptedMissing", (int)PresenceState.AcceptedMissing);
                 await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }
 
@@ -138,13 +140,13 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
                     ? []
                     : await GetArchiveFilesAsync(connection, transaction, profile.ArchiveId, cancellationToken, fileIds, retainedOnly: true).ConfigureAwait(false);
                 var archiveFilesById = archiveFiles.ToDictionary(static file => file.FileId);
-                await using SqliteCommand row = SqliteComparisonSession.CreateRowCommand(connection, transaction, allowZeroPlaintext: false);
+                await using SqliteCommand row = SqliteComparisonSession.CreateRowCommand(connection, transaction);
                 foreach ((string path, Guid? fileId, ManifestAcceptedRemoval? acceptedRemoval) in names)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     PeerCatalogFileSnapshot? right = fileId is not null ? archiveFilesById.GetValueOrDefault(fileId.Value) : null;
                     ChecksumManifestEntry[] matches = comparisonGroups.TryGetValue(path, out List<ChecksumManifestEntry>? group)
-                        ? group.Select(static entry => entry with { DigestStatus = ChecksumManifestMatcher.StatusMatch }).ToArray()
+                        ? group.ToArray()
                         : [];
                     // A path needs review when mapping was ambiguous, when entries with
                     // differently spelled paths merged onto it, or when one algorithm appears
@@ -154,17 +156,17 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
                         matches,
                         profile.Mode,
                         profile.Coverage,
-                        profile.CheckTimeUtc ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ProfileEvidenceRequired)),
+                        profile.CheckTimeUtc ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Comparison_SqlitePeerComparisonStore_Manifest_OpenManifestComparisonAsync_ConfirmTheChecksumFile_Text)),
                         duplicateChallenge,
-                        right?.ScopeTreatment ?? (_fileScope ?? FileScopePolicy.Default).Evaluate(path, isDirectory: true),
+                        right?.ScopeTreatment ?? (fileScope ?? FileScopePolicy.Default).Evaluate(path),
                         acceptedRemoval);
                     ComparisonRow comparison = new(
                         profile.Id,
                         0,
                         path,
-                        new(PeerComparisonSideKind.Manifest, matches.FirstOrDefault()?.SourceRelativePath ?? "", null),
-                        new(PeerComparisonSideKind.Archive, right?.RelativePath ?? "", right),
-                        duplicateChallenge ? PeerComparisonStatus.VerificationFailed : right is null ? PeerComparisonStatus.Missing : matches.Length == 0 ? PeerComparisonStatus.Extra : PeerComparisonStatus.Unverified,
+                        new(PeerComparisonSideKind.Left, matches.FirstOrDefault()?.SourceRelativePath ?? "", null),
+                        new(PeerComparisonSideKind.Right, right?.RelativePath ?? "", right),
+                        duplicateChallenge ? PeerComparisonStatus.MappingConflict : right is null ? PeerComparisonStatus.MissingOnRight : matches.Length == 0 ? PeerComparisonStatus.MissingOnLeft : PeerComparisonStatus.NeedsVerification,
                         [],
                         "",
                         null,
@@ -178,18 +180,18 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
                     {
                         Status = decision.Status switch
                         {
-                            "Match" => PeerComparisonStatus.Match,
-                            "Mismatch" => PeerComparisonStatus.Mismatch,
-                            "Missing" when right is null => PeerComparisonStatus.Missing,
-                            "Missing" => PeerComparisonStatus.Extra,
-                            "Missing - Previously removed" => PeerComparisonStatus.Missing,
-                            "Missing from Archive" => PeerComparisonStatus.Missing,
-                            "Unexpected" when right is null => PeerComparisonStatus.Missing,
-                            "Unexpected" => PeerComparisonStatus.Extra,
-                            "Unexpected & Not Found" => PeerComparisonStatus.Extra,
-                            "Review" => PeerComparisonStatus.VerificationFailed,
-                            "Missing from Manifest" => PeerComparisonStatus.Extra,
-                            _ => PeerComparisonStatus.Unverified
+                            "Match" => PeerComparisonStatus.Matching,
+                            "Mismatch" => PeerComparisonStatus.Differing,
+                            "Missing" when right is null => PeerComparisonStatus.MissingOnRight,
+                            "Missing" => PeerComparisonStatus.MissingOnLeft,
+                            "Missing - Previously removed" => PeerComparisonStatus.MissingOnRight,
+                            "Missing from Archive" => PeerComparisonStatus.MissingOnRight,
+                            "Unexpected" when right is null => PeerComparisonStatus.MissingOnRight,
+                            "Unexpected" => PeerComparisonStatus.MissingOnLeft,
+                            "Unexpected & Not Found" => PeerComparisonStatus.MissingOnLeft,
+                            "Review" => PeerComparisonStatus.MappingConflict,
+                            "Missing from Manifest" => PeerComparisonStatus.MissingOnLeft,
+                            _ => PeerComparisonStatus.NeedsVerification
                         }
                     }, decision);
                     // Parameters are filled by position, so RowValues must keep the column order
@@ -216,7 +218,7 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
 
             // The open connection passes to the session, which holds the temp tables, so it is not
             // disposed on success.
-            return new SqliteComparisonSession(connection, profile.Id, ordinal, ArchiveSyncMode.Plain, PeerComparisonSideKind.Manifest, final: true);
+            return new SqliteComparisonSession(connection, profile.Id, ordinal, ArchiveSyncMode.Mirror, PeerComparisonSideKind.Left);
         }
         catch (Exception exception)
         {

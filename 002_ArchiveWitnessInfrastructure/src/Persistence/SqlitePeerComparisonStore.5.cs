@@ -13,7 +13,7 @@ namespace ArchiveWitness.Infrastructure.Persistence;
 /// </summary>
 public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IArchiveSyncComparisonStore, IManifestComparisonStore
 {
-    public async Task<PeerCatalogFileSnapshot?> GetLocalFileAsync(Guid fileId, CancellationToken cancellationToken)
+    public async Task<PeerCatalogFileSnapshot?> GetFileSnapshotAsync(Guid fileId, CancellationToken cancellationToken)
     {
         EnsureIdentifier(fileId, nameof(fileId));
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);

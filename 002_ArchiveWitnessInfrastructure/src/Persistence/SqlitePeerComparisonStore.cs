@@ -70,7 +70,7 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
     {
         if (id == Guid.Empty)
             throw new ArgumentException(
-                LegacyOperationText.Template(OperationReason.IdentifierRequired, false),
+                LegacyOperationText.Template(OperationReason.Comparison_SqlitePeerComparisonStore_EnsureIdentifier_ANonEmptyIdentifier_Text, false),
                 parameterName);
     }
 
@@ -87,60 +87,6 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
     private static DateTimeOffset Parse(string value)
         => DateTimeOffset.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
-    public Task<IComparisonSession> OpenManifestComparisonAsync(
-        ManifestImportProfile profile,
-        IReadOnlyList<ChecksumManifestEntry> entries,
-        CancellationToken cancellationToken,
-        FileScopePolicy? fileScope = null)
-        => Task.Run(async () =>
-        {
-            await using SqliteConnection connection = await _database.OpenConnectionAsync(
-                cancellationToken,
-                null,
-                true).ConfigureAwait(false);
-            // The comparison tables are created before the transaction starts.
-            await SqliteComparisonSession.CreateStorageAsync(connection, cancellationToken).ConfigureAwait(false);
-            await using SqliteTransaction transaction = connection.BeginTransaction(true);
-            ArchiveCatalog left = await GetArchiveAsync(
-                connection, transaction, profile.LeftArchiveId, cancellationToken).ConfigureAwait(false)
-                ?? throw new InvalidOperationException(
-                    LegacyOperationText.Template(OperationReason.ComparisonSubjectMissing, false));
-            ManifestComparisonResult result = ManifestComparisonService.Compare(
-                profile,
-                left,
-                entries,
-                fileScope);
-            await using SqliteCommand rows = SqliteComparisonSession.CreateRowCommand(
-                connection,
-                transaction);
-            foreach (ComparisonRow row in result.Rows)
-            {
-                cancellationToken.ThrowIfCancellationRequested();
-                object?[] values = SqliteComparisonSession.RowValues(row);
-                // Parameters are set by position, so the order returned by RowValues must match
-                // the row command's parameter order.
-                for (int index = 0; index < values.Length; index++)
-                    rows.Parameters[index].Value = values[index];
-                await rows.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-            }
-            await SqliteComparisonSession.IndexNavigationAsync(
-                connection,
-                transaction,
-                cancellationToken).ConfigureAwait(false);
-            await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-            // Manifest comparisons carry no prior sync-root assignments, so an empty list is set
-            // explicitly.
-            result.Summary.SetPriorFileAssignments(Array.Empty<FileBelongsToSyncRoot>());
-            return (IComparisonSession)new SqliteComparisonSession(
-                connection,
-                profile.Id,
-                result.Rows.Count,
-                SyncMode.Project,
-                null,
-                ArchiveSyncStatus.Empty,
-                result: result);
-        }, cancellationToken);
-
     public Task<IComparisonSession> OpenComparisonAsync(Guid linkId, CancellationToken cancellationToken)
         => Task.Run(async () =>
         {
@@ -155,12 +101,12 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
                 await SqliteComparisonSession.CreateStorageAsync(connection, cancellationToken).ConfigureAwait(false);
                 await using SqliteTransaction transaction = connection.BeginTransaction(true);
                 var link = await GetLinkAsync(connection, transaction, linkId, cancellationToken).ConfigureAwait(false)
-                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonLinkMissing, false));
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Comparison_SqlitePeerComparisonStore_CompareAsync_ThePeerLinkNo_Text, false));
                 var mappings = await GetMappingsAsync(connection, transaction, linkId, cancellationToken).ConfigureAwait(false);
                 var left = await GetArchiveAsync(connection, transaction, link.LeftArchiveId, cancellationToken).ConfigureAwait(false)
-                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonLeftArchiveMissing, false));
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Comparison_SqlitePeerComparisonStore_CompareAsync_TheLeftArchiveNo_Text, false));
                 var right = await GetArchiveAsync(connection, transaction, link.RightArchiveId, cancellationToken).ConfigureAwait(false)
-                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonRightArchiveMissing, false));
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Comparison_SqlitePeerComparisonStore_CompareAsync_TheRightArchiveNo_Text, false));
                 IReadOnlyList<OrderedPathMapping> ordered = OrderedPathMappingPolicy.NormalizeAndValidate(
                     mappings.Select(m => new OrderedPathMapping(m.Id, m.Ordinal, m.LeftPrefix, m.RightPrefix)).ToArray(),
                     nameof(mappings));
@@ -344,121 +290,6 @@ CREATE INDEX temp.ix_sync_left ON sync_rows(left_path, id); CREATE INDEX temp.ix
         return paths;
     }
 
-    private static async Task PairAcceptedRenamesAsync(
-        SqliteConnection connection,
-        SqliteTransaction transaction,
-        PeerArchiveLink link,
-        CancellationToken token)
-    {
-        // Each source's candidate query returns at most this many rows. Only the first unclaimed
-        // ones by row id are then considered.
-        const int batchSize = 500;
-        // Sources are rows already marked as moved that lack a file on the side opposite the
-        // accepted archive, so they are waiting for a partner.
-        var sources = new List<(string File, long Row, string Archive)>();
-        await using (var source = connection.CreateCommand())
-        {
-            source.Transaction = transaction;
-            source.CommandText = """
-SELECT file_id || '/' || id, id, accepted_archive
-FROM sync_rows WHERE presence_relationship=$moved
-  AND ((accepted_archive=$left AND right_file_id IS NULL)
-    OR (accepted_archive=$right AND left_file_id IS NULL))
-ORDER BY accepted_archive, id;
-""";
-            source.Parameters.AddWithValue("$moved", (int)PeerPresenceRelationship.PresentMoved);
-            source.Parameters.AddWithValue("$left", link.LeftArchiveId.ToString("D"));
-            source.Parameters.AddWithValue("$right", link.RightArchiveId.ToString("D"));
-            await using var reader = await source.ExecuteReaderAsync(token).ConfigureAwait(false);
-            while (await reader.ReadAsync(token).ConfigureAwait(false))
-                sources.Add((reader.GetString(0), reader.GetInt64(1), reader.GetString(2)));
-        }
-        var claimed = new HashSet<string>(StringComparer.Ordinal);
-        const string target = """
-SELECT (p.archive_id || char(0) || p.relative_path || char(0) || p.state || char(0) || p.current_digest_sha256
-OR p.archive_id || char(0) || p.archived_relative_path || char(0) || p.state || char(0) || p.archived_digest_sha256) AS file_key,
-       q.id AS row_id
-FROM peer_comparison_rows p JOIN sync_rows q
-  ON (p.archive_id=$target AND q.right_file_id IS NULL AND p.relative_path=q.right_path AND p.state='AcceptedRenameModify'
-    AND p.current_digest_sha256<>'' AND p.archived_digest_sha256=q.left_digest_sha256
-    AND q.presence_relationship=$catalogOnlyLeft)
-   OR (p.archive_id=$source AND q.left_file_id IS NULL AND p.archived_relative_path=q.left_path AND p.state='AcceptedRenameModify'
-    AND p.archived_digest_sha256<>'' AND p.current_digest_sha256=q.right_digest_sha256
-    AND q.presence_relationship=$catalogOnlyRight)
-WHERE p.link_id=$link
-ORDER BY row_id
-LIMIT $batch;
-""";
-        await using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.CommandText = target;
-        SqliteParameter archiveParameter = command.Parameters.Add("$target", SqliteType.Text);
-        SqliteParameter sourceArchiveParameter = command.Parameters.Add("$source", SqliteType.Text);
-        command.Parameters.AddWithValue("$link", link.Id.ToString("D"));
-        command.Parameters.AddWithValue("$batch", batchSize);
-        command.Parameters.AddWithValue("$catalogOnlyLeft", (int)PeerPresenceRelationship.OnlyLeft);
-        command.Parameters.AddWithValue("$catalogOnlyRight", (int)PeerPresenceRelationship.OnlyRight);
-        int fileKey = 0;
-        int row = 1;
-        await command.PrepareAsync(token).ConfigureAwait(false);
-        // Sources are handled in the order read, by accepted archive then row id. With contested
-        // targets, the earlier source wins a shared candidate.
-        foreach (var (sourceFile, sourceRow, sourceArchive) in sources)
-        {
-            // Targets are looked for in the archive opposite the source. The source archive id
-            // also goes into $source, so the OR branch that fits the source side is the one that
-            // matches.
-            archiveParameter.Value = sourceArchive == link.LeftArchiveId.ToString("D")
-                ? link.RightArchiveId.ToString("D")
-                : link.LeftArchiveId.ToString("D");
-            sourceArchiveParameter.Value = sourceArchive;
-            var matches = new List<(string File, long Row)>();
-            await using (var reader = await command.ExecuteReaderAsync(token).ConfigureAwait(false))
-            {
-                while (await reader.ReadAsync(token).ConfigureAwait(false))
-                {
-                    token.ThrowIfCancellationRequested();
-                    matches.Add((reader.GetString(fileKey), reader.GetInt64(row)));
-                }
-            }
-            // Only an unambiguous pairing is applied. If two or more unclaimed rows match, or none
-            // do, this source is skipped, so a rename is never guessed between look-alike
-            // candidates.
-            var chosen = matches.Where(match => !claimed.Contains(match.File)).Take(2).ToArray();
-            if (chosen.Length != 1) continue;
-            // Once a target file is claimed, no later source can be paired with it, even though
-            // the query still returns it.
-            claimed.Add(chosen[0].File);
-            await using var update = connection.CreateCommand();
-            update.Transaction = transaction;
-            // The WHERE clause re-checks that the target row is still catalog-only and that its
-            // present side already holds the source file. If not, nothing is updated, which keeps
-            // an already paired row from being overwritten.
-            update.CommandText = """
-UPDATE sync_rows SET accepted_archive=$accepted,
-  presence_relationship=CASE WHEN left_path=right_path THEN $same ELSE $move END,
-  left_file_id=$left, right_file_id=$right
-WHERE id=$target AND presence_relationship IN ($catalogOnlyLeft, $catalogOnlyRight)
-  AND ((left_file_id IS NULL AND $left IS NULL AND right_file_id=$expectedRight)
-    OR (right_file_id IS NULL AND $right IS NULL AND left_file_id=$expectedLeft));
-""";
-            bool leftSource = sourceArchive == link.LeftArchiveId.ToString("D");
-            update.Parameters.AddWithValue("$accepted", sourceArchive);
-            update.Parameters.AddWithValue("$same", (int)PeerPresenceRelationship.PresentSameLocation);
-            update.Parameters.AddWithValue("$move", (int)PeerPresenceRelationship.PresentMoved);
-            // Only the side missing from the target row is filled. The other side's file id must
-            // equal the expected value or the row is left alone.
-            update.Parameters.AddWithValue("$left", leftSource ? sourceFile : DBNull.Value);
-            update.Parameters.AddWithValue("$right", leftSource ? DBNull.Value : sourceFile);
-            update.Parameters.AddWithValue("$expectedLeft", leftSource ? DBNull.Value : sourceFile);
-            update.Parameters.AddWithValue("$expectedRight", leftSource ? sourceFile : DBNull.Value);
-            update.Parameters.AddWithValue("$target", chosen[0].Row);
-            update.Parameters.AddWithValue("$catalogOnlyLeft", (int)PeerPresenceRelationship.OnlyLeft);
-            update.Parameters.AddWithValue("$catalogOnlyRight", (int)PeerPresenceRelationship.OnlyRight);
-            await update.ExecuteNonQueryAsync(token).ConfigureAwait(false);
-        }
-    }
-
     /// <summary>
     /// This builder collects a file's digests, references, media evidence and accepted earlier
     /// paths across several reads, then freezes them into one snapshot.
@@ -550,7 +381,7 @@ WHERE id=$target AND presence_relationship IN ($catalogOnlyLeft, $catalogOnlyRig
                 new Dictionary<FileDigestAlgorithm, string>(ActiveReferences),
                 ArchiveSyncEvidencePolicy.Capture(
                     _fileRole,
-                    PresenceState == PresenceState.Present && VerificationRequirement == VerificationRequirement.None
+                    PresenceState == PresenceState.Present && VerificationRequirement == VerificationRequirement.Current
                         ? _mediaState
                         : MediaState.NotChecked,
                     _size,

@@ -108,7 +108,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     reader.IsDBNull(2) ? null : Guid.Parse(reader.GetString(2)),
                     reader.IsDBNull(3) ? null : Guid.Parse(reader.GetString(3)),
                     reader.IsDBNull(4) ? null : reader.GetString(4),
-                    reader.IsDBNull(5) ? LegacyOperationText.Template(OperationReason.NoError, false) : reader.GetString(5),
+                    reader.IsDBNull(5) ? LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Results_GetJobResultPageAsync_NoAdditionalDetail_Text, false) : reader.GetString(5),
                     reader.IsDBNull(6) ? null : reader.GetString(6)));
         return new(rows, count);
     }
@@ -192,9 +192,9 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
         var message = item.ErrorMessage ?? item.State.ToString();
         var category = item.State switch
         {
-            PersistentJobItemState.Skipped => JobResultCategory.Unchanged,
-            PersistentJobItemState.Deferred or PersistentJobItemState.NotSynchronized => JobResultCategory.Skipped,
-            PersistentJobItemState.Skipped => JobResultCategory.Findings,
+            PersistentJobItemState.Completed => JobResultCategory.Completed,
+            PersistentJobItemState.Skipped => JobResultCategory.Skipped,
+            PersistentJobItemState.Missing => JobResultCategory.Missing,
             _ => JobResultCategory.Errors
         };
         if (item.ResultJson is not null)
@@ -209,13 +209,13 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
             if (values.TryGetValue("IntegrityMismatches", out var integrity) && integrity.GetInt64() > 0 || values.TryGetValue("ManifestCandidateMismatches", out var candidate) && candidate.GetInt64() > 0 || values.TryGetValue("MarkedMissing", out var missing) && missing.GetBoolean() || values.TryGetValue("RemovedObservation", out var removed) && removed.GetBoolean()) category = JobResultCategory.Findings;
             // A result with RequestedStreamCount and State is classified from its media state, and
             // this replaces any category set above, including MissingOrMismatch from the mismatch
-            // counters. Deferred and NotSynchronized items keep Deferred.
-            if (item.State is not PersistentJobItemState.Deferred and not PersistentJobItemState.NotSynchronized && values.TryGetValue("RequestedStreamCount", out _) && values.TryGetValue("State", out var state)) category = (MediaState)state.GetInt32() switch
+            // counters. Skipped items stay skipped.
+            if (item.State is not PersistentJobItemState.Skipped && values.TryGetValue("RequestedStreamCount", out _) && values.TryGetValue("State", out var state)) category = (MediaState)state.GetInt32() switch
             {
-                MediaState.NotChecked => JobResultCategory.Unchanged,
-                MediaState.FastChecksumKnown => JobResultCategory.Findings,
-                MediaState.IntegrityMismatch => JobResultCategory.Findings,
-                MediaState.Valid => JobResultCategory.Skipped,
+                MediaState.NotChecked or MediaState.Unsupported => JobResultCategory.Unchanged,
+                MediaState.Invalid or MediaState.Incomplete => JobResultCategory.Findings,
+                MediaState.Warning => JobResultCategory.Warnings,
+                MediaState.Valid => JobResultCategory.Completed,
                 _ => JobResultCategory.Errors
             };
         }

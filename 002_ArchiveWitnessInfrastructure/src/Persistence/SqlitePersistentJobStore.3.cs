@@ -68,52 +68,6 @@ ON CONFLICT(id) DO UPDATE SET payload_json=excluded.payload_json;
         await write.ExecuteNonQueryAsync(token).ConfigureAwait(false);
     }
 
-    public Task<IArchiveSyncCopyPlan> PrepareSyncCopyAsync(
-        PeerArchiveLink link,
-        ArchiveCatalog left,
-        ArchiveCatalog right,
-        IAsyncEnumerable<Core.Services.ComparisonPageRow> selection,
-        CancellationToken cancellationToken) =>
-        Task.Run<IArchiveSyncCopyPlan>(async () =>
-        {
-            if (link is null || left is null || right is null || selection is null)
-            {
-                throw new ArgumentNullException();
-            }
-
-            await using var connection = await database.OpenAsync(cancellationToken).ConfigureAwait(false);
-            await EnsurePlanSchemaAsync(connection, cancellationToken).ConfigureAwait(false);
-            await using (var clear = connection.CreateCommand())
-            {
-                // Plan id 0 is the single working slot; its old row is removed before the new
-                // metadata is written.
-                clear.CommandText = "DELETE FROM sync_copy_plan WHERE plan_id=0;";
-                await clear.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-            }
-
-            await using (var metadata = connection.CreateCommand())
-            {
-                // The trailing zero and empty-string columns start the plan with blank counters
-                // and status.
-                metadata.CommandText = "INSERT OR REPLACE INTO sync_copy_plan VALUES(0,$link,$path,$time,0,0,'',0);";
-                metadata.Parameters.AddWithValue("$link", link.Id.ToString("D"));
-                // PlanPath may be null and is then stored as SQL NULL.
-                metadata.Parameters.AddWithValue("$path", (object?)link.Parameters.PlanPath ?? (object)DBNull.Value);
-                metadata.Parameters.AddWithValue("$time", DateTimeOffset.UtcNow.ToString("O"));
-                await metadata.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
-            }
-
-            await using var selected = connection.CreateCommand();
-            selected.CommandText = "SELECT 1 FROM sync_copy_files WHERE action=$copy LIMIT 1;";
-            selected.Parameters.AddWithValue("$copy", ComparisonAction.Copy);
-            if (await selected.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is null)
-            {
-                return new PreparedSyncCopyPlan();
-            }
-
-            return new PreparedSyncCopyPlan();
-        }, cancellationToken);
-
     /// <summary>
     /// True only when both sides hold the same algorithms with matching digests; digests compare
     /// case-insensitively so hex in either case matches. Duplicate algorithms in references can
@@ -250,7 +204,7 @@ AND (payload IS NOT NULL)=$canApply ORDER BY id LIMIT $limit OFFSET $offset;
                 // Check-in-archive rows only verify content, so they reserve neither files nor
                 // paths.
                 command.CommandText = "SELECT file_id,path,action,removal_at FROM manifest_plan WHERE payload IS NOT NULL AND action<>$check;";
-                command.Parameters.AddWithValue("$check", (int)ComparisonAction.ManifestCheckInArchive);
+                command.Parameters.AddWithValue("$check", (int)ComparisonAction.CheckFile);
                 await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
                 while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
                 {
@@ -262,14 +216,13 @@ AND (payload IS NOT NULL)=$canApply ORDER BY id LIMIT $limit OFFSET $offset;
 
                     var action = (ComparisonAction)reader.GetInt32(2);
                     // A path is claimed when the row has no file id, copies or removes, or has a
-                    // removal time. Copy also asks for CreateDestination because it may create the
-                    // target.
-                    if (reader.IsDBNull(0) || action is ComparisonAction.Copy or ComparisonAction.RemoveExtra || !reader.IsDBNull(3))
+                    // removal time. A manifest removal also asks to delete the physical file.
+                    if (reader.IsDBNull(0) || action is ComparisonAction.AcceptManifestRemoval or ComparisonAction.RemoveUnexpectedRecord || !reader.IsDBNull(3))
                     {
                         claims.Add(new ResourceClaimDefinition(
                             ResourceKind.RelativePath,
                             ResourceClaimKeys.RelativePath(archive.Id, reader.GetString(1)),
-                            ResourceEffect.Read | ResourceEffect.Write | (action == ComparisonAction.Copy ? ResourceEffect.CreateDestination : 0),
+                            ResourceEffect.ReadContent | ResourceEffect.PhysicalWrite | (action == ComparisonAction.AcceptManifestRemoval ? ResourceEffect.DeletePhysicalFile : 0),
                             reader.GetString(1)));
                     }
                 }

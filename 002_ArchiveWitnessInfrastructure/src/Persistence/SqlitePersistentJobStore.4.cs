@@ -41,7 +41,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                 {
                     ObjectDisposedException.ThrowIf(disposed, this);
                     List<Guid> files = []; List<ResourceClaimDefinition> claims = [];
-                    ResourceEffect write = ResourceEffect.Read | ResourceEffect.Write | ResourceEffect.FileSystem;
+                    ResourceEffect write = ResourceEffect.ReadContent | ResourceEffect.PhysicalWrite | ResourceEffect.PhysicalWrite;
                     // A whole-folder removal takes one subtree claim. Otherwise each file path is
                     // claimed on its own in the loop below.
                     if (entireFolder) claims.Add(new(ResourceKind.RelativePath, ResourceClaimKeys.Subtree(archive.Id, folder), write, folder));
@@ -71,8 +71,8 @@ JOIN files file ON file.id=plan.file_id WHERE file.duplicate_state <> $unique AN
                         // The descriptor is the algorithm enum name, a colon, and the stored
                         // digest text.
                         string descriptor = $"{(FileDigestAlgorithm)groupReader.GetInt32(0)}:{groupReader.GetString(1)}";
-                        claims.Add(new(ResourceKind.DuplicateGroup, ResourceClaimKeys.DuplicateGroup(archive.Id, descriptor), ResourceEffect.Database,
-                            LegacyOperationText.Template(OperationReason.DuplicateMetadataChanged)));
+                        claims.Add(new(ResourceKind.DuplicateGroup, ResourceClaimKeys.DuplicateGroup(archive.Id, descriptor), ResourceEffect.UpdateDuplicateRelationships,
+                            LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_SourceMetadataChangedAfter_Text)));
                     }
                     return new PreparedJobDependencies(files, claims);
                 }
@@ -111,7 +111,7 @@ JOIN files file ON file.id=plan.file_id WHERE file.duplicate_state <> $unique AN
                 ObjectDisposedException.ThrowIf(disposed, this);
                 ValidateJob(job);
                 ArchiveRemovalDefinition definition = JsonSerializer.Deserialize<ArchiveRemovalDefinition>(job.DefinitionJson)
-                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.OperationDefinitionIncompatible));
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_GetPotentialContentReadCandidates_AContentReadingOperation_Text));
                 // A plan can be saved only once. The job must describe exactly this archive,
                 // folder, scope and the counts shown for review, and it must carry a confirmation
                 // time.
@@ -120,7 +120,7 @@ JOIN files file ON file.id=plan.file_id WHERE file.duplicate_state <> $unique AN
                     definition.Archive != archive || definition.Folder != folder || definition.EntireFolder != entireFolder ||
                     definition.Files != Files || definition.Bytes != Bytes || definition.Directories != Directories ||
                     definition.ConfirmedAtUtc == default)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveJobChanged));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteArchiveAsync_TheArchiveChangedBefore_Text));
                 // The writer lock is taken before the transaction starts, so validation and
                 // inserts see no concurrent writes through the runtime.
                 await using IAsyncDisposable writer = await database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
@@ -146,7 +146,7 @@ SELECT EXISTS(SELECT 1 FROM archives WHERE id=$archive AND root_path=$root)
                     validate.Parameters.AddWithValue("$accepted", (int)PresenceState.AcceptedMissing);
                     // Any result other than 1, including NULL, is treated as a catalog change.
                     if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveCatalogChanged));
+                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteArchiveAsync_TheArchiveChangedBefore_Text));
                 }
                 await UpsertJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
                 await InsertAdditionalClaimsAsync(connection, transaction, job, claims, cancellationToken).ConfigureAwait(false);
@@ -165,7 +165,7 @@ SELECT $job, printf('%012d', row_number() OVER (ORDER BY directory, CASE WHEN di
 FROM removal_plan;
 """;
                     command.Parameters.AddWithValue("$job", job.Id.ToString("D")); command.Parameters.AddWithValue("$archive", archive.Id.ToString("D"));
-                    command.Parameters.AddWithValue("$pending", (int)OperationItemState.Pending); command.Parameters.AddWithValue("$at", Format(job.CreatedAtUtc));
+                    command.Parameters.AddWithValue("$pending", (int)PersistentJobItemState.Pending); command.Parameters.AddWithValue("$at", Format(job.CreatedAtUtc));
                     await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
                     // The commit runs only after every insert. The saved flag is set afterwards,
                     // so a failed or cancelled save can be retried.
@@ -186,17 +186,6 @@ FROM removal_plan;
         }
     }
 
-    private sealed partial class SyncCopyPlan : IArchiveSyncCopyPlan
-    {
-        private readonly SqliteDatabaseRuntime database;
-        private readonly SqliteConnection connection;
-        private readonly PeerArchiveLink link;
-        private readonly ArchiveCatalog source, target;
-        private readonly long sourceFiles, sourceBytes, sourceDirectories, optionalMissingFiles, optionalMissingBytes, optionalMissingDirectories, pendingFiles, pendingBytes, blockedBytes;
-        private readonly SemaphoreSlim gate = new(1, 1);
-        private bool saved, disposed;
-    }
-
     private sealed partial class ManifestPlan : IManifestImportPlan
     {
         private async Task SaveJobCoreAsync(PersistentJobRecord job, IReadOnlyList<ResourceClaimDefinition> claims, CancellationToken cancellationToken)
@@ -204,15 +193,15 @@ FROM removal_plan;
             // A repeated save, or an unexpected kind or version, is rejected before anything is
             // deserialized.
             if (_saved || job.Kind != "checksum.manifest-reconcile" || job.DefinitionVersion != 1)
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ManifestJobIncompatible));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text));
             ManifestImportDefinition definition = JsonSerializer.Deserialize<ManifestImportDefinition>(job.DefinitionJson)!;
-            // The file count excludes OutcomeChanged rows, because those are never turned into job
-            // items. The definition needs writes exactly when some row is a RemoveMissing.
-            if (definition.Archive != fpg || definition.Files != fpi - fpk.GetValueOrDefault(ComparisonAction.OutcomeChanged) ||
-                definition.RequiresWrites != fpk.ContainsKey(ComparisonAction.RemoveMissing) ||
-                !job.ArchiveIds.SequenceEqual([fpg.Id]) ||
-                JsonSerializer.Serialize(definition.Profile) != JsonSerializer.Serialize(fph))
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ManifestDefinitionChanged));
+            // The file count excludes CheckFile rows, because those are never turned into job
+            // items. The definition needs writes exactly when some row is an AcceptManifestRemoval.
+            if (definition.Archive != archive || definition.Files != files - counts.GetValueOrDefault(ComparisonAction.CheckFile) ||
+                definition.RequiresWrites != counts.ContainsKey(ComparisonAction.AcceptManifestRemoval) ||
+                !job.ArchiveIds.SequenceEqual([archive.Id]) ||
+                JsonSerializer.Serialize(definition.Profile) != JsonSerializer.Serialize(profile))
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_AcceptedSourceChecksumsChanged_Text));
             // Duplicate claims on the same resource are merged by OR-ing their effects, so
             // coverage can be split across several entries.
             Dictionary<(ResourceKind Kind, string Key), ResourceEffect> provided = claims
@@ -223,10 +212,10 @@ FROM removal_plan;
             // save fails.
             foreach (ResourceClaimDefinition saved in (await ReadDependenciesCoreAsync(cancellationToken).ConfigureAwait(false)).Claims)
                 if ((provided.GetValueOrDefault((saved.ResourceKind, saved.ResourceKey)) & saved.Effects) != saved.Effects)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ManifestJobChanged));
-            await using IAsyncDisposable writer = await fpe.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
-            await using SqliteTransaction transaction = fpf.BeginTransaction();
-            await using (SqliteCommand validate = fpf.CreateCommand())
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text));
+            await using IAsyncDisposable writer = await database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
+            await using SqliteTransaction transaction = connection.BeginTransaction();
+            await using (SqliteCommand validate = connection.CreateCommand())
             {
                 validate.Transaction = transaction;
                 // Returns 1 only if the archive root is unchanged and every actionable plan row
@@ -252,19 +241,19 @@ SELECT EXISTS(SELECT 1 FROM archives WHERE id=$archive AND root_path=$root) AND 
                 NOT EXISTS(SELECT 1 FROM json_each(p.payload,'$.Comparison.Right.File.ActiveReferences') j WHERE lower(j.value)=lower(r.digest) AND
                     CASE j.key WHEN 'Sha256' THEN 0 WHEN 'Sha512' THEN 1 WHEN 'Sha1' THEN 2 WHEN 'Md5' THEN 3 WHEN 'Blake3' THEN 4 END=r.algorithm))))))));
 """;
-                validate.Parameters.AddWithValue("$archive", fpg.Id.ToString("D")); validate.Parameters.AddWithValue("$root", fpg.RootPath);
-                validate.Parameters.AddWithValue("$check", (int)ComparisonAction.OutcomeChanged); validate.Parameters.AddWithValue("$remove", (int)ComparisonAction.RemoveMissing);
-                validate.Parameters.AddWithValue("$removeRecord", (int)ComparisonAction.RemoveMissingRecord);
+                validate.Parameters.AddWithValue("$archive", archive.Id.ToString("D")); validate.Parameters.AddWithValue("$root", archive.RootPath);
+                validate.Parameters.AddWithValue("$check", (int)ComparisonAction.CheckFile); validate.Parameters.AddWithValue("$remove", (int)ComparisonAction.AcceptManifestRemoval);
+                validate.Parameters.AddWithValue("$removeRecord", (int)ComparisonAction.RemoveUnexpectedRecord);
                 validate.Parameters.AddWithValue("$removed", (int)PresenceState.AcceptedMissing);
                 if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchivePlanStateChanged));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteArchiveAsync_TheArchiveChangedBefore_Text));
             }
-            await UpsertJobAsync(fpf, transaction, job, cancellationToken).ConfigureAwait(false);
-            await InsertAdditionalClaimsAsync(fpf, transaction, job, claims, cancellationToken).ConfigureAwait(false);
-            await using SqliteCommand insert = fpf.CreateCommand();
+            await UpsertJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
+            await InsertAdditionalClaimsAsync(connection, transaction, job, claims, cancellationToken).ConfigureAwait(false);
+            await using SqliteCommand insert = connection.CreateCommand();
             insert.Transaction = transaction;
             // Keys are the action prefix plus the zero-padded plan id, and rows are inserted in id
-            // order. RemoveMissing items store a fixed result body in place of the payload.
+            // order. AcceptManifestRemoval items store a fixed result body in place of the payload.
             insert.CommandText = """
 INSERT INTO job_items(job_id,item_key,archive_id,file_id,relative_path,state,attempts,expected_size,expected_last_write_time_utc,
     completed_bytes,result_json,error_kind,error_message,created_at_utc,updated_at_utc,started_at_utc,completed_at_utc)
@@ -274,9 +263,9 @@ SELECT $job,CASE WHEN action=$remove THEN 'remove:' ELSE 'manifest:' END||printf
 FROM manifest_plan WHERE payload IS NOT NULL AND action<>$check ORDER BY id;
 """;
             insert.Parameters.AddWithValue("$job", job.Id.ToString("D"));
-            insert.Parameters.AddWithValue("$archive", fpg.Id.ToString("D"));
-            insert.Parameters.AddWithValue("$remove", (int)ComparisonAction.RemoveMissing);
-            insert.Parameters.AddWithValue("$check", (int)ComparisonAction.OutcomeChanged);
+            insert.Parameters.AddWithValue("$archive", archive.Id.ToString("D"));
+            insert.Parameters.AddWithValue("$remove", (int)ComparisonAction.AcceptManifestRemoval);
+            insert.Parameters.AddWithValue("$check", (int)ComparisonAction.CheckFile);
             // Item timestamps use the confirmation time, not the current clock.
             insert.Parameters.AddWithValue("$now", Format(definition.ConfirmedAtUtc));
             await insert.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -287,7 +276,7 @@ FROM manifest_plan WHERE payload IS NOT NULL AND action<>$check ORDER BY id;
         public async ValueTask DisposeAsync()
         {
             await _gate.WaitAsync().ConfigureAwait(false);
-            try { if (!_disposed) { _disposed = true; await fpf.DisposeAsync().ConfigureAwait(false); } }
+            try { if (!_disposed) { _disposed = true; await connection.DisposeAsync().ConfigureAwait(false); } }
             finally { _gate.Release(); }
         }
 
@@ -299,7 +288,7 @@ FROM manifest_plan WHERE payload IS NOT NULL AND action<>$check ORDER BY id;
                 try
                 {
                     ObjectDisposedException.ThrowIf(_disposed, this);
-                    using CancellationTokenRegistration interrupt = token.Register(() => SQLitePCL.raw.sqlite3_interrupt(fpf.Handle));
+                    using CancellationTokenRegistration interrupt = token.Register(() => SQLitePCL.raw.sqlite3_interrupt(connection.Handle));
                     return await action().ConfigureAwait(false);
                 }
                 finally { _gate.Release(); }

@@ -8,16 +8,20 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
 {
     private sealed partial class SyncCopyPlan : IArchiveSyncCopyPlan, IPreparedJobPlan, IAsyncDisposable
     {
+        private readonly SemaphoreSlim _gate = new(1, 1);
+        private bool _saved;
+        private bool _disposed;
+
         /// <summary>
         /// Builds the lock set for the planned copy from every row of sync_copy_plan; each resource
         /// is keyed by kind and key so a later claim on the same key overwrites an earlier one
         /// instead of duplicating it.
         /// </summary>
-        public async Task<PreparedJobDependencies> GetDependenciesAsync(CancellationToken cancellationToken)
+        private async Task<PreparedJobDependencies> ReadDependenciesCoreAsync(CancellationToken cancellationToken)
         {
             var fileIds = new List<Guid>();
             var resources = new Dictionary<(ResourceKind Kind, string Key), ResourceClaimDefinition>();
-            await using var command = _connection.CreateCommand();
+            await using var command = connection.CreateCommand();
             command.CommandText = "SELECT source_id,source_archive,target_archive,target_path,payload,reference_json,target_id FROM sync_copy_plan;";
             await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
@@ -27,9 +31,9 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                 var change = JsonSerializer.Deserialize<ArchiveSyncFileChange>(document.RootElement.GetProperty("SyncChange"));
                 // Deleting or replacing an existing target modifies a file; every other action
                 // creates one.
-                var effect = change.Action is ArchiveSyncFileAction.DeleteTargetThenCopyFromSource or ArchiveSyncFileAction.ReplaceIfDigestDiffers
-                    ? ResourceEffect.WriteArchivePath | ResourceEffect.ModifyFile | ResourceEffect.WriteReport
-                    : ResourceEffect.WriteArchivePath | ResourceEffect.CreateFile | ResourceEffect.WriteReport;
+                var effect = change.Action is ComparisonAction.ReplaceLeft or ComparisonAction.ReplaceRight
+                    ? ResourceEffect.UpdateLocation | ResourceEffect.PhysicalWrite | ResourceEffect.UpdateMetadata
+                    : ResourceEffect.UpdateLocation | ResourceEffect.PhysicalWrite | ResourceEffect.UpdateMetadata;
                 // A target id is present only when a file already sits at the target path; that
                 // file is then both locked and listed.
                 if (!reader.IsDBNull(6))
@@ -41,20 +45,21 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                 }
                 var pathKey = ResourceClaimKeys.RelativePath(Guid.Parse(reader.GetString(2)), reader.GetString(3));
                 resources[(ResourceKind.RelativePath, pathKey)] = new(ResourceKind.RelativePath, pathKey, effect, reader.GetString(3));
-                if (change.Action is ArchiveSyncFileAction.CreateTarget or ArchiveSyncFileAction.CreateTargetDirectory)
+                if (change.Action is ComparisonAction.CopyLeftToRight or ComparisonAction.CopyRightToLeft)
                 {
-                    var parent = ResourceClaimKeys.RelativePath(change.Target.ArchiveId, change.Target.RelativePath);
-                    resources[(ResourceKind.RelativePath, parent)] = new(ResourceKind.RelativePath, parent, ResourceEffect.WriteArchivePath | ResourceEffect.CreateFile | ResourceEffect.WriteReport, change.Target.RelativePath);
+                    // A copy to an empty path has no reviewed target; the planned path stands in.
+                    var parent = ResourceClaimKeys.RelativePath(change.Target?.ArchiveId ?? Guid.Parse(reader.GetString(2)), change.Target?.RelativePath ?? reader.GetString(3));
+                    resources[(ResourceKind.RelativePath, parent)] = new(ResourceKind.RelativePath, parent, ResourceEffect.UpdateLocation | ResourceEffect.PhysicalWrite | ResourceEffect.UpdateMetadata, change.Target?.RelativePath ?? reader.GetString(3));
                 }
                 if (change.MasterArchiveId is { } masterId)
                 {
-                    var master = change.MasterRegion.Length == 0
+                    var master = string.IsNullOrEmpty(change.MasterRegion)
                         ? ResourceClaimKeys.Archive(masterId)
-                        : ResourceClaimKeys.RelativePath(masterId, change.MasterRegion.TrimEnd('/', '\\') + "/");
+                        : ResourceClaimKeys.RelativePath(masterId, change.MasterRegion!.TrimEnd('/', '\\') + "/");
                     // With no master region the whole master archive is held for scanning;
                     // otherwise only the region, normalised to one trailing slash so "a/" and
                     // "a\\" give the same key.
-                    resources[(change.MasterRegion.Length == 0 ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master)] = new(change.MasterRegion.Length == 0 ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master, ResourceEffect.Scan, LegacyOperationText.Template(OperationReason.MasterArchiveReadLock, false));
+                    resources[(string.IsNullOrEmpty(change.MasterRegion) ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master)] = new(string.IsNullOrEmpty(change.MasterRegion) ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master, ResourceEffect.ReadContent, LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterArchiveChanged_Text, false));
                 }
                 foreach (var digest in JsonSerializer.Deserialize<FileDigestReference[]>(reader.GetString(5))!
                     .Select(reference => new FileDigestValue(reference.Algorithm, reference.Digest))
@@ -65,10 +70,10 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                 {
                     // Every digest locks its duplicate group in both the source and the target
                     // archive, since the copy can change group membership on either side.
-                    foreach (var id in new[] { _source.Id, _target.Id })
+                    foreach (var id in new[] { left.Id, right.Id })
                     {
                         var digestKey = ResourceClaimKeys.DuplicateGroup(id, $"{digest.Algorithm}:{digest.Value}");
-                        resources[(ResourceKind.DuplicateGroup, digestKey)] = new(ResourceKind.DuplicateGroup, digestKey, ResourceEffect.ModifyMetadata, LegacyOperationText.Template(OperationReason.DuplicateIdentityRecalculation, false));
+                        resources[(ResourceKind.DuplicateGroup, digestKey)] = new(ResourceKind.DuplicateGroup, digestKey, ResourceEffect.UpdateMetadata, LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_TheReviewedSourceIdentity_Text, false));
                     }
                 }
             }

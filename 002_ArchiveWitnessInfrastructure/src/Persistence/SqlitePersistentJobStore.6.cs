@@ -52,7 +52,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                 await foreach (ComparisonPageRow row in selection.WithCancellation(cancellationToken).ConfigureAwait(false))
                 {
                     ComparisonAction action = row.Action;
-                    bool reviewOnly = action is ComparisonAction.Unchanged or ComparisonAction.Identical;
+                    bool reviewOnly = action is ComparisonAction.Skip or ComparisonAction.Review;
                     // Unchanged and identical rows are counted but get no row in the table unless
                     // the review includes them.
                     if (reviewOnly && !includeUnchangedInReview) { ++unchanged; continue; }
@@ -63,21 +63,21 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     if (comparison.Manifest is null || comparison.MappingId != profile.Id ||
                         comparison.Manifest.Mode != profile.Mode || comparison.Manifest.Coverage != profile.Coverage ||
                         comparison.Manifest.CheckTimeUtc != profile.CheckTimeUtc || (comparison.Right.File is { } peer && peer.ArchiveId != archive.Id))
-                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ManifestContextMismatch));
+                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Manifest_PrepareManifestImportAsync_ASelectedManifestAction_Text));
                     ManifestComparisonDecision decision = ManifestComparisonPolicy.Evaluate(comparison);
                     bool unavailable = !decision.Proposal.Choices.Contains(action);
                     // An action the policy does not offer fails the plan outright, but in review
                     // mode it is kept as a review-only row that carries its explanation.
-                    if (unavailable && !includeUnchangedInReview) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ManifestContextMismatch));
+                    if (unavailable && !includeUnchangedInReview) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Manifest_PrepareManifestImportAsync_ASelectedManifestAction_Text));
                     reviewOnly |= unavailable;
                     // Precedence makes this !reviewOnly && (action is any of the four), so
                     // review-only rows never add to the affected algorithms.
-                    if (!reviewOnly && action is ComparisonAction.Changed or ComparisonAction.Removed or ComparisonAction.RemovedDueToChange or ComparisonAction.RemovedButKept)
+                    if (!reviewOnly && action is ComparisonAction.SaveManifestReference or ComparisonAction.RecordAndSaveManifestReference or ComparisonAction.CreateExpectedMissing or ComparisonAction.AcceptManifestRemoval)
                         manifestAlgorithms.UnionWith(comparison.Manifest.Entries.Select(entry => entry.Algorithm));
                     // A stored digest is reusable only when the catalog file is still present and
                     // holds an active reference for an algorithm that the manifest supplies and
                     // the policy configures.
-                    if (!reviewOnly && action is ComparisonAction.Changed or ComparisonAction.RemovedButKept)
+                    if (!reviewOnly && action is ComparisonAction.SaveManifestReference or ComparisonAction.RecordAndSaveManifestReference)
                     {
                         PeerCatalogFileSnapshot? existing = comparison.Right.File;
                         if (existing is not null && existing.PresenceState != PresenceState.AcceptedMissing &&
@@ -102,7 +102,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     // Only planned rows carry a serialized payload; review-only rows keep a null
                     // one.
                     insert.Parameters[3].Value = !reviewOnly ? JsonSerializer.Serialize(new ManifestImportItem(action, comparison)) : DBNull.Value;
-                    insert.Parameters[4].Value = Db(acceptance?.AcceptedAtUtc);
+                    insert.Parameters[4].Value = acceptance?.AcceptedAtUtc is { } acceptedAt ? Format(acceptedAt) : DBNull.Value;
                     // Detail is null outside review mode; in review mode an unchanged row gets an
                     // empty string instead of an explanation.
                     insert.Parameters[5].Value = includeUnchangedInReview
@@ -113,7 +113,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     insert.Parameters[6].Value = comparison.Manifest.Entries.FirstOrDefault()?.SourceRelativePath ?? "";
                     // Added-in-subset rows that have no catalog file get an empty archive path
                     // rather than the comparison key.
-                    insert.Parameters[7].Value = comparison.Right.File?.RelativePath ?? (!reviewOnly && action != ComparisonAction.AddedInSubset ? comparison.RelativeKey : "");
+                    insert.Parameters[7].Value = comparison.Right.File?.RelativePath ?? (!reviewOnly && action != ComparisonAction.CreateExpectedMissing ? comparison.RelativeKey : "");
                     await insert.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
                     if (reviewOnly) ++unchanged; else { counts[action] = counts.GetValueOrDefault(action) + 1; ++planned; }
                 }

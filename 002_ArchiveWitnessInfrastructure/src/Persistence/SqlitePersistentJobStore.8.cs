@@ -105,9 +105,9 @@ public sealed partial class SqlitePersistentJobStore :
             CultureInfo.CurrentCulture,
             "archive_id || ':' || lower({0}) || ':' || lower(current_digest)",
             string.Concat(
-                LegacyOperationText.Template(OperationReason.DigestAlgorithmCaseStart, false),
+                LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_CaseCurrentDigestAlgorithm_Text, false),
                 digestName,
-                LegacyOperationText.Template(OperationReason.DigestAlgorithmCaseEnd, false)));
+                LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_CaseCurrentDigestAlgorithm_Text, false)));
         // Backslashes (char 92) are turned into forward slashes and the path is lowercased, so
         // "A\b.txt" and "a/B.txt" in the same archive give one key and collide in the path checks.
         string relativePathKey = "archive_id || ':' || lower(replace(relative_path, char(92), '/'))";
@@ -125,7 +125,7 @@ public sealed partial class SqlitePersistentJobStore :
             conflict.CommandText =
                 $"""
                 SELECT owner.name FROM jobs AS owner WHERE owner.id != $job
-                  AND owner.state IN ({(int)JobState.Pending},{(int)JobState.Scheduled},{(int)JobState.Ready},{(int)JobState.Running},{(int)JobState.Pausing},{(int)JobState.CancelRequested},{(int)JobState.Cancelling})
+                  AND owner.state IN ({ActiveJobStatesSql})
                   AND (EXISTS (SELECT 1 FROM job_items AS item JOIN selected_job_files AS selected ON selected.id=item.file_id WHERE item.job_id=owner.id)
                     OR EXISTS (SELECT 1 FROM job_resource_claims AS claim WHERE claim.job_id=owner.id
                         AND (claim.effect_mask & $effects) != 0
@@ -141,9 +141,9 @@ public sealed partial class SqlitePersistentJobStore :
             // The conflict check always tests the read, update, overwrite, move, copy, inspect,
             // acquire, verify and delete bits on top of the selection's own effects, so an owner
             // claim with any of them blocks this job even when the selection asks for less.
-            long strongEffects = (long)selection.Effects | (long)(ResourceEffect.Read | ResourceEffect.Update | ResourceEffect.Overwrite |
-                ResourceEffect.Move | ResourceEffect.Copy | ResourceEffect.Inspect |
-                ResourceEffect.Acquire | ResourceEffect.Verify | ResourceEffect.Delete);
+            long strongEffects = (long)selection.Effects | (long)(ResourceEffect.ReadContent | ResourceEffect.UpdateMetadata | ResourceEffect.PhysicalWrite |
+                ResourceEffect.UpdateLocation | ResourceEffect.PhysicalWrite | ResourceEffect.ReadContent |
+                ResourceEffect.ReadContent | ResourceEffect.UpdateCalculatedChecksum | ResourceEffect.DeletePhysicalFile);
             conflict.Parameters.AddWithValue("$effects", strongEffects);
             conflict.Parameters.AddWithValue("$groups", selection.IncludeDuplicateGroups ? 1 : 0);
             // A conflict throws before commit, so the disposed transaction rolls back the job row
@@ -151,7 +151,7 @@ public sealed partial class SqlitePersistentJobStore :
             if (await conflict.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is string owner)
                 throw new InvalidOperationException(string.Format(
                     CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.SelectionOwnedByActiveJob, false),
+                    LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_CaseCurrentDigestAlgorithm_Text, false),
                     owner));
         }
 
@@ -202,7 +202,7 @@ public sealed partial class SqlitePersistentJobStore :
                 """;
             command.Parameters.AddWithValue("$jobId", job.Id.ToString("D"));
             command.Parameters.AddWithValue("$itemKeyPrefix", selection.ItemKeyPrefix ?? string.Empty);
-            command.Parameters.AddWithValue("$pending", (int)ItemOutcome.NotFinished);
+            command.Parameters.AddWithValue("$pending", (int)PersistentJobItemState.Pending);
             command.Parameters.AddWithValue("$createdAtUtc", Format(job.CreatedAtUtc));
             await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }

@@ -154,31 +154,113 @@ public sealed partial class SqlitePersistentJobStore
         await using var command = connection.CreateCommand();
         command.CommandText = $"SELECT {ItemColumns} FROM job_items WHERE job_id = $jobId ORDER BY item_key;";
         command.Parameters.AddWithValue("$jobId", jobId.ToString("D"));
-        var items = new List<PersistentJobItemRecord>();
+        return await ReadItemsAsync(command, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Items in one transaction: either every item of the batch is saved or none is.
+    /// </summary>
+    public async Task SaveJobItemsAsync(IReadOnlyList<PersistentJobItemRecord> items, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(items);
+        if (items.Count == 0) return;
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction();
+        foreach (var item in items)
+        {
+            ArgumentNullException.ThrowIfNull(item);
+            await LocationAwareCatalogStore.SaveJobItemAsync(connection, transaction, item, cancellationToken).ConfigureAwait(false);
+        }
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Keyset page by item key in ordinal order (SQLite's binary collation), starting strictly
+    /// after afterItemKey; null starts at the first item.
+    /// </summary>
+    public async Task<IReadOnlyList<PersistentJobItemRecord>> GetJobItemsPageAsync(Guid jobId, string? afterItemKey, int limit, CancellationToken cancellationToken)
+    {
+        ArgumentOutOfRangeException.ThrowIfNegativeOrZero(limit);
+        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = $"SELECT {ItemColumns} FROM job_items WHERE job_id = $jobId AND ($after IS NULL OR item_key > $after) ORDER BY item_key LIMIT $limit;";
+        command.Parameters.AddWithValue("$jobId", jobId.ToString("D"));
+        command.Parameters.AddWithValue("$after", (object?)afterItemKey ?? DBNull.Value);
+        command.Parameters.AddWithValue("$limit", limit);
+        return await ReadItemsAsync(command, cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>The distinct file ids the job's items name; items without a file are left out.</summary>
+    public async Task<IReadOnlyList<Guid>> GetJobItemFileIdsAsync(Guid jobId, CancellationToken cancellationToken)
+    {
+        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "SELECT DISTINCT file_id FROM job_items WHERE job_id = $jobId AND file_id IS NOT NULL ORDER BY file_id;";
+        command.Parameters.AddWithValue("$jobId", jobId.ToString("D"));
+        var ids = new List<Guid>();
         await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
         while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
         {
-            items.Add(new PersistentJobItemRecord(
-                Guid.Parse(reader.GetString(0)),
-                reader.GetString(1),
-                reader.IsDBNull(2) ? null : Guid.Parse(reader.GetString(2)),
-                reader.IsDBNull(3) ? null : Guid.Parse(reader.GetString(3)),
-                reader.IsDBNull(4) ? null : reader.GetString(4),
-                (PersistentJobItemState)reader.GetInt32(5),
-                reader.GetInt32(6),
-                reader.GetInt64(7),
-                reader.IsDBNull(8) ? null : Parse(reader.GetString(8)),
-                reader.GetInt64(9),
-                reader.IsDBNull(10) ? null : reader.GetString(10),
-                reader.IsDBNull(11) ? null : reader.GetString(11),
-                reader.IsDBNull(12) ? null : reader.GetString(12),
-                Parse(reader.GetString(13)),
-                Parse(reader.GetString(14)),
-                reader.IsDBNull(15) ? null : Parse(reader.GetString(15)),
-                reader.IsDBNull(16) ? null : Parse(reader.GetString(16))));
+            ids.Add(Guid.Parse(reader.GetString(0)));
         }
+        return ids;
+    }
 
-        return items;
+    /// <summary>
+    /// Stores each result as a "job.file_result" audit event, the shape the job results query
+    /// (GetJobResultCountsAsync / GetJobResultPageAsync) reads back. An archive or file the catalogue
+    /// no longer holds is kept in the payload only, so the foreign keys never refuse a result.
+    /// </summary>
+    public async Task SaveJobResultsAsync(Guid jobId, IReadOnlyList<JobFileResult> results, CancellationToken cancellationToken)
+    {
+        ArgumentNullException.ThrowIfNull(results);
+        if (results.Count == 0) return;
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction();
+        var occurredAt = Format(DateTimeOffset.UtcNow);
+        foreach (var result in results)
+        {
+            await using var command = connection.CreateCommand();
+            command.Transaction = transaction;
+            command.CommandText = """
+                INSERT INTO audit_events(id, occurred_at_utc, event_type, archive_id, file_id, payload_json)
+                VALUES ($id, $at, 'job.file_result',
+                    (SELECT id FROM archives WHERE id = $archive),
+                    (SELECT id FROM files WHERE id = $file),
+                    $payload);
+                """;
+            command.Parameters.AddWithValue("$id", Guid.CreateVersion7().ToString("D"));
+            command.Parameters.AddWithValue("$at", occurredAt);
+            command.Parameters.AddWithValue("$archive", result.ArchiveId?.ToString("D") ?? (object)DBNull.Value);
+            command.Parameters.AddWithValue("$file", result.FileId?.ToString("D") ?? (object)DBNull.Value);
+            command.Parameters.AddWithValue("$payload", JsonSerializer.Serialize(new
+            {
+                JobId = jobId.ToString("D"),
+                Category = (int)result.Category,
+                result.ItemKey,
+                ArchiveId = result.ArchiveId?.ToString("D"),
+                FileId = result.FileId?.ToString("D"),
+                result.RelativePath,
+                result.Message,
+                result.ArchiveRoot,
+            }));
+            await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        }
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
+    }
+
+    /// <summary>Keeps the start-up resume prompt from offering this job again, or allows it again.</summary>
+    public async Task SetResumePromptSuppressedAsync(Guid jobId, bool suppressed, CancellationToken cancellationToken)
+    {
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
+        await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var command = connection.CreateCommand();
+        command.CommandText = "UPDATE jobs SET resume_prompt_suppressed = $suppressed WHERE id = $id;";
+        command.Parameters.AddWithValue("$suppressed", suppressed ? 1 : 0);
+        command.Parameters.AddWithValue("$id", jobId.ToString("D"));
+        await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>Removes the job; its items and claims go with it through the foreign keys.</summary>
@@ -254,6 +336,36 @@ public sealed partial class SqlitePersistentJobStore
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 
+    private static async Task<IReadOnlyList<PersistentJobItemRecord>> ReadItemsAsync(SqliteCommand command, CancellationToken cancellationToken)
+    {
+        var items = new List<PersistentJobItemRecord>();
+        await using var reader = await command.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
+        while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
+        {
+            items.Add(new PersistentJobItemRecord(
+                Guid.Parse(reader.GetString(0)),
+                reader.GetString(1),
+                reader.IsDBNull(2) ? null : Guid.Parse(reader.GetString(2)),
+                reader.IsDBNull(3) ? null : Guid.Parse(reader.GetString(3)),
+                reader.IsDBNull(4) ? null : reader.GetString(4),
+                (PersistentJobItemState)reader.GetInt32(5),
+                reader.GetInt32(6),
+                reader.GetInt64(7),
+                reader.IsDBNull(8) ? null : Parse(reader.GetString(8)),
+                reader.GetInt64(9),
+                reader.IsDBNull(10) ? null : reader.GetString(10),
+                reader.IsDBNull(11) ? null : reader.GetString(11),
+                reader.IsDBNull(12) ? null : reader.GetString(12),
+                Parse(reader.GetString(13)),
+                Parse(reader.GetString(14)),
+                reader.IsDBNull(15) ? null : Parse(reader.GetString(15)),
+                reader.IsDBNull(16) ? null : Parse(reader.GetString(16))));
+        }
+
+        return items;
+    }
+
+
     private static async Task<IReadOnlyList<PersistentJobRecord>> ReadJobsAsync(SqliteCommand command, CancellationToken cancellationToken)
     {
         var jobs = new List<PersistentJobRecord>();
@@ -301,7 +413,7 @@ public sealed partial class SqlitePersistentJobStore
 
     private static void ValidateJob(PersistentJobRecord job)
     {
-        if (job.Id == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Sqlite885), nameof(job));
+        if (job.Id == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_ValidateJob_AJobIdentifierIs_Text), nameof(job));
         ArgumentException.ThrowIfNullOrWhiteSpace(job.Kind, nameof(job));
         ArgumentNullException.ThrowIfNull(job.Name, nameof(job));
         ArgumentNullException.ThrowIfNull(job.DefinitionJson, nameof(job));
@@ -327,4 +439,40 @@ public sealed partial class SqlitePersistentJobStore
     private static string Format(DateTimeOffset value) => value.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
 
     private static DateTimeOffset Parse(string value) => DateTimeOffset.Parse(value, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+
+    /// <summary>
+    /// Adds the claims to the job inside the caller's transaction; a claim already held on the
+    /// same resource gains the new effects.
+    /// </summary>
+    internal static async Task InsertAdditionalClaimsAsync(
+        SqliteConnection connection,
+        SqliteTransaction transaction,
+        PersistentJobRecord job,
+        IReadOnlyList<ResourceClaimDefinition> claims,
+        CancellationToken cancellationToken)
+    {
+        await using var insert = connection.CreateCommand();
+        insert.Transaction = transaction;
+        insert.CommandText = """
+            INSERT INTO job_resource_claims(job_id, resource_kind, resource_key, effect_mask, display_name, created_at_utc)
+            VALUES ($jobId, $resourceKind, $resourceKey, $effectMask, $displayName, $createdAtUtc)
+            ON CONFLICT(job_id, resource_kind, resource_key) DO UPDATE SET
+                effect_mask = job_resource_claims.effect_mask | excluded.effect_mask,
+                display_name = COALESCE(job_resource_claims.display_name, excluded.display_name);
+            """;
+        var kind = insert.Parameters.Add("$resourceKind", SqliteType.Text);
+        var key = insert.Parameters.Add("$resourceKey", SqliteType.Text);
+        var effects = insert.Parameters.Add("$effectMask", SqliteType.Integer);
+        var display = insert.Parameters.Add("$displayName", SqliteType.Text);
+        insert.Parameters.AddWithValue("$jobId", job.Id.ToString("D"));
+        insert.Parameters.AddWithValue("$createdAtUtc", Format(job.CreatedAtUtc));
+        foreach (var claim in claims.Select(ValidateClaim))
+        {
+            kind.Value = claim.ResourceKind.ToString();
+            key.Value = claim.ResourceKey;
+            effects.Value = (long)claim.Effects;
+            display.Value = (object?)claim.DisplayName ?? DBNull.Value;
+            await insert.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        }
+    }
 }

@@ -74,20 +74,20 @@ public sealed partial class SqlitePersistentJobStore
                 (SyncArchiveStatus && authorityChanges > 0 && !definition.AdoptSourceVersions) || (!SyncArchiveStatus && definition.AdoptSourceVersions) ||
                 ((definition.OverwriteWithoutRecoveryArchives?.Any(id => !definition.TargetArchiveIds.Contains(id) || id != left.Id && id != right.Id)) is true) ||
                 definition.ConfirmedAtUtc == default ||
-                !job.ArchiveIds.ToHashSet().SetEquals([left.Id, right.Id])) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.SyncPlanLegacy));
+                !job.ArchiveIds.ToHashSet().SetEquals([left.Id, right.Id])) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text));
             // Claims for the same resource are merged by OR-ing their effects, so the needed
             // effects may be spread across several claims.
             var provided = claims.GroupBy(claim => (claim.ResourceKind, claim.ResourceKey)).ToDictionary(group => group.Key, group => group.Aggregate(ResourceEffect.None, (effects, claim) => effects | claim.Effects));
             // Each claim the plan needs must be fully covered by the merged effects for its
             // resource. Partial coverage is rejected.
-            foreach (var claim in (await ReadDependenciesCoreAsync(cancellationToken).ConfigureAwait(false)).Claims) if ((provided.GetValueOrDefault((claim.ResourceKind, claim.ResourceKey)) & claim.Effects) != claim.Effects) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.SyncPlanClaimsMissing));
+            foreach (var claim in (await ReadDependenciesCoreAsync(cancellationToken).ConfigureAwait(false)).Claims) if ((provided.GetValueOrDefault((claim.ResourceKind, claim.ResourceKey)) & claim.Effects) != claim.Effects) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_RestoreFromPeerAsync_TheMissingTargetPath_Text));
             await using (var destinations = connection.CreateCommand())
             {
                 // Every destination that receives a change must be listed as a target. Actions 8
                 // and 9 change nothing at their target, so they are excluded.
                 destinations.CommandText = "SELECT DISTINCT target_archive FROM sync_copy_plan WHERE action NOT IN (8,9);";
                 await using var reader = await destinations.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) if (!definition.TargetArchiveIds.Contains(Guid.Parse(reader.GetString(0)))) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.SyncPlanTargetMismatch));
+                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) if (!definition.TargetArchiveIds.Contains(Guid.Parse(reader.GetString(0)))) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_EnsureReviewedMetadataMatches_TheTargetChangedAfter_Text));
             }
             // The writer lock is taken before the transaction begins, so the check, the upsert and
             // the item insert see no concurrent write in between.
@@ -131,10 +131,10 @@ public sealed partial class SqlitePersistentJobStore
                 validate.Parameters.AddWithValue("$link", link.Id.ToString("D")); validate.Parameters.AddWithValue("$revision", Format(link.UpdatedAtUtc));
                 validate.Parameters.AddWithValue("$left", left.Id.ToString("D")); validate.Parameters.AddWithValue("$right", right.Id.ToString("D"));
                 validate.Parameters.AddWithValue("$leftRoot", left.RootPath); validate.Parameters.AddWithValue("$rightRoot", right.RootPath);
-                validate.Parameters.AddWithValue("$present", (int)ArchiveFilePresenceState.Present); validate.Parameters.AddWithValue("$match", (int)ArchiveStatusConfirmation.Match);
-                validate.Parameters.AddWithValue("$protected", (int)FileScopeTreatment.Protected); validate.Parameters.AddWithValue("$expected", (int)ArchiveLocationRole.ExpectedWorkingCopy);
-                validate.Parameters.AddWithValue("$acceptedMissing", (int)ArchiveFilePresenceState.AcceptedMissing);
-                if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ComparisonChanged));
+                validate.Parameters.AddWithValue("$present", (int)PresenceState.Present); validate.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
+                validate.Parameters.AddWithValue("$protected", (int)FileScopeTreatment.Protected); validate.Parameters.AddWithValue("$expected", (int)LocationRole.Expected);
+                validate.Parameters.AddWithValue("$acceptedMissing", (int)PresenceState.AcceptedMissing);
+                if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_AcceptedSourceChecksumsChanged_Text));
             }
             await SqlitePersistentJobStore.UpsertJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
             await SqlitePersistentJobStore.InsertAdditionalClaimsAsync(connection, transaction, job, claims, cancellationToken).ConfigureAwait(false);
@@ -146,7 +146,7 @@ public sealed partial class SqlitePersistentJobStore
 			SELECT $job,printf('file:%012d',id),target_archive,source_id,source_path,$pending,0,CASE WHEN action IN (8,9,10,11) THEN 0 ELSE size END,modified,0,
 			    json_set(payload,'$.SyncChange.AdoptSourceVersion',json($adopt),'$.SyncChange.SyncArchiveStatus',json($status)),$at,$at FROM sync_copy_plan;
 			""";
-                command.Parameters.AddWithValue("$job", job.Id.ToString("D")); command.Parameters.AddWithValue("$pending", (int)JobItemState.Pending);
+                command.Parameters.AddWithValue("$job", job.Id.ToString("D")); command.Parameters.AddWithValue("$pending", (int)PersistentJobItemState.Pending);
                 command.Parameters.AddWithValue("$at", Format(job.CreatedAtUtc)); command.Parameters.AddWithValue("$adopt", definition.AdoptSourceVersions ? "true" : "false"); command.Parameters.AddWithValue("$status", definition.SyncArchiveStatus ? "true" : "false");
                 await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
             }

@@ -41,7 +41,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
         var version = Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
         // The store only works against schema version 22. An empty migrations table reads as 0 and
         // fails here just like any other version.
-        if (version != 22) throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Sqlite893), 22, version));
+        if (version != 22) throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text), 22, version));
     }
 
     public Task RunIdleMaintenanceAsync(CancellationToken cancellationToken)
@@ -51,7 +51,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
     {
         // A zero or negative batch size is rejected, because it would otherwise reach the SQL
         // LIMIT.
-        if (batchSize <= 0) throw new ArgumentOutOfRangeException(nameof(batchSize), LegacyOperationText.Template(OperationReason.Sqlite886));
+        if (batchSize <= 0) throw new ArgumentOutOfRangeException(nameof(batchSize), LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_CleanupTerminalArtifactsBatchAsync_TheCleanupBatchSize_Text));
         // The writer lock is taken before the connection and transaction open, and it is released
         // last, so at most one write transaction runs through this runtime at a time.
         await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
@@ -121,8 +121,8 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                 claim => (claim.ResourceKind, claim.ResourceKey),
                 ResourceClaimIdentityComparer.Instance)
             .Select(group => new ResourceClaimDefinition(
-                group.Key.ResourceKind,
-                group.Key.ResourceKey,
+                group.Key.Item1,
+                group.Key.Item2,
                 group.Aggregate(ResourceEffect.None, static (effects, claim) => effects | claim.Effects),
                 group.Select(static claim => claim.DisplayName).FirstOrDefault(static value => !string.IsNullOrWhiteSpace(value))))
             .OrderBy(static claim => claim.ResourceKind)
@@ -170,14 +170,14 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
     public async Task AddResourceClaimsAsync(Guid jobId, IReadOnlyList<ResourceClaimDefinition> claims, CancellationToken cancellationToken)
     {
         // An empty job id is rejected. An empty claim list is accepted and writes nothing.
-        if (jobId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Sqlite885), nameof(jobId));
+        if (jobId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_ValidateJob_AJobIdentifierIs_Text), nameof(jobId));
         ArgumentNullException.ThrowIfNull(claims);
         var normalized = claims.Select(ValidateClaim).GroupBy(
                 claim => (claim.ResourceKind, claim.ResourceKey),
                 ResourceClaimIdentityComparer.Instance)
             .Select(group => new ResourceClaimDefinition(
-                group.Key.ResourceKind,
-                group.Key.ResourceKey,
+                group.Key.Item1,
+                group.Key.Item2,
                 group.Aggregate(ResourceEffect.None, static (effects, claim) => effects | claim.Effects),
                 group.Select(static claim => claim.DisplayName).FirstOrDefault(static value => !string.IsNullOrWhiteSpace(value))))
             .ToArray();

@@ -106,7 +106,7 @@ public static class PreviousSessionLogCompressor
             errors.Add(
               string.Format(
                 CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.LogCleanupWarning, false),
+                LegacyOperationText.Template(OperationReason.Jobs_PreviousSessionLogCompressor_CompressAsync_ArchivedSuccessfullyButThe_Text, false),
                 log.Path,
                 exception.Message));
           }

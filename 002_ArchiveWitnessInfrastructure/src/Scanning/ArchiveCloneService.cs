@@ -32,9 +32,9 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
         _clock = clock;
         _availableSpace = availableSpace;
         _checkpoints = catalog as IArchiveCloneCheckpointStore
-            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.LegacyCloneCheckpointCompatibilityMissing), nameof(catalog));
+            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CloneAsync_CopyCheckpointRetained_Text), nameof(catalog));
         _digests = catalog as IFileDigestStore
-            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.LegacyCloneDigestCompatibilityMissing), nameof(catalog));
+            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CloneAsync_ReconnectBothCloneArchives_Text), nameof(catalog));
         _inventory = inventoryReader ?? new FileSystemArchiveInventoryReader(true);
     }
 
@@ -69,7 +69,7 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
         }
         // A fresh clone refuses any target that already holds a file anywhere below its root.
         if (Directory.EnumerateFiles(definition.Target.RootPath, "*", SearchOption.AllDirectories).Any())
-            throw new IOException(LegacyOperationText.Template(OperationReason.LegacyCloneTargetEmpty));
+            throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_PrepareInventoryAsync_PreparingCloneWorkOf_Text));
 
         ArchiveInventorySnapshot discovered = await Task.Run(
                 () => _inventory.Read(definition.Source.RootPath, progress, token), token)
@@ -94,7 +94,7 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
 
         IEnumerable<CloneDiscoveryResult> discoveryResults = discovered.Files
             .Where(file => definition.CopyScope.Evaluate(file.RelativePath) == FileScopeTreatment.InventoryOnly)
-            .Select(file => new CloneDiscoveryResult(CloneResultCategory.Skipped, file.RelativePath, LegacyOperationText.Template(OperationReason.LegacyCloneScopeExcluded)))
+            .Select(file => new CloneDiscoveryResult(CloneResultCategory.Skipped, file.RelativePath, LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_PrepareInventoryAsync_PreparingCloneWorkOf_Text)))
             .Concat(discovered.Errors.Select(error => new CloneDiscoveryResult(CloneResultCategory.Failed, discoveryPaths.GetValueOrDefault(error), error)));
         foreach (var batch in discoveryResults.Chunk(BatchSize))
         {
@@ -145,11 +145,11 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
             preparedItems += items.Count;
             // Reported once per batch; with 1200 selected files the counts read 500, 1000, then
             // 1200.
-            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Cataloging, selected.Length, preparedItems, 0, required, 0, null, new OperationNotice(OperationReason.CloneInventoryAccumulated, preparedItems, (long)selected.Length), discovered.Errors.Count, "files", AllowZeroTotal: true));
+            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Cataloging, selected.Length, preparedItems, 0, required, 0, null, new OperationNotice(OperationReason.ArchiveWrite_ArchiveCloneService_PrepareInventoryAsync_PreparingCloneWorkOf_Text, preparedItems, (long)selected.Length), discovered.Errors.Count, "files"));
         }
         foreach (string error in discovered.Errors)
         {
-            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Cataloging, selected.Length, 0, 0, required, 0, null, error, discovered.Errors.Count, "files", AllowZeroTotal: true));
+            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Cataloging, selected.Length, 0, 0, required, 0, null, error, discovered.Errors.Count, "files"));
         }
         // Skipped count is all discovered files minus the selected ones, e.g. 1200 discovered and
         // 1150 selected gives 50.
@@ -194,7 +194,7 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.LegacyCloneTargetSucceededBut) + ex.Message);
+            throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CompleteCopyCleanupAsync_TheVerifiedCopyAnd_Text) + ex.Message);
         }
     }
 
@@ -202,11 +202,11 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
     {
         long available = _availableSpace is not null
             ? _availableSpace(destination)
-            : ArchiveCopySpace.AvailableBytes(destination);
+            : new DriveInfo(Path.GetPathRoot(Path.GetFullPath(destination))!).AvailableFreeSpace;
         // Equal available and required space is enough.
         if (available < required)
         {
-            throw new IOException(string.Format(System.Globalization.CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.LegacyClonePreflightFreeSpace), required, available));
+            throw new IOException(string.Format(System.Globalization.CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CheckSpace_TheDestinationNeedsBytes_Text), required, available));
         }
     }
 

@@ -79,7 +79,7 @@ internal sealed class ArchiveSyncRenameService(
             var targetScope = target.Id == definition.Left.Id ? definition.LeftScope : definition.RightScope;
             return await evidenceCatalog.CommitSyncRenameAsync(
                 current,
-                targetScope.Evaluate(plan.TargetRelativePath, authoritative: true),
+                targetScope.Evaluate(plan.TargetRelativePath),
                 clock.UtcNow,
                 CancellationToken.None).ConfigureAwait(false);
         }
@@ -101,10 +101,10 @@ internal sealed class ArchiveSyncRenameService(
                     && !File.Exists(Path.Combine(target.RootPath, change.Target.RelativePath))))
             {
                 throw new JobPauseRequestedException(
-                    LegacyOperationText.Template(OperationReason.SyncRenameMoveUnproven, false) + exception.Message);
+                    LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncRenameService_RenameAsync_RenameCheckpointNeedsRecovery_Text, false) + exception.Message);
             }
 
-            var message = LegacyOperationText.Template(OperationReason.SyncRenameFailed, false) + exception.Message;
+            var message = LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncRenameService_RenameAsync_RenameCheckpointNeedsRecovery_Text, false) + exception.Message;
             var failed = current with
             {
                 State = PersistentJobItemState.Failed,

@@ -68,14 +68,14 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                     {
                         // Directory links are skipped either way; the flag only decides whether
                         // the skip shows up as a warning.
-                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveScanSkippedDirectoryLink, false), relativePath));
+                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_DirectoryMetadataCouldNot_error, false), relativePath));
                     }
                 }
                 catch (Exception exception) when (IsInventoryException(exception))
                 {
                     // A folder whose attributes cannot be read is never entered, so its whole
                     // subtree is recorded as a gap.
-                    string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveScanDirectoryMetadataFailed, false), childDirectory, exception.Message);
+                    string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_DirectoryMetadataCouldNot_error, false), childDirectory, exception.Message);
                     AddDirectoryGap(relativePath, childDirectory, error, errors, gaps, uncertainDirectories);
                 }
             }
@@ -91,7 +91,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                     // are skipped only when the skip is also reported.
                     if (reportSkippedLinks && (info.Attributes & FileAttributes.ReparsePoint) != 0)
                     {
-                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveScanSkippedLink, false), relativePath));
+                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_SymbolicLinkNotCloned_Text, false), relativePath));
                         continue;
                     }
 
@@ -103,7 +103,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                 }
                 catch (Exception exception) when (IsInventoryException(exception))
                 {
-                    string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveScanFileMetadataFailed, false), filePath, exception.Message);
+                    string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_FileMetadataCouldNot_error, false), filePath, exception.Message);
                     errors.Add(error);
                     // An unreadable file stays in the list, marked unmeasured with zero length and
                     // MinValue time, so it is not mistaken for a deleted one.
@@ -123,7 +123,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                     0,
                     0,
                     currentDirectory,
-                    new OperationNotice(OperationReason.ArchiveScanDiscoveryProgress, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
+                    new OperationNotice(OperationReason.Inventory_ArchiveInventoryReader_Read_InventoryDiscoveryCompleteFile_Text, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
                     errors.Count));
                 // These baselines only move when a report is sent, so the 1,000 steps count from
                 // the last report, not from fixed multiples.
@@ -145,7 +145,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                 0,
                 0,
                 null,
-                new OperationNotice(OperationReason.ArchiveScanRecordedWarning, warning),
+                new OperationNotice(OperationReason.Inventory_ArchiveInventoryReader_Read_InventoryWarning_Text, warning),
                 errors.Count));
         }
 
@@ -157,7 +157,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
             0,
             0,
             null,
-            new OperationNotice(OperationReason.ArchiveScanDiscoveryComplete, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
+            new OperationNotice(OperationReason.Inventory_ArchiveInventoryReader_Read_InventoryDiscoveryCompleteFile_Text, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
             errors.Count));
 
         return new ArchiveInventorySnapshot(files, errors, gaps, measuredBytes);
@@ -204,12 +204,12 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                 // resolves outside and is turned into an invalid-path error.
                 if (!fullPath.StartsWith(fullRootBoundary, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveChangedFilePathIsOutsideCatalogedItem, false));
+                    throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_Removal_RemoveReviewedPathAsync_TheFileChangedAfter_Text, false));
                 }
             }
             catch (Exception exception) when (exception is IOException or ArgumentException or NotSupportedException)
             {
-                string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveChangedFilePathInvalid, false), relativePath, exception.Message);
+                string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_Removal_RemoveReviewedPathAsync_TheFileChangedAfter_Text, false), relativePath, exception.Message);
                 errors.Add(error);
                 gaps.Add(new ArchiveInventoryGap(relativePath, Path.Combine(fullRootBoundary, normalized), error));
                 continue;
@@ -232,7 +232,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
             {
                 string error = string.Format(
                     CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.ArchiveChangedFileAttributesFailed, false),
+                    LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_FileMetadataCouldNot_error, false),
                     fullPath,
                     exception.Message);
                 errors.Add(error);
@@ -252,7 +252,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
             {
                 string error = string.Format(
                     CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.ArchiveChangedFileMetadataFailed, false),
+                    LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_FileMetadataCouldNot_error, false),
                     fullPath,
                     exception.Message);
                 errors.Add(error);
@@ -270,7 +270,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
             measuredBytes,
             0,
             null,
-            new OperationNotice(OperationReason.ArchiveChangedFilesRead, requested.Length, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
+            new OperationNotice(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncFilesAnd_Text, requested.Length, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
             errors.Count));
 
         return new ArchiveInventorySnapshot(files, errors, gaps, measuredBytes);
@@ -308,7 +308,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
         {
             string error = string.Format(
                 CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.ArchiveScanDirectoryEnumerationFailed, false),
+                LegacyOperationText.Template(OperationReason.ArchiveWrite_RecycleFailed, false),
                 fullPath,
                 entryKind,
                 exception.Message);

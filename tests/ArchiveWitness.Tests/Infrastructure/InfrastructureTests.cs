@@ -1,6 +1,7 @@
 using System.Diagnostics;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
+using ArchiveWitness.Infrastructure.Files;
 using ArchiveWitness.Infrastructure.Persistence;
 using ArchiveWitness.Infrastructure.Portable;
 using ArchiveWitness.Infrastructure.Scanning;
@@ -64,6 +65,9 @@ public sealed class InfrastructureTests : IDisposable
     [Fact]
     public async Task PersistentJob_ReloadsAndIsInterruptedAfterARestart()
     {
+        // The job store works on the catalogue's schema, so the catalogue is created first, as at
+        // the program's start.
+        await new LocationAwareCatalogStore(DatabasePath).InitializeAsync(CancellationToken.None);
         var jobs = new SqlitePersistentJobStore(DatabasePath);
         await jobs.InitializeAsync(CancellationToken.None);
         var now = DateTimeOffset.UtcNow;
