@@ -486,7 +486,7 @@ public sealed partial class MainWindowViewModel
     {
         // Rows whose archive is not in the loaded archive list are skipped, so a page can have
         // fewer rows than the query returned. Entries with an empty id are left out of the lookup.
-        var archivesById = Archives.Where(archive => archive.Id != Guid.Empty).ToDictionary(archive => archive.Id);
+        var archivesById = Archives.Where(archive => archive.Id is { } id && id != Guid.Empty).ToDictionary(archive => archive.Id!.Value);
         var digestsByFile = digestDisplayValues.ToLookup(value => value.FileId);
         var rows = new List<FileRowViewModel>(records.Count);
         foreach (var record in records)

@@ -94,7 +94,9 @@ public sealed class FfmpegMediaValidator(FfmpegToolSet? tools, SystemMediaProces
             request.Timeout,
             line =>
             {
-                if (IsAllowListedWarning(line) || line.Contains("warning", StringComparison.OrdinalIgnoreCase)) warnings++;
+                // Allow-listed notices are kept in the diagnostic but change no verdict.
+                if (IsAllowListedWarning(line)) { }
+                else if (line.Contains("warning", StringComparison.OrdinalIgnoreCase)) warnings++;
                 else errors++;
                 decodeErrors.Accept(line, "ffmpeg");
             },

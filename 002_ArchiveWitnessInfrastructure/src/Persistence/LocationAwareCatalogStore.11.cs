@@ -40,7 +40,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         }
         if (checkpoint.TargetFile is not null && checkpoint.TargetRead?.IsSuccess != true)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text), nameof(checkpoint));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_DestinationIndependentReadbackJob_Text), nameof(checkpoint));
         }
         // TargetRead is known to be non-null here, because the check above rejected a target whose
         // read-back was not a success. The source and target digest sets must both be non-empty
@@ -476,7 +476,7 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
         if (item.State != PersistentJobItemState.Running ||
             target.ArchiveId != item.ArchiveId || target.RelativePath != item.RelativePath)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text), nameof(item));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text), nameof(item));
         }
 
         await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);

@@ -101,7 +101,7 @@ public sealed partial class LocationAwareCatalogStore
             var observation = await history.ExecuteScalarAsync(token).ConfigureAwait(false) as string ?? throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheArchiveNoLonger_Text));
             binding = new MediaSourceDigestBinding(Guid.Parse(observation), matching.Algorithm, matching.Value, target.Size, target.LastWriteTimeUtc);
         }
-        var lineageDiagnostic = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_ReplaceSyncReferencesAsync_ArchiveSyncEvidenceInherited_Value), sourceId, source.Media?.Id, jobId);
+        var lineageDiagnostic = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance), sourceId, source.Media?.Id, jobId);
         // The placeholder is NotValidated and StructureOnly with zero duration. Inherited and
         // placeholder results both get a local read arrangement and the target's size and write
         // time.

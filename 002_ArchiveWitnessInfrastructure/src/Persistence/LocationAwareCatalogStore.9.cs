@@ -239,8 +239,8 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
             {
                 await RecordFileResultAsync("external:" + observation.Key, file, observation.Key,
                     JobResultCategory.Completed,
-                    latest ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text)
-                        : acceptedMissingLater ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason)
+                    latest ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ExternalCheckImportedFrom_Text)
+                        : acceptedMissingLater ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheOmissionA_Text)
                             : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)).ConfigureAwait(false);
             }
             DecisionProgress(observation.Count());
@@ -379,7 +379,7 @@ SELECT
                     !checkpointPaths.TryGetValue(entries.Key, out var checkpoint) || checkpoint.FileId != existing.Id)
                 {
                     throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason), entries.Key));
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheExpectedLocationIs_Text), entries.Key));
                 }
                 existing.ArchiveAcceptedMissingForReappearance();
                 await UpdateFileAsync(connection, transaction, existing, cancellationToken).ConfigureAwait(false);
@@ -473,7 +473,7 @@ SELECT
                 stateBlock is null
                     ? JobResultCategory.NewlyMissing
                     : JobResultCategory.Completed,
-                stateBlock ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedMissingFromThe_Text)).ConfigureAwait(false);
+                stateBlock ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheOmissionA_Text)).ConfigureAwait(false);
             DecisionProgress();
         }
 
@@ -530,7 +530,7 @@ SELECT
                 await RecordFileResultAsync("accept-removal:" + fileId, file,
                     file?.RelativePath ?? checkpoints.FirstOrDefault(item => item.FileId == fileId)?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_NoLongerHasA_Text)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RemovedFromTheExpected_Text)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }

@@ -356,15 +356,6 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         ArgumentNullException.ThrowIfNull(commit.File);
         ArgumentNullException.ThrowIfNull(commit.Result);
 
-        // A cancelled lease may have been superseded before this transaction begins. Terminal states may not mutate
-        // the catalog.
-        if (commit.Item.State is PersistentJobItemState.Completed
-            or PersistentJobItemState.Failed
-            or PersistentJobItemState.Cancelled)
-        {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_CommitMediaValidationCheckpointAsync_AMediaValidationCheckpoint_Text));
-        }
-
         // The job item and the file must refer to the same file id. Otherwise evidence would be
         // recorded against one file while another item's state is saved.
         if (commit.Item.FileId != commit.File.Id)
@@ -373,6 +364,23 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction();
+        // A cancelled lease may have been superseded before this transaction begins. An item whose
+        // SAVED state is already terminal may not mutate the catalog (the item passed in carries
+        // the new, terminal state this commit records).
+        await using (var stored = connection.CreateCommand())
+        {
+            stored.Transaction = transaction;
+            stored.CommandText = "SELECT state FROM job_items WHERE job_id = $job AND item_key = $item;";
+            stored.Parameters.AddWithValue("$job", commit.Item.JobId.ToString("D"));
+            stored.Parameters.AddWithValue("$item", commit.Item.ItemKey);
+            if (await stored.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is long state
+                && (PersistentJobItemState)state is PersistentJobItemState.Completed
+                    or PersistentJobItemState.Failed
+                    or PersistentJobItemState.Cancelled)
+            {
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_CommitMediaValidationCheckpointAsync_AMediaValidationCheckpoint_Text));
+            }
+        }
         // The source binding is checked before any write. If it fails, the file, the evidence and
         // the job item all stay unchanged.
         await ValidateMediaSourceBindingAsync(connection, transaction, commit.File, commit.Result, cancellationToken).ConfigureAwait(false);

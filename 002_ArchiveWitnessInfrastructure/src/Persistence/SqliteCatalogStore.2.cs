@@ -88,7 +88,7 @@ SELECT EXISTS(
         // a connection.
         if (requested.Length == 0)
         {
-            progress?.Report(new BulkCatalogDecisionProgress(0, 0, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_TheReviewedFilesChanged_Text, false)));
+            progress?.Report(new BulkCatalogDecisionProgress(0, 0, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_NothingToApply_Text, false)));
             return new BulkCatalogDecisionResult(0, 0);
         }
         progress?.Report(new BulkCatalogDecisionProgress(0, requested.Length, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_PreparingDecisions_Text, false)));

@@ -81,7 +81,7 @@ public sealed partial class SqliteCatalogStore :
 
         if (await HasUserSchemaObjectsAsync(connection, cancellationToken).ConfigureAwait(false))
         {
-            throw new NotSupportedException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_InitializeAsync_TheSelectedPreRelease_Text, false));
+            throw new NotSupportedException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_InitializeAsync_ThisPreReleaseBuild_Text, false));
         }
 
         await using var transaction = connection.BeginTransaction();

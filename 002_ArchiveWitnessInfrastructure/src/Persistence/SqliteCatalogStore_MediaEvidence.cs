@@ -67,7 +67,7 @@ public sealed partial class SqliteCatalogStore
             var currentSource = Convert.ToInt64(await sourceCheck.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
             // Anything other than exactly one matching row, including zero for a missing or
             // superseded observation, means the digest cannot back this result.
-            if (currentSource != 1) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaStreamIndex_Text, false));
+            if (currentSource != 1) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_TheStoredDigestObservation_Text, false));
         }
         // The file row is written in the same transaction as the validation, so a failure later on
         // leaves neither behind.

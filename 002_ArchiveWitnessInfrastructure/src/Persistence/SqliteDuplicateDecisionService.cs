@@ -123,7 +123,7 @@ public sealed class SqliteDuplicateDecisionService : IDuplicateDecisionService
         // disposing it without a commit discards nothing of value and no audit entry is written.
         if (acceptedFileIds.Count == 0)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteDuplicateDecisionService_AuthorizeMembersAsync_AtLeastOneDuplicate_Text, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteDuplicateDecisionService_AuthorizeMembersAsync_TheSelectedFilesNo_Text, false));
         }
 
         await using var auditCommand = live.CreateCommand();

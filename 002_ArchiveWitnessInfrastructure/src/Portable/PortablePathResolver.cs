@@ -5,12 +5,17 @@ namespace ArchiveWitness.Infrastructure.Portable;
 /// <summary>
 /// A portable copy keeps its data in a folder beside the program; an installed copy keeps it in the
 /// user's local application data. Development builds use a folder of their own, so they never touch
-/// production data.
+/// production data. ARCHIVE_WITNESS_DATA_DIR, which job logs also fall back to, names the data
+/// folder outright when it is set.
 /// </summary>
 public sealed class PortablePathResolver
 {
     public PortablePaths Resolve(ApplicationDeploymentMode deploymentMode, ApplicationDataIdentity dataIdentity)
     {
+        if (Environment.GetEnvironmentVariable("ARCHIVE_WITNESS_DATA_DIR") is { } dataDirectory &&
+            !string.IsNullOrWhiteSpace(dataDirectory))
+            return new PortablePaths(Path.GetFullPath(dataDirectory));
+
         // The folder name is read in the invariant culture, so a change of display language never
         // moves the data.
         var folderName = LegacyOperationText.Template(

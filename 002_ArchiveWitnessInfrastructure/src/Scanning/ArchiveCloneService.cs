@@ -69,7 +69,7 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
         }
         // A fresh clone refuses any target that already holds a file anywhere below its root.
         if (Directory.EnumerateFiles(definition.Target.RootPath, "*", SearchOption.AllDirectories).Any())
-            throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_PrepareInventoryAsync_PreparingCloneWorkOf_Text));
+            throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_PrepareInventoryAsync_TheCloneDestinationContains_Text));
 
         ArchiveInventorySnapshot discovered = await Task.Run(
                 () => _inventory.Read(definition.Source.RootPath, progress, token), token)
@@ -94,7 +94,7 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
 
         IEnumerable<CloneDiscoveryResult> discoveryResults = discovered.Files
             .Where(file => definition.CopyScope.Evaluate(file.RelativePath) == FileScopeTreatment.InventoryOnly)
-            .Select(file => new CloneDiscoveryResult(CloneResultCategory.Skipped, file.RelativePath, LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_PrepareInventoryAsync_PreparingCloneWorkOf_Text)))
+            .Select(file => new CloneDiscoveryResult(CloneResultCategory.Skipped, file.RelativePath, LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_PrepareInventoryAsync_SkippedByCopyScope_Text)))
             .Concat(discovered.Errors.Select(error => new CloneDiscoveryResult(CloneResultCategory.Failed, discoveryPaths.GetValueOrDefault(error), error)));
         foreach (var batch in discoveryResults.Chunk(BatchSize))
         {

@@ -68,7 +68,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                     {
                         // Directory links are skipped either way; the flag only decides whether
                         // the skip shows up as a warning.
-                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_DirectoryMetadataCouldNot_error, false), relativePath));
+                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_SymbolicLinkNotCloned_Text, false), relativePath));
                     }
                 }
                 catch (Exception exception) when (IsInventoryException(exception))

@@ -11,6 +11,7 @@ using Microsoft.Data.Sqlite;
 
 namespace ArchiveWitness.Tests;
 
+[Collection(ProgramDataFolder.Name)]
 public sealed class ManifestCommandLineTests : IDisposable
 {
     private const string Command = ManifestCommandLine.Command;

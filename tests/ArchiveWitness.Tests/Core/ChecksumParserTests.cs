@@ -38,6 +38,23 @@ public sealed class ChecksumParserTests
     }
 
     [Fact]
+    public void ChecksumManifest_Write_ExportsAManifestThatParsesBack()
+    {
+        var text = ChecksumManifest.Write(
+        [
+            new ChecksumManifestEntry(FileDigestAlgorithm.Sha256, Sha256, "sub/b.bin", 0),
+            new ChecksumManifestEntry(FileDigestAlgorithm.Md5, Md5.ToUpperInvariant(), "a.txt", 0),
+        ]);
+
+        Assert.StartsWith($"{Md5} *a.txt", text);
+        var parsed = ChecksumManifest.Parse(text, FileDigestAlgorithm.Sha256);
+        Assert.Empty(parsed.Errors);
+        Assert.Equal(
+            [(FileDigestAlgorithm.Md5, Md5, "a.txt"), (FileDigestAlgorithm.Sha256, Sha256, Path.Combine("sub", "b.bin"))],
+            parsed.Entries.Select(entry => (entry.Algorithm, entry.Digest, entry.RelativePath)));
+    }
+
+    [Fact]
     public void ExpectedChecksumParser_Parse_ReadsEachFormAndReportsTheUnsupportedLine()
     {
         var sha512 = new string('B', 128);

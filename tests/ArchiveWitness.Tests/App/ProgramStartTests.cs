@@ -1,0 +1,70 @@
+using Avalonia;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Headless;
+using Avalonia.Threading;
+using ArchiveWitness.App;
+using ArchiveWitness.App.ViewModels;
+using ArchiveWitness.App.Views;
+
+namespace ArchiveWitness.Tests;
+
+/// <summary>
+/// Shares the data folder beside the test assembly with the command line's licence test, so the
+/// two never hold its lease at once.
+/// </summary>
+[Collection(ProgramDataFolder.Name)]
+public sealed class ProgramStartTests
+{
+    [Fact]
+    public void Start_OpensTheMainWindowReadyWithAnEmptyArchiveList()
+    {
+        // The program's App runs on a thread of its own, which becomes its UI thread.
+        Exception? failure = null;
+        var thread = new Thread(() => failure = Record.Exception(StartAndWaitForReady));
+        thread.Start();
+        thread.Join();
+
+        Assert.Null(failure);
+    }
+
+    private static void StartAndWaitForReady()
+    {
+        // A fresh portable data folder beside the program, as on a first start.
+        var dataRoot = ApplicationPaths.Prepare().DataRoot;
+        Directory.Delete(dataRoot, recursive: true);
+        var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = [] };
+        AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).SetupWithLifetime(lifetime);
+        AvaloniaSynchronizationContext.InstallIfNeeded();
+        var window = Assert.IsType<MainWindow>(lifetime.MainWindow);
+        var viewModel = Assert.IsType<MainWindowViewModel>(window.DataContext);
+        var statuses = new List<string?>();
+        viewModel.PropertyChanged += (_, e) =>
+        {
+            if (e.PropertyName == nameof(MainWindowViewModel.StatusMessage)) statuses.Add(viewModel.StatusMessage);
+        };
+
+        try
+        {
+            window.Show();
+            var deadline = DateTime.UtcNow.AddSeconds(30);
+            while (!statuses.Contains(App.Text.Main_Window.InitializeAsync_Ready_Text) && DateTime.UtcNow < deadline)
+            {
+                Dispatcher.UIThread.RunJobs();
+                Thread.Sleep(10);
+            }
+
+            Assert.Contains(App.Text.Main_Window.InitializeAsync_Ready_Text, statuses);
+            Assert.DoesNotContain(viewModel.Archives, archive => archive.Catalog is not null);
+        }
+        finally
+        {
+            lifetime.Shutdown();
+        }
+    }
+}
+
+[CollectionDefinition(Name)]
+public sealed class ProgramDataFolder
+{
+    public const string Name = "The program's data folder";
+}
