@@ -10,13 +10,15 @@ public sealed record DigestAlgorithmPolicy(
     DigestPreferenceMode PreferenceMode = DigestPreferenceMode.Automatic)
 {
     /// <summary>
-    /// The automatic preference, most preferred first.
+    /// The automatic preference, most preferred first: the order in which the program lists the
+    /// algorithms (algorithm choices, checksum columns), so automatic mode picks the first one the
+    /// archive provides.
     /// </summary>
     private static readonly FileDigestAlgorithm[] AutomaticPreferenceOrder =
     [
+        FileDigestAlgorithm.Blake3,
         FileDigestAlgorithm.Sha256,
         FileDigestAlgorithm.Sha512,
-        FileDigestAlgorithm.Blake3,
         FileDigestAlgorithm.Sha1,
         FileDigestAlgorithm.Md5
     ];

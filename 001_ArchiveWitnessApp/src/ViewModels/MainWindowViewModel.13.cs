@@ -183,7 +183,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // cannot be judged.
             if (_applicationExitRequested || !HasSingleFileSelection || HasAllMatchingSelection ||
                 SelectedFile?.Record is not { IsExpectedLocation: true } record ||
-                record.PresenceState == PresenceState.Missing)
+                record.PresenceState == PresenceState.AcceptedMissing)
             {
                 return false;
             }

@@ -212,8 +212,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         // restorable only when its file or its checksum is missing. The source must be protected
         // and current, and may not be the target itself.
         if (target.Id == source.Id || target.ArchiveId != targetArchive.Id || source.ArchiveId != sourceArchive.Id ||
-            !target.IsExpectedLocation || !target.IsContentProtected || target.PresenceState == PresenceState.Missing ||
-            (target.PresenceState != PresenceState.Missing && target.ChecksumState != ChecksumState.Missing) ||
+            !target.IsExpectedLocation || !target.IsContentProtected || target.PresenceState == PresenceState.AcceptedMissing ||
+            (target.PresenceState != PresenceState.Missing && target.ChecksumState != ChecksumState.Mismatch) ||
             !source.IsContentProtected || source.PresenceState != PresenceState.Present)
             throw new InvalidOperationException(Text.Main_LocationActions.Restoration_ValidateRestoreReviewAsync_TheSelectedFilesAre_Text);
         var review = request.Review;

@@ -245,6 +245,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
     public async Task RegisterArchiveAsync()
     {
+        if (!await EnsureLicenseCapabilityAsync(LicenseCapability.JobCreation))
+        {
+            return;
+        }
+
         var selectedPath = await _interaction.PickArchiveFolderAsync();
         if (string.IsNullOrWhiteSpace(selectedPath))
         {

@@ -110,7 +110,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             // This runs after the digest saves above. When the source read failed or the source
             // does not require verification, any observation they left current for the source is
             // no longer current.
-            if (!checkpoint.SourceRead.IsSuccess || sourceFile.VerificationRequirement != VerificationRequirement.NeedsVerification)
+            if (!checkpoint.SourceRead.IsSuccess || sourceFile.VerificationRequirement != VerificationRequirement.Current)
             {
                 await using var c = connection.CreateCommand();
                 c.Transaction = transaction;

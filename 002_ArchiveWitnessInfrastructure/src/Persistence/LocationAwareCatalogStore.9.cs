@@ -129,7 +129,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
             }
             // A null file also lands here, because the null-conditional yields null, which is not
             // Observe.
-            if (file?.ScopeTreatment != FileScopeTreatment.InventoryOnly)
+            if (file?.ScopeTreatment != FileScopeTreatment.Protected)
             {
                 needsReview += observation.Count();
                 await RecordFileResultAsync("external:" + observation.Key, file, observation.Key,

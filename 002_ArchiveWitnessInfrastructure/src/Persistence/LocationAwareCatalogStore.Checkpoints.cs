@@ -215,7 +215,7 @@ public sealed partial class LocationAwareCatalogStore
                 reader.GetInt64(7),
                 reader.IsDBNull(8) ? null : Parse(reader.GetString(8)),
                 0,
-                null,
+                reader.IsDBNull(10) ? null : JsonSerializer.Serialize(JsonSerializer.Deserialize<ArchiveCloneItemPlan>(reader.GetString(10))! with { PreparedCopy = null, ObservedAtUtc = null, Result = null }),
                 null,
                 null,
                 now,

@@ -16,7 +16,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
     {
         // The connection is handed to the returned plan because the temp table lives only on this
         // connection; it is disposed here only when building fails.
-        SqliteConnection connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        SqliteConnection connection = await _database.OpenConnectionAsync(cancellationToken, null, false).ConfigureAwait(false);
         try
         {
             await using (SqliteCommand create = connection.CreateCommand())

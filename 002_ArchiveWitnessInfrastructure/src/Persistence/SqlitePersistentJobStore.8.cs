@@ -107,7 +107,7 @@ public sealed partial class SqlitePersistentJobStore :
             string.Concat(
                 LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_CaseCurrentDigestAlgorithm_Text, false),
                 digestName,
-                LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_CaseCurrentDigestAlgorithm_Text, false)));
+                LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_End_Text, false)));
         // Backslashes (char 92) are turned into forward slashes and the path is lowercased, so
         // "A\b.txt" and "a/B.txt" in the same archive give one key and collide in the path checks.
         string relativePathKey = "archive_id || ':' || lower(replace(relative_path, char(92), '/'))";
@@ -151,7 +151,7 @@ public sealed partial class SqlitePersistentJobStore :
             if (await conflict.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false) is string owner)
                 throw new InvalidOperationException(string.Format(
                     CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_CaseCurrentDigestAlgorithm_Text, false),
+                    LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SaveJobWithFileSelectionAsync_MayChangeSelectedFiles_Text, false),
                     owner));
         }
 

@@ -20,7 +20,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IArc
         var root = ValidateRemovalPath(archive, folder);
         // The removal root must exist on disk before any connection is opened.
         if (!Directory.Exists(root)) throw new DirectoryNotFoundException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text, false));
-        var connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        var connection = await _database.OpenConnectionAsync(cancellationToken, null, false).ConfigureAwait(false);
         try
         {
             // Catalog paths and walked paths are compared through this key: backslashes become

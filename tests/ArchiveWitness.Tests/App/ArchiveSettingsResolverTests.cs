@@ -34,7 +34,7 @@ public sealed class ArchiveSettingsResolverTests : IDisposable
 
         // A policy beyond the default lists every algorithm for the hasher; the default leaves it to
         // the hasher's own SHA-256.
-        Assert.Equal([FileDigestAlgorithm.Sha256, FileDigestAlgorithm.Blake3], own.Hashing.Algorithms);
+        Assert.Equal([FileDigestAlgorithm.Sha256, FileDigestAlgorithm.Blake3], own.Hashing.Algorithms!.Order());
         Assert.False(own.ReadGently);
         Assert.Equal([FileDigestAlgorithm.Sha256], global.DigestPolicy.AllAlgorithms);
         Assert.Null(global.Hashing.Algorithms);

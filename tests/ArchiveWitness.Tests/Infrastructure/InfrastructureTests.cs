@@ -22,36 +22,31 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
-    public async Task RegisteredArchive_ReadsBackThroughANewStore()
+    public async Task RegisteredArchive_ReadsBackRenamedReconnectedAndRemoved()
     {
         var archive = NewArchive("Photos");
+        var newRoot = Directory.CreateDirectory(Path.Combine(_root, "Photos on another drive")).FullName;
         var catalog = new LocationAwareCatalogStore(DatabasePath);
         await catalog.InitializeAsync(CancellationToken.None);
         await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
+        var management = new ArchiveManagementService(catalog, new SqliteArchiveWriteAuditStore(DatabasePath));
+
+        var renamed = await management.RenameAsync(archive, " Holiday photos ", DateTimeOffset.UtcNow, CancellationToken.None);
+        await management.ReconnectAsync(renamed, newRoot, null!, DateTimeOffset.UtcNow, CancellationToken.None);
 
         var reopened = new LocationAwareCatalogStore(DatabasePath);
         await reopened.InitializeAsync(CancellationToken.None);
         var stored = Assert.Single(await reopened.GetArchivesAsync(CancellationToken.None));
-
-        Assert.Equal((archive.Id, archive.Name, archive.RootPath), (stored.Id, stored.Name, stored.RootPath));
+        Assert.Equal((archive.Id, "Holiday photos", newRoot), (stored.Id, stored.Name, stored.RootPath));
+        await reopened.DeleteArchiveAsync(archive.Id, DateTimeOffset.UtcNow, CancellationToken.None);
+        Assert.Empty(await reopened.GetArchivesAsync(CancellationToken.None));
     }
 
     [Fact]
     public async Task CreatingReferences_RecordsTheSha256ThatSha256sumComputes()
     {
-        var archive = NewArchive("Documents");
-        Directory.CreateDirectory(Path.Combine(archive.RootPath, "sub"));
-        File.WriteAllText(Path.Combine(archive.RootPath, "a.txt"), "first file\n");
-        File.WriteAllBytes(Path.Combine(archive.RootPath, "sub", "b.bin"), [0, 1, 2, 255]);
-        File.WriteAllText(Path.Combine(archive.RootPath, "empty.txt"), "");
-        var catalog = new LocationAwareCatalogStore(DatabasePath);
-        await catalog.InitializeAsync(CancellationToken.None);
-        await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
+        var (archive, catalog, _) = await CreateReferencedArchiveAsync();
 
-        var scan = new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock());
-        var summary = await scan.ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
-
-        Assert.Equal(3, summary.DiscoveredFiles);
         var files = await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None);
         Assert.Equal(3, files.Count);
         foreach (var file in files)
@@ -60,6 +55,182 @@ public sealed class InfrastructureTests : IDisposable
             Assert.Equal(expected, file.CurrentSha256?.Value);
             Assert.Equal(expected, file.ApprovedSha256?.Value);
         }
+    }
+
+    [Fact]
+    public async Task VerifyAll_FindsTheChangedAndTheMissingFile()
+    {
+        var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
+        File.WriteAllText(Path.Combine(archive.RootPath, "a.txt"), "FIRST FILE\n");
+        File.Delete(Path.Combine(archive.RootPath, "empty.txt"));
+
+        var summary = await scan.ScanAsync(archive, ArchiveScanOptions.VerifyAll, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+
+        var files = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).ToDictionary(file => file.RelativePath);
+        Assert.Equal(ChecksumState.Mismatch, files["a.txt"].ChecksumState);
+        Assert.Equal(PresenceState.Missing, files["empty.txt"].PresenceState);
+        Assert.Equal(ChecksumState.Match, files["sub/b.bin"].ChecksumState);
+        Assert.Equal(1, summary.MissingFiles);
+
+        // The decision that the missing file is gone for good hides it from the default view.
+        await catalog.ApplyAcceptedRemovalsAsync([files["empty.txt"].Id], DateTimeOffset.UtcNow, "Deleted on purpose", null, CancellationToken.None);
+        var accepted = await catalog.GetFileAsync(files["empty.txt"].Id, CancellationToken.None);
+        Assert.Equal(PresenceState.AcceptedMissing, accepted!.PresenceState);
+        Assert.False(accepted.IsVisibleByDefault);
+    }
+
+    [Fact]
+    public async Task ControlledWrite_MovesAFileOnlyWhileWriteModeIsOn()
+    {
+        var (archive, catalog, _) = await CreateReferencedArchiveAsync();
+        var file = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).Single(record => record.RelativePath == "a.txt");
+        var writeMode = new ArchiveWitness.App.Services.ArchiveSessionAccessState();
+        var writer = new ControlledArchiveWriteService(
+            catalog, writeMode, new SystemArchiveFileOperations(), new SqliteArchiveWriteAuditStore(DatabasePath), new SystemClock(), new Sha256FileHasher());
+
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(
+            () => writer.MoveWithinArchiveAsync(archive, file, "moved/a.txt", DateTimeOffset.UtcNow, CancellationToken.None));
+        Assert.True(File.Exists(Path.Combine(archive.RootPath, "a.txt")));
+        writeMode.Enable(archive);
+        var moved = await writer.MoveWithinArchiveAsync(archive, file, "moved/a.txt", DateTimeOffset.UtcNow, CancellationToken.None);
+
+        Assert.True(moved.Succeeded);
+        Assert.False(File.Exists(Path.Combine(archive.RootPath, "a.txt")));
+        Assert.True(File.Exists(Path.Combine(archive.RootPath, "moved", "a.txt")));
+        Assert.Equal("moved/a.txt", (await catalog.GetFileAsync(file.Id, CancellationToken.None))!.RelativePath);
+    }
+
+    [Fact]
+    public async Task Restore_CopiesTheSavedVersionBackFromAnotherArchive()
+    {
+        var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
+        var backup = NewArchive("Backup");
+        File.WriteAllText(Path.Combine(backup.RootPath, "a.txt"), "first file\n");
+        await catalog.UpsertArchiveAsync(backup, CancellationToken.None);
+        await scan.ScanAsync(backup, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        File.WriteAllText(Path.Combine(archive.RootPath, "a.txt"), "damaged\n");
+        await scan.ScanAsync(archive, ArchiveScanOptions.VerifyAll, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        var damaged = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).Single(file => file.RelativePath == "a.txt");
+
+        var candidates = await catalog.FindRestoreCandidatesAsync(damaged.Id, true, 0, 10, CancellationToken.None);
+        var candidate = Assert.Single(candidates.Candidates);
+        Assert.True(candidate.CanRestore);
+        var writeMode = new ArchiveWitness.App.Services.ArchiveSessionAccessState();
+        writeMode.Enable(archive);
+        var writer = new ControlledArchiveWriteService(
+            catalog, writeMode, new SystemArchiveFileOperations(), new SqliteArchiveWriteAuditStore(DatabasePath), new SystemClock(), new Sha256FileHasher());
+        var restored = await writer.RestoreFromPeerAsync(
+            archive, damaged, backup, candidate.File, ArchiveRestorePolicy.Default, false, DateTimeOffset.UtcNow, null, CancellationToken.None);
+
+        Assert.True(restored.Succeeded);
+        Assert.Equal("first file\n", File.ReadAllText(Path.Combine(archive.RootPath, "a.txt")));
+    }
+
+    [Fact]
+    public async Task Clone_CopiesAndVerifiesEveryFileIntoAnEmptyArchive()
+    {
+        var (source, catalog, _) = await CreateReferencedArchiveAsync();
+        var target = NewArchive("Clone");
+        await catalog.UpsertArchiveAsync(target, CancellationToken.None);
+        var writeMode = new ArchiveWitness.App.Services.ArchiveSessionAccessState();
+        writeMode.Enable(target);
+        var jobs = new SqlitePersistentJobStore(DatabasePath);
+        var writer = new ControlledArchiveWriteService(
+            catalog, writeMode, new SystemArchiveFileOperations(), new SqliteArchiveWriteAuditStore(DatabasePath), new SystemClock(), new Sha256FileHasher());
+        var job = new ArchiveWitness.App.ViewModels.JobRowViewModel("Clone Documents", new CancellationTokenSource());
+        var definition = new ArchiveCloneDefinition(source, target, HashingOptions.Default, FileScopePolicy.Default, false, DateTimeOffset.UtcNow);
+        // The program saves the job before it runs, so its items have a job to belong to.
+        var now = DateTimeOffset.UtcNow;
+        await jobs.SaveJobAsync(
+            new PersistentJobRecord(
+                job.Id, "archive.clone", 1, job.Name, PersistentJobState.Running, System.Text.Json.JsonSerializer.Serialize(definition),
+                [source.Id, target.Id], [], 0, 0, "", "", "", "", "", 0, true, 0, 0, 0, 0, 0, "", "", true, now, now, now, null, "1.0.0", ""),
+            CancellationToken.None);
+
+        var summary = await new ArchiveCloneService(catalog, jobs, writer, new SystemClock())
+            .CloneAsync(job.Id, definition, job, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+
+        Assert.Equal((3, 0), (summary.VerifiedFiles, summary.FailedFiles));
+        Assert.Equal([0, 1, 2, 255], File.ReadAllBytes(Path.Combine(target.RootPath, "sub", "b.bin")));
+        var cloned = await catalog.GetFilesForArchiveAsync(target.Id, CancellationToken.None);
+        Assert.Equal(3, cloned.Count(file => file.ApprovedDigest is not null));
+    }
+
+    [Fact]
+    public async Task PeerComparison_CountsMatchingDifferingAndOneSidedFiles()
+    {
+        var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
+        var backup = NewArchive("Backup");
+        Directory.CreateDirectory(Path.Combine(backup.RootPath, "sub"));
+        File.WriteAllText(Path.Combine(backup.RootPath, "a.txt"), "first file\n");
+        File.WriteAllBytes(Path.Combine(backup.RootPath, "sub", "b.bin"), [9, 9]);
+        File.WriteAllText(Path.Combine(backup.RootPath, "extra.txt"), "only here\n");
+        await catalog.UpsertArchiveAsync(backup, CancellationToken.None);
+        await scan.ScanAsync(backup, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        var peers = new SqlitePeerComparisonStore(DatabasePath);
+        var now = DateTimeOffset.UtcNow;
+        var linkId = Guid.CreateVersion7();
+        await peers.SaveLinkAsync(
+            new PeerArchiveLink(linkId, archive.Id, backup.Id, "Documents and backup", now, now),
+            [new PeerSubtreeMapping(Guid.CreateVersion7(), linkId, 0, "**", "**")],
+            CancellationToken.None);
+
+        var result = await peers.CompareAsync(linkId, PeerComparisonViewDefinition.Default, CancellationToken.None);
+
+        Assert.Equal(
+            (Matching: 1, Differing: 1, MissingOnRight: 1, MissingOnLeft: 1),
+            (result.MatchingCount, result.DifferingCount, result.MissingOnRightCount, result.MissingOnLeftCount));
+    }
+
+    [Fact]
+    public async Task FileTable_SearchesSortsAndPages()
+    {
+        var (archive, catalog, _) = await CreateReferencedArchiveAsync();
+        var query = new FileSearchQuery("txt", archive.Id, null, null, null, Limit: 1, Offset: 1, SortDescending: true);
+
+        var page = await catalog.SearchFilePageAsync(query, CancellationToken.None);
+
+        // Of "empty.txt" and "a.txt" in descending order, the second page of one row holds "a.txt".
+        Assert.Equal(2, page.TotalCount);
+        Assert.Equal("a.txt", Assert.Single(page.Records).RelativePath);
+    }
+
+    [Fact]
+    public async Task Duplicates_AreFlaggedAuthorizedAndMatchedAcrossArchives()
+    {
+        var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
+        var backup = NewArchive("Backup");
+        File.WriteAllText(Path.Combine(backup.RootPath, "a copy.txt"), "first file\n");
+        File.WriteAllText(Path.Combine(backup.RootPath, "a again.txt"), "first file\n");
+        await catalog.UpsertArchiveAsync(backup, CancellationToken.None);
+        await scan.ScanAsync(backup, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+
+        var copies = await catalog.GetFilesForArchiveAsync(backup.Id, CancellationToken.None);
+        Assert.All(copies, copy => Assert.Equal(DuplicateState.Unauthorized, copy.DuplicateState));
+        await catalog.AuthorizeDuplicateGroupAsync(backup.Id, copies[0].CurrentDigest!, DateTimeOffset.UtcNow, "Kept on purpose", CancellationToken.None);
+        Assert.All(
+            await catalog.GetFilesForArchiveAsync(backup.Id, CancellationToken.None),
+            copy => Assert.Equal(DuplicateState.Authorized, copy.DuplicateState));
+
+        var matches = await catalog.GetCrossArchiveContentMatchesAsync(CancellationToken.None);
+        Assert.Contains(matches, match => match.ArchiveId == archive.Id && match.RelativePath == "a.txt");
+        Assert.Contains(matches, match => match.ArchiveId == backup.Id);
+        Assert.DoesNotContain(matches, match => match.RelativePath == "sub/b.bin");
+    }
+
+    [Fact]
+    public async Task FileFinder_FindsAFileByChecksumAndBySimilarName()
+    {
+        var (archive, catalog, _) = await CreateReferencedArchiveAsync();
+        var finder = new FileFinderService(catalog);
+        var digest = new FileDigestValue(FileDigestAlgorithm.Sha256, Sha256sum(Path.Combine(archive.RootPath, "sub", "b.bin")));
+
+        var byChecksum = await finder.FindByChecksumAsync(new FileFinderRequest(archive.Id, "old/renamed.bin", [digest]), CancellationToken.None);
+        var byName = await finder.FindSimilarNamesAsync(new FileFinderRequest(archive.Id, "old/a.txt", []), CancellationToken.None);
+
+        var found = Assert.Single(byChecksum);
+        Assert.Equal(("sub/b.bin", FileFinderDiscoveryMethod.Checksum), (found.File.RelativePath, found.Method));
+        Assert.Equal("a.txt", byName[0].File.RelativePath);
     }
 
     [Fact]
@@ -91,6 +262,28 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task PreviousSessionLogs_AreZippedWhileTheCurrentOneStays()
+    {
+        var logs = Directory.CreateDirectory(Path.Combine(_root, "Logs")).FullName;
+        var sessionStartedAtUtc = DateTimeOffset.UtcNow;
+        var earlier = Path.Combine(logs, "earlier.log");
+        File.WriteAllText(earlier, "earlier session\n");
+        File.SetLastWriteTimeUtc(earlier, sessionStartedAtUtc.UtcDateTime.AddDays(-2));
+        var current = Path.Combine(logs, "current.log");
+        File.WriteAllText(current, "this session\n");
+        File.SetLastWriteTimeUtc(current, sessionStartedAtUtc.UtcDateTime.AddSeconds(1));
+
+        var summary = await PreviousSessionLogCompressor.CompressAsync(logs, sessionStartedAtUtc, TimeSpan.Zero, CancellationToken.None);
+
+        Assert.Equal((1, 1), (summary.Compressed, summary.Skipped));
+        Assert.Empty(summary.Errors);
+        Assert.False(File.Exists(earlier));
+        Assert.True(File.Exists(current));
+        using var zip = System.IO.Compression.ZipFile.OpenRead(Assert.Single(Directory.GetFiles(logs, "*.zip")));
+        Assert.Equal("earlier session\n", new StreamReader(Assert.Single(zip.Entries).Open()).ReadToEnd());
+    }
+
+    [Fact]
     public void CatalogLease_RefusesASecondHolderUntilReleased()
     {
         Assert.True(CatalogInstanceLease.TryAcquire(DatabasePath, out var first, out _));
@@ -100,6 +293,23 @@ public sealed class InfrastructureTests : IDisposable
         first.Dispose();
         using var second = CatalogInstanceLease.TryAcquire(DatabasePath);
         Assert.NotNull(second);
+    }
+
+    /// <summary>Registers an archive of three files and creates its references, as the program does.</summary>
+    private async Task<(ArchiveCatalog Archive, LocationAwareCatalogStore Catalog, FileSystemArchiveScanService Scan)> CreateReferencedArchiveAsync()
+    {
+        var archive = NewArchive("Documents");
+        Directory.CreateDirectory(Path.Combine(archive.RootPath, "sub"));
+        File.WriteAllText(Path.Combine(archive.RootPath, "a.txt"), "first file\n");
+        File.WriteAllBytes(Path.Combine(archive.RootPath, "sub", "b.bin"), [0, 1, 2, 255]);
+        File.WriteAllText(Path.Combine(archive.RootPath, "empty.txt"), "");
+        var catalog = new LocationAwareCatalogStore(DatabasePath);
+        await catalog.InitializeAsync(CancellationToken.None);
+        await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
+        var scan = new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock());
+        var summary = await scan.ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        Assert.Equal(3, summary.DiscoveredFiles);
+        return (archive, catalog, scan);
     }
 
     private ArchiveCatalog NewArchive(string name)
