@@ -234,7 +234,8 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
     /// <summary>
     /// Yields every loaded folder depth-first, each parent before its children. A folder's children
     /// are taken, from a copy, only after the caller has handled the folder, so the caller may
-    /// rewrite them; placeholders and the children of unloaded folders are skipped.
+    /// rewrite them; placeholders, root-files nodes (they hold no folders) and the children of
+    /// unloaded folders are skipped.
     /// </summary>
     private static IEnumerable<SyncFolderNode> EnumerateFolderTree(IEnumerable<SyncFolderNode> roots)
     {
@@ -242,7 +243,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         while (pending.Count > 0)
         {
             var node = pending.Pop();
-            if (node.IsPlaceholder || !node.Loaded)
+            if (node.IsPlaceholder || !node.Loaded || node.RootFilesOnly)
                 continue;
             yield return node;
             foreach (var child in node.Children.ToArray().Reverse())

@@ -26,7 +26,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             return;
         }
 
-        _licenseGate.Demand(LicenseCapability.DestructiveMutation);
+        if (!await EnsureLicenseCapabilityAsync(LicenseCapability.DestructiveMutation))
+        {
+            return;
+        }
         // Both of these actions accept what is on disk now, so they need file contents; that
         // limits them to online archives and sends them through an archive scan instead of a
         // stored decision job.

@@ -153,10 +153,17 @@ public sealed class FileSystemArchiveScanService(
                     var readAt = clock.UtcNow;
                     if (read.IsSuccess && read.PrimaryDigest is { } digest)
                     {
+                        var reviewed = record.CurrentDigest;
                         record.RecordObservation(FileObservation.Successful(read.Size, read.LastWriteTimeUtc, digest, read.Sha256, readAt));
                         hashed++;
-                        if (options.ApproveSuccessfulReads && record.IsExpectedLocation && record.IsContentProtected
-                            && (record.ApprovedDigest is null || options.ContentReadScope == ArchiveContentReadScope.AcceptCurrentVersions))
+                        // The accept scopes take a fresh read as the user's decision only while it still
+                        // equals the checksum that was reviewed (or none was calculated before).
+                        var acceptRead = options.ContentReadScope is ArchiveContentReadScope.AcceptCurrentVersions or ArchiveContentReadScope.AcceptObservedFilesWithChecksums
+                            && (reviewed is null || reviewed == record.CurrentDigest);
+                        if (acceptRead && record.IsObservedOnly)
+                            record.AdoptLocationAsExpected(LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_ApplySuccessfulDigestEvidence_SavedTheInitialConfigured_Text));
+                        if ((options.ApproveSuccessfulReads || acceptRead) && record.IsExpectedLocation && record.IsContentProtected
+                            && (record.ApprovedDigest is null || acceptRead))
                         {
                             var change = record.ApproveCurrentContent(readAt, LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_ApplySuccessfulDigestEvidence_SavedTheInitialConfigured_Text));
                             await catalog.ApproveFileAsync(record, change, cancellationToken).ConfigureAwait(false);
@@ -246,6 +253,8 @@ public sealed class FileSystemArchiveScanService(
             ArchiveContentReadScope.AllFilesWithReferenceChecksum => record.ApprovedDigest is not null,
             ArchiveContentReadScope.ConfiguredFilesMissingDigestReferences => record.IsExpectedLocation,
             ArchiveContentReadScope.AcceptObservedFilesWithChecksums => record.IsObservedOnly,
+            ArchiveContentReadScope.AcceptCurrentVersions => record.IsExpectedLocation && record.ApprovedDigest is not null
+                && record.CurrentDigest is not null && record.CurrentDigest != record.ApprovedDigest,
             _ => true,
         };
     }

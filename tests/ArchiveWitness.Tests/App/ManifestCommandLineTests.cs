@@ -96,6 +96,11 @@ public sealed class ManifestCommandLineTests : IDisposable
         Assert.NotNull(job);
         Assert.Equal(3, job.TotalItems);
         Assert.Equal(failed == 0 ? PersistentJobState.CompletedWithFindings : PersistentJobState.CompletedWithErrors, job.State);
+        // The disagreeing external check stands in c.txt's evidence, beside its own reference.
+        var third = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).Single(file => file.RelativePath == "c.txt");
+        Assert.Contains(
+            await catalog.GetFileDigestObservationsAsync(third.Id, CancellationToken.None),
+            observation => observation.Provenance == DigestEvidenceProvenance.Imported && observation.Digest == new string('0', 64));
     }
 
     private static string Sha256(string path) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));

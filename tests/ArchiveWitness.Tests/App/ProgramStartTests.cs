@@ -3,6 +3,7 @@ using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
 using ArchiveWitness.App;
+using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
 using ArchiveWitness.App.Views;
 
@@ -29,7 +30,9 @@ public sealed class ProgramStartTests
 
     private static void StartAndWaitForReady()
     {
-        // A fresh portable data folder beside the program, as on a first start.
+        // A fresh portable data folder beside the program, as on a first start. Its name is a text
+        // resource, read once the App's text lookup is in place, as App.Initialize does.
+        App.Text.OperationNoticeText.ConfigureLegacyContracts();
         var dataRoot = ApplicationPaths.Prepare().DataRoot;
         Directory.Delete(dataRoot, recursive: true);
         var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = [] };
@@ -46,19 +49,31 @@ public sealed class ProgramStartTests
         try
         {
             window.Show();
-            var deadline = DateTime.UtcNow.AddSeconds(30);
-            while (!statuses.Contains(App.Text.Main_Window.InitializeAsync_Ready_Text) && DateTime.UtcNow < deadline)
-            {
-                Dispatcher.UIThread.RunJobs();
-                Thread.Sleep(10);
-            }
+            RunUntil(() => statuses.Contains(App.Text.Main_Window.InitializeAsync_Ready_Text));
 
             Assert.Contains(App.Text.Main_Window.InitializeAsync_Ready_Text, statuses);
             Assert.DoesNotContain(viewModel.Archives, archive => archive.Catalog is not null);
+            // A first start offers the usage tips; once completed they are saved and not offered again.
+            Assert.True(viewModel.ShouldShowUsageTips(UsageTipCategories.InitialArchive));
+            var completing = viewModel.CompleteUsageTipsAsync(UsageTipCategories.InitialArchive);
+            RunUntil(() => completing.IsCompleted);
+            Assert.False(viewModel.ShouldShowUsageTips(UsageTipCategories.InitialArchive));
+            Assert.Contains(UsageTipCategories.InitialArchive, File.ReadAllText(Path.Combine(dataRoot, "settings.json")));
         }
         finally
         {
             lifetime.Shutdown();
+        }
+    }
+
+    /// <summary>Runs the UI thread's work until the condition holds, for at most 30 seconds.</summary>
+    private static void RunUntil(Func<bool> condition)
+    {
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (!condition() && DateTime.UtcNow < deadline)
+        {
+            Dispatcher.UIThread.RunJobs();
+            Thread.Sleep(10);
         }
     }
 }

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using ArchiveWitness.App.Services;
+using ArchiveWitness.App.ViewModels;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using ArchiveWitness.Infrastructure.Files;
@@ -84,9 +86,8 @@ public sealed class InfrastructureTests : IDisposable
     {
         var (archive, catalog, _) = await CreateReferencedArchiveAsync();
         var file = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).Single(record => record.RelativePath == "a.txt");
-        var writeMode = new ArchiveWitness.App.Services.ArchiveSessionAccessState();
-        var writer = new ControlledArchiveWriteService(
-            catalog, writeMode, new SystemArchiveFileOperations(), new SqliteArchiveWriteAuditStore(DatabasePath), new SystemClock(), new Sha256FileHasher());
+        var writeMode = new ArchiveSessionAccessState();
+        var writer = CreateWriter(catalog, writeMode);
 
         await Assert.ThrowsAsync<UnauthorizedAccessException>(
             () => writer.MoveWithinArchiveAsync(archive, file, "moved/a.txt", DateTimeOffset.UtcNow, CancellationToken.None));
@@ -115,10 +116,9 @@ public sealed class InfrastructureTests : IDisposable
         var candidates = await catalog.FindRestoreCandidatesAsync(damaged.Id, true, 0, 10, CancellationToken.None);
         var candidate = Assert.Single(candidates.Candidates);
         Assert.True(candidate.CanRestore);
-        var writeMode = new ArchiveWitness.App.Services.ArchiveSessionAccessState();
+        var writeMode = new ArchiveSessionAccessState();
         writeMode.Enable(archive);
-        var writer = new ControlledArchiveWriteService(
-            catalog, writeMode, new SystemArchiveFileOperations(), new SqliteArchiveWriteAuditStore(DatabasePath), new SystemClock(), new Sha256FileHasher());
+        var writer = CreateWriter(catalog, writeMode);
         var restored = await writer.RestoreFromPeerAsync(
             archive, damaged, backup, candidate.File, ArchiveRestorePolicy.Default, false, DateTimeOffset.UtcNow, null, CancellationToken.None);
 
@@ -132,12 +132,11 @@ public sealed class InfrastructureTests : IDisposable
         var (source, catalog, _) = await CreateReferencedArchiveAsync();
         var target = NewArchive("Clone");
         await catalog.UpsertArchiveAsync(target, CancellationToken.None);
-        var writeMode = new ArchiveWitness.App.Services.ArchiveSessionAccessState();
+        var writeMode = new ArchiveSessionAccessState();
         writeMode.Enable(target);
         var jobs = new SqlitePersistentJobStore(DatabasePath);
-        var writer = new ControlledArchiveWriteService(
-            catalog, writeMode, new SystemArchiveFileOperations(), new SqliteArchiveWriteAuditStore(DatabasePath), new SystemClock(), new Sha256FileHasher());
-        var job = new ArchiveWitness.App.ViewModels.JobRowViewModel("Clone Documents", new CancellationTokenSource());
+        var writer = CreateWriter(catalog, writeMode);
+        var job = new JobRowViewModel("Clone Documents", new CancellationTokenSource(), jobLogDirectory: Path.Combine(_root, "Logs"));
         var definition = new ArchiveCloneDefinition(source, target, HashingOptions.Default, FileScopePolicy.Default, false, DateTimeOffset.UtcNow);
         // The program saves the job before it runs, so its items have a job to belong to.
         var now = DateTimeOffset.UtcNow;
@@ -311,6 +310,10 @@ public sealed class InfrastructureTests : IDisposable
         Assert.Equal(3, summary.DiscoveredFiles);
         return (archive, catalog, scan);
     }
+
+    /// <summary>The controlled writer as the program's start joins it.</summary>
+    private ControlledArchiveWriteService CreateWriter(LocationAwareCatalogStore catalog, ArchiveSessionAccessState writeMode) =>
+        new(catalog, writeMode, new SystemArchiveFileOperations(), new SqliteArchiveWriteAuditStore(DatabasePath), new SystemClock(), new Sha256FileHasher());
 
     private ArchiveCatalog NewArchive(string name)
     {
