@@ -51,6 +51,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             await _interaction.ShowMessageAsync(ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_ExportUnavailableArchiveIs_Text, ArchiveText.ChecksumManifests_ExportChecksumManifestsAsync_ExportingInsideAnArchive_Text);
             return;
         }
+        // A managed export is queued as a job, which the licence must allow.
+        if (managedExport && !await EnsureLicenseCapabilityAsync(ArchiveWitness.Core.Licensing.LicenseCapability.JobCreation)) return;
         string effectiveName = exportOptions.EffectiveSetName;
         string[] intendedPaths = [.. exportOptions.Algorithms.Select(algorithm => Path.Combine(fullDestination, effectiveName + ChecksumManifest.GetFileExtension(algorithm)))];
         // Empty unless managedExport, so the filter below only applies inside the archive. Paths

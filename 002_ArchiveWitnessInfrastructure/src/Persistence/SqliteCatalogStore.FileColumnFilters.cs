@@ -179,6 +179,22 @@ public sealed partial class SqliteCatalogStore
     }
 
     /// <summary>
+    /// The files a bulk acceptance applies to, by the file rows' rules (CanAcceptMissing,
+    /// CanAcceptAsExpected, CanAcceptLocationAndSaveChecksum) and the accept-current-version action.
+    /// </summary>
+    private static string AcceptancePredicate(FileAcceptanceFilter filter, FileSearchQuery query)
+    {
+        return filter switch
+        {
+            FileAcceptanceFilter.Removals => $"(location_role = {(int)LocationRole.Expected} AND presence_state = {(int)PresenceState.Missing})",
+            FileAcceptanceFilter.Locations => $"(location_role = {(int)LocationRole.ObservedOnly} AND presence_state = {(int)PresenceState.Present} AND duplicate_state = {(int)DuplicateState.Unique} AND relocation_review_state IN ({(int)RelocationReviewState.None}, {(int)RelocationReviewState.Rejected}) AND (scope_treatment = {(int)FileScopeTreatment.InventoryOnly} OR (scope_treatment = {(int)FileScopeTreatment.Protected} AND current_digest IS NOT NULL AND verification_requirement = {(int)VerificationRequirement.Current})))",
+            FileAcceptanceFilter.LocationsAndChecksums => $"({AcceptancePredicate(FileAcceptanceFilter.Locations, query)} AND scope_treatment = {(int)FileScopeTreatment.Protected})",
+            FileAcceptanceFilter.CurrentVersions => GetActionFilterPredicate(FileActionFilter.AcceptCurrentVersion, query),
+            _ => throw new ArgumentOutOfRangeException(nameof(filter)),
+        };
+    }
+
+    /// <summary>
     /// A file matches when it has at least one live digest but lacks one the policy requires; files
     /// with no live digest belong to StageForProtection instead.
     /// </summary>

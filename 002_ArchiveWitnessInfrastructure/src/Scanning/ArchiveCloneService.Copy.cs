@@ -57,6 +57,17 @@ public sealed partial class ArchiveCloneService
                 item = await CompleteCopyCleanupAsync(item, definition.Target, cancellationToken).ConfigureAwait(false);
                 Count(item);
             }
+            // A pause or skip asked for while a file is being copied cancels only that file.
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && control.IsPauseRequested)
+            {
+                throw new JobPauseRequestedException();
+            }
+            catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && control.ConsumeSkipCurrentItemRequest())
+            {
+                item = item with { State = PersistentJobItemState.Skipped, UpdatedAtUtc = _clock.UtcNow, CompletedAtUtc = _clock.UtcNow };
+                await _jobs.SaveJobItemAsync(item, CancellationToken.None).ConfigureAwait(false);
+                Count(item);
+            }
             finally
             {
                 control.EndCurrentItem();
@@ -132,7 +143,9 @@ public sealed partial class ArchiveCloneService
         var sourceMismatch = copy.SourceRead is { IsSuccess: true } read && plan.References.Count > 0
             && !plan.References.All(reference => read.Digests?.Any(digest => digest.Algorithm == reference.Algorithm
                 && string.Equals(digest.Value, reference.Digest, StringComparison.OrdinalIgnoreCase)) == true);
-        var source = await _catalog.GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false)
+        // The copy is installed now, so its checkpoint is committed even when a pause or skip
+        // arrives meanwhile.
+        var source = await _catalog.GetFileAsync(plan.SourceFileId, CancellationToken.None).ConfigureAwait(false)
             ?? new FileIntegrityRecord(plan.SourceFileId, definition.Source.Id, relativePath);
         if (copy.SourceRead is { } sourceRead) source.RecordObservation(Observation(sourceRead, observedAt));
         FileIntegrityRecord? target = null;
@@ -169,10 +182,10 @@ public sealed partial class ArchiveCloneService
             definition.Source.RootPath,
             definition.Target.RootPath,
             plan.TargetRelativePath,
-            ConfirmingSourceRead: copy.ConfirmingSourceRead), token).ConfigureAwait(false);
+            ConfirmingSourceRead: copy.ConfirmingSourceRead), CancellationToken.None).ConfigureAwait(false);
     }
 
-    private static FileObservation Observation(HashResult read, DateTimeOffset observedAtUtc)
+    internal static FileObservation Observation(HashResult read, DateTimeOffset observedAtUtc)
         => read.IsSuccess && read.PrimaryDigest is { } digest
             ? FileObservation.Successful(read.Size, read.LastWriteTimeUtc, digest, read.Sha256, observedAtUtc)
             : FileObservation.Failed(read.Size, read.LastWriteTimeUtc, ChecksumState.Failed, observedAtUtc, read.Error ?? read.State.ToString());

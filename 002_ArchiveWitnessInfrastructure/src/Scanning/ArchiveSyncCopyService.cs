@@ -255,7 +255,7 @@ public sealed class ArchiveSyncCopyService(
                 && string.Equals(digest.Value, reference.Digest, StringComparison.OrdinalIgnoreCase)) == true);
         var sourceFile = await catalog.GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false)
             ?? new FileIntegrityRecord(plan.SourceFileId, source.Id, sourceRelativePath);
-        if (copy.SourceRead is { } sourceRead) sourceFile.RecordObservation(Observation(sourceRead, observedAt));
+        if (copy.SourceRead is { } sourceRead) sourceFile.RecordObservation(ArchiveCloneService.Observation(sourceRead, observedAt));
         FileIntegrityRecord? targetFile = null;
         if (copy.CopyVerified && copy.TargetRead is { IsSuccess: true } targetRead)
         {
@@ -321,11 +321,6 @@ public sealed class ArchiveSyncCopyService(
         var (plan, removal) = ReadItem(item);
         return plan?.SyncChange?.Action ?? removal?.SyncChange?.Action;
     }
-
-    private static FileObservation Observation(HashResult read, DateTimeOffset observedAtUtc)
-        => read.IsSuccess && read.PrimaryDigest is { } digest
-            ? FileObservation.Successful(read.Size, read.LastWriteTimeUtc, digest, read.Sha256, observedAtUtc)
-            : FileObservation.Failed(read.Size, read.LastWriteTimeUtc, ChecksumState.Failed, observedAtUtc, read.Error ?? read.State.ToString());
 
     /// <summary>
     /// Wraps a delegate so each HashProgress report is forwarded directly on the caller's thread,
