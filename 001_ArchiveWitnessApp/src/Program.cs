@@ -200,6 +200,8 @@ public sealed class App : Application
             await viewModel.OfferLicensingAtStartupAsync();
             if (viewModel.ShouldShowUsageTips(UsageTipCategories.InitialArchive))
             {
+                // On a first run the onboarding pages come before the tips.
+                await new OnboardingDialog().ShowDialog<bool?>(window);
                 window.StartInitialUsageTips();
             }
             else if (ApplicationPaths.IsInstalled &&
