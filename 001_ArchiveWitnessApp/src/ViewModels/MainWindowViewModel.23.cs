@@ -174,6 +174,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 rootProbe.Message));
         }
 
+        // An acceptance queued from a saved file selection (no explicit file list) reads only the
+        // files saved as the job's items, the same ones a resumed run takes.
+        if (options.IncludedFileIds is null
+            && options.ContentReadScope is ArchiveContentReadScope.AcceptCurrentVersions
+                or ArchiveContentReadScope.AcceptObservedFilesWithChecksums)
+        {
+            options = options with { IncludedFileIds = await GetDurableJobItemFileIdsAsync(job.Id, cancellationToken) };
+        }
+
         ArchiveScanSummary summary;
         try
         {

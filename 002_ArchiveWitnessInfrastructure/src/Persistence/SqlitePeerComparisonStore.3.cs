@@ -17,7 +17,7 @@ public sealed partial class SqlitePeerComparisonStore : IPeerComparisonStore, IA
         ArgumentNullException.ThrowIfNull(profile);
         ArgumentNullException.ThrowIfNull(entries);
         var mappings = OrderedPathMappingPolicy.NormalizeAndValidate(profile.Mappings, "mappings");
-        SqliteConnection? connection = await _database.OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        SqliteConnection? connection = await _database.OpenConnectionAsync(cancellationToken, null, false).ConfigureAwait(false);
         try
         {
             var shared = OrderedPathMappingPolicy.HasSharedPatterns(mappings);

@@ -78,6 +78,17 @@ public sealed class ArchiveSyncCopyService(
                 item = await RunItemAsync(item, definition, checkpoints, removalCheckpoints, evidence, renames, cleanup, progress, items.Count, done, totalBytes, doneBytes, itemToken).ConfigureAwait(false);
                 Count(item);
             }
+            // A pause or skip asked for while an item is being carried out cancels only that item.
+            catch (OperationCanceledException) when (!token.IsCancellationRequested && control.IsPauseRequested)
+            {
+                throw new JobPauseRequestedException();
+            }
+            catch (OperationCanceledException) when (!token.IsCancellationRequested && control.ConsumeSkipCurrentItemRequest())
+            {
+                item = item with { State = PersistentJobItemState.Skipped, UpdatedAtUtc = clock.UtcNow, CompletedAtUtc = clock.UtcNow };
+                await jobs.SaveJobItemAsync(item, CancellationToken.None).ConfigureAwait(false);
+                Count(item);
+            }
             finally
             {
                 control.EndCurrentItem();
@@ -168,8 +179,9 @@ public sealed class ArchiveSyncCopyService(
                 return await renames.RenameAsync(item, ReadItem(item).Plan!, definition, token).ConfigureAwait(false);
             default:
                 var copied = await CopyAsync(item, ReadItem(item).Plan!, definition, target, checkpoints, progress, total, done, totalBytes, doneBytes, token).ConfigureAwait(false);
-                // A replaced file is kept until the new version is committed; it goes now.
-                return await cleanup.CompleteCopyCleanupAsync(copied, target, token).ConfigureAwait(false);
+                // A replaced file is kept until the new version is committed; it goes now, even
+                // when a pause or skip arrives meanwhile.
+                return await cleanup.CompleteCopyCleanupAsync(copied, target, CancellationToken.None).ConfigureAwait(false);
         }
     }
 
@@ -253,7 +265,9 @@ public sealed class ArchiveSyncCopyService(
         var sourceMismatch = copy.SourceRead is { IsSuccess: true } read && plan.References.Count > 0
             && !plan.References.All(reference => read.Digests?.Any(digest => digest.Algorithm == reference.Algorithm
                 && string.Equals(digest.Value, reference.Digest, StringComparison.OrdinalIgnoreCase)) == true);
-        var sourceFile = await catalog.GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false)
+        // The copy is installed now, so its checkpoint is committed even when a pause or skip
+        // arrives meanwhile.
+        var sourceFile = await catalog.GetFileAsync(plan.SourceFileId, CancellationToken.None).ConfigureAwait(false)
             ?? new FileIntegrityRecord(plan.SourceFileId, source.Id, sourceRelativePath);
         if (copy.SourceRead is { } sourceRead) sourceFile.RecordObservation(ArchiveCloneService.Observation(sourceRead, observedAt));
         FileIntegrityRecord? targetFile = null;
