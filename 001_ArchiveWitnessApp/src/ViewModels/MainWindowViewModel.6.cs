@@ -420,6 +420,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     _catalogStore, _jobStore, _controlledWrites, _clock);
                 var completed = await Task.Run(
                     () => clone.CloneAsync(job.Id, definition, job, progress, token), token);
+                // The clone dialog's "create peer archive link" choice links the source and the new
+                // archive, whole archive to whole archive, once the first run has copied them.
+                if (definition.CreatePeerLink && definition.RetryOfJobId is null && _peerComparisonStore is not null)
+                {
+                    var linkId = Guid.CreateVersion7();
+                    await _peerComparisonStore.SaveLinkAsync(
+                        new PeerArchiveLink(linkId, definition.Source.Id, definition.Target.Id, definition.Target.Name, _clock.UtcNow, _clock.UtcNow),
+                        [new PeerSubtreeMapping(Guid.CreateVersion7(), linkId, 0, "**", "**")], token);
+                }
                 var summary = await BuildJobResultSummaryAsync(job,
                     string.Format(CultureInfo.CurrentCulture,
                         ArchiveWitness.App.Text.Main_Archives.Clone_QueueCloneOperation_ErrorsNeedsReviewWarnings_Text,
