@@ -7,6 +7,9 @@ using Avalonia.Markup.Xaml.MarkupExtensions;
 
 public sealed class AppIcon : PathIcon
 {
+    // Drawn with PathIcon's template; without it the subclass has no look of its own and shows nothing.
+    protected override Type StyleKeyOverride => typeof(PathIcon);
+
     public static readonly StyledProperty<AppIconKind> KindProperty = AvaloniaProperty.Register<AppIcon, AppIconKind>(nameof(Kind), AppIconKind.None);
 
     public AppIconKind Kind
