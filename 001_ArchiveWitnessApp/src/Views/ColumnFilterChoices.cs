@@ -7,7 +7,8 @@ namespace ArchiveWitness.App.Views;
 /// <summary>
 /// The check list of a column filter: one box per choice, an optional search box that narrows the
 /// visible boxes, and optional Select all / Select none buttons. The reader returns the ticked
-/// values and refuses an empty selection.
+/// values and refuses an empty selection, unless the list stands beside another filter of the
+/// column (allowEmpty), where no box ticked means no restriction.
 /// </summary>
 internal static class ColumnFilterChoices
 {
@@ -15,7 +16,8 @@ internal static class ColumnFilterChoices
         IReadOnlyList<(string Label, T Value)> options,
         IReadOnlyList<T>? selected,
         bool includeBulkActions = false,
-        string? searchPlaceholder = null)
+        string? searchPlaceholder = null,
+        bool allowEmpty = false)
     {
         var boxes = options
             .Select(option => (option.Value, Box: new CheckBox { Content = option.Label, IsChecked = selected?.Contains(option.Value) == true }))
@@ -52,7 +54,7 @@ internal static class ColumnFilterChoices
         IReadOnlyList<T> Read()
         {
             var values = boxes.Where(choice => choice.Box.IsChecked == true).Select(choice => choice.Value).ToArray();
-            return values.Length > 0
+            return values.Length > 0 || allowEmpty
                 ? values
                 : throw new InvalidOperationException(Shared_Controls.Create_SelectAtLeastOne_Text);
         }

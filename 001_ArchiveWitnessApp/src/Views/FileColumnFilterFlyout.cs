@@ -260,7 +260,8 @@ internal sealed class FileColumnFilterFlyout
             extensions.Select(extension => (ColumnFilterChoices.ExtensionLabel(extension), extension)).ToArray(),
             _viewModel.ColumnFilters.FileExtensions,
             includeBulkActions: true,
-            searchPlaceholder: Main_FileTable.LoadExtensionChoicesAsync_SearchExtensions_Text);
+            searchPlaceholder: Main_FileTable.LoadExtensionChoicesAsync_SearchExtensions_Text,
+            allowEmpty: true);
         _readExtensionSelection = readExtensions;
         _extensionHost.Children.Add(extensionPanel);
         if (extensions.Count == 0)
