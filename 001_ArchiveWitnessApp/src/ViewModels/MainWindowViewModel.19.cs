@@ -519,6 +519,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         ? string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.OperationQueue_ExecuteQueuedOperationAsync_PausedCompletedActionsAnd_Text, operation.Job.Name)
                     : string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.OperationQueue_ExecuteQueuedOperationAsync_PausedCompletedFilesWere_Text, operation.Job.Name);
             }
+            // A pause stops the current item through its own token; the job itself goes on later.
+            catch (OperationCanceledException) when (!operation.Job.Cancellation.IsCancellationRequested
+                && operation.Job.State == "PAUSING")
+            {
+                operation.Job.MarkPaused();
+            }
             catch (OperationCanceledException)
             {
                 // Complete cleanup or file-apply rollback can legitimately outlive a

@@ -19,11 +19,11 @@ public sealed partial class MainWindow : Window
         var card = new Border();
         card.Classes.Add("record-card");
         // The card's tone is bound to an attached property instead of a class, so status colouring
-        // follows the job's Tone without rebuilding the card.
-        card.Bind(StatusAppearance.ToneProperty, new Binding("Tone"));
+        // follows the job's Appearance without rebuilding the card.
+        card.Bind(StatusAppearance.ToneProperty, new Binding("Appearance"));
 
         // Rows run title/status, source, message, progress, actions. The message row is Auto, so
-        // it collapses when HasMessage hides it.
+        // it collapses when HasMediaFileProgress hides it.
         var layout = new Grid
         {
             RowDefinitions = new RowDefinitions("Auto,Auto,Auto,Auto,Auto"),
@@ -37,15 +37,15 @@ public sealed partial class MainWindow : Window
             FontWeight = FontWeight.SemiBold,
             TextTrimming = TextTrimming.CharacterEllipsis,
         };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
-        title.Bind(ToolTip.TipProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("Name"));
+        title.Bind(ToolTip.TipProperty, new Binding("Name"));
         layout.Children.Add(title);
 
         // Column 1 is Auto, so the status keeps its full width and the title in column 0 trims
         // with an ellipsis instead.
         var status = new TextBlock { Margin = new Thickness(8, 0, 0, 0) };
         Grid.SetColumn(status, 1);
-        status.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        status.Bind(TextBlock.TextProperty, new Binding("DisplayState"));
         status.Classes.Add("job-metric");
         layout.Children.Add(status);
 
@@ -56,9 +56,9 @@ public sealed partial class MainWindow : Window
         };
         Grid.SetRow(source, 1);
         Grid.SetColumnSpan(source, 2);
-        source.Bind(TextBlock.TextProperty, new Binding("Source"));
+        source.Bind(TextBlock.TextProperty, new Binding("CurrentFile"));
         source.Classes.Add("muted");
-        source.Bind(ToolTip.TipProperty, new Binding("Source"));
+        source.Bind(ToolTip.TipProperty, new Binding("CurrentFile"));
         layout.Children.Add(source);
 
         var message = new TextBlock
@@ -68,13 +68,13 @@ public sealed partial class MainWindow : Window
         };
         Grid.SetRow(message, 2);
         Grid.SetColumnSpan(message, 2);
-        message.Bind(TextBlock.TextProperty, new Binding("Message"));
-        message.Bind(Visual.IsVisibleProperty, new Binding("HasMessage"));
+        message.Bind(TextBlock.TextProperty, new Binding("MediaFileProgressText"));
+        message.Bind(Visual.IsVisibleProperty, new Binding("HasMediaFileProgress"));
         message.Classes.Add("muted");
         // The caption size is read from a resource observable, so the message text follows a
         // resource change at runtime instead of keeping the size it had when built.
         message.Bind(TextBlock.FontSizeProperty, message.GetResourceObservable("CaptionFontSize"));
-        message.Bind(ToolTip.TipProperty, new Binding("Message"));
+        message.Bind(ToolTip.TipProperty, new Binding("MediaFileProgressText"));
         layout.Children.Add(message);
 
         var progressRow = new Grid
@@ -100,7 +100,7 @@ public sealed partial class MainWindow : Window
         progress.Bind(ProgressBar.ValueProperty, new Binding("ProgressPercent"));
         // When the job cannot report a total, the indeterminate state animates the bar instead of
         // showing a misleading Value.
-        progress.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsProgressIndeterminate"));
+        progress.Bind(ProgressBar.IsIndeterminateProperty, new Binding("IsIndeterminate"));
         progressStack.Children.Add(progress);
 
         // The first column takes the remaining width, so the progress text trims while speed and
@@ -111,19 +111,19 @@ public sealed partial class MainWindow : Window
         progressStack.Children.Add(figures);
 
         var progressText = new TextBlock { TextTrimming = TextTrimming.CharacterEllipsis };
-        progressText.Bind(TextBlock.TextProperty, new Binding("ProgressText"));
+        progressText.Bind(TextBlock.TextProperty, new Binding("Progress"));
         progressText.Classes.Add("job-metric");
         figures.Children.Add(progressText);
 
         var speedText = new TextBlock { TextAlignment = TextAlignment.Right };
         Grid.SetColumn(speedText, 1);
-        speedText.Bind(TextBlock.TextProperty, new Binding("SpeedText"));
+        speedText.Bind(TextBlock.TextProperty, new Binding("Throughput"));
         speedText.Classes.Add("job-metric");
         figures.Children.Add(speedText);
 
         var remainingText = new TextBlock { TextAlignment = TextAlignment.Right };
         Grid.SetColumn(remainingText, 2);
-        remainingText.Bind(TextBlock.TextProperty, new Binding("RemainingText"));
+        remainingText.Bind(TextBlock.TextProperty, new Binding("Eta"));
         remainingText.Classes.Add("job-metric");
         figures.Children.Add(remainingText);
 
@@ -167,8 +167,8 @@ public sealed partial class MainWindow : Window
 
         // Skip binds no IsEnabled, so whenever it is visible it can also be clicked.
         var skip = CreateJobActionButton(48, Text.Main_Jobs.Skip_Content);
-        skip.Bind(Visual.IsVisibleProperty, new Binding("ShowSkip"));
-        skip.Bind(ToolTip.TipProperty, new Binding("SkipTooltip"));
+        skip.Bind(Visual.IsVisibleProperty, new Binding("CanSkipCurrentItem"));
+        skip.Bind(ToolTip.TipProperty, new Binding("SkipCurrentItemTooltip"));
         skip.Click += OnJobSkipClick;
         actions.Children.Add(skip);
 

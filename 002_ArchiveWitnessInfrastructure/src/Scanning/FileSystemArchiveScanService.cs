@@ -186,6 +186,15 @@ public sealed class FileSystemArchiveScanService(
                         failed++;
                     }
                 }
+                // A pause or skip asked for while a file is being read cancels only that read.
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && control?.IsPauseRequested == true)
+                {
+                    throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_ReadContentResumableAsync_PausedWhileReadingThe_Text));
+                }
+                catch (OperationCanceledException) when (!cancellationToken.IsCancellationRequested && control?.ConsumeSkipCurrentItemRequest() == true)
+                {
+                    skipped++;
+                }
                 finally
                 {
                     done++;
