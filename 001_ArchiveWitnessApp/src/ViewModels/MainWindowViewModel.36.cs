@@ -23,6 +23,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             return;
         }
 
+        // A paused run lets go of its row only once its state is saved; Resume waits for that.
+        while (job.CanResume && _activeOperations.Any(activeOperation => ReferenceEquals(activeOperation.Job, job)))
+            await Task.Delay(50);
         // Reference equality keeps the same row from being queued twice while an earlier resume of
         // it is still running.
         if (!job.CanResume || _activeOperations.Any(activeOperation => ReferenceEquals(activeOperation.Job, job)))

@@ -62,8 +62,7 @@ public sealed class JobPauseSkipTests
             var archiveId = archive.Catalog!.Id;
 
             var create = await StartAsync(viewModel, () => viewModel.CreateReferencesArchiveItemAsync(archive), viewModel.RequestJobPause);
-            // Resume is taken once the paused run has saved its state and let its archive go.
-            await Until(() => create.State == "PAUSED" && viewModel.UnfinishedOperationCount == 0);
+            await Until(() => create.State == "PAUSED");
             var files = await catalog.GetFilesForArchiveAsync(archiveId, CancellationToken.None);
             Assert.Contains(files, file => file.ApprovedDigest is null);
             Assert.True(create.ShowResume);
