@@ -159,10 +159,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // This is the last cancellation point before permissions are checked and claims are
             // taken.
             token.ThrowIfCancellationRequested();
-            // The first 36 characters of an archive claim key are parsed as a hyphenated Guid.
-            // Guid.Parse throws if a key does not start that way.
+            // The targets are the archives of the paths the plan writes: a relative-path claim key
+            // starts with its archive's hyphenated Guid, the first 36 characters.
             var plannedTargets = dependencies.Claims
-                .Where(claim => claim.ResourceKind == ResourceKind.ArchiveInventory &&
+                .Where(claim => claim.ResourceKind == ResourceKind.RelativePath &&
                                 claim.Effects.HasFlag(ResourceEffect.PhysicalWrite))
                 .Select(claim => Guid.Parse(claim.ResourceKey[..36]))
                 .Distinct()

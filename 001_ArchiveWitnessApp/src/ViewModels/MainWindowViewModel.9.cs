@@ -158,20 +158,20 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 Limit: int.MaxValue),
                 CancellationToken.None);
             // Text search on the digest value can match other files, so every candidate is
-            // rechecked here: same archive, present, same current digest, verification required,
-            // and checksum state Never or Stale.
+            // rechecked here: same archive, present, same current digest, a current verification,
+            // and checksum state Match or BaselineCreated, as the enable check and the store ask.
             var members = files.Where(file =>
                     file.ArchiveId == group.ArchiveId &&
                     file.PresenceState == PresenceState.Present &&
                     file.CurrentDigest == group.Digest &&
-                    file.VerificationRequirement == VerificationRequirement.NeedsVerification &&
-                    file.ChecksumState is ChecksumState.NotChecked or ChecksumState.BaselineCreated)
+                    file.VerificationRequirement == VerificationRequirement.Current &&
+                    file.ChecksumState is ChecksumState.Match or ChecksumState.BaselineCreated)
                 .ToArray();
             previews.Add(new SelectedDuplicatePreview(group, members));
         }
 
-        // Only groups that still have at least two present, required copies with a never-checked
-        // or stale checksum can be accepted together. The first group that has fewer stops the
+        // Only groups that still have at least two present copies with a current, matching or
+        // baseline checksum can be accepted together. The first group that has fewer stops the
         // whole command before the confirmation is shown.
         var changingAcceptedState = previews.FirstOrDefault(preview => preview.Members.Count < 2);
         if (changingAcceptedState is not null)
@@ -250,8 +250,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                                 file.ArchiveId == preview.Group.ArchiveId &&
                                 file.PresenceState == PresenceState.Present &&
                                 file.CurrentDigest == preview.Group.Digest &&
-                                file.VerificationRequirement == VerificationRequirement.NeedsVerification &&
-                                file.ChecksumState is ChecksumState.NotChecked or ChecksumState.BaselineCreated)
+                                file.VerificationRequirement == VerificationRequirement.Current &&
+                                file.ChecksumState is ChecksumState.Match or ChecksumState.BaselineCreated)
                             .ToArray();
                         // Skipped groups report their preview members, not the current matches, so
                         // every copy the user saw at confirmation appears in the job results.
@@ -302,7 +302,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                         // members approved but the group not authorized. Each adopted member
                         // counts as one location and one saved checksum set.
                         foreach (FileIntegrityRecord? legacyMember in matching.Where(file => file.IsObservedOnly &&
-                                     file.VerificationRequirement == VerificationRequirement.NeedsVerification))
+                                     file.VerificationRequirement == VerificationRequirement.Current))
                         {
                             legacyMember.AdoptLocationAsExpected(AppTextResources.Main_FileInspector.SelectionContext_AcceptSelectedDuplicateGroupsAsync_HashedDuplicateAcceptedAs_Text);
                             ApprovedVersionChange approval = legacyMember.ApproveCurrentContent(

@@ -107,9 +107,10 @@ public sealed partial class MainWindowViewModel
                     {
                         // A fresh job completes the task from its own body, so this handler only
                         // covers a run that ended without setting a result; the null check also
-                        // ends here when no caller is waiting, and a job that still runs or waits
-                        // keeps the caller waiting.
-                        if (completion?.Task.IsCompleted != false || job.RetainsExecutionState)
+                        // ends here when no caller is waiting, a job that still runs or waits
+                        // keeps the caller waiting, and a completed job's body sets the result
+                        // right after it completes.
+                        if (completion?.Task.IsCompleted != false || job.RetainsExecutionState || job.IsCompleted)
                         {
                             return;
                         }

@@ -53,7 +53,7 @@ public sealed partial class ArchiveCloneService
                     continue;
                 }
 
-                item = await CopyItemAsync(item, definition, progress, done, files.Length, doneBytes, totalBytes, itemToken).ConfigureAwait(false);
+                item = await CopyItemAsync(item, definition, progress, done, failed, files.Length, doneBytes, totalBytes, itemToken).ConfigureAwait(false);
                 item = await CompleteCopyCleanupAsync(item, definition.Target, cancellationToken).ConfigureAwait(false);
                 Count(item);
             }
@@ -97,6 +97,7 @@ public sealed partial class ArchiveCloneService
         ArchiveCloneDefinition definition,
         IProgress<ArchiveScanProgress>? progress,
         long done,
+        long failed,
         long total,
         long doneBytes,
         long totalBytes,
@@ -108,7 +109,7 @@ public sealed partial class ArchiveCloneService
         item = item with { State = PersistentJobItemState.Running, Attempts = item.Attempts + 1, StartedAtUtc = item.StartedAtUtc ?? started, UpdatedAtUtc = started };
         await _jobs.SaveJobItemAsync(item, token).ConfigureAwait(false);
         var copyProgress = new CopyProgress(hash => progress?.Report(new ArchiveScanProgress(
-            ArchiveScanPhase.Hashing, total, done, totalBytes, totalBytes, doneBytes + hash.BytesRead, relativePath, relativePath, 0, "files")));
+            ArchiveScanPhase.Hashing, total, done, failed, totalBytes, doneBytes + hash.BytesRead, relativePath, relativePath, 0, "files")));
         ArchiveCopyResult copy;
         try
         {
