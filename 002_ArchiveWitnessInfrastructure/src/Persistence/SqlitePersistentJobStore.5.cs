@@ -29,10 +29,10 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                 fileIds.Add(Guid.Parse(reader.GetString(0)));
                 using var document = JsonDocument.Parse(reader.GetString(4));
                 var change = JsonSerializer.Deserialize<ArchiveSyncFileChange>(document.RootElement.GetProperty("SyncChange"));
-                // Deleting or replacing an existing target modifies a file; every other action
-                // creates one.
-                var effect = change.Action is ComparisonAction.ReplaceLeft or ComparisonAction.ReplaceRight
-                    ? ResourceEffect.UpdateLocation | ResourceEffect.PhysicalWrite | ResourceEffect.UpdateMetadata
+                // An evidence update changes only the target's catalog evidence; every other action
+                // writes at the target path, which makes its archive a target of the copy.
+                var effect = change.Action is ComparisonAction.UpdateEvidenceLeft or ComparisonAction.UpdateEvidenceRight
+                    ? ResourceEffect.UpdateMetadata
                     : ResourceEffect.UpdateLocation | ResourceEffect.PhysicalWrite | ResourceEffect.UpdateMetadata;
                 // A target id is present only when a file already sits at the target path; that
                 // file is then both locked and listed.
