@@ -90,9 +90,9 @@ public sealed partial class LocationAwareCatalogStore :
         // The target is captured before any change, so the audit event records its earlier state.
         var before = JsonSerializer.SerializeToElement(target);
         string action;
-        // A missing source has no evidence to copy, so the target only records acceptance of the
-        // absence.
-        if (current.PresenceState == PresenceState.Missing)
+        // A source whose absence was accepted has no evidence to copy, so the target only records
+        // acceptance of the absence.
+        if (current.PresenceState == PresenceState.AcceptedMissing)
         {
             target.AcceptMissing(atUtc, string.Format(CultureInfo.CurrentCulture,
                 LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text, false), current.Id, item.JobId));
