@@ -45,7 +45,7 @@ public sealed class ArchiveSyncTests : IDisposable
         await UntilAsync(() => workbench.CanCopyAdditions);
 
         await workbench.CopyAdditionsCommand.ExecuteAsync(null);
-        var job = await FinishedJobAsync(viewModel, "L, R");
+        var job = await FinishedJobAsync(viewModel, string.Format(App.Text.Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_Sync_Text, "L", "R"));
 
         Assert.Empty(_interaction.Messages);
         Assert.Equal("COMPLETED", job.State);
