@@ -332,7 +332,8 @@ public sealed partial class ComparisonWorkbenchWindow : Window
             var (list, readChoices) = ColumnFilterChoices.Create(values
                 .Select(v => (fileColumn ? ColumnFilterChoices.ExtensionLabel(v) : model.ColumnLabel(identity, v), v)).ToArray(),
                 fileColumn ? current?.Extensions : current?.Values, includeBulkActions: true,
-                searchPlaceholder: fileColumn ? Text.Comparison_Workbench.ShowFilter_FindExtensions_Text : Text.Comparison_Workbench.ShowFilter_FindChoices_Text);
+                searchPlaceholder: fileColumn ? Text.Comparison_Workbench.ShowFilter_FindExtensions_Text : Text.Comparison_Workbench.ShowFilter_FindChoices_Text,
+                allowEmpty: fileColumn);
             read = readChoices;
             choices.Children.Clear();
             if (fileColumn)

@@ -459,7 +459,7 @@ public sealed partial class JobSummaryDialog : Window
 				// the current load does not return them. Duplicates are removed by ordinal
 				// comparison, and empty values get a readable label while keeping the empty string
 				// as their value.
-				var (options, readSelection) = ColumnFilterChoices.Create(loaded.Concat(selected ?? []).Distinct(StringComparer.Ordinal).ToArray().Select(value => (detail ? value.Length == 0 ? Text.Main_Jobs.OnResultFilterClick_Blank_Text : value : value.Length == 0 ? Text.Main_Jobs.OnResultFilterClick_NoExtension_Text : "." + value, value)).ToArray(), selected, true, detail ? Text.Main_Jobs.OnResultFilterClick_SearchExplanations_Text : Text.Main_Jobs.OnResultFilterClick_SearchExtensions_Text);
+				var (options, readSelection) = ColumnFilterChoices.Create(loaded.Concat(selected ?? []).Distinct(StringComparer.Ordinal).ToArray().Select(value => (detail ? value.Length == 0 ? Text.Main_Jobs.OnResultFilterClick_Blank_Text : value : value.Length == 0 ? Text.Main_Jobs.OnResultFilterClick_NoExtension_Text : "." + value, value)).ToArray(), selected, true, detail ? Text.Main_Jobs.OnResultFilterClick_SearchExplanations_Text : Text.Main_Jobs.OnResultFilterClick_SearchExtensions_Text, allowEmpty: !detail);
 				choices.Children.Clear();
 				if (!detail)
 					choices.Children.Add(new TextBlock { Text = Text.Main_Jobs.OnResultFilterClick_FileExtensions_Text, FontWeight = Avalonia.Media.FontWeight.SemiBold });
