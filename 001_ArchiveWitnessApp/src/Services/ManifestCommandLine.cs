@@ -14,13 +14,15 @@ namespace ArchiveWitness.App.Services;
 public static partial class ManifestCommandLine {
     public const string Command = "--import-external-checks";
     static string InstalledAlias => ApplicationPaths.IsDevelopment ? "devarchivewitness.exe" : "archivewitness.exe";
-    static string ExecutableName => ApplicationPaths.IsInstalled ? InstalledAlias : "ArchiveWitness.Cli.exe";
+    static string ExecutableName => ApplicationPaths.IsInstalled ? InstalledAlias : OperatingSystem.IsWindows() ? "ArchiveWitness.Cli.exe" : "ArchiveWitness.Cli";
     static string Usage => string.Format(CultureInfo.CurrentCulture, Cli_ManifestImport.Usage_ProfileIdManifestPath_Text, ExecutableName, Command);
     /// <summary>
-    /// Outside an install the full path is quoted for PowerShell: single quotes are doubled and the
-    /// call operator &amp; runs the quoted path.
+    /// Outside an install the full path is quoted for PowerShell on Windows (single quotes are
+    /// doubled and the call operator &amp; runs the quoted path), elsewhere for a POSIX shell.
     /// </summary>
-    internal static string Example(Guid profileId) => (ApplicationPaths.IsInstalled ? InstalledAlias : "& '" + Path.Combine(AppContext.BaseDirectory, ExecutableName).Replace("'", "''", StringComparison.Ordinal) + "'") + " " + Command + " " + profileId.ToString("D");
+    internal static string Example(Guid profileId) => (ApplicationPaths.IsInstalled ? InstalledAlias
+        : OperatingSystem.IsWindows() ? "& '" + Path.Combine(AppContext.BaseDirectory, ExecutableName).Replace("'", "''", StringComparison.Ordinal) + "'"
+        : "'" + Path.Combine(AppContext.BaseDirectory, ExecutableName).Replace("'", "'\\''", StringComparison.Ordinal) + "'") + " " + Command + " " + profileId.ToString("D");
     public static ManifestCommandLineOptions Parse(string[] args) {
         // The first argument must be the command and the second a non-empty GUID profile id; all
         // options come after them.

@@ -44,7 +44,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             request.Profile,
             request.Selection,
             token,
-            effective.DigestPolicy);
+            effective.DigestPolicy,
+            // The review lists every selected row by action and explanation, the rows that
+            // nothing is done for under "no action".
+            includeUnchangedInReview: true);
         bool queued = false;
         try
         {

@@ -32,6 +32,10 @@ public sealed partial class AdHocVerificationWindow : Window
     /// file loads successfully.
     /// </summary>
     private IReadOnlyList<ExpectedChecksumValue> _sidecarEntries = [];
+    /// <summary>
+    /// A checksum file whose 64-hex lines wait for the algorithm choice; choosing one loads it.
+    /// </summary>
+    private string? _sidecarAwaitingAlgorithm;
 
     /// <summary>Supports XAML tooling and manual dependency construction.</summary>
     public AdHocVerificationWindow()
@@ -91,8 +95,8 @@ public sealed partial class AdHocVerificationWindow : Window
     {
         Title = WindowTitle;
         WindowHeadingText.Text = WindowTitle;
-        // The index order is relied on by StartAsync: 0 means no choice, 1 means SHA-256, 2 means
-        // BLAKE3. Reordering these items would silently change which algorithm is used.
+        // The index order is relied on by RequestedAmbiguousAlgorithm: 0 means no choice, 1 means
+        // SHA-256, 2 means BLAKE3. Reordering these items would silently change which algorithm is used.
         AmbiguousAlgorithmBox.ItemsSource = new[] { ArchiveWitness.App.Text.Tools_Checksums.ConfigureControls_ChooseWhenNeeded_Text, "SHA-256", ArchiveWitness.App.Text.Tools_Checksums.ConfigureControls_Blake3_Text };
         AmbiguousAlgorithmBox.SelectedIndex = 0;
         HashModeButton.IsCheckedChanged += (_, _) => UpdateMode();
@@ -101,6 +105,11 @@ public sealed partial class AdHocVerificationWindow : Window
         BrowseFileButton.Click += async (_, _) => await BrowseOrdinaryFileAsync();
         BrowseSidecarButton.Click += async (_, _) => await BrowseSidecarAsync();
         SidecarEntryBox.SelectionChanged += (_, _) => ApplySelectedSidecarEntry();
+        AmbiguousAlgorithmBox.SelectionChanged += async (_, _) =>
+        {
+            if (SidecarModeButton.IsChecked == true && _sidecarAwaitingAlgorithm is { } waiting)
+                await LoadSidecarAsync(waiting);
+        };
         StartButton.Click += async (_, _) => await StartAsync();
         // Cancel only signals the token. Disposal and reset happen in StartAsync's finally block.
         CancelReadButton.Click += (_, _) => _cancellation?.Cancel();
@@ -121,6 +130,8 @@ public sealed partial class AdHocVerificationWindow : Window
         HashOptionsPanel.IsVisible = HashModeButton.IsChecked == true;
         PastePanel.IsVisible = PasteModeButton.IsChecked == true;
         SidecarPanel.IsVisible = SidecarModeButton.IsChecked == true;
+        // Pasted values and checksum files both may hold bare 64-hex values (SHA-256 or BLAKE3).
+        AmbiguousAlgorithmRow.IsVisible = PastePanel.IsVisible || SidecarPanel.IsVisible;
         StartButton.Content = PrimaryActionText(HashModeButton.IsChecked == true);
     }
 
@@ -270,9 +281,12 @@ public sealed partial class AdHocVerificationWindow : Window
 
             var content = await File.ReadAllTextAsync(path);
             // The sidecar extension only supplies a hint for the algorithm. It is passed to the
-            // parser, which is left to resolve any ambiguity.
-            var guessed = ExpectedChecksumParser.InferAlgorithmFromSidecarExtension(info.Extension);
+            // parser, which is left to resolve any ambiguity. A name without one (SHA256SUMS)
+            // takes the bare 64-hex choice.
+            var guessed = ExpectedChecksumParser.InferAlgorithmFromSidecarExtension(info.Extension)
+                ?? RequestedAmbiguousAlgorithm();
             var parsed = ExpectedChecksumParser.Parse(content, guessed);
+            _sidecarAwaitingAlgorithm = parsed.Requires64HexAlgorithmChoice ? path : null;
             if (!parsed.IsValid)
             {
                 throw new FormatException(parsed.Requires64HexAlgorithmChoice
@@ -303,6 +317,16 @@ public sealed partial class AdHocVerificationWindow : Window
             return false;
         }
     }
+
+    /// <summary>
+    /// The index order of ConfigureControls: 0 means no choice, 1 SHA-256, 2 BLAKE3.
+    /// </summary>
+    private FileDigestAlgorithm? RequestedAmbiguousAlgorithm() => AmbiguousAlgorithmBox.SelectedIndex switch
+    {
+        1 => FileDigestAlgorithm.Sha256,
+        2 => FileDigestAlgorithm.Blake3,
+        _ => null
+    };
 
     private void ApplySelectedSidecarEntry()
     {
@@ -350,13 +374,7 @@ public sealed partial class AdHocVerificationWindow : Window
         FileDigestAlgorithm[] algorithms;
         if (PasteModeButton.IsChecked == true)
         {
-            var requested = AmbiguousAlgorithmBox.SelectedIndex switch
-            {
-                1 => (FileDigestAlgorithm?)FileDigestAlgorithm.Sha256,
-                2 => FileDigestAlgorithm.Blake3,
-                _ => null
-            };
-            var parsed = ExpectedChecksumParser.Parse(ExpectedTextBox.Text ?? string.Empty, requested);
+            var parsed = ExpectedChecksumParser.Parse(ExpectedTextBox.Text ?? string.Empty, RequestedAmbiguousAlgorithm());
             // A pasted comparison must produce exactly one value. Several lines that parse
             // correctly are rejected as well.
             if (!parsed.IsValid || parsed.Values.Count != 1)
