@@ -125,8 +125,9 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 
 						// Items are grouped by their decision into the matching argument lists.
 						// FileIdsFor leaves out items that have no existing file on the right
-						// side.
-						var request = new ChecksumManifestApplyRequest(definition.Archive.Id, definition.Profile.ManifestPath, EntriesFor(ComparisonAction.SaveManifestReference), EntriesFor(ComparisonAction.CreateExpectedMissing), EntriesFor(ComparisonAction.RecordExternalObservation), FileIdsFor(ComparisonAction.MarkUnexpected), _clock.UtcNow, jobId, definition.Profile.CheckTimeUtc, definition.Profile.Mode == ManifestImportMode.ImportSavedChecksums, FileIdsFor(ComparisonAction.RecordMissing), definition.DigestPolicy.AllAlgorithms, definition.DigestPolicy.Primary, array, EntriesFor(ComparisonAction.RecordAndSaveManifestReference), FileIdsFor(ComparisonAction.AcceptManifestRemoval), FileIdsFor(ComparisonAction.RemoveUnexpectedRecord));
+						// side. The reviewed references (saved, or recorded and saved) are the
+						// manifest's, so it is trusted as their baseline.
+						var request = new ChecksumManifestApplyRequest(definition.Archive.Id, definition.Profile.ManifestPath, EntriesFor(ComparisonAction.SaveManifestReference), EntriesFor(ComparisonAction.CreateExpectedMissing), EntriesFor(ComparisonAction.RecordExternalObservation), FileIdsFor(ComparisonAction.MarkUnexpected), _clock.UtcNow, jobId, definition.Profile.CheckTimeUtc, TrustManifestAsBaseline: true, FileIdsFor(ComparisonAction.RecordMissing), definition.DigestPolicy.AllAlgorithms, definition.DigestPolicy.Primary, array, EntriesFor(ComparisonAction.RecordAndSaveManifestReference), FileIdsFor(ComparisonAction.AcceptManifestRemoval), FileIdsFor(ComparisonAction.RemoveUnexpectedRecord));
 						var result = await _manifests.ApplyChecksumManifestDecisionsAsync(request, token2).ConfigureAwait(continueOnCapturedContext: false);
 						// Per-file progress counts continue from the running total. For example,
 						// with 10 already counted and 3 file results, the reports read 11, 12 and

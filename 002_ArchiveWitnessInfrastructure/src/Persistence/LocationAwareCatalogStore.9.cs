@@ -128,7 +128,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
                 filesByPath[observation.Key] = file;
             }
             // A null file also lands here, because the null-conditional yields null, which is not
-            // Observe.
+            // Protected.
             if (file?.ScopeTreatment != FileScopeTreatment.Protected)
             {
                 needsReview += observation.Count();
@@ -142,7 +142,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
                 false, cancellationToken, allowRejectedAdoption: true).ConfigureAwait(false);
             var retainedPath = retainedPaths.Contains(observation.Key);
             if (retainedPath && file.PresenceState == PresenceState.Present &&
-                file.VerificationRequirement == VerificationRequirement.NeedsVerification)
+                file.VerificationRequirement == VerificationRequirement.Current)
             {
                 // These digests are captured before this iteration records the new observation and
                 // clears older current flags. The reference loop later uses them for this retained
@@ -250,12 +250,12 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
                      .GroupBy(static entry => entry.RelativePath, StringComparer.OrdinalIgnoreCase))
         {
             var manifestEntries = entries.DistinctBy(static entry => entry.Algorithm).ToArray();
-            // A reference is applied only to a known Observe-scope file, and only to a managed
+            // A reference is applied only to a known protected file, and only to a managed
             // location unless the manifest is trusted as baseline. Review counts use distinct
             // algorithms.
             if (!filesByPath.TryGetValue(entries.Key, out var file) ||
                 (!request.TrustManifestAsBaseline && !file.IsManagedManifest) ||
-                file.ScopeTreatment != FileScopeTreatment.InventoryOnly)
+                file.ScopeTreatment != FileScopeTreatment.Protected)
             {
                 needsReview += manifestEntries.Length;
                 await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
@@ -330,7 +330,7 @@ SELECT
             // are read only for expected, verification-required files under baseline trust.
             IReadOnlyList<FileDigestValue> currentDigests = retainedPath ? checkedDigests.GetValueOrDefault(entries.Key) ?? []
                 : request.TrustManifestAsBaseline && file.PresenceState == PresenceState.Present &&
-                  file.VerificationRequirement == VerificationRequirement.NeedsVerification
+                  file.VerificationRequirement == VerificationRequirement.Current
                     ? await ManifestSameReadDigestsAsync(connection, transaction, file.Id, manifestEntries,
                         request.ConfiguredAlgorithms ?? [], cancellationToken).ConfigureAwait(false)
                     : [];
