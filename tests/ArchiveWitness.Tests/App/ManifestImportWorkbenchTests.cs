@@ -96,6 +96,29 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
         Assert.Equal(checkTime, profile.CheckTimeUtc);
     }
 
+    [Fact]
+    public async Task SavedChecksums_BecomeTheReferencesOfProtectedFiles()
+    {
+        // A refreshed archive lists its protected files without references; the import saves them.
+        var archiveRoot = Directory.CreateDirectory(Path.Combine(_root, "saved")).FullName;
+        File.WriteAllText(Path.Combine(archiveRoot, "a.txt"), "first file\n");
+        var catalog = new LocationAwareCatalogStore(Path.Combine(_root, "saved.db"));
+        await catalog.InitializeAsync(CancellationToken.None);
+        var archive = new ArchiveCatalog(Guid.CreateVersion7(), "Saved", archiveRoot, null, true, DateTimeOffset.UtcNow, null);
+        await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
+        await new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock())
+            .ScanAsync(archive, ArchiveScanOptions.Refresh, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        var digest = Sha256(Path.Combine(archiveRoot, "a.txt"));
+
+        var result = await catalog.ApplyChecksumManifestDecisionsAsync(new ChecksumManifestApplyRequest(
+            archive.Id, "SHA256SUMS", [new ChecksumManifestEntry(FileDigestAlgorithm.Sha256, digest, "a.txt", 1)], [], [], [],
+            DateTimeOffset.UtcNow, TrustManifestAsBaseline: true), null, CancellationToken.None);
+
+        Assert.Equal(1, result.AcceptedReferences);
+        var file = Assert.Single(await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None));
+        Assert.Equal(digest, Assert.Single(await catalog.GetFileDigestReferencesAsync(file.Id, CancellationToken.None)).Digest);
+    }
+
     /// <summary>
     /// A finished App start leaves its Application registered over a stopped UI thread, where the
     /// view models would post their work; without one they run inline, as the program's own
