@@ -33,9 +33,10 @@ public sealed partial class AdHocVerificationWindow : Window
     /// </summary>
     private IReadOnlyList<ExpectedChecksumValue> _sidecarEntries = [];
     /// <summary>
-    /// A checksum file whose 64-hex lines wait for the algorithm choice; choosing one loads it.
+    /// A checksum file whose name gives no algorithm: its 64-hex lines follow the algorithm choice,
+    /// so changing the choice loads it again.
     /// </summary>
-    private string? _sidecarAwaitingAlgorithm;
+    private string? _sidecarFollowingAlgorithmChoice;
 
     /// <summary>Supports XAML tooling and manual dependency construction.</summary>
     public AdHocVerificationWindow()
@@ -107,8 +108,8 @@ public sealed partial class AdHocVerificationWindow : Window
         SidecarEntryBox.SelectionChanged += (_, _) => ApplySelectedSidecarEntry();
         AmbiguousAlgorithmBox.SelectionChanged += async (_, _) =>
         {
-            if (SidecarModeButton.IsChecked == true && _sidecarAwaitingAlgorithm is { } waiting)
-                await LoadSidecarAsync(waiting);
+            if (SidecarModeButton.IsChecked == true && _sidecarFollowingAlgorithmChoice is { } sidecar)
+                await LoadSidecarAsync(sidecar);
         };
         StartButton.Click += async (_, _) => await StartAsync();
         // Cancel only signals the token. Disposal and reset happen in StartAsync's finally block.
@@ -283,10 +284,9 @@ public sealed partial class AdHocVerificationWindow : Window
             // The sidecar extension only supplies a hint for the algorithm. It is passed to the
             // parser, which is left to resolve any ambiguity. A name without one (SHA256SUMS)
             // takes the bare 64-hex choice.
-            var guessed = ExpectedChecksumParser.InferAlgorithmFromSidecarExtension(info.Extension)
-                ?? RequestedAmbiguousAlgorithm();
-            var parsed = ExpectedChecksumParser.Parse(content, guessed);
-            _sidecarAwaitingAlgorithm = parsed.Requires64HexAlgorithmChoice ? path : null;
+            var guessed = ExpectedChecksumParser.InferAlgorithmFromSidecarExtension(info.Extension);
+            _sidecarFollowingAlgorithmChoice = guessed is null ? path : null;
+            var parsed = ExpectedChecksumParser.Parse(content, guessed ?? RequestedAmbiguousAlgorithm());
             if (!parsed.IsValid)
             {
                 throw new FormatException(parsed.Requires64HexAlgorithmChoice
