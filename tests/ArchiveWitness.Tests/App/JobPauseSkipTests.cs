@@ -1,92 +1,57 @@
-using System.Reflection;
-using System.Runtime.Loader;
-using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
-using ArchiveWitness.Core.Licensing;
-using ArchiveWitness.Infrastructure.Files;
-using ArchiveWitness.Infrastructure.Media;
 using ArchiveWitness.Infrastructure.Persistence;
-using ArchiveWitness.Infrastructure.Portable;
-using ArchiveWitness.Infrastructure.Scanning;
 using Microsoft.Data.Sqlite;
 
 namespace ArchiveWitness.Tests;
 
-public sealed class JobPauseSkipTests
+[Collection(ProgramDataFolder.Name)]
+public sealed class JobPauseSkipTests : IDisposable
 {
-    /// <summary>
-    /// The jobs run in a load context of their own: the program start test leaves an application
-    /// and a stopped UI thread in this process, and the view model hands work to that thread
-    /// whenever an application exists.
-    /// </summary>
-    [Fact]
-    public async Task ContentScan_PausedMidReadResumesToTheEnd_AndASkippedFileIsLeftUnread()
+    private readonly string _root = Directory.CreateTempSubdirectory("archivewitness-jobs-").FullName;
+
+    public void Dispose()
     {
-        var isolated = new IsolatedContext().LoadFromAssemblyPath(typeof(JobPauseSkipTests).Assembly.Location);
-        var scenario = isolated.GetType(typeof(JobPauseSkipTests).FullName!)!
-            .GetMethod(nameof(RunAsync), BindingFlags.NonPublic | BindingFlags.Static)!;
-        await (Task)scenario.Invoke(null, null)!;
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_root, recursive: true);
     }
 
-    private static async Task RunAsync()
+    [Fact]
+    public Task ContentScan_PausedMidReadResumesToTheEnd_AndASkippedFileIsLeftUnread() => ProgramViewModels.RunAsync(async () =>
     {
-        var root = Directory.CreateTempSubdirectory("archivewitness-jobs-").FullName;
-        var archiveRoot = Directory.CreateDirectory(Path.Combine(root, "Photos")).FullName;
+        var archiveRoot = Directory.CreateDirectory(Path.Combine(_root, "Photos")).FullName;
         for (var index = 0; index < 6; index++)
             File.WriteAllBytes(Path.Combine(archiveRoot, $"f{index}.bin"), Enumerable.Repeat((byte)index, 16 << 20).ToArray());
-        try
-        {
-            // The classes joined as Program.cs joins them, behind an active licence.
-            App.Text.OperationNoticeText.ConfigureLegacyContracts();
-            var paths = new PortablePaths(Path.Combine(root, "data"));
-            new PortablePathResolver().EnsureDirectories(paths);
-            var clock = new Core.Services.SystemClock();
-            var catalog = new LocationAwareCatalogStore(paths.DatabasePath);
-            var hasher = new Sha256FileHasher();
-            var media = new FfmpegMediaValidator(FfmpegToolLocator.Locate(Path.Combine(AppContext.BaseDirectory, "ffmpeg"), null), new SystemMediaProcessRunner());
-            var writeAccess = new ArchiveSessionAccessState();
-            var audit = new SqliteArchiveWriteAuditStore(paths.DatabasePath);
-            var user = new ScriptedUser(archiveRoot);
-            var licence = new LicenseState(LicenseStateKind.ActiveTrial, null, LicenseState.Unlicensed.SummaryNotice, LicenseState.Unlicensed.DetailNotice);
-            var viewModel = new MainWindowViewModel(catalog, new FileSystemArchiveScanService(catalog, hasher, clock), hasher, media, user, clock, writeAccess,
-                new ControlledArchiveWriteService(catalog, writeAccess, new SystemArchiveFileOperations(), audit, clock, hasher, media),
-                new SqliteDuplicateDecisionService(paths.DatabasePath), new ArchiveManagementService(catalog, audit), new SqlitePersistentJobStore(paths.DatabasePath),
-                new JsonApplicationSettingsStore(paths.SettingsPath), new ApplicationRestartService(() => { }), new SqlitePeerComparisonStore(paths.DatabasePath),
-                null, new LicenseCapabilityGate(licence, clock), paths.LogDirectory);
-            await viewModel.InitializeAsync();
-            // Registered with its file list only; the checksums are saved by the job below.
-            await viewModel.RegisterArchiveAsync();
-            await Until(() => viewModel.UnfinishedOperationCount == 0);
-            user.Confirm = true;
-            var archive = viewModel.Archives.Single(item => item.Catalog is not null);
-            var archiveId = archive.Catalog!.Id;
+        var user = new ScriptedUser { Confirm = false };
+        user.Folders.Enqueue(archiveRoot);
+        var viewModel = await ProgramViewModels.StartAsync(user, Path.Combine(_root, "data"));
+        var catalog = new LocationAwareCatalogStore(Path.Combine(_root, "data", "ArchiveWitness.db"));
+        // Registered with its file list only; the checksums are saved by the job below.
+        await viewModel.RegisterArchiveAsync();
+        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.SingleOrDefault()?.IsCompletedOrCancelled == true);
+        user.Confirm = true;
+        var archive = viewModel.Archives.Single(item => item.Catalog is not null);
+        var archiveId = archive.Catalog!.Id;
 
-            var create = await StartAsync(viewModel, () => viewModel.CreateReferencesArchiveItemAsync(archive), viewModel.RequestJobPause);
-            await Until(() => create.State == "PAUSED");
-            var files = await catalog.GetFilesForArchiveAsync(archiveId, CancellationToken.None);
-            Assert.Contains(files, file => file.ApprovedDigest is null);
-            Assert.True(create.ShowResume);
+        var create = await StartAsync(viewModel, () => viewModel.CreateReferencesArchiveItemAsync(archive), viewModel.RequestJobPause);
+        await ProgramViewModels.UntilAsync(() => create.State == "PAUSED");
+        var files = await catalog.GetFilesForArchiveAsync(archiveId, CancellationToken.None);
+        Assert.Contains(files, file => file.ApprovedDigest is null);
+        Assert.True(create.ShowResume);
 
-            await viewModel.ResumeJobAsync(create);
-            await Until(() => create.IsCompletedOrCancelled);
-            Assert.Equal("COMPLETED", create.State);
-            files = await catalog.GetFilesForArchiveAsync(archiveId, CancellationToken.None);
-            Assert.All(files, file => Assert.NotNull(file.ApprovedDigest));
+        await viewModel.ResumeJobAsync(create);
+        await ProgramViewModels.UntilAsync(() => create.IsCompletedOrCancelled);
+        Assert.Equal("COMPLETED", create.State);
+        files = await catalog.GetFilesForArchiveAsync(archiveId, CancellationToken.None);
+        Assert.All(files, file => Assert.NotNull(file.ApprovedDigest));
 
-            var verifyStart = clock.UtcNow;
-            var verify = await StartAsync(viewModel, () => viewModel.VerifyAllArchiveItemAsync(viewModel.Archives.Single(item => item.Catalog is not null)), viewModel.SkipCurrentJobItem);
-            await Until(() => verify.IsCompletedOrCancelled);
-            Assert.Equal("COMPLETED", verify.State);
-            files = await catalog.GetFilesForArchiveAsync(archiveId, CancellationToken.None);
-            Assert.Single(files, file => !(file.LastVerifiedAtUtc >= verifyStart));
-            Assert.Equal(5, files.Count(file => file.LastVerifiedAtUtc >= verifyStart && file.ChecksumState == Core.Domain.ChecksumState.Match));
-        }
-        finally
-        {
-            SqliteConnection.ClearAllPools();
-            Directory.Delete(root, recursive: true);
-        }
-    }
+        var verifyStart = DateTimeOffset.UtcNow;
+        var verify = await StartAsync(viewModel, () => viewModel.VerifyAllArchiveItemAsync(viewModel.Archives.Single(item => item.Catalog is not null)), viewModel.SkipCurrentJobItem);
+        await ProgramViewModels.UntilAsync(() => verify.IsCompletedOrCancelled);
+        Assert.Equal("COMPLETED", verify.State);
+        files = await catalog.GetFilesForArchiveAsync(archiveId, CancellationToken.None);
+        Assert.Single(files, file => !(file.LastVerifiedAtUtc >= verifyStart));
+        Assert.Equal(5, files.Count(file => file.LastVerifiedAtUtc >= verifyStart && file.ChecksumState == Core.Domain.ChecksumState.Match));
+    });
 
     /// <summary>Starts a job as its button does and acts on its card once it reads a file.</summary>
     private static async Task<JobRowViewModel> StartAsync(MainWindowViewModel viewModel, Func<Task> start, Action<JobRowViewModel> whileReading)
@@ -105,37 +70,7 @@ public sealed class JobPauseSkipTests
             };
         };
         await start();
-        await Until(() => acted);
+        await ProgramViewModels.UntilAsync(() => acted);
         return job!;
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (!condition() && DateTime.UtcNow < deadline) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
-    /// <summary>The user: picks the archive folder, keeps the offered names, and answers each question as Confirm says.</summary>
-    private sealed class ScriptedUser(string folder) : IUserInteractionService
-    {
-        public bool Confirm;
-        public Task<string?> PickArchiveFolderAsync() => Task.FromResult<string?>(folder);
-        public Task<string?> PromptTextAsync(string title, string message, string initialValue) => Task.FromResult<string?>(initialValue);
-        public Task CopyTextAsync(string text) => Task.CompletedTask;
-        public Task<bool> ConfirmAsync(string title, string message, string primaryButtonText, string secondaryButtonText = "") => Task.FromResult(Confirm);
-        public Task<bool> ConfirmTypedAsync(string title, string message, string requiredText, string primaryButtonText, string secondaryButtonText = "") => Task.FromResult(false);
-        public Task ShowMessageAsync(string title, string message, string buttonText = "") => Task.CompletedTask;
-        public Task ShowTextDocumentAsync(string title, string text) => Task.CompletedTask;
-    }
-
-    /// <summary>Loads this folder's assemblies afresh; the runtime's own come from the default context.</summary>
-    private sealed class IsolatedContext : AssemblyLoadContext
-    {
-        protected override Assembly? Load(AssemblyName name)
-        {
-            var path = Path.Combine(AppContext.BaseDirectory, name.Name + ".dll");
-            return File.Exists(path) ? LoadFromAssemblyPath(path) : null;
-        }
     }
 }

@@ -2,7 +2,6 @@ using System.Security.Cryptography;
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
 using ArchiveWitness.Core.Domain;
-using ArchiveWitness.Core.Licensing;
 using ArchiveWitness.Core.Services;
 using ArchiveWitness.Infrastructure.Files;
 using ArchiveWitness.Infrastructure.Persistence;
@@ -12,10 +11,6 @@ using Microsoft.Data.Sqlite;
 
 namespace ArchiveWitness.Tests;
 
-/// <summary>
-/// The program's view models run inline when no App runs; this shares the collection of the test
-/// that starts one, and drops the Application that test leaves behind once it has shut down.
-/// </summary>
 [Collection(ProgramDataFolder.Name)]
 public sealed class ManifestImportWorkbenchTests : IDisposable
 {
@@ -28,12 +23,8 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
     }
 
     [Fact]
-    public async Task ImportInTheProgram_IsReviewedAndAppliedAtTheChosenCheckTime()
+    public Task ImportInTheProgram_IsReviewedAndAppliedAtTheChosenCheckTime() => ProgramViewModels.RunAsync(async () =>
     {
-        App.Text.OperationNoticeText.ConfigureLegacyContracts();
-        ForgetStoppedApplication();
-        var paths = new PortablePaths(Path.Combine(_root, "data"));
-        new PortablePathResolver().EnsureDirectories(paths);
         var archiveRoot = Path.Combine(_root, "archive");
         Directory.CreateDirectory(Path.Combine(archiveRoot, "sub"));
         File.WriteAllText(Path.Combine(archiveRoot, "a.txt"), "first file\n");
@@ -43,41 +34,30 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
         var manifestPath = Path.Combine(_root, "SHA256SUMS");
         File.WriteAllText(manifestPath,
             $"{Sha256(Path.Combine(archiveRoot, "a.txt"))}  a.txt\n{Sha256(Path.Combine(archiveRoot, "sub", "b.bin"))} *sub/b.bin\n{new string('0', 64)}  c.txt\n");
-        var clock = new SystemClock();
+        // The program's data folder is the temporary folder itself.
+        var paths = new PortablePaths(_root);
         var catalog = new LocationAwareCatalogStore(paths.DatabasePath);
         await catalog.InitializeAsync(CancellationToken.None);
         var archive = new ArchiveCatalog(Guid.CreateVersion7(), "Archive", archiveRoot, null, true, DateTimeOffset.UtcNow, null);
         await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
-        var hasher = new Sha256FileHasher();
-        await new FileSystemArchiveScanService(catalog, hasher, clock)
+        await new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock())
             .ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
-        // Joined as Program.cs joins them, behind a gate that holds an active licence.
         var interaction = new ImportInteraction(manifestPath);
-        var writeAccess = new ArchiveSessionAccessState();
-        var audit = new SqliteArchiveWriteAuditStore(paths.DatabasePath);
-        var settingsStore = new JsonApplicationSettingsStore(paths.SettingsPath);
-        var licence = new LicenseState(LicenseStateKind.ActiveTrial, null, LicenseState.Unlicensed.SummaryNotice, LicenseState.Unlicensed.DetailNotice);
-        var program = new MainWindowViewModel(
-            catalog, new FileSystemArchiveScanService(catalog, hasher, clock), hasher, null, interaction, clock, writeAccess,
-            new ControlledArchiveWriteService(catalog, writeAccess, new SystemArchiveFileOperations(), audit, clock, hasher, null),
-            new SqliteDuplicateDecisionService(paths.DatabasePath), new ArchiveManagementService(catalog, audit),
-            new SqlitePersistentJobStore(paths.DatabasePath), settingsStore, null, new SqlitePeerComparisonStore(paths.DatabasePath),
-            null, new LicenseCapabilityGate(licence, clock), paths.LogDirectory);
-        await program.InitializeAsync();
+        var program = await ProgramViewModels.StartAsync(interaction, _root);
 
         await program.ImportChecksumManifestAsync(program.Archives.Single(item => item.Catalog?.Id == archive.Id));
         var workbench = interaction.Workbench!;
         await workbench.InitializeAsync();
         await workbench.BrowseManifestCommand.ExecuteAsync(null);
-        await Until(() => workbench.RequiresManifestAlgorithm);
+        await ProgramViewModels.UntilAsync(() => workbench.RequiresManifestAlgorithm);
         workbench.ManifestAlgorithmIndex = 1;
-        await Until(() => workbench.Results.Count == 3 && workbench.CanModifyManifestTime);
+        await ProgramViewModels.UntilAsync(() => workbench.Results.Count == 3 && workbench.CanModifyManifestTime);
         await workbench.ModifyManifestTimeCommand.ExecuteAsync(null);
-        await Until(() => workbench.ManifestCheckTime.StartsWith("2024-03-05") && workbench.Results.Count == 3 && workbench.CanModifyManifestTime);
+        await ProgramViewModels.UntilAsync(() => workbench.ManifestCheckTime.StartsWith("2024-03-05") && workbench.Results.Count == 3 && workbench.CanModifyManifestTime);
         workbench.SelectAllMatchingCommand.Execute(null);
-        await Until(() => workbench.CanCopyAdditions);
+        await ProgramViewModels.UntilAsync(() => workbench.CanCopyAdditions);
         await workbench.CopyAdditionsCommand.ExecuteAsync(null);
-        await Until(() => program.Jobs.Count == 1 && program.Jobs[0].IsCompletedOrCancelled);
+        await ProgramViewModels.UntilAsync(() => program.Jobs.Count == 1 && program.Jobs[0].IsCompletedOrCancelled);
 
         // The review listed the three rows under the action they get, and applying them recorded
         // the external checks at the time chosen in the workbench.
@@ -90,11 +70,12 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
                 observation => observation.Provenance == DigestEvidenceProvenance.Imported && observation.ObservedAtUtc == checkTime &&
                     observation.Digest == (file.RelativePath == "c.txt" ? new string('0', 64) : Sha256(Path.Combine(archiveRoot, file.RelativePath))));
         // The workbench shows the command line for the profile it saved.
-        var profile = Assert.Single((await settingsStore.LoadAsync()).ManifestImportProfiles);
+        var profile = Assert.Single((await new JsonApplicationSettingsStore(paths.SettingsPath).LoadAsync()).ManifestImportProfiles);
         Assert.True(workbench.ShowManifestAutomation);
         Assert.EndsWith($" {ManifestCommandLine.Command} {profile.Id}", workbench.ManifestCommandExample);
         Assert.Equal(checkTime, profile.CheckTimeUtc);
-    }
+        Assert.Empty(interaction.Messages);
+    });
 
     [Fact]
     public async Task SavedChecksums_BecomeTheReferencesOfProtectedFiles()
@@ -119,40 +100,13 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
         Assert.Equal(digest, Assert.Single(await catalog.GetFileDigestReferencesAsync(file.Id, CancellationToken.None)).Digest);
     }
 
-    /// <summary>
-    /// A finished App start leaves its Application registered over a stopped UI thread, where the
-    /// view models would post their work; without one they run inline, as the program's own
-    /// comments say. The registration is reached by reflection: Avalonia's locator is not public API.
-    /// </summary>
-    private static void ForgetStoppedApplication()
-    {
-        if (Avalonia.Application.Current is null) return;
-        var locator = typeof(Avalonia.AvaloniaLocator).GetProperty("CurrentMutable")!.GetValue(null)!;
-        var binding = locator.GetType().GetMethod("Bind")!.MakeGenericMethod(typeof(Avalonia.Application)).Invoke(locator, null)!;
-        binding.GetType().GetMethod("ToConstant")!.MakeGenericMethod(typeof(Avalonia.Application)).Invoke(binding, [null]);
-    }
-
-    private static async Task Until(Func<bool> condition)
-    {
-        var deadline = DateTime.UtcNow.AddSeconds(30);
-        while (!condition() && DateTime.UtcNow < deadline) await Task.Delay(20);
-        Assert.True(condition());
-    }
-
     private static string Sha256(string path) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
 
     /// <summary>The user's side: picks the file, types a check time and reviews as the dialog reads the plan.</summary>
-    private sealed class ImportInteraction(string manifestPath) : IUserInteractionService
+    private sealed class ImportInteraction(string manifestPath) : ScriptedUser, IUserInteractionService
     {
         public ComparisonWorkbenchViewModel? Workbench { get; private set; }
         public List<ManifestReviewGroup> ReviewGroups { get; } = [];
-        public Task<string?> PickArchiveFolderAsync() => Task.FromResult<string?>(null);
-        public Task<string?> PromptTextAsync(string title, string message, string initialValue) => Task.FromResult<string?>(initialValue);
-        public Task CopyTextAsync(string text) => Task.CompletedTask;
-        public Task<bool> ConfirmAsync(string title, string message, string primaryButtonText, string secondaryButtonText = "") => Task.FromResult(true);
-        public Task<bool> ConfirmTypedAsync(string title, string message, string requiredText, string primaryButtonText, string secondaryButtonText = "") => Task.FromResult(false);
-        public Task ShowMessageAsync(string title, string message, string buttonText = "") => throw new InvalidOperationException(title + ": " + message);
-        public Task ShowTextDocumentAsync(string title, string text) => Task.CompletedTask;
         public Task<string?> PickFileAsync(string title, IReadOnlyList<string> patterns) => Task.FromResult<string?>(manifestPath);
         public Task ShowComparisonWorkbenchAsync(ComparisonWorkbenchViewModel model)
         {
