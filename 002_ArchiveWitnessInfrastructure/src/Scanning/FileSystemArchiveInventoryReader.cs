@@ -204,12 +204,12 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                 // resolves outside and is turned into an invalid-path error.
                 if (!fullPath.StartsWith(fullRootBoundary, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_Removal_RemoveReviewedPathAsync_TheFileChangedAfter_Text, false));
+                    throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ControlledArchiveWriteService_ResolveContainedFilePath_TheRequestedPathEscapes_Text, false));
                 }
             }
             catch (Exception exception) when (exception is IOException or ArgumentException or NotSupportedException)
             {
-                string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_Removal_RemoveReviewedPathAsync_TheFileChangedAfter_Text, false), relativePath, exception.Message);
+                string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_FileMetadataCouldNot_error, false), relativePath, exception.Message);
                 errors.Add(error);
                 gaps.Add(new ArchiveInventoryGap(relativePath, Path.Combine(fullRootBoundary, normalized), error));
                 continue;
