@@ -174,6 +174,7 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         OnPropertyChanged(nameof(CanRemoveFolder));
         OnPropertyChanged(nameof(FolderRemovalTooltip));
         OnPropertyChanged(nameof(FolderSelectionText));
+        DeleteWholeFolderCommand.NotifyCanExecuteChanged();
     }
 
     public IReadOnlyList<string> SyncModes => IsManifestImport

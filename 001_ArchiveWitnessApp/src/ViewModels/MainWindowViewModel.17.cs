@@ -550,7 +550,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // are the NeedsReview subset of that list, so they are never counted without also
             // being counted as physical.
             if (isPresent && file.Record.CurrentDigest is not null &&
-                file.Record.DuplicateState is DuplicateState.Unauthorized or DuplicateState.Unauthorized)
+                file.Record.DuplicateState is DuplicateState.Authorized or DuplicateState.Unauthorized)
             {
                 selectedPhysicalDuplicateFiles.Add(file);
                 if (file.Record.DuplicateState == DuplicateState.Unauthorized)

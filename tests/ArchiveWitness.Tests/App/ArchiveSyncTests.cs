@@ -60,6 +60,25 @@ public sealed class ArchiveSyncTests : IDisposable
         Assert.Equal(refreshed.Row.Left.File!.ActiveReferences, refreshed.Row.Right.File!.ActiveReferences);
     });
 
+    [Fact]
+    public Task DeleteWholeFolder_EnablesForTheSelectedFolderAndRemovesItAfterReview() => RunAsync(async (viewModel, workbench, _) =>
+    {
+        await viewModel.SetArchiveWriteModeAsync(viewModel.Archives.Single(archive => archive.Name == "L"), true);
+        // The folder pane's "…" button follows the command's CanExecuteChanged, as a button does.
+        var enabled = false;
+        workbench.DeleteWholeFolderCommand.CanExecuteChanged += (_, _) => enabled = workbench.DeleteWholeFolderCommand.CanExecute(null);
+        workbench.SelectedFolder = workbench.Folders.SelectMany(root => root.Children).Single(folder => folder.Path == "sub");
+        await ProgramViewModels.UntilAsync(() => enabled);
+
+        await workbench.DeleteWholeFolderCommand.ExecuteAsync(null);
+        var job = await FinishedJobAsync(viewModel, "— L — sub");
+        await ProgramViewModels.UntilAsync(() => !workbench.IsBusy && workbench.Results.Count == 2);
+
+        Assert.Empty(_user.Messages);
+        Assert.Equal("COMPLETED", job.State);
+        Assert.False(Directory.Exists(Path.Combine(_root, "L", "sub")));
+    });
+
     /// <summary>
     /// Registers archives L and R (R lacks sub/b.txt and holds another c.txt), enables file changes
     /// on R, links the two and opens the workbench on the link's comparison.

@@ -64,8 +64,8 @@ internal static class ProgramViewModels
 }
 
 /// <summary>
-/// The user: picks the queued archive folders, keeps the offered names, answers each question as
-/// Confirm says and notes each message.
+/// The user: picks the queued archive folders, keeps the offered names, answers each question and
+/// review as Confirm says and notes each message.
 /// </summary>
 internal class ScriptedUser : IUserInteractionService
 {
@@ -84,4 +84,7 @@ internal class ScriptedUser : IUserInteractionService
     }
     public Task ShowTextDocumentAsync(string title, string text) => Task.CompletedTask;
     public Task<bool> ReviewSyncCopyAsync(IArchiveSyncCopyPlan plan, ArchiveCatalog left, ArchiveCatalog right, string scope) => Task.FromResult(Confirm);
+    /// <summary>Off Windows there is no recycle bin: the user types DELETE and deletes permanently.</summary>
+    public Task<ArchiveDeleteMode?> ReviewArchiveRemovalAsync(IArchiveRemovalPlan plan, string archiveName, string folder, bool entireFolder, bool supportsRecycleBin)
+        => Task.FromResult<ArchiveDeleteMode?>(Confirm ? ArchiveDeleteMode.Permanent : null);
 }
