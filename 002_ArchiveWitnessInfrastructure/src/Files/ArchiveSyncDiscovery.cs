@@ -15,10 +15,10 @@ internal static class ArchiveSyncDiscovery {
             // If this call succeeds, something exists at the path again, whether a file, a folder
             // or a link.
             File.GetAttributes(path);
-            throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterArchiveChanged_Text));
+            throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterNowContains_Text));
         } catch (Exception exception) when (exception is FileNotFoundException or DirectoryNotFoundException) {
             if ((File.GetAttributes(master.RootPath) & FileAttributes.Directory) == 0)
-                throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterArchiveChanged_Text));
+                throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterIsUnavailable_Text));
         }
     }
 
@@ -28,7 +28,7 @@ internal static class ArchiveSyncDiscovery {
         foreach (var group in changes.Where(change => !(change.OperationKind == ArchiveSyncOperationKind.CreateDirectory && change.DestinationSide is PeerComparisonSideKind.Left or PeerComparisonSideKind.Right))
                      .GroupBy(change => (change.MasterArchiveId, change.MasterRegion, change.RecursiveRegion))) {
             var master = group.Key.MasterArchiveId == left.Id ? left : right;
-            if (master.Id != group.Key.MasterArchiveId) throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AMasterFolderIs_Text));
+            if (master.Id != group.Key.MasterArchiveId) throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_TheRemovalSMaster_Text));
             var root = Path.GetFullPath(master.RootPath);
             var region = group.Key.MasterRegion;
             var regionPath = region.Length == 0 ? root : TransactionalControlledArchiveWriteService.ValidateRemovalPath(master, region);
@@ -48,7 +48,7 @@ internal static class ArchiveSyncDiscovery {
                     var entry = Directory.EnumerateFileSystemEntries(current).FirstOrDefault(path => string.Equals(path, next, StringComparison.OrdinalIgnoreCase));
                     if (entry is null) { regionPath = string.Empty; break; }
                     if ((File.GetAttributes(entry) & FileAttributes.Directory) == 0)
-                        throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AFileOrFolder_Text));
+                        throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AMasterFolderIs_Text));
                     // Each ancestor found is checked again through ValidateRemovalPath before its
                     // contents are listed.
                     current = TransactionalControlledArchiveWriteService.ValidateRemovalPath(master, Path.GetRelativePath(root, entry));
@@ -67,7 +67,7 @@ internal static class ArchiveSyncDiscovery {
                     // Any reparse point inside the region is rejected, not followed, so the walk
                     // never leaves the region through a link.
                     if ((kind & FileAttributes.ReparsePoint) != 0)
-                        throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AFileOrFolder_Text));
+                        throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_TheMasterContainsA_Text));
                     if (removedPaths.Contains(Path.GetFullPath(entry))) throw new IOException(LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyAbsent_AFileOrFolder_Text));
                     // Subdirectories are visited only for recursive regions. Otherwise just the
                     // region's direct entries are checked.

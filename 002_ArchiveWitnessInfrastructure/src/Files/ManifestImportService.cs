@@ -76,7 +76,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 					{
 						// Some callers never set up removal, so its absence is reported only when
 						// a removal item actually appears.
-						var current = await (removal ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_AppliedActionsSkippedErrors_Text))).RemoveItemAsync(saved, new ArchiveRemovalDefinition(definition.Archive, "", EntireFolder: false, definition.Profile.RemovalMode, definition.ConfirmedAtUtc, definition.Files, 0L, 0L), token).ConfigureAwait(continueOnCapturedContext: false);
+						var current = await (removal ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PhysicalRemovalServicesAre_Text))).RemoveItemAsync(saved, new ArchiveRemovalDefinition(definition.Archive, "", EntireFolder: false, definition.Profile.RemovalMode, definition.ConfirmedAtUtc, definition.Files, 0L, 0L), token).ConfigureAwait(continueOnCapturedContext: false);
 						if (current.State == PersistentJobItemState.Completed)
 						{
 							completed++;
@@ -85,7 +85,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 						{
 							failed++;
 						}
-						ReportFile(saved.RelativePath, current.ErrorMessage ?? ((definition.Profile.RemovalMode == ArchiveDeleteMode.RecycleBin) ? LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PhysicalRemovalServicesAre_Text) : LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PermanentlyDeletedTheReviewed_Text)), completed + skipped + failed);
+						ReportFile(saved.RelativePath, current.ErrorMessage ?? ((definition.Profile.RemovalMode == ArchiveDeleteMode.RecycleBin) ? LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_RecycledTheReviewedFile_Text) : LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PermanentlyDeletedTheReviewed_Text)), completed + skipped + failed);
 					}
 					finally
 					{
@@ -100,7 +100,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 					cancellationToken.ThrowIfCancellationRequested();
 					if (control.IsPauseRequested)
 					{
-						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestActions_Text));
+						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestDecision_Text));
 					}
 					var token2 = control.BeginCurrentItem(cancellationToken);
 					try
@@ -146,14 +146,14 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 					{
 						// A SQLite error here, such as a locked store, is turned into a pause so
 						// the job can be resumed later instead of being marked failed.
-						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestActions_Text) + ex.Message);
+						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_TheCatalogCouldNot_Text) + ex.Message);
 					}
 					finally
 					{
 						control.EndCurrentItem();
 					}
 				}
-				progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, definition.Files, completed + skipped + failed, failed, 0L, 0L, null, new OperationNotice(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestActions_Text, completed, skipped, failed)));
+				progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, definition.Files, completed + skipped + failed, failed, 0L, 0L, null, new OperationNotice(OperationReason.Comparison_ManifestImportService_RunAsync_AppliedActionsSkippedErrors_Text, completed, skipped, failed)));
 			}
 			return new ManifestImportSummary(completed, failed, skipped);
 		}

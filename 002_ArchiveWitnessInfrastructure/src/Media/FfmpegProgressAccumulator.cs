@@ -123,7 +123,7 @@ internal sealed class FfmpegProgressAccumulator
             double ratio = Math.Min(99.9, 100.0 * frame / _totalFrames.Value);
             if (ratio >= 0.1)
                 parts.Insert(0, string.Format(CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Media_FfmpegProgressAccumulator_FormatSnapshot_Finishing_Text, false),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegProgressAccumulator_FormatSnapshot_OfFrames_Text, false),
                     ratio.ToString("0.#", CultureInfo.InvariantCulture),
                     _totalFrames.Value.ToString("N0", CultureInfo.InvariantCulture)));
         }

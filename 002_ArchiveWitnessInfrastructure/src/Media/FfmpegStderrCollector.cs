@@ -127,7 +127,7 @@ internal sealed class FfmpegStderrCollector : IDisposable
                 System.Globalization.CultureInfo.CurrentCulture,
                 LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Accept_Offset_latestValues, true),
                 timestamp.Groups["left"].Value, timestamp.Groups["right"].Value);
-            collapsed = timestamp.Groups["head"].Value + LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Accept_Offset_latestValues, true);
+            collapsed = timestamp.Groups["head"].Value + LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Accept_TimestampNewOffsetOffset_Text, true);
         }
         else if (collapsed.Contains("non monotonically increasing dts to muxer in stream ", StringComparison.Ordinal)
             && NonMonotonicDts.Match(collapsed) is { Success: true } dts)
@@ -307,11 +307,11 @@ internal sealed class FfmpegStderrCollector : IDisposable
             if (family.AdditionalCount == 0) continue;
             var item = string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true),
+                LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RepeatedDiagnosticAdditionalOccurrence_Text, true),
                 family.AdditionalCount) + (family.DifferentContexts ? LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_DifferentDecoderAddresses_Text, true) : "") + ": " + family.Example
                 + (family.LatestValues is null ? "" : string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_Last_Text, true),
                     family.LatestValues));
             item = Sample(item);
             if (!TrySchedule(item, headers, ref headerBudget)) omittedHeaders++;
@@ -321,7 +321,7 @@ internal sealed class FfmpegStderrCollector : IDisposable
         {
             if (!TrySchedule(Sample(string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_OversizedLineSampleS_Text, true),
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RepeatedDiagnosticAdditionalOccurrence_Text_Variant2, true),
                     entry.AdditionalCount, entry.Sample)), headers, ref headerBudget)) omittedHeaders++;
         }
         var selected = new List<TailSample>();
@@ -344,15 +344,15 @@ internal sealed class FfmpegStderrCollector : IDisposable
         foreach (var line in headers) Append(line);
         if (hasOmissions)
         {
-            var marker = LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true) + string.Format(
+            var marker = LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_DiagnosticLogCondensed10_Text, true) + string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true), omittedRepeatedFamilies)
+                LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_TrackedDiagnosticFamiliesNot_Text, true), omittedRepeatedFamilies)
                 + string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true), omittedRepeatedLines)
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_UntrackedDiagnosticLineS_Text, true), omittedRepeatedLines)
                 + string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RawFfmpegHealthAssessment_Text, true), omittedHeaders)
+                    LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_RepeatSummariesOmitted_Text, true), omittedHeaders)
                 + string.Format(
                     System.Globalization.CultureInfo.CurrentCulture,
                     LegacyOperationText.Template(OperationReason.Media_FfmpegStderrCollector_Finish_OversizedLineSampleS_Text, true),

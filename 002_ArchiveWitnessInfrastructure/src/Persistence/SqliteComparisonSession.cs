@@ -560,8 +560,12 @@ internal sealed class SqliteComparisonSession : IComparisonSession
                 // This names the side whose source file must be present for the generic presence
                 // check in the automatic-action reasons.
                 string automaticGap = action is ComparisonAction.CopyLeftToRight or ComparisonAction.ReplaceRight or ComparisonAction.UpdateEvidenceRight or ComparisonAction.RenameRight ? "Left" : "Right";
-                string reason = action is ComparisonAction.UpdateEvidenceLeft or ComparisonAction.UpdateEvidenceRight ? LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_ApplyActionAsync_EvidenceUpdatesNeedDifferent_Text)
-                    : action is ComparisonAction.RenameLeft or ComparisonAction.RenameRight ? LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_ApplyActionAsync_EvidenceUpdatesNeedDifferent_Text)
+                // A fixed reason reaches the query as a parameter, so its text is never read as SQL.
+                string? unavailable = action is ComparisonAction.UpdateEvidenceLeft or ComparisonAction.UpdateEvidenceRight ? LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_ApplyActionAsync_EvidenceUpdatesNeedDifferent_Text)
+                    : action is ComparisonAction.RemoveLeft or ComparisonAction.RemoveRight && _mode != ArchiveSyncMode.Mirror ? LegacyOperationText.Template(OperationReason.Comparison_SqliteComparisonSession_ApplyActionAsync_RemovalRequiresMirrorMode_Text)
+                    : null;
+                if (unavailable is not null) command.Parameters.AddWithValue("$unavailable", unavailable);
+                string reason = unavailable is not null ? "$unavailable"
                     : $"CASE\n    WHEN comparison='MappingConflict' THEN 'The path has an ambiguous peer mapping.'\n    WHEN left_protection NOT IN ('','Protected') THEN 'The Left file is outside the Protected file scope.'\n    WHEN right_protection NOT IN ('','Protected') THEN 'The Right file is outside the Protected file scope.'\n    WHEN json_extract(payload,'$.{automaticGap}.File.PresenceState') IS NOT {(int)PresenceState.Present} THEN 'The {automaticGap} source file is not present.'\n    ELSE 'This action does not apply to this row. Refresh the comparison or choose another action.'\nEND";
                 // Manifest rows get their own reason ladder. The first matching WHEN decides, so
                 // the scope and conflict checks take precedence over the per-action messages.

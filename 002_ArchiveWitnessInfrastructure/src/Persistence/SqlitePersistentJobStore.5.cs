@@ -59,7 +59,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     // With no master region the whole master archive is held for scanning;
                     // otherwise only the region, normalised to one trailing slash so "a/" and
                     // "a\\" give the same key.
-                    resources[(string.IsNullOrEmpty(change.MasterRegion) ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master)] = new(string.IsNullOrEmpty(change.MasterRegion) ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master, ResourceEffect.ReadContent, LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncDiscovery_VerifyPathStillAbsent_TheMasterArchiveChanged_Text, false));
+                    resources[(string.IsNullOrEmpty(change.MasterRegion) ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master)] = new(string.IsNullOrEmpty(change.MasterRegion) ? ResourceKind.ArchiveInventory : ResourceKind.RelativePath, master, ResourceEffect.ReadContent, LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SyncCopy_ReadDependenciesCoreAsync_MasterAbsenceCheck_Text, false));
                 }
                 foreach (var digest in JsonSerializer.Deserialize<FileDigestReference[]>(reader.GetString(5))!
                     .Select(reference => new FileDigestValue(reference.Algorithm, reference.Digest))

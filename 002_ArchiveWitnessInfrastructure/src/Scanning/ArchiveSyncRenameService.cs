@@ -101,10 +101,10 @@ internal sealed class ArchiveSyncRenameService(
                     && !File.Exists(Path.Combine(target.RootPath, change.Target.RelativePath))))
             {
                 throw new JobPauseRequestedException(
-                    LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncRenameService_RenameAsync_RenameWasNotApplied_Text, false) + exception.Message);
+                    LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncRenameService_RenameAsync_RenameCheckpointNeedsRecovery_Text, false) + exception.Message);
             }
 
-            var message = LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncRenameService_RenameAsync_RenameCheckpointNeedsRecovery_Text, false) + exception.Message;
+            var message = LegacyOperationText.Template(OperationReason.Comparison_ArchiveSyncRenameService_RenameAsync_RenameWasNotApplied_Text, false) + exception.Message;
             var failed = current with
             {
                 State = PersistentJobItemState.Failed,
