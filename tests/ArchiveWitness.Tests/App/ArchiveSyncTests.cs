@@ -60,6 +60,20 @@ public sealed class ArchiveSyncTests : IDisposable
         Assert.Equal(refreshed.Row.Left.File!.ActiveReferences, refreshed.Row.Right.File!.ActiveReferences);
     });
 
+    [Fact]
+    public Task RefusedBulkAction_IsExplainedByItsReason() => RunAsync(async (_, workbench, _) =>
+    {
+        // a.txt holds the same evidence on both sides, so an evidence update does not apply to it.
+        workbench.SetSelectedRows([workbench.Results.Single(row => row.Row.Left.File?.RelativePath == "a.txt")]);
+        workbench.BulkAction = workbench.BulkActions.Single(choice => choice.Action == ComparisonAction.UpdateEvidenceRight);
+        await ProgramViewModels.UntilAsync(() => workbench.CanApplyBulk);
+
+        await workbench.ApplyBulkCommand.ExecuteAsync(null);
+
+        Assert.Contains(App.Text.OperationNoticeText.Render(OperationReason.Comparison_SqliteComparisonSession_ApplyActionAsync_EvidenceUpdatesNeedDifferent_Text),
+            Assert.Single(_user.Messages));
+    });
+
     /// <summary>
     /// Registers archives L and R (R lacks sub/b.txt and holds another c.txt), enables file changes
     /// on R, links the two and opens the workbench on the link's comparison.

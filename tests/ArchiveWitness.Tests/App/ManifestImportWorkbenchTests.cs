@@ -64,6 +64,9 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
         var group = Assert.Single(interaction.ReviewGroups);
         Assert.Equal((ComparisonAction.RecordExternalObservation, true, 3L), (group.Action, group.CanApply, group.Count));
         Assert.True(program.Jobs[0].IsCompleted, program.Jobs[0].State);
+        // The job's log ends with the import's counts: three applied, none skipped or failed.
+        Assert.Contains(string.Format(App.Text.OperationNoticeText.Render(OperationReason.Comparison_ManifestImportService_RunAsync_AppliedActionsSkippedErrors_Text), 3, 0, 0),
+            File.ReadAllText(program.Jobs[0].LogFilePath!));
         var checkTime = new DateTimeOffset(2024, 3, 5, 8, 0, 0, TimeSpan.Zero);
         foreach (var file in await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None))
             Assert.Contains(await catalog.GetFileDigestObservationsAsync(file.Id, CancellationToken.None),
