@@ -136,7 +136,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
 
         if (string.IsNullOrWhiteSpace(backupFullPath))
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_ReplaceStagedFileAsync_TheRollbackBackupPath_Text));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_ReplaceStagedFileAsync_ReplacingAnExistingRestore_Text));
         }
 
         // A backup path that already exists would make the swap fail or lose data, so both a file
@@ -190,7 +190,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
         {
             if (!SupportsRecycleBin)
             {
-                throw new PlatformNotSupportedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ControlledArchiveWriteService_DeleteAsync_RecycleBinDeletionIs_Text));
+                throw new PlatformNotSupportedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_DeleteAsync_TheOperatingSystemDoes_Text));
             }
 
             return WindowsRecycleFile.RecycleAsync(fullPath, cancellationToken);

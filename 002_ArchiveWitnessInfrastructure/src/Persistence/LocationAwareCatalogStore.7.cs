@@ -37,7 +37,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                     // Exactly one archive row must match. Throwing leaves the transaction
                     // uncommitted, so nothing from this call is persisted.
                     if (await policyCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
-                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Inventory_ArchiveScanContracts_ArchiveInventoryCircuitBreakerException_ExpectedPathsNotFound_Text, false));
+                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheArchiveNoLonger_Text, false));
                 }
 
                 // Stored rules are replaced wholesale. With an empty rule list, the archive ends

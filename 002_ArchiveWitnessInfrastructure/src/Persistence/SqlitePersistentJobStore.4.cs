@@ -72,7 +72,7 @@ JOIN files file ON file.id=plan.file_id WHERE file.duplicate_state <> $unique AN
                         // digest text.
                         string descriptor = $"{(FileDigestAlgorithm)groupReader.GetInt32(0)}:{groupReader.GetString(1)}";
                         claims.Add(new(ResourceKind.DuplicateGroup, ResourceClaimKeys.DuplicateGroup(archive.Id, descriptor), ResourceEffect.UpdateDuplicateRelationships,
-                            LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_SourceMetadataChangedAfter_Text)));
+                            LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_ReadDependenciesAsync_SelectedDuplicateRelationship_Text)));
                     }
                     return new PreparedJobDependencies(files, claims);
                 }
@@ -111,7 +111,7 @@ JOIN files file ON file.id=plan.file_id WHERE file.duplicate_state <> $unique AN
                 ObjectDisposedException.ThrowIf(disposed, this);
                 ValidateJob(job);
                 ArchiveRemovalDefinition definition = JsonSerializer.Deserialize<ArchiveRemovalDefinition>(job.DefinitionJson)
-                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_GetPotentialContentReadCandidates_AContentReadingOperation_Text));
+                    ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_SaveJobAsync_TheRemovalDefinitionIs_Text));
                 // A plan can be saved only once. The job must describe exactly this archive,
                 // folder, scope and the counts shown for review, and it must carry a confirmation
                 // time.
@@ -201,7 +201,7 @@ FROM removal_plan;
                 definition.RequiresWrites != counts.ContainsKey(ComparisonAction.AcceptManifestRemoval) ||
                 !job.ArchiveIds.SequenceEqual([archive.Id]) ||
                 JsonSerializer.Serialize(definition.Profile) != JsonSerializer.Serialize(profile))
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_AcceptedSourceChecksumsChanged_Text));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Manifest_SaveJobCoreAsync_TheReviewedImportSettings_Text));
             // Duplicate claims on the same resource are merged by OR-ing their effects, so
             // coverage can be split across several entries.
             Dictionary<(ResourceKind Kind, string Key), ResourceEffect> provided = claims

@@ -73,7 +73,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
                     foreach (var id in new[] { left.Id, right.Id })
                     {
                         var digestKey = ResourceClaimKeys.DuplicateGroup(id, $"{digest.Algorithm}:{digest.Value}");
-                        resources[(ResourceKind.DuplicateGroup, digestKey)] = new(ResourceKind.DuplicateGroup, digestKey, ResourceEffect.UpdateMetadata, LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_TheReviewedSourceIdentity_Text, false));
+                        resources[(ResourceKind.DuplicateGroup, digestKey)] = new(ResourceKind.DuplicateGroup, digestKey, ResourceEffect.UpdateMetadata, LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SyncCopy_ReadDependenciesCoreAsync_CopiedContentRelationship_Text, false));
                     }
                 }
             }

@@ -19,7 +19,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IArc
     {
         var root = ValidateRemovalPath(archive, folder);
         // The removal root must exist on disk before any connection is opened.
-        if (!Directory.Exists(root)) throw new DirectoryNotFoundException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text, false));
+        if (!Directory.Exists(root)) throw new DirectoryNotFoundException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_TheSelectedFolderIs_Text, false));
         var connection = await _database.OpenConnectionAsync(cancellationToken, null, false).ConfigureAwait(false);
         try
         {
@@ -92,14 +92,14 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IArc
             }
             else
             {
-                if (matchingPaths == null) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text, false));
+                if (matchingPaths == null) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_MatchingFileRemovalRequires_Text, false));
                 await foreach (var path in matchingPaths.WithCancellation(cancellationToken).ConfigureAwait(false))
                 {
                     var absolute = ValidateRemovalPath(archive, path);
                     // Each matched path must resolve inside the chosen folder, not merely inside
                     // the archive. "..", "../x" and rooted results are rejected.
                     var rel = Path.GetRelativePath(root, absolute);
-                    if (Path.IsPathRooted(rel) || rel == ".." || rel.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal)) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text, false));
+                    if (Path.IsPathRooted(rel) || rel == ".." || rel.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal)) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_AMatchingFileIs_Text_Variant2, false));
                     // In this mode only files are accepted. Directories can enter the plan only
                     // through the entireFolder walk.
                     if ((File.GetAttributes(absolute) & FileAttributes.Directory) != 0) throw new IOException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_AMatchingFileIs_Text, false));
@@ -128,7 +128,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IArc
         var full = Path.GetFullPath(Path.Combine(root, relativePath ?? string.Empty));
         var relative = Path.GetRelativePath(root, full);
         if (Path.IsPathRooted(relative) || relative == ".." || relative.StartsWith(".." + Path.DirectorySeparatorChar, StringComparison.Ordinal))
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_TheSelectedFolderIs_Text, false));
         return full;
     }
 }

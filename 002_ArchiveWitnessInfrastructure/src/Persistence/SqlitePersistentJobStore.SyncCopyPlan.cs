@@ -80,14 +80,14 @@ public sealed partial class SqlitePersistentJobStore
             var provided = claims.GroupBy(claim => (claim.ResourceKind, claim.ResourceKey)).ToDictionary(group => group.Key, group => group.Aggregate(ResourceEffect.None, (effects, claim) => effects | claim.Effects));
             // Each claim the plan needs must be fully covered by the merged effects for its
             // resource. Partial coverage is rejected.
-            foreach (var claim in (await ReadDependenciesCoreAsync(cancellationToken).ConfigureAwait(false)).Claims) if ((provided.GetValueOrDefault((claim.ResourceKind, claim.ResourceKey)) & claim.Effects) != claim.Effects) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_RestoreFromPeerAsync_TheMissingTargetPath_Text));
+            foreach (var claim in (await ReadDependenciesCoreAsync(cancellationToken).ConfigureAwait(false)).Claims) if ((provided.GetValueOrDefault((claim.ResourceKind, claim.ResourceKey)) & claim.Effects) != claim.Effects) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SyncCopy_SaveJobAsync_TheReviewedCopyPlan_Text));
             await using (var destinations = connection.CreateCommand())
             {
                 // Every destination that receives a change must be listed as a target. Actions 8
                 // and 9 change nothing at their target, so they are excluded.
                 destinations.CommandText = "SELECT DISTINCT target_archive FROM sync_copy_plan WHERE action NOT IN (8,9);";
                 await using var reader = await destinations.ExecuteReaderAsync(cancellationToken).ConfigureAwait(false);
-                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) if (!definition.TargetArchiveIds.Contains(Guid.Parse(reader.GetString(0)))) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_EnsureReviewedMetadataMatches_TheTargetChangedAfter_Text));
+                while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false)) if (!definition.TargetArchiveIds.Contains(Guid.Parse(reader.GetString(0)))) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SyncCopy_SaveJobAsync_AReviewedDestinationIs_Text));
             }
             // The writer lock is taken before the transaction begins, so the check, the upsert and
             // the item insert see no concurrent write in between.
@@ -134,7 +134,7 @@ public sealed partial class SqlitePersistentJobStore
                 validate.Parameters.AddWithValue("$present", (int)PresenceState.Present); validate.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
                 validate.Parameters.AddWithValue("$protected", (int)FileScopeTreatment.Protected); validate.Parameters.AddWithValue("$expected", (int)LocationRole.Expected);
                 validate.Parameters.AddWithValue("$acceptedMissing", (int)PresenceState.AcceptedMissing);
-                if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CopyItemAsync_AcceptedSourceChecksumsChanged_Text));
+                if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SyncCopy_SaveJobAsync_CatalogPathsLinkConfiguration_Text));
             }
             await SqlitePersistentJobStore.UpsertJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
             await SqlitePersistentJobStore.InsertAdditionalClaimsAsync(connection, transaction, job, claims, cancellationToken).ConfigureAwait(false);

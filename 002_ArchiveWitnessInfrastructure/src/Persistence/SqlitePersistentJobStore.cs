@@ -170,7 +170,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
     public async Task AddResourceClaimsAsync(Guid jobId, IReadOnlyList<ResourceClaimDefinition> claims, CancellationToken cancellationToken)
     {
         // An empty job id is rejected. An empty claim list is accepted and writes nothing.
-        if (jobId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_ValidateJob_AJobIdentifierIs_Text), nameof(jobId));
+        if (jobId == Guid.Empty) throw new ArgumentException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_AddResourceClaimsAsync_AJobIdentifierIs_Text), nameof(jobId));
         ArgumentNullException.ThrowIfNull(claims);
         var normalized = claims.Select(ValidateClaim).GroupBy(
                 claim => (claim.ResourceKind, claim.ResourceKey),

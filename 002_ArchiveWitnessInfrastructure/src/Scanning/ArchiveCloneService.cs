@@ -32,9 +32,9 @@ public sealed partial class ArchiveCloneService : IArchiveCloneService
         _clock = clock;
         _availableSpace = availableSpace;
         _checkpoints = catalog as IArchiveCloneCheckpointStore
-            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CloneAsync_CopyCheckpointRetained_Text), nameof(catalog));
+            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_checkpoints_CloneRequiresAtomicCatalog_Text), nameof(catalog));
         _digests = catalog as IFileDigestStore
-            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_CloneAsync_ReconnectBothCloneArchives_Text), nameof(catalog));
+            ?? throw new ArgumentException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveCloneService_digests_CloneRequiresAlgorithmQualified_Text), nameof(catalog));
         _inventory = inventoryReader ?? new FileSystemArchiveInventoryReader(true);
     }
 

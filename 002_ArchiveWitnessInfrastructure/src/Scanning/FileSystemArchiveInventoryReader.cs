@@ -68,7 +68,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                     {
                         // Directory links are skipped either way; the flag only decides whether
                         // the skip shows up as a warning.
-                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_SymbolicLinkNotCloned_Text, false), relativePath));
+                        errors.Add(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_Read_SymbolicLinkOrJunction_Text, false), relativePath));
                     }
                 }
                 catch (Exception exception) when (IsInventoryException(exception))
@@ -123,7 +123,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                     0,
                     0,
                     currentDirectory,
-                    new OperationNotice(OperationReason.Inventory_ArchiveInventoryReader_Read_InventoryDiscoveryCompleteFile_Text, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
+                    new OperationNotice(OperationReason.Inventory_ArchiveInventoryReader_Read_DiscoveringFileNamesFound_Text, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
                     errors.Count));
                 // These baselines only move when a report is sent, so the 1,000 steps count from
                 // the last report, not from fixed multiples.
@@ -204,12 +204,12 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
                 // resolves outside and is turned into an invalid-path error.
                 if (!fullPath.StartsWith(fullRootBoundary, StringComparison.OrdinalIgnoreCase))
                 {
-                    throw new IOException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ControlledArchiveWriteService_ResolveContainedFilePath_TheRequestedPathEscapes_Text, false));
+                    throw new IOException(LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_TheCatalogPathResolves_Text, false));
                 }
             }
             catch (Exception exception) when (exception is IOException or ArgumentException or NotSupportedException)
             {
-                string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_FileMetadataCouldNot_error, false), relativePath, exception.Message);
+                string error = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_CatalogPathCouldNot_error, false), relativePath, exception.Message);
                 errors.Add(error);
                 gaps.Add(new ArchiveInventoryGap(relativePath, Path.Combine(fullRootBoundary, normalized), error));
                 continue;
@@ -232,7 +232,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
             {
                 string error = string.Format(
                     CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_FileMetadataCouldNot_error, false),
+                    LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_FilePresenceCouldNot_error, false),
                     fullPath,
                     exception.Message);
                 errors.Add(error);
@@ -308,7 +308,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
         {
             string error = string.Format(
                 CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.ArchiveWrite_RecycleFailed, false),
+                LegacyOperationText.Template(OperationReason.Inventory_ArchiveInventoryReader_TryEnumerate_CouldNotBeEnumerated_error, false),
                 fullPath,
                 entryKind,
                 exception.Message);
