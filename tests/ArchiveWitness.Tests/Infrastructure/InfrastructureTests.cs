@@ -233,6 +233,29 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task JobStore_RefusesARemovalReviewAndAnOlderCatalogue_WithTheReasonOfWhatHappened()
+    {
+        App.Text.OperationNoticeText.ConfigureLegacyContracts();
+        var (archive, _, _) = await CreateReferencedArchiveAsync();
+        var jobs = new SqlitePersistentJobStore(DatabasePath);
+        var missing = await Assert.ThrowsAsync<DirectoryNotFoundException>(() => jobs.PrepareRemovalAsync(archive, "gone", true, null, CancellationToken.None));
+        Assert.Equal(App.Text.Outcomes_Jobs.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_TheSelectedFolderIs_Text, missing.Message);
+        var outside = await Assert.ThrowsAsync<InvalidOperationException>(() => jobs.PrepareRemovalAsync(archive, "sub", false, new[] { "a.txt" }.ToAsyncEnumerable(), CancellationToken.None));
+        Assert.Equal(App.Text.Outcomes_Jobs.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_AMatchingFileIs_Text_Variant2, outside.Message);
+
+        await using (var connection = new SqliteConnection($"Data Source={DatabasePath}"))
+        {
+            await connection.OpenAsync();
+            await using var downgrade = connection.CreateCommand();
+            downgrade.CommandText = "DELETE FROM schema_migrations WHERE version < 22; UPDATE schema_migrations SET version = 21;";
+            await downgrade.ExecuteNonQueryAsync();
+        }
+        var older = await Assert.ThrowsAsync<InvalidOperationException>(() => jobs.InitializeAsync(CancellationToken.None));
+        Assert.Contains("21", older.Message);
+        Assert.Contains("22", older.Message);
+    }
+
+    [Fact]
     public async Task PersistentJob_ReloadsAndIsInterruptedAfterARestart()
     {
         // The job store works on the catalogue's schema, so the catalogue is created first, as at
