@@ -272,7 +272,7 @@ public sealed partial class SqliteCatalogStore
         {
             FileSortColumn.Archive => "(SELECT name FROM archives WHERE archives.id = files.archive_id) COLLATE NOCASE",
             FileSortColumn.Folder => "CASE WHEN instr(" + normalizedPath + ", '\\') = 0 THEN '' ELSE substr(" + normalizedPath + ", 1, length(" + normalizedPath + ") - instr(reverse(" + normalizedPath + "), '\\')) END COLLATE NOCASE",
-            FileSortColumn.FileName => "substr(" + normalizedPath + ", length(" + normalizedPath + ") - instr(reverse(" + normalizedPath + "), '\\') + 2) COLLATE NOCASE",
+            FileSortColumn.FileName => "CASE WHEN instr(" + normalizedPath + ", '\\') = 0 THEN relative_path ELSE substr(" + normalizedPath + ", length(" + normalizedPath + ") - instr(reverse(" + normalizedPath + "), '\\') + 2) END COLLATE NOCASE",
             FileSortColumn.Protection => "scope_treatment",
             FileSortColumn.Size => "size",
             FileSortColumn.Integrity => "checksum_state",

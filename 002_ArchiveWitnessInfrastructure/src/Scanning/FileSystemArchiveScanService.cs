@@ -54,8 +54,10 @@ public sealed class FileSystemArchiveScanService(
             ?? (catalog is IFileScopeStore scopes ? await scopes.GetArchiveFileScopePolicyAsync(archive.Id, cancellationToken).ConfigureAwait(false) : FileScopePolicy.Default);
         var byPath = new Dictionary<string, FileIntegrityRecord>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in existing) byPath[Key(file.RelativePath)] = file;
-        // The first scan of an archive records what is there as the expected content; later
-        // scans report files that were not there before as unexpected.
+        // Every listing saves a file it has not seen before as an observed location; the first
+        // listing of a registration notes it as new, and the registration then adopts what it
+        // found as the expected content (AdoptCurrentInventoryAsync). Later listings report such
+        // files as unexpected.
         var firstScan = existing.Count == 0;
         var now = clock.UtcNow;
         long newFiles = 0, changed = 0, reappeared = 0, missing = 0, removed = 0, inventoryOnly = 0;
@@ -71,9 +73,7 @@ public sealed class FileSystemArchiveScanService(
             var treatment = policy.Evaluate(found.RelativePath);
             if (!byPath.TryGetValue(key, out var record))
             {
-                record = firstScan
-                    ? FileIntegrityRecord.CreateExpected(archive.Id, found.RelativePath)
-                    : FileIntegrityRecord.CreateObserved(archive.Id, found.RelativePath);
+                record = FileIntegrityRecord.CreateObserved(archive.Id, found.RelativePath);
                 record.RecordMetadataObservation(found.Size, found.LastWriteTimeUtc, LegacyOperationText.Template(firstScan
                     ? OperationReason.Inventory_FileSystemArchiveScanService_RefreshMetadataAsync_NewFileNameFound_Text
                     : OperationReason.Inventory_FileSystemArchiveScanService_RefreshMetadataAsync_UnexpectedFileDiscoveredDuring_Text));

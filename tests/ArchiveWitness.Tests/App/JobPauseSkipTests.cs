@@ -28,6 +28,7 @@ public sealed class JobPauseSkipTests : IDisposable
         // Registered with its file list only; the checksums are saved by the job below.
         await viewModel.RegisterArchiveAsync();
         await ProgramViewModels.UntilAsync(() => viewModel.Jobs.SingleOrDefault()?.IsCompletedOrCancelled == true);
+        Assert.Contains("Added 6 file locations to the archive.", viewModel.Jobs.Single().CurrentFile);
         user.Confirm = true;
         var archive = viewModel.Archives.Single(item => item.Catalog is not null);
         var archiveId = archive.Catalog!.Id;

@@ -107,8 +107,7 @@ public sealed class InfrastructureTests : IDisposable
         var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
         var backup = NewArchive("Backup");
         File.WriteAllText(Path.Combine(backup.RootPath, "a.txt"), "first file\n");
-        await catalog.UpsertArchiveAsync(backup, CancellationToken.None);
-        await scan.ScanAsync(backup, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        await RegisterAsync(catalog, scan, backup);
         File.WriteAllText(Path.Combine(archive.RootPath, "a.txt"), "damaged\n");
         await scan.ScanAsync(archive, ArchiveScanOptions.VerifyAll, new Progress<ArchiveScanProgress>(), CancellationToken.None);
         var damaged = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).Single(file => file.RelativePath == "a.txt");
@@ -164,8 +163,7 @@ public sealed class InfrastructureTests : IDisposable
         File.WriteAllText(Path.Combine(backup.RootPath, "a.txt"), "first file\n");
         File.WriteAllBytes(Path.Combine(backup.RootPath, "sub", "b.bin"), [9, 9]);
         File.WriteAllText(Path.Combine(backup.RootPath, "extra.txt"), "only here\n");
-        await catalog.UpsertArchiveAsync(backup, CancellationToken.None);
-        await scan.ScanAsync(backup, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        await RegisterAsync(catalog, scan, backup);
         var peers = new SqlitePeerComparisonStore(DatabasePath);
         var now = DateTimeOffset.UtcNow;
         var linkId = Guid.CreateVersion7();
@@ -192,6 +190,9 @@ public sealed class InfrastructureTests : IDisposable
         // Of "empty.txt" and "a.txt" in descending order, the second page of one row holds "a.txt".
         Assert.Equal(2, page.TotalCount);
         Assert.Equal("a.txt", Assert.Single(page.Records).RelativePath);
+        // By file name, the files at the root sort among the others by their own names.
+        var byName = await catalog.SearchFilePageAsync(new FileSearchQuery("", archive.Id, null, null, null, SortColumn: FileSortColumn.FileName), CancellationToken.None);
+        Assert.Equal(["a.txt", "sub/b.bin", "empty.txt"], byName.Records.Select(file => file.RelativePath));
     }
 
     [Fact]
@@ -201,8 +202,7 @@ public sealed class InfrastructureTests : IDisposable
         var backup = NewArchive("Backup");
         File.WriteAllText(Path.Combine(backup.RootPath, "a copy.txt"), "first file\n");
         File.WriteAllText(Path.Combine(backup.RootPath, "a again.txt"), "first file\n");
-        await catalog.UpsertArchiveAsync(backup, CancellationToken.None);
-        await scan.ScanAsync(backup, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        await RegisterAsync(catalog, scan, backup);
 
         var copies = await catalog.GetFilesForArchiveAsync(backup.Id, CancellationToken.None);
         Assert.All(copies, copy => Assert.Equal(DuplicateState.Unauthorized, copy.DuplicateState));
@@ -304,11 +304,21 @@ public sealed class InfrastructureTests : IDisposable
         File.WriteAllText(Path.Combine(archive.RootPath, "empty.txt"), "");
         var catalog = new LocationAwareCatalogStore(DatabasePath);
         await catalog.InitializeAsync(CancellationToken.None);
-        await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
         var scan = new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock());
-        var summary = await scan.ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
-        Assert.Equal(3, summary.DiscoveredFiles);
+        Assert.Equal(3, (await RegisterAsync(catalog, scan, archive)).DiscoveredFiles);
         return (archive, catalog, scan);
+    }
+
+    /// <summary>
+    /// Saves the archive, lists its files, adopts them as its expected content and creates their
+    /// references, the steps of the program's registration.
+    /// </summary>
+    private static async Task<ArchiveScanSummary> RegisterAsync(LocationAwareCatalogStore catalog, FileSystemArchiveScanService scan, ArchiveCatalog archive)
+    {
+        await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
+        await scan.ScanAsync(archive, ArchiveScanOptions.Refresh, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        await catalog.AdoptCurrentInventoryAsync(archive.Id, DateTimeOffset.UtcNow, CancellationToken.None);
+        return await scan.ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
     }
 
     /// <summary>The controlled writer as the program's start joins it.</summary>
