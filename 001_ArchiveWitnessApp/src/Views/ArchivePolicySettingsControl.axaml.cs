@@ -81,12 +81,10 @@ public sealed partial class ArchivePolicySettingsControl : UserControl
         // The handlers return early until _updating is cleared at the end of this method. Any
         // control update added here must stay inside that window.
         _updating = true;
-        // With the default checkboxes shown, the label takes 1* and the value a fixed 200. Without
-        // them, label and value share the width as 3* to 2*.
-        Resources[LoadState_Settinglabelwidth_Text] = showInheritanceOptions
-            ? new GridLength(1, GridUnitType.Star)
-            : new GridLength(3, GridUnitType.Star);
-        Resources[LoadState_Settingvaluewidth_Text] = showInheritanceOptions ? new GridLength(200) : new GridLength(2, GridUnitType.Star);
+        // The label takes 1*; with the default checkboxes shown the value takes a fixed 250, without
+        // them it shares the width equally with the label, so either value shows whole.
+        Resources[LoadState_Settinglabelwidth_Text] = new GridLength(1, GridUnitType.Star);
+        Resources[LoadState_Settingvaluewidth_Text] = showInheritanceOptions ? new GridLength(250) : new GridLength(1, GridUnitType.Star);
         GlobalDigestCheckBox.IsVisible = showInheritanceOptions;
         GlobalFileScopeCheckBox.IsVisible = showInheritanceOptions;
         GlobalReadCheckBox.IsVisible = showInheritanceOptions;
