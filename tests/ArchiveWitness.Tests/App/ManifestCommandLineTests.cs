@@ -61,9 +61,7 @@ public sealed class ManifestCommandLineTests : IDisposable
         var archive = new ArchiveCatalog(Guid.CreateVersion7(), "Archive", archiveRoot, null, true, DateTimeOffset.UtcNow, null);
         var catalog = new LocationAwareCatalogStore(paths.DatabasePath);
         await catalog.InitializeAsync(CancellationToken.None);
-        await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
-        await new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock())
-            .ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        await InfrastructureTests.RegisterAsync(catalog, new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock()), archive);
         // Two lines agree with the files, the third names a digest that c.txt does not have.
         var manifestPath = Path.Combine(_root, "external.sha256");
         File.WriteAllText(manifestPath, string.Join('\n',

@@ -39,9 +39,7 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
         var catalog = new LocationAwareCatalogStore(paths.DatabasePath);
         await catalog.InitializeAsync(CancellationToken.None);
         var archive = new ArchiveCatalog(Guid.CreateVersion7(), "Archive", archiveRoot, null, true, DateTimeOffset.UtcNow, null);
-        await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
-        await new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock())
-            .ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        await InfrastructureTests.RegisterAsync(catalog, new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock()), archive);
         var interaction = new ImportInteraction(manifestPath);
         var program = await ProgramViewModels.StartAsync(interaction, _root);
 

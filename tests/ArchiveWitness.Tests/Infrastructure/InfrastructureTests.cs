@@ -336,7 +336,7 @@ public sealed class InfrastructureTests : IDisposable
     /// Saves the archive, lists its files, adopts them as its expected content and creates their
     /// references, the steps of the program's registration.
     /// </summary>
-    private static async Task<ArchiveScanSummary> RegisterAsync(LocationAwareCatalogStore catalog, FileSystemArchiveScanService scan, ArchiveCatalog archive)
+    internal static async Task<ArchiveScanSummary> RegisterAsync(LocationAwareCatalogStore catalog, FileSystemArchiveScanService scan, ArchiveCatalog archive)
     {
         await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
         await scan.ScanAsync(archive, ArchiveScanOptions.Refresh, new Progress<ArchiveScanProgress>(), CancellationToken.None);
