@@ -299,7 +299,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         long cloneRetryCount = 0;
         // The clone retry count is looked up only for clone jobs that recorded clone failures, and
         // only when the catalog store supports checkpoints.
-        if (record.Kind == CloneOperationKind && counts.ContainsKey(JobResultCategory.Errors)
+        if (record.Kind == CloneOperationKind && counts.ContainsKey(JobResultPresentation.GetCategory(JobResultCategory.Errors))
             && _catalogStore is IArchiveCloneCheckpointStore checkpointStore
             && JsonSerializer.Deserialize<ArchiveCloneDefinition>(record.DefinitionJson) is { } cloneDefinition)
         {
@@ -311,7 +311,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         return new JobReviewContext(
             counts,
             (query, cancellation) => _jobStore.GetJobResultPageAsync(job.Id, query, cancellation),
-            cloneRetryCount > 0 && record.State is PersistentJobState.Completed or PersistentJobState.Failed
+            cloneRetryCount > 0 && record.State is PersistentJobState.CompletedWithErrors or PersistentJobState.CompletedWithFindings
                 ? () => RetryCloneFailuresAsync(job)
                 : null,
             ShowHistoricalResultInArchiveAsync,

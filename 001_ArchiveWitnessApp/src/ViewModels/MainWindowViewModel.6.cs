@@ -332,6 +332,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         var input = await _interaction.ConfigureCloneAsync(item.Name, item.RootPath, effective.FileScopePolicy);
         if (input is null)
             return;
+        // A refused destination or a declined clone sets the status line back.
+        var previousStatus = StatusMessage;
         StatusMessage = Text.Main_Archives.Clone_CloneArchiveAsync_CheckingCloneDestination_Text;
         var destination = WindowsVolumeIdentity.NormalizeArchiveRoot(input.Destination);
         // The destination must be an existing, empty folder that no saved archive uses yet.
@@ -340,6 +342,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             await _interaction.ShowMessageAsync(
                 Text.Main_Archives.Clone_CloneArchiveAsync_ChooseAnEmptyDestination_Text,
                 Text.Main_Archives.Clone_CloneArchiveAsync_ChooseAnExistingEmpty_Text);
+            StatusMessage = previousStatus;
             return;
         }
         var archives = await _catalogStore.GetArchivesAsync(CancellationToken.None);
@@ -350,6 +353,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             await _interaction.ShowMessageAsync(
                 Text.Main_Archives.Clone_CloneArchiveAsync_ChooseAnEmptyDestination_Text,
                 Text.Main_Archives.Clone_CloneArchiveAsync_ThisDestinationAlreadyBelongs_Text);
+            StatusMessage = previousStatus;
             return;
         }
         if (!await _interaction.ConfirmAsync(
@@ -359,7 +363,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     Text.Main_Archives.Clone_CloneArchiveAsync_EachCopyIsRead_Text),
                 Text.Main_Archives.Clone_CloneArchiveAsync_CreateClone_Text,
                 Text.Main_Archives.Clone_CloneArchiveAsync_Cancel_Text))
+        {
+            StatusMessage = previousStatus;
             return;
+        }
         try
         {
             StatusMessage = Text.Main_Archives.Clone_CloneArchiveAsync_CreatingCloneArchive_Text;

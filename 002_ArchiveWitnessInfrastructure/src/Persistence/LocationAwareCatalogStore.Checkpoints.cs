@@ -13,7 +13,7 @@ namespace ArchiveWitness.Infrastructure.Persistence;
 public sealed partial class LocationAwareCatalogStore
 {
     /// <summary>Item states of a clone copy that a retry takes up again.</summary>
-    private static readonly PersistentJobItemState[] CloneRetryStates =
+    internal static readonly PersistentJobItemState[] CloneRetryStates =
     [
         PersistentJobItemState.Failed, PersistentJobItemState.TimedOut, PersistentJobItemState.PermissionDenied,
         PersistentJobItemState.Missing, PersistentJobItemState.ChangedDuringRead, PersistentJobItemState.Interrupted,

@@ -17,6 +17,18 @@ public sealed partial class SqlitePersistentJobStore
         PersistentJobState.Pausing, PersistentJobState.Paused, PersistentJobState.Cancelling, PersistentJobState.Interrupted,
     }.Select(static state => ((int)state).ToString(CultureInfo.InvariantCulture)));
 
+    /// <summary>
+    /// Keeps the failed copies of a clone that offers their retry (it completed with errors or
+    /// findings) until a retry of it has finished.
+    /// </summary>
+    private static readonly string KeepsCloneRetryItemsSql = $"""
+              AND NOT (job.kind = $cloneKind AND job.state IN ({(int)PersistentJobState.CompletedWithErrors}, {(int)PersistentJobState.CompletedWithFindings})
+                AND item.state IN ({string.Join(", ", LocationAwareCatalogStore.CloneRetryStates.Select(static state => ((int)state).ToString(CultureInfo.InvariantCulture)))})
+                AND NOT EXISTS (SELECT 1 FROM jobs AS retry WHERE json_extract(retry.definition_json, '$.RetryOfJobId') = job.id
+                    AND retry.state NOT IN ({ActiveJobStatesSql})))
+
+        """;
+
     private const string JobColumns = """
         id, kind, definition_version, name, state, definition_json, archive_ids_json, resource_keys_json,
         changes_mask, depends_on_mask, start_message, current_message, progress_text, throughput_text, eta_text,

@@ -61,8 +61,9 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
         await using var claims = connection.CreateCommand();
         claims.Transaction = transaction;
         // Claims and items of jobs whose state is outside ActiveJobStatesSql are removed in one
-        // transaction under the writer lock, so a partial batch is never committed. Claims go
-        // first; the LIMIT in the subquery caps how many rows one call removes.
+        // transaction under the writer lock, so a partial batch is never committed (the failed
+        // copies of a clone that offers their retry stay). Claims go first; the LIMIT in the
+        // subquery caps how many rows one call removes.
         claims.CommandText = "DELETE FROM job_resource_claims\r\nWHERE (job_id, resource_kind, resource_key) IN (\r\n    SELECT claim.job_id, claim.resource_kind, claim.resource_key\r\n    FROM jobs AS job\r\n    CROSS JOIN job_resource_claims AS claim\r\n    WHERE claim.job_id = job.id\r\n      AND job.state NOT IN (" + ActiveJobStatesSql + ")\r\n    LIMIT $batchSize\r\n);";
         claims.Parameters.AddWithValue("$batchSize", batchSize);
         var removedClaims = await claims.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -74,8 +75,9 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
         {
             await using var items = connection.CreateCommand();
             items.Transaction = transaction;
-            items.CommandText = "DELETE FROM job_items\r\nWHERE (job_id, item_key) IN (\r\n    SELECT item.job_id, item.item_key\r\n    FROM jobs AS job\r\n    CROSS JOIN job_items AS item\r\n    WHERE item.job_id = job.id\r\n      AND job.state NOT IN (" + ActiveJobStatesSql + ")\r\n    LIMIT $batchSize\r\n);";
+            items.CommandText = "DELETE FROM job_items\r\nWHERE (job_id, item_key) IN (\r\n    SELECT item.job_id, item.item_key\r\n    FROM jobs AS job\r\n    CROSS JOIN job_items AS item\r\n    WHERE item.job_id = job.id\r\n      AND job.state NOT IN (" + ActiveJobStatesSql + ")\r\n" + KeepsCloneRetryItemsSql + "    LIMIT $batchSize\r\n);";
             items.Parameters.AddWithValue("$batchSize", remaining);
+            items.Parameters.AddWithValue("$cloneKind", "archive.clone");
             removedItems = await items.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);

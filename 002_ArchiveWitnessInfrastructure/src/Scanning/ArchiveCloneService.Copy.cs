@@ -85,6 +85,9 @@ public sealed partial class ArchiveCloneService
             else if (result?.CopyVerified == true) verified++;
             else failed++;
             if (result?.SourceMismatch == true) mismatches++;
+            // Each finished item is reported, so the last one counts and a failure reaches the log.
+            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, files.Length, done, failed, totalBytes, doneBytes,
+                item.RelativePath, item.ErrorMessage ?? result?.Message ?? string.Empty, 0, "files"));
         }
     }
 
@@ -136,8 +139,11 @@ public sealed partial class ArchiveCloneService
                 UpdatedAtUtc = failedAt,
                 CompletedAtUtc = failedAt,
             };
-            await _jobs.SaveJobItemAsync(item, token).ConfigureAwait(false);
-            return item;
+            // Committed as a checkpoint, so the failure stands among the job's results.
+            var failedRead = new HashResult(HashResultState.Failed, 0, default, null, 1, exception.Message);
+            return await _checkpoints.CommitCloneCheckpointAsync(new ArchiveCloneCheckpoint(
+                item, null!, null!, failedRead, failedRead, plan.References, failedAt,
+                definition.Source.RootPath, definition.Target.RootPath, plan.TargetRelativePath), CancellationToken.None).ConfigureAwait(false);
         }
 
         var observedAt = _clock.UtcNow;

@@ -101,6 +101,14 @@ public sealed class ArchiveSyncCopyService(
         {
             done++;
             doneBytes += Math.Max(0, item.ExpectedSize);
+            CountOutcome(item);
+            // Each finished item is reported, so the last one counts and a failure reaches the log.
+            progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, items.Count, done, failed, totalBytes, doneBytes,
+                item.RelativePath, item.ErrorMessage ?? ReadItem(item).Plan?.Result?.Message ?? string.Empty, 0, "files"));
+        }
+
+        void CountOutcome(PersistentJobItemRecord item)
+        {
             if (item.State == PersistentJobItemState.Skipped)
             {
                 skipped++;

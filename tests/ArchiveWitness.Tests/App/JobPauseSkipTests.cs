@@ -1,4 +1,7 @@
+using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
+using ArchiveWitness.Core.Domain;
+using ArchiveWitness.Core.Services;
 using ArchiveWitness.Infrastructure.Persistence;
 using Microsoft.Data.Sqlite;
 
@@ -72,5 +75,65 @@ public sealed class JobPauseSkipTests : IDisposable
         await start();
         await ProgramViewModels.UntilAsync(() => acted);
         return job!;
+    }
+
+    /// <summary>A clone chosen in the archive settings, its failed copy retried from its card.</summary>
+    [Fact]
+    public Task Clone_WithOneFailedCopy_OffersItsRetry_WhichCopiesTheFileAfterIdleMaintenance() => ProgramViewModels.RunAsync(async () =>
+    {
+        foreach (var name in new[] { "a.txt", "b.txt", "c.txt", "sub/d.txt" })
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.Combine(_root, "Docs", name))!);
+            File.WriteAllText(Path.Combine(_root, "Docs", name), name + "\n");
+        }
+        var destination = Directory.CreateDirectory(Path.Combine(_root, "Copy")).FullName;
+        var user = new CloneUser(destination);
+        user.Folders.Enqueue(Path.Combine(_root, "Docs"));
+        var viewModel = await ProgramViewModels.StartAsync(user, Path.Combine(_root, "data"));
+        await viewModel.RegisterArchiveAsync();
+        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.SingleOrDefault()?.IsCompletedOrCancelled == true);
+        // Once the clone is queued, past its empty-destination check, a folder takes c.txt's place.
+        System.Collections.Specialized.NotifyCollectionChangedEventHandler? block = null;
+        block = (_, _) =>
+        {
+            Directory.CreateDirectory(Path.Combine(destination, "c.txt"));
+            viewModel.Jobs.CollectionChanged -= block;
+        };
+        viewModel.Jobs.CollectionChanged += block;
+
+        await viewModel.ShowArchiveSettingsAsync(viewModel.Archives.Single(item => item.Catalog is not null));
+        await ProgramViewModels.UntilAsync(() => Clones(viewModel) == 1 && viewModel.Jobs.All(job => !job.RetainsExecutionState));
+        var clone = viewModel.Jobs.Single(job => job.OperationKind == "archive.clone");
+        Assert.Equal("COMPLETED WITH ERRORS", clone.State);
+        Assert.Equal("4 / 4 files, 1 error", clone.Progress);
+        Assert.True(clone.ShowRetryFailedCopies);
+        var jobs = new SqlitePersistentJobStore(Path.Combine(_root, "data", "ArchiveWitness.db"));
+        await ProgramViewModels.UntilAsync(() => jobs.GetJobAsync(clone.Id, CancellationToken.None).Result!.State == PersistentJobState.CompletedWithErrors);
+        var review = await viewModel.GetJobReviewAsync(clone, CancellationToken.None);
+        Assert.Equal(1, review!.Counts[JobResultPresentation.GetCategory(JobResultCategory.Errors)]);
+        Assert.NotNull(review.Retry);
+
+        // Idle maintenance removes the finished job's other items and keeps the failed copy.
+        await ProgramViewModels.UntilAsync(() => jobs.GetJobItemsAsync(clone.Id, CancellationToken.None).Result.Count == 1);
+        Directory.Delete(Path.Combine(destination, "c.txt"));
+        await viewModel.RetryCloneFailuresAsync(clone);
+        await ProgramViewModels.UntilAsync(() => Clones(viewModel) == 2 && viewModel.Jobs.All(job => !job.RetainsExecutionState));
+
+        Assert.Empty(user.Messages);
+        Assert.Equal("COMPLETED", viewModel.Jobs.Single(job => job.OperationKind == "archive.clone" && job != clone).State);
+        Assert.Equal("c.txt\n", File.ReadAllText(Path.Combine(destination, "c.txt")));
+        Assert.False(clone.ShowRetryFailedCopies);
+    });
+
+    private static int Clones(MainWindowViewModel viewModel) => viewModel.Jobs.Count(job => job.OperationKind == "archive.clone");
+
+    /// <summary>Chooses "Clone archive" in the archive settings and clones into the destination.</summary>
+    private sealed class CloneUser(string destination) : ScriptedUser, IUserInteractionService
+    {
+        public Task<ArchiveSettingsAction?> ChooseArchiveSettingsActionAsync(ArchiveSettingsContext context)
+            => Task.FromResult<ArchiveSettingsAction?>(ArchiveSettingsAction.CloneArchive);
+
+        public Task<ArchiveCloneInput?> ConfigureCloneAsync(string sourceName, string sourceRoot, FileScopePolicy sourceScope)
+            => Task.FromResult<ArchiveCloneInput?>(new ArchiveCloneInput("Copy", destination, sourceScope, false));
     }
 }
