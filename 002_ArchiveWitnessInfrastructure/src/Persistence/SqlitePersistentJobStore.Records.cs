@@ -19,13 +19,14 @@ public sealed partial class SqlitePersistentJobStore
 
     /// <summary>
     /// Keeps the failed copies of a clone that offers their retry (it completed with errors or
-    /// findings) until a retry of it has finished.
+    /// findings) until a retry of it completed, was skipped or was cancelled, when the clone's
+    /// card stops offering it.
     /// </summary>
     private static readonly string KeepsCloneRetryItemsSql = $"""
               AND NOT (job.kind = $cloneKind AND job.state IN ({(int)PersistentJobState.CompletedWithErrors}, {(int)PersistentJobState.CompletedWithFindings})
                 AND item.state IN ({string.Join(", ", LocationAwareCatalogStore.CloneRetryStates.Select(static state => ((int)state).ToString(CultureInfo.InvariantCulture)))})
                 AND NOT EXISTS (SELECT 1 FROM jobs AS retry WHERE json_extract(retry.definition_json, '$.RetryOfJobId') = job.id
-                    AND retry.state NOT IN ({ActiveJobStatesSql})))
+                    AND retry.state IN ({(int)PersistentJobState.Completed}, {(int)PersistentJobState.Skipped}, {(int)PersistentJobState.Cancelled})))
 
         """;
 
