@@ -418,7 +418,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
         // A group needs at least two qualifying copies. With zero or one, the method throws and
         // the transaction is rolled back on disposal, so nothing is written.
         if (fileIds.Count < 2)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_ArchiveWitnessCatalogStore_AuthorizeDuplicateGroupAsync_DuplicateAuthorizationRequiresAn_Text));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_ArchiveWitnessCatalogStore_AuthorizeDuplicateGroupAsync_TheSelectedChecksumNo_Text));
         foreach (var id in fileIds)
         {
             await using var select = connection.CreateCommand();

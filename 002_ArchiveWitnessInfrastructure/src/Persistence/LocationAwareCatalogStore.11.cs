@@ -36,11 +36,11 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         if (!managedRecoveryWrite && checkpoint.Item.State is
             PersistentJobItemState.Pending or PersistentJobItemState.Running or PersistentJobItemState.Interrupted)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text), nameof(checkpoint));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneCheckpointsRequireA_Text), nameof(checkpoint));
         }
         if (checkpoint.TargetFile is not null && checkpoint.TargetRead?.IsSuccess != true)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_DestinationIndependentReadbackJob_Text), nameof(checkpoint));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text), nameof(checkpoint));
         }
         // TargetRead is known to be non-null here, because the check above rejected a target whose
         // read-back was not a success. The source and target digest sets must both be non-empty
@@ -81,7 +81,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 if ((PersistentJobItemState)itemReader.GetInt32(0) != checkpoint.Item.State ||
                     persistedResult != checkpoint.Item.ResultJson)
                 {
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ThisCloneItemAlready_Text));
                 }
                 return checkpoint.Item;
             }
@@ -93,8 +93,8 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 await SaveCalculatedDigestsAsync(
                     connection, transaction, sourceFile, checkpoint.SourceRead.Digests, false,
                     string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
-                        checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_SourceReadJob_Text),
+                        checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSync_Text),
                         checkpoint.Item.JobId),
                     checkpoint.ObservedAtUtc, cancellationToken, checkpoint.SourceRead).ConfigureAwait(false);
             if (checkpoint.ConfirmingSourceRead is { IsSuccess: true, Digests.Count: > 0 } confirmingSourceRead)
@@ -102,7 +102,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 await SaveCalculatedDigestsAsync(
                     connection, transaction, sourceFile, confirmingSourceRead.Digests, false,
                     string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_TheSourceCatalogFile_Text),
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
                         checkpoint.Item.JobId),
                     checkpoint.ObservedAtUtc, cancellationToken, confirmingSourceRead)
                     .ConfigureAwait(false);
@@ -135,7 +135,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                 {
                     FileIntegrityRecord existingTarget =
                         await GetFileAsync(Guid.Parse(targetIdentity), cancellationToken).ConfigureAwait(false) ??
-                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text));
+                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheDestinationCatalogIdentity_Text));
                     // An accepted-missing expected file that shows up again keeps its row. The
                     // acceptance reason is archived and recorded in the audit.
                     if (existingTarget.IsExpectedLocation &&
@@ -187,7 +187,7 @@ AND NOT EXISTS(SELECT 1 FROM job_resource_claims WHERE resource_kind=$fileKind A
                         blockers.Parameters.AddWithValue("$interrupted", (int)PersistentJobItemState.Interrupted);
                         if (Convert.ToInt32(await blockers.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
                         {
-                            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text));
+                            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ADestructiveOverwriteMust_Text));
                         }
 
                         // The id the caller meant to create is kept only for the audit event. The
@@ -203,7 +203,7 @@ AND NOT EXISTS(SELECT 1 FROM job_resource_claims WHERE resource_kind=$fileKind A
                         if (checkpoint.TargetFile.IsManagedManifest)
                         {
                             targetFile.MarkAsManagedManifest(
-                                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RemovalAcceptedDuringChecksum_note));
+                                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ManagedManifestRoleInherited_Text));
                         }
 
                         // The stored plan is rewritten to point at the reused identity, so the
@@ -237,7 +237,7 @@ AND NOT EXISTS(SELECT 1 FROM job_resource_claims WHERE resource_kind=$fileKind A
                         // Any other row already at this path cannot be reconciled, so the whole
                         // checkpoint fails.
                         throw new InvalidOperationException(
-                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text));
+                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ADifferentActiveDestination_Text));
                     }
                 }
             }
@@ -258,7 +258,7 @@ WHERE id=$file AND archive_id=$archive AND relative_path=$path;
                 c.Parameters.AddWithValue("$archive", existingSyncTarget.ArchiveId.ToString("D"));
                 c.Parameters.AddWithValue("$path", existingSyncTarget.RelativePath);
                 if (Convert.ToInt32(await c.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheArchiveNoLonger_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheReviewedReplacementIdentity_Text));
                 await using var references = connection.CreateCommand();
                 references.Transaction = transaction;
                 references.CommandText = """
@@ -273,7 +273,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
                 // reference added, superseded or changed since planning fails the checkpoint.
                 if (!installedReferences.OrderBy(reference => reference.Id)
                     .SequenceEqual(checkpoint.SyncChange.TargetReferences.OrderBy(reference => reference.Id)))
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_DestinationSavedChecksumsChanged_Text));
             }
             // A plain clone with no sync change always counts as a record. For sync, the
             // SyncArchiveStatus flag decides.
@@ -314,7 +314,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
                 bool bytesIdentityUnknown = ArchiveCloneEvidencePolicy.RecordSourceRead(
                     targetFile, checkpoint.TargetRead, missingLocation ? [] : installedReferences, checkpoint.ObservedAtUtc);
                 if (bytesIdentityUnknown)
-                    targetFile.RecordDigestEvidenceConflict(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text));
+                    targetFile.RecordDigestEvidenceConflict(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CopiedContentsDifferFrom_Text));
             }
             // References match only when this is not a missing location, and either the target is
             // not a record or its active references equal the inherited ones as (algorithm,
@@ -334,7 +334,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
             if (installedReferences.Count > 0 && !referencesMatch)
             {
                 if (!missingLocation && checkpoint.SyncChange?.AdoptSourceVersion != true)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_CalculatedPrimaryDigestPersisted_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ReplacingDestinationSavedChecksums_Text));
                 await using var c = connection.CreateCommand();
                 c.Transaction = transaction;
                 c.CommandText = """
@@ -368,8 +368,8 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
                 c.Parameters.AddWithValue("$digest", reference.Digest);
                 c.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Calculated);
                 c.Parameters.AddWithValue("$source", string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
-                    checkpoint.SyncChange is null ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text) : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_InheritedReferenceFromSource_Text),
+                    checkpoint.SyncChange is null ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_VerifiedCopy_Text) : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSync_Text),
                     reference.Id, reference.FileId, checkpoint.Item.JobId, reference.Source));
                 c.Parameters.AddWithValue("$approved", Format(reference.ApprovedAtUtc));
                 await c.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
@@ -379,8 +379,8 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
             await SaveCalculatedDigestsAsync(
                 connection, transaction, targetFile, checkpoint.TargetRead.Digests, false,
                 string.Format(System.Globalization.CultureInfo.CurrentCulture,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text),
-                    checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text),
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_DestinationIndependentReadbackJob_Text),
+                    checkpoint.SyncChange is null ? "Clone" : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSync_Text),
                     checkpoint.Item.JobId),
                 checkpoint.ObservedAtUtc, cancellationToken, checkpoint.TargetRead).ConfigureAwait(false);
             if (targetIsRecord && checkpoint.SyncChange?.SourceState is { } sourceState)
@@ -412,16 +412,18 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
                 throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text));
             FileIntegrityRecord target = await GetFileAsync(targetReference.FileId, cancellationToken)
                 .ConfigureAwait(false) ??
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheDiscoveredDestinationHas_Text));
             if (target.ArchiveId != checkpoint.Item.ArchiveId ||
                 target.RelativePath != checkpoint.TargetRelativePath ||
                 checkpoint.TargetFile is not null)
             {
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheOverwrittenDestinationIdentity_Text));
             }
             string reason = managedRecoveryWrite
-                ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text)
-                : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text) + checkpoint.Item.ErrorMessage;
+                ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheFailedOverwriteDestination_Text)
+                : string.Format(System.Globalization.CultureInfo.CurrentCulture,
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_OverwriteWithoutRecoveryDid_Text),
+                    checkpoint.Item.ErrorMessage);
             // A managed recovery only notes the pending reason on the metadata without creating an
             // observation. Any other damage records a failed read observation with the item's
             // error message appended.
@@ -476,7 +478,7 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
         if (item.State != PersistentJobItemState.Running ||
             target.ArchiveId != item.ArchiveId || target.RelativePath != item.RelativePath)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneTargetEvidenceMust_Text), nameof(item));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheDiscoveredDestinationHas_Text), nameof(item));
         }
 
         await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);

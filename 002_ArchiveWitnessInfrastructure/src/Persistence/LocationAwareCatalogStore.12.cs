@@ -37,7 +37,7 @@ public sealed partial class LocationAwareCatalogStore :
     {
         var plan = JsonSerializer.Deserialize<ArchiveCloneItemPlan>(item.ResultJson)!;
         var change = plan.SyncChange
-            ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text, false));
+            ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_TheSavedEvidenceUpdate_Text, false));
         // The plan must describe an in-place or digest update for this exact source, target and
         // archive, with both states captured. Any other combination is refused rather than partly
         // applied.
@@ -45,7 +45,7 @@ public sealed partial class LocationAwareCatalogStore :
             || change.Source is null || change.Target is null || change.SourceState is null || change.TargetState is null
             || plan.TargetFileId != change.Target.FileId || plan.SourceFileId != change.Source.FileId
             || item.ArchiveId != change.Target.ArchiveId)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_TheReviewedEvidenceUpdate_Text, false));
         // The writer lock is taken before the connection and transaction open, so only one writer
         // holds the database while this runs.
         await using var writer = await _database.AcquireWriterAsync(token).ConfigureAwait(false);
@@ -67,13 +67,13 @@ public sealed partial class LocationAwareCatalogStore :
             // The stored plan must match the caller's copy exactly. If the item was re-planned
             // after it was read, this step stops instead of applying an outdated plan.
             if (reader.GetString(1) != item.ResultJson)
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text, false));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_TheSavedEvidenceItem_Text_Variant2, false));
         }
         var peer = new SqlitePeerComparisonStore(_database.DatabasePath);
         var current = await GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false)
-            ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncConfirmingSource_Text, false));
+            ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_TheSourceCatalogFile_Text, false));
         var target = await GetFileAsync(plan.TargetFileId, token).ConfigureAwait(false)
-            ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text, false));
+            ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_TheDestinationCatalogFile_Text, false));
         var sourceSnapshot = await peer.GetFileSnapshotAsync(current.Id, token).ConfigureAwait(false);
         var targetSnapshot = await peer.GetFileSnapshotAsync(target.Id, token).ConfigureAwait(false);
         var references = await GetActiveFileDigestReferencesAsync([current.Id, target.Id], token).ConfigureAwait(false);
@@ -95,20 +95,20 @@ public sealed partial class LocationAwareCatalogStore :
         if (current.PresenceState == PresenceState.AcceptedMissing)
         {
             target.AcceptMissing(atUtc, string.Format(CultureInfo.CurrentCulture,
-                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text, false), current.Id, item.JobId));
-            action = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text, false);
+                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_AcceptedDeletionInheritedNo_message, false), current.Id, item.JobId));
+            action = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_ArchiveSyncAcceptedDeletion_Text, false);
         }
         else
         {
             // The in-memory record, its digest references and its media rows change together
             // inside the same transaction.
             target.ApplySynchronizedEvidence(plan.References, change.SourceState.FileRole, change.TargetState.Digests,
-                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason, false));
+                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_ReviewedArchiveSyncEvidence_Text, false));
             await ReplaceSyncReferencesAsync(connection, transaction, target.Id, plan.References, change.TargetReferences, item.JobId, atUtc, token).ConfigureAwait(false);
             await TransferSyncMediaAsync(connection, transaction, target, current.Id, change.SourceState, change.TargetState.Digests, item.JobId, atUtc, token).ConfigureAwait(false);
-            action = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_UpdatedArchiveEvidence_Text, false)
-                + string.Join(", ", change.EvidenceChanges ?? Array.Empty<string>())
-                + LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_UpdatedArchiveEvidence_Text, false);
+            action = string.Format(CultureInfo.CurrentCulture,
+                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_UpdatedArchiveEvidence_Text, false),
+                string.Join(", ", change.EvidenceChanges ?? Array.Empty<string>()));
         }
         await UpdateFileAsync(connection, transaction, target, token, false).ConfigureAwait(false);
         plan = plan with { Result = new ArchiveCloneItemResult(target.Id, false, false, action) };

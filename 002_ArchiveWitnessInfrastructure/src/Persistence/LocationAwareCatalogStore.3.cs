@@ -486,7 +486,7 @@ public sealed partial class LocationAwareCatalogStore :
             or ArchiveWitness.Core.Domain.MediaState.Invalid
             && observedSource is null)
         {
-            throw new InvalidOperationException(ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text));
+            throw new InvalidOperationException(ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_CurrentValidWarningOr_Text));
         }
         // Size and write time must equal the in-memory record's exactly, so a result taken from an
         // older or newer version of the file is refused.
@@ -495,7 +495,7 @@ public sealed partial class LocationAwareCatalogStore :
                 || observedSource.LastWriteTimeUtc != file.LastWriteTimeUtc))
         {
             throw new ArchiveWitness.Core.Services.MediaEvidenceBindingException(
-                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text));
+                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_TheFileSSize_Text));
         }
         // Without a source digest, the size and write time check above is the only binding.
         if (source is null)
@@ -536,7 +536,7 @@ public sealed partial class LocationAwareCatalogStore :
         if (matches != 1)
         {
             throw new ArchiveWitness.Core.Services.MediaEvidenceBindingException(
-                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text));
+                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_TheFileSCurrent_Text));
         }
     }
 }

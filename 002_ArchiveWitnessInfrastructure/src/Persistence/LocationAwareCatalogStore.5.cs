@@ -65,7 +65,7 @@ public sealed partial class LocationAwareCatalogStore
             command.Parameters["$digest"].Value = reference.Digest;
             // $at now carries the source approval time, not the supersede time used above.
             command.Parameters["$at"].Value = Format(reference.ApprovedAtUtc);
-            command.Parameters["$source"].Value = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance), reference.Id, reference.FileId, jobId, reference.Source);
+            command.Parameters["$source"].Value = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_ReplaceSyncReferencesAsync_ArchiveSyncEvidenceInherited_Value), reference.Id, reference.FileId, jobId, reference.Source);
             await command.ExecuteNonQueryAsync(token).ConfigureAwait(false);
         }
     }
@@ -89,7 +89,7 @@ public sealed partial class LocationAwareCatalogStore
             // Evidence is bound to the first target digest that also appears among the source
             // digests. Without a shared digest the evidence cannot be carried over.
             var matching = targetDigests.FirstOrDefault(digest => source.Digests.Any(other => other.Algorithm == digest.Algorithm && string.Equals(other.Value, digest.Value, StringComparison.OrdinalIgnoreCase)));
-            if (matching is null) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_ReviewedArchiveSyncEvidence_Text));
+            if (matching is null) throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_InheritedMediaNeedsMatching_Text));
             await using var history = connection.CreateCommand();
             history.Transaction = transaction;
             // The binding must point at the target's current observation of that digest; a digest
@@ -98,20 +98,20 @@ public sealed partial class LocationAwareCatalogStore
             history.Parameters.AddWithValue("$file", target.Id.ToString("D"));
             history.Parameters.AddWithValue("$algorithm", (int)matching.Algorithm);
             history.Parameters.AddWithValue("$digest", matching.Value);
-            var observation = await history.ExecuteScalarAsync(token).ConfigureAwait(false) as string ?? throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheArchiveNoLonger_Text));
+            var observation = await history.ExecuteScalarAsync(token).ConfigureAwait(false) as string ?? throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_InheritedMediaMustBind_Text));
             binding = new MediaSourceDigestBinding(Guid.Parse(observation), matching.Algorithm, matching.Value, target.Size, target.LastWriteTimeUtc);
         }
         var lineageDiagnostic = string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance), sourceId, source.Media?.Id, jobId);
         // The placeholder is NotValidated and StructureOnly with zero duration. Inherited and
         // placeholder results both get a local read arrangement and the target's size and write
         // time.
-        var validation = (inherited ?? new MediaValidationResult(MediaState.NotChecked, MediaValidationLevel.Quick, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_ReplaceSyncReferencesAsync_ArchiveSyncEvidenceInherited_Value), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance), null, "archive-sync-current-state", 1)) with
+        var validation = (inherited ?? new MediaValidationResult(MediaState.NotChecked, MediaValidationLevel.Quick, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_NoCurrentSourceMedia_Text), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSync_Text), null, "archive-sync-current-state", 1)) with
         {
             ReadArrangement = MediaReadArrangement.SeparateFilePass,
             SourceDigest = binding,
             SourceFile = new MediaSourceFileObservation(target.Size, target.LastWriteTimeUtc),
             JobLogFilePath = null,
-            Diagnostic = lineageDiagnostic + " " + (inherited?.Diagnostic ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSyncCurrentMedia_provenance))
+            Diagnostic = lineageDiagnostic + " " + (inherited?.Diagnostic ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSync_Text))
         };
         // The in-memory record is updated before the row is inserted, so the caller's copy matches
         // what is stored.
@@ -132,7 +132,7 @@ public sealed partial class LocationAwareCatalogStore
 
     private async Task<(FileIntegrityRecord Source, FileIntegrityRecord Target)> ReadReviewedRenameAsync(PersistentJobItemRecord item, ArchiveCloneItemPlan plan, CancellationToken token)
     {
-        var change = plan.SyncChange ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_ReviewedArchiveSyncEvidence_Text));
+        var change = plan.SyncChange ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_ReadReviewedRenameAsync_TheReviewedRenameIs_Text));
         // Only rename actions qualify, the target must belong to the item's archive, the plan ids
         // must match the reviewed files, and the new path must be non-blank and differ from the
         // current one.
@@ -140,8 +140,8 @@ public sealed partial class LocationAwareCatalogStore
             change.Source is null || change.Target is null || item.ArchiveId != change.Target.ArchiveId ||
             plan.SourceFileId != change.Source.FileId || plan.TargetFileId != change.Target.FileId ||
             string.IsNullOrWhiteSpace(plan.TargetRelativePath) || plan.TargetRelativePath == change.Target.RelativePath) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_CommitSyncRenameAsync_ReviewedArchiveSyncRename_Text));
-        var source = await GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
-        var target = await GetFileAsync(plan.TargetFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
+        var source = await GetFileAsync(plan.SourceFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_ReadReviewedRenameAsync_TheRenamedSourceWas_Text));
+        var target = await GetFileAsync(plan.TargetFileId, token).ConfigureAwait(false) ?? throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_ReadReviewedRenameAsync_TheCounterpartWasRemoved_Text));
         var peers = new SqlitePeerComparisonStore(_database.DatabasePath);
         var left = await peers.GetFileSnapshotAsync(source.Id, token).ConfigureAwait(false);
         var right = await peers.GetFileSnapshotAsync(target.Id, token).ConfigureAwait(false);
@@ -152,7 +152,7 @@ public sealed partial class LocationAwareCatalogStore
             !references.Where(reference => reference.FileId == source.Id).OrderBy(reference => reference.Id).SequenceEqual(plan.References.OrderBy(reference => reference.Id)) ||
             !references.Where(reference => reference.FileId == target.Id).OrderBy(reference => reference.Id).SequenceEqual(change.TargetReferences.OrderBy(reference => reference.Id)) ||
             !ArchiveSyncEvidencePolicy.SameCurrentState(left.CurrentState, change.SourceState) || !ArchiveSyncEvidencePolicy.SameCurrentState(right.CurrentState, change.TargetState) ||
-            !ArchiveSyncPlanner.CanRename(left, right)) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_CommitSyncEvidenceAsync_CurrentArchiveEvidenceChanged_Text));
+            !ArchiveSyncPlanner.CanRename(left, right)) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncRename_ReadReviewedRenameAsync_RenameEvidenceChangedRefresh_Text));
         return (source, target);
     }
 

@@ -36,7 +36,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         // A single matching file is not a duplicate group.
         if (groupMembers.Length < 2)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_ADuplicateMemberChanged_Text));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_TheSelectedChecksumNo_Text));
         }
         // The writer is acquired before the connection and transaction and is declared first, so
         // it is disposed last and stays held through commit or rollback.
@@ -95,7 +95,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             // already have an active reference. They add to both counters.
             if (file.IsObservedOnly)
             {
-                file.AdoptLocationAsExpected(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_ADuplicateMemberChanged_Text));
+                file.AdoptLocationAsExpected(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_AcceptedAsAnExpected_Text));
                 authenticatedMembers++;
                 missingReference = true;
             }
@@ -108,7 +108,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
 
             // Approval happens in memory first. The file row and then the approved version are
             // persisted from it.
-            ApprovedVersionChange approval = file.ApproveCurrentContent(acceptedAtUtc, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_ADuplicateMemberChanged_Text));
+            ApprovedVersionChange approval = file.ApproveCurrentContent(acceptedAtUtc, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptDuplicateGroupAsync_AcceptedLocationCurrentCalculated_Text));
             await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             await InsertApprovedVersionAsync(connection, transaction, file, approval, cancellationToken).ConfigureAwait(false);
 

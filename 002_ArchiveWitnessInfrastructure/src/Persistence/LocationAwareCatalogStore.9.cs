@@ -45,7 +45,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
         // This is checked before any transaction is opened.
         if (retainedReferences.Count > 0 && !request.TrustManifestAsBaseline)
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordingAndSavingReferences_Text));
         }
 
         var retainedPaths = retainedReferences.Select(static entry => entry.RelativePath)
@@ -60,7 +60,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
                              (request.RecordMissingFileIds?.Count ?? 0) + retainedReferences.Count * 2L +
                              (request.AcceptRemovalFileIds?.Count ?? 0) + (request.RemoveUnexpectedFileIds?.Count ?? 0);
         var processedDecisions = 0L;
-        progress?.Report(new BulkCatalogDecisionProgress(0, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)));
+        progress?.Report(new BulkCatalogDecisionProgress(0, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_PreparingChecksumFileDecisions_Text)));
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction();
 
@@ -69,7 +69,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
             processedDecisions += fileCount;
             // Progress is clamped so the reported count never exceeds the precomputed total.
             progress?.Report(new BulkCatalogDecisionProgress(Math.Min(processedDecisions, totalDecisions),
-                totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)));
+                totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_PreparingChecksumFileDecisions_Text)));
         }
 
         FileDigestAlgorithm primaryAlgorithm;
@@ -134,7 +134,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
                 needsReview += observation.Count();
                 await RecordFileResultAsync("external:" + observation.Key, file, observation.Key,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheLocationOrProtection_Text)).ConfigureAwait(false);
                 DecisionProgress(observation.Count());
                 continue;
             }
@@ -219,7 +219,7 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
                 insert.Parameters.AddWithValue("$digest", digest.Value);
                 insert.Parameters.AddWithValue("$provenance", (int)DigestEvidenceProvenance.Imported);
                 insert.Parameters.AddWithValue("$source", FormatManifestEvidenceSource(
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheEarlierExternal_Text), request.SourceName, entry,
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheExternalCheck_Text), request.SourceName, entry,
                     request.PresentationJobId));
                 insert.Parameters.AddWithValue("$observedAtUtc", Format(observedAt));
                 insert.Parameters.AddWithValue("$latest", latest ? 1 : 0);
@@ -260,7 +260,7 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
                 needsReview += manifestEntries.Length;
                 await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheLocationOrProtection_Text_Variant2)).ConfigureAwait(false);
                 DecisionProgress(manifestEntries.Length);
                 continue;
             }
@@ -281,7 +281,7 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
             // audit event is written for the adoption.
             if (request.TrustManifestAsBaseline && file.IsObservedOnly && file.PresenceState == PresenceState.Present)
             {
-                var expectedPath = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text);
+                var expectedPath = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason);
                 file.AdoptLocationAsExpected(expectedPath);
                 await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
                 await InsertAuditEventAsync(connection, transaction, "file.location_accepted",
@@ -317,7 +317,7 @@ SELECT
                 {
                     throw new InvalidOperationException(
                         string.Format(CultureInfo.CurrentCulture,
-                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text),
+                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheFilePathOr_Text),
                             entry.RelativePath, entry.Algorithm));
                 }
                 // A single manifest digest that is not already an active reference (compared
@@ -356,7 +356,7 @@ SELECT
             {
                 await ApproveDigestReferenceAsync(connection, transaction, file.Id, entry,
                     string.Format(CultureInfo.CurrentCulture,
-                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text),
+                        LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_CalculatedByArchiveWitness_Text),
                         request.SourceName, request.PresentationJobId),
                     request.AppliedAtUtc, cancellationToken).ConfigureAwait(false);
             }
@@ -364,7 +364,7 @@ SELECT
             await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
                 JobResultCategory.Completed,
                 retainedPath ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppliedTheReviewedSaved_Text)
-                    : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheLocationFrom_reason)).ConfigureAwait(false);
+                    : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ImportedExternalChecksumEvidence_Text)).ConfigureAwait(false);
             DecisionProgress(manifestEntries.Length);
         }
 
@@ -398,7 +398,7 @@ SELECT
             refresh.Add(file.Id);
             await RecordFileResultAsync("missing:" + entries.Key, file, entries.Key,
                 JobResultCategory.NewlyMissing,
-                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text)).ConfigureAwait(false);
+                LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_CreatedAnExpectedMissing_Text)).ConfigureAwait(false);
             DecisionProgress(entries.Count());
         }
 
@@ -413,7 +413,7 @@ SELECT
                 ++needsReview;
                 await RecordFileResultAsync("unexpected:" + fileId, file, file?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheUnexpectedLocationIs_Text)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }
@@ -427,7 +427,7 @@ SELECT
             refresh.Add(file.Id);
             ++unexpected;
             await RecordFileResultAsync("unexpected:" + fileId, file, file.RelativePath,
-                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AppearedInTheArchive_Text)).ConfigureAwait(false);
+                JobResultCategory.Completed, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_NoLongerHasA_Text)).ConfigureAwait(false);
             DecisionProgress();
         }
 
@@ -444,15 +444,15 @@ SELECT
                 await RecordFileResultAsync("missing:" + fileId, null,
                     checkpoints.FirstOrDefault(candidate => candidate.FileId == fileId)?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ExternalCheckImportedFrom_Text)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheReviewedExternalCheck_Text)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }
             var observedAt = request.ObservedAtUtc ?? request.AppliedAtUtc;
             var stateBlock = file.PresenceState switch
             {
-                PresenceState.Missing => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text),
-                PresenceState.AcceptedMissing => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text),
+                PresenceState.Missing => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheOmissionThe_Text_Variant2),
+                PresenceState.AcceptedMissing => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheOmissionA_Text),
                 _ when file.LastVerifiedAtUtc > observedAt => LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text),
                 _ => null
             };
@@ -473,7 +473,7 @@ SELECT
                 stateBlock is null
                     ? JobResultCategory.NewlyMissing
                     : JobResultCategory.Completed,
-                stateBlock ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedTheOmissionA_Text)).ConfigureAwait(false);
+                stateBlock ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordedMissingFromThe_Text)).ConfigureAwait(false);
             DecisionProgress();
         }
 
@@ -489,14 +489,14 @@ SELECT
                 : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteObservedFileAsync_OnlyAnObservedOnly_Text);
             if (block is null && file!.LastVerifiedAtUtc > observedAt)
             {
-                block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RemovalAcceptedDuringChecksum_note);
+                block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text);
             }
             else if (block is null && checkpoint is not null && (!string.Equals(file!.RelativePath,
                          checkpoint.RelativePath, StringComparison.OrdinalIgnoreCase) ||
                      file!.Size != checkpoint.ExpectedSize ||
                      file.LastWriteTimeUtc != checkpoint.ExpectedLastWriteTimeUtc))
             {
-                block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text);
+                block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheLocationNoLonger_Text);
             }
             if (block is null)
             {
@@ -505,7 +505,7 @@ SELECT
                         request.PresentationJobId }).ConfigureAwait(false);
                 await RecordFileResultAsync("remove-unexpected:" + fileId, file,
                     file!.RelativePath, JobResultCategory.RemovedObservations,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_CalculatedByArchiveWitness_Text)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RemovedTheUnexpectedRecord_Text)).ConfigureAwait(false);
                 ++removed;
             }
             else
@@ -534,7 +534,7 @@ SELECT
                 DecisionProgress();
                 continue;
             }
-            var block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_AcceptedTheMissingLocation_Text);
+            var block = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RemovalAcceptedDuringChecksum_note);
             file.AcceptMissing(request.AppliedAtUtc, block);
             await UpdateFileAsync(connection, transaction, file, cancellationToken).ConfigureAwait(false);
             await InsertAuditEventAsync(connection, transaction, "file.missing_accepted", request.ArchiveId,
@@ -586,14 +586,14 @@ UPDATE job_items SET state=$state,completed_at_utc=$now,updated_at_utc=$now,file
                 ((SqliteParameter)checkpointCommand.Parameters["$key"]).Value = item.ItemKey;
                 ((SqliteParameter)checkpointCommand.Parameters["$path"]).Value = item.RelativePath;
                 if (await checkpointCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text));
             }
         }
 
         // Nothing is persisted until this commit. Any exception before it leaves the transaction
         // uncommitted, and disposal rolls it back.
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        progress?.Report(new BulkCatalogDecisionProgress(totalDecisions, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ANewerContentCheck_Text)));
+        progress?.Report(new BulkCatalogDecisionProgress(totalDecisions, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text)));
         // The writer is disposed before the duplicate refresh, which runs outside the committed
         // transaction.
         await writer.DisposeAsync().ConfigureAwait(false);

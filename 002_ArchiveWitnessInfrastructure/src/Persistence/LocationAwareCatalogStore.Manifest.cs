@@ -37,7 +37,7 @@ public sealed partial class LocationAwareCatalogStore
             || (requireExpectedLocation && (LocationRole)reader.GetInt32(0) != LocationRole.Expected)
             || (!allowRejectedAdoption && (RelocationReviewState)reader.GetInt32(1) == RelocationReviewState.Rejected))
         {
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_RecordingAndSavingReferences_Text, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_VerifyManifestTargetAsync_AReviewedFileChanged_Text, false));
         }
     }
 

@@ -55,7 +55,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         if (upserts.Select(static file => file.Id).Distinct().Count() != upserts.Count)
             throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_AMetadataRefreshBatch_Text));
         if (observedRemovals.Select(static removal => removal.File.Id).Distinct().Count() != observedRemovals.Count)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_AMetadataRefreshBatch_Text));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_AMetadataRefreshBatch_Text_Variant2));
 
         // Both inputs are copied once so that the combined index below works on a fixed count.
         var uniqueUpserts = upserts.ToArray();
@@ -132,7 +132,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
                             file,
                             current,
                             file.LastVerifiedAtUtc ?? DateTimeOffset.UtcNow,
-                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_AMetadataRefreshBatch_Text),
+                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_CalculatedPrimaryDigestPersisted_Text),
                             cancellationToken)
                         .ConfigureAwait(false);
                     continue;
@@ -514,6 +514,6 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
         // Anything other than exactly one deleted row throws, for example when the row is already
         // gone or its stored role is no longer observed.
         if (await delete.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteObservedFileAsync_OnlyAnObservedOnly_Text));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteObservedFileAsync_TheObservedOnlyFile_Text));
     }
 }

@@ -130,7 +130,7 @@ SELECT EXISTS(
         countCommand.CommandText = $"SELECT COUNT(*) FROM files AS file INNER JOIN temp.archive_witness_bulk_decisions AS requested ON requested.file_id = file.id WHERE {eligibilitySql};";
         configure(countCommand);
         var applicable = Convert.ToInt64(await countCommand.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
-        progress?.Report(new BulkCatalogDecisionProgress(0, requested.Length, string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text, false), applicable)));
+        progress?.Report(new BulkCatalogDecisionProgress(0, requested.Length, string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_SavingCurrentDecisions_Text, false), applicable)));
         await using (var auditCommand = connection.CreateCommand())
         {
             auditCommand.Transaction = transaction;
@@ -148,7 +148,7 @@ WHERE {eligibilitySql};
             auditCommand.Parameters.AddWithValue("$job", presentationJobId is null ? DBNull.Value : presentationJobId.Value.ToString("D"));
             // Only the missing-accepted event type gets its own message; every other event type is
             // recorded as a verification request.
-            auditCommand.Parameters.AddWithValue("$message", eventType == "file.missing_accepted" ? LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_LocationAcceptedChecksumAuthority_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text, false));
+            auditCommand.Parameters.AddWithValue("$message", eventType == "file.missing_accepted" ? LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_RemovalAcceptedChecksumHistory_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text, false));
             configure(auditCommand);
             await auditCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }

@@ -69,7 +69,7 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, ITargetedFileCat
     {
         // An empty id is rejected before any connection is opened.
         if (fileId == Guid.Empty)
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SearchFilePageAsync_TheSupersededCatalogQuery_Text, false), nameof(fileId));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_GetMediaValidationHistoryAsync_AFileIdentifierIs_Text, false), nameof(fileId));
         return await ReadMediaEvidenceAsync(new[] { fileId }, false, cancellationToken).ConfigureAwait(false);
     }
 }

@@ -16,7 +16,7 @@ public sealed partial class SqliteCatalogStore
         ArgumentNullException.ThrowIfNull(result);
         ArgumentException.ThrowIfNullOrWhiteSpace(result.Validator);
         ArgumentException.ThrowIfNullOrWhiteSpace(result.PolicyId);
-        if (result.PolicyVersion < 1) throw new ArgumentOutOfRangeException(nameof(result), LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_AMediaValidationPolicy_Text, false));
+        if (result.PolicyVersion < 1) throw new ArgumentOutOfRangeException(nameof(result), LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaValidationPolicy_Text, false));
 
         // The writer lock is taken before the connection opens and is held until the commit, so
         // only one save runs at a time.
@@ -31,11 +31,11 @@ public sealed partial class SqliteCatalogStore
         // judged, so these states are rejected without an observation.
         if (result.State is MediaState.Valid or MediaState.Incomplete or MediaState.Invalid
             && sourceFile is null)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaStreamIndex_Text, false));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_CurrentValidWarningOr_Text, false));
         // The observation must match the caller's record exactly, both size and UTC write time. A
         // result taken from an older copy of the file is refused here, before anything is written.
         if (sourceFile is not null && (sourceFile.FileSize != file.Size || sourceFile.LastWriteTimeUtc != file.LastWriteTimeUtc))
-            throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_AMediaStreamIndex_Text, false));
+            throw new MediaEvidenceBindingException(LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_SaveMediaValidationAsync_TheFileSSize_Text, false));
         if (source is not null)
         {
             await using var sourceCheck = connection.CreateCommand();
