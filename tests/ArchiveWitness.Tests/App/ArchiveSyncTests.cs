@@ -1,3 +1,4 @@
+using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
@@ -8,7 +9,8 @@ namespace ArchiveWitness.Tests;
 
 /// <summary>
 /// Copy additions and make a side's version desired, run from the comparison workbench as its
-/// buttons run them, in the program's view models.
+/// buttons run them, and a clone started from the archive settings dialog, in the program's view
+/// models.
 /// </summary>
 [Collection(ProgramDataFolder.Name)]
 public sealed class ArchiveSyncTests : IDisposable
@@ -58,6 +60,34 @@ public sealed class ArchiveSyncTests : IDisposable
         Assert.Equal(job.CurrentFile, workbench.StatusMessage);
         var refreshed = workbench.Results.Single(row => row.Row.Left.File?.RelativePath == "c.txt");
         Assert.Equal(refreshed.Row.Left.File!.ActiveReferences, refreshed.Row.Right.File!.ActiveReferences);
+    });
+
+    [Fact]
+    public Task Clone_InspectorLinksTheCopiedFilesChecksumEvidenceToTheCloneJob() => ProgramViewModels.RunAsync(async () =>
+    {
+        Directory.CreateDirectory(Path.Combine(_root, "Photos"));
+        Directory.CreateDirectory(Path.Combine(_root, "Copy"));
+        File.WriteAllText(Path.Combine(_root, "Photos", "a.txt"), "first file\n");
+        var viewModel = await ProgramViewModels.StartAsync(_user, Path.Combine(_root, "data"));
+        _user.Folders.Enqueue(Path.Combine(_root, "Photos"));
+        await viewModel.RegisterArchiveAsync();
+        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.Any(job => job.Name.Contains("— Photos") && !job.RetainsExecutionState));
+
+        _user.SettingsAction = ArchiveSettingsAction.CloneArchive;
+        _user.Clone = new ArchiveCloneInput("Copy", Path.Combine(_root, "Copy"), FileScopePolicy.Default, false);
+        await viewModel.ShowArchiveSettingsAsync(viewModel.Archives.Single(archive => archive.Name == "Photos"));
+        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.Any(job => job.Name == "Clone Photos to Copy" && !job.RetainsExecutionState));
+        var clone = viewModel.Jobs.Single(job => job.Name == "Clone Photos to Copy");
+
+        viewModel.SelectedArchive = viewModel.Archives.Single(archive => archive.Name == "Copy");
+        await ProgramViewModels.UntilAsync(() => viewModel.Files.SingleOrDefault()?.FullPath == Path.Combine(_root, "Copy", "a.txt"));
+        viewModel.SelectedFile = viewModel.Files.Single();
+        await viewModel.ShowSelectedDigestEvidenceCommand.ExecuteAsync(null);
+
+        // The saved reference the copy inherited and the copy's own read-back both name the clone job.
+        Assert.Empty(_user.Messages);
+        var evidence = Assert.Single(_user.Documents);
+        Assert.Equal(2, evidence.Split('\n').Count(line => line.Contains("job " + clone.Id.ToString("D"))));
     });
 
     /// <summary>

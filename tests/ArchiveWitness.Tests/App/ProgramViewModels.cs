@@ -72,6 +72,10 @@ internal class ScriptedUser : IUserInteractionService
     public Queue<string> Folders { get; } = new();
     public bool Confirm { get; set; } = true;
     public List<string> Messages { get; } = [];
+    /// <summary>The archive settings dialog's choice, and what the clone dialog is filled with.</summary>
+    public ArchiveSettingsAction? SettingsAction { get; set; }
+    public ArchiveCloneInput? Clone { get; set; }
+    public List<string> Documents { get; } = [];
     public Task<string?> PickArchiveFolderAsync() => Task.FromResult<string?>(Folders.Dequeue());
     public Task<string?> PromptTextAsync(string title, string message, string initialValue) => Task.FromResult<string?>(initialValue);
     public Task CopyTextAsync(string text) => Task.CompletedTask;
@@ -82,6 +86,12 @@ internal class ScriptedUser : IUserInteractionService
         Messages.Add($"{title}: {message}");
         return Task.CompletedTask;
     }
-    public Task ShowTextDocumentAsync(string title, string text) => Task.CompletedTask;
+    public Task ShowTextDocumentAsync(string title, string text)
+    {
+        Documents.Add(text);
+        return Task.CompletedTask;
+    }
+    public Task<ArchiveSettingsAction?> ChooseArchiveSettingsActionAsync(ArchiveSettingsContext context) => Task.FromResult(SettingsAction);
+    public Task<ArchiveCloneInput?> ConfigureCloneAsync(string sourceName, string sourceRoot, FileScopePolicy sourceScope) => Task.FromResult(Clone);
     public Task<bool> ReviewSyncCopyAsync(IArchiveSyncCopyPlan plan, ArchiveCatalog left, ArchiveCatalog right, string scope) => Task.FromResult(Confirm);
 }
