@@ -53,7 +53,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
               sourceDigests.OrderBy(static value => value.Algorithm)
                   .SequenceEqual(targetDigests.OrderBy(static value => value.Algorithm))))
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_CalculatedPrimaryDigestPersisted_Text), nameof(checkpoint));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CopiedContentsDifferFrom_Text), nameof(checkpoint));
         }
         // The writer lock is taken first and released last, after the transaction and connection
         // are disposed, so it spans the whole transaction.
@@ -314,7 +314,7 @@ WHERE file_id=$file AND superseded_at_utc IS NULL;
                 bool bytesIdentityUnknown = ArchiveCloneEvidencePolicy.RecordSourceRead(
                     targetFile, checkpoint.TargetRead, missingLocation ? [] : installedReferences, checkpoint.ObservedAtUtc);
                 if (bytesIdentityUnknown)
-                    targetFile.RecordDigestEvidenceConflict(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CopiedContentsDifferFrom_Text));
+                    targetFile.RecordDigestEvidenceConflict(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_CloneMayInheritOnly_Text));
             }
             // References match only when this is not a missing location, and either the target is
             // not a record or its active references equal the inherited ones as (algorithm,

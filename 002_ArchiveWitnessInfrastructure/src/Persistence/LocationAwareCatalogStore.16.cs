@@ -60,7 +60,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         existing.RecordMetadataObservation(
             size,
             lastWriteTimeUtc,
-            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ManagedManifestWrittenBy_Text));
+            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ArchiveWitnessWroteThis_Text));
         existing.MarkAsManagedManifest(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ManagedManifestWrittenBy_Text));
         await UpdateFileAsync(connection, transaction, existing, cancellationToken)
             .ConfigureAwait(false);

@@ -378,7 +378,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
                     or PersistentJobItemState.Failed
                     or PersistentJobItemState.Cancelled)
             {
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_CommitMediaValidationCheckpointAsync_AMediaValidationCheckpoint_Text));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_CommitMediaValidationCheckpointAsync_TheMediaValidationCheckpoint_Text));
             }
         }
         // The source binding is checked before any write. If it fails, the file, the evidence and
