@@ -76,7 +76,8 @@ public sealed class ArchiveSyncTests : IDisposable
         _user.SettingsAction = ArchiveSettingsAction.CloneArchive;
         _user.Clone = new ArchiveCloneInput("Copy", Path.Combine(_root, "Copy"), FileScopePolicy.Default, false);
         await viewModel.ShowArchiveSettingsAsync(viewModel.Archives.Single(archive => archive.Name == "Photos"));
-        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.Any(job => job.Name == "Clone Photos to Copy" && !job.RetainsExecutionState));
+        // The user waits until the program is idle again: it reselects the source once the job ends.
+        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.Any(job => job.Name == "Clone Photos to Copy" && !job.RetainsExecutionState) && !viewModel.IsBusy);
         var clone = viewModel.Jobs.Single(job => job.Name == "Clone Photos to Copy");
 
         viewModel.SelectedArchive = viewModel.Archives.Single(archive => archive.Name == "Copy");
