@@ -106,6 +106,5 @@ public sealed partial class LocationAwareCatalogStore
 
     /// <summary>Names where a manifest digest came from: the manifest, its line and the job that applied it.</summary>
     private static string FormatManifestEvidenceSource(string label, string sourceName, ChecksumManifestEntry entry, Guid? presentationJobId)
-        => string.Create(CultureInfo.InvariantCulture, $"{label}: {sourceName}#{entry.SourceLine}")
-            + (presentationJobId is { } job ? " job " + job.ToString("D") : string.Empty);
+        => DigestEvidenceSource.ForJob(string.Create(CultureInfo.InvariantCulture, $"{label}: {sourceName}#{entry.SourceLine}"), presentationJobId);
 }

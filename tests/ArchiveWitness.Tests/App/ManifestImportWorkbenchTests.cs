@@ -60,7 +60,7 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
         await ProgramViewModels.UntilAsync(() => program.Jobs.Count == 1 && program.Jobs[0].IsCompletedOrCancelled);
 
         // The review listed the three rows under the action they get, and applying them recorded
-        // the external checks at the time chosen in the workbench.
+        // the external checks at the time chosen in the workbench, linked to the import job.
         var group = Assert.Single(interaction.ReviewGroups);
         Assert.Equal((ComparisonAction.RecordExternalObservation, true, 3L), (group.Action, group.CanApply, group.Count));
         Assert.True(program.Jobs[0].IsCompleted, program.Jobs[0].State);
@@ -68,6 +68,7 @@ public sealed class ManifestImportWorkbenchTests : IDisposable
         foreach (var file in await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None))
             Assert.Contains(await catalog.GetFileDigestObservationsAsync(file.Id, CancellationToken.None),
                 observation => observation.Provenance == DigestEvidenceProvenance.Imported && observation.ObservedAtUtc == checkTime &&
+                    DigestEvidenceSource.Split(observation.Source).JobId == program.Jobs[0].Id &&
                     observation.Digest == (file.RelativePath == "c.txt" ? new string('0', 64) : Sha256(Path.Combine(archiveRoot, file.RelativePath))));
         // The workbench shows the command line for the profile it saved.
         var profile = Assert.Single((await new JsonApplicationSettingsStore(paths.SettingsPath).LoadAsync()).ManifestImportProfiles);
