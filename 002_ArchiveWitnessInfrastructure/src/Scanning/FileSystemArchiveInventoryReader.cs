@@ -270,7 +270,7 @@ public sealed class FileSystemArchiveInventoryReader(bool reportSkippedLinks = f
             measuredBytes,
             0,
             null,
-            new OperationNotice(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ArchiveSyncFilesAnd_Text, requested.Length, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
+            new OperationNotice(OperationReason.Inventory_ArchiveInventoryReader_ReadFiles_TargetedMetadataCheckComplete_Text, requested.Length, files.Count, errors.Count, errors.Count == 1 ? string.Empty : "s"),
             errors.Count));
 
         return new ArchiveInventorySnapshot(files, errors, gaps, measuredBytes);

@@ -161,11 +161,13 @@ public sealed class FileSystemArchiveScanService(
                         var acceptRead = options.ContentReadScope is ArchiveContentReadScope.AcceptCurrentVersions or ArchiveContentReadScope.AcceptObservedFilesWithChecksums
                             && (reviewed is null || reviewed == record.CurrentDigest);
                         if (acceptRead && record.IsObservedOnly)
-                            record.AdoptLocationAsExpected(LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_ApplySuccessfulDigestEvidence_SavedTheInitialConfigured_Text));
+                            record.AdoptLocationAsExpected(LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_ApplySuccessfulDigestEvidence_AcceptedLocationAndSaved_Text));
                         if ((options.ApproveSuccessfulReads || acceptRead) && record.IsExpectedLocation && record.IsContentProtected
                             && (record.ApprovedDigest is null || acceptRead))
                         {
-                            var change = record.ApproveCurrentContent(readAt, LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_ApplySuccessfulDigestEvidence_SavedTheInitialConfigured_Text));
+                            var change = record.ApproveCurrentContent(readAt, LegacyOperationText.Template(acceptRead
+                                ? OperationReason.Inventory_FileSystemArchiveScanService_ApplySuccessfulDigestEvidence_UserAcceptedThisChecked_Text
+                                : OperationReason.Inventory_FileSystemArchiveScanService_ApplySuccessfulDigestEvidence_SavedTheInitialConfigured_Text));
                             await catalog.ApproveFileAsync(record, change, cancellationToken).ConfigureAwait(false);
                             approved++;
                         }
