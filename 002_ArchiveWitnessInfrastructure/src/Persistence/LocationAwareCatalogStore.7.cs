@@ -93,7 +93,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
                     defaultTreatment = policy.DefaultTreatment.ToString(),
                     rules = policy.Rules.Select(rule => new { rule.Pattern, Treatment = rule.Treatment.ToString() }).ToArray(),
                     effectiveCount, retainedCount, ignoredCount,
-                    reason = persistExplicitPolicy ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptCalculatedDigestVersionCoreAsync_AtLeastOneConfigured_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_AcceptCalculatedDigestVersionCoreAsync_AtLeastOneConfigured_Text, false)
+                    reason = persistExplicitPolicy ? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheArchiveSExplicit_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyArchiveFileScopePolicyCoreAsync_TheCurrentGlobalFile_Text, false)
                 }, changedAtUtc, cancellationToken).ConfigureAwait(false);
             await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
             // The writer is released right after the commit, so the duplicate refresh below runs

@@ -120,7 +120,7 @@ JOIN files file ON file.id=plan.file_id WHERE file.duplicate_state <> $unique AN
                     definition.Archive != archive || definition.Folder != folder || definition.EntireFolder != entireFolder ||
                     definition.Files != Files || definition.Bytes != Bytes || definition.Directories != Directories ||
                     definition.ConfirmedAtUtc == default)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteArchiveAsync_TheArchiveChangedBefore_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_SaveJobAsync_TheRemovalPlanChanged_Text));
                 // The writer lock is taken before the transaction starts, so validation and
                 // inserts see no concurrent writes through the runtime.
                 await using IAsyncDisposable writer = await database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
@@ -146,7 +146,7 @@ SELECT EXISTS(SELECT 1 FROM archives WHERE id=$archive AND root_path=$root)
                     validate.Parameters.AddWithValue("$accepted", (int)PresenceState.AcceptedMissing);
                     // Any result other than 1, including NULL, is treated as a catalog change.
                     if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteArchiveAsync_TheArchiveChangedBefore_Text));
+                        throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Removal_SaveJobAsync_CatalogLocationsChangedDuring_Text));
                 }
                 await UpsertJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
                 await InsertAdditionalClaimsAsync(connection, transaction, job, claims, cancellationToken).ConfigureAwait(false);
@@ -193,7 +193,7 @@ FROM removal_plan;
             // A repeated save, or an unexpected kind or version, is rejected before anything is
             // deserialized.
             if (_saved || job.Kind != "checksum.manifest-reconcile" || job.DefinitionVersion != 1)
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Manifest_SaveJobCoreAsync_TheImportJobIs_Text));
             ManifestImportDefinition definition = JsonSerializer.Deserialize<ManifestImportDefinition>(job.DefinitionJson)!;
             // The file count excludes CheckFile rows, because those are never turned into job
             // items. The definition needs writes exactly when some row is an AcceptManifestRemoval.
@@ -212,7 +212,7 @@ FROM removal_plan;
             // save fails.
             foreach (ResourceClaimDefinition saved in (await ReadDependenciesCoreAsync(cancellationToken).ConfigureAwait(false)).Claims)
                 if ((provided.GetValueOrDefault((saved.ResourceKind, saved.ResourceKey)) & saved.Effects) != saved.Effects)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Manifest_SaveJobCoreAsync_TheManifestPlanWas_Text));
             await using IAsyncDisposable writer = await database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
             await using SqliteTransaction transaction = connection.BeginTransaction();
             await using (SqliteCommand validate = connection.CreateCommand())
@@ -246,7 +246,7 @@ SELECT EXISTS(SELECT 1 FROM archives WHERE id=$archive AND root_path=$root) AND 
                 validate.Parameters.AddWithValue("$removeRecord", (int)ComparisonAction.RemoveUnexpectedRecord);
                 validate.Parameters.AddWithValue("$removed", (int)PresenceState.AcceptedMissing);
                 if (Convert.ToInt32(await validate.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteArchiveAsync_TheArchiveChangedBefore_Text));
+                    throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_Manifest_SaveJobCoreAsync_TheReviewedArchivePaths_Text));
             }
             await UpsertJobAsync(connection, transaction, job, cancellationToken).ConfigureAwait(false);
             await InsertAdditionalClaimsAsync(connection, transaction, job, claims, cancellationToken).ConfigureAwait(false);

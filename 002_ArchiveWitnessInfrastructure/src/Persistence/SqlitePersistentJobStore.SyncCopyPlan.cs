@@ -74,7 +74,7 @@ public sealed partial class SqlitePersistentJobStore
                 (SyncArchiveStatus && authorityChanges > 0 && !definition.AdoptSourceVersions) || (!SyncArchiveStatus && definition.AdoptSourceVersions) ||
                 ((definition.OverwriteWithoutRecoveryArchives?.Any(id => !definition.TargetArchiveIds.Contains(id) || id != left.Id && id != right.Id)) is true) ||
                 definition.ConfirmedAtUtc == default ||
-                !job.ArchiveIds.ToHashSet().SetEquals([left.Id, right.Id])) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_DeleteArchiveAsync_TheArchiveChangedBefore_Text));
+                !job.ArchiveIds.ToHashSet().SetEquals([left.Id, right.Id])) throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_SyncCopy_SaveJobAsync_TheSyncJobIs_Text));
             // Claims for the same resource are merged by OR-ing their effects, so the needed
             // effects may be spread across several claims.
             var provided = claims.GroupBy(claim => (claim.ResourceKind, claim.ResourceKey)).ToDictionary(group => group.Key, group => group.Aggregate(ResourceEffect.None, (effects, claim) => effects | claim.Effects));
