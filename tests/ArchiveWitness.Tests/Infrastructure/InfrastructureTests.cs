@@ -242,6 +242,14 @@ public sealed class InfrastructureTests : IDisposable
         Assert.Equal(App.Text.Outcomes_Jobs.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_TheSelectedFolderIs_Text, missing.Message);
         var outside = await Assert.ThrowsAsync<InvalidOperationException>(() => jobs.PrepareRemovalAsync(archive, "sub", false, new[] { "a.txt" }.ToAsyncEnumerable(), CancellationToken.None));
         Assert.Equal(App.Text.Outcomes_Jobs.Jobs_SqlitePersistentJobStore_Removal_PrepareRemovalAsync_AMatchingFileIs_Text_Variant2, outside.Message);
+        // A reviewed plan is saved only for the job it was reviewed for.
+        var plan = await jobs.PrepareRemovalAsync(archive, "sub", true, null, CancellationToken.None);
+        var now = DateTimeOffset.UtcNow;
+        var otherJob = await Assert.ThrowsAsync<InvalidOperationException>(() => plan.SaveJobAsync(new PersistentJobRecord(
+            Guid.CreateVersion7(), "archive.verify", 1, "Verify", PersistentJobState.Queued, "{}", [archive.Id], [], 0, 0, "", "", "", "", "", 0, false,
+            0, 0, 0, 0, 0, "", "", true, now, now, now, null, "1.0.0", ""), [], CancellationToken.None));
+        Assert.Equal(App.Text.Outcomes_Jobs.Jobs_SqlitePersistentJobStore_Removal_SaveJobAsync_TheRemovalPlanChanged_Text, otherJob.Message);
+        await plan.DisposeAsync();
 
         await using (var connection = new SqliteConnection($"Data Source={DatabasePath}"))
         {
