@@ -64,13 +64,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 _controlledWrites,
                 _clock);
             // The copy service runs off the UI thread. The token is passed both to Task.Run and to
-            // the service, so a cancelled job does not even start.
+            // the service, so a cancelled job does not even start. The progress is made here, on
+            // the UI thread, so its reports reach the job card in the order they were made.
+            var progress = new Progress<ArchiveScanProgress>(job.Report);
             result = await Task.Run(
                 () => executor.RunAsync(
                     job.Id,
                     definition,
                     job,
-                    new Progress<ArchiveScanProgress>(job.Report),
+                    progress,
                     token),
                 token);
         }

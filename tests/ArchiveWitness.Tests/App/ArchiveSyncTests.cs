@@ -36,6 +36,7 @@ public sealed class ArchiveSyncTests : IDisposable
 
         Assert.Empty(_user.Messages);
         Assert.Equal("COMPLETED", job.State);
+        Assert.Equal("1 / 1 files", job.Progress);
         Assert.Equal("only left\n", File.ReadAllText(Path.Combine(_root, "R", "sub", "b.txt")));
         var copied = Assert.Single(
             await new LocationAwareCatalogStore(Path.Combine(_root, "data", "ArchiveWitness.db")).GetFilesForArchiveAsync(right, CancellationToken.None),
