@@ -57,7 +57,10 @@ public sealed class JobPauseSkipTests : IDisposable
         Assert.Equal(5, files.Count(file => file.LastVerifiedAtUtc >= verifyStart && file.ChecksumState == Core.Domain.ChecksumState.Match));
     });
 
-    /// <summary>Starts a job as its button does and acts on its card once it reads a file.</summary>
+    /// <summary>
+    /// Starts a job as its button does and acts on its card as it starts running, so the request
+    /// stops the first file's read (acting on a file's progress report raced the whole job).
+    /// </summary>
     private static async Task<JobRowViewModel> StartAsync(MainWindowViewModel viewModel, Func<Task> start, Action<JobRowViewModel> whileReading)
     {
         JobRowViewModel? job = null;
@@ -68,7 +71,7 @@ public sealed class JobPauseSkipTests : IDisposable
             job = added;
             job.PropertyChanged += (_, _) =>
             {
-                if (acted || job.State != "RUNNING" || job.CurrentPath?.EndsWith(".bin", StringComparison.Ordinal) != true) return;
+                if (acted || job.State != "RUNNING") return;
                 acted = true;
                 whileReading(job);
             };
@@ -92,11 +95,13 @@ public sealed class JobPauseSkipTests : IDisposable
         user.Folders.Enqueue(Path.Combine(_root, "Docs"));
         var viewModel = await ProgramViewModels.StartAsync(user, Path.Combine(_root, "data"));
         await viewModel.RegisterArchiveAsync();
-        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.SingleOrDefault()?.IsCompletedOrCancelled == true);
+        // The registration and the checksum read it queues both end before the clone.
+        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.Count == 2 && viewModel.Jobs.All(job => job.IsCompletedOrCancelled));
         // Once the clone is queued, past its empty-destination check, a folder takes c.txt's place.
         System.Collections.Specialized.NotifyCollectionChangedEventHandler? block = null;
-        block = (_, _) =>
+        block = (_, change) =>
         {
+            if (change.NewItems?.OfType<JobRowViewModel>().Any(job => job.OperationKind == "archive.clone") != true) return;
             Directory.CreateDirectory(Path.Combine(destination, "c.txt"));
             viewModel.Jobs.CollectionChanged -= block;
         };
