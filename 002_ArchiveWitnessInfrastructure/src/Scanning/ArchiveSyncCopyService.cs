@@ -101,13 +101,14 @@ public sealed class ArchiveSyncCopyService(
         {
             done++;
             doneBytes += Math.Max(0, item.ExpectedSize);
-            CountOutcome(item);
+            var (plan, _) = ReadItem(item);
+            CountOutcome(item, plan);
             // Each finished item is reported, so the last one counts and a failure reaches the log.
             progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, items.Count, done, failed, totalBytes, doneBytes,
-                item.RelativePath, item.ErrorMessage ?? ReadItem(item).Plan?.Result?.Message ?? string.Empty, 0, "files"));
+                item.RelativePath, item.ErrorMessage ?? plan?.Result?.Message ?? string.Empty, 0, "files"));
         }
 
-        void CountOutcome(PersistentJobItemRecord item)
+        void CountOutcome(PersistentJobItemRecord item, ArchiveCloneItemPlan? plan)
         {
             if (item.State == PersistentJobItemState.Skipped)
             {
@@ -118,7 +119,6 @@ public sealed class ArchiveSyncCopyService(
             {
                 failed++;
             }
-            var (plan, _) = ReadItem(item);
             if (plan?.Result?.SourceMismatch == true) mismatches++;
             if (item.State != PersistentJobItemState.Completed) return;
             switch (ActionOf(item))
