@@ -2,15 +2,15 @@ namespace ArchiveWitness.Core.Services;
 
 /// <summary>
 /// Members have no explicit values, so the compiler numbers them from 0 upward in declaration
-/// order, each one more than the one above it, with int as the underlying type. The 1061 members
-/// take the values 0 through 1060. Inserting, removing or moving a member renumbers every member
+/// order, each one more than the one above it, with int as the underlying type. The 1079 members
+/// take the values 0 through 1078. Inserting, removing or moving a member renumbers every member
 /// below it. Any place that keeps or compares the integer rather than the name would then resolve
 /// to a different reason. Renaming a member leaves its number alone but changes what ToString
 /// returns and what Enum.Parse accepts. The type is not marked with FlagsAttribute and the values
 /// are consecutive rather than single bits, so OR-ing two members yields another member. For
 /// example, value 1 | value 2 gives 3, which is the fourth member,
 /// ArchiveWrite_ArchiveCloneService_CheckSpace_TheDestinationNeedsBytes_Text. Casting an int
-/// outside 0..1060 produces an unnamed value without any error, and Enum.IsDefined returns false
+/// outside 0..1078 produces an unnamed value without any error, and Enum.IsDefined returns false
 /// for it.
 /// </summary>
 public enum OperationReason
@@ -118,10 +118,12 @@ public enum OperationReason
     ArchiveWrite_ControlledArchiveWriteService_WriteManagedFileAsync_TheManagedOutputDisappeared_Text,
     ArchiveWrite_ControlledArchiveWriteService_WriteManagedFileAsync_WroteTheManagedChecksum_Text,
     /// <summary>
-    /// These two names carry no class or method segment, unlike their neighbours. They still sit in
-    /// ordinal order: "ArchiveWrite_R" sorts after "ArchiveWrite_C". The shorter name sorts before
-    /// the longer one that starts with it. Their values are 82 and 83.
+    /// These four names carry no class or method segment, unlike their neighbours. They still sit in
+    /// ordinal order: "ArchiveWrite_F" sorts after "ArchiveWrite_C". The shorter name sorts before
+    /// the longer one that starts with it. Their values are 82 to 85.
     /// </summary>
+    ArchiveWrite_FileOrFolderNoLongerExists,
+    ArchiveWrite_OperationPausedSafely,
     ArchiveWrite_RecycleFailed,
     ArchiveWrite_RecycleFailedWithDetail,
     ArchiveWrite_SystemArchiveFileOperations_CopyFileAsync_TheStagedDestinationAlready_Text,
@@ -231,15 +233,25 @@ public enum OperationReason
     ArchiveWrite_TransactionalControlledArchiveWriteService_SyncRename_RenameReviewedFileAsync_TheRenamedSourceChanged_Text,
     ArchiveWrite_WindowsRecycleFile_RecycleAsync_ArchiveWitnessRecycle_Name,
     /// <summary>
-    /// The Catalog group starts here at value 190, after the 190 ArchiveWrite members that hold
-    /// values 0 to 189. Adding or removing an ArchiveWrite member moves this value and every one
+    /// The Catalog group starts here at value 192, after the 192 ArchiveWrite members that hold
+    /// values 0 to 191. Adding or removing an ArchiveWrite member moves this value and every one
     /// after it.
     /// </summary>
+    Catalog_AlwaysUseLatestDigest,
+    Catalog_ApplyingResults,
     Catalog_ArchiveFindingReconciler_ReconcileCoreAsync_ThePreviouslySuggestedLocation_Text,
+    Catalog_ArchiveSyncMediaToolUnknown,
     Catalog_ArchiveWitnessCatalogStore_AuthorizeDuplicateGroupAsync_DuplicateAuthorizationRequiresAn_Text,
     Catalog_ArchiveWitnessCatalogStore_AuthorizeDuplicateGroupAsync_TheSelectedChecksumNo_Text,
     Catalog_ArchiveWitnessCatalogStore_CountUnauthorizedDuplicateFilesAsync_AnArchiveIdentifierIs_Text,
     Catalog_ArchiveWitnessCatalogStore_RefreshDuplicateStatesAsync_AnArchiveIdentifierIs_Text,
+    Catalog_BulkVerificationRequested,
+    Catalog_CatalogFileNotFound,
+    Catalog_CloneTargetPersistenceGuardFailed,
+    Catalog_CloneTargetProgressOwnershipInvalid,
+    Catalog_DamagedTargetReferenceMissing,
+    Catalog_DigestObservedFlushed,
+    Catalog_ExternalOmissionIdentityUnavailable,
     Catalog_FileIntegrityRecord_AcceptMissing_OnlyACurrentlyMissing_Text,
     Catalog_FileIntegrityRecord_AcceptRelocationFrom_ARelocationCanBe_Text,
     Catalog_FileIntegrityRecord_AcceptRelocationFrom_TheObservedCandidateDoes_Text,
@@ -270,6 +282,7 @@ public enum OperationReason
     Catalog_FileIntegrityRecord_SetScopeTreatment_TheFileIsOutside_Text,
     Catalog_FileIntegrityRecord_SetScopeTreatment_UnknownFileScopeTreatment_Text,
     Catalog_FileObservation_Failed_AFailureObservationMust_Text,
+    Catalog_FileReconciliationChanged,
     Catalog_FileScopeContracts_NormalizePattern_FileScopePatternsContain_Text,
     Catalog_FileScopeContracts_NormalizePattern_FileScopePatternsMust_Text,
     Catalog_FileScopeContracts_Normalize_FileScopeRulesCannot_Text,
@@ -431,10 +444,14 @@ public enum OperationReason
     Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_TheFileSCurrent_Text,
     Catalog_LocationAwareCatalogStore_ValidateMediaSourceBindingAsync_TheFileSSize_Text,
     Catalog_LocationAwareCatalogStore_VerifyManifestTargetAsync_AReviewedFileChanged_Text,
+    Catalog_ManifestNotApplied,
+    Catalog_MissingLocationHasBlockingDependents,
+    Catalog_ObservedInDirectoryListing,
     Catalog_PersistenceContracts_AcceptRelocationCandidateAsync_ThisCatalogStoreDoes_Text,
     Catalog_PersistenceContracts_AdoptCurrentInventoryAsync_ThisCatalogStoreDoes_Text,
     Catalog_PersistenceContracts_DeleteObservedFileAsync_ThisCatalogStoreDoes_Text,
     Catalog_PersistenceContracts_RejectRelocationCandidateAsync_ThisCatalogStoreDoes_Text,
+    Catalog_Refreshing,
     Catalog_SessionFileResolutionState_SetManualResolution_UnknownFinderMethod_Text,
     Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text,
     Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_LocationAcceptedChecksumAuthority_Text,
@@ -463,8 +480,8 @@ public enum OperationReason
     Catalog_SqliteDuplicateDecisionService_AuthorizeMembersAsync_AtLeastOneDuplicate_Text,
     Catalog_SqliteDuplicateDecisionService_AuthorizeMembersAsync_TheSelectedFilesNo_Text,
     /// <summary>
-    /// The Checksums group starts here at value 417, after the 227 Catalog members that hold values
-    /// 190 to 416.
+    /// The Checksums group starts here at value 434, after the 242 Catalog members that hold values
+    /// 192 to 433.
     /// </summary>
     Checksums_AdHocVerificationService_NormalizeSidecarPath_ChecksumPathsCannotContain_Text,
     Checksums_AdHocVerificationService_NormalizeSidecarPath_ChecksumPathsMustBe_Text,
@@ -510,8 +527,8 @@ public enum OperationReason
     Checksums_Sha256FileHasher_ValidateOptions_TheHashingBufferMust_Text,
     Checksums_Sha256FileHasher_ValidateOptions_ThePrimaryDigestAlgorithm_Text,
     /// <summary>
-    /// The Comparison group starts here at value 460, after the 43 Checksums members that hold
-    /// values 417 to 459.
+    /// The Comparison group starts here at value 477, after the 43 Checksums members that hold
+    /// values 434 to 476.
     /// </summary>
     Comparison_ArchiveSyncComparisonContracts_ReadSelectionAsync_CopyPlanningIsUnavailable_Text,
     Comparison_ArchiveSyncCopyContracts_ActionText_CopyToLeft_Text,
@@ -593,8 +610,8 @@ public enum OperationReason
     Comparison_ChecksumManifestContracts_ValidateManifestSetName_ManifestSetNameCannot_Text,
     Comparison_ChecksumManifestContracts_ValidateManifestSetName_ManifestSetNameCannot_Text_Variant2,
     /// <summary>
-    /// Variant3 and Variant4 of this name hold values 539 and 540. They are distinct from the base
-    /// member (537) and from Variant2 (538), even though all four share the same leading segments.
+    /// Variant3 and Variant4 of this name hold values 556 and 557. They are distinct from the base
+    /// member (554) and from Variant2 (555), even though all four share the same leading segments.
     /// </summary>
     Comparison_ChecksumManifestContracts_ValidateManifestSetName_ManifestSetNameCannot_Text_Variant3,
     Comparison_ChecksumManifestContracts_ValidateManifestSetName_ManifestSetNameCannot_Text_Variant4,
@@ -778,9 +795,10 @@ public enum OperationReason
     Comparison_SqlitePeerComparisonStore_ValidateLink_APeerLinkCannot_Text,
     Comparison_SqlitePeerComparisonStore_ValidateLink_AnArchiveCannotBe_Text,
     Comparison_SqlitePeerComparisonStore_ValidateLink_ChooseASupportedSync_Text,
+    Comparison_StaleExecutionPlan,
     /// <summary>
-    /// The Inventory group starts here at value 721, after the 261 Comparison members that hold
-    /// values 460 to 720.
+    /// The Inventory group starts here at value 739, after the 262 Comparison members that hold
+    /// values 477 to 738.
     /// </summary>
     Inventory_ArchiveInventoryReader_ReadFiles_CatalogPathCouldNot_error,
     Inventory_ArchiveInventoryReader_ReadFiles_FileMetadataCouldNot_error,
@@ -940,8 +958,8 @@ public enum OperationReason
     Inventory_FileSystemArchiveScanService_ShouldRead_AContentReadingOperation_Text,
     Inventory_ResumableArchiveScanContracts_JobPauseRequestedException_TheJobPausedCompleted_Text,
     /// <summary>
-    /// The Jobs group starts here at value 878, after the 157 Inventory members that hold values
-    /// 721 to 877.
+    /// The Jobs group starts here at value 896, after the 157 Inventory members that hold values
+    /// 739 to 895.
     /// </summary>
     Jobs_JobResultContracts_FormatDetail_Calculated_marker,
     Jobs_JobResultContracts_FormatDetail_NoAdditionalDetail_Text,
@@ -1001,8 +1019,8 @@ public enum OperationReason
     Jobs_SqlitePersistentJobStore_ValidateClaim_ADurableResourceClaim_Text,
     Jobs_SqlitePersistentJobStore_ValidateJob_AJobIdentifierIs_Text,
     /// <summary>
-    /// The Licensing group starts here at value 935, after the 57 Jobs members that hold values 878
-    /// to 934.
+    /// The Licensing group starts here at value 953, after the 57 Jobs members that hold values 896
+    /// to 952.
     /// </summary>
     Licensing_Base64Url_Decode_TheBase64urlValueHas_Text,
     Licensing_HttpLicensingServiceClient_GetOptionsAsync_TheLicensingServiceReturned_Text,
@@ -1055,8 +1073,8 @@ public enum OperationReason
     Licensing_WindowsSystemDeviceIdentityProvider_GetCurrent_ArchiveWitnessDeviceLicensing_Text,
     Licensing_WindowsSystemDeviceIdentityProvider_GetCurrent_WindowsCouldNotProvide_Text,
     /// <summary>
-    /// The Media group starts here at value 985, after the 50 Licensing members that hold values
-    /// 935 to 984.
+    /// The Media group starts here at value 1003, after the 50 Licensing members that hold values
+    /// 953 to 1002.
     /// </summary>
     Media_FfmpegMediaValidator_CheckFlacIntegrityAsync_FlacDecodedAudioMd5_Text,
     Media_FfmpegMediaValidator_CheckFlacIntegrityAsync_FlacDecodedAudioMd5_Text_Variant2,
@@ -1065,8 +1083,8 @@ public enum OperationReason
     Media_FfmpegMediaValidator_CheckFlacIntegrityAsync_FlacIntegrity_Text,
     Media_FfmpegMediaValidator_CheckFlacIntegrityAsync_TheFlacDecodedAudio_Text,
     /// <summary>
-    /// The next five members reuse this name with _Variant2 to _Variant6 and take the values 991 to
-    /// 996. Ordinal order compares digit characters, not numbers. A future _Variant10 would
+    /// The next five members reuse this name with _Variant2 to _Variant6 and take the values 1009 to
+    /// 1014. Ordinal order compares digit characters, not numbers. A future _Variant10 would
     /// therefore sort between this member and _Variant2, not after _Variant6. Placing it there
     /// would renumber _Variant2 to _Variant6 and everything below them.
     /// </summary>
@@ -1133,8 +1151,8 @@ public enum OperationReason
     Media_MediaProcessRunner_SystemMediaProcessRunner_WindowsCouldNotMake_Text,
     Media_MediaValidationContracts_Normalize_AMediaValidationSource_Text,
     /// <summary>
-    /// The Startup group starts here at value 1053, after the 68 Media members that hold values 985
-    /// to 1052.
+    /// The Startup group starts here at value 1071, after the 68 Media members that hold values 1003
+    /// to 1070.
     /// </summary>
     Startup_CatalogInstanceLease_TryAcquire_ArchiveWitnessCatalogLease_Text,
     Startup_CatalogInstanceLease_TryAcquire_Catalog_Text,
@@ -1144,7 +1162,7 @@ public enum OperationReason
     Startup_PortablePathResolver_Resolve_ArchiveWitnessData_Text,
     Startup_PortablePathResolver_Resolve_DevArchiveWitnessData_Text,
     /// <summary>
-    /// This last member has the highest value, 1060. A new member added after it is the only kind
+    /// This last member has the highest value, 1078. A new member added after it is the only kind
     /// of change that leaves every existing number the same. It also keeps the ordinal order only
     /// if its name sorts after this one.
     /// </summary>

@@ -114,7 +114,7 @@ public sealed class ArchiveRemovalService(
             // Only the expected IO, access, state and support errors mark the item Failed. Any
             // other exception pauses the job without recording a result.
             if (exception is not (IOException or UnauthorizedAccessException or InvalidOperationException or NotSupportedException)) {
-                throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_ArchiveRemovalService_RemoveItemAsync_RemovalCouldNotSave_Text) + exception.Message);
+                throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.ArchiveWrite_OperationPausedSafely) + exception.Message);
             }
             var message = exception.Message;
             await checkpoints.CommitRemovalAsync(

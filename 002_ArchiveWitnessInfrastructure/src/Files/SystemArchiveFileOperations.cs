@@ -18,7 +18,7 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
         info.Refresh();
         if (!info.Exists)
         {
-            throw new FileNotFoundException(LegacyOperationText.Template(OperationReason.ArchiveWrite_SystemArchiveFileOperations_GetMetadata_TheReviewedSourceFile_Text), fullPath);
+            throw new FileNotFoundException(LegacyOperationText.Template(OperationReason.ArchiveWrite_FileOrFolderNoLongerExists), fullPath);
         }
 
         return new FileMetadataSnapshot(

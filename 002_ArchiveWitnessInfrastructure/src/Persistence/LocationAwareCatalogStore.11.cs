@@ -187,7 +187,7 @@ AND NOT EXISTS(SELECT 1 FROM job_resource_claims WHERE resource_kind=$fileKind A
                         blockers.Parameters.AddWithValue("$interrupted", (int)PersistentJobItemState.Interrupted);
                         if (Convert.ToInt32(await blockers.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
                         {
-                            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ADestructiveOverwriteMust_Text));
+                            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_MissingLocationHasBlockingDependents));
                         }
 
                         // The id the caller meant to create is kept only for the audit event. The
@@ -412,7 +412,7 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
                 throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text));
             FileIntegrityRecord target = await GetFileAsync(targetReference.FileId, cancellationToken)
                 .ConfigureAwait(false) ??
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheDiscoveredDestinationHas_Text));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_DamagedTargetReferenceMissing));
             if (target.ArchiveId != checkpoint.Item.ArchiveId ||
                 target.RelativePath != checkpoint.TargetRelativePath ||
                 checkpoint.TargetFile is not null)
@@ -478,7 +478,7 @@ VALUES ($id, $file, $algorithm, $digest, $provenance, $source, $approved, NULL);
         if (item.State != PersistentJobItemState.Running ||
             target.ArchiveId != item.ArchiveId || target.RelativePath != item.RelativePath)
         {
-            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_TheDiscoveredDestinationHas_Text), nameof(item));
+            throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_CloneTargetProgressOwnershipInvalid), nameof(item));
         }
 
         await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
@@ -522,7 +522,7 @@ SELECT EXISTS(
         claim.Parameters.AddWithValue("$kind", ResourceKind.File.ToString());
         claim.Parameters.AddWithValue("$key", ResourceClaimKeys.File(target.Id));
         if (Convert.ToInt32(await claim.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false)) != 1)
-            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_Clone_CommitCloneCheckpointAsync_ATargetCheckpointRequires_Text));
+            throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_CloneTargetPersistenceGuardFailed));
 
         await UpdateFileAsync(connection, transaction, target, cancellationToken).ConfigureAwait(false);
         // Once target progress is saved, no digest observation for the target is current.

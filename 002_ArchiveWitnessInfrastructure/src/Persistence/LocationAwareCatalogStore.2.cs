@@ -181,7 +181,7 @@ public sealed partial class LocationAwareCatalogStore :
                         primaryAlgorithm = normalized.Primary.ToString(),
                         secondaryAlgorithms = normalized.Secondary.Select(algorithm => algorithm.ToString()).ToArray(),
                         diversity = "AutomaticStorageAware",
-                        preferenceMode = LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SetArchiveHashPoliciesAsync_TheSelectedPrimaryIs_Text)
+                        preferenceMode = LegacyOperationText.Template(OperationReason.Catalog_AlwaysUseLatestDigest)
                     },
                     changedAtUtc,
                     cancellationToken)

@@ -265,7 +265,7 @@ public sealed partial class LocationAwareCatalogStore :
         {
             if (!insertIfMissing)
             {
-                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_UpdateFileAsync_TheFileRecordChanged_Text));
+                throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_CatalogFileNotFound));
             }
 
             // Runs in the same transaction as the failed update, so both leave the catalog

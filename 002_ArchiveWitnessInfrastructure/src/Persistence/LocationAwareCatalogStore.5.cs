@@ -105,13 +105,13 @@ public sealed partial class LocationAwareCatalogStore
         // The placeholder is NotValidated and StructureOnly with zero duration. Inherited and
         // placeholder results both get a local read arrangement and the target's size and write
         // time.
-        var validation = (inherited ?? new MediaValidationResult(MediaState.NotChecked, MediaValidationLevel.Quick, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_NoCurrentSourceMedia_Text), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSync_Text), null, "archive-sync-current-state", 1)) with
+        var validation = (inherited ?? new MediaValidationResult(MediaState.NotChecked, MediaValidationLevel.Quick, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_NoCurrentSourceMedia_Text), atUtc, TimeSpan.Zero, null, LegacyOperationText.Template(OperationReason.Catalog_ArchiveSyncMediaToolUnknown), null, "archive-sync-current-state", 1)) with
         {
             ReadArrangement = MediaReadArrangement.SeparateFilePass,
             SourceDigest = binding,
             SourceFile = new MediaSourceFileObservation(target.Size, target.LastWriteTimeUtc),
             JobLogFilePath = null,
-            Diagnostic = lineageDiagnostic + " " + (inherited?.Diagnostic ?? LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_SyncEvidence_TransferSyncMediaAsync_ArchiveSync_Text))
+            Diagnostic = lineageDiagnostic + " " + (inherited?.Diagnostic ?? LegacyOperationText.Template(OperationReason.Catalog_ArchiveSyncMediaToolUnknown))
         };
         // The in-memory record is updated before the row is inserted, so the caller's copy matches
         // what is stored.

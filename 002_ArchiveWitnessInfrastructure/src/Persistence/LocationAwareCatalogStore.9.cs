@@ -69,7 +69,7 @@ public sealed partial class LocationAwareCatalogStore : ArchiveWitness.Core.Serv
             processedDecisions += fileCount;
             // Progress is clamped so the reported count never exceeds the precomputed total.
             progress?.Report(new BulkCatalogDecisionProgress(Math.Min(processedDecisions, totalDecisions),
-                totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_PreparingChecksumFileDecisions_Text)));
+                totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_ApplyingResults)));
         }
 
         FileDigestAlgorithm primaryAlgorithm;
@@ -260,7 +260,7 @@ VALUES ($id, $fileId, $algorithm, $digest, $provenance, $source,
                 needsReview += manifestEntries.Length;
                 await RecordFileResultAsync("references:" + entries.Key, file, entries.Key,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheLocationOrProtection_Text_Variant2)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_ManifestNotApplied)).ConfigureAwait(false);
                 DecisionProgress(manifestEntries.Length);
                 continue;
             }
@@ -413,7 +413,7 @@ SELECT
                 ++needsReview;
                 await RecordFileResultAsync("unexpected:" + fileId, file, file?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheUnexpectedLocationIs_Text)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_FileReconciliationChanged)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }
@@ -444,7 +444,7 @@ SELECT
                 await RecordFileResultAsync("missing:" + fileId, null,
                     checkpoints.FirstOrDefault(candidate => candidate.FileId == fileId)?.RelativePath,
                     JobResultCategory.Findings,
-                    LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheReviewedExternalCheck_Text)).ConfigureAwait(false);
+                    LegacyOperationText.Template(OperationReason.Catalog_ExternalOmissionIdentityUnavailable)).ConfigureAwait(false);
                 DecisionProgress();
                 continue;
             }
@@ -593,7 +593,7 @@ UPDATE job_items SET state=$state,completed_at_utc=$now,updated_at_utc=$now,file
         // Nothing is persisted until this commit. Any exception before it leaves the transaction
         // uncommitted, and disposal rolls it back.
         await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
-        progress?.Report(new BulkCatalogDecisionProgress(totalDecisions, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_ChecksumFileDecisionsSaved_Text)));
+        progress?.Report(new BulkCatalogDecisionProgress(totalDecisions, totalDecisions, LegacyOperationText.Template(OperationReason.Catalog_Refreshing)));
         // The writer is disposed before the duplicate refresh, which runs outside the committed
         // transaction.
         await writer.DisposeAsync().ConfigureAwait(false);

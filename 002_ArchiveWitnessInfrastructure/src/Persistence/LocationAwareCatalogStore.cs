@@ -132,7 +132,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore,
                             file,
                             current,
                             file.LastVerifiedAtUtc ?? DateTimeOffset.UtcNow,
-                            LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyMetadataRefreshAsync_CalculatedPrimaryDigestPersisted_Text),
+                            LegacyOperationText.Template(OperationReason.Catalog_ObservedInDirectoryListing),
                             cancellationToken)
                         .ConfigureAwait(false);
                     continue;

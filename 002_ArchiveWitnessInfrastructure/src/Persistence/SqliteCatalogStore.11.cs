@@ -39,7 +39,7 @@ public sealed partial class SqliteCatalogStore :
                 connection,
                 transaction,
                 file,
-                LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_UpsertFileAsync_PersistedFromAnExplicit_Text),
+                LegacyOperationText.Template(OperationReason.Catalog_DigestObservedFlushed),
                 cancellationToken)
             .ConfigureAwait(false);
         // Nothing is stored until this commit; if any step above throws or the token is cancelled,

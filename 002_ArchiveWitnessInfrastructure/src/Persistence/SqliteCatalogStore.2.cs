@@ -148,7 +148,7 @@ WHERE {eligibilitySql};
             auditCommand.Parameters.AddWithValue("$job", presentationJobId is null ? DBNull.Value : presentationJobId.Value.ToString("D"));
             // Only the missing-accepted event type gets its own message; every other event type is
             // recorded as a verification request.
-            auditCommand.Parameters.AddWithValue("$message", eventType == "file.missing_accepted" ? LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_RemovalAcceptedChecksumHistory_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_DecisionsSaved_Text, false));
+            auditCommand.Parameters.AddWithValue("$message", eventType == "file.missing_accepted" ? LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_ApplyBulkCatalogDecisionAsync_RemovalAcceptedChecksumHistory_Text, false) : LegacyOperationText.Template(OperationReason.Catalog_BulkVerificationRequested, false));
             configure(auditCommand);
             await auditCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
