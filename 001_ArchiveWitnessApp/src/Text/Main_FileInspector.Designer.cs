@@ -1805,6 +1805,12 @@ namespace ArchiveWitness.App.Text {
             }
         }
         
+        public static string Settings_FormatDigestEvidence_Text {
+            get {
+                return ResourceManager.GetString("Settings_FormatDigestEvidence_Text", resourceCulture);
+            }
+        }
+        
         public static string Settings_FormatEvidenceSource_CalculatedByArchiveWitness_Text {
             get {
                 return ResourceManager.GetString("Settings_FormatEvidenceSource_CalculatedByArchiveWitness_Text", resourceCulture);

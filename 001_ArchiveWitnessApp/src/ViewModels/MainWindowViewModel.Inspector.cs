@@ -189,8 +189,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     };
 
     /// <summary>
-    /// The source string can carry a job id; without one, a dash is shown in its place. The time is
-    /// converted to local time here and then formatted by the resource string.
+    /// The source string can carry a job id; without one, the template without a job is used. The
+    /// time is converted to local time here and then formatted by the resource string.
     /// </summary>
     internal static string FormatDigestEvidence(
         string digest,
@@ -202,8 +202,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         var (sourceJobId, displayedSource) = DigestEvidenceSource.Split(source);
         return string.Format(CultureInfo.CurrentCulture,
-            Main_FileInspector.Settings_FormatDigestEvidence_Job_Text,
-            digest, status, sourceJobId?.ToString("D") ?? "—", timeLabel, atUtc.ToLocalTime(),
+            sourceJobId is null ? Main_FileInspector.Settings_FormatDigestEvidence_Text : Main_FileInspector.Settings_FormatDigestEvidence_Job_Text,
+            digest, status, sourceJobId?.ToString("D"), timeLabel, atUtc.ToLocalTime(),
             FormatEvidenceSource(provenance), displayedSource);
     }
 

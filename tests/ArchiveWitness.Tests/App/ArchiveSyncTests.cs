@@ -119,10 +119,12 @@ public sealed class ArchiveSyncTests : IDisposable
         viewModel.SelectedFile = viewModel.Files.Single();
         await viewModel.ShowSelectedDigestEvidenceCommand.ExecuteAsync(null);
 
-        // The saved reference the copy inherited and the copy's own read-back both name the clone job.
+        // The saved reference the copy inherited and the copy's own read-back both name the clone job,
+        // each line one phrase followed by its source.
         Assert.Empty(_user.Messages);
         var evidence = Assert.Single(_user.Documents);
-        Assert.Equal(2, evidence.Split('\n').Count(line => line.Contains("job " + clone.Id.ToString("D"))));
+        Assert.Equal(2, evidence.Split('\n').Count(line => line.Contains("in job " + clone.Id.ToString("D") + ". ")));
+        Assert.DoesNotContain(".,", evidence);
     });
 
     /// <summary>
