@@ -139,7 +139,7 @@ internal sealed class FileColumnFilterFlyout
                         (Main_FileTable.BuildStaticContent_CalculatedNotAccepted_Text, ChecksumState.BaselineCreated),
                         (Main_FileTable.BuildStaticContent_Match_Text, ChecksumState.Match),
                         (Main_FileTable.BuildStaticContent_Mismatch_Text, ChecksumState.Mismatch),
-                        (Main_FileTable.BuildStaticContent_Unreadable_Text, ChecksumState.Missing),
+                        (Main_FileTable.BuildStaticContent_Unreadable_Text, ChecksumState.Unreadable),
                         (Main_FileTable.BuildStaticContent_ChangedDuringRead_Text, ChecksumState.ChangedDuringRead),
                         (Main_FileTable.BuildStaticContent_Failed_Text, ChecksumState.Failed)],
                     current.ChecksumStates,

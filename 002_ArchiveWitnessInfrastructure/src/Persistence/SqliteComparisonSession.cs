@@ -126,7 +126,7 @@ internal sealed class SqliteComparisonSession : IComparisonSession
             // An empty scope list matches no rows, while a null list applies no folder
             // restriction.
             if (scopes.Count == 0) return "0";
-            if (scopes.Any(folder => !folder.OtherSideOnly && !folder.RootFilesOnly && folder.RelativePath.Length == 0) && scopes.All(folder => !folder.Excluded))
+            if (!(scopes.Any(folder => !folder.OtherSideOnly && !folder.RootFilesOnly && folder.RelativePath.Length == 0) && scopes.All(folder => !folder.Excluded)))
                 parts.Add("EXISTS(SELECT 1 FROM sync_scope_paths p WHERE p.row_id=sync_rows.id AND COALESCE((\n    SELECT NOT json_extract(f.value,'$.Excluded') FROM json_each($folders) f\n    WHERE (p.side=json_extract(f.value,'$.Side')\n        OR (p.side>=2 AND p.side-2=json_extract(f.value,'$.Side') AND json_extract(f.value,'$.Path')=''\n            AND NOT json_extract(f.value,'$.RootFilesOnly')))\n    AND CASE WHEN json_extract(f.value,'$.RootFilesOnly') THEN instr(p.path,'/')=0\n        WHEN json_extract(f.value,'$.Path')='' THEN 1\n        ELSE instr(sync_fold(p.path),sync_fold(json_extract(f.value,'$.Path') || '/'))=1 END\n    ORDER BY CAST(f.key AS INTEGER) DESC LIMIT 1\n),0))");
             // Scope paths are sent with forward slashes and no trailing slash. The SQL appends '/'
             // before prefix matching, so scope "a" matches "a/x" but not "ab/x".

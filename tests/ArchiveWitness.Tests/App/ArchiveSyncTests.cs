@@ -97,6 +97,27 @@ public sealed class ArchiveSyncTests : IDisposable
     });
 
     [Fact]
+    public Task FolderClick_NarrowsTheTableAndSelectAllMatchingToThatFolder() => RunAsync(async (_, workbench, _) =>
+    {
+        var root = workbench.Folders.Single();
+        workbench.SelectFolder(root.Children.Single(folder => folder.Path == "sub"), false, false);
+        await ProgramViewModels.UntilAsync(() => !workbench.IsBusy && workbench.Results.Count == 1);
+        Assert.Equal("sub/b.txt", workbench.Results.Single().Row.Left.File?.RelativePath);
+
+        // "Files in root" holds a.txt and c.txt: selecting all matching and applying a bulk action
+        // reaches those two rows only.
+        workbench.SelectFolder(root.Children.Single(folder => folder.RootFilesOnly), false, false);
+        await ProgramViewModels.UntilAsync(() => !workbench.IsBusy && workbench.Results.Count == 2);
+        workbench.SelectAllMatchingCommand.Execute(null);
+        workbench.BulkAction = workbench.BulkActions.Single(choice => choice.Action == ComparisonAction.Review);
+        await workbench.ApplyBulkCommand.ExecuteAsync(null);
+        Assert.Equal(string.Format(App.Text.Comparison_Workbench.Paging_ApplyBulkAsync_UpdatedFilesLeftUnchanged_StatusMessage, 2, 0), workbench.StatusMessage);
+
+        workbench.SelectFolder(root, false, false);
+        await ProgramViewModels.UntilAsync(() => !workbench.IsBusy && workbench.Results.Count == 3);
+    });
+
+    [Fact]
     public Task Clone_InspectorLinksTheCopiedFilesChecksumEvidenceToTheCloneJob() => ProgramViewModels.RunAsync(async () =>
     {
         Directory.CreateDirectory(Path.Combine(_root, "Photos"));
