@@ -20,7 +20,8 @@ public sealed record ArchiveScanOptions(
     ArchiveInventoryChangeGuard? InventoryChangeGuard = null,
     string? DecisionEvidenceChoice = null,
     Guid? PresentationJobId = null,
-    bool ReuseAcceptanceChecksums = false)
+    bool ReuseAcceptanceChecksums = false,
+    bool RegistrationListing = false)
 {
     public static ArchiveScanOptions Refresh { get; } = new(
         HashingOptions.Default,

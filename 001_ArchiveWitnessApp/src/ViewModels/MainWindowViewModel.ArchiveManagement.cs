@@ -189,7 +189,7 @@ public sealed partial class MainWindowViewModel
             registrationJob.RecordNote(Main_Archives.ArchiveManagement_CompleteArchiveRegistrationAsync_ArchiveAddedStartingThe_Text);
             var inventorySummary = await RunRegistrationStageAsync(
                 archive,
-                ArchiveScanOptions.Refresh,
+                ArchiveScanOptions.Refresh with { RegistrationListing = true },
                 Main_Archives.ArchiveManagement_CompleteArchiveRegistrationAsync_FirstFileListing_Text,
                 registrationJob);
             // Files found by the first listing are adopted as the archive's current inventory; the

@@ -54,11 +54,10 @@ public sealed class FileSystemArchiveScanService(
             ?? (catalog is IFileScopeStore scopes ? await scopes.GetArchiveFileScopePolicyAsync(archive.Id, cancellationToken).ConfigureAwait(false) : FileScopePolicy.Default);
         var byPath = new Dictionary<string, FileIntegrityRecord>(StringComparer.OrdinalIgnoreCase);
         foreach (var file in existing) byPath[Key(file.RelativePath)] = file;
-        // Every listing saves a file it has not seen before as an observed location; the first
-        // listing of a registration notes it as new, and the registration then adopts what it
+        // Every listing saves a file it has not seen before as an observed location; the
+        // registration's own listing notes it as new, and the registration then adopts what it
         // found as the expected content (AdoptCurrentInventoryAsync). Later listings report such
-        // files as unexpected.
-        var firstScan = existing.Count == 0;
+        // files as unexpected, also in an archive that was registered empty.
         var now = clock.UtcNow;
         long newFiles = 0, changed = 0, reappeared = 0, missing = 0, removed = 0, inventoryOnly = 0;
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -74,7 +73,7 @@ public sealed class FileSystemArchiveScanService(
             if (!byPath.TryGetValue(key, out var record))
             {
                 record = FileIntegrityRecord.CreateObserved(archive.Id, found.RelativePath);
-                record.RecordMetadataObservation(found.Size, found.LastWriteTimeUtc, LegacyOperationText.Template(firstScan
+                record.RecordMetadataObservation(found.Size, found.LastWriteTimeUtc, LegacyOperationText.Template(options.RegistrationListing
                     ? OperationReason.Inventory_FileSystemArchiveScanService_RefreshMetadataAsync_NewFileNameFound_Text
                     : OperationReason.Inventory_FileSystemArchiveScanService_RefreshMetadataAsync_UnexpectedFileDiscoveredDuring_Text));
                 record.SetScopeTreatment(treatment);
@@ -123,14 +122,15 @@ public sealed class FileSystemArchiveScanService(
         }
 
         long hashed = 0, approved = 0, skipped = 0, failed = 0;
+        // A read counts the files it reads; a listing, every listed file.
+        long total = snapshot.Files.Count, done = total, totalBytes = snapshot.TotalBytes, doneBytes = totalBytes;
         if (options.HashFiles)
         {
             var included = options.IncludedFileIds?.ToHashSet();
             var targets = present
                 .Where(pair => ShouldRead(pair.Record, options.ContentReadScope, included))
                 .ToArray();
-            var totalBytes = targets.Sum(static pair => Math.Max(0, pair.File.Size));
-            long doneBytes = 0, done = 0;
+            (total, done, totalBytes, doneBytes) = (targets.Length, 0, targets.Sum(static pair => Math.Max(0, pair.File.Size)), 0);
             foreach (var (record, found) in targets)
             {
                 if (control?.IsPauseRequested == true)
@@ -146,7 +146,7 @@ public sealed class FileSystemArchiveScanService(
                     }
 
                     var baseBytes = doneBytes;
-                    var fileProgress = new Progress<HashProgress>(read => progress?.Report(new ArchiveScanProgress(
+                    var fileProgress = new ReadProgress(read => progress?.Report(new ArchiveScanProgress(
                         ArchiveScanPhase.Hashing, targets.Length, done, failed, totalBytes, baseBytes + read.BytesRead, found.RelativePath,
                         new OperationNotice(OperationReason.Inventory_FileSystemArchiveScanService_ReadContentAsync_ReadingOf_Text, found.RelativePath))));
                     var read = await hasher.ComputeSha256Async(found.FullPath, options.Hashing, fileProgress, itemToken).ConfigureAwait(false);
@@ -229,7 +229,7 @@ public sealed class FileSystemArchiveScanService(
         }
 
         await catalog.RefreshDuplicateStatesAsync(archive.Id, cancellationToken).ConfigureAwait(false);
-        progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Finalizing, snapshot.Files.Count, snapshot.Files.Count, failed, snapshot.TotalBytes, snapshot.TotalBytes, null,
+        progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Finalizing, total, done, failed, totalBytes, doneBytes, null,
             new OperationNotice(OperationReason.Inventory_FileSystemArchiveScanService_RefreshMetadataAsync_FileListRefreshComplete_Text)));
         return new ArchiveScanSummary(
             snapshot.Files.Count,
@@ -284,4 +284,13 @@ public sealed class FileSystemArchiveScanService(
     };
 
     private static string Key(string relativePath) => relativePath.Replace('\\', '/').Trim('/');
+
+    /// <summary>
+    /// Forwards a file's read progress on the reading thread, so each report carries the counts
+    /// of its moment and none arrives after the file is counted done (Progress&lt;T&gt; posts it later).
+    /// </summary>
+    private sealed class ReadProgress(Action<HashProgress> report) : IProgress<HashProgress>
+    {
+        public void Report(HashProgress value) => report(value);
+    }
 }

@@ -82,6 +82,49 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task ContentRead_CountsTheFilesItReads_AndNotTheOneBeingRead()
+    {
+        var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
+        foreach (var name in new[] { "x1.txt", "x2.txt", "x3.txt" })
+            File.WriteAllText(Path.Combine(archive.RootPath, name), "unexpected file\n");
+        await scan.ScanAsync(archive, ArchiveScanOptions.Refresh, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        var options = ArchiveScanOptions.HashUnexpectedFiles with { Hashing = HashingOptions.Default with { BufferSizeBytes = 4 } };
+        var reports = new List<ArchiveScanProgress>();
+        using var cancel = new CancellationTokenSource();
+        // The read of the 3 unexpected files is cancelled in the middle of its second file.
+        var progress = new ArchiveScanProgressReporter(report =>
+        {
+            reports.Add(report);
+            if (reports.Where(r => r.Phase == ArchiveScanPhase.Hashing).Select(r => r.CurrentPath).Distinct().Count() == 2) cancel.Cancel();
+        });
+
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scan.ScanAsync(archive, options, progress, cancel.Token));
+        var saved = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).Count(file => file.IsObservedOnly && file.CurrentDigest is not null);
+        Assert.Equal((3L, 1L, 1), (reports[^1].TotalItems, reports[^1].CompletedItems, saved));
+
+        // Reading the other two of the 6 listed files ends "2 / 2 files".
+        await scan.ScanAsync(archive, options, progress, CancellationToken.None);
+        Assert.Equal((2L, 2L), (reports[^1].TotalItems, reports[^1].CompletedItems));
+    }
+
+    [Fact]
+    public async Task Refresh_OfAnArchiveRegisteredEmpty_NotesItsNewFileAsUnexpected()
+    {
+        var archive = NewArchive("Empty");
+        var catalog = new LocationAwareCatalogStore(DatabasePath);
+        await catalog.InitializeAsync(CancellationToken.None);
+        var scan = new FileSystemArchiveScanService(catalog, new Sha256FileHasher(), new SystemClock());
+        Assert.Equal(0, (await RegisterAsync(catalog, scan, archive)).DiscoveredFiles);
+        File.WriteAllText(Path.Combine(archive.RootPath, "later.txt"), "added after the registration\n");
+
+        await scan.ScanAsync(archive, ArchiveScanOptions.Refresh, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+
+        var file = Assert.Single(await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None));
+        Assert.True(file.IsObservedOnly);
+        Assert.Equal(LegacyOperationText.Template(OperationReason.Inventory_FileSystemArchiveScanService_RefreshMetadataAsync_UnexpectedFileDiscoveredDuring_Text), file.LastError);
+    }
+
+    [Fact]
     public async Task ControlledWrite_MovesAFileOnlyWhileWriteModeIsOn()
     {
         var (archive, catalog, _) = await CreateReferencedArchiveAsync();
@@ -347,7 +390,7 @@ public sealed class InfrastructureTests : IDisposable
     internal static async Task<ArchiveScanSummary> RegisterAsync(LocationAwareCatalogStore catalog, FileSystemArchiveScanService scan, ArchiveCatalog archive)
     {
         await catalog.UpsertArchiveAsync(archive, CancellationToken.None);
-        await scan.ScanAsync(archive, ArchiveScanOptions.Refresh, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        await scan.ScanAsync(archive, ArchiveScanOptions.Refresh with { RegistrationListing = true }, new Progress<ArchiveScanProgress>(), CancellationToken.None);
         await catalog.AdoptCurrentInventoryAsync(archive.Id, DateTimeOffset.UtcNow, CancellationToken.None);
         return await scan.ScanAsync(archive, ArchiveScanOptions.InitializeArchive, new Progress<ArchiveScanProgress>(), CancellationToken.None);
     }
