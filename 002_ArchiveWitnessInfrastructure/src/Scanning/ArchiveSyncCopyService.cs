@@ -101,11 +101,12 @@ public sealed class ArchiveSyncCopyService(
         {
             done++;
             doneBytes += Math.Max(0, item.ExpectedSize);
-            var (plan, _) = ReadItem(item);
+            var (plan, removal) = ReadItem(item);
             CountOutcome(item, plan);
             // Each finished item is reported, so the last one counts and a failure reaches the log.
             progress?.Report(new ArchiveScanProgress(ArchiveScanPhase.Hashing, items.Count, done, failed, totalBytes, doneBytes,
-                item.RelativePath, item.ErrorMessage ?? plan?.Result?.Message ?? string.Empty, 0, "files"));
+                item.RelativePath, item.ErrorMessage ?? plan?.Result?.Message ?? (removal is not null && item.State == PersistentJobItemState.Completed
+                    ? new OperationNotice(OperationReason.Comparison_ArchiveSyncCopyService_RunAsync_RemovedTheReviewedFile_Text) : string.Empty), 0, "files"));
         }
 
         void CountOutcome(PersistentJobItemRecord item, ArchiveCloneItemPlan? plan)
@@ -265,8 +266,11 @@ public sealed class ArchiveSyncCopyService(
                 UpdatedAtUtc = failedAt,
                 CompletedAtUtc = failedAt,
             };
-            await jobs.SaveJobItemAsync(item, CancellationToken.None).ConfigureAwait(false);
-            return item;
+            // Committed as a checkpoint, so the failure stands among the job's results.
+            var failedCopy = new HashResult(HashResultState.Failed, 0, default, null, 1, exception.Message);
+            return await checkpoints.CommitCloneCheckpointAsync(new ArchiveCloneCheckpoint(
+                item, null!, null!, failedCopy, failedCopy, plan.References, failedAt,
+                source.RootPath, target.RootPath, targetRelativePath, change), CancellationToken.None).ConfigureAwait(false);
         }
 
         var observedAt = clock.UtcNow;

@@ -25,14 +25,29 @@ public sealed class ArchiveSyncTests : IDisposable
     }
 
     [Fact]
-    public Task CopyAdditions_CopiesTheSelectedFileAndCataloguesIt() => RunAsync(async (viewModel, workbench, right) =>
+    public Task CopyAdditions_ListsAFailedCopyAmongItsResults_ThenCopiesTheSelectedFileAndCataloguesIt() => RunAsync(async (viewModel, workbench, right) =>
     {
+        var name = string.Format(App.Text.Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_Sync_Text, "L", "R");
+        // A folder in the file's place on R makes the first copy fail.
+        Directory.CreateDirectory(Path.Combine(_root, "R", "sub", "b.txt"));
         workbench.SetSelectedRows([workbench.Results.Single(row => row.Row.Left.File?.RelativePath == "sub/b.txt")]);
         // The user clicks once the button is enabled.
         await ProgramViewModels.UntilAsync(() => workbench.CanCopyAdditions);
-
         await workbench.CopyAdditionsCommand.ExecuteAsync(null);
-        var job = await FinishedJobAsync(viewModel, string.Format(App.Text.Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_Sync_Text, "L", "R"));
+        var failed = await FinishedJobAsync(viewModel, name);
+        Assert.Equal("1 / 1 files, 1 error", failed.Progress);
+        var review = await viewModel.GetJobReviewAsync(failed, CancellationToken.None);
+        var result = Assert.Single((await review!.LoadPage(new JobResultQuery(JobResultPresentation.GetCategory(JobResultCategory.Errors)), CancellationToken.None)).Rows);
+        Assert.Equal("sub/b.txt", result.RelativePath);
+        Assert.Equal(App.Text.OperationNoticeText.Render(OperationReason.ArchiveWrite_TransactionalControlledArchiveWriteService_Copy_CopyVerifiedFileAsync_TheDestinationAlreadyExists_Text), result.Message);
+
+        Directory.Delete(Path.Combine(_root, "R", "sub", "b.txt"));
+        await ProgramViewModels.UntilAsync(() => !workbench.IsBusy);
+        workbench.SetSelectedRows([workbench.Results.Single(row => row.Row.Left.File?.RelativePath == "sub/b.txt")]);
+        await ProgramViewModels.UntilAsync(() => workbench.CanCopyAdditions);
+        await workbench.CopyAdditionsCommand.ExecuteAsync(null);
+        await ProgramViewModels.UntilAsync(() => viewModel.Jobs.Count(job => job.Name.Contains(name) && !job.RetainsExecutionState) == 2);
+        var job = viewModel.Jobs.Single(job => job.Name.Contains(name) && job != failed);
 
         Assert.Empty(_user.Messages);
         Assert.Equal("COMPLETED", job.State);
