@@ -421,6 +421,13 @@ public sealed class UsageTipOverlay : Canvas
 
     private void PositionShade(Rect focus)
     {
+        // The combined shade doesn't follow changes of its two rectangles, so it is made again
+        // when they move; unchanged, it stays, and the layout settles.
+        if (_shadeArea.Rect == new Rect(Bounds.Size) && _shadeCutout.Rect == focus)
+        {
+            return;
+        }
+
         _shadeArea.Rect = new Rect(Bounds.Size);
         _shadeCutout.Rect = focus;
         // The cutout radius follows the ring's corner but never exceeds half the short side, so a
@@ -428,6 +435,7 @@ public sealed class UsageTipOverlay : Canvas
         var radius = Math.Min(_focusRing.CornerRadius.TopLeft, Math.Min(focus.Width, focus.Height) / 2);
         _shadeCutout.RadiusX = radius;
         _shadeCutout.RadiusY = radius;
+        _shade.Data = new CombinedGeometry(GeometryCombineMode.Exclude, _shadeArea, _shadeCutout);
         _shade.Width = Bounds.Width;
         _shade.Height = Bounds.Height;
     }

@@ -159,7 +159,7 @@ public sealed class ArchiveSyncTests : IDisposable
         // each line one phrase followed by its source.
         Assert.Empty(_user.Messages);
         var evidence = Assert.Single(_user.Documents);
-        Assert.Equal(2, evidence.Split('\n').Count(line => line.Contains("in job " + clone.Id.ToString("D") + ". ")));
+        Assert.Equal(2, evidence.Split('\n').Count(line => line.Contains("in job " + clone.Id.ToString("D") + ": ")));
         Assert.DoesNotContain(".,", evidence);
     });
 
