@@ -91,7 +91,11 @@ public sealed class JobPauseSkipTests : IDisposable
             File.WriteAllText(Path.Combine(_root, "Docs", name), name + "\n");
         }
         var destination = Directory.CreateDirectory(Path.Combine(_root, "Copy")).FullName;
-        var user = new CloneUser(destination);
+        var user = new ScriptedUser
+        {
+            SettingsAction = ArchiveSettingsAction.CloneArchive,
+            Clone = new ArchiveCloneInput("Copy", destination, FileScopePolicy.Default, false),
+        };
         user.Folders.Enqueue(Path.Combine(_root, "Docs"));
         var viewModel = await ProgramViewModels.StartAsync(user, Path.Combine(_root, "data"));
         await viewModel.RegisterArchiveAsync();
@@ -132,14 +136,4 @@ public sealed class JobPauseSkipTests : IDisposable
     });
 
     private static int Clones(MainWindowViewModel viewModel) => viewModel.Jobs.Count(job => job.OperationKind == "archive.clone");
-
-    /// <summary>Chooses "Clone archive" in the archive settings and clones into the destination.</summary>
-    private sealed class CloneUser(string destination) : ScriptedUser, IUserInteractionService
-    {
-        public Task<ArchiveSettingsAction?> ChooseArchiveSettingsActionAsync(ArchiveSettingsContext context)
-            => Task.FromResult<ArchiveSettingsAction?>(ArchiveSettingsAction.CloneArchive);
-
-        public Task<ArchiveCloneInput?> ConfigureCloneAsync(string sourceName, string sourceRoot, FileScopePolicy sourceScope)
-            => Task.FromResult<ArchiveCloneInput?>(new ArchiveCloneInput("Copy", destination, sourceScope, false));
-    }
 }
