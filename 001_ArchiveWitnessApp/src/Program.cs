@@ -152,12 +152,13 @@ public sealed class App : Application
             window = new MainWindow(new AdHocVerificationService(fileHasher), fileFinder, () => runner.Dispose());
             var writeAccess = new ArchiveSessionAccessState();
             var auditStore = new SqliteArchiveWriteAuditStore(paths.DatabasePath);
+            var interaction = new AvaloniaUserInteractionService(window, fileFinder, paths.DataRoot);
             viewModel = new MainWindowViewModel(
                 catalog,
                 new FileSystemArchiveScanService(catalog, fileHasher, clock),
                 fileHasher,
                 mediaValidator,
-                new AvaloniaUserInteractionService(window, fileFinder, paths.DataRoot),
+                interaction,
                 clock,
                 writeAccess,
                 new ControlledArchiveWriteService(catalog, writeAccess, new SystemArchiveFileOperations(), auditStore, clock, fileHasher, mediaValidator),
@@ -171,6 +172,7 @@ public sealed class App : Application
                 // Unlicensed until InitializeAsync loads the licence state through the manager.
                 new LicenseCapabilityGate(LicenseState.Unlicensed, clock),
                 paths.LogDirectory);
+            interaction.AttachUsageTips(viewModel);
         }
         catch (Exception exception)
         {
