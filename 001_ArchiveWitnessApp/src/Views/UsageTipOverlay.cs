@@ -179,7 +179,6 @@ public sealed class UsageTipOverlay : Canvas
         _groupFooter = new Border { Classes = { "card", "onboarding-controls" }, Child = footer };
 
         _calloutCanvas = new Canvas { Classes = { "panel-content" } };
-        var geometry = new GeometryGroup { FillRule = FillRule.NonZero, Children = new GeometryCollection() };
         // Only the steps from this one onward become callouts.
         foreach (var step in _steps.Skip(index))
         {
@@ -205,10 +204,8 @@ public sealed class UsageTipOverlay : Canvas
             _calloutCanvas.Children.Add(bubble);
             Children.Add(pointer);
             Children.Add(border);
-            geometry.Children.Add(cutout);
         }
 
-        ((CombinedGeometry)_shade.Data).Geometry2 = geometry;
         _calloutViewport = new ScrollViewer
         {
             Classes = { "settings-scroll" },
@@ -567,6 +564,9 @@ public sealed class UsageTipOverlay : Canvas
         var targets = new Rect[_callouts.Count];
         var sizes = new Size[_callouts.Count];
 
+        // As in PositionShade, the shade and its group of cutouts are made again when their
+        // rectangles move.
+        var moved = _shadeArea.Rect != new Rect(Bounds.Size);
         _shadeArea.Rect = new Rect(Bounds.Size);
         _shade.Width = Bounds.Width;
         _shade.Height = Bounds.Height;
@@ -584,6 +584,7 @@ public sealed class UsageTipOverlay : Canvas
                 SetRect(callout.Focus, rawTarget);
             }
 
+            moved |= callout.Cutout.Rect != rawTarget;
             callout.Cutout.Rect = rawTarget;
             var radius = Math.Min(callout.Focus.CornerRadius.TopLeft, Math.Min(rawTarget.Width, rawTarget.Height) / 2);
             callout.Cutout.RadiusX = callout.Cutout.RadiusY = radius;
@@ -594,6 +595,12 @@ public sealed class UsageTipOverlay : Canvas
                 rawTarget.Y - 16 - canvasMargin.Top,
                 rawTarget.Width,
                 rawTarget.Height);
+        }
+
+        if (moved)
+        {
+            var cutouts = new GeometryGroup { FillRule = FillRule.NonZero, Children = [.. _callouts.Select(callout => callout.Cutout)] };
+            _shade.Data = new CombinedGeometry(GeometryCombineMode.Exclude, _shadeArea, cutouts);
         }
 
         var columnCount = Math.Clamp((int)((availableWidth + gap) / (cardWidth + gap)), 1, _callouts.Count);
