@@ -126,6 +126,9 @@ public sealed class ArchiveListItemViewModel : ViewModelBase
         OnPropertyChanged(nameof(AccessTooltip));
         OnPropertyChanged(nameof(ReadGently));
         OnPropertyChanged(nameof(ReadGentlyTooltip));
+        OnPropertyChanged(nameof(CanCreateReferences));
+        OnPropertyChanged(nameof(CanHashUnexpected));
+        OnPropertyChanged(nameof(CanVerifyAll));
     }
 
     public void SetEffectiveReadGently(bool enabled)
