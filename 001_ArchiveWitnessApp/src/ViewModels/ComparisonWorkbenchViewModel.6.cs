@@ -218,7 +218,15 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
         }
         catch (OperationCanceledException) when (token.IsCancellationRequested) { }
         catch (Exception exception) { if (version == _requestVersion) FailPage(exception.Message); }
-        finally { if (opened is not null) await opened.DisposeAsync(); if (version == _requestVersion) IsBusy = false; }
+        finally
+        {
+            if (opened is not null)
+            {
+                if (ReferenceEquals(_session, opened)) _session = null;
+                await opened.DisposeAsync();
+            }
+            if (version == _requestVersion) IsBusy = false;
+        }
     }
 
     private static (Guid Mapping, string Path) ComparisonKey(ComparisonRow row) =>
