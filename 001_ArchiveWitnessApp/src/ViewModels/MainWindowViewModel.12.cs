@@ -69,11 +69,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             return;
         }
 
-        IReadOnlyList<FileDigestReference> references = await digestStore.GetFileDigestReferencesAsync(SelectedFile.Id, CancellationToken.None);
-        IReadOnlyList<FileDigestObservation> observations = await digestStore.GetFileDigestObservationsAsync(SelectedFile.Id, CancellationToken.None);
+        FileRowViewModel file = SelectedFile;
+        IReadOnlyList<FileDigestReference> references = await digestStore.GetFileDigestReferencesAsync(file.Id, CancellationToken.None);
+        IReadOnlyList<FileDigestObservation> observations = await digestStore.GetFileDigestObservationsAsync(file.Id, CancellationToken.None);
         var lines = new List<string>(3)
         {
-            string.Format(CultureInfo.CurrentCulture, Main_FileInspector.Settings_ShowSelectedDigestEvidenceAsync_ChecksumEvidenceFor_Text, QuoteAbsolutePath(SelectedFile.FullPath)),
+            string.Format(CultureInfo.CurrentCulture, Main_FileInspector.Settings_ShowSelectedDigestEvidenceAsync_ChecksumEvidenceFor_Text, QuoteAbsolutePath(file.FullPath)),
             string.Empty,
             Main_FileInspector.Settings_ShowSelectedDigestEvidenceAsync_SavedChecksums_Text
         };
@@ -116,13 +117,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             return;
         }
 
-        IReadOnlyList<MediaValidationEvidence> history = await evidenceStore.GetMediaValidationHistoryAsync(SelectedFile.Id, CancellationToken.None);
+        FileRowViewModel file = SelectedFile;
+        IReadOnlyList<MediaValidationEvidence> history = await evidenceStore.GetMediaValidationHistoryAsync(file.Id, CancellationToken.None);
         // The row's media history is refreshed before NeedsMediaRetest and MediaStatusDetails are
         // read below, so the retest summary reflects the freshly loaded history.
-        SelectedFile.SetMediaHistory(history);
+        file.SetMediaHistory(history);
         var lines = new List<string>(2)
         {
-            string.Format(CultureInfo.CurrentCulture, Main_FileInspector.Settings_ShowSelectedMediaEvidenceAsync_MediaTestDetailsFor_Text, QuoteAbsolutePath(SelectedFile.FullPath)),
+            string.Format(CultureInfo.CurrentCulture, Main_FileInspector.Settings_ShowSelectedMediaEvidenceAsync_MediaTestDetailsFor_Text, QuoteAbsolutePath(file.FullPath)),
             string.Empty
         };
         // With no history there is no retest block; the empty history formatter then adds nothing
@@ -131,10 +133,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         {
             lines.Add(Main_FileInspector.Settings_ShowSelectedMediaEvidenceAsync_NoMediaTestHas_Text);
         }
-        else if (SelectedFile.NeedsMediaRetest)
+        else if (file.NeedsMediaRetest)
         {
             lines.Add(FormatDetailField(Main_FileInspector.Settings_ShowSelectedMediaEvidenceAsync_CurrentStatus_Text, Main_FileInspector.Settings_ShowSelectedMediaEvidenceAsync_RetestNeeded_Text));
-            lines.Add($"  {SelectedFile.MediaStatusDetails}");
+            lines.Add($"  {file.MediaStatusDetails}");
             lines.Add(string.Empty);
         }
 
