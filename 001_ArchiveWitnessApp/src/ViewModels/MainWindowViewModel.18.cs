@@ -392,9 +392,14 @@ public sealed partial class MainWindowViewModel
     private async Task<FileSearchPage> LoadFallbackPageAsync(FileSearchQuery query, CancellationToken cancellationToken)
     {
         var records = await _catalogStore.SearchFilesAsync(query, cancellationToken).ConfigureAwait(false);
-        // This path has no real total count, so it reports the rows before this page plus the rows
-        // returned; next-page navigation therefore stops when a page comes back short.
-        return new FileSearchPage(records, Math.Max(query.Offset, 0L) + records.Count);
+        // This path has no count query, so after a full page the later rows are read page by page
+        // until one comes back short; the total is the rows before this page, on it and after it.
+        long total = Math.Max(query.Offset, 0L) + records.Count;
+        for (var next = records; next.Count > 0 && next.Count >= query.Limit; total += next.Count)
+        {
+            next = await _catalogStore.SearchFilesAsync(query with { Offset = total }, cancellationToken).ConfigureAwait(false);
+        }
+        return new FileSearchPage(records, total);
     }
 
     private async Task EnterFileResultsLoadAsync(CancellationToken cancellationToken)
