@@ -443,9 +443,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         try
         {
             operation.Job.Start(operation.StartMessage);
-            // The running state is persisted before any work starts, so a crash can be recovered
-            // from this snapshot.
-            await PersistJobSnapshotAsync(operation.Job, GetMetadata(operation.Job), CancellationToken.None);
             RefreshOperationQueueContext();
             var metadata = GetMetadata(operation.Job);
             if ((metadata.Changes &
@@ -459,6 +456,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             }
             try
             {
+                // The running state is persisted before any work starts, so a crash can be recovered
+                // from this snapshot; a failed save fails the job below like any other error.
+                await PersistJobSnapshotAsync(operation.Job, GetMetadata(operation.Job), CancellationToken.None);
                 // A job cancelled while it was queued fails here, before any work is done.
                 operation.Job.Cancellation.Token.ThrowIfCancellationRequested();
                 await operation.ExecuteAsync(operation.Job, operation.Job.Cancellation.Token);
