@@ -649,7 +649,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             var merged = NormalizeClaimDefinitions(_jobClaimDefinitions.TryGetValue(owner.Id, out var existing)
                 ? existing.Concat(additions)
                 : additions);
+            // The item-file claims are kept across the replacement of the claim definitions.
+            var hadItemFiles = _jobItemFileClaimIds.TryGetValue(owner.Id, out var itemFileIds);
+            var itemFileEffects = _jobItemFileClaimEffects.TryGetValue(owner.Id, out var effects) ? effects : default;
             SetJobClaimDefinitions(owner, merged);
+            if (hadItemFiles)
+            {
+                SetJobItemFileClaims(owner, itemFileIds!, itemFileEffects);
+            }
         }
 
         // The merge runs on the UI thread. Without an Avalonia application it runs inline.
