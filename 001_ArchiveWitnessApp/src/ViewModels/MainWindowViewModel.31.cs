@@ -289,12 +289,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             switch (definition.Availability)
             {
                 case ArchiveSyncCopyArchiveAvailability.LeftOnly:
-                    // currentArchives keeps the store's order, not Left/Right order, so index 0 is
-                    // whichever matching archive the store returned first.
-                    await CloneIntoArchiveInnerAsync(total, currentArchives[0], job, token, filter);
+                    // currentArchives keeps the store's order, not Left/Right order, so the archive
+                    // is selected by its id.
+                    await CloneIntoArchiveInnerAsync(total, currentArchives.First(archive => archive.Id == definition.Left.Id), job, token, filter);
                     break;
                 case ArchiveSyncCopyArchiveAvailability.RightOnly:
-                    await CloneIntoArchiveInnerAsync(total, currentArchives[1], job, token, filter);
+                    await CloneIntoArchiveInnerAsync(total, currentArchives.First(archive => archive.Id == definition.Right.Id), job, token, filter);
                     break;
                 case ArchiveSyncCopyArchiveAvailability.BothPreViewed:
                     await CloneIntoArchiveInnerAsync(total, currentArchives[0], job, token, filter);
