@@ -416,7 +416,8 @@ public sealed partial class AdHocVerificationWindow : Window
 
         // A version-keyed cache reuses digests calculated for the same
         // unchanged file (path, size and UTC modification time).
-        var fileVersion = GetFileVersion(new FileInfo(path));
+        var startInfo = new FileInfo(path);
+        var fileVersion = GetFileVersion(startInfo);
         if (_sessionCache.TryCreateResult(fileVersion, algorithms, expected, out var reusedResult))
         {
             _result = reusedResult;
@@ -441,11 +442,12 @@ public sealed partial class AdHocVerificationWindow : Window
         {
             _result = await _service.VerifyAsync(new AdHocVerificationRequest(path, algorithms, expected), progress, _cancellation.Token);
             // The version is read again after hashing. The result is cached only if the file still
-            // exists with the hashed size, so a file that changed during the read is less likely
-            // to be stored under its new version.
+            // exists with the hashed size and the modification time seen before the read, so a file
+            // that changed during the read is less likely to be stored under its new version.
             var completedInfo = new FileInfo(path);
             completedInfo.Refresh();
-            if (completedInfo.Exists && completedInfo.Length == _result.Size)
+            if (completedInfo.Exists && completedInfo.Length == _result.Size
+                && completedInfo.LastWriteTimeUtc == startInfo.LastWriteTimeUtc)
             {
                 _sessionCache.Store(GetFileVersion(completedInfo), _result);
             }
