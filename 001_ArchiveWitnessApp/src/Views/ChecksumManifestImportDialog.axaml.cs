@@ -315,10 +315,9 @@ public sealed partial class ChecksumManifestImportDialog : Window
                     continue;
                 }
 
-                // The resolver is awaited one row at a time. An ArgumentException stops the whole
-                // loop, and rows already resolved in this pass keep their new state, but
-                // RebuildRows below is then skipped. Resolver InvalidOperationException is not
-                // caught here.
+                // The resolver is awaited one row at a time. An ArgumentException or
+                // InvalidOperationException stops the whole loop, and rows already resolved in
+                // this pass keep their new state, but RebuildRows below is then skipped.
                 var resolved = await _request.ResolveTargetAsync(row.Item.Entry!, candidate);
                 var entry = resolved.Entry! with
                 {
@@ -346,7 +345,7 @@ public sealed partial class ChecksumManifestImportDialog : Window
                 ? "The temporary rules did not match any unresolved checksum-file entries."
                 : $"Matched {resolvedCount:N0} checksum-file entr{(resolvedCount == 1 ? "y" : "ies")} for this review. Nothing was approved.";
         }
-        catch (ArgumentException exception)
+        catch (Exception exception) when (exception is InvalidOperationException or ArgumentException)
         {
             ValidationText.Text = exception.Message;
         }
