@@ -505,13 +505,24 @@ internal sealed class FileColumnFilterFlyout
 
         // A root that came with the first load already has its children. One call then fetches its
         // grandchildren for all of those children at once instead of one call per child.
-        if (node.Depth == 1 && node.ChildrenLoaded)
+        try
         {
-            await LoadThirdLevelForRootAsync(node);
+            if (node.Depth == 1 && node.ChildrenLoaded)
+            {
+                await LoadThirdLevelForRootAsync(node);
+            }
+            else
+            {
+                await LoadImmediateFolderChildrenAsync(node);
+            }
         }
-        else
+        catch (OperationCanceledException) when (_loadingCancellation.IsCancellationRequested)
         {
-            await LoadImmediateFolderChildrenAsync(node);
+        }
+        catch (Exception exception)
+        {
+            ShowValidation(string.Format(System.Globalization.CultureInfo.CurrentCulture,
+                Main_Window.LoadLazyContentAsync_FilterChoicesCouldNot_Text, exception.Message));
         }
     }
 
@@ -703,10 +714,10 @@ internal sealed class FileColumnFilterFlyout
     /// </summary>
     private static long SizeUnitFactor(string unit) => unit switch
     {
-        "KB" => 1024,
-        "MB" => 1024 * 1024,
-        "GB" => 1024L * 1024 * 1024,
-        "TB" => 1024L * 1024 * 1024 * 1024,
+        _ when unit == Shared_Controls.SizeUnits_Kb_Text => 1024,
+        _ when unit == Shared_Controls.SizeUnits_Mb_Text => 1024 * 1024,
+        _ when unit == Shared_Controls.SizeUnits_Gb_Text => 1024L * 1024 * 1024,
+        _ when unit == Shared_Controls.SizeUnits_Tb_Text => 1024L * 1024 * 1024 * 1024,
         _ => 1
     };
 
