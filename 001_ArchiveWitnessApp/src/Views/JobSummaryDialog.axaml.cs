@@ -735,7 +735,7 @@ public sealed partial class JobSummaryDialog : Window
 			RenderLog(scrollToEnd);
 		}
 		else
-			LoadMoreButton.IsVisible = false;
+			LoadMoreButton.IsVisible = _retainedLogLoaded && _logLines.Count > _visibleLogLines;
 	}
 
 	private bool IsLogAtTail()
@@ -818,7 +818,7 @@ public sealed partial class JobSummaryDialog : Window
 			LogText.Text += string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.RenderLog_LogTruncatedUseThe_Text, Environment.NewLine);
 		else if (_liveJob is not null && !_retainedLogLoaded && _liveInMemoryLogLineCount > InitialLogLines)
 			LogText.Text += string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.RenderLog_LogTruncatedToThe_Text, Environment.NewLine, InitialLogLines);
-		LoadMoreButton.IsVisible = _liveJob is null && hidden > 0;
+		LoadMoreButton.IsVisible = (_liveJob is null || _retainedLogLoaded) && hidden > 0;
 		LoadMoreButton.Content = hidden > 0 ? string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.RenderLog_Load1000More_Text, hidden) : Text.Main_Jobs.RenderLog_AllEntriesLoaded_Text;
 		var container = JobLogLocationResolver.FindContainer(_liveJob?.LogFilePath);
 		// The saved-log button appears only for a live job with nothing loaded whose log sits
