@@ -283,7 +283,7 @@ public sealed partial class MainWindow : Window
             var searchWidth = Math.Max(
                 compactSearchWidth,
                 Math.Min(160, toolbarWidth - maximumButtonWidth - clearWidth));
-            var selectedWidth = Math.Min(preferredButtonWidth, toolbarWidth - searchWidth);
+            var selectedWidth = Math.Min(preferredButtonWidth, toolbarWidth - searchWidth - clearWidth);
             // The button grows toward its full label width but never below the truncated-label
             // width, even if that pushes things past the toolbar.
             SelectedArchiveButton.Width = Math.Max(maximumButtonWidth, selectedWidth);
