@@ -242,9 +242,9 @@ public sealed class UsageTipOverlay : Canvas
         _bubble.MaxWidth = step.LargeCenteredMessage ? 640 : 520;
         _bubble.Width = step.LargeCenteredMessage ? 620 : 360;
         _nextButton.Content = _stepIndex == _steps.Count - 1 ? App_Onboarding.ShowStep_GotIt_Text : App_Onboarding.ShowStep_Next_Text;
-        _nextButton.IsVisible = !step.AdvanceOnTargetClick;
-
         var target = step.ResolveTarget();
+        _nextButton.IsVisible = !step.AdvanceOnTargetClick || target is null;
+
         if (step.AdvanceOnTargetClick && target is not null)
         {
             _subscribedTarget = target;
@@ -329,7 +329,7 @@ public sealed class UsageTipOverlay : Canvas
         {
             eventArgs.Handled = true;
         }
-        else if (!_steps[_stepIndex].AdvanceOnTargetClick)
+        else if (_nextButton.IsVisible)
         {
             eventArgs.Handled = true;
             await AdvanceAsync();
