@@ -80,23 +80,45 @@ public sealed class SystemArchiveFileOperations : IArchiveFileOperations
             Directory.CreateDirectory(parent);
         }
 
-        await using (var source = new FileStream(
-            sourceFullPath,
-            FileMode.Open,
-            FileAccess.Read,
-            FileShare.Read,
-            bufferSize: 1024 * 1024,
-            FileOptions.Asynchronous | FileOptions.SequentialScan))
-        await using (var destination = new FileStream(
-            destinationFullPath,
-            FileMode.CreateNew,
-            FileAccess.Write,
-            FileShare.None,
-            bufferSize: 1024 * 1024,
-            FileOptions.Asynchronous | FileOptions.SequentialScan))
+        var destinationCreated = false;
+        try
         {
-            await source.CopyToAsync(destination, 1024 * 1024, cancellationToken).ConfigureAwait(false);
-            await destination.FlushAsync(cancellationToken).ConfigureAwait(false);
+            await using (var source = new FileStream(
+                sourceFullPath,
+                FileMode.Open,
+                FileAccess.Read,
+                FileShare.Read,
+                bufferSize: 1024 * 1024,
+                FileOptions.Asynchronous | FileOptions.SequentialScan))
+            await using (var destination = new FileStream(
+                destinationFullPath,
+                FileMode.CreateNew,
+                FileAccess.Write,
+                FileShare.None,
+                bufferSize: 1024 * 1024,
+                FileOptions.Asynchronous | FileOptions.SequentialScan))
+            {
+                destinationCreated = true;
+                await source.CopyToAsync(destination, 1024 * 1024, cancellationToken).ConfigureAwait(false);
+                await destination.FlushAsync(cancellationToken).ConfigureAwait(false);
+            }
+        }
+        catch
+        {
+            // Only a file this call created is removed, so a partial copy does not block later
+            // attempts. Delete errors are swallowed so they cannot mask the original exception.
+            if (destinationCreated)
+            {
+                try
+                {
+                    File.Delete(destinationFullPath);
+                }
+                catch
+                {
+                }
+            }
+
+            throw;
         }
 
         // The source modification time is copied after the streams close, because writing and
