@@ -500,7 +500,7 @@ SELECT EXISTS(
 ) AND (
  EXISTS(SELECT 1 FROM file_digest_references WHERE file_id=$file)
  OR NOT EXISTS(
-  SELECT 1 FROM job_items items JOIN file_integrity_records records
+  SELECT 1 FROM job_items items JOIN files records
       ON records.id=items.file_id AND records.archive_id=items.archive_id
       AND records.relative_path=items.relative_path COLLATE NOCASE
    WHERE items.archive_id=$archive AND items.relative_path=$path COLLATE NOCASE
