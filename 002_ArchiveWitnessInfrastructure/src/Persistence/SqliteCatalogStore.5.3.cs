@@ -72,8 +72,11 @@ ON CONFLICT(digest_algorithm, sha256, file_id) DO UPDATE SET authorized_at_utc =
         await using (var updateCommand = connection.CreateCommand())
         {
             updateCommand.Transaction = transaction;
-            updateCommand.CommandText = @"UPDATE files SET duplicate_state = $authorized WHERE current_sha256 = $sha256 AND presence_state = $present;";
+            updateCommand.CommandText = @"UPDATE files SET duplicate_state = $authorized WHERE current_sha256 = $sha256 AND presence_state = $present AND checksum_state IN ($baselineCreated, $match, $mismatch);";
             updateCommand.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
+            updateCommand.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
+            updateCommand.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
+            updateCommand.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
             updateCommand.Parameters.AddWithValue("$present", (int)PresenceState.Present);
             updateCommand.Parameters.AddWithValue("$sha256", sha256.Value);
             await updateCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
