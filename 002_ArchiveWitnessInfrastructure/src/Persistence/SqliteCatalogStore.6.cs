@@ -59,6 +59,7 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, ITargetedFileCat
         await using SqliteCommand deleteCommand = connection.CreateCommand();
         deleteCommand.Transaction = transaction;
         deleteCommand.CommandText = sql;
+        deleteCommand.Parameters.AddWithValue("$archiveId", archiveId);
         // The affected row count is discarded, so a statement that deletes nothing still succeeds.
         _ = await deleteCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
