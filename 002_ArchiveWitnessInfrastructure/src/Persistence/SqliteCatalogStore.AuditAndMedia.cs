@@ -25,10 +25,13 @@ ORDER BY stream_index;
 
     public async Task ClearDuplicateAuditsAsync(CancellationToken cancellationToken = default)
     {
-        // This rewrite runs without the writer lock or an explicit transaction, unlike the
+        // This rewrite runs under the writer lock and in an explicit transaction, like the
         // move-rejection audit below.
+        await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction();
         await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
         // Three passes in one batch, order matters: reset every row to unique, mark rows sharing a
         // SHA-256 digest with another eligible row as unauthorized, then upgrade those with an
         // authorization matching the current digest. Reordering would let the reset erase earlier
@@ -77,6 +80,7 @@ WHERE current_digest_algorithm = $sha256Algorithm
         command.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
         command.Parameters.AddWithValue("$sha256Algorithm", (int)DigestAlgorithm.Sha256);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
     public async Task RecordEndpointMoveRejectedAuditAsync(
