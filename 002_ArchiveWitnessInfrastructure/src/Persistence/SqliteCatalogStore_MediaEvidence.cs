@@ -62,8 +62,8 @@ public sealed partial class SqliteCatalogStore
             sourceCheck.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
             sourceCheck.Parameters.AddWithValue("$algorithm", (int)source.Algorithm);
             sourceCheck.Parameters.AddWithValue("$digest", source.Digest);
-            sourceCheck.Parameters.AddWithValue("$fileSize", source.FileSize);
-            sourceCheck.Parameters.AddWithValue("$lastWriteTimeUtc", Format(source.LastWriteTimeUtc));
+            sourceCheck.Parameters.AddWithValue("$fileSize", sourceFile!.FileSize);
+            sourceCheck.Parameters.AddWithValue("$lastWriteTimeUtc", Format(sourceFile.LastWriteTimeUtc));
             var currentSource = Convert.ToInt64(await sourceCheck.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
             // Anything other than exactly one matching row, including zero for a missing or
             // superseded observation, means the digest cannot back this result.
