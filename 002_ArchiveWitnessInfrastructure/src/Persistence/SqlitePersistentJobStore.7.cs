@@ -25,10 +25,10 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
         int discrepancies = 0;
         await foreach (var folder in folders(connection, transaction, draft.DestinationNodeId, draft.PeerRootRelativePath, cancellationToken).ConfigureAwait(false))
         {
-            var existing = await fileState(connection, transaction, draft.DestinationNodeId, folder.Path, cancellationToken).ConfigureAwait(false);
             await foreach (var entry in draft.FileSource.ReadEntriesAsync(folder.ManifestPath, cancellationToken).ConfigureAwait(false))
             {
                 if (entry.UnsafeMustSkip) continue;
+                var existing = await fileState(connection, transaction, draft.DestinationNodeId, string.IsNullOrEmpty(folder.Path) ? entry.RelativePath : $"{folder.Path}/{entry.RelativePath}", cancellationToken).ConfigureAwait(false);
                 var supplied = new HashSet<FileDigestAlgorithm>(entry.Checksums.Select(static checksum => checksum.Algorithm));
                 // Reading Checksums[0] requires at least one checksum per entry. An entry whose
                 // first algorithm is unconfigured, or which lacks any configured algorithm, is
