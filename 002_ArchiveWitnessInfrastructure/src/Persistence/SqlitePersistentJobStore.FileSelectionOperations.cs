@@ -92,12 +92,12 @@ public sealed partial class SqlitePersistentJobStore : IFileSelectionJobStore
             await using (var cleanup = connection.CreateCommand())
             {
                 cleanup.Transaction = tx;
-                // After the upserts, rows not in MissingTerminal are deleted for the archives in
+                // After the upserts, rows in MissingTerminal are deleted for the archives in
                 // scope. For Create every right-archive row is then removed. This runs in the same
                 // transaction.
                 cleanup.CommandText = operation == FileSelectionOperations.Comparison
-                    ? "DELETE FROM files WHERE archive_id IN ($left,$right) AND presence_state<>$missing;"
-                    : "DELETE FROM files WHERE archive_id=$left AND presence_state<>$missing;";
+                    ? "DELETE FROM files WHERE archive_id IN ($left,$right) AND presence_state=$missing;"
+                    : "DELETE FROM files WHERE archive_id=$left AND presence_state=$missing;";
                 cleanup.Parameters.AddWithValue("$left", left.Id.ToString("D"));
                 cleanup.Parameters.AddWithValue("$right", right.Id.ToString("D"));
                 cleanup.Parameters.AddWithValue("$missing", (int)VisiblePhysicalPresenceState.MissingTerminal);
