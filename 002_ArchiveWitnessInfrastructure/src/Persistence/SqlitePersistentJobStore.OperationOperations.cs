@@ -24,9 +24,8 @@ public sealed partial class SqlitePersistentJobStore
             while (await reader.ReadAsync(cancellationToken).ConfigureAwait(false))
             {
                 JobExitCode? exit = reader.IsDBNull(8) ? null : (JobExitCode)reader.GetInt64(8);
-                // Every record gets the JsonCategory template as its operation, whatever the
-                // stored column holds.
-                records.Add(new(LegacyOperationText.Template(OperationReason.JsonCategory), reader.GetString(1), (OutcomeReason)reader.GetInt32(2), reader.GetInt64(3), reader.GetInt64(4), reader.GetInt64(5), reader.GetInt64(6), reader.GetInt64(7), exit, reader.IsDBNull(9) ? null : reader.GetString(9)));
+                // Every record carries the operation held in the stored column.
+                records.Add(new(reader.GetString(0), reader.GetString(1), (OutcomeReason)reader.GetInt32(2), reader.GetInt64(3), reader.GetInt64(4), reader.GetInt64(5), reader.GetInt64(6), reader.GetInt64(7), exit, reader.IsDBNull(9) ? null : reader.GetString(9)));
             }
             return records;
         }
