@@ -130,18 +130,11 @@ public sealed record ApplicationSettings(
             ? ArchiveStartupRefreshOverrides.Where(static pair => pair.Key != Guid.Empty)
                 .ToDictionary(static pair => pair.Key, static pair => pair.Value)
             : new Dictionary<Guid, bool>();
-        // The per-archive "use global policy" lists are kept only when saved at the current schema
-        // version. Any older file resets all three lists to empty, so every archive falls back to
-        // its own policy.
-        var digestOverrides = SchemaVersion >= CurrentSchemaVersion
-            ? NormalizeArchiveIds(ArchivesUsingGlobalDigestPolicy)
-            : Array.Empty<Guid>();
-        var fileScopeOverrides = SchemaVersion >= CurrentSchemaVersion
-            ? NormalizeArchiveIds(ArchivesUsingGlobalFileScopePolicy)
-            : Array.Empty<Guid>();
-        var readPolicyOverrides = SchemaVersion >= CurrentSchemaVersion
-            ? NormalizeArchiveIds(ArchivesUsingGlobalReadPolicy)
-            : Array.Empty<Guid>();
+        // The per-archive "use global policy" lists are kept whatever schema version they were
+        // saved at. A missing list becomes empty, so every archive keeps its own policy.
+        var digestOverrides = NormalizeArchiveIds(ArchivesUsingGlobalDigestPolicy);
+        var fileScopeOverrides = NormalizeArchiveIds(ArchivesUsingGlobalFileScopePolicy);
+        var readPolicyOverrides = NormalizeArchiveIds(ArchivesUsingGlobalReadPolicy);
 
         // Every nullable component is replaced with its default here, except ArchiveSyncWorkspace
         // and ManifestImportWorkspace, which stay null when absent.
