@@ -62,8 +62,11 @@ public sealed class FileIntegrityRecord
     public bool IsContentProtected => ScopeTreatment == FileScopeTreatment.Protected;
     public bool IsManagedManifest => FileRole == ArchiveFileRole.ManagedManifest;
     public bool IsVisibleByDefault => PresenceState != PresenceState.AcceptedMissing;
+    // Only a record retired for a reappearance shows its former path; a path left from an
+    // earlier rename is history, not where the file was last.
     public string DisplayRelativePath =>
-        PresenceState == PresenceState.AcceptedMissing && PreviousRelativePath is not null
+        PresenceState == PresenceState.AcceptedMissing && PreviousRelativePath is not null &&
+        RelativePath.StartsWith("__ARCHIVE_WITNESS_RETIRED__", StringComparison.Ordinal)
             ? PreviousRelativePath
             : RelativePath;
     public bool CanServeAsVerifiedPeer =>
@@ -475,9 +478,9 @@ public sealed class FileIntegrityRecord
             throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_FileIntegrityRecord_ArchiveAcceptedMissingForReappearance_OnlyAnAcceptedRemoval_Text, false));
         }
 
-        // DisplayRelativePath gives the pre-removal path when one was recorded, so the returned
-        // path is the one a reappearing file would use.
-        var previousPath = DisplayRelativePath;
+        // RelativePath is the file's last active path, so the returned path is the one a
+        // reappearing file would use.
+        var previousPath = RelativePath;
         PreviousRelativePath = previousPath;
 
         // Move only the active identity out of the expected inventory. The
