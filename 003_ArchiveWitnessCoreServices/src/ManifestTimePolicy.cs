@@ -65,7 +65,7 @@ public static partial class ManifestTimePolicy
         if (candidate.EndsWith(" UTC", StringComparison.OrdinalIgnoreCase)) { candidate = candidate[..^4] + "Z"; }
         // Stamps without Z are read as local time and then converted, so "20240101-120000" depends
         // on the machine's zone while "20240101-120000Z" does not.
-        var exactFormats = new[] { "yyyyMMdd-HHmmss'Z'", "yyyyMMdd'T'HHmmss'Z'", "yyyyMMdd_HHmmss'Z'", "yyyyMMdd-HHmmss", "yyyyMMdd_HHmmss", "yyyyMMdd" };
+        var exactFormats = new[] { "yyyyMMdd-HHmmss'Z'", "yyyyMMdd'T'HHmmss'Z'", "yyyyMMdd_HHmmss'Z'", "yyyyMMdd-HHmmss", "yyyyMMdd'T'HHmmss", "yyyyMMdd_HHmmss", "yyyyMMdd" };
         // Format precedence is part of the operator contract: exact spelling
         // wins over the general parser.
         if (DateTimeOffset.TryParseExact(candidate, exactFormats, CultureInfo.InvariantCulture, candidate.EndsWith('Z') ? DateTimeStyles.AssumeUniversal : DateTimeStyles.AssumeLocal, out time)) { time = time.ToUniversalTime(); return true; }
