@@ -111,10 +111,12 @@ ON CONFLICT(digest_algorithm, digest, file_id) DO UPDATE SET authorized_at_utc =
         }
         await using var update = connection.CreateCommand();
         update.Transaction = transaction;
-        // This marks every present file with the digest, whatever its checksum state. It is not
-        // limited to the ids gathered above.
-        update.CommandText = "UPDATE files SET duplicate_state = $authorized WHERE current_digest_algorithm = $sha256Algorithm AND current_digest = $sha256 AND presence_state = $present;";
+        // This marks the present files with the digest in the checksum states gathered above.
+        update.CommandText = "UPDATE files SET duplicate_state = $authorized WHERE current_digest_algorithm = $sha256Algorithm AND current_digest = $sha256 AND presence_state = $present AND checksum_state IN ($baselineCreated, $match, $mismatch);";
         update.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
+        update.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
+        update.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
+        update.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
         update.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         update.Parameters.AddWithValue("$sha256", sha256.Value);
         update.Parameters.AddWithValue("$sha256Algorithm", (int)FileDigestAlgorithm.Sha256);
