@@ -14,8 +14,11 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IPagedFileSearch
     /// </summary>
     public async Task RefreshDuplicateStatesAsync(CancellationToken cancellationToken)
     {
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction();
         await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
         // These statements run in order as one batch. First everything is reset to Unique. Then
         // Unauthorized is set on every qualifying digest shared by two or more files. Finally
         // Authorized is set on those members that hold an authorization for their current digest.
@@ -62,6 +65,7 @@ WHERE current_digest_algorithm = $sha256Algorithm
         command.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
         command.Parameters.AddWithValue("$sha256Algorithm", (int)FileDigestAlgorithm.Sha256);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
