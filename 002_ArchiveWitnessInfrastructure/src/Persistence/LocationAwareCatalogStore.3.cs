@@ -526,8 +526,8 @@ public sealed partial class LocationAwareCatalogStore :
         sourceCheck.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
         sourceCheck.Parameters.AddWithValue("$algorithm", (int)source.Algorithm);
         sourceCheck.Parameters.AddWithValue("$digest", source.Digest);
-        sourceCheck.Parameters.AddWithValue("$fileSize", source.FileSize);
-        sourceCheck.Parameters.AddWithValue("$lastWriteTimeUtc", Format(source.LastWriteTimeUtc));
+        sourceCheck.Parameters.AddWithValue("$fileSize", observedSource!.FileSize);
+        sourceCheck.Parameters.AddWithValue("$lastWriteTimeUtc", Format(observedSource.LastWriteTimeUtc));
         var matches = Convert.ToInt64(
             await sourceCheck.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false),
             CultureInfo.InvariantCulture);
