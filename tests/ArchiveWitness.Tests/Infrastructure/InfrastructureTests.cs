@@ -261,6 +261,27 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task MediaEvidence_OfAFileChangedSinceItsChecksum_IsNotBoundToThatChecksum()
+    {
+        var (archive, catalog, _) = await CreateReferencedArchiveAsync();
+        var record = (await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None)).Single(file => file.RelativePath == "a.txt");
+        var observation = (await catalog.GetFileDigestObservationsAsync(record.Id, CancellationToken.None)).Single(digest => digest.IsCurrent);
+        var path = Path.Combine(archive.RootPath, "a.txt");
+        File.WriteAllText(path, "first file, changed later\n");
+        // The media test reads the changed file, and the program notes its new size and time first.
+        var seen = new MediaSourceFileObservation(new FileInfo(path).Length, File.GetLastWriteTimeUtc(path));
+        record.RecordMetadataObservation(seen.FileSize, seen.LastWriteTimeUtc, "Changed", false);
+        var result = new MediaValidationResult(MediaState.Invalid, MediaValidationLevel.Normal, "ffmpeg", DateTimeOffset.UtcNow, TimeSpan.Zero, "", "",
+            SourceDigest: new(observation.Id, observation.Algorithm, observation.Digest, observation.FileSize, observation.LastWriteTimeUtc), SourceFile: seen);
+
+        await Assert.ThrowsAsync<MediaEvidenceBindingException>(() => catalog.SaveMediaValidationAsync(record, result, CancellationToken.None));
+        // The media job commits its result together with its job item, through the same check.
+        var now = DateTimeOffset.UtcNow;
+        var item = new PersistentJobItemRecord(Guid.CreateVersion7(), record.Id.ToString("N"), archive.Id, record.Id, "a.txt", PersistentJobItemState.Completed, 1, 0, null, 0, null, null, null, now, now, now, now);
+        await Assert.ThrowsAsync<MediaEvidenceBindingException>(() => catalog.CommitMediaValidationCheckpointAsync(new(item, record, result), CancellationToken.None));
+    }
+
+    [Fact]
     public async Task FileFinder_FindsAFileByChecksumAndBySimilarName()
     {
         var (archive, catalog, _) = await CreateReferencedArchiveAsync();
