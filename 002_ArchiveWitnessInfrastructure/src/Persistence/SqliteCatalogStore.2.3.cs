@@ -162,8 +162,8 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IMediaEvidenceSt
             sourceCheck.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
             sourceCheck.Parameters.AddWithValue("$algorithm", (int)source.Algorithm);
             sourceCheck.Parameters.AddWithValue("$digest", source.Digest);
-            sourceCheck.Parameters.AddWithValue("$fileSize", source.FileSize);
-            sourceCheck.Parameters.AddWithValue("$lastWriteTimeUtc", Format(source.LastWriteTimeUtc));
+            sourceCheck.Parameters.AddWithValue("$fileSize", sourceFile!.FileSize);
+            sourceCheck.Parameters.AddWithValue("$lastWriteTimeUtc", Format(sourceFile.LastWriteTimeUtc));
             var matchingObservationCount = Convert.ToInt64(
                 await sourceCheck.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false),
                 CultureInfo.InvariantCulture);
