@@ -72,8 +72,8 @@ public sealed partial class SqliteCatalogStore
             bindingCommand.Parameters.AddWithValue("$fileId", file.Id.ToString("D"));
             bindingCommand.Parameters.AddWithValue("$algorithm", (int)digestBinding.Algorithm);
             bindingCommand.Parameters.AddWithValue("$digest", digestBinding.Digest);
-            bindingCommand.Parameters.AddWithValue("$fileSize", digestBinding.FileSize);
-            bindingCommand.Parameters.AddWithValue("$lastWriteTimeUtc", Format(digestBinding.LastWriteTimeUtc));
+            bindingCommand.Parameters.AddWithValue("$fileSize", sourceObservation!.FileSize);
+            bindingCommand.Parameters.AddWithValue("$lastWriteTimeUtc", Format(sourceObservation.LastWriteTimeUtc));
             var currentObservations = Convert.ToInt64(
                 await bindingCommand.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false),
                 System.Globalization.CultureInfo.InvariantCulture);
