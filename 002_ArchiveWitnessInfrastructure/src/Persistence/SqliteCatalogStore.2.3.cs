@@ -329,8 +329,11 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IMediaEvidenceSt
 
     public async Task RefreshDuplicateStatesAsync(CancellationToken cancellationToken)
     {
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction();
         await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
         // The three updates must run in this order. Every row is first reset to Unique, then rows
         // that share a digest are marked Duplicate, and finally those with a matching
         // authorization are raised to AuthorizedDuplicate. Only present files in the
@@ -378,6 +381,7 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IMediaEvidenceSt
         command.Parameters.AddWithValue("$match", (int)FileChecksumState.Match);
         command.Parameters.AddWithValue("$mismatch", (int)FileChecksumState.Mismatch);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
 }
