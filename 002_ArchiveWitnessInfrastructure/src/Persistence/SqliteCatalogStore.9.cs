@@ -59,8 +59,11 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, ITargetedFileCat
 
     private async Task RecomputeDuplicateStatesAsync(CancellationToken cancellationToken)
     {
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction();
         await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
         command.Parameters.AddWithValue("$unique", (int)DuplicateState.Unique);
         command.Parameters.AddWithValue("$unauthorized", (int)DuplicateState.UnauthorizedDuplicate);
         command.Parameters.AddWithValue("$authorized", (int)DuplicateState.AuthorizedDuplicate);
@@ -109,5 +112,6 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, ITargetedFileCat
               );
             """;
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 }
