@@ -14,8 +14,11 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IPagedFileSearch
     /// </summary>
     public async Task RefreshDuplicateStatesAsync(CancellationToken cancellationToken)
     {
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
+        await using var transaction = connection.BeginTransaction();
         await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
         // These statements run in order as one batch. First everything is reset to Unique. Then
         // Unauthorized is set on every qualifying digest shared by two or more files. Finally
         // Authorized is set on those members that hold an authorization for their current digest.
@@ -62,6 +65,7 @@ WHERE current_digest_algorithm = $sha256Algorithm
         command.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
         command.Parameters.AddWithValue("$sha256Algorithm", (int)FileDigestAlgorithm.Sha256);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
+        await transaction.CommitAsync(cancellationToken).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -111,10 +115,12 @@ ON CONFLICT(digest_algorithm, digest, file_id) DO UPDATE SET authorized_at_utc =
         }
         await using var update = connection.CreateCommand();
         update.Transaction = transaction;
-        // This marks every present file with the digest, whatever its checksum state. It is not
-        // limited to the ids gathered above.
-        update.CommandText = "UPDATE files SET duplicate_state = $authorized WHERE current_digest_algorithm = $sha256Algorithm AND current_digest = $sha256 AND presence_state = $present;";
+        // This marks the present files with the digest in the checksum states gathered above.
+        update.CommandText = "UPDATE files SET duplicate_state = $authorized WHERE current_digest_algorithm = $sha256Algorithm AND current_digest = $sha256 AND presence_state = $present AND checksum_state IN ($baselineCreated, $match, $mismatch);";
         update.Parameters.AddWithValue("$authorized", (int)DuplicateState.Authorized);
+        update.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
+        update.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
+        update.Parameters.AddWithValue("$mismatch", (int)ChecksumState.Mismatch);
         update.Parameters.AddWithValue("$present", (int)PresenceState.Present);
         update.Parameters.AddWithValue("$sha256", sha256.Value);
         update.Parameters.AddWithValue("$sha256Algorithm", (int)FileDigestAlgorithm.Sha256);
