@@ -401,8 +401,8 @@ public sealed partial class MainWindow : Window
     {
         // A header control carries its stable name in Tag, so renaming the visible title does not
         // break name lookups. Plain headers use their string form.
-        return column.Header is Control { Tag: string tagheaderName }
-            ? tagheaderName
+        return column.Header is Control { Tag: string taggedName }
+            ? taggedName
             : column.Header?.ToString();
     }
 

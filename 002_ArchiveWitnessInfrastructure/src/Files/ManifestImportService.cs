@@ -30,17 +30,17 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 			{
 				// Keyset paging by ItemKey in pages of 128: the last key of each page becomes the
 				// cursor for the next, and an empty page ends the loop.
-				var iterator = await _jobs.GetJobItemsPageAsync(jobId, after, 128, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
-				if (iterator.Count == 0)
+				var page = await _jobs.GetJobItemsPageAsync(jobId, after, 128, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+				if (page.Count == 0)
 				{
 					break;
 				}
-				after = iterator[iterator.Count - 1].ItemKey;
+				after = page[page.Count - 1].ItemKey;
 				var pending = new List<PersistentJobItemRecord>();
-				PersistentJobItemRecord[] array;
+				PersistentJobItemRecord[] decisionItems;
 				// Items already settled in an earlier run are only counted; anything in another
 				// state is treated as still to do.
-				foreach (var item in iterator)
+				foreach (var item in page)
 				{
 					if (item.State != PersistentJobItemState.Completed)
 					{
@@ -60,11 +60,11 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 					}
 					completed++;
 				}
-				var arg = from item in pending
+				var removalItems = from item in pending
 					where item.ItemKey.StartsWith("remove:", StringComparison.Ordinal)
 					select item;
 				// Removals go one item at a time, so a pause or cancel takes effect between files.
-				foreach (var saved in arg)
+				foreach (var saved in removalItems)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
 					if (control.IsPauseRequested)
@@ -94,20 +94,20 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 				}
 				// All non-removal items in a page are applied as one batch, so pause is checked
 				// once per batch rather than per file.
-				array = pending.Where((PersistentJobItemRecord item) => !item.ItemKey.StartsWith("remove:", StringComparison.Ordinal)).ToArray();
-				if (array.Length != 0)
+				decisionItems = pending.Where((PersistentJobItemRecord item) => !item.ItemKey.StartsWith("remove:", StringComparison.Ordinal)).ToArray();
+				if (decisionItems.Length != 0)
 				{
 					cancellationToken.ThrowIfCancellationRequested();
 					if (control.IsPauseRequested)
 					{
 						throw new JobPauseRequestedException(LegacyOperationText.Template(OperationReason.Comparison_ManifestImportService_RunAsync_PausedBetweenManifestDecision_Text));
 					}
-					var token2 = control.BeginCurrentItem(cancellationToken);
+					var batchToken = control.BeginCurrentItem(cancellationToken);
 					try
 					{
 						// Each item's ResultJson holds the saved comparison decision; a failed or
 						// null parse faults the batch.
-						var items = (from item in array
+						var items = (from item in decisionItems
 							select JsonSerializer.Deserialize<ManifestImportItem>(item.ResultJson)).ToArray();
 
 						ChecksumManifestEntry[] EntriesFor(ComparisonAction action)
@@ -127,17 +127,17 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 						// FileIdsFor leaves out items that have no existing file on the right
 						// side. The reviewed references (saved, or recorded and saved) are the
 						// manifest's, so it is trusted as their baseline.
-						var request = new ChecksumManifestApplyRequest(definition.Archive.Id, definition.Profile.ManifestPath, EntriesFor(ComparisonAction.SaveManifestReference), EntriesFor(ComparisonAction.CreateExpectedMissing), EntriesFor(ComparisonAction.RecordExternalObservation), FileIdsFor(ComparisonAction.MarkUnexpected), _clock.UtcNow, jobId, definition.Profile.CheckTimeUtc, TrustManifestAsBaseline: true, FileIdsFor(ComparisonAction.RecordMissing), definition.DigestPolicy.AllAlgorithms, definition.DigestPolicy.Primary, array, EntriesFor(ComparisonAction.RecordAndSaveManifestReference), FileIdsFor(ComparisonAction.AcceptManifestRemoval), FileIdsFor(ComparisonAction.RemoveUnexpectedRecord));
-						var result = await _manifests.ApplyChecksumManifestDecisionsAsync(request, token2).ConfigureAwait(continueOnCapturedContext: false);
+						var request = new ChecksumManifestApplyRequest(definition.Archive.Id, definition.Profile.ManifestPath, EntriesFor(ComparisonAction.SaveManifestReference), EntriesFor(ComparisonAction.CreateExpectedMissing), EntriesFor(ComparisonAction.RecordExternalObservation), FileIdsFor(ComparisonAction.MarkUnexpected), _clock.UtcNow, jobId, definition.Profile.CheckTimeUtc, TrustManifestAsBaseline: true, FileIdsFor(ComparisonAction.RecordMissing), definition.DigestPolicy.AllAlgorithms, definition.DigestPolicy.Primary, decisionItems, EntriesFor(ComparisonAction.RecordAndSaveManifestReference), FileIdsFor(ComparisonAction.AcceptManifestRemoval), FileIdsFor(ComparisonAction.RemoveUnexpectedRecord));
+						var result = await _manifests.ApplyChecksumManifestDecisionsAsync(request, batchToken).ConfigureAwait(continueOnCapturedContext: false);
 						// Per-file progress counts continue from the running total. For example,
 						// with 10 already counted and 3 file results, the reports read 11, 12 and
 						// 13.
-						var num = completed + skipped + failed;
+						var processed = completed + skipped + failed;
 						var enumerable = result.FileResults ?? Array.Empty<JobFileResult>();
-						foreach (var item2 in enumerable)
+						foreach (var fileResult in enumerable)
 						{
-							num = num + 1;
-							ReportFile(item2.RelativePath, item2.Message, num);
+							processed = processed + 1;
+							ReportFile(fileResult.RelativePath, fileResult.Message, processed);
 						}
 						completed = completed + result.CompletedFiles;
 						skipped = skipped + result.SkippedFiles;
