@@ -124,8 +124,8 @@ public sealed partial class ComparisonWorkbenchViewModel : ViewModelBase, IAsync
 			// session computes it.
 			var overview = ids is { Length: > 0 } && localRows.Length == ids.Length
 				? new ComparisonOverview(
-					localRows.GroupBy(row => row.StatusKey).ToDictionary(group => group.Key, group => (long)group.LongCount()),
-					localRows.GroupBy(row => row.SelectedSyncAction.Action).ToDictionary(group => group.Key, group => (long)group.LongCount()),
+					localRows.GroupBy(row => row.StatusKey).ToDictionary(group => group.Key, group => group.LongCount()),
+					localRows.GroupBy(row => row.SelectedSyncAction.Action).ToDictionary(group => group.Key, group => group.LongCount()),
 					localRows.LongCount(row => row.Row.Left.File?.CanReadContent() == true),
 					localRows.LongCount(row => row.Row.Right.File?.CanReadContent() == true))
 				: await session.GetOverviewAsync(query, hasSelection ? ids : null, cancellation);

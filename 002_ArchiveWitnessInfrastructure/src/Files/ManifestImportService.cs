@@ -19,7 +19,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 		var completed = 0L;
 		var failed = 0L;
 		var skipped = 0L;
-		var after = (string?)null;
+		string? after = null;
 		// Removal needs both the checkpoint store and the write service; when either is null, any
 		// "remove:" item fails with ArchiveDeletionUnavailable instead of the whole run failing up
 		// front.
@@ -133,8 +133,7 @@ public sealed class ManifestImportService(IPersistentJobStore jobs, IChecksumMan
 						// with 10 already counted and 3 file results, the reports read 11, 12 and
 						// 13.
 						var processed = completed + skipped + failed;
-						var enumerable = result.FileResults ?? Array.Empty<JobFileResult>();
-						foreach (var fileResult in enumerable)
+						foreach (var fileResult in result.FileResults ?? Array.Empty<JobFileResult>())
 						{
 							processed = processed + 1;
 							ReportFile(fileResult.RelativePath, fileResult.Message, processed);

@@ -41,7 +41,7 @@ internal static class WindowsRecycleFile
             {
                 Function = FoDelete,
                 From = fullPath + "\0\0",
-                Flags = (ushort)(FofAllowUndo | FofNoConfirmation | FofSilent | FofNoErrorUi),
+                Flags = FofAllowUndo | FofNoConfirmation | FofSilent | FofNoErrorUi,
             };
             var result = SHFileOperation(ref operation);
             if (result != 0 || operation.AnyOperationsAborted)

@@ -25,7 +25,7 @@ public static class FfmpegToolLocator
             catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
             return TryPair(full, ffmpeg, ffprobe, string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Media_FfmpegToolLocator_Locate_UserConfiguredOverride_Text, false), (object)full));
+                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Media_FfmpegToolLocator_Locate_UserConfiguredOverride_Text, false), full));
         }
         var portable = TryPair(Path.GetFullPath(portableToolsDirectory), ffmpeg, ffprobe,
             ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Media_FfmpegToolLocator_Locate_PortableToolsDirectory_Text, false));
@@ -43,7 +43,7 @@ public static class FfmpegToolLocator
             catch (Exception exception) when (exception is ArgumentException or NotSupportedException or PathTooLongException) { continue; }
             var discovered = TryPair(directory, ffmpeg, ffprobe, string.Format(
                 System.Globalization.CultureInfo.CurrentCulture,
-                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Media_FfmpegToolLocator_Locate_SystemPath_Text, false), (object)directory));
+                ArchiveWitness.Core.Services.LegacyOperationText.Template(ArchiveWitness.Core.Services.OperationReason.Media_FfmpegToolLocator_Locate_SystemPath_Text, false), directory));
             if (discovered is not null) { return discovered; }
         }
         return null;

@@ -581,10 +581,10 @@ UPDATE job_items SET state=$state,completed_at_utc=$now,updated_at_utc=$now,file
             checkpointCommand.Prepare();
             foreach (var item in checkpoints)
             {
-                ((SqliteParameter)checkpointCommand.Parameters["$state"]).Value = skippedKeys.Contains(item.ItemKey) ? 3 : 2;
-                ((SqliteParameter)checkpointCommand.Parameters["$job"]).Value = item.JobId.ToString("D");
-                ((SqliteParameter)checkpointCommand.Parameters["$key"]).Value = item.ItemKey;
-                ((SqliteParameter)checkpointCommand.Parameters["$path"]).Value = item.RelativePath;
+                checkpointCommand.Parameters["$state"].Value = skippedKeys.Contains(item.ItemKey) ? 3 : 2;
+                checkpointCommand.Parameters["$job"].Value = item.JobId.ToString("D");
+                checkpointCommand.Parameters["$key"].Value = item.ItemKey;
+                checkpointCommand.Parameters["$path"].Value = item.RelativePath;
                 if (await checkpointCommand.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false) != 1)
                     throw new InvalidOperationException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_ApplyChecksumManifestDecisionsAsync_TheManifestJobCheckpoint_Text));
             }

@@ -110,7 +110,7 @@ public sealed partial class LocationAwareCatalogStore :
 
         // A null stream list is treated as empty: the validation row is still written with no
         // stream rows.
-        foreach (var stream in result.Streams ?? (IReadOnlyList<MediaStreamValidation>)[])
+        foreach (var stream in result.Streams ?? [])
         {
             // A negative index throws after the parent row and any earlier stream rows are already
             // written, so the caller must roll back the shared transaction to avoid a validation

@@ -37,9 +37,9 @@ VALUES ($id, $occurredAtUtc, $eventType, $archiveId, $fileId, $payloadJson);
         command.Parameters.AddWithValue("$eventType", entry.EventType);
         command.Parameters.AddWithValue("$archiveId", entry.ArchiveId.ToString("D"));
         command.Parameters.AddWithValue("$fileId", entry.FileId?.ToString("D") ?? (object)DBNull.Value);
-        // Casting to object makes the serializer write the payload's runtime properties, not just
-        // the declared type's.
-        command.Parameters.AddWithValue("$payloadJson", JsonSerializer.Serialize(new { entry.OperationId, Payload = (object)entry.Payload }));
+        // Payload is declared as object, so the serializer writes the payload's runtime properties,
+        // not just the declared type's.
+        command.Parameters.AddWithValue("$payloadJson", JsonSerializer.Serialize(new { entry.OperationId, entry.Payload }));
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
     }
 }

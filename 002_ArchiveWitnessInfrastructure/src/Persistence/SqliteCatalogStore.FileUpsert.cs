@@ -131,9 +131,9 @@ public sealed partial class SqliteCatalogStore :
         // Algorithm and value come from the same digest object, so the two columns are either both
         // NULL or both set; this holds for the current digest too.
         command.Parameters.AddWithValue("$approvedDigestAlgorithm", file.ApprovedDigest is null ? DBNull.Value : (int)file.ApprovedDigest.Algorithm);
-        command.Parameters.AddWithValue("$approvedDigest", file.ApprovedDigest is not null ? (object)file.ApprovedDigest.Value : DBNull.Value);
+        command.Parameters.AddWithValue("$approvedDigest", file.ApprovedDigest is not null ? file.ApprovedDigest.Value : DBNull.Value);
         command.Parameters.AddWithValue("$currentDigestAlgorithm", file.CurrentDigest is null ? DBNull.Value : (int)file.CurrentDigest.Algorithm);
-        command.Parameters.AddWithValue("$currentDigest", file.CurrentDigest is not null ? (object)file.CurrentDigest.Value : DBNull.Value);
+        command.Parameters.AddWithValue("$currentDigest", file.CurrentDigest is not null ? file.CurrentDigest.Value : DBNull.Value);
         command.Parameters.AddWithValue("$scopeTreatment", (int)file.ScopeTreatment);
         command.Parameters.AddWithValue("$fileRole", (int)file.FileRole);
         await command.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);

@@ -107,7 +107,7 @@ public sealed partial class SqliteCatalogStore
             // The digest columns are either all filled or all null, depending on whether a digest
             // was supplied.
             validation.Parameters.AddWithValue("$sourceDigestObservationId", source?.ObservationId.ToString("D") ?? (object)DBNull.Value);
-            validation.Parameters.AddWithValue("$sourceDigestAlgorithm", source is null ? DBNull.Value : (object)(int)source.Algorithm);
+            validation.Parameters.AddWithValue("$sourceDigestAlgorithm", source is null ? DBNull.Value : (int)source.Algorithm);
             validation.Parameters.AddWithValue("$sourceDigest", (object?)source?.Digest ?? DBNull.Value);
             // The size and write time columns follow the observation resolved above, so they may
             // be present even when the digest columns are null.
