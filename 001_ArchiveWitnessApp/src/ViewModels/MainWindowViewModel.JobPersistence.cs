@@ -42,10 +42,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
 
             // Two active operations fill the concurrency limit, so a job with no key conflict
             // still waits for one of them to finish.
-            if (_activeOperations.Count >= 2)
+            if (_activeOperations.Count >= MaxConcurrentOperations)
             {
                 pending.Job.MarkWaitingForResource(string.Format(CultureInfo.CurrentCulture,
-                    Text.Main_Jobs.OperationQueue_MarkResourceWaitingJobs_WaitingForOneOf_Text, 2));
+                    Text.Main_Jobs.OperationQueue_MarkResourceWaitingJobs_WaitingForOneOf_Text, MaxConcurrentOperations));
             }
         }
     }

@@ -411,7 +411,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
         {
             // At most two operations run at once; the loop stops at the first point where nothing
             // runnable remains.
-            while (!_applicationExitRequested && _activeOperations.Count < 2)
+            while (!_applicationExitRequested && _activeOperations.Count < MaxConcurrentOperations)
             {
                 int nextIndex = FindNextRunnableOperationIndex();
                 if (nextIndex < 0) break;

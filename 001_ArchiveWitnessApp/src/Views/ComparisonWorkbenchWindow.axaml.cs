@@ -293,7 +293,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         // The grid's columns are assumed to be table, splitter and inspector; collapsed, the
         // splitter gets zero width and the inspector keeps only the rail's width.
         ComparisonWorkspace.ColumnDefinitions[2].MinWidth = expanded ? MinimumInspectorWidth : CollapsedInspectorWidth;
-        ComparisonWorkspace.ColumnDefinitions[1].Width = new GridLength(expanded ? 6 : 0);
+        ComparisonWorkspace.ColumnDefinitions[1].Width = new GridLength(expanded ? PaneDividerWidth : 0);
         // In manifest mode the inspector width comes from the workspace minimums rather than the
         // saved width.
         if (_model?.IsManifestImport == true)
@@ -324,7 +324,7 @@ public sealed partial class ComparisonWorkbenchWindow : Window
         FolderWorkspace.ColumnDefinitions[0].MinWidth = expanded ? MinimumFoldersWidth : 0;
         FolderWorkspace.ColumnDefinitions[0].MaxWidth = 500;
         FolderWorkspace.ColumnDefinitions[0].Width = new GridLength(expanded ? _foldersWidth : 0);
-        FolderWorkspace.ColumnDefinitions[1].Width = new GridLength(expanded ? 6 : 0);
+        FolderWorkspace.ColumnDefinitions[1].Width = new GridLength(expanded ? PaneDividerWidth : 0);
         UpdateManifestWorkspaceMinimums();
     }
 }

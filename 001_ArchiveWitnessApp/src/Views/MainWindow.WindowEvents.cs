@@ -311,7 +311,7 @@ public sealed partial class MainWindow : Window
         // The table keeps at least 120 px. For example, a header minimum of 500 with the archives
         // pane pinned gives 500 − 220 = 280.
         var tableWidth = Math.Max(120, UpdateHeaderLayout() - archivesWidth);
-        var inspectorWidth = viewModel.InspectorPaneExpanded ? 340.0 : 62.0;
+        var inspectorWidth = viewModel.InspectorPaneExpanded ? WorkspacePreferences.MinimumInspectorPaneWidth : 62.0;
         // The window minimum covers all three panes, with a floor of 640. For example, 220 + 280 +
         // 340 = 840.
         MinWidth = Math.Max(640, archivesWidth + tableWidth + inspectorWidth);

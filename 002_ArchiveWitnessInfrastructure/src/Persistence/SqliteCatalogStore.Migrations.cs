@@ -67,7 +67,7 @@ public sealed partial class SqliteCatalogStore :
                 }
             }
 
-            if (existingSchemaVersion == 22)
+            if (existingSchemaVersion == SqliteSchema.CurrentVersion)
             {
                 return;
             }
@@ -75,7 +75,7 @@ public sealed partial class SqliteCatalogStore :
             throw new NotSupportedException(string.Format(
                 CultureInfo.CurrentCulture,
                 LegacyOperationText.Template(OperationReason.Catalog_SqliteCatalogStore_InitializeAsync_TheSelectedPreRelease_Text, false),
-                22,
+                SqliteSchema.CurrentVersion,
                 existingSchemaVersion));
         }
 

@@ -41,7 +41,7 @@ public sealed partial class SqlitePersistentJobStore : IPersistentJobStore, IFil
         var version = Convert.ToInt32(await command.ExecuteScalarAsync(cancellationToken).ConfigureAwait(false), CultureInfo.InvariantCulture);
         // The store only works against schema version 22. An empty migrations table reads as 0 and
         // fails here just like any other version.
-        if (version != 22) throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text), 22, version));
+        if (version != SqliteSchema.CurrentVersion) throw new InvalidOperationException(string.Format(CultureInfo.CurrentCulture, LegacyOperationText.Template(OperationReason.Jobs_SqlitePersistentJobStore_InitializeAsync_TheCatalogMustBe_Text), SqliteSchema.CurrentVersion, version));
     }
 
     public Task RunIdleMaintenanceAsync(CancellationToken cancellationToken)
