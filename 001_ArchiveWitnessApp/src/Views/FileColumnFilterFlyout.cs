@@ -328,7 +328,7 @@ internal sealed class FileColumnFilterFlyout
     {
         // Any column that is not one of the four named digests falls to MD5. This matches the case
         // list in BuildStaticContent.
-        var current32 = _column switch
+        var currentText = _column switch
         {
             "BLAKE3" => current.Blake3Text,
             "SHA-256" => current.Sha256Text,
@@ -336,7 +336,7 @@ internal sealed class FileColumnFilterFlyout
             "SHA-1" => current.Sha1Text,
             _ => current.Md5Text
         };
-        var text = new TextBox { Watermark = string.Format(System.Globalization.CultureInfo.CurrentCulture, Main_FileTable.BuildDigestFilter_Contains_PlaceholderText, _column), Text = current32 ?? string.Empty };
+        var text = new TextBox { Watermark = string.Format(System.Globalization.CultureInfo.CurrentCulture, Main_FileTable.BuildDigestFilter_Contains_PlaceholderText, _column), Text = currentText ?? string.Empty };
         _body.Children.Add(text);
         _readCriteria = () => _column switch
         {

@@ -122,7 +122,7 @@ public static partial class ChecksumManifest
     /// </summary>
     public static ChecksumManifestParseResult Parse(
         string text,
-        FileDigestAlgorithm? ambiguous64BitAlgorithm = null,
+        FileDigestAlgorithm? ambiguous64HexAlgorithm = null,
         bool retainConflictingEntries = false)
     {
         ArgumentNullException.ThrowIfNull(text);
@@ -142,7 +142,7 @@ public static partial class ChecksumManifest
             var lineNumber = index + 1;
             if (line.Length == 0 || line.StartsWith('#') || line.StartsWith(';')) continue;
 
-            var parsed = TryParseLine(line, lineNumber, ambiguous64BitAlgorithm, out var entry, out var unlabelled64Hex);
+            var parsed = TryParseLine(line, lineNumber, ambiguous64HexAlgorithm, out var entry, out var unlabelled64Hex);
             // A 64-hex GNU line is either SHA-256 or BLAKE3. The choice prompt is inserted first,
             // and only once per parse, when no algorithm was given. Those lines then get no
             // per-line warning, so a whole file of them does not flood the list.
@@ -253,7 +253,7 @@ public static partial class ChecksumManifest
     private static bool TryParseLine(
         string line,
         int lineNumber,
-        FileDigestAlgorithm? ambiguous64BitAlgorithm,
+        FileDigestAlgorithm? ambiguous64HexAlgorithm,
         out ChecksumManifestEntry? entry,
         out bool unlabelled64Hex)
     {
@@ -272,7 +272,7 @@ public static partial class ChecksumManifest
         // This flag is set whenever a GNU line carries 64 hex digits, even when inference then
         // succeeds. Parse uses it to report that a choice was involved.
         unlabelled64Hex = gnu.Success && gnu.Groups["digest"].Length == 64;
-        if (gnu.Success && TryInferAlgorithm(gnu.Groups["digest"].Value.Length, ambiguous64BitAlgorithm, out algorithm))
+        if (gnu.Success && TryInferAlgorithm(gnu.Groups["digest"].Value.Length, ambiguous64HexAlgorithm, out algorithm))
         {
             entry = new ChecksumManifestEntry(algorithm, gnu.Groups["digest"].Value, gnu.Groups["path"].Value, lineNumber);
             return true;
@@ -301,13 +301,13 @@ public static partial class ChecksumManifest
         return string.Join(Path.DirectorySeparatorChar, parts);
     }
 
-    private static bool TryInferAlgorithm(int digestLength, FileDigestAlgorithm? ambiguous64BitAlgorithm, out FileDigestAlgorithm algorithm)
+    private static bool TryInferAlgorithm(int digestLength, FileDigestAlgorithm? ambiguous64HexAlgorithm, out FileDigestAlgorithm algorithm)
     {
         FileDigestAlgorithm? inferred = digestLength switch
         {
             32 => FileDigestAlgorithm.Md5,
             40 => FileDigestAlgorithm.Sha1,
-            64 when ambiguous64BitAlgorithm is FileDigestAlgorithm.Sha256 or FileDigestAlgorithm.Blake3 => ambiguous64BitAlgorithm.Value,
+            64 when ambiguous64HexAlgorithm is FileDigestAlgorithm.Sha256 or FileDigestAlgorithm.Blake3 => ambiguous64HexAlgorithm.Value,
             128 => FileDigestAlgorithm.Sha512,
             _ => null
         };
