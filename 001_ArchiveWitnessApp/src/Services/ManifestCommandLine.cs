@@ -71,8 +71,7 @@ public static partial class ManifestCommandLine {
                 profile = profile with { CheckTimeUtc = document.ResolveTime(profile).Value };
                 var catalog = new LocationAwareCatalogStore(paths.DatabasePath); await catalog.InitializeAsync(CancellationToken.None);
                 var archive = (await catalog.GetArchivesAsync(CancellationToken.None)).SingleOrDefault(candidate => candidate.Id == profile.ArchiveId) ?? throw new InvalidOperationException(Cli_ManifestImport.RunAsync_TheProfileSArchive_Text);
-                var settingsSnapshot = settings;
-                var scanSettings = await new ArchiveSettingsResolver(catalog, () => settingsSnapshot).ResolveAsync(archive, false, CancellationToken.None);
+                var scanSettings = await new ArchiveSettingsResolver(catalog, () => settings).ResolveAsync(archive, false, CancellationToken.None);
                 var algorithmWarning = ManifestComparisonPolicy.AlgorithmWarning(document.Entries.Select(entry => entry.Algorithm), scanSettings.DigestPolicy);
                 if (algorithmWarning.Length > 0) await errorOutput.WriteLineAsync(algorithmWarning);
                 var jobs = new SqlitePersistentJobStore(paths.DatabasePath);

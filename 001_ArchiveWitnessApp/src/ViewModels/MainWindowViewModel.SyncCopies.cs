@@ -107,7 +107,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             MsExceptionDispatchInfo.Capture(exception).Throw();
         }
 
-        var summary = result;
         // Verified files include replacements, so the copied count is the difference. For example,
         // 10 verified with 3 replaced reports 7 copied and 3 replaced.
         var finalMessage = await BuildJobResultSummaryAsync(
@@ -115,18 +114,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             string.Format(
                 CultureInfo.CurrentCulture,
                 Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_CopiedReplacedRenamedRemoved_Text,
-                summary.VerifiedFiles - summary.ReplacedFiles,
-                summary.ReplacedFiles,
-                summary.RenamedFiles,
-                summary.RemovedFiles,
-                summary.EvidenceUpdates,
-                summary.FailedFiles) + (summary.VerifiedFiles > 0
+                result.VerifiedFiles - result.ReplacedFiles,
+                result.ReplacedFiles,
+                result.RenamedFiles,
+                result.RemovedFiles,
+                result.EvidenceUpdates,
+                result.FailedFiles) + (result.VerifiedFiles > 0
                 ? Comparison_ArchiveSync.SyncCopy_QueueSyncCopies_CopiesWereVerifiedBy_Text
                 : ""),
             string.Empty,
             token);
         // A single failed file is enough to mark the job as completed with errors, even when every
         // other file succeeded.
-        job.Complete(summary.FailedFiles > 0 ? "COMPLETED WITH ERRORS" : "COMPLETED", finalMessage);
+        job.Complete(result.FailedFiles > 0 ? "COMPLETED WITH ERRORS" : "COMPLETED", finalMessage);
     }
 }
