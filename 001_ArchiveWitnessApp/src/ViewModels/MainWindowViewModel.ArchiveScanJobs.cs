@@ -88,9 +88,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
             // been recorded.
             ArchiveScanSummary? completedSummary = null;
             string operationDescription = $"{operationName} — {archive.Name}";
-            Guid[] archiveKey = [archive.Id];
-            var factFingerprint = GetArchiveScanChanges(options);
-            var durableFacts = OperationFacts.PhysicalPaths | OperationFacts.Inventory;
+            Guid[] archiveIds = [archive.Id];
+            var changes = GetArchiveScanChanges(options);
+            var dependsOn = OperationFacts.PhysicalPaths | OperationFacts.Inventory;
             string? message = options.HashFiles
                 ? Text.Main_Jobs.RunArchiveOperationAsync_PreparingToReadFile_Text
                 : Text.Main_Jobs.RunArchiveOperationAsync_PreparingToListFile_Text;
@@ -100,11 +100,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                     completedSummary = summary;
                     return Task.CompletedTask;
                 });
-            Action<JobRowViewModel>? onCompleted = null;
-            bool incremental = true;
+            Action<JobRowViewModel>? configureJob = null;
+            bool showFailureDialog = true;
             string jobKind = options.HashFiles ? "archive.content-scan" : "archive.metadata-refresh";
-            // A content scan is tracked as 5 progress skeletons and a metadata refresh as 1.
-            int totalSkeletons = options.HashFiles ? 5 : 1;
+            // A content scan's saved definition is version 5 and a metadata refresh's is version 1.
+            int definitionVersion = options.HashFiles ? 5 : 1;
             // Only content reads with a read scope store their full definition as the durable job
             // input. Every other scan stores "{}".
             string durableInput = options.HashFiles && options.ContentReadScope.HasValue
@@ -124,16 +124,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase, IUsageTipsHost
                 : "{}";
             QueueOperation(
                 operationDescription,
-                archiveKey,
-                factFingerprint,
-                durableFacts,
+                archiveIds,
+                changes,
+                dependsOn,
                 message,
                 executeAsync,
-                onCompleted,
+                configureJob,
                 existingJob: null,
-                incremental,
+                showFailureDialog,
                 jobKind,
-                totalSkeletons,
+                definitionVersion,
                 durableInput,
                 resourceKeys: null,
                 claimDefinitions: fileClaims?.Definitions,
