@@ -35,6 +35,11 @@ public sealed class ProgramStartTests
         App.Text.OperationNoticeText.ConfigureLegacyContracts();
         var dataRoot = ApplicationPaths.Prepare().DataRoot;
         Directory.Delete(dataRoot, recursive: true);
+        // Outside a scope Avalonia binds the App's services, its font manager among them, in its root
+        // locator, where the headless session's tests find that font manager and each disposes it
+        // after its run. A locator scope of the start's own, as the session gives each of its tests,
+        // keeps them apart (EnterScope is internal in Avalonia's reference assemblies).
+        using var scope = (IDisposable)typeof(AvaloniaLocator).GetMethod("EnterScope")!.Invoke(null, null)!;
         var lifetime = new ClassicDesktopStyleApplicationLifetime { Args = [] };
         AppBuilder.Configure<App.App>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).SetupWithLifetime(lifetime);
         AvaloniaSynchronizationContext.InstallIfNeeded();
