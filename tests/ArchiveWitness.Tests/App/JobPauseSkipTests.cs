@@ -1,8 +1,12 @@
 using ArchiveWitness.App.Services;
 using ArchiveWitness.App.ViewModels;
+using ArchiveWitness.App.Views;
 using ArchiveWitness.Core.Domain;
 using ArchiveWitness.Core.Services;
 using ArchiveWitness.Infrastructure.Persistence;
+using ArchiveWitness.Infrastructure.Portable;
+using Avalonia.Controls;
+using Avalonia.Interactivity;
 using Microsoft.Data.Sqlite;
 
 namespace ArchiveWitness.Tests;
@@ -133,6 +137,30 @@ public sealed class JobPauseSkipTests : IDisposable
         Assert.Equal("COMPLETED", viewModel.Jobs.Single(job => job.OperationKind == "archive.clone" && job != clone).State);
         Assert.Equal("c.txt\n", File.ReadAllText(Path.Combine(destination, "c.txt")));
         Assert.False(clone.ShowRetryFailedCopies);
+    });
+
+    /// <summary>An earlier session's job whose log was zipped at start, its saved log opened in the summary.</summary>
+    [Fact]
+    public Task JobSummary_ZippedLogLongerThanAPage_OffersTheRestOfIt() => ProgramViewModels.RunAsync(async () =>
+    {
+        var logs = Directory.CreateDirectory(Path.Combine(_root, "Logs")).FullName;
+        var logPath = Path.Combine(logs, "verify.log");
+        File.WriteAllLines(logPath, Enumerable.Range(1, 1500).Select(line => $"line {line}"));
+        File.SetLastWriteTimeUtc(logPath, DateTime.UtcNow.AddDays(-2));
+        await PreviousSessionLogCompressor.CompressAsync(logs, DateTimeOffset.UtcNow, TimeSpan.Zero, CancellationToken.None);
+        var now = DateTimeOffset.UtcNow;
+        var job = JobRowViewModel.Restore(new PersistentJobRecord(
+            Guid.CreateVersion7(), "archive.verify", 1, "Verify Photos", PersistentJobState.Completed, "{}", [], [], 0, 0, "", "Done", "", "", "", 100, false,
+            0, 0, 0, 0, 0, "", "", false, now, now, now, now, "1.0.0", logPath));
+        var dialog = new JobSummaryDialog(job);
+        dialog.Show();
+
+        dialog.LoadRetainedLogButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        await ProgramViewModels.UntilAsync(() => dialog.LogText.Text?.Contains("line 1000") == true);
+        Assert.True(dialog.LoadMoreButton.IsVisible);
+        dialog.LoadMoreButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Assert.Contains("line 1500", dialog.LogText.Text);
+        dialog.Close();
     });
 
     private static int Clones(MainWindowViewModel viewModel) => viewModel.Jobs.Count(job => job.OperationKind == "archive.clone");
