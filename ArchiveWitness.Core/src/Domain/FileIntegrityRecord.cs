@@ -5,6 +5,9 @@ namespace ArchiveWitness.Core.Domain;
 
 public sealed class FileIntegrityRecord
 {
+    // The folder under which a record retired for a reappearance keeps its history.
+    private const string RetiredPathRoot = "__ARCHIVE_WITNESS_RETIRED__";
+
     public VerificationRequirement VerificationRequirement { get; private set; } = VerificationRequirement.NeedsVerification;
 
     public FileIntegrityRecord(
@@ -66,7 +69,7 @@ public sealed class FileIntegrityRecord
     // earlier rename is history, not where the file was last.
     public string DisplayRelativePath =>
         PresenceState == PresenceState.AcceptedMissing && PreviousRelativePath is not null &&
-        RelativePath.StartsWith("__ARCHIVE_WITNESS_RETIRED__", StringComparison.Ordinal)
+        RelativePath.StartsWith(RetiredPathRoot, StringComparison.Ordinal)
             ? PreviousRelativePath
             : RelativePath;
     public bool CanServeAsVerifiedPeer =>
@@ -487,7 +490,7 @@ public sealed class FileIntegrityRecord
         // original accepted-removal identity and its absence history remain
         // archived under a retired path.
         RelativePath = NormalizeRelativePath(Path.Combine(
-            "__ARCHIVE_WITNESS_RETIRED__",
+            RetiredPathRoot,
             Id.ToString("N"),
             Path.GetFileName(previousPath)));
         LastError = LegacyOperationText.Template(OperationReason.Catalog_FileIntegrityRecord_ArchiveAcceptedMissingForReappearance_AcceptedRemovalHistoryPreserved_LastError, false);
