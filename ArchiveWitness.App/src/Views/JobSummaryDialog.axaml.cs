@@ -725,8 +725,8 @@ public sealed partial class JobSummaryDialog : Window
 			? string.Format(CultureInfo.CurrentCulture, Text.Main_Jobs.RenderLiveJob_DetailLatestEntriesLog_Text, LiveTailLines)
 			: Text.Main_Jobs.RenderLiveJob_DetailLive_Text;
 		// The log is replaced only when the full line count has changed. Otherwise only the
-		// load-more button is hidden, and the existing text and scroll position are left
-		// untouched.
+		// load-more button is updated (shown while a loaded saved log still has lines to show),
+		// and the existing text and scroll position are left untouched.
 		if (fullLineCount != _liveInMemoryLogLineCount)
 		{
 			_logLines = tail;
