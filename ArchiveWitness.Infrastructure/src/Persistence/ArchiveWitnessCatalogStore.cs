@@ -446,6 +446,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
             select.CommandText = """
                 UPDATE files SET duplicate_state = $authorized
                 WHERE archive_id = $archiveId
+                  AND scope_treatment = $protectedScope
                   AND current_digest_algorithm = $algorithm
                   AND current_digest = $digest
                   AND presence_state = $present
@@ -460,6 +461,7 @@ public sealed partial class ArchiveWitnessCatalogStore :
             select.Parameters.AddWithValue("$currentVerification", (int)VerificationRequirement.Current);
             select.Parameters.AddWithValue("$baselineCreated", (int)ChecksumState.BaselineCreated);
             select.Parameters.AddWithValue("$match", (int)ChecksumState.Match);
+            select.Parameters.AddWithValue("$protectedScope", (int)FileScopeTreatment.Protected);
             await select.ExecuteNonQueryAsync(cancellationToken).ConfigureAwait(false);
         }
         // The audit event is written in the same transaction as the approvals, so either both

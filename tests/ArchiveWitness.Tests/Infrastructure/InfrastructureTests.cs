@@ -261,6 +261,22 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task DuplicateApproval_LeavesACopyOutsideTheProtectedScopeUnmarked()
+    {
+        var (_, catalog, scan) = await CreateReferencedArchiveAsync();
+        var backup = NewArchive("Backup");
+        foreach (var name in new[] { "a copy.txt", "a again.txt", "a.log" }) File.WriteAllText(Path.Combine(backup.RootPath, name), "first file\n");
+        await RegisterAsync(catalog, scan, backup);
+        await catalog.SetArchiveFileScopePolicyAsync(backup.Id, new FileScopePolicy(FileScopeTreatment.Protected, [new FileScopeRule("*.log", FileScopeTreatment.InventoryOnly)]), DateTimeOffset.UtcNow, CancellationToken.None);
+
+        var copies = await catalog.GetFilesForArchiveAsync(backup.Id, CancellationToken.None);
+        await catalog.AuthorizeDuplicateGroupAsync(backup.Id, copies[0].CurrentDigest!, DateTimeOffset.UtcNow, "Kept on purpose", CancellationToken.None);
+
+        var states = (await catalog.GetFilesForArchiveAsync(backup.Id, CancellationToken.None)).ToDictionary(file => file.RelativePath, file => file.DuplicateState);
+        Assert.Equal((DuplicateState.Authorized, DuplicateState.Authorized, DuplicateState.Unique), (states["a copy.txt"], states["a again.txt"], states["a.log"]));
+    }
+
+    [Fact]
     public async Task MediaEvidence_OfAFileChangedSinceItsChecksum_IsNotBoundToThatChecksum()
     {
         var (archive, catalog, _) = await CreateReferencedArchiveAsync();
