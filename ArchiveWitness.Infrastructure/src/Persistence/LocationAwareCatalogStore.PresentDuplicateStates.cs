@@ -45,7 +45,7 @@ WHERE ($archiveId IS NULL OR missing.archive_id = $archiveId)
         AND COALESCE(peer.current_digest, peer.approved_digest) = missing.approved_digest
   );
 """;
-        command.Parameters.AddWithValue("$removedCopy", (int)DuplicateState.Unauthorized);
+        command.Parameters.AddWithValue("$removedCopy", (int)DuplicateState.RemovedCopy);
         command.Parameters.AddWithValue("$expected", (int)LocationRole.Expected);
         command.Parameters.AddWithValue("$missing", (int)PresenceState.Missing);
         command.Parameters.AddWithValue("$present", (int)PresenceState.Present);
