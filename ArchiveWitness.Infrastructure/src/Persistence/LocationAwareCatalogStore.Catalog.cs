@@ -4,7 +4,8 @@ using ArchiveWitness.Core.Services;
 namespace ArchiveWitness.Infrastructure.Persistence;
 
 /// <summary>
-/// The store's construction and the catalog calls it hands to the inner store unchanged.
+/// The store's construction, the duplicate refresh, and the catalog calls it hands to the inner
+/// store unchanged.
 /// </summary>
 public sealed partial class LocationAwareCatalogStore
 {
@@ -42,10 +43,12 @@ public sealed partial class LocationAwareCatalogStore
         => _inner.UpsertFileAsync(file, cancellationToken);
 
     public Task RefreshDuplicateStatesAsync(CancellationToken cancellationToken)
-        => _inner.RefreshDuplicateStatesAsync(cancellationToken);
+        => RefreshPresentDuplicateStatesAsync(null, cancellationToken);
 
     public Task RefreshDuplicateStatesAsync(Guid archiveId, CancellationToken cancellationToken)
-        => _inner.RefreshDuplicateStatesAsync(archiveId, cancellationToken);
+        => archiveId == Guid.Empty
+            ? throw new ArgumentException(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RefreshDuplicateStatesAsync_AnArchiveIdentifierIs_Text), nameof(archiveId))
+            : RefreshPresentDuplicateStatesAsync(archiveId, cancellationToken);
 
     public Task AuthorizeDuplicateGroupAsync(ContentHash sha256, DateTimeOffset authorizedAtUtc, string note, CancellationToken cancellationToken)
         => _inner.AuthorizeDuplicateGroupAsync(sha256, authorizedAtUtc, note, cancellationToken);

@@ -277,6 +277,21 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task Verify_ShowsAMissingCopyOfAPresentProtectedFileAsARemovedCopy()
+    {
+        var (_, catalog, scan) = await CreateReferencedArchiveAsync();
+        var backup = NewArchive("Backup");
+        foreach (var name in new[] { "a copy.txt", "a again.txt" }) File.WriteAllText(Path.Combine(backup.RootPath, name), "first file\n");
+        await RegisterAsync(catalog, scan, backup);
+        File.Delete(Path.Combine(backup.RootPath, "a copy.txt"));
+
+        await scan.ScanAsync(backup, ArchiveScanOptions.VerifyAll, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+
+        var removed = (await catalog.GetFilesForArchiveAsync(backup.Id, CancellationToken.None)).Single(file => file.RelativePath == "a copy.txt");
+        Assert.Equal((PresenceState.Missing, DuplicateState.RemovedCopy), (removed.PresenceState, removed.DuplicateState));
+    }
+
+    [Fact]
     public async Task MediaEvidence_OfAFileChangedSinceItsChecksum_IsNotBoundToThatChecksum()
     {
         var (archive, catalog, _) = await CreateReferencedArchiveAsync();
