@@ -32,16 +32,17 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         var normalizedPath = relativePath
             .Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)
             .TrimStart(Path.DirectorySeparatorChar);
-        // The lookup runs before the writer lock is taken. Each record is compared using its own
-        // scope's path comparison, so case sensitivity follows the stored scope.
+        // Disposal runs in reverse order: the transaction, then the connection, then the writer
+        // slot. The slot is therefore held until the transaction has ended.
+        await using var _ = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
+        // The lookup runs under the writer lock, so a concurrent registration of the same path
+        // waits and then finds this one's record. Paths are compared ignoring case, as the
+        // catalogue's unique path index compares them.
         var existing = (await _inner.GetFilesForArchiveAsync(archiveId, cancellationToken).ConfigureAwait(false))
             .FirstOrDefault(file => string.Equals(
                 file.RelativePath,
                 normalizedPath,
                 StringComparison.OrdinalIgnoreCase));
-        // Disposal runs in reverse order: the transaction, then the connection, then the writer
-        // slot. The slot is therefore held until the transaction has ended.
-        await using var _ = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         await using var transaction = connection.BeginTransaction();
         // A managed manifest promotion is evidence, but it is not an acceptance decision.
