@@ -10,13 +10,14 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IMediaEvidenceSt
 {
     /// <summary>
     /// Saves the file record, optionally records an approved version, and writes an audit entry,
-    /// all in one transaction so either every write lands or none does.
+    /// all in one transaction under the writer lock so either every write lands or none does.
     /// </summary>
     public async Task ApproveFileChangeAsync(
         FileRecord file,
         FileApprovalChange change,
         CancellationToken cancellationToken)
     {
+        await using IAsyncDisposable writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using SqliteConnection connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         // Every command below must use this transaction, or it would run outside the atomic unit.
         await using SqliteTransaction transaction = connection.BeginTransaction();

@@ -72,6 +72,7 @@ public sealed partial class SqliteCatalogStore : ICatalogStore, IMediaEvidenceSt
 
     public async Task ApproveFileAsync(FileIntegrityRecord file, ApprovedVersionChange change, CancellationToken cancellationToken)
     {
+        await using var writer = await _database.AcquireWriterAsync(cancellationToken).ConfigureAwait(false);
         await using var connection = await OpenConnectionAsync(cancellationToken).ConfigureAwait(false);
         // The file upsert, the version row and the audit event commit together. If any step
         // throws, disposing the uncommitted transaction rolls all of them back.
