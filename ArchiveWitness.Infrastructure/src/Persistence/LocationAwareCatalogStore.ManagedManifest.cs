@@ -47,10 +47,10 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
         await using var transaction = connection.BeginTransaction();
         // A managed manifest promotion is evidence, but it is not an acceptance decision.
         // Any former dispositions were cleared before cataloguing and must remain cleared.
-        if (existing?.PresenceState == PresenceState.Missing)
+        if (existing?.PresenceState == PresenceState.AcceptedMissing)
         {
-            // The missing record is kept as history, and a fresh expected record is created for
-            // the path below.
+            // The accepted-missing record is kept as history, and a fresh expected record is created
+            // for the path below.
             existing.ArchiveAcceptedMissingForReappearance();
             await UpdateFileAsync(connection, transaction, existing, cancellationToken).ConfigureAwait(false);
             existing = null;
@@ -63,7 +63,7 @@ public sealed partial class LocationAwareCatalogStore : ICatalogStore, ITargeted
             lastWriteTimeUtc,
             LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ArchiveWitnessWroteThis_Text));
         existing.MarkAsManagedManifest(LegacyOperationText.Template(OperationReason.Catalog_LocationAwareCatalogStore_RegisterManagedManifestAsync_ManagedManifestWrittenBy_Text));
-        await UpdateFileAsync(connection, transaction, existing, cancellationToken)
+        await UpdateFileAsync(connection, transaction, existing, cancellationToken, insertIfMissing: true)
             .ConfigureAwait(false);
         // Any current digest is demoted in the same transaction, so no earlier content stands as
         // accepted for this file.

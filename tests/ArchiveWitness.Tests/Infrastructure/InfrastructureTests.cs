@@ -145,6 +145,29 @@ public sealed class InfrastructureTests : IDisposable
     }
 
     [Fact]
+    public async Task ManagedChecksumFile_IsRegisteredWhenWrittenAndWhenWrittenAgainAfterGoingMissing()
+    {
+        var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
+        var writeMode = new ArchiveSessionAccessState();
+        writeMode.Enable(archive);
+        var writer = CreateWriter(catalog, writeMode);
+        var path = Path.Combine(archive.RootPath, "checksums.sha256");
+
+        // Written and registered as the program's managed export does, then deleted, refreshed
+        // (the record goes missing) and exported again.
+        Assert.True((await writer.WriteManagedFileAsync(archive, "checksums.sha256", "x  a.txt\n"u8.ToArray(), null, DateTimeOffset.UtcNow, CancellationToken.None)).Succeeded);
+        var first = await catalog.RegisterManagedManifestAsync(archive.Id, "checksums.sha256", new FileInfo(path).Length, File.GetLastWriteTimeUtc(path), DateTimeOffset.UtcNow, CancellationToken.None);
+        File.Delete(path);
+        await scan.ScanAsync(archive, ArchiveScanOptions.Refresh, new Progress<ArchiveScanProgress>(), CancellationToken.None);
+        Assert.Equal(PresenceState.Missing, (await catalog.GetFileAsync(first!.Id, CancellationToken.None))!.PresenceState);
+        Assert.True((await writer.WriteManagedFileAsync(archive, "checksums.sha256", "y  a.txt\n"u8.ToArray(), null, DateTimeOffset.UtcNow, CancellationToken.None)).Succeeded);
+        var second = await catalog.RegisterManagedManifestAsync(archive.Id, "checksums.sha256", new FileInfo(path).Length, File.GetLastWriteTimeUtc(path), DateTimeOffset.UtcNow, CancellationToken.None);
+
+        var stored = Assert.Single(await catalog.GetFilesForArchiveAsync(archive.Id, CancellationToken.None), record => record.RelativePath == "checksums.sha256");
+        Assert.Equal((second!.Id, PresenceState.Present, true), (stored.Id, stored.PresenceState, stored.IsManagedManifest));
+    }
+
+    [Fact]
     public async Task Restore_CopiesTheSavedVersionBackFromAnotherArchive()
     {
         var (archive, catalog, scan) = await CreateReferencedArchiveAsync();
