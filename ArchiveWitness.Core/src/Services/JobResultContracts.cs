@@ -17,16 +17,17 @@ public static class JobResultPresentation
     ];
 
     /// <summary>
-    /// Warnings and Errors are counted under Missing; every other category maps to itself.
+    /// StillMissing and NewlyMissing are counted under Missing; every other category maps to
+    /// itself.
     /// </summary>
     public static JobResultCategory GetCategory(JobResultCategory category)
-        => category is JobResultCategory.Warnings or JobResultCategory.Errors
+        => category is JobResultCategory.StillMissing or JobResultCategory.NewlyMissing
             ? JobResultCategory.Missing
             : category;
 
     /// <summary>
-    /// This is the reverse of GetCategory: for Missing it yields Warnings, Errors and Missing in
-    /// enum order, and for any other category just that category.
+    /// This is the reverse of GetCategory: for Missing it yields Missing, StillMissing and
+    /// NewlyMissing in enum order, and for any other category just that category.
     /// </summary>
     public static IReadOnlyList<JobResultCategory> GetSourceCategories(JobResultCategory category)
         => Enum.GetValues<JobResultCategory>()

@@ -1,4 +1,5 @@
 using ArchiveWitness.App.Views;
+using ArchiveWitness.Core.Services;
 
 namespace ArchiveWitness.Tests;
 
@@ -51,6 +52,21 @@ public sealed class JobDetailsTests
         var row = Assert.Single(rows);
         Assert.Equal("Custom Backup Id:", row.Label);
         Assert.Equal(id, row.Value);
+    }
+
+    [Fact]
+    public void FormatSummary_KeepsErrorsAndWarningsApart_AndCountsEveryMissingFileUnderMissing()
+    {
+        var counts = new Dictionary<JobResultCategory, long>
+        {
+            [JobResultCategory.Errors] = 1,
+            [JobResultCategory.Warnings] = 2,
+            [JobResultCategory.Missing] = 3,
+            [JobResultCategory.StillMissing] = 4,
+            [JobResultCategory.NewlyMissing] = 5,
+        };
+
+        Assert.Equal("Errors: 1; Warnings: 2; Missing: 12.", JobResultPresentation.FormatSummary(counts));
     }
 
     [Fact]
